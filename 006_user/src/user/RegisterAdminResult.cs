@@ -1,0 +1,26 @@
+using System;
+using System.Runtime.Serialization;
+using System.Xml.Serialization;
+
+namespace user
+{
+    /// <summary>
+    /// DomainGuid starts as Guid.Empty until set.
+    /// </summary>
+    public class RegisterAdminResult : Result
+    {
+        private Guid _domainid = Guid.Empty;
+        [DataMemberAttribute(Order = 3)]
+        public Guid DomainGuid
+        {
+            get
+            {
+                return _domainid;
+            }
+            set
+            {
+                _domainid = value;
+            }
+        }
+    }
+}

@@ -1,0 +1,18 @@
+using user;
+using System.Runtime.CompilerServices;
+using static user.MiscTools;
+
+namespace PelleNex
+{
+    public enum TaskProcessAuditType
+    {
+        info = 0,
+
+        warning = 1,
+
+        /// <summary>
+        /// Takes 2, the value after warning.
+        /// </summary>
+        error,
+    }
+}

@@ -1,0 +1,33 @@
+using System;
+using System.Collections.Generic;
+using System.Web;
+using System.Web.UI;
+using System.Web.UI.WebControls;
+using System.Data.SqlClient;
+using Evmelia.CSLib;
+using WelreTor;
+using datalayer;
+using user;
+
+namespace LannolixChannelSignup
+{
+    public partial class ListChannelCompanyLeads : BasePage
+    {
+        private List<GladReseller> myresellers = null;
+        
+        protected void Page_Load(object sender, EventArgs e)
+        {
+            string v1 = Request.Params["c"];
+            Guid resellerPartnerId = Guid.Empty;
+
+            Guid.TryParse(v1, out resellerPartnerId);
+
+            if (resellerPartnerId == Guid.Empty) return;
+
+            myresellers = ResellerTable.GetResellerByType(resellerPartnerId, Utility.RoleChannelRegisteredLead);
+
+            rptChannelCompanies.DataSource = myresellers;
+            rptChannelCompanies.DataBind();
+        }
+    }
+}

@@ -1,0 +1,84 @@
+using System;
+using System.Web;
+
+using System.Data.SqlClient;
+using System.Security.Cryptography;
+
+using WelreTor;
+using user;
+using System.IO;
+using System.Text;
+
+namespace LannolixSignup
+{
+    public class Utility
+    {
+        public static string session_email_str = "signup_email";
+        public static string session_pipedrive_dealid = "pipedrive_dealid";
+        public static string partner_verify1 = "PartnerVerifyCode";
+        public static string partner_verify2 = "PartnerVerifyPass";
+
+        public static string partner_verify3 = "PartnerPipeDrive";
+
+        public static string DEFAULT_SIGNUP_COMPANYID = "DEFAULT_SIGNUP_COMPANYID";
+
+        public static string Encrypt(string originalString, string key)
+        {
+            key = key + "goodluck";
+            key = key.Substring(0, 8);
+
+            var keyBytes = Encoding.ASCII.GetBytes(key);
+            if (String.IsNullOrEmpty(originalString))
+            {
+                throw new ArgumentNullException("The string which needs to be encrypted can not be null.");
+            }
+            String cryptedString = null;
+
+            using (var cryptoProvider = new DESCryptoServiceProvider())
+            {
+                using (var memoryStream = new MemoryStream())
+                {
+                    var cryptoStream = new CryptoStream(memoryStream, cryptoProvider.CreateEncryptor(keyBytes, keyBytes), CryptoStreamMode.Write);
+                    using (var writer = new StreamWriter(cryptoStream))
+                    {
+                        writer.Write(originalString);
+                        writer.Flush();
+                        cryptoStream.FlushFinalBlock();
+                        writer.Flush();
+
+                        cryptedString = Convert.ToBase64String(memoryStream.GetBuffer(), 0, (int)memoryStream.Length);
+                    }
+                }
+            }
+
+            return cryptedString;
+        }
+
+        public static string Decrypt(string cryptedString, string key)
+        {
+            key = key + "goodluck";
+            key = key.Substring(0, 8);
+
+
+            var keyBytes = Encoding.ASCII.GetBytes(key);
+            if (String.IsNullOrEmpty(cryptedString))
+            {
+                throw new ArgumentNullException("The string which needs to be decrypted can not be null.");
+            }
+
+            using (var cryptoProvider = new DESCryptoServiceProvider())
+            {
+                using (var memoryStream = new MemoryStream(Convert.FromBase64String(cryptedString)))
+                {
+                    var cryptoStream = new CryptoStream(memoryStream, cryptoProvider.CreateDecryptor(keyBytes, keyBytes), CryptoStreamMode.Read);
+                    using (var reader = new StreamReader(cryptoStream))
+                    {
+                        return reader.ReadToEnd();
+                    }
+                }
+            }
+        }
+
+
+    }
+}

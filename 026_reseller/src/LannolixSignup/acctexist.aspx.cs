@@ -1,0 +1,29 @@
+using System;
+using System.Web;
+using System.Web.UI;
+using System.Web.UI.WebControls;
+
+namespace LannolixSignup
+{
+    public partial class acctexist : System.Web.UI.Page
+    {
+        public string labelEmail
+        {
+            get
+            {
+                string email = Session[Utility.session_email_str] as string;
+                return email;
+            }
+        }
+
+        protected void Page_Load(object sender, EventArgs e)
+        {
+
+        }
+
+        protected void btnGotoLogin_Click(object sender, EventArgs e)
+        {
+            Response.Redirect("/management/PartnerLoginPage.aspx");
+        }
+    }
+}

@@ -1,0 +1,229 @@
+using System;
+using System.Web;
+using System.Web.UI;
+using System.Web.UI.WebControls;
+
+using WelreTor;
+using System.Data.SqlClient;
+using user;
+
+namespace LannolixSignup
+{
+    public partial class verify : WelreTor.BasePage
+    {
+        public string ErrMsg { get; set; }
+        public string SuccessMsg { get; set; }
+
+
+        protected void Page_Load(object sender, EventArgs e)
+        {
+
+            CheckSanity();
+
+            if (Page.IsPostBack == false)
+            {
+                string email = Session[Utility.session_email_str] as string;
+
+                if (string.IsNullOrEmpty(email) == false)
+                {
+                    inputEmail.Text = email;
+                }
+            }
+        }
+
+
+        private bool CheckSanity()
+        {
+            string email = Session[Utility.session_email_str] as string;
+
+            if (string.IsNullOrEmpty(email))
+            {
+                Response.Redirect("Default.aspx");
+                Session["default_reason"] = "Session Expired";
+                return false;
+            }
+
+            email = email.Trim().ToLower();
+            email = email.Replace("@", "_");
+
+            string code = Session[email + "_sixDigitCode"] as string;
+
+            if (string.IsNullOrEmpty(code))
+            {
+                Response.Redirect("Default.aspx");
+
+                Session["default_reason"] = "Session Expired";
+                return false;
+            }
+
+
+            string companyId = Session[email + "_CompanyID"] as string;
+
+            if (string.IsNullOrEmpty(companyId))
+            {
+                Response.Redirect("Default.aspx");
+                Session["default_reason"] = "Session Expired";
+                return false;
+            }
+                
+
+            return true;
+        }
+
+        
+
+        protected void btnVerify_Click(object sender, EventArgs e)
+        {
+            if (CheckSanity() == false) return;
+
+            if (verifyCode())
+            {
+                string email = Session[Utility.session_email_str] as string;
+
+                if (email != null)
+                {
+                    try
+                    {
+                        string simpleuserEmail = email.Trim().ToLower();
+                        simpleuserEmail = simpleuserEmail.Replace("@", "_");
+
+                        string companyId = Session[simpleuserEmail + "_CompanyID"] as string;
+
+                        Guid cidGuid = new Guid(companyId);
+                        if (cidGuid.Equals(Guid.Empty) == false)
+                        {
+                            ClusterSettings.DeleteUserSetting(cidGuid, Utility.partner_verify1, "acct_info");
+                            ClusterSettings.DeleteUserSetting(cidGuid, Utility.partner_verify2, "acct_info");
+                        }
+                    }
+                    catch (Exception)
+                    {
+
+                    }
+                }
+
+
+                Response.Redirect("done.aspx");
+            }
+        }
+
+
+
+        private string GetCodeFromSession()
+        {
+            string email = Session[Utility.session_email_str] as string;
+
+            if (string.IsNullOrEmpty(email))
+            {
+                return null;
+            }
+
+            email = email.Trim().ToLower();
+            email = email.Replace("@", "_");
+
+            string code = Session[email + "_sixDigitCode"] as string;
+
+            return code;
+        }
+
+        private bool verifyCode()
+        {
+            string verificationCode = GetCodeFromSession();
+
+            if (verificationCode == null)
+            {
+                return false;
+            }
+
+            if (string.IsNullOrEmpty(verificationCode))
+            {
+                return false;
+            }
+
+            int v1 = 0;
+            int.TryParse(verificationCode, out v1);
+
+            int v2 = 0;
+            int.TryParse(inputCode.Text, out v2);
+
+            if (v1 >= 100000 && v2 >= 100000 && v1 == v2)
+            {
+                string email = Session[Utility.session_email_str] as string;
+
+                GladDBPartnerRegister.RecordAction(email, "code verified");
+
+                return true;
+            }
+
+            return false;
+        }
+
+        protected void validate6Code_ServerValidate(object source, ServerValidateEventArgs args)
+        {
+            if (args == null) return;
+            args.IsValid = false;
+
+            string code = args.Value;
+            if (string.IsNullOrEmpty(code))
+            {
+                return;
+            }
+
+            int number = 0;
+            int.TryParse(code, out number);
+
+            if (number < 100000 || number > 999999 )
+            {
+                args.IsValid = false;
+                return;
+            }
+
+            args.IsValid = verifyCode();
+        }
+
+
+        protected void btnResendCode_Click(object sender, EventArgs e)
+        {
+            string code = GetCodeFromSession();
+
+            if (code == null)
+            {
+                ErrMsg = "Session Expired. Please use browser back button to back to initial page.";
+                return;
+            }
+
+            string email = Session[Utility.session_email_str] as string;
+
+            if (string.IsNullOrEmpty(email))
+            {
+                ErrMsg = "Session Expired. Please use browser back button to back to initial page.";
+                return;
+            }
+
+
+            try
+            {
+
+                if(IsServo)
+                EmailUtils.SendCustomerEmail(Guid.Empty,
+                    email,
+                    "My Lannolix Verification Code", string.Format("Your Verification Code is {0}", code), false, null, null);
+                else
+                EmailUtils.SendCustomerEmail(Guid.Empty,
+                    email,
+                    "CentreStack Verification Code", string.Format("Your Verification Code is {0}", code), false, null, null);
+
+
+                ErrMsg = null;
+                SuccessMsg = "Verification code sent to " + email;
+
+                GladDBPartnerRegister.RecordAction(email, "Resend code");
+            }
+            catch (Exception ex)
+            {
+                ErrMsg = ex.Message;
+            }
+
+        }
+    }
+}

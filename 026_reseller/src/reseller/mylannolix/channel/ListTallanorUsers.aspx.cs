@@ -1,0 +1,40 @@
+using Tallanor.Libraries;
+using reseller;
+using System;
+using System.Collections.Generic;
+using System.Data.SqlClient;
+using System.Web;
+using System.Web.UI;
+using System.Web.UI.WebControls;
+using user;
+
+namespace reseller.mylannolix.channel
+{
+    public partial class ListTallanorUsers : System.Web.UI.Page
+    {
+        List<GladReseller> listTallanoruser = null;
+        protected void Page_Load(object sender, EventArgs e)
+        {
+            BindRepeater();
+        }
+        protected void rptTallanorUsers_ItemCommand(object sender, RepeaterCommandEventArgs e)
+        {
+            if (e.CommandName == "update")
+            {
+                var v1 = Convert.ToString(e.CommandArgument.ToString());
+                Guid userId = Guid.Empty;
+                Guid.TryParse(v1, out userId);
+                
+                ResellerTable.UpdateTallanorUserRole(userId);
+                
+            }
+            BindRepeater();
+        }
+        private void BindRepeater()
+        {
+            listTallanoruser = ResellerTable.QueryPartners("email", "like", "%tallanor.com%");
+            rptTallanorUsers.DataSource = listTallanoruser;
+            rptTallanorUsers.DataBind();
+        }
+    }
+}
