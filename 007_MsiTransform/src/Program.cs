@@ -55,7 +55,7 @@ namespace MsiTransform
             string msiFilePath = Path.GetFileNameWithoutExtension(msifile) + "_resigned.msi";
             File.Copy(msifile, msiFilePath,  true);
 
-            Type installerType = Type.GetTypeFromProgID("WindowsInstaller.Installer");
+            Type installerType = typeof(Installer);
             object installerObj = Activator.CreateInstance(installerType);
             Installer installer = (WindowsInstaller.Installer)installerObj;
 

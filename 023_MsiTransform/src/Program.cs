@@ -68,7 +68,7 @@ namespace MsiTransform
                 return;
             }
 
-            Type installerType = Type.GetTypeFromProgID("WindowsInstaller.Installer");
+            Type installerType = typeof(Installer);
             object installer = Activator.CreateInstance(installerType);
             Installer windowsinstaller = (Installer)installer;
 
@@ -446,7 +446,7 @@ namespace MsiTransform
         {
             // A new Installer object is created for each record; the record holds the single value
             // bound to the query's '?'.
-            Installer installer = (Installer)Activator.CreateInstance(Type.GetTypeFromProgID("WindowsInstaller.Installer"));
+            Installer installer = (Installer)Activator.CreateInstance(typeof(Installer));
             Record record = installer.CreateRecord(1);
             record.set_StringData(1, value);
             return record;

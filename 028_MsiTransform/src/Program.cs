@@ -82,7 +82,7 @@ Agree? (yes/no)");
             // without touching the package and with exit code 0.
             if (!EulaAgree) return;
 
-            Type InstallerType = System.Type.GetTypeFromProgID("WindowsInstaller.Installer");
+            Type InstallerType = typeof(WindowsInstaller.Installer);
             object Installer = Activator.CreateInstance(InstallerType);
             WindowsInstaller.Installer msiinstaller = (WindowsInstaller.Installer)Installer;
 
