@@ -1,7 +1,56 @@
+using System;
+using System.Globalization;
 using System.Xml;
 
 namespace GartaZo
 {
+    /// <summary>
+    /// Fields shared by the file and folder entries of a ListFolder reply. Written from its callers
+    /// (ItemBase, Folder); LastModified, MD5 and MetaData are optional in the reply and stay null
+    /// when missing.
+    /// </summary>
+    public class FSItemAttributes
+    {
+        private string name;
+        private string path;
+        private DateTime createdDate;
+        private string lastModified;
+        private string md5;
+        private string metaData;
+
+        public string Name { get { return name; } }
+        public string Path { get { return path; } }
+        public DateTime CreatedDate { get { return createdDate; } }
+        public string LastModified { get { return lastModified; } }
+        public string MD5 { get { return md5; } }
+        public string MetaData { get { return metaData; } }
+
+        internal FSItemAttributes(XmlNode node)
+        {
+            name = node.SelectSingleNode("Name").InnerText;
+            path = node.SelectSingleNode("Path").InnerText;
+            createdDate = DateTime.Parse(node.SelectSingleNode("CreatedDate").InnerText, CultureInfo.InvariantCulture);
+            lastModified = OptionalText(node, "LastModified");
+            md5 = OptionalText(node, "MD5");
+            metaData = OptionalText(node, "MetaData");
+        }
+
+        /// <summary>
+        /// Describes the listed folder itself, which the reply does not carry as an entry.
+        /// </summary>
+        internal FSItemAttributes(string name, string path)
+        {
+            this.name = name;
+            this.path = path;
+        }
+
+        private static string OptionalText(XmlNode node, string name)
+        {
+            XmlNode child = node.SelectSingleNode(name);
+            return child == null ? null : child.InnerText;
+        }
+    }
+
     /// <summary>
     /// Parses the file-specific size on top of the shared item fields that the base constructor
     /// reads first.

@@ -93,11 +93,25 @@ namespace GartaZo {
         }
 
         /// <summary>
+        /// Returns a listing of the root folder, sorted by name in ascending order.
+        /// </summary>
+        public Folder GetRootFolder(int pageNumber, int pageSize) {
+            return GetRootFolder(pageNumber, pageSize, FolderSortCode.Name, false);
+        }
+
+        /// <summary>
         /// Returns a listing for a given folder path. Relative and Absolute paths are both supported.
         /// </summary>
         public Folder GetFolder(string path, int pageNumber, int pageSize, FolderSortCode folderSortCode, bool shouldSortDescending) {
             string absolutePath = MakeAbsolutePath(path);
             return Folder.ListFolder(this.AccountLogin, absolutePath, pageNumber, pageSize, folderSortCode, shouldSortDescending);
+        }
+
+        /// <summary>
+        /// Returns a listing for a given folder path, sorted by name in ascending order.
+        /// </summary>
+        public Folder GetFolder(string path, int pageNumber, int pageSize) {
+            return GetFolder(path, pageNumber, pageSize, FolderSortCode.Name, false);
         }
 
         /// <summary>
@@ -308,7 +322,7 @@ namespace GartaZo {
         /// <param name="maxResults">Maximum number of results to return.</param>
         public SearchResults SearchFileSystem(string searchTerm, FileType fileType, long minFileSize,
             long maxFileSize, DateTime minCreatedDate, DateTime maxCreatedDate, int maxResults) {
-
+#if SOAP_PROXIES
             // The file system search goes through the SOAP service, not Transport.ExecuteCommand.
             GartaZo.WSIMFS.IMFS wsimfService = new WSIMFS.IMFS();
 
@@ -324,6 +338,9 @@ namespace GartaZo {
             // "//app/bob/".
             string urlBase = "//" + AccountLogin.AppName + "/" + username + "/";
             return new SearchResults(accountLogin, urlBase, sr);
+#else
+            throw new SDKException("SearchFileSystem needs the WSIMFS SOAP proxy, which this build leaves out.");
+#endif
         }
 
         public SearchResults SearchMetadata(string searchKey, string searchTerm, int maxResults) {

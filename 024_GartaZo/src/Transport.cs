@@ -71,10 +71,10 @@ namespace GartaZo
                 if (apiCommand.IsSecure)
                 {
                     uriBuilder.Scheme = "HTTPS";
+                    // -1 tells UriBuilder to drop any explicit port, so the default port of HTTPS
+                    // is used after the switch. Other commands keep the endpoint's own port.
+                    uriBuilder.Port = -1;
                 }
-                // -1 tells UriBuilder to drop any explicit port, so the default port of the chosen
-                // scheme is used. This matters after the switch to HTTPS.
-                uriBuilder.Port = -1;
 
                 String postString = MakeParameterPOSTString(parms, accountLogin);
 

@@ -6,6 +6,7 @@ namespace com.alvovio.scanengine.api
     /// </summary>
     public enum ErrorCode
     {
+        CONNECTED = 0,
         ERR_SUCCESSFUL_CONN = 1,
         ERR_INVALID_HOST_ERROR = 2,
         ERR_SOCKET_ERROR = 3,

@@ -14,5 +14,6 @@ namespace com.alvovio.scanengine.api
         /// DEFAULT sends no action parameter.
         /// </summary>
         DEFAULT = 4,
+        High_security = 5,
     }
 }
