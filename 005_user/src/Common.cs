@@ -912,6 +912,64 @@ namespace user
             set { _IsAdGroup = value; }
         }
 
+
+        /// <summary>
+        /// Reads group fields from XML. Each "//Tag" searches the whole owning document, so with
+        /// several groups in one document every call takes the first group's values. Missing tags
+        /// keep the current value.
+        /// </summary>
+        public void FromXML(XmlNode node)
+        {
+            string aTag = String.Empty;
+
+            aTag = "//GroupName";
+            if (node.SelectNodes(aTag).Count > 0)
+            {
+                try
+                {
+                    GroupName = node.SelectNodes(aTag)[0].InnerText;
+                }
+                catch (System.Exception)
+                {
+                }
+            }
+
+            aTag = "//GroupId";
+            if (node.SelectNodes(aTag).Count > 0)
+            {
+                try
+                {
+                    GroupId = node.SelectNodes(aTag)[0].InnerText;
+                }
+                catch (System.Exception)
+                {
+                }
+            }
+
+            aTag = "//Users";
+            if (node.SelectNodes(aTag).Count > 0)
+            {
+                try
+                {
+                    Users = node.SelectNodes(aTag)[0].InnerText;
+                }
+                catch (System.Exception)
+                {
+                }
+            }
+
+            aTag = "//Sid";
+            if (node.SelectNodes(aTag).Count > 0)
+            {
+                try
+                {
+                    Sid = node.SelectNodes(aTag)[0].InnerText;
+                }
+                catch (System.Exception)
+                {
+                }
+            }
+        }
     }
     [DataContract(Namespace = "")]
     public class TallanorRoleRight

@@ -898,5 +898,196 @@ namespace user
 				}
 			}
 		}
+
+        /// <summary>
+        /// Fills only the keys present in the dictionary; a missing key or a value of the wrong
+        /// type leaves the current value in place, and each field is read independently.
+        /// </summary>
+        public void FromJson(Dictionary<string, object> JsonObj)
+        {
+            string key = "IsFolder";
+            if (JsonObj.ContainsKey(key)) {
+                try {
+                    IsFolder = (Boolean)JsonObj[key];
+                }
+                catch (Exception) { }
+            }
+
+            key = "Key";
+            if (JsonObj.ContainsKey(key)) {
+                try {
+                    Key = (string)JsonObj[key];
+                }
+                catch (Exception) { }
+            }
+
+            key = "LastModified";
+            if (JsonObj.ContainsKey(key)) {
+                try {
+                    LastModified = (string)JsonObj[key];
+                }
+                catch (Exception) { }
+            }
+
+            key = "ETag";
+            if (JsonObj.ContainsKey(key)) {
+                try {
+                    ETag = (string)JsonObj[key];
+                }
+                catch (Exception) { }
+            }
+
+            key = "Size";
+            if (JsonObj.ContainsKey(key)) {
+                try {
+                    // JSON numbers are expected boxed as Int64; a boxed Int32 or Double fails the
+                    // unboxing cast and is skipped.
+                    Size = (Int64)JsonObj[key];
+                }
+                catch (Exception) { }
+            }
+
+            key = "IconClass";
+            if (JsonObj.ContainsKey(key)) {
+                try {
+                    IconClass = (string)JsonObj[key];
+                }
+                catch (Exception) { }
+            }
+
+            key = "Context";
+            if (JsonObj.ContainsKey(key)) {
+                try {
+                    Context = (string)JsonObj[key];
+                }
+                catch (Exception) { }
+            }
+
+            key = "Version";
+            if (JsonObj.ContainsKey(key)) {
+                try {
+                    Version = (Int64)JsonObj[key];
+                }
+                catch (Exception) { }
+            }
+
+            key = "LastOp";
+            if (JsonObj.ContainsKey(key)) {
+                try {
+                    // Takes the first character of the string; an empty string throws inside the
+                    // try and LastOp is unchanged.
+                    LastOp = ((string)(JsonObj[key])).ToCharArray()[0];
+                }
+                catch (Exception) { }
+            }
+
+            key = "OrigKey";
+            if (JsonObj.ContainsKey(key)) {
+                try {
+                    OrigKey = (string)JsonObj[key];
+                }
+                catch (Exception) { }
+            }
+
+            key = "Attribute";
+            if (JsonObj.ContainsKey(key)) {
+                try {
+                    // Unboxes as Int64 first, then narrows; unboxing straight to Int32 would fail
+                    // for a boxed Int64.
+                    Attribute = (Int32)(Int64)JsonObj[key];
+                }
+                catch (Exception) { }
+            }
+
+            key = "SPID";
+            if (JsonObj.ContainsKey(key)) {
+                try {
+                    SPID = (string)JsonObj[key];
+                }
+                catch (Exception) { }
+            }
+
+            key = "SPVendorData";
+            if (JsonObj.ContainsKey(key)) {
+                try {
+                    SPVendorData = (string)JsonObj[key];
+                }
+                catch (Exception) { }
+            }
+
+            key = "EDTTag";
+            if (JsonObj.ContainsKey(key)) {
+                try {
+                    EDTTag = (string)JsonObj[key];
+                }
+                catch (Exception) { }
+            }
+
+            key = "AccessControl";
+            if (JsonObj.ContainsKey(key)) {
+                try {
+                    AccessControl = (Int32)(Int64)JsonObj[key];
+                }
+                catch (Exception) { }
+            }
+
+            key = "Perm";
+            if (JsonObj.ContainsKey(key)) {
+                try {
+                    // Negative or large Int64 values narrow without a check in the default
+                    // unchecked context.
+                    Perm = (UInt32)(Int64)JsonObj[key];
+                }
+                catch (Exception) { }
+            }
+
+            key = "VersionCount";
+            if (JsonObj.ContainsKey(key)) {
+                try {
+                    VersionCount = (Int64)JsonObj[key];
+                }
+                catch (Exception) { }
+            }
+
+            key = "LastUpdaterGuid";
+            if (JsonObj.ContainsKey(key)) {
+                try {
+                    LastUpdaterGuid = new Guid((string)JsonObj[key]);
+                }
+                catch (Exception) { }
+            }
+
+            key = "LastUpdateUserName";
+            if (JsonObj.ContainsKey(key)) {
+                try {
+                    LastUpdateUserName = (string)JsonObj[key];
+                }
+                catch (Exception) { }
+            }
+
+            key = "ItemVendorData";
+            if (JsonObj.ContainsKey(key)) {
+                try {
+                    ItemVendorData = (string)JsonObj[key];
+                }
+                catch (Exception) { }
+            }
+
+            key = "Ext";
+            if (JsonObj.ContainsKey(key)) {
+                try {
+                    Ext = (string)JsonObj[key];
+                }
+                catch (Exception) { }
+            }
+
+            key = "LastUpdateSec";
+            if (JsonObj.ContainsKey(key)) {
+                try {
+                    LastUpdateSec = (Int64)JsonObj[key];
+                }
+                catch (Exception) { }
+            }
+        }
 	}
 }

@@ -7,8 +7,6 @@ using user;
 using System.Net.Security;
 using System.Security.Cryptography.X509Certificates;
 
-using user.Diag;
-using user.BackupDiag;
 
 namespace user
 {
@@ -601,6 +599,157 @@ namespace user
         Int64 _CurrentChangeId = 0;
 
 		#endregion
+
+        /// <summary>
+        /// Each key is read in its own try block, so one bad value never stops the keys after it
+        /// from being read.
+        /// </summary>
+        public override void FromJson(Dictionary<string, object> JsonObj)
+        {
+            // A reply may wrap its fields in a "JsonLoginResult" object. If so, that inner object
+            // replaces JsonObj for the base read and for every key below.
+            string Keyname = "JsonLoginResult";
+            if (JsonObj.ContainsKey(Keyname))
+            {
+                JsonObj = JsonObj[Keyname] as Dictionary<string, object>;
+            }
+            
+            // Shared Result fields are filled first. The login-specific keys below then read from
+            // the same object.
+            base.FromJson(JsonObj);
+
+            Keyname = "Cookie";
+            if (JsonObj.ContainsKey(Keyname))
+            {
+                try
+                {
+                    // A direct cast throws InvalidCastException when the value is not a string.
+                    // The error is swallowed and Cookie keeps its old value. A JSON null casts
+                    // without error and sets Cookie to null.
+                    Cookie = (string)JsonObj[Keyname];
+                }
+                catch (Exception) { }
+            }
+
+            Keyname = "NSEndPoint";
+            if (JsonObj.ContainsKey(Keyname))
+            {
+                try
+                {
+                    NSEndPoint = (string)JsonObj[Keyname];
+                }
+                catch (Exception) { }
+            }
+
+            Keyname = "LSEndPoint";
+            if (JsonObj.ContainsKey(Keyname))
+            {
+                try
+                {
+                    LSEndPoint = (string)JsonObj[Keyname];
+                }
+                catch (Exception) { }
+            }
+
+            Keyname = "RelayServer";
+            if (JsonObj.ContainsKey(Keyname))
+            {
+                try
+                {
+                    RelayServer = (string)JsonObj[Keyname];
+                }
+                catch (Exception) { }
+            }
+
+            Keyname = "Hours";
+            if (JsonObj.ContainsKey(Keyname))
+            {
+                try
+                {
+                    // This is an unboxing cast, so it works only when the parsed value is a boxed
+                    // int. A boxed long or double throws, and Hours stays at its old value; for
+                    // example, a boxed long 8 leaves Hours at 4.
+                    Hours = (int)JsonObj[Keyname];
+                }
+                catch (Exception) { }
+            }
+
+            Keyname = "User";
+            if (JsonObj.ContainsKey(Keyname))
+            {
+                try
+                {
+                    // User is replaced only after the nested object is parsed without throwing. If
+                    // parsing fails, User keeps its earlier value, which is null by default.
+                    SingleUser u = new SingleUser();
+                    u.FromJson((Dictionary<string, object>)JsonObj[Keyname]);
+                    User = u;
+                }
+                catch (Exception) { }
+            }
+
+            Keyname = "PortalServer";
+            if (JsonObj.ContainsKey(Keyname))
+            {
+                try
+                {
+                    PortalServer = (string)JsonObj[Keyname];
+                }
+                catch (Exception) { }
+            }
+
+            Keyname = "BrandingProductName";
+            if (JsonObj.ContainsKey(Keyname))
+            {
+                try
+                {
+                    BrandingProductName = (string)JsonObj[Keyname];
+                }
+                catch (Exception) { }
+            }
+
+            Keyname = "KeepCmdChannel";
+            if (JsonObj.ContainsKey(Keyname))
+            {
+                try
+                {
+                    // The value must be a boxed bool. A string such as "true" throws, and the flag
+                    // stays false.
+                    KeepCmdChannel = (bool)JsonObj[Keyname];
+                }
+                catch (Exception) { }
+            }
+
+            Keyname = "SupportSetLastModified";
+            if (JsonObj.ContainsKey(Keyname))
+            {
+                try
+                {
+                    SupportSetLastModified = (bool)JsonObj[Keyname];
+                }
+                catch (Exception) { }
+            }
+
+            Keyname = "WCVersion";
+            if (JsonObj.ContainsKey(Keyname))
+            {
+                try
+                {
+                    WCVersion = (string)JsonObj[Keyname];
+                }
+                catch (Exception) { }
+            }
+
+            Keyname = "ForceVersioned";
+            if (JsonObj.ContainsKey(Keyname))
+            {
+                try
+                {
+                    ForceVersioned = (bool)JsonObj[Keyname];
+                }
+                catch (Exception) { }
+            }
+        }
 	}
 
     [DataContract(Namespace = "")]
@@ -627,6 +776,27 @@ namespace user
         {
             get { return _ts; }
             set { _ts = value; }
+        }
+
+        /// <summary>
+        /// Only the Guid key is read here. LapseSeconds is not filled by this method and stays 0
+        /// unless set elsewhere.
+        /// </summary>
+        public override void FromJson(Dictionary<string, object> JsonObj)
+        {
+            base.FromJson(JsonObj);
+
+            string Keyname = "Guid";
+            if (JsonObj.ContainsKey(Keyname))
+            {
+                try 
+                {
+                    // The Guid constructor throws on text it cannot parse, and on null. Both
+                    // errors are swallowed, so Guid stays Guid.Empty.
+                    Guid = new Guid((string)JsonObj[Keyname]);
+                }
+                catch (Exception) { }
+            }
         }
     }
 

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
+using System.Xml;
 
 namespace user
 {               
@@ -209,6 +210,44 @@ namespace user
             get { return _meta; }
             set { _meta = value; }
         }
+
+        /// <summary>
+        /// Any reply object with exactly one key is treated as a wrapper, whatever the key's name.
+        /// That key's value must be a dictionary, or the cast throws out of this method.
+        /// </summary>
+        public override void FromJson(Dictionary<string, object> JsonObj)
+        {
+            if (JsonObj.Count == 1)
+            {
+                string onlyKey = null;
+                // The loop runs once, leaving the only key in onlyKey.
+                foreach (string key in JsonObj.Keys)
+                {
+                    onlyKey = key;
+                }
+
+                JsonObj = (Dictionary<string, object>)JsonObj[onlyKey];
+            }
+
+            base.FromJson(JsonObj);
+
+            // Unlike the login reader, this has no try block. A ShareList that is not a list, or
+            // an item that is not an object, throws out of FromJson.
+            string Keyname = "ShareList";
+            if (JsonObj.ContainsKey(Keyname))
+            {
+                List<Object> marray = (List<Object>)JsonObj[Keyname];
+                // A fresh list replaces any earlier one, so calling this again drops the shares
+                // read before. An empty array gives an empty list, not null.
+                _meta = new List<Share>();
+                foreach (Object item in marray)
+                {
+                    Share a = new Share();
+                    a.FromJson((Dictionary<string, object>)item);
+                    _meta.Add(a);
+                }
+            }
+        }
     }
 
     [DataContract(Namespace = "")]
@@ -353,6 +392,30 @@ namespace user
         {
             get { return _meta; }
             set { _meta = value; }
+        }
+
+        /// <summary>
+        /// Unlike ShareResult, this does not unwrap a single-key object. ACLList must sit at the
+        /// top level.
+        /// </summary>
+        public override void FromJson(Dictionary<string, object> JsonObj)
+        {
+            base.FromJson(JsonObj);
+
+            string Keyname = "ACLList";
+            if (JsonObj.ContainsKey(Keyname))
+            {
+                // There is no try block, so a wrongly typed list or item throws to the caller. An
+                // empty array gives an empty list.
+                List<Object> marray = (List<Object>)JsonObj[Keyname];
+                _meta = new List<ShareACL>();
+                foreach (Object item in marray)
+                {
+                    ShareACL a = new ShareACL();
+                    a.FromJson((Dictionary<string, object>)item);
+                    _meta.Add(a);
+                }
+            }
         }
     }
 
@@ -1018,6 +1081,52 @@ namespace user
                 _MaxPendingGetFileInfoRequestCount = value;
             }
         }
+
+        /// <summary>
+        /// Only RequestCount, TotalRequestCount and RequestTime are read. The other counters keep
+        /// whatever values they already hold.
+        /// </summary>
+        public override void FromXML(XmlNode node)
+        {
+            base.FromXML(node);
+
+            string xpath = string.Empty;
+
+            // A path starting with "//" searches the whole owning document, not just this node.
+            // The first match anywhere is used, even one outside node.
+            xpath = "//RequestCount";
+            // SelectNodes runs twice per key, once to test for a match and once to read it.
+            if (node.SelectNodes(xpath).Count > 0)
+            {
+                try
+                {
+                    // long.Parse throws on empty text, non-numeric text, or a value outside the
+                    // long range. The error is swallowed and the counter is left unchanged.
+                    RequestCount = long.Parse(node.SelectNodes(xpath).Item(0).InnerText);
+                }
+                catch (Exception) { }
+            }
+
+            xpath = "//TotalRequestCount";
+            if (node.SelectNodes(xpath).Count > 0)
+            {
+                try
+                {
+                    TotalRequestCount = long.Parse(node.SelectNodes(xpath).Item(0).InnerText);
+                }
+                catch (Exception) { }
+            }
+
+            xpath = "//RequestTime";
+            if (node.SelectNodes(xpath).Count > 0)
+            {
+                try
+                {
+                    RequestTime = long.Parse(node.SelectNodes(xpath).Item(0).InnerText);
+                }
+                catch (Exception) { }
+            }
+        }
     }
 
 
@@ -1027,7 +1136,7 @@ namespace user
     /// </summary>
     [Serializable()]
     [DataContract(Namespace = "")]
-    public class Result
+    public class Result : JsonBasicObject
     {
         #region Private Member
 
@@ -1173,6 +1282,103 @@ namespace user
             reason = reason + " : ";
             reason = reason + AnotherResult.reason;
         }
+
+        public override void FromJson(Dictionary<string, object> JsonObj)
+        {
+            // A dictionary with exactly one key is treated as a wrapper and its single value is
+            // used as the object. This also fires for an unwrapped object holding only one field,
+            // and the cast throws if that value is not a dictionary.
+            if (JsonObj.Count == 1)
+            {
+                string rootKey = null;
+                foreach (string key in JsonObj.Keys)
+                {
+                    rootKey = key;
+                }
+                JsonObj = (Dictionary<string, object>)JsonObj[rootKey];
+            }
+
+            string P = "Success";
+            if (JsonObj.ContainsKey(P))
+            {
+                try
+                {
+                    Success = (bool)JsonObj[P];
+                }
+                catch (System.Exception)
+                {
+                }
+            }
+
+            P = "Reason";
+            if (JsonObj.ContainsKey(P))
+            {
+                try
+                {
+                    Reason = (string)JsonObj[P];
+                }
+                catch (System.Exception)
+                {
+                }
+            }
+
+            P = "Context";
+            if (JsonObj.ContainsKey(P))
+            {
+                try
+                {
+                    Context = (string)JsonObj[P];
+                }
+                catch (System.Exception)
+                {
+                }
+            }
+        }
+
+        /// <summary>
+        /// Each "//Tag" XPath searches the whole document that owns node, not only node's subtree,
+        /// so the first matching element anywhere wins.
+        /// </summary>
+        public virtual void FromXML(System.Xml.XmlNode node)
+        {
+            string aTag = "//Success";
+            if (node.SelectNodes(aTag).Count > 0)
+            {
+                try
+                {
+                    // bool.Parse accepts only "True"/"False" in any case, with surrounding white
+                    // space; other text throws and leaves Success unchanged.
+                    Success = bool.Parse(node.SelectNodes(aTag)[0].InnerText);
+                }
+                catch (System.Exception)
+                {
+                }
+            }
+
+            aTag = "//Reason";
+            if (node.SelectNodes(aTag).Count > 0)
+            {
+                try
+                {
+                    Reason = node.SelectNodes(aTag)[0].InnerText;
+                }
+                catch (System.Exception)
+                {
+                }
+            }
+
+            aTag = "//Context";
+            if (node.SelectNodes(aTag).Count > 0)
+            {
+                try
+                {
+                    Context = node.SelectNodes(aTag)[0].InnerText;
+                }
+                catch (System.Exception)
+                {
+                }
+            }
+        }
     } // Result
 
     
@@ -1259,6 +1465,28 @@ namespace user
         {
             get { return _g; }
             set { _g = value; }
+        }
+
+        public override void FromXML(XmlNode node)
+        {
+            base.FromXML(node);
+
+            string xpath = string.Empty;
+
+            // "//Group" searches the whole document, so the first Group element anywhere is taken.
+            xpath = "//Group";
+            if(node.SelectNodes(xpath).Count > 0)
+            {
+                try
+                {
+                    // Group is assigned only if parsing does not throw. Otherwise it keeps its
+                    // earlier value.
+                    TallanorGroup m = new TallanorGroup();
+                    m.FromXML(node.SelectNodes(xpath).Item(0));
+                    Group = m;
+                }
+                catch (Exception) { }
+            }
         }
     }
 

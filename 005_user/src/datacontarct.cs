@@ -1170,7 +1170,14 @@ public enum AuditAction
     ransomeware_protection_disable,
     two_factor_auth_failure,
     two_factor_auth_success,
-    delete_hosted_by_scan
+    delete_hosted_by_scan,
+    AssignUsage,
+    FolderPurged,
+    FolderToBePurged,
+    PartnerAction,
+    RansomewareDetectedDownload,
+    RansomewareDetectedUpload,
+    SendCloudBackup
 }
 }
 namespace user {

@@ -545,7 +545,7 @@ public class PeerShare
 }
 
 [DataContract(Namespace = "")]
-public class Share
+public class Share : JsonBasicObject
 {
     private System.Guid _shareuid;
 
@@ -1317,7 +1317,7 @@ public class FolderACL
 /// the wire.
 /// </summary>
 [DataContract(Namespace = "")]
-public class ShareACL
+public class ShareACL : JsonBasicObject
 {
     private long _pkid;
     private System.Guid _shareuid;

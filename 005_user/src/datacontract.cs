@@ -1106,6 +1106,209 @@ namespace user
                 get { return mLinkedFolders; }
                 set { mLinkedFolders = value; }
             }
+
+       /// <summary>
+       /// Fills only the keys present in the parsed JSON object; absent keys keep the field
+       /// defaults below, so a bare response reads as full permissions with no quota. The base
+       /// fields are read first, then this class's own keys.
+       /// </summary>
+       public override void FromJson(Dictionary<String, Object> JsonObj)
+        {
+            base.FromJson(JsonObj);
+            string key = "Path";
+            if (JsonObj.ContainsKey(key))
+            {
+                try
+                {
+                    // Each scalar read sits in its own try so that a value of the wrong type
+                    // leaves the current value in place instead of stopping the remaining keys.
+                    Path = (string)JsonObj[key];
+                }
+                catch (Exception e)
+                {
+                }
+            }
+            key = "Marker";
+            if (JsonObj.ContainsKey(key))
+            {
+                try
+                {
+                    Marker = (string)JsonObj[key];
+                }
+                catch (Exception e)
+                {
+                }
+            }
+            key = "IsTruncated";
+            if (JsonObj.ContainsKey(key))
+            {
+                try
+                {
+                    IsTruncated = (bool)JsonObj[key];
+                }
+                catch (Exception e)
+                {
+                }
+            }
+            // This block has no try. A value that is not a List<Object>, or an element that is not
+            // a Dictionary<String, Object>, throws out of FromJson, and the keys after Contents
+            // are then never read.
+            key = "Contents";
+            if (JsonObj.ContainsKey(key))
+            {
+                List<Object> filelist = (List<Object>)JsonObj[key];
+                // Contents is replaced on every call, never appended to. If an element fails part
+                // way through the loop, the list keeps only the nodes added before it.
+                Contents = new List<FileNode>();
+                foreach (Object n in filelist)
+                {
+                    FileNode f = new FileNode();
+                    f.FromJson((Dictionary<String, Object>)n);
+                    Contents.Add(f);
+                }
+            }
+            key = "Quota";
+            if (JsonObj.ContainsKey(key))
+            {
+                try
+                {
+                    // Unboxing needs the boxed object to be exactly a long. Any other numeric box
+                    // throws, the catch swallows it, and Quota stays at its previous value.
+                    Quota = (long)JsonObj[key];
+                }
+                catch (Exception e)
+                {
+                }
+            }
+            key = "Used";
+            if (JsonObj.ContainsKey(key))
+            {
+                try
+                {
+                    Used = (long)JsonObj[key];
+                }
+                catch (Exception e)
+                {
+                }
+            }
+            key = "CanWrite";
+            if (JsonObj.ContainsKey(key))
+            {
+                try
+                {
+                    CanWrite = (bool)JsonObj[key];
+                }
+                catch (Exception e)
+                {
+                }
+            }
+            key = "CanRead";
+            if (JsonObj.ContainsKey(key))
+            {
+                try
+                {
+                    CanRead = (bool)JsonObj[key];
+                }
+                catch (Exception e)
+                {
+                }
+            }
+            key = "CanWriteFile";
+            if (JsonObj.ContainsKey(key))
+            {
+                try
+                {
+                    CanWriteFile = (bool)JsonObj[key];
+                }
+                catch (Exception e)
+                {
+                }
+            }
+            key = "IsGuest";
+            if (JsonObj.ContainsKey(key))
+            {
+                try
+                {
+                    IsGuest = (bool)JsonObj[key];
+                }
+                catch (Exception e)
+                {
+                }
+            }
+
+            key = "DisableVersionedFolder";
+            if (JsonObj.ContainsKey(key))
+            {
+                try
+                {
+                    DisableVersionedFolder = (bool)JsonObj[key];
+                }
+                catch (Exception e)
+                {
+                }
+            }
+            key = "Perm";
+            if (JsonObj.ContainsKey(key))
+            {
+                try
+                {
+                    // This unboxes as long first, since a direct (uint) unbox of a boxed long
+                    // would throw. The narrowing to uint is unchecked, so 4294967297 becomes 1 and
+                    // -1 becomes 4294967295.
+                    Perm = (uint)(long)JsonObj[key];
+                }
+                catch (Exception e)
+                {
+                }
+            }
+            key = "ChangeVer";
+            if (JsonObj.ContainsKey(key))
+            {
+                try
+                {
+                    ChangeVer = (long)JsonObj[key];
+                }
+                catch (Exception e)
+                {
+                }
+            }
+            key = "DChangeVer";
+            if (JsonObj.ContainsKey(key))
+            {
+                try
+                {
+                    DChangeVer = (long)JsonObj[key];
+                }
+                catch (Exception e)
+                {
+                }
+            }
+            key = "HasDeleted";
+            if (JsonObj.ContainsKey(key))
+            {
+                try
+                {
+                    HasDeleted = (bool)JsonObj[key];
+                }
+                catch (Exception e)
+                {
+                }
+            }
+           // HasSupportPreviewFile has no key read here, so on this path it always keeps its false
+           // default.
+           key="Versioned";
+             if (JsonObj.ContainsKey(key))
+            {
+                try
+                {
+                    Versioned = (bool)JsonObj[key];
+                }
+                catch (Exception e)
+                {
+                }
+            }
+            
+          }
         }
 
         /// <summary>
@@ -1217,6 +1420,36 @@ namespace user
                 get { return m_TaskList; }
                 set { m_TaskList = value; }
             }
+
+        /// <summary>
+        /// An "as" cast yields null for a value of another type, so a present but mistyped key
+        /// overwrites the default with null instead of keeping it.
+        /// </summary>
+        public override void FromJson(Dictionary<String, Object> JsonObj)
+        {
+            base.FromJson(JsonObj);
+            string key = String.Empty;
+
+            key = "PublishedVersion";
+            if (JsonObj.ContainsKey(key))
+            {
+                PublishedVersion = JsonObj[key] as String;
+            }
+
+            key = "TaskList";
+            if (JsonObj.ContainsKey(key))
+            {
+                // Any value that is not exactly a List<NamedValue> sets TaskList to null,
+                // replacing the empty-list default, so callers must allow for null after parsing.
+                TaskList = JsonObj[key] as List<NamedValue>;
+            }
+
+            key = "UpdateStatus";
+            if (JsonObj.ContainsKey(key))
+            {
+                UpdateStatus = JsonObj[key] as String;
+            }
+        }
         }
 
         

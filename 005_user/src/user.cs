@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Xml;
 using System.Runtime.Serialization;
 
 namespace user
@@ -300,6 +301,49 @@ namespace user
 			get { return _users; }
 			set { _users = value; }
 		}
+
+        /// <summary>
+        /// A present "UserList" must be a JSON array of objects; another shape throws an invalid
+        /// cast out of this method.
+        /// </summary>
+        public override void FromJson(Dictionary<string, object> JsonObj)
+        {
+            base.FromJson(JsonObj);
+
+            string key = "UserList";
+            if (JsonObj.ContainsKey(key))
+            {
+                List<object> List = (List<object>)JsonObj[key];
+                // Replaced only when the key exists; otherwise a previous or null list is kept.
+                UserList = new List<SingleUser>();
+                foreach (object item in List)
+                {
+                    SingleUser User = new SingleUser();
+                    User.FromJson((Dictionary<string, object>)item);
+                    UserList.Add(User);
+                }
+            }
+        }
+
+        public override void FromXML(System.Xml.XmlNode node)
+        {
+            base.FromXML(node);
+            // "//" searches the whole document of the node, not just its children, and only the
+            // first match is read.
+            string xpath = "//UserList";
+
+            if (node.SelectNodes(xpath).Count > 0)
+            {
+                UserList = new List<SingleUser>();
+                // Every child node, text and comments included, becomes a SingleUser.
+                foreach (XmlNode item in node.SelectNodes(xpath).Item(0).ChildNodes)
+                {
+                    SingleUser User = new SingleUser();
+                    User.FromXML(item);
+                    UserList.Add(User);
+                }
+            }
+        }
 	}
 
 	[DataContract(Namespace = "")]
@@ -328,6 +372,19 @@ namespace user
 			get { return _user; }
 			set { _user = value; }
 		}
+
+        public override void FromJson(Dictionary<string, object> JsonObj)
+        {
+            base.FromJson(JsonObj);
+
+            string key = "User";
+            if (JsonObj.ContainsKey(key))
+            {
+                // A "User" value that is not an object is passed on as null through the "as" cast.
+                _user = new SingleUser();
+                _user.FromJson(JsonObj["User"] as Dictionary<string, object>);
+            }
+        }
 	}
 
 	//Query if user name or some other property is being used
@@ -356,6 +413,42 @@ namespace user
 			get { return _email; }
 			set { _email = value; }
 		}
+
+        /// <summary>
+        /// Base fields are read first; each name field is set only when present as a string, and
+        /// any other type is ignored without error.
+        /// </summary>
+        public override void FromJson(Dictionary<string, object> JsonObj)
+        {
+            base.FromJson(JsonObj);
+            string key = "FirstName";
+            if (JsonObj.ContainsKey(key))
+            {
+                try
+                {
+                    FirstName = (String)JsonObj[key];
+                }
+                catch (Exception) { }
+            }
+            key = "LastName";
+            if (JsonObj.ContainsKey(key))
+            {
+                try
+                {
+                    LastName = (String)JsonObj[key];
+                }
+                catch (Exception) { }
+            }
+            key = "Email";
+            if (JsonObj.ContainsKey(key))
+            {
+                try
+                {
+                    Email = (String)JsonObj[key];
+                }
+                catch (Exception) { }
+            }
+        }
 	}
 	
 	/// <summary>
@@ -909,6 +1002,619 @@ namespace user
                 }
         }
         static readonly DateTime InvalidTime = new DateTime(2000, 1, 1);
+
+        /// <summary>
+        /// Parses a date in the service's JSON form, such as "/Date(86400000+0100)/", into a
+        /// DateTime. The wrapper is removed, the text is cut at the first '+' or, failing that, the
+        /// first '-', and the rest is read as milliseconds added to the base date. The offset is
+        /// dropped and never applied, so "/Date(86400000+0100)/" gives exactly one day after the
+        /// base. Null or empty input, and any exception, give default(DateTime), 0001-01-01.
+        /// </summary>
+        public static DateTime ConvertToDate(string date)
+        {
+            DateTime d = new DateTime();
+            try
+            {
+                if (!String.IsNullOrEmpty(date))
+                {
+                    date = date.Replace("/Date(", string.Empty).Replace(")/", string.Empty);
+                    // A '+' offset is looked for first. A '-' is only searched for when no '+'
+                    // exists, so a '-' inside the number is only reached on that path.
+                    int indexOfTime = date.IndexOf("+");
+                    if (indexOfTime < 0)
+                        indexOfTime = date.IndexOf("-");
+                    long milSeconds = 0;
+                    if (indexOfTime >= 0)
+                        date = date.Remove(indexOfTime);
+                    // If the remaining text is not a valid long, the result of TryParse is
+                    // ignored, milSeconds stays 0, and the base date itself is returned rather
+                    // than default(DateTime).
+                    long.TryParse(date, out milSeconds);
+
+                    // The base date is parsed from text under a fixed culture, so the result does
+                    // not depend on the culture of the machine running the service.
+                    System.Globalization.CultureInfo cul =
+                        new System.Globalization.CultureInfo("en-GB");
+                    d = DateTime.Parse("1970,1,1", cul)
+                                   .AddMilliseconds(Convert.ToDouble(milSeconds));
+                }
+            }
+            catch
+            {
+                d = new DateTime();
+
+            }
+            return d;
+        }
+
+        /// <summary>
+        /// Fills the properties from a dictionary made by a JSON parser. Every key is optional, and
+        /// a missing key leaves the property at its current value or field default. Each cast is
+        /// wrapped on its own, so a value of the wrong type, such as a string where a bool is
+        /// expected, is dropped silently and does not stop the later keys. Not every data member is
+        /// read here: ProductType, the rights, Edition and the others keep their defaults.
+        /// </summary>
+        public virtual void FromJson(Dictionary<string, object> JsonObj)
+        {
+            string addr = "FirstName";
+            if (JsonObj.ContainsKey(addr))
+            {
+                try
+                {
+                    FirstName = (string)JsonObj[addr];
+                }
+                catch (Exception)
+                {
+
+                }
+            }
+            addr = "LastName";
+            if (JsonObj.ContainsKey(addr))
+            {
+                try
+                {
+                    LastName = (string)JsonObj[addr];
+                }
+                catch (Exception)
+                {
+
+                }
+            }
+            addr = "Email";
+            if (JsonObj.ContainsKey(addr))
+            {
+                try
+                {
+                    Email = (string)JsonObj[addr];
+                }
+                catch (Exception)
+                {
+
+                }
+            }
+            addr = "LastVisit";
+            if (JsonObj.ContainsKey(addr))
+            {
+                try
+                {
+                    string obj = (string)JsonObj[addr];
+                    LastVisit = ConvertToDate(obj);
+                }
+                catch (Exception)
+                {
+
+                }
+            }
+            addr = "Created";
+            if (JsonObj.ContainsKey(addr))
+            {
+                try
+                {
+                    string obj = (string)JsonObj[addr];
+                    Created = ConvertToDate(obj);
+                }
+                catch (Exception)
+                {
+
+                }
+            }
+            addr = "AssignedServer";
+            if (JsonObj.ContainsKey(addr))
+            {
+                try
+                {
+                    AssignedServer = (string)JsonObj[addr];
+                }
+                catch (Exception)
+                {
+
+                }
+            }
+            // new Guid throws on null or badly formed text, which the catch swallows, leaving
+            // UserGuid unchanged.
+            addr = "UserGuid";
+            if (JsonObj.ContainsKey(addr))
+            {
+                try
+                {
+                    UserGuid = new Guid((string)JsonObj[addr]);
+                }
+                catch (Exception)
+                {
+
+                }
+            }
+            addr = "IsAdmin";
+            if (JsonObj.ContainsKey(addr))
+            {
+                try
+                {
+                    IsAdmin = (bool)JsonObj[addr];
+                }
+                catch (Exception)
+                {
+
+                }
+            }
+
+            addr = "IsGuest";
+            if (JsonObj.ContainsKey(addr))
+            {
+                try
+                {
+                    IsGuest = (bool)JsonObj[addr];
+                }
+                catch (Exception)
+                {
+
+                }
+            }
+            addr = "TrialEndTime";
+            if (JsonObj.ContainsKey(addr))
+            {
+                try
+                {
+                    TrialEndTime = (string)JsonObj[addr];
+                }
+                catch (Exception)
+                {
+
+                }
+            }
+            addr = "IsActivated";
+            if (JsonObj.ContainsKey(addr))
+            {
+                try
+                {
+                    IsActivated = (bool)JsonObj[addr];
+                }
+                catch (Exception)
+                {
+
+                }
+            }
+            addr = "IsDeleted";
+            if (JsonObj.ContainsKey(addr))
+            {
+                try
+                {
+                    IsDeleted = (bool)JsonObj[addr];
+                }
+                catch (Exception)
+                {
+
+                }
+            }
+            addr = "DomainId";
+            if (JsonObj.ContainsKey(addr))
+            {
+                try
+                {
+                    DomainId = new Guid((string)JsonObj[addr]);
+                }
+                catch (Exception)
+                {
+
+                }
+            }
+            addr = "IsRootAdmin";
+            if (JsonObj.ContainsKey(addr))
+            {
+                try
+                {
+                    IsRootAdmin = (bool)JsonObj[addr];
+                }
+                catch (Exception)
+                {
+
+                }
+            }
+            // Unboxing needs a boxed Int64 exactly. If the parser hands over an int or a double,
+            // the cast throws and Quota keeps its value. The default is 1 * 1024 * 1024 * 1024 =
+            // 1073741824.
+            addr = "Quota";
+            if (JsonObj.ContainsKey(addr))
+            {
+                try
+                {
+                    Quota = (Int64)JsonObj[addr];
+                }
+                catch (Exception)
+                {
+
+                }
+            }
+            // Same unboxing rule as Quota. The value must be a boxed Int64, or QuotaUsed keeps its
+            // field default.
+            addr = "QuotaUsed";
+            if (JsonObj.ContainsKey(addr))
+            {
+                try
+                {
+                    QuotaUsed = (Int64)JsonObj[addr];
+                }
+                catch (Exception)
+                {
+
+                }
+            }
+            addr = "EnforceQuotaOnClient";
+            if (JsonObj.ContainsKey(addr))
+            {
+                try
+                {
+                    EnforceQuotaOnClient = (bool)JsonObj[addr];
+                }
+                catch (Exception)
+                {
+
+                }
+            }
+            addr = "IsADUser";
+            if (JsonObj.ContainsKey(addr))
+            {
+                try
+                {
+                    IsADUser = (bool)JsonObj[addr];
+                }
+                catch (Exception)
+                {
+
+                }
+            }
+            addr = "UserType";
+            if (JsonObj.ContainsKey(addr))
+            {
+                try
+                {
+                    UserType = (string)JsonObj[addr];
+                }
+                catch (Exception)
+                {
+
+                }
+            }
+            addr = "DisableClientSideCache";
+            if (JsonObj.ContainsKey(addr))
+            {
+                try
+                {
+                    DisableClientSideCache = (bool)JsonObj[addr];
+                }
+                catch (Exception)
+                {
+
+                }
+            }
+            addr = "ForceVersioned";
+            if (JsonObj.ContainsKey(addr))
+            {
+                try
+                {
+                    ForceVersioned = (bool)JsonObj[addr];
+                }
+                catch (Exception)
+                {
+
+                }
+            }
+
+            addr = "ForceOffline";
+            if (JsonObj.ContainsKey(addr))
+            {
+                try
+                {
+                    ForceOffline = (bool)JsonObj[addr];
+                }
+                catch (Exception)
+                {
+
+                }
+            }
+
+        }
+
+        /// <summary>
+        /// Fills the properties from XML, one element per property. Each XPath starts with "//", so
+        /// the search runs over the whole document that owns node, not only below node, and the
+        /// first match in document order wins. A missing element leaves the property unchanged, and
+        /// a parse failure is swallowed per field.
+        /// </summary>
+        public virtual void FromXML(System.Xml.XmlNode node)
+        {
+            string addr = "//FirstName";
+            if (node.SelectNodes(addr).Count > 0)
+            {
+                try
+                {
+                    FirstName = node.SelectNodes(addr).Item(0).InnerText;
+                }
+                catch (Exception)
+                {
+
+                }
+            }
+            addr = "//LastName";
+            if (node.SelectNodes(addr).Count > 0)
+            {
+                try
+                {
+                    LastName = node.SelectNodes(addr).Item(0).InnerText;
+                }
+                catch (Exception)
+                {
+
+                }
+            }
+            addr = "//Email";
+            if (node.SelectNodes(addr).Count > 0)
+            {
+                try
+                {
+                    Email = node.SelectNodes(addr).Item(0).InnerText;
+                }
+                catch (Exception)
+                {
+
+                }
+            }
+            addr = "//LastVisit";
+            if (node.SelectNodes(addr).Count > 0)
+            {
+                try
+                {
+                    string obj = node.SelectNodes(addr).Item(0).InnerText;
+                    LastVisit = ConvertToDate(obj);
+                }
+                catch (Exception)
+                {
+
+                }
+            }
+            addr = "//Created";
+            if (node.SelectNodes(addr).Count > 0)
+            {
+                try
+                {
+                    string obj = node.SelectNodes(addr).Item(0).InnerText;
+                    Created = ConvertToDate(obj);
+                }
+                catch (Exception)
+                {
+
+                }
+            }
+            addr = "//AssignedServer";
+            if (node.SelectNodes(addr).Count > 0)
+            {
+                try
+                {
+                    AssignedServer = node.SelectNodes(addr).Item(0).InnerText;
+                }
+                catch (Exception)
+                {
+
+                }
+            }
+            addr = "//UserGuid";
+            if (node.SelectNodes(addr).Count > 0)
+            {
+                try
+                {
+                    UserGuid = new Guid(node.SelectNodes(addr).Item(0).InnerText);
+                }
+                catch (Exception)
+                {
+
+                }
+            }
+            // bool.Parse takes "true" or "false" in any case, with surrounding white space
+            // allowed. Text such as "1" or "yes" throws, and the flag keeps its value.
+            addr = "//IsAdmin";
+            if (node.SelectNodes(addr).Count > 0)
+            {
+                try
+                {
+                    IsAdmin = bool.Parse(node.SelectNodes(addr).Item(0).InnerText);
+                }
+                catch (Exception)
+                {
+
+                }
+            }
+
+            addr = "//IsGuest";
+            if (node.SelectNodes(addr).Count > 0)
+            {
+                try
+                {
+                    IsGuest = bool.Parse(node.SelectNodes(addr).Item(0).InnerText);
+                }
+                catch (Exception)
+                {
+
+                }
+            }
+            addr = "//TrialEndTime";
+            if (node.SelectNodes(addr).Count > 0)
+            {
+                try
+                {
+                    TrialEndTime = node.SelectNodes(addr).Item(0).InnerText;
+                }
+                catch (Exception)
+                {
+
+                }
+            }
+            addr = "//IsActivated";
+            if (node.SelectNodes(addr).Count > 0)
+            {
+                try
+                {
+                    IsActivated = bool.Parse(node.SelectNodes(addr).Item(0).InnerText);
+                }
+                catch (Exception)
+                {
+
+                }
+            }
+            addr = "//IsDeleted";
+            if (node.SelectNodes(addr).Count > 0)
+            {
+                try
+                {
+                    IsDeleted = bool.Parse(node.SelectNodes(addr).Item(0).InnerText);
+                }
+                catch (Exception)
+                {
+
+                }
+            }
+            addr = "//DomainId";
+            if (node.SelectNodes(addr).Count > 0)
+            {
+                try
+                {
+                    DomainId = new Guid(node.SelectNodes(addr).Item(0).InnerText);
+                }
+                catch (Exception)
+                {
+
+                }
+            }
+            addr = "//IsRootAdmin";
+            if (node.SelectNodes(addr).Count > 0)
+            {
+                try
+                {
+                    IsRootAdmin = bool.Parse(node.SelectNodes(addr).Item(0).InnerText);
+                }
+                catch (Exception)
+                {
+
+                }
+            }
+            // Int64.Parse uses the current thread culture. Group separators or a decimal point
+            // make it throw, and Quota stays unchanged.
+            addr = "//Quota";
+            if (node.SelectNodes(addr).Count > 0)
+            {
+                try
+                {
+                    Quota = Int64.Parse(node.SelectNodes(addr).Item(0).InnerText);
+                }
+                catch (Exception)
+                {
+
+                }
+            }
+            addr = "//QuotaUsed";
+            if (node.SelectNodes(addr).Count > 0)
+            {
+                try
+                {
+                    QuotaUsed = Int64.Parse(node.SelectNodes(addr).Item(0).InnerText);
+                }
+                catch (Exception)
+                {
+
+                }
+            }
+            addr = "//EnforceQuotaOnClient";
+            if (node.SelectNodes(addr).Count > 0)
+            {
+                try
+                {
+                    EnforceQuotaOnClient = bool.Parse(node.SelectNodes(addr).Item(0).InnerText);
+                }
+                catch (Exception)
+                {
+
+                }
+            }
+            addr = "//IsADUser";
+            if (node.SelectNodes(addr).Count > 0)
+            {
+                try
+                {
+                    IsADUser = bool.Parse(node.SelectNodes(addr).Item(0).InnerText);
+                }
+                catch (Exception)
+                {
+
+                }
+            }
+            addr = "//UserType";
+            if (node.SelectNodes(addr).Count > 0)
+            {
+                try
+                {
+                    UserType = node.SelectNodes(addr).Item(0).InnerText;
+                }
+                catch (Exception)
+                {
+
+                }
+            }
+            addr = "//DisableClientSideCache";
+            if (node.SelectNodes(addr).Count > 0)
+            {
+                try
+                {
+                    DisableClientSideCache = bool.Parse(node.SelectNodes(addr).Item(0).InnerText);
+                }
+                catch (Exception)
+                {
+
+                }
+            }
+            addr = "//ForceVersioned";
+            if (node.SelectNodes(addr).Count > 0)
+            {
+                try
+                {
+                    ForceVersioned = bool.Parse(node.SelectNodes(addr).Item(0).InnerText);
+                }
+                catch (Exception)
+                {
+
+                }
+            }
+
+            addr = "//ForceOffline";
+            if (node.SelectNodes(addr).Count > 0)
+            {
+                try
+                {
+                    ForceOffline = bool.Parse(node.SelectNodes(addr).Item(0).InnerText);
+                }
+                catch (Exception)
+                {
+
+                }
+            }
+        }
 	}
 	[DataContract(Namespace = "")]
 	public class AppNode

@@ -813,7 +813,7 @@ namespace DraviFen
                 {
                     result.Context = "0";
                 }
-                else if (bs.TaskProcessor.BackupTaskStatus == GladBackupTaskStatus.BACKUP_TASK_RUNNING)
+                else if (bs.TaskProcessor.BackupTaskStatus == GladBackupTaskStatus.running)
                 {
                     // This text is HTML-formatted for display, and &nbsp; separates the counts.
                     result.Context = "2|" + bs.TaskProgress + "|Total Changes:" + bs.TotalTaskCount

@@ -58,7 +58,7 @@ namespace DraviFen
         /// <summary>
         /// Starts as Waiting until it is copied from the set's processor.
         /// </summary>
-        private GladBackupTaskStatus mBackupTaskStatus = GladBackupTaskStatus.Waiting;
+        private GladBackupTaskStatus mBackupTaskStatus = GladBackupTaskStatus.pending;
 
         /// <summary>
         /// Starts as an empty list so it is never null when serialized after the parameterless

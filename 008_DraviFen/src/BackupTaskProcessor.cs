@@ -303,12 +303,12 @@ namespace DraviFen
             {
                 return;
             }
-            if (BackupStatus == GladBackupStatus.GBST_SEEDING)
+            if (BackupStatus == GladBackupStatus.seeding)
             {
                 return;
             }
 
-            if (BackupStatus == GladBackupStatus.GBST_SEEDING_READY)
+            if (BackupStatus == GladBackupStatus.seeding_completed)
             {
                 return;
             }
@@ -373,7 +373,7 @@ namespace DraviFen
             switch (BackupStatus)
             {
                 case GladBackupStatus.GBST_NOT_CONFIGURED:
-                case GladBackupStatus.GBST_SEEDING:
+                case GladBackupStatus.seeding:
                     ret = CreateInitilSeedingTask();
                     // A null result counts as a failure here, and the null is passed back as is to
                     // RecordBackupRun.
@@ -383,11 +383,11 @@ namespace DraviFen
                     }
 
                     return ProcessSeedingTask();
-                case GladBackupStatus.GBST_SEEDING_READY:
+                case GladBackupStatus.seeding_completed:
                     return ProcessSeedingTask();
-                case GladBackupStatus.GBST_SYNC_READY:
-                case GladBackupStatus.GBST_SYNCING:
-                case GladBackupStatus.GBST_SNAPSHOT_TAKEN:
+                case GladBackupStatus.sync_completed:
+                case GladBackupStatus.syncing:
+                case GladBackupStatus.SNAPSHOT_CREATED:
                     if (mCurrentTaskRun.FullBackup)
                     {
                         //redo seeding
@@ -410,7 +410,7 @@ namespace DraviFen
                         }
                         // After a snapshot is taken, mNextsnapShotName is always null, so this
                         // goes on only when the status is GBST_BACKING_UP.
-                        if (BackupStatus != GladBackupStatus.GBST_BACKING_UP && string.IsNullOrEmpty(mNextsnapShotName))
+                        if (BackupStatus != GladBackupStatus.BACKUPING_DATA && string.IsNullOrEmpty(mNextsnapShotName))
                         {
                             //still in the syncup mode
                             return ret;
@@ -419,9 +419,9 @@ namespace DraviFen
                         return ProcessSyncTask();
                     }
 
-                case GladBackupStatus.GBST_BACKING_UP:
+                case GladBackupStatus.BACKUPING_DATA:
                     return ProcessSyncTask();
-                case GladBackupStatus.GBST_RESTORE_COPING:
+                case GladBackupStatus.restore:
                     return ProcessRestoreTask();
             }
             return ret;
@@ -433,7 +433,7 @@ namespace DraviFen
         private void UpdateTargetStatus(GladBackupStatus Status)
         {
             BackupStatus = Status;
-            if (BackupStatus != GladBackupStatus.GBST_RESTORE_COPING)
+            if (BackupStatus != GladBackupStatus.restore)
             {
                 Save();
                 CurrentTaskRun.SaveAsCurrentRun();
@@ -536,12 +536,12 @@ namespace DraviFen
             }
             if (!success)
             {
-                gt.Status = SubtaskStatus.GST_FAILED.ToString();
+                gt.Status = SubtaskStatus.failed.ToString();
             }
             else
             {
                 mCurrentTaskRun.OnSingleFileUploaded(gt.ProgressSize);
-                gt.Status = SubtaskStatus.GST_COMPLETE.ToString();
+                gt.Status = SubtaskStatus.completed.ToString();
             }
             RemoveRunningTask(gt);
             AddFinishedTask(gt.SubTask);
@@ -558,7 +558,7 @@ namespace DraviFen
             System.IO.FileInfo fi;
             try
             {
-                AddProcessAudit(SeedDataAuditType.SDAT_INFORMATION, "UploadLocalFileToCloud: " + gsub.TaskPara1 + ", " + gsub.TaskPara2 + ", " + lf.FileSize);
+                AddProcessAudit(SeedDataAuditType.info, "UploadLocalFileToCloud: " + gsub.TaskPara1 + ", " + gsub.TaskPara2 + ", " + lf.FileSize);
                 fi = lf.Info;;
                 if (!fi.Exists)
                 {
@@ -680,8 +680,8 @@ namespace DraviFen
         /// </summary>
         public void OnChange(WatcherChangeTypes ChangeType, string ChangeTarget, string OldTarget, string FullChangeTarget, string FullOldTarget)
         {
-            if (BackupStatus == GladBackupStatus.GBST_RESTORE_COPING || BackupStatus == GladBackupStatus.GBST_NOT_CONFIGURED || 
-                BackupStatus == GladBackupStatus.GBST_SEEDING)
+            if (BackupStatus == GladBackupStatus.restore || BackupStatus == GladBackupStatus.GBST_NOT_CONFIGURED || 
+                BackupStatus == GladBackupStatus.seeding)
             {
                 GTrace.TraceI("[bss][event]ignore bad status:" + ChangeType.ToString() + "," + ChangeTarget + "," + OldTarget + "," + BackupStatus.ToString());
                 return;
@@ -918,7 +918,7 @@ namespace DraviFen
                 if (lde.Reason == FAILED_REASON.FFR_ACCESS_ERROR.ToString())
                 {
                     GTrace.TraceI("[bss]List dir, access denied:" + LocalRoot + "," + lde.Reason);
-                    AddProcessAudit(SeedDataAuditType.SDAT_WARNING, "folder excluded, access denied:" + LocalRoot);
+                    AddProcessAudit(SeedDataAuditType.warning, "folder excluded, access denied:" + LocalRoot);
                     r.Success = true;
                     return r;
                 }
@@ -1653,7 +1653,7 @@ namespace DraviFen
             long nrunning = 0;
             long nFinished = 0;
             long nFailed = 0;
-            mSubTaskMgr.GetTaskStat(SubtaskStatus.GST_PENDING.ToString(), out nStart, out nEnd, out nrunning);
+            mSubTaskMgr.GetTaskStat(SubtaskStatus.pending.ToString(), out nStart, out nEnd, out nrunning);
             mSubTaskMgr.GetNonPeningTaskStat(out nPending, out nPending, out nFailed);
 
             // Returns running or failed tasks to pending so a task cut off by a stop is retried.
@@ -1675,7 +1675,7 @@ namespace DraviFen
 
                 //only failed tasks left, restart all, and get task status
                 mSubTaskMgr.RestartTask();
-                mSubTaskMgr.GetTaskStat(SubtaskStatus.GST_PENDING.ToString(), out nStart, out nEnd, out nrunning);
+                mSubTaskMgr.GetTaskStat(SubtaskStatus.pending.ToString(), out nStart, out nEnd, out nrunning);
                 mSubTaskMgr.GetNonPeningTaskStat(out nPending, out nPending, out nFailed);
 
                 CurrentTaskRun.SyncWithDB(nrunning + nFailed, nFailed);
@@ -1692,10 +1692,10 @@ namespace DraviFen
             List<GladSubtask> subtasks = null;
             if (curOrder < nPending)
             {
-                subtasks = mSubTaskMgr.GetSubTasks(SubtaskStatus.GST_PENDING.ToString(), curOrder, nPending);
+                subtasks = mSubTaskMgr.GetSubTasks(SubtaskStatus.pending.ToString(), curOrder, nPending);
                 if (subtasks == null)
                 {
-                    AddProcessAudit(SeedDataAuditType.SDAT_ERROR, "failed to enumerate subtasks:" + curOrder.ToString() + "," + nPending.ToString());
+                    AddProcessAudit(SeedDataAuditType.error, "failed to enumerate subtasks:" + curOrder.ToString() + "," + nPending.ToString());
                     return false;
                 }
                 ProcessSubtasks(subtasks);
@@ -1711,18 +1711,18 @@ namespace DraviFen
             {
                 if (IsTaskPaused())
                 {
-                    AddProcessAudit(SeedDataAuditType.SDAT_ERROR, "backup task paused:" + curOrder.ToString());
+                    AddProcessAudit(SeedDataAuditType.error, "backup task paused:" + curOrder.ToString());
 
                     return false;
                 }
                 long tmpMax = curOrder + step;
                 GTrace.TraceI("[Backup]query:" + curOrder.ToString() + " - " + tmpMax.ToString());
 
-                subtasks = mSubTaskMgr.GetSubTasks(SubtaskStatus.GST_PENDING.ToString(), curOrder, tmpMax);
+                subtasks = mSubTaskMgr.GetSubTasks(SubtaskStatus.pending.ToString(), curOrder, tmpMax);
 
                 if (subtasks == null)
                 {
-                    AddProcessAudit(SeedDataAuditType.SDAT_ERROR, "failed to enumerate subtasks:" + curOrder.ToString() + "," + tmpMax.ToString());
+                    AddProcessAudit(SeedDataAuditType.error, "failed to enumerate subtasks:" + curOrder.ToString() + "," + tmpMax.ToString());
 
                     return false;
                 }
@@ -1791,7 +1791,7 @@ namespace DraviFen
             {
                 foreach (var v in subtasks)
                 {
-                    v.Status = SubtaskStatus.GST_RUNNING.ToString();
+                    v.Status = SubtaskStatus.running.ToString();
                 }
                 mSubTaskMgr.UpdateSubtaskStatus(subtasks);
             }
@@ -1830,11 +1830,11 @@ namespace DraviFen
                         gt.ProgressSize = 0;
                         if (!HandleMkDir(gt))
                         {
-                            gt.Status = SubtaskStatus.GST_FAILED.ToString();
+                            gt.Status = SubtaskStatus.failed.ToString();
                         }
                         else
                         {
-                            gt.Status = SubtaskStatus.GST_COMPLETE.ToString();
+                            gt.Status = SubtaskStatus.completed.ToString();
                         }
                     }
                     else if (gt.TaskName == "fullpermsbackup")
@@ -1843,11 +1843,11 @@ namespace DraviFen
                         gt.ProgressSize = 0;
                         if (!HandleFullBackupPerms(gt))
                         {
-                            gt.Status = SubtaskStatus.GST_FAILED.ToString();
+                            gt.Status = SubtaskStatus.failed.ToString();
                         }
                         else
                         {
-                            gt.Status = SubtaskStatus.GST_COMPLETE.ToString();
+                            gt.Status = SubtaskStatus.completed.ToString();
                         }
                     }
                     else if (gt.TaskName == "diffpermsbackup")
@@ -1856,11 +1856,11 @@ namespace DraviFen
                         gt.ProgressSize = 0;
                         if (!HandleIncrementalBackupPerms(gt))
                         {
-                            gt.Status = SubtaskStatus.GST_FAILED.ToString();
+                            gt.Status = SubtaskStatus.failed.ToString();
                         }
                         else
                         {
-                            gt.Status = SubtaskStatus.GST_COMPLETE.ToString();
+                            gt.Status = SubtaskStatus.completed.ToString();
                         }
                     }
                     else if (gt.TaskName == "deletefile")
@@ -1869,12 +1869,12 @@ namespace DraviFen
                         gt.ProgressSize = 0;
                         if (!HandleDeleteFile(gt))
                         {
-                            gt.Status = SubtaskStatus.GST_FAILED.ToString();
+                            gt.Status = SubtaskStatus.failed.ToString();
                         }
                         else
                         {
                             mCurrentTaskRun.OnSingleFileDeleted();
-                            gt.Status = SubtaskStatus.GST_COMPLETE.ToString();
+                            gt.Status = SubtaskStatus.completed.ToString();
                         }
                     }
                     else if (gt.TaskName == "deletefolder")
@@ -1883,11 +1883,11 @@ namespace DraviFen
                         gt.ProgressSize = 0;
                         if (!HandleDeleteFolder(gt))
                         {
-                            gt.Status = SubtaskStatus.GST_FAILED.ToString();
+                            gt.Status = SubtaskStatus.failed.ToString();
                         }
                         else
                         {
-                            gt.Status = SubtaskStatus.GST_COMPLETE.ToString();
+                            gt.Status = SubtaskStatus.completed.ToString();
                         }
                     }
                     else if (gt.TaskName == "delete")
@@ -1897,11 +1897,11 @@ namespace DraviFen
                         gt.ProgressSize = 0;
                         if (!HandleDelete(gt))
                         {
-                            gt.Status = SubtaskStatus.GST_FAILED.ToString();
+                            gt.Status = SubtaskStatus.failed.ToString();
                         }
                         else
                         {
-                            gt.Status = SubtaskStatus.GST_COMPLETE.ToString();
+                            gt.Status = SubtaskStatus.completed.ToString();
                         }
                     }
                     else if (gt.TaskName == "renamefile")
@@ -1910,11 +1910,11 @@ namespace DraviFen
                         gt.ProgressSize = 0;
                         if (!HandleRenameFile(gt))
                         {
-                            gt.Status = SubtaskStatus.GST_FAILED.ToString();
+                            gt.Status = SubtaskStatus.failed.ToString();
                         }
                         else
                         {
-                            gt.Status = SubtaskStatus.GST_COMPLETE.ToString();
+                            gt.Status = SubtaskStatus.completed.ToString();
                         }
                     }
                     else if (gt.TaskName == "renamefolder")
@@ -1923,11 +1923,11 @@ namespace DraviFen
                         gt.ProgressSize = 0;
                         if (!HandleRenameFolder(gt))
                         {
-                            gt.Status = SubtaskStatus.GST_FAILED.ToString();
+                            gt.Status = SubtaskStatus.failed.ToString();
                         }
                         else
                         {
-                            gt.Status = SubtaskStatus.GST_COMPLETE.ToString();
+                            gt.Status = SubtaskStatus.completed.ToString();
                         }
                     }
                     else if (gt.TaskName == "ghostrename")
@@ -1936,11 +1936,11 @@ namespace DraviFen
                         gt.ProgressSize = 0;
                         if (!HandleGhostRename(gt))
                         {
-                            gt.Status = SubtaskStatus.GST_FAILED.ToString();
+                            gt.Status = SubtaskStatus.failed.ToString();
                         }
                         else
                         {
-                            gt.Status = SubtaskStatus.GST_COMPLETE.ToString();
+                            gt.Status = SubtaskStatus.completed.ToString();
                         }
                     }
                     else if (gt.TaskName == "ghostcreate")
@@ -1949,11 +1949,11 @@ namespace DraviFen
                         gt.ProgressSize = 0;
                         if (!HandleGhostCreate(gt))
                         {
-                            gt.Status = SubtaskStatus.GST_FAILED.ToString();
+                            gt.Status = SubtaskStatus.failed.ToString();
                         }
                         else
                         {
-                            gt.Status = SubtaskStatus.GST_COMPLETE.ToString();
+                            gt.Status = SubtaskStatus.completed.ToString();
                         }
                     }
                     else if (gt.TaskName == "ghostchange")
@@ -1962,11 +1962,11 @@ namespace DraviFen
                         gt.ProgressSize = 0;
                         if (!HandleGhostChange(gt))
                         {
-                            gt.Status = SubtaskStatus.GST_FAILED.ToString();
+                            gt.Status = SubtaskStatus.failed.ToString();
                         }
                         else
                         {
-                            gt.Status = SubtaskStatus.GST_COMPLETE.ToString();
+                            gt.Status = SubtaskStatus.completed.ToString();
                         }
                     }
                     else if (gt.TaskName == "move")
@@ -1975,11 +1975,11 @@ namespace DraviFen
                         gt.ProgressSize = 0;
                         if (!HandleMove(gt))
                         {
-                            gt.Status = SubtaskStatus.GST_FAILED.ToString();
+                            gt.Status = SubtaskStatus.failed.ToString();
                         }
                         else
                         {
-                            gt.Status = SubtaskStatus.GST_COMPLETE.ToString();
+                            gt.Status = SubtaskStatus.completed.ToString();
                         }
                     }
                     else if (gt.TaskName == "backupfile")
@@ -1988,12 +1988,12 @@ namespace DraviFen
                         gt.ProgressSize = 0;
                         if (!BackupFile(gt))
                         {
-                            gt.Status = SubtaskStatus.GST_FAILED.ToString();
+                            gt.Status = SubtaskStatus.failed.ToString();
                         }
                         else
                         {
                             mCurrentTaskRun.OnSingleFileUploaded(gt.ProgressSize);
-                            gt.Status = SubtaskStatus.GST_COMPLETE.ToString();
+                            gt.Status = SubtaskStatus.completed.ToString();
                         }
                     }else if (gt.TaskName == "backupupdatedfile")
                     {
@@ -2001,12 +2001,12 @@ namespace DraviFen
                         gt.ProgressSize = 0;
                         if (!BackupFile(gt))
                         {
-                            gt.Status = SubtaskStatus.GST_FAILED.ToString();
+                            gt.Status = SubtaskStatus.failed.ToString();
                         }
                         else
                         {
                             CurrentTaskRun.OnSingleFileUploaded(gt.ProgressSize);
-                            gt.Status = SubtaskStatus.GST_COMPLETE.ToString();
+                            gt.Status = SubtaskStatus.completed.ToString();
                         }
                     }
                     else if (gt.TaskName == "restoreperm")
@@ -2015,11 +2015,11 @@ namespace DraviFen
                         gt.ProgressSize = 0;
                         if (!RestorePerm(gt))
                         {
-                            gt.Status = SubtaskStatus.GST_FAILED.ToString();
+                            gt.Status = SubtaskStatus.failed.ToString();
                         }
                         else
                         {
-                            gt.Status = SubtaskStatus.GST_COMPLETE.ToString();
+                            gt.Status = SubtaskStatus.completed.ToString();
                         }
                     }
                     else if (gt.TaskName == "restorefile")
@@ -2028,12 +2028,12 @@ namespace DraviFen
                         gt.ProgressSize = 0;
                         if (!RestoreFile(gt))
                         {
-                            gt.Status = SubtaskStatus.GST_FAILED.ToString();
+                            gt.Status = SubtaskStatus.failed.ToString();
                         }
                         else
                         {
                             CurrentTaskRun.OnSingleFileUploaded(gt.ProgressSize);
-                            gt.Status = SubtaskStatus.GST_COMPLETE.ToString();
+                            gt.Status = SubtaskStatus.completed.ToString();
                         }
                     }
                     else if (gt.TaskName == "restorefolder")
@@ -2042,17 +2042,17 @@ namespace DraviFen
                         gt.ProgressSize = 0;
                         if (!RestoreFolder(gt))
                         {
-                            gt.Status = SubtaskStatus.GST_FAILED.ToString();
+                            gt.Status = SubtaskStatus.failed.ToString();
                         }
                         else
                         {
-                            gt.Status = SubtaskStatus.GST_COMPLETE.ToString();
+                            gt.Status = SubtaskStatus.completed.ToString();
                         }
                     }
                     else
                     {
-                        gt.Status = SubtaskStatus.GST_SKIPPED.ToString();
-                        AddProcessAudit(SeedDataAuditType.SDAT_ERROR, "bad command:" + gt.SubtaskId.ToString()
+                        gt.Status = SubtaskStatus.skipped.ToString();
+                        AddProcessAudit(SeedDataAuditType.error, "bad command:" + gt.SubtaskId.ToString()
                             + ", " + gt.TaskName + ", " + gt.TaskPara1 + ", " + gt.TaskPara2 + ", " + gt.TaskPara3);
                     }
                     RemoveRunningTask(gt);
@@ -2068,11 +2068,11 @@ namespace DraviFen
         /// </summary>
         public void AddFinishedTask(GladSubtask gt)
         {
-            if (gt.Status== SubtaskStatus.GST_FAILED.ToString())
+            if (gt.Status== SubtaskStatus.failed.ToString())
             {
                 CurrentTaskRun.OnSingleTaskFailed();
             }
-            else if (gt.Status == SubtaskStatus.GST_SKIPPED.ToString())
+            else if (gt.Status == SubtaskStatus.skipped.ToString())
             {
                 CurrentTaskRun.OnSingleTaskSkipped();
             }

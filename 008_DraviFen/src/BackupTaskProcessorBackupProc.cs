@@ -23,7 +23,7 @@ namespace DraviFen
                 //no Result indicate a serous error, i.e. create ConnStatus failed, etc
                 //we need to abstain from executing backup
 
-                AddProcessAudit(SeedDataAuditType.SDAT_ERROR, "Backup File, Failed: " + gt.TaskPara1 + ", " + gt.TaskPara2);
+                AddProcessAudit(SeedDataAuditType.error, "Backup File, Failed: " + gt.TaskPara1 + ", " + gt.TaskPara2);
                 if (string.IsNullOrEmpty(gt.Note))
                 {
                     gt.Note = "upload failed";
@@ -34,20 +34,20 @@ namespace DraviFen
             {
                 if (ret.Reason == FAILED_REASON.FFR_ACCESS_ERROR.ToString() || ret.Reason == FAILED_REASON.FFR_FILE_NOT_FOUND.ToString())
                 {
-                    AddProcessAudit(SeedDataAuditType.SDAT_ERROR, "Backup File, Failed: " + gt.TaskPara1 + ", " + gt.TaskPara2 + ", " + ret.Reason);
+                    AddProcessAudit(SeedDataAuditType.error, "Backup File, Failed: " + gt.TaskPara1 + ", " + gt.TaskPara2 + ", " + ret.Reason);
                     //we don't care about files excluded by OS
                     return true;
                 }
                 else if (!File.Exists(gt.TaskPara2))
                 {
-                    AddProcessAudit(SeedDataAuditType.SDAT_ERROR, "Backup File, Failed: " + gt.TaskPara1 + ", " + gt.TaskPara2 + ", not fond:" + ret.Reason);
+                    AddProcessAudit(SeedDataAuditType.error, "Backup File, Failed: " + gt.TaskPara1 + ", " + gt.TaskPara2 + ", not fond:" + ret.Reason);
                     //file removed, ignore
                     return true;
                 }
                 else
                 {
 
-                    AddProcessAudit(SeedDataAuditType.SDAT_ERROR, "Backup File, Failed: " + gt.TaskPara1 + ", " + gt.TaskPara2 + ", " + ret.Reason);
+                    AddProcessAudit(SeedDataAuditType.error, "Backup File, Failed: " + gt.TaskPara1 + ", " + gt.TaskPara2 + ", " + ret.Reason);
                     if (string.IsNullOrEmpty(gt.Note))
                     {
                         gt.Note = "upload failed:" + ret.Reason;
@@ -135,18 +135,18 @@ namespace DraviFen
         /// <returns></returns>
         private bool HandleMkDir(GladBackupSubRunningTask gt)
         {
-            AddProcessAudit(SeedDataAuditType.SDAT_INFORMATION, "Create Folder: " + gt.TaskPara1);
+            AddProcessAudit(SeedDataAuditType.info, "Create Folder: " + gt.TaskPara1);
 
             user.Result r = RecursiveCreateFolder(gt.TaskPara1);
             if (r == null)
             {
-                AddProcessAudit(SeedDataAuditType.SDAT_ERROR, "Create Folder, Failed: " + gt.TaskPara1);
+                AddProcessAudit(SeedDataAuditType.error, "Create Folder, Failed: " + gt.TaskPara1);
                 gt.Note = "generic failure";
                 return false;
             }
             if (!r.Success)
             {
-                AddProcessAudit(SeedDataAuditType.SDAT_ERROR, "Create Folder, Failed: " + gt.TaskPara1 + ", " + r.Reason);
+                AddProcessAudit(SeedDataAuditType.error, "Create Folder, Failed: " + gt.TaskPara1 + ", " + r.Reason);
                 gt.Note = r.Reason;
                 return false;
             }
@@ -157,20 +157,20 @@ namespace DraviFen
 
         private bool HandleDeleteFile(GladBackupSubRunningTask gt)
         {
-            AddProcessAudit(SeedDataAuditType.SDAT_INFORMATION, "Delete file: " + gt.TaskPara1);
+            AddProcessAudit(SeedDataAuditType.info, "Delete file: " + gt.TaskPara1);
 
         
             user.Result r = mBackupClient.DeleteFile(gt.TaskPara1);
             if (r == null)
             {
-                AddProcessAudit(SeedDataAuditType.SDAT_ERROR, "delete file, Failed: " + gt.TaskPara1);
+                AddProcessAudit(SeedDataAuditType.error, "delete file, Failed: " + gt.TaskPara1);
                 gt.Note = "generic failure";
                 return false;
 
             }
             if (!r.Success)
             {
-                AddProcessAudit(SeedDataAuditType.SDAT_ERROR, "delete file, Failed: " + gt.TaskPara1 +", "+r.Reason);
+                AddProcessAudit(SeedDataAuditType.error, "delete file, Failed: " + gt.TaskPara1 +", "+r.Reason);
                 gt.Note = r.Reason;
                 return false;
 
@@ -181,19 +181,19 @@ namespace DraviFen
 
         private bool HandleDeleteFolder(GladBackupSubRunningTask gt)
         {
-            AddProcessAudit(SeedDataAuditType.SDAT_INFORMATION, "Delete folder: " + gt.TaskPara1);
+            AddProcessAudit(SeedDataAuditType.info, "Delete folder: " + gt.TaskPara1);
 
             user.Result r = mBackupClient.DeleteFolder(gt.TaskPara1);
 
             if (r == null)
             {
-                AddProcessAudit(SeedDataAuditType.SDAT_ERROR, "delete folder, Failed: " + gt.TaskPara1);
+                AddProcessAudit(SeedDataAuditType.error, "delete folder, Failed: " + gt.TaskPara1);
                 gt.Note = "generic failure";
                 return false;
             }
             if (!r.Success)
             {
-                AddProcessAudit(SeedDataAuditType.SDAT_ERROR, "delete folder, Failed: " + gt.TaskPara1 + ", " + r.Reason);
+                AddProcessAudit(SeedDataAuditType.error, "delete folder, Failed: " + gt.TaskPara1 + ", " + r.Reason);
                 gt.Note = r.Reason;
 
                 return false;
@@ -209,13 +209,13 @@ namespace DraviFen
            BasicFileInfo bfr = mBackupClient.GetFileInfo(gt.TaskPara1);
             if (bfr == null)
             {
-                AddProcessAudit(SeedDataAuditType.SDAT_ERROR, "delete, Failed to get cloud info: " + gt.TaskPara1);
+                AddProcessAudit(SeedDataAuditType.error, "delete, Failed to get cloud info: " + gt.TaskPara1);
                 gt.Note = "generic failure";
                 return false;
             }
             if (!bfr.FileExist)
             {
-                AddProcessAudit(SeedDataAuditType.SDAT_INFORMATION, "Delete unknown type, not exists: " + gt.TaskPara1);
+                AddProcessAudit(SeedDataAuditType.info, "Delete unknown type, not exists: " + gt.TaskPara1);
                 return true;
             }
             if (bfr.IsFolder)
@@ -227,21 +227,21 @@ namespace DraviFen
         private bool HandleRenameFile(GladBackupSubRunningTask gt)
         {
 
-            AddProcessAudit(SeedDataAuditType.SDAT_INFORMATION, "rename file: " + gt.TaskPara1 + "," + gt.TaskPara2);
+            AddProcessAudit(SeedDataAuditType.info, "rename file: " + gt.TaskPara1 + "," + gt.TaskPara2);
 
             // Rename takes the old path, TaskPara2, and only the new leaf name, so renames never
             // change the parent folder.
             user.Result r = mBackupClient.Rename(gt.TaskPara2, CloudPath.GetRelName(gt.TaskPara1));
             if (r == null)
             {
-                AddProcessAudit(SeedDataAuditType.SDAT_ERROR, "rename file, Failed: " + gt.TaskPara1);
+                AddProcessAudit(SeedDataAuditType.error, "rename file, Failed: " + gt.TaskPara1);
                 gt.Note = "generic failure";
                 return false;
 
             }
             if (!r.Success)
             {
-                AddProcessAudit(SeedDataAuditType.SDAT_ERROR, "rename file, Failed: " + gt.TaskPara1 + ", " + r.Reason);
+                AddProcessAudit(SeedDataAuditType.error, "rename file, Failed: " + gt.TaskPara1 + ", " + r.Reason);
                 gt.Note = r.Reason;
                 return false;
 
@@ -254,18 +254,18 @@ namespace DraviFen
         private bool HandleRenameFolder(GladBackupSubRunningTask gt)
         {
 
-            AddProcessAudit(SeedDataAuditType.SDAT_INFORMATION, "rename folder: " + gt.TaskPara1 + "," + gt.TaskPara2);
+            AddProcessAudit(SeedDataAuditType.info, "rename folder: " + gt.TaskPara1 + "," + gt.TaskPara2);
             user.Result r = mBackupClient.Rename(gt.TaskPara2, CloudPath.GetRelName(gt.TaskPara1));
             if (r == null)
             {
-                AddProcessAudit(SeedDataAuditType.SDAT_ERROR, "rename folder, Failed: " + gt.TaskPara1);
+                AddProcessAudit(SeedDataAuditType.error, "rename folder, Failed: " + gt.TaskPara1);
                 gt.Note = "generic failure";
                 return false;
 
             }
             if (!r.Success)
             {
-                AddProcessAudit(SeedDataAuditType.SDAT_ERROR, "rename folder, Failed: " + gt.TaskPara1 + ", " + r.Reason);
+                AddProcessAudit(SeedDataAuditType.error, "rename folder, Failed: " + gt.TaskPara1 + ", " + r.Reason);
                 gt.Note = r.Reason;
                 return false;
             }

@@ -28,17 +28,17 @@ namespace DraviFen
                 {
                     DateTime EndTime = DateTime.Now;
                     CommitPendingTasks();
-                    UpdateTargetStatus(GladBackupStatus.GBST_SEEDING_READY);
+                    UpdateTargetStatus(GladBackupStatus.seeding_completed);
                 }
                 else
                 {
                     if (r == null)
                     {
-                        AddProcessAudit(SeedDataAuditType.SDAT_ERROR, "Seeding failed");
+                        AddProcessAudit(SeedDataAuditType.error, "Seeding failed");
                     }
                     else
                     {
-                        AddProcessAudit(SeedDataAuditType.SDAT_ERROR, "Seeding failed:" + r.Reason);
+                        AddProcessAudit(SeedDataAuditType.error, "Seeding failed:" + r.Reason);
                     }
 
                 }
@@ -59,7 +59,7 @@ namespace DraviFen
             //prgress subtask until compeletion
             CurrentTaskRun.CurrentStatus = "Process seeding task";
             user.Result ret = new user.Result();
-            AddProcessAudit(SeedDataAuditType.SDAT_INFORMATION, "Process seeding task" + SetName);
+            AddProcessAudit(SeedDataAuditType.info, "Process seeding task" + SetName);
 
             // Up to three passes. If all fail, the status stays seeding-ready and the next run
             // tries again.
@@ -77,7 +77,7 @@ namespace DraviFen
                 // The full-backup clock is reset only on success, after that the status moves to
                 // sync-ready.
                 LastFullBackupTime = System.DateTime.Now;
-                UpdateTargetStatus(GladBackupStatus.GBST_SYNC_READY);
+                UpdateTargetStatus(GladBackupStatus.sync_completed);
                 if (mCurrentTaskRun.FullBackup)
                 {
                     CreateSnapshot("Snapshot - Full");
@@ -97,7 +97,7 @@ namespace DraviFen
             {
                 CurrentTaskRun.CurrentStatus = "Create full snapshot backup tasks";
             }
-            UpdateTargetStatus(GladBackupStatus.GBST_SEEDING);
+            UpdateTargetStatus(GladBackupStatus.seeding);
             mSubTaskMgr.ResetSubtasks();
             CurrentTaskRun.Reset();
         }
@@ -113,7 +113,7 @@ namespace DraviFen
             {
                 if (string.IsNullOrEmpty(v.TargetFolderRoot))
                 {
-                    AddProcessAudit(SeedDataAuditType.SDAT_WARNING, "Target folder not exists:" + v.OriginalTargetFolderRoot);
+                    AddProcessAudit(SeedDataAuditType.warning, "Target folder not exists:" + v.OriginalTargetFolderRoot);
                     continue;
                 }
                 GTrace.TraceI("[backup][scan]" + SetName + "," + v.TargetFolderRoot);
@@ -149,7 +149,7 @@ namespace DraviFen
                 if (lde.Reason == FAILED_REASON.FFR_ACCESS_ERROR.ToString())
                 {
                     GTrace.TraceI("[backup][seeding]List dir, access denied:" + LocalFolder + "," + lde.Reason);
-                    AddProcessAudit(SeedDataAuditType.SDAT_WARNING, "folder excluded, access denied:" + LocalFolder);
+                    AddProcessAudit(SeedDataAuditType.warning, "folder excluded, access denied:" + LocalFolder);
                     r.Success = true;
                     return r;
 

@@ -77,9 +77,9 @@ namespace DraviFen
         {
             get
             {
-                if (BackupTaskStatus == GladBackupTaskStatus.Completed)
+                if (BackupTaskStatus == GladBackupTaskStatus.succeed)
                     return System.Net.WebUtility.HtmlDecode("&#XF9;");
-                else if (BackupTaskStatus == GladBackupTaskStatus.BackupFailed)
+                else if (BackupTaskStatus == GladBackupTaskStatus.failed)
                     return System.Net.WebUtility.HtmlDecode("&#X10F;");
                 else
                     return "?";
@@ -91,9 +91,9 @@ namespace DraviFen
         {
             get
             {
-                if (BackupTaskStatus == GladBackupTaskStatus.Completed)
+                if (BackupTaskStatus == GladBackupTaskStatus.succeed)
                     return "#00A000";
-                else if (BackupTaskStatus == GladBackupTaskStatus.BackupFailed)
+                else if (BackupTaskStatus == GladBackupTaskStatus.failed)
                     return "#A00000";
                 else
                     return "#A0A000";
@@ -196,7 +196,7 @@ namespace DraviFen
 
         public void StartProcess()
         {
-            BackupTaskStatus = GladBackupTaskStatus.BackupRunning;
+            BackupTaskStatus = GladBackupTaskStatus.running;
             StartTime = DateTime.Now;
             
         }
@@ -210,7 +210,7 @@ namespace DraviFen
             EndTime = DateTime.Now;
             if (r == null)
             {
-                BackupTaskStatus = GladBackupTaskStatus.BackupFailed;
+                BackupTaskStatus = GladBackupTaskStatus.failed;
                 CurrentStatus = "Failed";
                
 
@@ -219,13 +219,13 @@ namespace DraviFen
             {
                 if ( r.Success == false)
                 {
-                    BackupTaskStatus = GladBackupTaskStatus.BackupFailed;
+                    BackupTaskStatus = GladBackupTaskStatus.failed;
                     CurrentStatus = "Failed:" + r.Reason;
                 }
                 else
                 {
                     
-                    BackupTaskStatus = GladBackupTaskStatus.Completed;
+                    BackupTaskStatus = GladBackupTaskStatus.succeed;
                     
                     
                 }

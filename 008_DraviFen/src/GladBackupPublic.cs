@@ -236,7 +236,7 @@ namespace DraviFen
         private DateTime mStartTime = DateTime.Now;
         private DateTime mEndTime = DateTime.Now;
         private Boolean mFullBackup = false;
-        private user.GladBackupTaskStatus mRunStatus = user.GladBackupTaskStatus._backup_task_status_unknown;
+        private user.GladBackupTaskStatus mRunStatus = user.GladBackupTaskStatus.unknown;
         private long mFileCount = 0;
         private long mDeleteCount = 0;
         private long mFolderCount = 0;

@@ -382,7 +382,7 @@ namespace DraviFen
             string[] paras = Para.Split('\n');
             if (paras.Length != 3)
             {
-                r.Reason = FAILED_REASON.BAD_PARAMETER.ToString();
+                r.Reason = FAILED_REASON.INVALID_PARAMETER.ToString();
                 return r;
             }
 
@@ -438,7 +438,7 @@ namespace DraviFen
             string[] paras = Para.Split('\n');
             if (paras.Length != 3)
             {
-                r.Reason = FAILED_REASON.BAD_PARAMETER.ToString();
+                r.Reason = FAILED_REASON.INVALID_PARAMETER.ToString();
                 return r;
             }
 
@@ -539,7 +539,7 @@ namespace DraviFen
             string[] paras = Para.Split('\n');
             if (paras.Length != 2)
             {
-                r.Reason = FAILED_REASON.BAD_PARAMETER.ToString();
+                r.Reason = FAILED_REASON.INVALID_PARAMETER.ToString();
                 return r;
             }
 

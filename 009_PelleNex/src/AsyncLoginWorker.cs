@@ -97,7 +97,7 @@ namespace PelleNex {
             }
             catch (InvalidCastException e) {
                 //TokenLogin, assume token is invalid
-                ClientOSEnv.OnLoginDone(new LoginResult() { Reason = FAILED_REASON.INVALID_ACCESS_TOKEN.ToString() });
+                ClientOSEnv.OnLoginDone(new LoginResult() { Reason = FAILED_REASON.INVALID_TOKEN.ToString() });
 
             }
             catch (Exception e) {

@@ -734,7 +734,7 @@ namespace PelleNex
                     return;
                 }
 
-                if (dr.Reason == user.FAILED_REASON.WOS_ACCESS_DENIED.ToString())
+                if (dr.Reason == user.FAILED_REASON.ACCESS_DENIED.ToString())
                 {
                     //no sub folders
                     GTrace.TraceI("[RecurScanFolder][seeding]List dir, access denied:" + Base + "," + dr.Reason);
@@ -796,7 +796,7 @@ namespace PelleNex
                     return;
                 }
 
-                if (dr.Reason == user.FAILED_REASON.WOS_ACCESS_DENIED.ToString())
+                if (dr.Reason == user.FAILED_REASON.ACCESS_DENIED.ToString())
                 {
                     //no sub folders
                     GTrace.TraceI("[RecurScanCacheFolderPurge][seeding]List dir, access denied:" + Base + "," + dr.Reason);

@@ -432,7 +432,7 @@ namespace PelleNex
                 if (!rpcPSR.Success)
                 {
                     GTrace.TraceE("[ChangeMgr][poll]failed:" + rpcPSR.Reason);
-                    if (rpcPSR.Reason == user.FAILED_REASON.TokenExpired.ToString())
+                    if (rpcPSR.Reason == user.FAILED_REASON.INVALID_TOKEN_EXPIRED.ToString())
                     {
                         WebUICmdCenter.SysTrayNotify("Token Expired", "Relogin please", false);
                         WebUICmdCenter.AddWebUICmd("signout", "", "", "");

@@ -1418,7 +1418,7 @@ namespace PelleNex
                     GTrace.TraceE("[ScheduleTask][movefile][failed]" + st.Para2 + "===>" + st.Para1 + ", source does not exist");
                     WebUICmdCenter.SysTrayNotify("Move File Failed", "Could not find the source:   " + st.Para2, false);
                 }
-                else if (res.Reason == FAILED_REASON.FILE_ALREADY_EXISTS.ToString())
+                else if (res.Reason == FAILED_REASON.SAME_NAME_FILE_EXIST.ToString())
                 {
                     FileSysDB.UpdateItemDeleting(st.Para2, 0);
                     FileSysDB.UpdateItemUploading(st.Para1, 0);

@@ -178,7 +178,7 @@ namespace TorleTor
                 if (Path.Contains("__vers__"))
                     return;
 
-                if (Type == FileSysOperationType.Rename)
+                if (Type == FileSysOperationType.rename)
                 {
                     // A rename to a ".tmp" name is the first half of a write-temp-then-rename
                     // save, so it is dropped.
@@ -313,7 +313,7 @@ namespace TorleTor
 
             try
             {
-                if (Type == FileSysOperationType.Rename)
+                if (Type == FileSysOperationType.rename)
                 {
                     if (string.IsNullOrEmpty(Note) == false && Note.ToLower().EndsWith(".tmp"))
                     {

@@ -252,7 +252,7 @@ namespace TorleTor
                        
                     }
 
-                    GladBackupMgr.SetBackupTaskStatus(GladBackupTaskStatus.Running);
+                    GladBackupMgr.SetBackupTaskStatus(GladBackupTaskStatus.running);
 
                     // The NoDevCloudBackup setting is inverted before it is passed, so its default
                     // of false passes true.

@@ -859,7 +859,7 @@ namespace TorleTor
                         StoragePurger.m_PurgedSize = 0;
                         if (StoragePurger.PurgeFolder(client, "43811DCD-8C5A-4EF9-B903-2EEA9CE88487/gsync_" + VerFolderName, 0))
                         {
-                            GladDBFileChangeLog.AddChangeLogEntry(team.DomainId.ToString(), "Change Monitor", su.UserGuid.ToString(), FileSysOperationType.DeleteFolder.ToString(), VerFolderName, su.UserGuid.ToString(),
+                            GladDBFileChangeLog.AddChangeLogEntry(team.DomainId.ToString(), "Change Monitor", su.UserGuid.ToString(), FileSysOperationType.deletefolder.ToString(), VerFolderName, su.UserGuid.ToString(),
                                 VerFolderName, "Policy:" + pendingPurgeThreshold, "0.0.0.0", "cloud change monitor");
                             m_RecalimedSize += StoragePurger.m_PurgedSize;
                             ClusterSettings.DeleteUserSetting(SettingId, VerFolderName, "PendingPurgeVersionFolderEx");

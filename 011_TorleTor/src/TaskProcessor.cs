@@ -107,7 +107,7 @@ namespace TorleTor
                         // untouched.
                         if (gt.TaskStatus != "0")
                         {
-                            AddProcessAudit(gt, SeedDataAuditType.Trace, " not a pending task:" + gt.TaskDesc + "," + gt.TaskName +","+gt.TaskStatus);
+                            AddProcessAudit(gt, SeedDataAuditType.verbose, " not a pending task:" + gt.TaskDesc + "," + gt.TaskName +","+gt.TaskStatus);
 
                             continue;
                         }
@@ -127,7 +127,7 @@ namespace TorleTor
 
         public void ProcessTask(GladBackgroundTask gt)
         {
-            AddProcessAudit(gt, SeedDataAuditType.Trace, "Process Task:" + gt.TaskDesc + "," + gt.TaskName);
+            AddProcessAudit(gt, SeedDataAuditType.verbose, "Process Task:" + gt.TaskDesc + "," + gt.TaskName);
 
 
             // The task is marked running before dispatch, so a crash mid-task leaves it
@@ -139,7 +139,7 @@ namespace TorleTor
                 if (ProcessDataSeedingTask(gt) == false || gt.FailedTaskCount > 0)
                 {
                     BackgroudTaskMgr.MarkTaskFailed(gt.TaskId);
-                    AddProcessAudit(gt, SeedDataAuditType.Trace, "Process Task, task failed:" + gt.TaskDesc + "," + gt.TaskName);
+                    AddProcessAudit(gt, SeedDataAuditType.verbose, "Process Task, task failed:" + gt.TaskDesc + "," + gt.TaskName);
                 }
                 else
                 {
@@ -163,7 +163,7 @@ namespace TorleTor
                     if (tsmtask.IsTaskPaused() == false)
                     {
                         BackgroudTaskMgr.MarkTaskFailed(gt.TaskId);
-                        AddProcessAudit(gt, SeedDataAuditType.Trace, "Process Task, task failed:" + gt.TaskDesc + "," + gt.TaskName);
+                        AddProcessAudit(gt, SeedDataAuditType.verbose, "Process Task, task failed:" + gt.TaskDesc + "," + gt.TaskName);
                     }
                 }
                 else
@@ -195,7 +195,7 @@ namespace TorleTor
                     if (tsmtask.IsTaskPaused() == false)
                     {
                         BackgroudTaskMgr.MarkTaskFailed(gt.TaskId);
-                        AddProcessAudit(gt, SeedDataAuditType.Trace, "Process Task, task failed:" + gt.TaskDesc + "," + gt.TaskName);
+                        AddProcessAudit(gt, SeedDataAuditType.verbose, "Process Task, task failed:" + gt.TaskDesc + "," + gt.TaskName);
                     }
                 }
                 else
@@ -230,7 +230,7 @@ namespace TorleTor
                     if (pre_status != null && pre_status != "2")
                     {
                         BackgroudTaskMgr.MarkTaskFailed(gt.TaskId);
-                        AddProcessAudit(gt, SeedDataAuditType.Trace, "Process Task, task failed:" + gt.TaskDesc + "," + gt.TaskName);
+                        AddProcessAudit(gt, SeedDataAuditType.verbose, "Process Task, task failed:" + gt.TaskDesc + "," + gt.TaskName);
                     }
                 }
                 else
@@ -260,7 +260,7 @@ namespace TorleTor
                     GladTeam gteam = GladTeamsManager.GetGladTeamByAdminId(new Guid(GladCloudDomain.GetDomainAdminId(gt.TaskPara1)));
                     if (gteam == null)
                     {
-                        AddProcessAudit(gt, SeedDataAuditType.Error, "Process Task, failed to load tenant info:" + gt.TaskDesc + "," + gt.TaskName+","+gt.TaskPara1);
+                        AddProcessAudit(gt, SeedDataAuditType.error, "Process Task, failed to load tenant info:" + gt.TaskDesc + "," + gt.TaskName+","+gt.TaskPara1);
                         BackgroudTaskMgr.MarkTaskFailed(gt.TaskId);
                         return;
                     }
@@ -275,13 +275,13 @@ namespace TorleTor
                 }
                 catch (Exception e)
                 {
-                    AddProcessAudit(gt, SeedDataAuditType.Error, "Process Task, exception:" + gt.TaskDesc + "," + gt.TaskName+","+e.Message);
+                    AddProcessAudit(gt, SeedDataAuditType.error, "Process Task, exception:" + gt.TaskDesc + "," + gt.TaskName+","+e.Message);
                     BackgroudTaskMgr.MarkTaskFailed(gt.TaskId);
                 }
             }
             else
             {
-                AddProcessAudit(gt, SeedDataAuditType.Trace, "Process Task, unknown task command:" + gt.TaskDesc + "," + gt.TaskName);
+                AddProcessAudit(gt, SeedDataAuditType.verbose, "Process Task, unknown task command:" + gt.TaskDesc + "," + gt.TaskName);
                 BackgroudTaskMgr.MarkTaskFailed(gt.TaskId);
 
             }
@@ -293,12 +293,12 @@ namespace TorleTor
         /// </summary>
         public void AddProcessAudit(GladBackgroundTask gt, SeedDataAuditType type, String trace)
         {
-            if (SeedDataAuditType.Error == type)
+            if (SeedDataAuditType.error == type)
                 BackgroudTaskMgr.SetTaskLastError(gt.TaskId, trace);
             
             Trace.WriteLine("[SeedAudit][" + type + "]" + trace);
             
-            if (type == SeedDataAuditType.Trace)
+            if (type == SeedDataAuditType.verbose)
                 return;
 
             gt.AddLogEntry("[" + type + "]" + trace);
@@ -321,7 +321,7 @@ namespace TorleTor
             }
             catch (Exception e)
             {
-                AddProcessAudit(gt, SeedDataAuditType.Error, "decode source storage configuration:" + e.Message);
+                AddProcessAudit(gt, SeedDataAuditType.error, "decode source storage configuration:" + e.Message);
                 return false;
             }
 
@@ -343,7 +343,7 @@ namespace TorleTor
                 String xmlString = ClusterSettings.GetSingleUserSetting(new Guid(gt.TaskPara3), Common.HomeStorageServiceString, "service_storage");
                 if (String.IsNullOrEmpty(xmlString))
                 {
-                    AddProcessAudit(gt, SeedDataAuditType.Error, "decode dest storage configuration:failed to retrieve storage configuration");
+                    AddProcessAudit(gt, SeedDataAuditType.error, "decode dest storage configuration:failed to retrieve storage configuration");
                     return false;
                 }
 
@@ -357,14 +357,14 @@ namespace TorleTor
                 // Only the endpoint containing "gladfilesvr/f.svc" is accepted as a destination.
                 if (!gddst.Endpoint.Contains("gladfilesvr/f.svc"))
                 {
-                    AddProcessAudit(gt, SeedDataAuditType.Error, "dest storage type not currently supported");
+                    AddProcessAudit(gt, SeedDataAuditType.error, "dest storage type not currently supported");
                     return false;
 
                 }
             }
             catch (Exception e)
             {
-                AddProcessAudit(gt, SeedDataAuditType.Error, "decode dest storage configuration:" + e.Message);
+                AddProcessAudit(gt, SeedDataAuditType.error, "decode dest storage configuration:" + e.Message);
                 return false;
             }
 
@@ -383,7 +383,7 @@ namespace TorleTor
 
             if (relpath.StartsWith(@"\"))
                 relpath = relpath.Substring(1);
-            AddProcessAudit(gt, SeedDataAuditType.Trace, "Process Task, SeedCreateFolder:" + gt.TaskDesc + "," + gt.TaskName + "," + src + "," + relpath);
+            AddProcessAudit(gt, SeedDataAuditType.verbose, "Process Task, SeedCreateFolder:" + gt.TaskDesc + "," + gt.TaskName + "," + src + "," + relpath);
 
             String dstrootfolder = dstgd.AccessPoint;
             //append folder if needed
@@ -394,7 +394,7 @@ namespace TorleTor
             //append vroot
             dstrootfolder = dstrootfolder + "\\43811DCD-8C5A-4EF9-B903-2EEA9CE88487\\gsync_" + gt.TaskPara2 + @"\" + relpath;
             dstrootfolder = dstrootfolder.Replace("/", @"\");
-            AddProcessAudit(gt, SeedDataAuditType.Trace, "Process Task, SeedCreateFolder:" + gt.TaskDesc + "," + gt.TaskName + "," + src + "," + relpath + "," + dstrootfolder);
+            AddProcessAudit(gt, SeedDataAuditType.verbose, "Process Task, SeedCreateFolder:" + gt.TaskDesc + "," + gt.TaskName + "," + src + "," + relpath + "," + dstrootfolder);
 
             using (Impersonation imper = new Impersonation(dstgd.UserName, dstgd.SecretKey, dstrootfolder))
             {
@@ -406,19 +406,19 @@ namespace TorleTor
                 {
                     if (bfi.IsFolder)
                     {
-                        AddProcessAudit(gt, SeedDataAuditType.Warning, "Skipped folder:" + src);
+                        AddProcessAudit(gt, SeedDataAuditType.warning, "Skipped folder:" + src);
                         gt.SkippedTaskCount++;
                         return true;
                     }
                 }
                 if (FileSys.CreateDirectory(imper.m_ActualPath))
                 {
-                    AddProcessAudit(gt, SeedDataAuditType.Info, "Created Folder:" + src);
+                    AddProcessAudit(gt, SeedDataAuditType.info, "Created Folder:" + src);
                     return true;
                 }
                 else
                 {
-                    AddProcessAudit(gt, SeedDataAuditType.Error, "Create Folder Failed:" + src + "," + Marshal.GetLastWin32Error());
+                    AddProcessAudit(gt, SeedDataAuditType.error, "Create Folder Failed:" + src + "," + Marshal.GetLastWin32Error());
                 }
             }
 
@@ -702,7 +702,7 @@ namespace TorleTor
 
             if (relpath.StartsWith(@"\"))
                 relpath = relpath.Substring(1);
-            AddProcessAudit(gt, SeedDataAuditType.Trace, "Process Task, SeedFileData:" + gt.TaskDesc + "," + gt.TaskName + "," + src + "," + relpath);
+            AddProcessAudit(gt, SeedDataAuditType.verbose, "Process Task, SeedFileData:" + gt.TaskDesc + "," + gt.TaskName + "," + src + "," + relpath);
 
             String dstrootfolder = dstgd.AccessPoint;
             //append folder if needed
@@ -722,7 +722,7 @@ namespace TorleTor
             //append vroot
             dstrootfolder = dstrootfolder + @"\43811DCD-8C5A-4EF9-B903-2EEA9CE88487\gsync_" + gt.TaskPara2 + @"\" + relpath + "@m#" + tmp + "^" + UserId; 
             dstrootfolder = dstrootfolder.Replace("/", @"\");
-            AddProcessAudit(gt, SeedDataAuditType.Trace, "Process Task, SeedFileData:" + gt.TaskDesc + "," + gt.TaskName + "," + src + "," + relpath + "," + dstrootfolder);
+            AddProcessAudit(gt, SeedDataAuditType.verbose, "Process Task, SeedFileData:" + gt.TaskDesc + "," + gt.TaskName + "," + src + "," + relpath + "," + dstrootfolder);
 
 
             using (Impersonation imper = new Impersonation(dstgd.UserName, dstgd.SecretKey, dstrootfolder))
@@ -741,7 +741,7 @@ namespace TorleTor
                                 gt.SkippedTaskCount++;
                                 gt.ProcessedCount++;
 
-                                AddProcessAudit(gt, SeedDataAuditType.Warning, "Skipped:" + src);
+                                AddProcessAudit(gt, SeedDataAuditType.warning, "Skipped:" + src);
 
                                 return true;
                             }
@@ -765,7 +765,7 @@ namespace TorleTor
 
             if (fileSrc == null)
             {
-                AddProcessAudit(gt, SeedDataAuditType.Error, "Failed to open file:" + src + "," + Marshal.GetLastWin32Error());
+                AddProcessAudit(gt, SeedDataAuditType.error, "Failed to open file:" + src + "," + Marshal.GetLastWin32Error());
                 gt.FailedTaskCount++;
                 gt.ProcessedCount++;
                 return false;
@@ -778,7 +778,7 @@ namespace TorleTor
                     {
                         gt.FailedTaskCount++;
                         gt.ProcessedCount++;
-                        AddProcessAudit(gt, SeedDataAuditType.Error, "Failed to open dst file:" + dstrootfolder + "," + Marshal.GetLastWin32Error());
+                        AddProcessAudit(gt, SeedDataAuditType.error, "Failed to open dst file:" + dstrootfolder + "," + Marshal.GetLastWin32Error());
                         fileSrc.Close();
                         return false;
                     }
@@ -823,7 +823,7 @@ namespace TorleTor
                 }
             }
 
-            AddProcessAudit(gt, SeedDataAuditType.Info, "Seeded:" + src);
+            AddProcessAudit(gt, SeedDataAuditType.info, "Seeded:" + src);
             gt.ProcessedCount++;
             return true;
         }
@@ -832,7 +832,7 @@ namespace TorleTor
             VelteZoDescriptor dstgd, String srcbase, String UserId)
         {
             
-            AddProcessAudit(gt, SeedDataAuditType.Trace, "Process Task, SeedData:" + gt.TaskDesc + "," + gt.TaskName + "," + srcbase);
+            AddProcessAudit(gt, SeedDataAuditType.verbose, "Process Task, SeedData:" + gt.TaskDesc + "," + gt.TaskName + "," + srcbase);
 
             try
             {
@@ -843,13 +843,13 @@ namespace TorleTor
                 }
                 if (dr == null)
                 {
-                    AddProcessAudit(gt, SeedDataAuditType.Error, "Failed to list folder:" + srcbase + "," + Marshal.GetLastWin32Error());
+                    AddProcessAudit(gt, SeedDataAuditType.error, "Failed to list folder:" + srcbase + "," + Marshal.GetLastWin32Error());
                     return false;
                 }
                 
                 if (dr.Success == false)
                 {
-                    AddProcessAudit(gt, SeedDataAuditType.Error, "Failed to list folder:" + srcbase + "," + dr.Reason);
+                    AddProcessAudit(gt, SeedDataAuditType.error, "Failed to list folder:" + srcbase + "," + dr.Reason);
 
                     return false;
                 }
@@ -886,7 +886,7 @@ namespace TorleTor
             }
             catch (Exception e)
             {
-                AddProcessAudit(gt, SeedDataAuditType.Trace, "Process Task, CalculateTotalTask,excep:" + gt.TaskDesc + "," + gt.TaskName + "," + e.Message);
+                AddProcessAudit(gt, SeedDataAuditType.verbose, "Process Task, CalculateTotalTask,excep:" + gt.TaskDesc + "," + gt.TaskName + "," + e.Message);
                 BackgroudTaskMgr.SetTaskLastError(gt.TaskId, "Failed calculate task size:" + e.Message);
             }
             return false;
@@ -899,11 +899,11 @@ namespace TorleTor
         /// </summary>
         public bool CalculateTotalTask(GladBackgroundTask gt, VelteZoDescriptor gd)
         {
-            AddProcessAudit(gt, SeedDataAuditType.Trace, "Process Task, CalculateTotalTask:" + gt.TaskDesc + "," + gt.TaskName);
+            AddProcessAudit(gt, SeedDataAuditType.verbose, "Process Task, CalculateTotalTask:" + gt.TaskDesc + "," + gt.TaskName);
 
             try
             {
-                AddProcessAudit(gt, SeedDataAuditType.Trace, "Process Task, CalculateTotalTask, storage info:" + gt.TaskDesc + "," + gt.TaskName + "," + gd.AccessPoint+","+gd.UserName);
+                AddProcessAudit(gt, SeedDataAuditType.verbose, "Process Task, CalculateTotalTask, storage info:" + gt.TaskDesc + "," + gt.TaskName + "," + gd.AccessPoint+","+gd.UserName);
                 
                 gt.TotalTaskCount = 0;
                 gt.ProcessedCount = 0;
@@ -920,7 +920,7 @@ namespace TorleTor
             }
             catch (Exception e)
             {
-                AddProcessAudit(gt, SeedDataAuditType.Error, "Failed calculate task size:" + e.Message);
+                AddProcessAudit(gt, SeedDataAuditType.error, "Failed calculate task size:" + e.Message);
             }
             return false;
         }
@@ -928,18 +928,18 @@ namespace TorleTor
         public bool EnumerateItems(String root, GladBackgroundTask gt)
         {
 
-            AddProcessAudit(gt, SeedDataAuditType.Trace, "Process Task, CalculateTotalTask, EnumerateItems:" + gt.TaskDesc + "," + root);
+            AddProcessAudit(gt, SeedDataAuditType.verbose, "Process Task, CalculateTotalTask, EnumerateItems:" + gt.TaskDesc + "," + root);
 
             DirResult dr = FileSys.ListDirEx(root);
             if (dr == null)
             {
-                AddProcessAudit(gt, SeedDataAuditType.Error, "Failed to list folder:" + root);
+                AddProcessAudit(gt, SeedDataAuditType.error, "Failed to list folder:" + root);
                 return false;
             }
 
             if (dr.Success == false)
             {
-                AddProcessAudit(gt, SeedDataAuditType.Error, "Failed to list folder:" + root + "," + dr.Reason);
+                AddProcessAudit(gt, SeedDataAuditType.error, "Failed to list folder:" + root + "," + dr.Reason);
                 return false;
             }
             if (dr.Contents != null)

@@ -185,7 +185,7 @@ namespace LorsaTix
         {
             FileSysObjectDescriptor fsd = null;
             // A null list means nothing is cached and there is no match.
-            List<PeerShareReceived> Items = RenriNix.EnumRecivedSharedObjects(User.UserEmail);
+            List<PeerShareReceived> Items = GladPeerShare.EnumRecivedSharedObjects(User.UserEmail);
             if (Items == null)
                 return null;
 

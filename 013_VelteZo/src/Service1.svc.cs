@@ -309,7 +309,7 @@ namespace VelteZo
                     foreach (IListBlobItem item in blobs.Results)
                     {
                         result.Success = false;
-                        result.Reason = FAILED_REASON.FOLDER_ALREADY_EXIST.ToString("f");
+                        result.Reason = FAILED_REASON.DIR_ALREADY_EXIST.ToString("f");
                         return result;
                     }
                 }
@@ -352,7 +352,7 @@ namespace VelteZo
                 if (String.IsNullOrEmpty(path))
                 {
                     result.Success = false;
-                    result.Reason = FAILED_REASON.PERMISSION_DENIED.ToString("f");
+                    result.Reason = FAILED_REASON.ACCESS_DENIED.ToString("f");
                     return result;
                 }
                 path = GetRealPath(path, info);
@@ -588,7 +588,7 @@ namespace VelteZo
                     {
                         newblob.FetchAttributes();
                         result.Success = false;
-                        result.Reason = FAILED_REASON.FOLDER_ALREADY_EXIST.ToString("f");
+                        result.Reason = FAILED_REASON.DIR_ALREADY_EXIST.ToString("f");
                         return result;
                     }
                     catch (Exception)
@@ -1234,7 +1234,7 @@ namespace VelteZo
             if (!user.AccessTicket.CheckSystemToken(systok))
             {
                 result.Success = false;
-                result.Reason = user.FAILED_REASON.PERMISSION_DENIED.ToString();
+                result.Reason = user.FAILED_REASON.ACCESS_DENIED.ToString();
                 return result;
             }
 

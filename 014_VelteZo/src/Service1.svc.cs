@@ -20,7 +20,7 @@ namespace VelteZo
     [AspNetCompatibilityRequirements(RequirementsMode = AspNetCompatibilityRequirementsMode.Allowed)]
     public class Service1 : IVelteZo
     {
-        static user.SkyDriveWorker m_Worker = null;
+        static user.OneDriveWorker m_Worker = null;
         public static string clientId = Utils.GetTallanorSetting("BoxClientId");
         public static string clientSecret = Utils.GetTallanorSetting("BoxClientSecret");
         [WebGet(UriTemplate = "echo/{*value}?folder={folder}")]

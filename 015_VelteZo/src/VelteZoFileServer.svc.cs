@@ -315,7 +315,7 @@ namespace VelteZo
                 gsd.Folder = NewGuidPath;
             }
 
-            gsd.ServiceType = (int)ServiceType.Brasavex;
+            gsd.ServiceType = (int)ServiceClass.TallanorCloudStor;
 
             gsd.Endpoint = root1;
 

@@ -142,7 +142,7 @@ namespace VelteZo
 			if (StoreInfo == null)
 			{
 				result.Success = false;
-				result.Reason = FAILED_REASON.AuthFail.ToString("f");
+				result.Reason = FAILED_REASON.AUTH_FAILED.ToString("f");
 				return result;
 			}
 			
@@ -309,7 +309,7 @@ namespace VelteZo
 			{
 				Result result = new Result();
 				result.Success = false;
-				result.Reason = FAILED_REASON.AuthFail.ToString("f");
+				result.Reason = FAILED_REASON.AUTH_FAILED.ToString("f");
 				return result;
 			}
 
@@ -403,7 +403,7 @@ namespace VelteZo
 			if (StoreInfo == null)
 			{
 				result.Success = false;
-				result.Reason = FAILED_REASON.AuthFail.ToString("f");
+				result.Reason = FAILED_REASON.AUTH_FAILED.ToString("f");
 				return result;
 			}
 
@@ -487,7 +487,7 @@ namespace VelteZo
 			if (StoreInfo == null)
 			{
 				result.Success = false;
-				result.Reason = FAILED_REASON.AuthFail.ToString("f");
+				result.Reason = FAILED_REASON.AUTH_FAILED.ToString("f");
 				return result;
 			}
 			
@@ -559,7 +559,7 @@ namespace VelteZo
 			if (StoreInfo == null)
 			{
 				result.Success = false;
-				result.Reason = FAILED_REASON.AuthFail.ToString("f");
+				result.Reason = FAILED_REASON.AUTH_FAILED.ToString("f");
 				return result;
 			}
 
@@ -853,7 +853,7 @@ namespace VelteZo
 			if (StoreInfo == null)
 			{
 				WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.Unauthorized;
-				WebOperationContext.Current.OutgoingResponse.StatusDescription = FAILED_REASON.AuthFail.ToString("f");
+				WebOperationContext.Current.OutgoingResponse.StatusDescription = FAILED_REASON.AUTH_FAILED.ToString("f");
 				return null;
 			}
 			
@@ -939,10 +939,10 @@ namespace VelteZo
 			if (StoreInfo == null)
 			{
 				WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.Unauthorized;
-				WebOperationContext.Current.OutgoingResponse.StatusDescription = FAILED_REASON.AuthFail.ToString("f");
+				WebOperationContext.Current.OutgoingResponse.StatusDescription = FAILED_REASON.AUTH_FAILED.ToString("f");
 				result.Status = "fail";
 				result.Success = false;
-				result.NextStep = FAILED_REASON.AuthFail.ToString("f");
+				result.NextStep = FAILED_REASON.AUTH_FAILED.ToString("f");
 				return result; ;
 			}
 
@@ -1119,7 +1119,7 @@ namespace VelteZo
 			if (StoreInfo == null)
 			{
 				info.Success = false;
-				info.Reason = FAILED_REASON.AuthFail.ToString("f");
+				info.Reason = FAILED_REASON.AUTH_FAILED.ToString("f");
 				return info;
 			}
 
@@ -1217,7 +1217,7 @@ namespace VelteZo
 			if (StoreInfo == null)
 			{
 				result.Success = false;
-				result.Reason = FAILED_REASON.AuthFail.ToString("f");
+				result.Reason = FAILED_REASON.AUTH_FAILED.ToString("f");
 				return result;
 			}
 			File = GetRealPath(File, StoreInfo);
@@ -1307,7 +1307,7 @@ namespace VelteZo
 			if (StoreInfo == null)
 			{
 				result.Success = false;
-				result.Reason = FAILED_REASON.AuthFail.ToString("f");
+				result.Reason = FAILED_REASON.AUTH_FAILED.ToString("f");
 				return result;
 			}
 			Folder = GetRealPath(Folder, StoreInfo);

@@ -127,7 +127,7 @@ namespace VelteZo
             if (info == null)
             {
                 dirResult.Success = false;
-                dirResult.Reason = FAILED_REASON.INCORRECT_ARGUMENT.ToString("f");
+                dirResult.Reason = FAILED_REASON.INVALID_PARAMETER.ToString("f");
                 return dirResult;
             }
 
@@ -252,7 +252,7 @@ namespace VelteZo
             {
                 user.Result result = new user.Result();
                 result.Success = false;
-                result.Reason = FAILED_REASON.INCORRECT_ARGUMENT.ToString("f");
+                result.Reason = FAILED_REASON.INVALID_PARAMETER.ToString("f");
                 return result;
             }
             return MkdirInternal(path, info);
@@ -327,7 +327,7 @@ namespace VelteZo
             if (info == null)
             {
                 result.Success = false;
-                result.Reason = FAILED_REASON.INCORRECT_ARGUMENT.ToString("f");
+                result.Reason = FAILED_REASON.INVALID_PARAMETER.ToString("f");
                 return result;
             }
 
@@ -379,7 +379,7 @@ namespace VelteZo
             if (info == null)
             {
                 result.Success = false;
-                result.Reason = FAILED_REASON.INCORRECT_ARGUMENT.ToString("f");
+                result.Reason = FAILED_REASON.INVALID_PARAMETER.ToString("f");
                 return result;
             }
             try
@@ -433,7 +433,7 @@ namespace VelteZo
             if (info == null)
             {
                 result.Success = false;
-                result.Reason = FAILED_REASON.INCORRECT_ARGUMENT.ToString("f");
+                result.Reason = FAILED_REASON.INVALID_PARAMETER.ToString("f");
                 return result;
             }
 
@@ -480,7 +480,7 @@ namespace VelteZo
                     else
                     {
                         result.Success = false;
-                        result.Reason = FAILED_REASON.UNKOWN_ERROR.ToString("f");
+                        result.Reason = FAILED_REASON.UNKNOWN_REASON.ToString("f");
                         return result;
                     }
                 }
@@ -568,7 +568,7 @@ namespace VelteZo
                 if (downloadURL == null)
                 {
                     downloadResult.Success = false;
-                    downloadResult.Reason = FAILED_REASON.INCORRECT_ARGUMENT.ToString("f");
+                    downloadResult.Reason = FAILED_REASON.INVALID_PARAMETER.ToString("f");
                     return downloadResult;
                 }
 
@@ -766,7 +766,7 @@ namespace VelteZo
             if (info2 == null)
             {
                 info.Success = false;
-                info.Reason = FAILED_REASON.INCORRECT_ARGUMENT.ToString("f");
+                info.Reason = FAILED_REASON.INVALID_PARAMETER.ToString("f");
                 return info;
             }
 
@@ -816,7 +816,7 @@ namespace VelteZo
             if (info == null)
             {
                 result.Success = false;
-                result.Reason = FAILED_REASON.INCORRECT_ARGUMENT.ToString("f");
+                result.Reason = FAILED_REASON.INVALID_PARAMETER.ToString("f");
                 return result;
             }
 
@@ -916,7 +916,7 @@ namespace VelteZo
             if (info == null)
             {
                 result.Success = false;
-                result.Reason = FAILED_REASON.INCORRECT_ARGUMENT.ToString("f");
+                result.Reason = FAILED_REASON.INVALID_PARAMETER.ToString("f");
                 return result;
             }
 
@@ -1008,7 +1008,7 @@ namespace VelteZo
             if (!user.AccessTicket.CheckSystemToken(sysToken))
             {
                 result.Success = false;
-                result.Reason = user.FAILED_REASON.ERROR_ACCESSDENIED.ToString();
+                result.Reason = user.FAILED_REASON.ACCESS_DENIED.ToString();
                 return result;
             }
             string token = GetTokenFromHeader();
@@ -1095,7 +1095,7 @@ namespace VelteZo
                 desc.Folder = Guid;
             }
 
-            desc.ServiceType = (int)user.SERVICE_TYPE.BRASAVEX_CONTENT_DIRECTOR;
+            desc.ServiceType = (int)user.ServiceClass.TallanorCloudStor;
             desc.Endpoint = endpoint;
             if ((Guid)(info.ServiceGuid) == Guid.Empty)
                 info.ServiceGuid = user.Common.NivanixPlugin;

@@ -288,13 +288,13 @@ namespace VelteZo
 
                     if (failedreason == user.FAILED_REASON.NO_SUCH_FILE_OR_DIR.ToString())
                         m_Context.Response.StatusCode = 404;
-                    else if (failedreason == user.FAILED_REASON.PERMISSION_DENIED.ToString())
+                    else if (failedreason == user.FAILED_REASON.ACCESS_DENIED.ToString())
                         m_Context.Response.StatusCode = 401;
                     else if (failedreason == user.FAILED_REASON.WRONG_ACCESSKEY_SECRETKEY.ToString())
                         m_Context.Response.StatusCode = 401;
                     else if (failedreason == user.FAILED_REASON.WRONG_TOKEN_OR_EXPIRED.ToString())
                         m_Context.Response.StatusCode = 401;
-                    else if (failedreason == user.FAILED_REASON.LINK_EXPIRED.ToString())
+                    else if (failedreason == user.FAILED_REASON.PUBLIC_LINK_EXPIRED.ToString())
                         m_Context.Response.Redirect("/portal/LinkExpired.aspx");
                     else if (failedreason == user.FAILED_REASON.BAD_LINK.ToString())
                         m_Context.Response.Redirect("/portal/BadLink.aspx");

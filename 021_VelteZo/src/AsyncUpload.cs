@@ -628,14 +628,14 @@ namespace VelteZo
 					      FAILED_REASON reason = FilePutUploadHandler.UploadFilebyTicket(ticket, StreamInputData, StreamInputDataLength, null, null, null);
 					      Trace.WriteLine("Async upload result :" + reason.ToString());
 						  
-						  if ( reason != FAILED_REASON.OFC_SUCCESS )
+						  if ( reason != FAILED_REASON.SUCCESS )
 						  {
 						  	  context.Response.StatusCode = 500;
 							  if ( reason == FAILED_REASON.ACCESS_DENIED )
 								  context.Response.StatusCode = 403;
 							  else if ( reason == FAILED_REASON.BAD_QUOTA )
 								  context.Response.StatusCode = 422;
-							  else if ( reason == FAILED_REASON.QUOTA_EXCEEDED )
+							  else if ( reason == FAILED_REASON.EXCEED_QUOTA )
 								  context.Response.StatusCode = 413;
 						      else if ( reason == FAILED_REASON.FILE_LOCKED_NO_PERM )
 								  context.Response.StatusCode = 409;
@@ -679,7 +679,7 @@ namespace VelteZo
 					      string UpLinkPath = UploadResult1.Url.Substring(pos + 5);
 					  
 					      FAILED_REASON reason = LocalStoreStreamManager.UploadAsProxyStream(UpLinkPath, StreamInputData, StreamInputDataLength);
-					      if ( reason != FAILED_REASON.OFC_SUCCESS )
+					      if ( reason != FAILED_REASON.SUCCESS )
 						  {
 						  	  context.Response.StatusCode = 500;
 						  }

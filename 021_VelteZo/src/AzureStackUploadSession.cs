@@ -55,7 +55,7 @@ namespace VelteZo
                         mCompletPartsReq.AppendLine("</Latest>");
 
                         mPartNo++;
-                        return FAILED_REASON.NONE;
+                        return FAILED_REASON.SUCCESS;
                     }
 
                     return FAILED_REASON.FileTransferedNoReponseOK;
@@ -113,7 +113,7 @@ namespace VelteZo
                 {
                     if (resp.StatusCode == HttpStatusCode.OK || resp.StatusCode == HttpStatusCode.Created)
                     {
-                        return FAILED_REASON.NONE;
+                        return FAILED_REASON.SUCCESS;
                     }
 
                     return FAILED_REASON.FileTransferedNoReponseOK;

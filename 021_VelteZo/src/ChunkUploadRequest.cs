@@ -52,7 +52,7 @@ namespace VelteZo
                 string ipAddress = StorageUploadHelper.GetIPAddressString(context.Request);
                 FAILED_REASON ret = UploadSessionMgr.UploadChunk(sessionId, chunk, Int64.Parse(offset), payloadLen, ipAddress);
                 Trace.WriteLine("[ChunkUploadRequest]Upload:" + sessionId + ",  offset:" +  offset + ", " + payloadLen + ", ret:" + ret);
-                if (ret != FAILED_REASON.NONE)
+                if (ret != FAILED_REASON.SUCCESS)
                 {
                     context.Response.StatusCode = 500;
                     context.Response.StatusDescription = ret.ToString();

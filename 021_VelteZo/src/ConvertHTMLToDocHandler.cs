@@ -311,12 +311,12 @@ namespace VelteZo
 
                         Trace.WriteLine("upload result :" + NewResult3.ToString());
 
-                        if (NewResult3 != user.FAILED_REASON.NONE)
+                        if (NewResult3 != user.FAILED_REASON.SUCCESS)
                         {
                             context.Response.StatusCode = 500;
                             if (NewResult3 == user.FAILED_REASON.ACCESS_DENIED)
                                 context.Response.StatusCode = 403;
-                            else if (NewResult3 == user.FAILED_REASON.VIRUS_FOUND)
+                            else if (NewResult3 == user.FAILED_REASON.VIRUS_DETECTED)
                                 context.Response.StatusCode = 422;
                             else if (NewResult3 == user.FAILED_REASON.FILE_TOO_LARGE)
                                 context.Response.StatusCode = 413;
@@ -378,7 +378,7 @@ namespace VelteZo
 
                         Trace.WriteLine("[PutUp]upload:" + toPath + "," + uploadResult.Url + "," + NewResult3 + "," + file);
 
-                        if (NewResult3 != user.FAILED_REASON.NONE)
+                        if (NewResult3 != user.FAILED_REASON.SUCCESS)
                         {
                             context.Response.StatusCode = 428;
                             context.Response.Write(NewResult3);

@@ -142,7 +142,7 @@ namespace VelteZo
                 return FAILED_REASON.NOT_A_LEGIT_REQUEST;
             }
 
-            return FAILED_REASON.OK;
+            return FAILED_REASON.SUCCESS;
              
         }
 

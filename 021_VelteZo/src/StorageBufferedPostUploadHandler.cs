@@ -151,7 +151,7 @@ namespace VelteZo
 
                        FAILED_REASON result = FilePutUploadHandler.UploadFilebyTicket(ticket, initialStream, fileSize, null, null, null);
 
-                       if (FAILED_REASON.no_error != result)
+                       if (FAILED_REASON.SUCCESS != result)
                        {
                            context.Response.StatusCode = 428;
                            context.Response.Write(result);
@@ -201,7 +201,7 @@ namespace VelteZo
 
                         FAILED_REASON result = LocalStoreStreamManager.UploadAsProxyStream(ticket, initialStream, fileSize);
 
-                        if (FAILED_REASON.no_error != result)
+                        if (FAILED_REASON.SUCCESS != result)
                         {
                             context.Response.StatusCode = 428;
                             context.Response.Write(result);

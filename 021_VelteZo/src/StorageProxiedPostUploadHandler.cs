@@ -276,7 +276,7 @@ namespace VelteZo
                         }
 
                         FAILED_REASON result = FilePutUploadHandler.UploadFilebyTicket(tempTicket, inputStream, spostRequest.m_FileDataSize, pSessionId, null, null);
-                        if (FAILED_REASON.NONE != result)
+                        if (FAILED_REASON.SUCCESS != result)
                         {
                             m_Perf.EndRequest(true, 0);
                             context.Response.StatusCode = 500;
@@ -332,7 +332,7 @@ namespace VelteZo
                     {
                         string tempVirPath = theUploadResult.Url.Substring(tempIndex + 5);
 
-                        if (FAILED_REASON.NONE != LocalStoreStreamManager.UploadAsProxyStream(tempVirPath, inputStream, spostRequest.m_FileDataSize))
+                        if (FAILED_REASON.SUCCESS != LocalStoreStreamManager.UploadAsProxyStream(tempVirPath, inputStream, spostRequest.m_FileDataSize))
                         {
                             m_Perf.EndRequest(true, 0);
                             context.Response.StatusCode = 500;

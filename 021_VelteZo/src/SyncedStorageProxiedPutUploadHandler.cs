@@ -438,7 +438,7 @@ namespace VelteZo
 
                         Trace.WriteLine("upload result :"+freason);
 
-                        if(FAILED_REASON.NONE != freason)
+                        if(FAILED_REASON.SUCCESS != freason)
                         {
                             context.Response.StatusCode = 500;
                             
@@ -496,7 +496,7 @@ namespace VelteZo
 
                             Trace.WriteLine("[PutUp]upload:" + targetpath + "," + serverResult.Url + "," + upsuccess + "," + filename);
 
-                            if (FAILED_REASON.NONE != upsuccess)
+                            if (FAILED_REASON.SUCCESS != upsuccess)
                             {
                                 context.Response.StatusCode = 428;
                                 context.Response.Write(upsuccess);

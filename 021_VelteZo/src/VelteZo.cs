@@ -103,7 +103,7 @@ namespace VelteZo
                         // The part number advances only after a 200 or 201, so a retried chunk
                         // overwrites the same segment name instead of leaving a gap.
                         mPartNo++;
-                        return FAILED_REASON.NONE;
+                        return FAILED_REASON.SUCCESS;
                     }
                     else
                     {
@@ -219,7 +219,7 @@ namespace VelteZo
                 {
                     if (response.StatusCode == HttpStatusCode.OK || response.StatusCode == HttpStatusCode.Created)
                     {
-                        return FAILED_REASON.NONE;
+                        return FAILED_REASON.SUCCESS;
                     }
                     else
                     {
@@ -398,7 +398,7 @@ namespace VelteZo
 
                         mPartNo++;
 
-                        return FAILED_REASON.NONE;
+                        return FAILED_REASON.SUCCESS;
                     }
                     else
                     {
@@ -480,7 +480,7 @@ namespace VelteZo
                     return FAILED_REASON.UPLOAD_FAILED;
 
 
-                return FAILED_REASON.NONE;                                
+                return FAILED_REASON.SUCCESS;                                
             }
 
             return FAILED_REASON.ON_DATANODE_STREAM_NOT_AVAILABLE;
@@ -522,7 +522,7 @@ namespace VelteZo
                 {
                     if (response.StatusCode == HttpStatusCode.OK || response.StatusCode == HttpStatusCode.Created)
                     {
-                        return FAILED_REASON.NONE;
+                        return FAILED_REASON.SUCCESS;
                     }
                     else
                     {
@@ -835,7 +835,7 @@ namespace VelteZo
 
                 // State is stored only after a successful chunk. After a failure the stored copy
                 // still reflects the last good part, so the same chunk can be sent again.
-                if (fReason == FAILED_REASON.NONE)
+                if (fReason == FAILED_REASON.SUCCESS)
                     ClusterSettings.AddOrUpdateSetting(uploader.GetSessionId(), uploader.ToSessionString(), "session_upload_session");
 
                 return fReason;
@@ -867,7 +867,7 @@ namespace VelteZo
 
                 FAILED_REASON fReason = uploader.EndSession(IPAddress);
 
-                if (fReason == FAILED_REASON.NONE)
+                if (fReason == FAILED_REASON.SUCCESS)
                 {
                     // The upload notification runs only after the storage commit succeeded.
                     uploader.OnFileUploaded(HostId, ReqUser);

@@ -9,6 +9,7 @@ namespace user
     /// </summary>
     public class GoogleStorDeleteWorkitem : AsynTaskPoolItem
     {
+        Amazon.S3.AmazonS3Client mClient;
         String mBucketName;
         String mKey;
 
@@ -56,6 +57,7 @@ namespace user
     /// </summary>
     public class GoogleStorCopyWorkItem : AsynTaskPoolItem
     {
+        Amazon.S3.AmazonS3Client mClient;
         StorageInfo mSInfo;
         String mSrc;
         String mDst;

@@ -7,13 +7,11 @@ using System.Threading;
 using System.ServiceModel;
 using System.ServiceModel.Channels;
 using System.ServiceModel.Configuration;
-using DiskStation.Entities;
 using System.Diagnostics;
 using System.Management;
 using System.Runtime.InteropServices;
 using System.Security.AccessControl;
 using System.Security.Principal;
-using Staffing;
 using VelteZo;
 
 
@@ -41,7 +39,7 @@ namespace user
             AnchorOrgUsers orgUsers = m_AnchorClient.GetOrgUsers(m_AnchorPerson.company_id);
             if (orgUsers == null)
             {
-                AddProcessAudit(SeedDataAuditType.ERROR, "failed to get orgnization user list:" + m_AnchorClient.mLastError);
+                AddProcessAudit(SeedDataAuditType.error, "failed to get orgnization user list:" + m_AnchorClient.mLastError);
                 return false;
             }
 
@@ -58,7 +56,7 @@ namespace user
             AnchorShares shares = m_AnchorClient.GetRoots(m_AnchorPerson.company_id);
             if (shares == null)
             {
-                AddProcessAudit(SeedDataAuditType.ERROR, "failed to get roots:" + m_AnchorClient.mLastError);
+                AddProcessAudit(SeedDataAuditType.error, "failed to get roots:" + m_AnchorClient.mLastError);
                 return false;
             }
 
@@ -78,7 +76,7 @@ namespace user
 
                 if (ar == null)
                 {
-                    AddProcessAudit(SeedDataAuditType.ERROR, "failed to enumerate root:" + root.name + "," + m_AnchorClient.mLastError);
+                    AddProcessAudit(SeedDataAuditType.error, "failed to enumerate root:" + root.name + "," + m_AnchorClient.mLastError);
                     return false;
                 }
 
@@ -121,7 +119,7 @@ namespace user
                     }
                     catch (Exception ex)
                     {
-                        AddProcessAudit(SeedDataAuditType.ERROR, "Unhandled exception:" + ex.Message + "\n" + ex.StackTrace);
+                        AddProcessAudit(SeedDataAuditType.error, "Unhandled exception:" + ex.Message + "\n" + ex.StackTrace);
                         Trace.WriteLine("[anchor]excep: AddSubTask, " + ex.Message + "\n" + ex.StackTrace);
                     }
                 }
@@ -154,7 +152,7 @@ namespace user
             AnchorOrgUsers orgUsers = m_AnchorClient.GetOrgUsers(m_AnchorPerson.company_id);
             if (orgUsers == null)
             {
-                AddProcessAudit(SeedDataAuditType.ERROR, "failed to get orgnization user list:" + m_AnchorClient.mLastError);
+                AddProcessAudit(SeedDataAuditType.error, "failed to get orgnization user list:" + m_AnchorClient.mLastError);
                 return false;
             }
 
@@ -167,7 +165,7 @@ namespace user
                 SingleUser user = FenlaLix.GetUserObjectByEmail(person.email);
                 if (user == null)
                 {
-                    AddProcessAudit(SeedDataAuditType.ERROR, "failed to get user:" + person.email);
+                    AddProcessAudit(SeedDataAuditType.error, "failed to get user:" + person.email);
                     return false;
                 }
                 if (user.IsAdmin)
@@ -176,7 +174,7 @@ namespace user
                 AnchorRoot ar = m_AnchorClient.GetRoot(person.root_id.Value);
                 if (ar == null)
                 {
-                    AddProcessAudit(SeedDataAuditType.ERROR, "failed to enumerate user root:" + person.email + "," + m_AnchorClient.mLastError);
+                    AddProcessAudit(SeedDataAuditType.error, "failed to enumerate user root:" + person.email + "," + m_AnchorClient.mLastError);
                     return false;
                 }
 
@@ -278,7 +276,7 @@ namespace user
             if (para.ar == null)
             {
                 Trace.WriteLine("[Anchor]HandleCreateFolderTask, null ar:" + subTask.TaskPara2 + "," + subTask.TaskPara3 + "," + parts[0]);
-                subTask.Status = SubtaskStatus.SUBTASK_FAILED.ToString();
+                subTask.Status = SubtaskStatus.failed.ToString();
                 lock (m_Task)
                 {
                     ++m_Task.FailedTaskCount;
@@ -289,7 +287,7 @@ namespace user
             else if (para.fn == null)
             {
                 Trace.WriteLine("[Anchor]HandleCreateFolderTask, null fn:" + subTask.TaskPara2 + "," + subTask.TaskPara3 + "," + parts[0]);
-                subTask.Status = SubtaskStatus.SUBTASK_FAILED.ToString();
+                subTask.Status = SubtaskStatus.failed.ToString();
                 lock (m_Task)
                 {
                     ++m_Task.FailedTaskCount;
@@ -328,7 +326,7 @@ namespace user
                 }
                 if (fnf == null)
                 {
-                    AddProcessAudit((SeedDataAuditType.ERROR), "failed to enumerate folder:" + ar.name + fn.path + "," + m_AnchorClient.mLastError);
+                    AddProcessAudit((SeedDataAuditType.error), "failed to enumerate folder:" + ar.name + fn.path + "," + m_AnchorClient.mLastError);
                     return false;
                 }
 
@@ -445,7 +443,7 @@ namespace user
                 dmclient = new WcfClientLibStorage(token, service_url);
             }
             
-            AddProcessAudit(SeedDataAuditType.DEBUG, this.MigrationType + " " + gt.TaskName + " MigrateAnchorStorageData, file:" + NewPath);
+            AddProcessAudit(SeedDataAuditType.verbose, this.MigrationType + " " + gt.TaskName + " MigrateAnchorStorageData, file:" + NewPath);
             HttpWebResponse webRes = null;
             Stream stm = null;
             long FileSize = 0;
@@ -496,11 +494,11 @@ namespace user
 
                         if (q == null)
                         {
-                            AddProcessAudit(SeedDataAuditType.ERROR, this.MigrationType + " " + gt.TaskName + ", failed to get quota");
+                            AddProcessAudit(SeedDataAuditType.error, this.MigrationType + " " + gt.TaskName + ", failed to get quota");
                         }
                         else
                         {
-                            AddProcessAudit(SeedDataAuditType.ERROR, this.MigrationType + " " + gt.TaskName + ", failed to get quota:" + q.Reason);
+                            AddProcessAudit(SeedDataAuditType.error, this.MigrationType + " " + gt.TaskName + ", failed to get quota:" + q.Reason);
                         }
 
                     }
@@ -515,7 +513,7 @@ namespace user
                             float filesize = ((float)FileSize) / (1024 * 1024);
                             float remain = ((float)(q.Quota * 1024 * 1024 * 1024 - q.Used)) / (1024 * 1024);
 
-                            AddProcessAudit(SeedDataAuditType.ERROR, this.MigrationType + " " + gt.TaskName + " Tenant storage quota exceeded: File size = " + filesize.ToString("n2") + "MB, Available tenant space = " + remain.ToString("n2") +  "MB");
+                            AddProcessAudit(SeedDataAuditType.error, this.MigrationType + " " + gt.TaskName + " Tenant storage quota exceeded: File size = " + filesize.ToString("n2") + "MB, Available tenant space = " + remain.ToString("n2") +  "MB");
                             m_Task.AddLogEntry(this.MigrationType + " " + gt.TaskName + " Tenant storage quota exceeded: " + NewPath + " - File size = " + filesize.ToString("n2") + "MB, Available tenant space = " + remain.ToString("n2") + "MB");
                             return false;
                         }
@@ -552,14 +550,14 @@ namespace user
                     if (r == null)
                     {
                         m_Task.AddLogEntry(this.MigrationType + " [InternalHandleCopyFile Empty PutUp] GetDstStream, failed to get upload session:"+NewPath);
-                        AddProcessAudit(SeedDataAuditType.ERROR, this.MigrationType + "GetDstStream, failed to get upload session:"+NewPath);
+                        AddProcessAudit(SeedDataAuditType.error, this.MigrationType + "GetDstStream, failed to get upload session:"+NewPath);
                         return false;
                     }
                     if (!r.Success)
                     {
                         
                         m_Task.AddLogEntry(this.MigrationType + "[InternalHandleCopyFile Empty PutUp] GetDstStream, failed to get upload session:" + NewPath + ", " + r.Reason);
-                        AddProcessAudit(SeedDataAuditType.ERROR, this.MigrationType + "GetDstStream, failed to get upload session:" + NewPath + ", " + r.Reason);
+                        AddProcessAudit(SeedDataAuditType.error, this.MigrationType + "GetDstStream, failed to get upload session:" + NewPath + ", " + r.Reason);
                         return false;
                     }
                     string UploadUrl="";
@@ -577,7 +575,7 @@ namespace user
                     if (string.IsNullOrEmpty(UploadUrl))
                     {
                         m_Task.AddLogEntry(this.MigrationType + "[InternalHandleCopyFile Empty PutUp] MigrateStorageData, no upload url:" + NewPath);
-                        AddProcessAudit(SeedDataAuditType.ERROR, this.MigrationType + "MigrateStorageData, no upload url:" + NewPath);                        
+                        AddProcessAudit(SeedDataAuditType.error, this.MigrationType + "MigrateStorageData, no upload url:" + NewPath);                        
                         return false;
                     }
 
@@ -668,13 +666,13 @@ namespace user
                         if (result == null)
                         {
                             m_Task.AddLogEntry(this.MigrationType + " " + gt.TaskName + " [PutUp] GetDstStream, failed to get upload session:" + NewPath);
-                            AddProcessAudit(SeedDataAuditType.ERROR, this.MigrationType + " " + gt.TaskName + " GetDstStream, failed to get upload session:" + NewPath);
+                            AddProcessAudit(SeedDataAuditType.error, this.MigrationType + " " + gt.TaskName + " GetDstStream, failed to get upload session:" + NewPath);
                             return false;
                         }
                         if (!result.Success)
                         {
                             m_Task.AddLogEntry(this.MigrationType + " " + gt.TaskName + " [PutUp] GetDstStream, failed to get upload session:" + NewPath + ", " + result.Reason);
-                            AddProcessAudit(SeedDataAuditType.ERROR, this.MigrationType + " " + gt.TaskName + " GetDstStream, failed to get upload session:" + NewPath + ", " + result.Reason);
+                            AddProcessAudit(SeedDataAuditType.error, this.MigrationType + " " + gt.TaskName + " GetDstStream, failed to get upload session:" + NewPath + ", " + result.Reason);
                             return false;
                         }
 
@@ -688,9 +686,9 @@ namespace user
                             {
                                 string tick = result.Context.Substring(indx + 2);
                                 FAILED_REASON ret = UploadFilebyTicket(gt, tick, stm, FileSize);
-                                if (FAILED_REASON.NONE != ret)
+                                if (FAILED_REASON.SUCCESS != ret)
                                 {
-                                    AddProcessAudit(SeedDataAuditType.ERROR, this.MigrationType + " " + gt.TaskName + " MigrateStorageData, failed upload file:" + NewPath + "," + ret);                                        
+                                    AddProcessAudit(SeedDataAuditType.error, this.MigrationType + " " + gt.TaskName + " MigrateStorageData, failed upload file:" + NewPath + "," + ret);                                        
                                     return false;
                                 }
                                 Result r2 = dmclient.Storage_SetLastModified(NewPath, LastModified);
@@ -826,7 +824,7 @@ namespace user
             catch (System.Exception ex)
             {
                 m_Task.AddLogEntry(this.MigrationType + " " + gt.TaskName + " [PutUp]Ex:" + NewPath + ", " + ex.Message + "\n" + ex.StackTrace);
-                AddProcessAudit(SeedDataAuditType.ERROR, this.MigrationType + " " + gt.TaskName + " MigrateStorageData, failed to uploa file stream:" + NewPath + "," + ex.Message);
+                AddProcessAudit(SeedDataAuditType.error, this.MigrationType + " " + gt.TaskName + " MigrateStorageData, failed to uploa file stream:" + NewPath + "," + ex.Message);
                 return false;
             }
             finally
@@ -875,12 +873,12 @@ namespace user
                 }
                 if (result == null)
                 {
-                    AddProcessAudit(SeedDataAuditType.ERROR, "GetOriginalFileStream, failed to get download session:" + Uri);
+                    AddProcessAudit(SeedDataAuditType.error, "GetOriginalFileStream, failed to get download session:" + Uri);
                     return null;
                 }
                 if (!result.Success)
                 {
-                    AddProcessAudit(SeedDataAuditType.ERROR, "GetOriginalFileStream, failed to get download session:" + Uri + ", " + result.Reason);
+                    AddProcessAudit(SeedDataAuditType.error, "GetOriginalFileStream, failed to get download session:" + Uri + ", " + result.Reason);
                     return null;
                 }
 
@@ -892,7 +890,7 @@ namespace user
                     int i1 = result.Url.IndexOf("?t=");
                     if (i1 == -1)
                     {
-                        AddProcessAudit(SeedDataAuditType.ERROR, "GetOriginalFileStream, downloading file:" + Uri + ", exception: missing ticket");
+                        AddProcessAudit(SeedDataAuditType.error, "GetOriginalFileStream, downloading file:" + Uri + ", exception: missing ticket");
                         return null;
                     }
                     string ticStr = result.Url.Substring(i1 + 3);
@@ -912,7 +910,7 @@ namespace user
                     // impersonation, and an issue time.
                     if (values.Length < 4)
                     {
-                        AddProcessAudit(SeedDataAuditType.ERROR, "GetOriginalFileStream, downloading file:" + Uri + ", exception: bad ticket");
+                        AddProcessAudit(SeedDataAuditType.error, "GetOriginalFileStream, downloading file:" + Uri + ", exception: bad ticket");
                         
                         return null;
                     }
@@ -922,7 +920,7 @@ namespace user
                     // Tickets issued more than four hours ago are refused.
                     if ((DateTime.Now - lastmodified).TotalHours > 4.0)
                     {
-                        AddProcessAudit(SeedDataAuditType.ERROR, "GetOriginalFileStream, downloading file:" + Uri + ", ticket expired");
+                        AddProcessAudit(SeedDataAuditType.error, "GetOriginalFileStream, downloading file:" + Uri + ", ticket expired");
                         return null;
                     }
                     // The file is checked and opened under the identity from the ticket, and the
@@ -932,7 +930,7 @@ namespace user
                         BasicFileInfo bi = FileSys.GetFileInfo(imp.m_ActualPath);
                         if (bi == null || !bi.FileExist)
                         {
-                            AddProcessAudit(SeedDataAuditType.ERROR, "GetOriginalFileStream, downloading file:" + Uri + ", Download:file doesnt exist:" + values[1] + "," + values[2] + "," + values[0]);
+                            AddProcessAudit(SeedDataAuditType.error, "GetOriginalFileStream, downloading file:" + Uri + ", Download:file doesnt exist:" + values[1] + "," + values[2] + "," + values[0]);
                             return null;
                         }
                         FileSize = bi.Size;
@@ -940,7 +938,7 @@ namespace user
                         if (fs == null)
                         {
                             int ret = System.Runtime.InteropServices.Marshal.GetLastWin32Error();
-                            AddProcessAudit(SeedDataAuditType.ERROR, "GetOriginalFileStream, downloading file:" + Uri + "Download:file open failed:" + values[1] + "," + values[2] + "," + values[0] + "," + ret);
+                            AddProcessAudit(SeedDataAuditType.error, "GetOriginalFileStream, downloading file:" + Uri + "Download:file open failed:" + values[1] + "," + values[2] + "," + values[0] + "," + ret);
                             return null;
                         }
                         return fs;
@@ -976,7 +974,7 @@ namespace user
                 webRes = (HttpWebResponse)listRequest.GetResponse();
                 if (webRes.StatusCode != System.Net.HttpStatusCode.OK)
                 {
-                    AddProcessAudit(SeedDataAuditType.ERROR, "GetOriginalFileStream, bad status code:" + Uri + ", " + webRes.StatusCode);
+                    AddProcessAudit(SeedDataAuditType.error, "GetOriginalFileStream, bad status code:" + Uri + ", " + webRes.StatusCode);
                     webRes.Close();
                     webRes.Dispose();
                     webRes = null;
@@ -988,7 +986,7 @@ namespace user
             }
             catch (Exception ex)
             {
-                AddProcessAudit(SeedDataAuditType.ERROR, "GetOriginalFileStream, excep:" + Uri + ", " + ex.Message);
+                AddProcessAudit(SeedDataAuditType.error, "GetOriginalFileStream, excep:" + Uri + ", " + ex.Message);
             }
             return stm;
         }
@@ -1050,7 +1048,7 @@ namespace user
             string[] AnchorSecret = AccessTicket.Decrypt(m_Task.TaskPara2, 1).Split('\n');
             if (AnchorSecret.Length < 3)
             {
-                AddProcessAudit(SeedDataAuditType.ERROR, "Bad Anchor account info");
+                AddProcessAudit(SeedDataAuditType.error, "Bad Anchor account info");
                 return false;
             }
             OAuthError aerr;
@@ -1059,12 +1057,12 @@ namespace user
             {
                 if (aerr != null)
                 {
-                    AddProcessAudit(SeedDataAuditType.ERROR, "Failed to authenticate:" + aerr.Description);
+                    AddProcessAudit(SeedDataAuditType.error, "Failed to authenticate:" + aerr.Description);
                     return false;
                 }
                 else
                 {
-                    AddProcessAudit(SeedDataAuditType.ERROR, "Failed to authenticate");
+                    AddProcessAudit(SeedDataAuditType.error, "Failed to authenticate");
                     return false;
                 }
             }
@@ -1072,13 +1070,13 @@ namespace user
             m_AnchorPerson = m_AnchorClient.GetCurrentPerson();
             if (m_AnchorPerson == null)
             {
-                AddProcessAudit(SeedDataAuditType.ERROR, "failed to get current person:" + m_AnchorClient.mLastError);
+                AddProcessAudit(SeedDataAuditType.error, "failed to get current person:" + m_AnchorClient.mLastError);
                 return false;
             }
 
             if (AnchorSecret.Length >= 5)
             {
-                AddProcessAudit(SeedDataAuditType.NORMAL, "override default company id:" + AnchorSecret[4]);
+                AddProcessAudit(SeedDataAuditType.info, "override default company id:" + AnchorSecret[4]);
                 m_AnchorPerson.company_id = long.Parse(AnchorSecret[4]);
             }
 
@@ -1087,7 +1085,7 @@ namespace user
             Configure = ClusterSettings.GetSingleUserSetting(this.m_DomainId, Common.HomeStorageServiceGuid.ToString(), "service_storage");
             if (String.IsNullOrEmpty(Configure))
             {
-                AddProcessAudit(SeedDataAuditType.ERROR, "failed to get storage config:" + m_DomainId);
+                AddProcessAudit(SeedDataAuditType.error, "failed to get storage config:" + m_DomainId);
                 return false;
             }
 
@@ -1127,7 +1125,7 @@ namespace user
             }
             if (!b)
             {
-                subTask.Status = SubtaskStatus.SUBTASK_FAILED.ToString();
+                subTask.Status = SubtaskStatus.failed.ToString();
                 lock (m_Task)
                 {
                     ++m_Task.FailedTaskCount;
@@ -1136,7 +1134,7 @@ namespace user
             }
             else
             {
-                subTask.Status = SubtaskStatus.SUBTASK_FINISHED.ToString();
+                subTask.Status = SubtaskStatus.completed.ToString();
             }
 
 

@@ -227,7 +227,7 @@ namespace user
                                 }
                             }
 
-                            AddOperationAudit(AuditAction.AddedGuest, Email);
+                            AddOperationAudit(AuditAction.Add_Guest_User, Email);
 
                             return true;
                         }
@@ -274,7 +274,7 @@ namespace user
                 if (limit == -1)
                 {
                     System.Diagnostics.Trace.WriteLine("[InternalAddGuestUser]Exceed quota");
-                    AddOperationAudit(AuditAction.AddedGuest, Email +", Failed, Exceed Quota");
+                    AddOperationAudit(AuditAction.Add_Guest_User, Email +", Failed, Exceed Quota");
                     return false;                   
                 }
 
@@ -380,11 +380,11 @@ namespace user
                 // so the loop goes on to the next address.
                 if (guidr == null)
                 {
-                    AddOperationAudit(AuditAction.AddedGuest, Email + ", Failed, Creation Failed.");
+                    AddOperationAudit(AuditAction.Add_Guest_User, Email + ", Failed, Creation Failed.");
                 }
                 else if (guidr.Success == false)
                 {
-                    AddOperationAudit(AuditAction.AddedGuest, Email + ", Failed, " + guidr.Reason);
+                    AddOperationAudit(AuditAction.Add_Guest_User, Email + ", Failed, " + guidr.Reason);
                 }
                 else
                 {
@@ -401,7 +401,7 @@ namespace user
                     }
 
 
-                    AddOperationAudit(AuditAction.AddedGuest, Email);
+                    AddOperationAudit(AuditAction.Add_Guest_User, Email);
 
                     try
                     {
@@ -419,7 +419,7 @@ namespace user
             catch (Exception excep)
             {
                 // Only an exception here stops the remaining addresses.
-                AddOperationAudit(AuditAction.AddedGuest, Email + ", failed, excep:"+ excep.Message);
+                AddOperationAudit(AuditAction.Add_Guest_User, Email + ", failed, excep:"+ excep.Message);
                 return false;
             }
 

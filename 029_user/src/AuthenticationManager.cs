@@ -7,9 +7,6 @@ using System.Configuration;
 using System.Net;
 using System.DirectoryServices;
 
-using GladCloud;
-using GladCloudDomain;
-using CentraStackAPI.Token;
 
 namespace user
 {
@@ -24,7 +21,7 @@ namespace user
                 return null;
             foreach (GladTeam singleTeam in ObjList)
             {
-                SingleUser tempUser = GladCloudDomain.GladCloudDomain.GetDomainUserByToken(singleTeam.DomainId, token);
+                SingleUser tempUser = GladCloudDomain.GetDomainUserByToken(singleTeam.DomainId, token);
                 if (tempUser != null)
                     return tempUser;
             }
@@ -97,7 +94,7 @@ namespace user
                     result.Reason = "User is disabled by admin";
                     return result;
                 }
-                if (GladCloudDomain.GladCloudDomain.IsDomainSuspened(dbUser.DomainId))
+                if (GladCloudDomain.IsDomainSuspened(dbUser.DomainId))
                 {
                     result.Success = false;
                     result.Reason = "Tenant is disabled";
@@ -209,7 +206,7 @@ namespace user
                     result.Reason = "User is disabled by admin";
                     return result;
                 }
-                if (GladCloudDomain.GladCloudDomain.IsDomainSuspened(dbUser.DomainId))
+                if (GladCloudDomain.IsDomainSuspened(dbUser.DomainId))
                 {
                     result.Success = false;
                     result.Reason = "Tenant is disabled";
@@ -276,7 +273,7 @@ namespace user
                     result.Reason = FAILED_REASON.BLOCKED_BY_ADMIN.ToString();
                     return result;
                 }
-                if (GladCloudDomain.GladCloudDomain.IsDomainSuspened(dbUser.DomainId))
+                if (GladCloudDomain.IsDomainSuspened(dbUser.DomainId))
                 {
                     result.Success = false;
                     result.Reason = "Tenant is disabled";
@@ -372,7 +369,7 @@ namespace user
             Result.Hours = 12;
 
 
-            LBNode LBNode1 = LoadBalancer.GetDefaultLBNode();
+            LoadbalanceInfo LBNode1 = LoadBalancer.GetDefaultLBNode();
             string lsAddress = LBNode1.m_LocalStorageEndPoint;
 
 
@@ -397,7 +394,7 @@ namespace user
         public static bool VerifyLicense(SingleUser su)
         {
             //let's verify license
-            int missingLicenseCount = GladCloudDomain.GladCloudDomain.GetMissingLicenseCount(su.DomainId);
+            int missingLicenseCount = GladCloudDomain.GetMissingLicenseCount(su.DomainId);
             Trace.WriteLine("[VerifyLicense]:" + su.Email + ", " + missingLicenseCount);
             if (missingLicenseCount <= 0)
             {
@@ -406,7 +403,7 @@ namespace user
                 return true;
             }
 
-            if (-1 == GladCloudDomain.GladCloudDomain.AutoUpgradeUserPlan(su.DomainId.ToString(), missingLicenseCount, true))
+            if (-1 == GladCloudDomain.AutoUpgradeUserPlan(su.DomainId.ToString(), missingLicenseCount, true))
             {
                 Trace.WriteLine("[VerifyLicense]:failed to upgrade" + su.Email);
                 return false;
@@ -428,7 +425,7 @@ namespace user
             Result.Cookie = ticket;
             Result.Hours = 12;
 
-            LBNode defaultLBNode = LoadBalancer.GetDefaultLBNode();
+            LoadbalanceInfo defaultLBNode = LoadBalancer.GetDefaultLBNode();
             string lsAddress = defaultLBNode.m_LocalStorageEndPoint;
 
             SingleUser Suser = new SingleUser();

@@ -3,9 +3,6 @@ using System;
 using System.Diagnostics;
 using System.DirectoryServices;
 
-using GladCloud;
-using GladCloudDomain;
-using CentraStackAPI.Token;
 
 namespace user
 {

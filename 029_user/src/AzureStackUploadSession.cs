@@ -64,7 +64,7 @@ namespace user
                         // The counter advances only after a 200 or 201, so a failed chunk can be
                         // retried under the same block id.
                         mPartNo++;
-                        return FAILED_REASON.OK;
+                        return FAILED_REASON.SUCCESS;
                     }
                     else
                     {
@@ -124,7 +124,7 @@ namespace user
                 {
                     if (response.StatusCode == HttpStatusCode.OK || response.StatusCode == HttpStatusCode.Created)
                     {
-                        return FAILED_REASON.OK;
+                        return FAILED_REASON.SUCCESS;
                     }
                     else
                     {

@@ -151,6 +151,50 @@ namespace user
         }
 
         /// <summary>
+        /// Actually executes an HTTP PATCH command against the server.
+        /// </summary>
+        public CloudflareResult<TResult> Patch<TResult>(Uri u, TResult content)
+        {
+            return Patch<TResult, TResult>(u, content);
+        }
+
+        public CloudflareResult<TResult> Patch<TResult, TContent>(Uri u, TContent content)
+        {
+            try
+            {
+                var request = CreateRequest(u, new HttpMethod("PATCH"));
+
+                if (content != null)
+                {
+                    string serializedObject = JsonConvert.SerializeObject(content, _settings);
+                    var serializedObjectBytes = Encoding.UTF8.GetBytes(serializedObject);
+
+                    request.ContentLength = serializedObjectBytes.Length;
+
+                    using (var rs = request.GetRequestStream())
+                    {
+                        rs.Write(serializedObjectBytes, 0, serializedObjectBytes.Length);
+                        rs.Flush();
+                    }
+                }
+
+                using (var response = (HttpWebResponse)request.GetResponse())
+                {
+                    return response.ToCloudflareResult<TResult>();
+                }
+            }
+            catch (WebException e)
+            {
+                Trace.WriteLine($"[{nameof(CloudflareRest)}.{nameof(Patch)}] Failed: " + e.Message);
+
+                using (var response = (HttpWebResponse)e.Response)
+                {
+                    return response.ToCloudflareResult<TResult>();
+                }
+            }
+        }
+
+        /// <summary>
         /// Actually executes an HTTP PUT command against the server.
         /// </summary>
         public CloudflareResult<TResult> Put<TResult>(Uri u, TResult content)

@@ -38,6 +38,13 @@ namespace user
         public static string SecurityUserAcls = "GLADUSERACLS-";
         public static string SecurityObjectAcls = "GLADOBJECTACLS-";
 
+        // Setting tags and names used by the file server, storage and S3 key managers.
+        public static string acct_info = Common.AccountInfoTag;
+        public static string service_storage = Common.StorageDescriptorTag;
+        public static string tf_file_servers = "tf_file_servers";
+        public static string s3_key_items = "s3_key_items";
+        public static string TFDefaultCred = "TFDefaultCred";
+
         // Change hard coded root repository container uguid to it is easier to fake it using feature mechanism
         public static string m_RootVersionContainer = CreateVerContainerString();
 
@@ -397,6 +404,11 @@ namespace user
             return null;
         }
 
+
+        public static bool DeleteUserSetting(Guid UserId, string name, string tag)
+        {
+            return DeleteUserSetting(UserId, name, tag, null);
+        }
 
         public static bool DeleteUserSetting(Guid UserId, string name, string tag, string value)
         {
@@ -1122,11 +1134,10 @@ namespace user
 
     public class AccessKeyMgr32
     {
-        [System.Runtime.InteropServices.DllImport("GladCtrl32.dll", CharSet = System.Runtime.InteropServices.CharSet.Unicode, SetLastError = true)]
-        public static extern bool GenerateSecKey(string lpPathName, [System.Runtime.InteropServices.Out()] byte[] lpBuffer, uint bufferlen);
+        // The native GladCtrl32.dll is replaced by the managed stand-in in stubs/GladCtrl.
+        public static bool GenerateSecKey(string lpPathName, byte[] lpBuffer, uint bufferlen) { return GladCtrl.NativeMethods.GenerateSecKey(lpPathName, lpBuffer, bufferlen); }
 
-        [System.Runtime.InteropServices.DllImport("GladCtrl32.dll", CharSet = System.Runtime.InteropServices.CharSet.Unicode, SetLastError = true)]
-        public static extern bool GenerateSecKey1(string lpPathName, [System.Runtime.InteropServices.Out()] byte[] lpBuffer, uint bufferlen);
+        public static bool GenerateSecKey1(string lpPathName, byte[] lpBuffer, uint bufferlen) { return GladCtrl.NativeMethods.GenerateSecKey1(lpPathName, lpBuffer, bufferlen); }
 
         public static bool GetSysEncKey(byte[] buffer, uint bufflen)
         {

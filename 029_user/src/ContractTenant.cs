@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
 using System.Security.Cryptography;
-using CentreStackSDK;
 using VelteZo;
 
 
@@ -663,6 +662,245 @@ namespace user
 			}
 		}
 		#endregion
+
+        /// <summary>
+        /// Fills properties from a parsed JSON dictionary. A missing key leaves the current value,
+        /// and a value of the wrong type is swallowed by the catch, so the old value stays. Keys
+        /// are matched case-sensitively by the dictionary's comparer. ResellerId, PaypalProfileId,
+        /// Edition, ResellerName and PromoCode are never read here.
+        /// </summary>
+        public virtual void FromJson(Dictionary<string, object> JsonObj)
+        {
+            string P = null;
+
+            P = "DomainId";
+            if (JsonObj.ContainsKey(P))
+            {
+                try
+                {
+                    // The value must be a string in a format Guid accepts; any other type or text
+                    // leaves DomainId unchanged.
+                    DomainId = new Guid((string)JsonObj[P]);
+                }
+                catch (System.Exception)
+                {
+                }
+            }
+
+
+
+
+            P = "AdminId";
+            if (JsonObj.ContainsKey(P))
+            {
+                try
+                {
+                    AdminId = new Guid((string)JsonObj[P]);
+                }
+                catch (System.Exception)
+                {
+                }
+            }
+
+
+
+
+            P = "FirstName";
+            if (JsonObj.ContainsKey(P))
+            {
+                try
+                {
+                    FirstName = (string)JsonObj[P];
+                }
+                catch (System.Exception)
+                {
+                }
+            }
+
+
+
+
+
+            P = "LastName";
+            if (JsonObj.ContainsKey(P))
+            {
+                try
+                {
+                    LastName = (string)JsonObj[P];
+                }
+                catch (System.Exception)
+                {
+                }
+            }
+
+            P = "Email";
+            if (JsonObj.ContainsKey(P))
+            {
+                try
+                {
+                    Email = (string)JsonObj[P];
+                }
+                catch (System.Exception)
+                {
+                }
+            }
+
+
+            P = "IsActivated";
+            if (JsonObj.ContainsKey(P))
+            {
+                try
+                {
+                    // Requires a boxed bool; a string such as "true" fails the cast and is
+                    // ignored.
+                    IsActivated = (bool)JsonObj[P];
+                }
+                catch (System.Exception)
+                {
+                }
+            }
+
+
+            P = "IsDeleted";
+            if (JsonObj.ContainsKey(P))
+            {
+                try
+                {
+                    IsDeleted = (bool)JsonObj[P];
+                }
+                catch (System.Exception)
+                {
+                }
+            }
+
+
+            P = "Quota";
+            if (JsonObj.ContainsKey(P))
+            {
+                try
+                {
+                    // Unboxing requires the boxed value to be exactly a long; a boxed int or
+                    // double throws and is ignored, so the quota stays at its prior value.
+                    Quota = (long)JsonObj[P];
+                }
+                catch (System.Exception)
+                {
+                }
+            }
+
+
+            P = "QuotaUsed";
+            if (JsonObj.ContainsKey(P))
+            {
+                try
+                {
+                    QuotaUsed = (long)JsonObj[P];
+                }
+                catch (System.Exception)
+                {
+                }
+            }
+
+            P = "UserPlan";
+            if (JsonObj.ContainsKey(P))
+            {
+                try
+                {
+                    UserPlan = (string)JsonObj[P];
+                }
+                catch (System.Exception)
+                {
+                }
+            }
+
+            P = "UserPlanUsed";
+            if (JsonObj.ContainsKey(P))
+            {
+                try
+                {
+                    UserPlanUsed = (string)JsonObj[P];
+                }
+                catch (System.Exception)
+                {
+                }
+            }
+
+
+            P = "StorageProviderId";
+            if (JsonObj.ContainsKey(P))
+            {
+                try
+                {
+                    StorageProviderId = (string)JsonObj[P];
+                }
+                catch (System.Exception)
+                {
+                }
+            }
+
+
+            P = "Expire";
+            if (JsonObj.ContainsKey(P))
+            {
+                try
+                {
+                    Expire = (string)JsonObj[P];
+                }
+                catch (System.Exception)
+                {
+                }
+            }
+
+
+
+            P = "LastCheck";
+            if (JsonObj.ContainsKey(P))
+            {
+                try
+                {
+                    LastCheck = (string)JsonObj[P];
+                }
+                catch (System.Exception)
+                {
+                }
+            }
+
+            P = "TeamStatus";
+            if (JsonObj.ContainsKey(P))
+            {
+                try
+                {
+                    TeamStatus = (string)JsonObj[P];
+                }
+                catch (System.Exception)
+                {
+                }
+            }
+
+            P = "LastQuotaScan";
+            if (JsonObj.ContainsKey(P))
+            {
+                try
+                {
+                    LastQuotaScan = (string)JsonObj[P];
+                }
+                catch (System.Exception)
+                {
+                }
+            }
+
+            P = "Orgnization";
+            if (JsonObj.ContainsKey(P))
+            {
+                try
+                {
+                    Orgnization = (string)JsonObj[P];
+                }
+                catch (System.Exception)
+                {
+                }
+            }
+        }
 	}
 
 	[DataContract(Namespace = "")]
@@ -685,5 +923,33 @@ namespace user
 				m_Tenants = value;
 			}
 		}
+
+        /// <summary>
+        /// The base call may unwrap a single-key root, but the Tenants lookup below still uses the
+        /// original dictionary passed in here.
+        /// </summary>
+        public override void FromJson(Dictionary<string, object> JsonObj)
+        {
+            base.FromJson(JsonObj);
+            object obj;
+            string Prop = "Tenants";
+            // With no Tenants key the list stays as it was, which may be null.
+            if (JsonObj.ContainsKey(Prop))
+            {
+                obj = JsonObj[Prop];
+                // The casts assume a list of JSON objects; any other shape throws out of this
+                // method, because there is no catch here.
+                List<object> list = (List<object>)obj;
+                Tenants = new List<GladTeam>();
+
+                GladTeam team;
+                foreach (object aobj in list)
+                {
+                    team = new GladTeam();
+                    team.FromJson((Dictionary<string, object>)aobj);
+                    Tenants.Add(team);
+                }
+            }
+        }
 	}
 }

@@ -1,6 +1,5 @@
 namespace user
 {
-    using CentreStack.Common;
     using System;
     using System.Data;
     using System.Data.SqlClient;

@@ -1,5 +1,3 @@
-using CentraStackAPI.Token;
-using GladCloud;
 
 
 namespace user

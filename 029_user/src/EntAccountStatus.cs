@@ -9,5 +9,6 @@ namespace user
         licensed = 1,
         disabled = 2,
         invalid = 3,
+        active = 4
     }
 }

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Text;
 using System.IO;
 using System.Data.SqlClient;
-using OpenStack;
 using System.DirectoryServices;
 using System.Security.Principal;
 using System.Web;
@@ -723,23 +722,23 @@ namespace user
             System.Diagnostics.Trace.WriteLine("[createuser]" + Email);
             if (null == FirstName)
             {
-                nr.Reason = FAILED_REASON.MISSING_FIRST_NAME.ToString("f");
+                nr.Reason = FAILED_REASON.FIRSTNAME_REQUIRED.ToString("f");
                 return nr;
             }
             else if (null == LastName)
             {
-                nr.Reason = FAILED_REASON.MISSING_LAST_NAME.ToString("f");
+                nr.Reason = FAILED_REASON.LASTNAME_REQUIRED.ToString("f");
                 return nr;
             }
             else if (null == Email)
             {
-                nr.Reason = FAILED_REASON.MISSING_EMAIL.ToString("f");
+                nr.Reason = FAILED_REASON.EMAIL_REQUIRED.ToString("f");
                 return nr;
             }
 
             else if (null == Password)
             {
-                nr.Reason = FAILED_REASON.MISSING_PASSWORD.ToString("f");
+                nr.Reason = FAILED_REASON.PASSWORD_REQUIRED.ToString("f");
                 return nr;
             }
 
@@ -747,7 +746,7 @@ namespace user
             nr = CreateUserEx(NewUserId, FirstName, LastName, Email, Password, DomainId, IsAdmin, null);
             if (false == nr.Success)
             {
-                if (0 == string.Compare(nr.Reason, FAILED_REASON.EXISTED_EMAIL.ToString(), true))
+                if (0 == string.Compare(nr.Reason, FAILED_REASON.EMAIL_ALREADY_EXIST.ToString(), true))
                 {
                     SingleUser exist = GetUserObjectByEmail(Email);
                     if (null != exist)
@@ -824,23 +823,23 @@ namespace user
 
             if (null == FirstName)
             {
-                nr.Reason = FAILED_REASON.MISSING_FIRST_NAME.ToString("f");
+                nr.Reason = FAILED_REASON.FIRSTNAME_REQUIRED.ToString("f");
                 return nr;
             }
             else if (null == LastName)
             {
-                nr.Reason = FAILED_REASON.MISSING_LAST_NAME.ToString("f");
+                nr.Reason = FAILED_REASON.LASTNAME_REQUIRED.ToString("f");
                 return nr;
             }
             else if (null == Email)
             {
-                nr.Reason = FAILED_REASON.MISSING_EMAIL.ToString("f");
+                nr.Reason = FAILED_REASON.EMAIL_REQUIRED.ToString("f");
                 return nr;
             }
 
             else if (null == Password)
             {
-                nr.Reason = FAILED_REASON.MISSING_PASSWORD.ToString("f");
+                nr.Reason = FAILED_REASON.PASSWORD_REQUIRED.ToString("f");
                 return nr;
             }
 
@@ -849,7 +848,7 @@ namespace user
 
             if (false == nr.Success)
             {
-                if (0 == string.Compare(nr.Reason, FAILED_REASON.EXISTED_EMAIL.ToString(), true))
+                if (0 == string.Compare(nr.Reason, FAILED_REASON.EMAIL_ALREADY_EXIST.ToString(), true))
                 {
                     System.Diagnostics.Trace.WriteLine("[CreateUser]user already exist:" + Email + "," + NewUserId.ToString());
 
@@ -1097,7 +1096,7 @@ namespace user
                     try
                     {
                         if (null != OpFullName)
-                            GladAuditTraceMgr.AddAuditTrace(DomainId, OpUserId.ToString(), OpEmail, OpFullName, AuditAction.DELETE_USER.ToString(), Email);
+                            GladAuditTraceMgr.AddAuditTrace(DomainId, OpUserId.ToString(), OpEmail, OpFullName, AuditAction.Delete_User.ToString(), Email);
 
                         if (notifyDomainChange)
                             GladCloudDomain.NotifyNameDomainChanges(DomainId.ToString());
@@ -1238,7 +1237,7 @@ namespace user
 
                 if (null != UserTable.GetUserByEmail(Email.Trim().ToLower()))
                 {
-                    nr.Reason = FAILED_REASON.EXISTED_EMAIL.ToString("f");
+                    nr.Reason = FAILED_REASON.EMAIL_ALREADY_EXIST.ToString("f");
                     return nr;
                 }
 
@@ -1280,7 +1279,7 @@ namespace user
             {
                 if (null != UserTable.GetUserByEmail(Email.Trim().ToLower()))
                 {
-                    nr.Reason = FAILED_REASON.EXISTED_EMAIL.ToString("f");
+                    nr.Reason = FAILED_REASON.EMAIL_ALREADY_EXIST.ToString("f");
                     return nr;
                 }
 
@@ -1451,7 +1450,7 @@ namespace user
 
                 if (false == nr.Success)
                 {
-                    if (0 == string.Compare(nr.Reason, FAILED_REASON.EXISTED_EMAIL.ToString(), true))
+                    if (0 == string.Compare(nr.Reason, FAILED_REASON.EMAIL_ALREADY_EXIST.ToString(), true))
                     {
                         SingleUser exist = GetUserObjectByEmail(Email);
                         if (null != exist)
@@ -2711,23 +2710,23 @@ namespace user
 
             if (null == FirstName)
             {
-                nr.Reason = FAILED_REASON.MISSING_FIRST_NAME.ToString("f");
+                nr.Reason = FAILED_REASON.FIRSTNAME_REQUIRED.ToString("f");
                 return nr;
             }
             else if (null == LastName)
             {
-                nr.Reason = FAILED_REASON.MISSING_LAST_NAME.ToString("f");
+                nr.Reason = FAILED_REASON.LASTNAME_REQUIRED.ToString("f");
                 return nr;
             }
             else if (null == Email)
             {
-                nr.Reason = FAILED_REASON.MISSING_EMAIL.ToString("f");
+                nr.Reason = FAILED_REASON.EMAIL_REQUIRED.ToString("f");
                 return nr;
             }
 
             else if (null == Password)
             {
-                nr.Reason = FAILED_REASON.MISSING_PASSWORD.ToString("f");
+                nr.Reason = FAILED_REASON.PASSWORD_REQUIRED.ToString("f");
                 return nr;
             }
 
@@ -2767,23 +2766,23 @@ namespace user
 
             if (null == FirstName)
             {
-                nr.Reason = FAILED_REASON.MISSING_FIRST_NAME.ToString("f");
+                nr.Reason = FAILED_REASON.FIRSTNAME_REQUIRED.ToString("f");
                 return nr;
             }
             else if (null == LastName)
             {
-                nr.Reason = FAILED_REASON.MISSING_LAST_NAME.ToString("f");
+                nr.Reason = FAILED_REASON.LASTNAME_REQUIRED.ToString("f");
                 return nr;
             }
             else if (null == Email)
             {
-                nr.Reason = FAILED_REASON.MISSING_EMAIL.ToString("f");
+                nr.Reason = FAILED_REASON.EMAIL_REQUIRED.ToString("f");
                 return nr;
             }
 
             else if (null == Password)
             {
-                nr.Reason = FAILED_REASON.MISSING_PASSWORD.ToString("f");
+                nr.Reason = FAILED_REASON.PASSWORD_REQUIRED.ToString("f");
                 return nr;
             }
 
@@ -2982,7 +2981,7 @@ namespace user
                 if (null != nResult && false == nResult.Success)
                 {
                     //eat the error
-                    if (0 == string.Compare(nResult.Reason, FAILED_REASON.EXISTED_EMAIL.ToString(), true))
+                    if (0 == string.Compare(nResult.Reason, FAILED_REASON.EMAIL_ALREADY_EXIST.ToString(), true))
                     {
                         SingleUser exist = GetUserObjectByEmail(Email);
                         if (null != exist)
@@ -3177,7 +3176,7 @@ namespace user
             homeStoreDescriptor.Publisher_UserGuid = AdminId.ToString();
             homeStoreDescriptor.Publisher_NvGuid = new Guid().ToString();
             homeStoreDescriptor.Folder = homeDirName;
-            homeStoreDescriptor.ServiceType = (int)GLAD_SERVICE_TYPE.HOME_STORAGE_SERVICE;
+            homeStoreDescriptor.ServiceType = (int)ServiceClass.TallanorCloudTeamConfig;
             homeStoreDescriptor.StorageName = gladstore.StorageName;
 
             int iRet = DB.xaf_put_named_value2(UserGuid, homeStoreDescriptor.Guid.ToString(), homeStoreDescriptor.toXml(), "service_storage");//The storageguid
@@ -3444,7 +3443,7 @@ namespace user
             if (false == nr.Success)
             {
                 //eat the error
-                if (0 == string.Compare(nr.Reason, FAILED_REASON.EXISTED_EMAIL.ToString(), true))
+                if (0 == string.Compare(nr.Reason, FAILED_REASON.EMAIL_ALREADY_EXIST.ToString(), true))
                 {
                     SingleUser exist = GetUserObjectByEmail(Email);
                     if (null != exist)

@@ -8,7 +8,6 @@ using System.Collections.Generic;
 using Amazon.S3;
 using Amazon.S3.Model;
 //
-using S3tools;
 namespace user
 {
     public class GladFileMgr

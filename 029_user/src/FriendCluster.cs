@@ -478,7 +478,7 @@ namespace user
                 // "u" pattern (yyyy-MM-dd HH:mm:ssZ), encrypted as one string. The time stamp
                 // changes on every call, so the header is rebuilt for each request rather than
                 // cached.
-                webRequest.Headers["x-glad-farmkey"] = Glacier2.CredentialsManagement.AccessTicket.Encrypt(encrypt, 1);
+                webRequest.Headers["x-glad-farmkey"] = AccessTicket.Encrypt(encrypt, 1);
             }
 
             byte[] bytes = System.Text.Encoding.UTF8.GetBytes(body);

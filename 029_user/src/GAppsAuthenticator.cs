@@ -5,9 +5,6 @@ using System.Net;
 using System.IO;
 using System.DirectoryServices;
 
-using GladCloud;
-using GladCloudDomain;
-using CentraStackAPI.Token;
 
 namespace user
 {

@@ -99,7 +99,7 @@ namespace user
             }
 
             GITDirectoryNodeResult res =  ResolvePath(ParentPath, forRead);
-            if (res != null && res.Success == false && res.Reason == FAILED_REASON.FILE_NOT_FOUND.ToString())
+            if (res != null && res.Success == false && res.Reason == FAILED_REASON.NOT_FOUND.ToString())
             { 
                 //Create It
                 string ParentName = null;
@@ -158,7 +158,7 @@ namespace user
             if (parent.Contents == null || parent.Contents.Count == 0)
             {
                 //Size zero case.
-                Reason = FAILED_REASON.FILE_NOT_FOUND.ToString();
+                Reason = FAILED_REASON.NOT_FOUND.ToString();
                 return null;
             }
 
@@ -204,7 +204,7 @@ namespace user
                 }
             }
 
-            Reason = FAILED_REASON.FILE_NOT_FOUND.ToString();
+            Reason = FAILED_REASON.NOT_FOUND.ToString();
             return null;
 
         }
@@ -230,7 +230,7 @@ namespace user
                 return Dn;
             }
 
-            if (Reason != FAILED_REASON.FILE_NOT_FOUND.ToString())
+            if (Reason != FAILED_REASON.NOT_FOUND.ToString())
             {
                 if (!LockId.Equals(Guid.Empty))
                     GladDBLockMgr.Unlock(LockId);
@@ -258,7 +258,7 @@ namespace user
                 return Dn;
             }
 
-            if (Reason != FAILED_REASON.FILE_NOT_FOUND.ToString())
+            if (Reason != FAILED_REASON.NOT_FOUND.ToString())
             {
                 if (!LockId.Equals(Guid.Empty))
                     GladDBLockMgr.Unlock(LockId);

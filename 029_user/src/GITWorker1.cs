@@ -246,7 +246,7 @@ namespace user
                 }
             }
 
-            res.Reason = FAILED_REASON.FILE_NOT_FOUND.ToString();
+            res.Reason = FAILED_REASON.NOT_FOUND.ToString();
             return res;
 
         }
@@ -279,7 +279,7 @@ namespace user
                 }
             }
 
-            res.Reason = FAILED_REASON.FILE_NOT_FOUND.ToString();
+            res.Reason = FAILED_REASON.NOT_FOUND.ToString();
             return res;
 
         }
@@ -325,7 +325,7 @@ namespace user
                 }
             }
 
-            res.Reason = FAILED_REASON.FILE_NOT_FOUND.ToString();
+            res.Reason = FAILED_REASON.NOT_FOUND.ToString();
             return res;
 
         }
@@ -386,7 +386,7 @@ namespace user
                     if (Intermeidate == null)
                     {
                         System.Diagnostics.Trace.WriteLine("[GIT][Move][not found]" + File + "-->" + newname);
-                        res.Reason = FAILED_REASON.FILE_NOT_FOUND.ToString();
+                        res.Reason = FAILED_REASON.NOT_FOUND.ToString();
                         return res;
                     }
                     #endregion
@@ -494,7 +494,7 @@ namespace user
                 }
             }
 
-            Info.Reason = FAILED_REASON.FILE_NOT_FOUND.ToString();
+            Info.Reason = FAILED_REASON.NOT_FOUND.ToString();
             return Info;
 
         }
@@ -532,7 +532,7 @@ namespace user
                 }
             }
 
-            res.Reason = FAILED_REASON.FILE_NOT_FOUND.ToString();
+            res.Reason = FAILED_REASON.NOT_FOUND.ToString();
             return res;
 
         }
@@ -565,7 +565,7 @@ namespace user
                 }
             }
 
-            res.Reason = FAILED_REASON.FILE_NOT_FOUND.ToString();
+            res.Reason = FAILED_REASON.NOT_FOUND.ToString();
             return res;
 
         }
@@ -618,7 +618,7 @@ namespace user
                 }
             }
 
-            Res.Reason = FAILED_REASON.FILE_NOT_FOUND.ToString();
+            Res.Reason = FAILED_REASON.NOT_FOUND.ToString();
             return Res;
         }
 
@@ -880,7 +880,7 @@ namespace user
             GITDirectoryNode RollBackHead = GITDirectoryNode.LoadRootFromCloud(this, SnapshotId, true, ref Reason);
             if (RollBackHead == null)
             {
-                Res.Reason = FAILED_REASON.FILE_NOT_FOUND.ToString();
+                Res.Reason = FAILED_REASON.NOT_FOUND.ToString();
                 return Res;
 
             }
@@ -1121,7 +1121,7 @@ namespace user
                 }
             }
 
-            Opr.Reason = FAILED_REASON.FILE_NOT_FOUND.ToString();
+            Opr.Reason = FAILED_REASON.NOT_FOUND.ToString();
             return Opr;
 
 
@@ -1137,7 +1137,7 @@ namespace user
                 string SnapId = GetSnapshotQuotaId(SnapshotId);
                 if (string.IsNullOrEmpty(SnapId))
                 {
-                    Info.Reason = FAILED_REASON.FILE_NOT_FOUND.ToString();
+                    Info.Reason = FAILED_REASON.NOT_FOUND.ToString();
                     return Info;
                 }
 
@@ -1240,7 +1240,7 @@ namespace user
             BeginNode = GITDirectoryNode.LoadRootFromCloud(this, RequestSnap, true, ref Reason);
             if (BeginNode == null)
             {
-                if (Reason == FAILED_REASON.FILE_NOT_FOUND.ToString())
+                if (Reason == FAILED_REASON.NOT_FOUND.ToString())
                 {
                     if (LockId.Equals(Guid.Empty))
                     {
@@ -1256,7 +1256,7 @@ namespace user
                     BeginNode = GITDirectoryNode.LoadRootFromCloud(this, RequestSnap, true, ref Reason);
                     if (BeginNode == null)
                     {
-                        if (Reason == FAILED_REASON.FILE_NOT_FOUND.ToString())
+                        if (Reason == FAILED_REASON.NOT_FOUND.ToString())
                         {
                             //Create new Root
                             BeginNode = new GITDirectoryNode(RequestSnap);
@@ -1492,7 +1492,7 @@ namespace user
                 src = GetOriginalFileStream(Path, ref wr, ref ssz);
                 if (src == null)
                 {
-                    Opr.Reason = FAILED_REASON.FILE_NOT_FOUND.ToString();
+                    Opr.Reason = FAILED_REASON.NOT_FOUND.ToString();
                     return Opr;
                 }
 

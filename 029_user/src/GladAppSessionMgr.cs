@@ -1,6 +1,5 @@
 using System;
 using System.Diagnostics;
-using CentreStackSDK;
 
 /* Routines to create/check/delete glad application sessions when a SDK application starts. */
 

@@ -75,7 +75,7 @@ namespace user
 
         protected override Result CreateInitilSeedingTask()
         {
-            AddProcessAudit(SeedDataAuditType.INFO, "Create initial seeding: "+m_CurrentTeamFolder.ShareName);
+            AddProcessAudit(SeedDataAuditType.info, "Create initial seeding: "+m_CurrentTeamFolder.ShareName);
 
             base.CreateInitilSeedingTask();
 
@@ -108,15 +108,15 @@ namespace user
 
 
                 UpdateTargetStatus(GladBackupStatus.BACKUPING_DATA);
-                AddProcessAudit(SeedDataAuditType.INFO, "seeding task created: " + m_CurrentTeamFolder.ShareName);
+                AddProcessAudit(SeedDataAuditType.info, "seeding task created: " + m_CurrentTeamFolder.ShareName);
                 SetTaskProgress();
             }
             else
             {
                 if (res ==  null)
-                    AddProcessAudit(SeedDataAuditType.INFO, "seeding task failed: " + m_CurrentTeamFolder.ShareName);
+                    AddProcessAudit(SeedDataAuditType.info, "seeding task failed: " + m_CurrentTeamFolder.ShareName);
                 else 
-                    AddProcessAudit(SeedDataAuditType.INFO, "seeding task failed: " + m_CurrentTeamFolder.ShareName+","+res.Reason);
+                    AddProcessAudit(SeedDataAuditType.info, "seeding task failed: " + m_CurrentTeamFolder.ShareName+","+res.Reason);
             }
 
             return res;
@@ -152,20 +152,20 @@ namespace user
                 }
 
                 RecordCount += Changes.Count;
-                AddProcessAudit(SeedDataAuditType.INFO, "CreateBackupSnapshot," + TargetName + "," + LastProcessedChangeId + ", total changes:" + Changes.Count);
+                AddProcessAudit(SeedDataAuditType.info, "CreateBackupSnapshot," + TargetName + "," + LastProcessedChangeId + ", total changes:" + Changes.Count);
                 ProcessChanges(Changes);
             }
 
             if (RecordCount == 0)
             {
-                AddProcessAudit(SeedDataAuditType.INFO, "CreateBackupSnapshot, no changes:" + TargetName + "," + LastProcessedChangeId);
+                AddProcessAudit(SeedDataAuditType.info, "CreateBackupSnapshot, no changes:" + TargetName + "," + LastProcessedChangeId);
 
                 finalResult.Success = true;
                 return finalResult;
             }
             else
             {
-                AddProcessAudit(SeedDataAuditType.INFO, "CreateBackupSnapshot:" + TargetName + "," + LastProcessedChangeId);
+                AddProcessAudit(SeedDataAuditType.info, "CreateBackupSnapshot:" + TargetName + "," + LastProcessedChangeId);
                 ClusterSettings.AddOrUpdateUserSetting(TargetId, "CurrentStartTime", ChangeBatchBeginTime.ToUniversalTime().ToString("u"), "backup_target_settings");
 
                 // The stored change id doubles as a tick count, and LastBatchTime is built from
@@ -219,7 +219,7 @@ namespace user
                 if (!gfc.ResolvedFileName.StartsWith(target))
                     continue;
 
-                AddProcessAudit(SeedDataAuditType.INFO, "CreateBackupSnapshot, process change:" + TargetName + "," + gfc.ChangeId + ", " + gfc.Action+","+gfc.ResolvedFileName);
+                AddProcessAudit(SeedDataAuditType.info, "CreateBackupSnapshot, process change:" + TargetName + "," + gfc.ChangeId + ", " + gfc.Action+","+gfc.ResolvedFileName);
 
                 gfc.ResolvedFileName = gfc.ResolvedFileName.Substring(targetLen);
                 if (gfc.ResolvedFileName.StartsWith("/"))
@@ -296,7 +296,7 @@ namespace user
                     return Result;
 
                 if (!fileInfo.FileExist)
-                    Result.Reason = FAILED_REASON.FILE_NOT_FOUND.ToString();
+                    Result.Reason = FAILED_REASON.NOT_FOUND.ToString();
             }
 
             return Result;
@@ -341,7 +341,7 @@ namespace user
             Result res = new Result();
 
 
-            AddProcessAudit(SeedDataAuditType.INFO, "Scan folder for seeding:" + Container);
+            AddProcessAudit(SeedDataAuditType.info, "Scan folder for seeding:" + Container);
 
             DirResult dirResult = client.Storage_Dir(Container, null, 0, false);
             if (dirResult == null)
@@ -375,7 +375,7 @@ namespace user
                     if(CanBackup(f.Key))
                         AddSubTask("backupfile", Uri, f.LastModified, "");//use empty "" or null '' will case en exception in nhibernate
 
-                    AddProcessAudit(SeedDataAuditType.INFO, "add file seeding task:" + Uri);
+                    AddProcessAudit(SeedDataAuditType.info, "add file seeding task:" + Uri);
                 }
             }
 
@@ -662,7 +662,7 @@ namespace user
             Result res = new Result();
             VelteZo.WcfClientLibStorage client = GetClient();
 
-            AddProcessAudit(SeedDataAuditType.INFO, "ReSyncFolderFiles:" + Container);
+            AddProcessAudit(SeedDataAuditType.info, "ReSyncFolderFiles:" + Container);
 
             DirResult dirResult = client.Storage_Dir(Container, null, 0, false);
             if (dirResult == null)
@@ -694,7 +694,7 @@ namespace user
 
                     AddSubTask("backupupdatedfile", Uri, f.LastModified, AccessTicket.GetSha1Hash(Uri));//use empty "" or null '' will case en exception in nhibernate
 
-                    AddProcessAudit(SeedDataAuditType.INFO, "add file seeding task:" + Uri);
+                    AddProcessAudit(SeedDataAuditType.info, "add file seeding task:" + Uri);
                 }
             }
 
@@ -797,7 +797,7 @@ namespace user
 
             // A folder that already exists counts as restored, so restoring over live data does
             // not fail.
-            if (res.Reason == FAILED_REASON.FILE_EXIST.ToString())
+            if (res.Reason == FAILED_REASON.SAME_NAME_FILE_EXIST.ToString())
                 return true;
 
             return false;
@@ -813,7 +813,7 @@ namespace user
                 string str = LoadPermString();
                 if (str == null)
                 {
-                    AddProcessAudit(SeedDataAuditType.ERR, "Restore Perm, failed to get perm for the snapshot");
+                    AddProcessAudit(SeedDataAuditType.error, "Restore Perm, failed to get perm for the snapshot");
                     return false;
                 }
 
@@ -858,7 +858,7 @@ namespace user
                     inStr = GetRestoreSourceFileStream(url, out responseEx, out Size, out FinalUri);
                     if (inStr == null)
                     {
-                        AddProcessAudit(SeedDataAuditType.DEBUG, "Restore Perm, failed to get perm:" + url);
+                        AddProcessAudit(SeedDataAuditType.verbose, "Restore Perm, failed to get perm:" + url);
                         return null;
                     }
 
@@ -907,7 +907,7 @@ namespace user
                 }
             }
 
-            AddProcessAudit(SeedDataAuditType.DEBUG, "Restore file:" + gt.TaskPara1);
+            AddProcessAudit(SeedDataAuditType.verbose, "Restore file:" + gt.TaskPara1);
 
             WebResponse responseEx = null;
             Stream fileStream = null;
@@ -919,7 +919,7 @@ namespace user
                 fileStream = GetRestoreSourceFileStream(gt.TaskPara1, out responseEx, out FileSize, out FinalUri);
                 if (fileStream == null)
                 {
-                    AddProcessAudit(SeedDataAuditType.DEBUG, "Restore file:" + gt.TaskPara1);
+                    AddProcessAudit(SeedDataAuditType.verbose, "Restore file:" + gt.TaskPara1);
                     return false;
                 }
 
@@ -940,12 +940,12 @@ namespace user
                 UploadResult uploadRes = dstClient.Storage_CreateUploadSession(DstUri, null);
                 if (uploadRes == null)
                 {
-                    AddProcessAudit(SeedDataAuditType.ERR, "GetDstStream, failed to get upload session:" + DstUri);
+                    AddProcessAudit(SeedDataAuditType.error, "GetDstStream, failed to get upload session:" + DstUri);
                     return false;
                 }
                 else if (uploadRes.Success == false)
                 {
-                    AddProcessAudit(SeedDataAuditType.ERR, "GetDstStream, failed to get upload session:" + DstUri + ", " + uploadRes.Reason);
+                    AddProcessAudit(SeedDataAuditType.error, "GetDstStream, failed to get upload session:" + DstUri + ", " + uploadRes.Reason);
                     return false;
                 }
 
@@ -980,7 +980,7 @@ namespace user
                         return true;
                     }
 
-                    AddProcessAudit(SeedDataAuditType.ERR, "RestoreFile, no upload url:" + DstUri);
+                    AddProcessAudit(SeedDataAuditType.error, "RestoreFile, no upload url:" + DstUri);
                     return false;
                 }
 
@@ -996,7 +996,7 @@ namespace user
                         FAILED_REASON reason = UploadFilebyTicket(gt, ticket, fileStream, FileSize);
                         if (reason != FAILED_REASON.SUCCESS)
                         {
-                            AddProcessAudit(SeedDataAuditType.ERR, gt.TaskName + " MigrateTenantStorageData, file:" + DstUri + ", file sys upload failed:" + reason);
+                            AddProcessAudit(SeedDataAuditType.error, gt.TaskName + " MigrateTenantStorageData, file:" + DstUri + ", file sys upload failed:" + reason);
                         }
                         else
                         {
@@ -1097,13 +1097,13 @@ namespace user
                 }
                 catch (Exception exc)
                 {
-                    AddProcessAudit(SeedDataAuditType.ERR, gt.TaskName + " RestoreFile, failed to uploa file stream:" + DstUri + "," + exc.Message);
+                    AddProcessAudit(SeedDataAuditType.error, gt.TaskName + " RestoreFile, failed to uploa file stream:" + DstUri + "," + exc.Message);
                 }
                 return false;
             }
             catch (Exception exc)
             {
-                AddProcessAudit(SeedDataAuditType.ERR, gt.TaskName + " RestoreFile, failed to uploa file stream:" + DstUri + "," + exc.Message);
+                AddProcessAudit(SeedDataAuditType.error, gt.TaskName + " RestoreFile, failed to uploa file stream:" + DstUri + "," + exc.Message);
                 return false;
             }
             finally
@@ -1187,18 +1187,18 @@ namespace user
                 string[] ft = t.Split('|');
                 if (ft.Length != 2)
                 {
-                    AddProcessAudit(SeedDataAuditType.INFO, "ignore bad restore items:" + t);
+                    AddProcessAudit(SeedDataAuditType.info, "ignore bad restore items:" + t);
                     continue;
                 }
 
                 if (string.Compare(ft[0], "perm", true) == 0)
                 {
-                    AddProcessAudit(SeedDataAuditType.INFO, "add restore folder perm task:" + ft[1]);
+                    AddProcessAudit(SeedDataAuditType.info, "add restore folder perm task:" + ft[1]);
                     AddSubTask("restoreperm", ft[1], "", "");
                 }
                 else if (string.Compare(ft[0], "false", true) == 0)
                 {
-                    AddProcessAudit(SeedDataAuditType.INFO, "add restore files task:" + ft[1]);
+                    AddProcessAudit(SeedDataAuditType.info, "add restore files task:" + ft[1]);
                     AddSubTask("restorefile", ft[1], "", "");
                 }
                 else
@@ -1568,12 +1568,12 @@ namespace user
                 m_CurrentTeamFolder.DomainId);
             if(cusessionres == null)
             {
-                AddProcessAudit(SeedDataAuditType.ERR, gt.TaskName+" HandleCopyLargeFile, file:" + uri + ", failed to create upload session");
+                AddProcessAudit(SeedDataAuditType.error, gt.TaskName+" HandleCopyLargeFile, file:" + uri + ", failed to create upload session");
                 return false;
             }
             if(cusessionres.Success == false)
             {
-                AddProcessAudit(SeedDataAuditType.ERR, gt.TaskName+" HandleCopyLargeFile, file:" + uri + ", failed to create upload session:"+cusessionres.Reason);
+                AddProcessAudit(SeedDataAuditType.error, gt.TaskName+" HandleCopyLargeFile, file:" + uri + ", failed to create upload session:"+cusessionres.Reason);
                 return false;
             }
 
@@ -1637,7 +1637,7 @@ namespace user
 
                 if (UploadResult == null)
                 {
-                    AddProcessAudit(SeedDataAuditType.ERR, gt.TaskName+" HandleCopyLargeFile, file:" + uri + ", failed to upload chunk:" + UploadedSize+","+MySize);
+                    AddProcessAudit(SeedDataAuditType.error, gt.TaskName+" HandleCopyLargeFile, file:" + uri + ", failed to upload chunk:" + UploadedSize+","+MySize);
                     return false;
 
                 }
@@ -1645,7 +1645,7 @@ namespace user
                 if (UploadResult.Success == false)
                 {
 
-                    AddProcessAudit(SeedDataAuditType.ERR, gt.TaskName+" HandleCopyLargeFile, file:" + uri + ", failed to upload chunk:" + UploadedSize + "," + MySize + ","+UploadResult.Reason);
+                    AddProcessAudit(SeedDataAuditType.error, gt.TaskName+" HandleCopyLargeFile, file:" + uri + ", failed to upload chunk:" + UploadedSize + "," + MySize + ","+UploadResult.Reason);
                     
                     return false;
                 }
@@ -1667,7 +1667,7 @@ namespace user
             Result MyResult = UploadSessionMgr.EndUploadSession(ContextToken, m_StorageConfig, m_CurrentTeamFolder.DomainId);
             if (MyResult.Success == false)
             {
-                AddProcessAudit(SeedDataAuditType.ERR, gt.TaskName+" HandleCopyLargeFile, file:" + uri + ", failed to commit:" + MyResult.Reason);
+                AddProcessAudit(SeedDataAuditType.error, gt.TaskName+" HandleCopyLargeFile, file:" + uri + ", failed to commit:" + MyResult.Reason);
                 return false;
             }
 

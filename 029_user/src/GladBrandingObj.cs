@@ -69,7 +69,7 @@ namespace user
                 RefreshSetting();
              
                 if (settingname == "Brand_CopyRight") {
-                    if (CentreStack.Common.TallanorCloud.IsServoEdition())
+                    if (TallanorCloud.IsServoEdition())
                         LoadSetting();
                 }
                 lock (CACHE_LOCK)

@@ -3,10 +3,7 @@ using System.Diagnostics;
 using System.Data.SqlClient;
 using System.Data;
 using System.Configuration;
-using GladCloudDB;
-using AWS;
 
-using CentreStackClientSDK;
 
 namespace user
 {

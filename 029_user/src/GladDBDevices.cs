@@ -6,8 +6,6 @@ using System.Diagnostics;
 using System.Management;
 using System.Web;
 using System.Web.Security;
-using S3Wrapper;
-using TransSendAPI;
 using Npgsql;
 using System.Data.Common;
 

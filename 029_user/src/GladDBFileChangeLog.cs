@@ -6,7 +6,6 @@ namespace user
 	using System.Data;
 	using System.Security.Cryptography;
 	using System.IO;
-    using IxmeZa;
     using System.Threading;
     using System.Web;
 

@@ -1,4 +1,3 @@
-using CentreStack.Common;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -148,12 +147,12 @@ namespace user
                 FileName = FileName.Substring(37); //remove kb id
             }
 
-            if (Action == FileSysOperationType.FOT_DeleteFile.ToString())
+            if (Action == FileSysOperationType.deletefile.ToString())
             {
                 return DelFileEntry(UserId, FileName);
             }
 
-            if (Action == FileSysOperationType.FOT_DeleteFolder.ToString())
+            if (Action == FileSysOperationType.deletefolder.ToString())
             {
                 return DelFolderEntry(UserId, FileName);
             }
@@ -180,7 +179,7 @@ namespace user
                 return RenameItem(DomainId, UserId, FileName, Desc);
             }
 
-            if (Action == FileSysOperationType.FOT_MoveFolder.ToString())
+            if (Action == FileSysOperationType.movefolderfiles.ToString())
             {
                 {
                     List<GladSearchResultNode> Nodes = GetFolderFiles(new Guid(UserId), FileName);
@@ -209,7 +208,7 @@ namespace user
                 }
             }
 
-            if (Action == FileSysOperationType.FOT_CopyFolder.ToString())
+            if (Action == FileSysOperationType.copyfolderfiles.ToString())
             {
                 //File copied,/69FCD26E-63FF-4E11-814A-518774F26F12/api0test2/v17.tif,/69FCD26E-63FF-4E11-814A-518774F26F12/api0test3:/69FCD26E-63FF-4E11-814A-518774F26F12/api0test3/v17.tif
 

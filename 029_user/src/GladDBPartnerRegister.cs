@@ -7,7 +7,6 @@ using System.Web.UI.WebControls;
 using System.Web.UI.WebControls.WebParts;
 using System.Web.UI.HtmlControls;
 using System.Data.Common;
-using GladNet;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
 

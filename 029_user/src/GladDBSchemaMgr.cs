@@ -360,6 +360,36 @@ namespace user
             return result;
         }
 
+        public Result InitializeBackgroundTaskTable()
+        {
+            Result result = new Result();
+            try
+            {
+                m_Database.InitializeBackgroundTaskTable();
+                result.Success = true;
+            }
+            catch (Exception excep)
+            {
+                result.Reason = excep.Message;
+            }
+            return result;
+        }
+
+        public Result InitializeResellerTable()
+        {
+            Result result = new Result();
+            try
+            {
+                m_Database.InitializeResellerTable();
+                result.Success = true;
+            }
+            catch (Exception excep)
+            {
+                result.Reason = excep.Message;
+            }
+            return result;
+        }
+
         public Result InitializeLocksTable()
         {
             Result result = new Result();

@@ -70,5 +70,7 @@ namespace user
         void InitializeSubtaskTable();
         void InitializeLocksTable();
         void InitializeScoreBoard();
+        void InitializeBackgroundTaskTable();
+        void InitializeResellerTable();
     }
 }

@@ -125,13 +125,13 @@ namespace user
             EnumSnapshotResult esr = GladBackupMgr.EnumDeviceSnapshots(InstanceId);
             if (esr == null || esr.Success == false)
             {
-                AddProcessAudit(SeedDataAuditType.WARNING, "Enforce retention policy, failed:" + TargetName+", failed to retrieve snapshot list");
+                AddProcessAudit(SeedDataAuditType.warning, "Enforce retention policy, failed:" + TargetName+", failed to retrieve snapshot list");
                 return;
             }
 
             if (esr.Snapshots == null || esr.Snapshots.Count == 0)
             {
-                AddProcessAudit(SeedDataAuditType.WARNING, "Enforce retention policy, no snapshots:" + TargetName);
+                AddProcessAudit(SeedDataAuditType.warning, "Enforce retention policy, no snapshots:" + TargetName);
                 return;
             }
 
@@ -143,7 +143,7 @@ namespace user
           
             if (esr.Snapshots.Count <= SnapshotLimit)
             {
-                AddProcessAudit(SeedDataAuditType.WARNING, "Enforce retention policy, no need:" + TargetName);
+                AddProcessAudit(SeedDataAuditType.warning, "Enforce retention policy, no need:" + TargetName);
                 return;
             }
 
@@ -225,7 +225,7 @@ namespace user
                 // never advances the change position.
                 ClusterSettings.AddOrUpdateUserSetting(TargetId, "LastProcessedChangeId", "" + LastProcessedChangeId, "backup_target_settings");
                 UpdateTargetStatus(GladBackupStatus.TASK_CREATED);
-                AddProcessAudit(SeedDataAuditType.INFO, "seeding task created: " + HostName);
+                AddProcessAudit(SeedDataAuditType.info, "seeding task created: " + HostName);
 
                 SetTaskProgress();
             }
@@ -257,18 +257,18 @@ namespace user
                     break;
                 }
                 ChangeLogCount += gfcent.Count;
-                AddProcessAudit(SeedDataAuditType.INFO, "CreateBackupSnapshot," + TargetName + "," + LastProcessedChangeId + ", total changes:" + gfcent.Count);
+                AddProcessAudit(SeedDataAuditType.info, "CreateBackupSnapshot," + TargetName + "," + LastProcessedChangeId + ", total changes:" + gfcent.Count);
                 ProcessChanges(gfcent);
             }
             // With no changes, the counters, the snapshot index and the status are left as they
             // were, and no snapshot is recorded.
             if (ChangeLogCount == 0 )
             {
-                AddProcessAudit(SeedDataAuditType.INFO, "CreateBackupSnapshot, no changes:" + TargetName + "," + LastProcessedChangeId);
+                AddProcessAudit(SeedDataAuditType.info, "CreateBackupSnapshot, no changes:" + TargetName + "," + LastProcessedChangeId);
                 ret.Success = true;
                 return ret;
             }
-            AddProcessAudit(SeedDataAuditType.INFO, "CreateBackupSnapshot:" + TargetName + "," + LastProcessedChangeId);
+            AddProcessAudit(SeedDataAuditType.info, "CreateBackupSnapshot:" + TargetName + "," + LastProcessedChangeId);
             ClusterSettings.AddOrUpdateUserSetting(TargetId, "CurrentStartTime", CurrTime.ToUniversalTime().ToString("u"), "backup_target_settings");
 
             // Moves the change position up to the snapshot start even when the last change id is
@@ -311,7 +311,7 @@ namespace user
                 if (!ent.ResolvedFileName.StartsWith(TrimmedLoc))
                     continue;
 
-                AddProcessAudit(SeedDataAuditType.INFO, "CreateBackupSnapshot, process change:" + TargetName + "," + ent.ChangeId + ", " + ent.Action+","+ent.ResolvedFileName);
+                AddProcessAudit(SeedDataAuditType.info, "CreateBackupSnapshot, process change:" + TargetName + "," + ent.ChangeId + ", " + ent.Action+","+ent.ResolvedFileName);
 
                 ent.ResolvedFileName = ent.ResolvedFileName.Substring(LocLength);
 
@@ -388,7 +388,7 @@ namespace user
                 return dwret;
 
             if (!bfi.FileExist)
-                dwret.Reason = FAILED_REASON.FILE_NOT_EXIST.ToString();
+                dwret.Reason = FAILED_REASON.NOT_FOUND.ToString();
 
             return dwret;
         }
@@ -410,7 +410,7 @@ namespace user
         Result RecurScanFolderForInitilaSeeding(VelteZo.WcfClientLibStorage client, string Container)
         {
             Result Final = new Result();
-            AddProcessAudit(SeedDataAuditType.INFO, "Scan folder for seeding:" + Container);
+            AddProcessAudit(SeedDataAuditType.info, "Scan folder for seeding:" + Container);
             DirResult dir2 = client.Storage_Dir(Container, null, 0, false);
             if (dir2 == null)
             {
@@ -447,7 +447,7 @@ namespace user
                     // Every file is audited, but only those CanBackup accepts are queued.
                     if( CanBackup(child.Key))
                         AddSubTask("backupfile", Uri, child.LastModified, "");
-                    AddProcessAudit(SeedDataAuditType.INFO, "add file seeding task:" + Uri);
+                    AddProcessAudit(SeedDataAuditType.info, "add file seeding task:" + Uri);
                 }
             }
 
@@ -575,7 +575,7 @@ namespace user
         {
             Result Final = new Result();
             VelteZo.WcfClientLibStorage client = GetClient();
-            AddProcessAudit(SeedDataAuditType.INFO, "ReSyncFolderFiles:" + Container);
+            AddProcessAudit(SeedDataAuditType.info, "ReSyncFolderFiles:" + Container);
 
             DirResult dir2 = client.Storage_Dir(Container, null, 0, false);
             if (dir2 == null)
@@ -607,7 +607,7 @@ namespace user
          
 
                     AddSubTask("backupupdatedfile", Uri, child.LastModified, AccessTicket.GetSha1Hash(Uri));
-                    AddProcessAudit(SeedDataAuditType.INFO, "add file seeding task:" + Uri);
+                    AddProcessAudit(SeedDataAuditType.info, "add file seeding task:" + Uri);
                 }
             }
 
@@ -727,7 +727,7 @@ namespace user
                 }
 
             }
-            AddProcessAudit(SeedDataAuditType.DEBUG, "Restore file:" + gt.TaskPara1);
+            AddProcessAudit(SeedDataAuditType.verbose, "Restore file:" + gt.TaskPara1);
 
 
             WebResponse getresp = null;
@@ -740,7 +740,7 @@ namespace user
                 SrcStream = GetRestoreSourceFileStream(gt.TaskPara1, out getresp, out SrcSize, out versionId);
                 if (SrcStream == null)
                 {
-                    AddProcessAudit(SeedDataAuditType.DEBUG, "Restore file:" + gt.TaskPara1);
+                    AddProcessAudit(SeedDataAuditType.verbose, "Restore file:" + gt.TaskPara1);
                     return false;
                 }
 
@@ -764,12 +764,12 @@ namespace user
 
                 if (ur == null)
                 {
-                    AddProcessAudit(SeedDataAuditType.ERROR, "GetDstStream, failed to get upload session:" + uri);
+                    AddProcessAudit(SeedDataAuditType.error, "GetDstStream, failed to get upload session:" + uri);
                     return false;
                 }
                 if (ur.Success == false)
                 {
-                    AddProcessAudit(SeedDataAuditType.ERROR, "GetDstStream, failed to get upload session:" + uri + ", " + ur.Reason);
+                    AddProcessAudit(SeedDataAuditType.error, "GetDstStream, failed to get upload session:" + uri + ", " + ur.Reason);
                     return false;
                 }
 
@@ -802,7 +802,7 @@ namespace user
                         return true;
                     }
 
-                    AddProcessAudit(SeedDataAuditType.ERROR, "RestoreFile, no upload url:" + uri);
+                    AddProcessAudit(SeedDataAuditType.error, "RestoreFile, no upload url:" + uri);
                     return false;
                 }
 
@@ -819,9 +819,9 @@ namespace user
                         {
                             string ticket = ur.Url.Substring(ticketIdx + 2);
                             FAILED_REASON uploadRet = UploadFilebyTicket(gt, ticket, SrcStream, SrcSize);
-                            if (uploadRet != FAILED_REASON.OP_SUCCESS)
+                            if (uploadRet != FAILED_REASON.SUCCESS)
                             {
-                                AddProcessAudit(SeedDataAuditType.ERROR, gt.TaskName + " MigrateTenantStorageData, file:" + uri + ", file sys upload failed:" + uploadRet);
+                                AddProcessAudit(SeedDataAuditType.error, gt.TaskName + " MigrateTenantStorageData, file:" + uri + ", file sys upload failed:" + uploadRet);
                             }
                             else
                             {
@@ -936,14 +936,14 @@ namespace user
                 }
                 catch (Exception ex2)
                 {
-                    AddProcessAudit(SeedDataAuditType.ERROR, gt.TaskName + " RestoreFile, failed to uploa file stream:" + uri + "," + ex2.Message);
+                    AddProcessAudit(SeedDataAuditType.error, gt.TaskName + " RestoreFile, failed to uploa file stream:" + uri + "," + ex2.Message);
                 }
                 return false;
             }
 
             catch (Exception ex)
             {
-                AddProcessAudit(SeedDataAuditType.ERROR, gt.TaskName + " RestoreFile, failed to uploa file stream:" + uri + "," + ex.Message);
+                AddProcessAudit(SeedDataAuditType.error, gt.TaskName + " RestoreFile, failed to uploa file stream:" + uri + "," + ex.Message);
                 return false;
             }
             finally
@@ -1032,7 +1032,7 @@ namespace user
                 string[] itemParts = itemStr.Split('|');
                 if (itemParts.Length != 2)
                 {
-                    AddProcessAudit(SeedDataAuditType.INFO, "ignore bad restore items:" + itemStr);
+                    AddProcessAudit(SeedDataAuditType.info, "ignore bad restore items:" + itemStr);
                     continue;
                 }
                 if (string.Compare(itemParts[0], "perm", true) == 0)
@@ -1041,7 +1041,7 @@ namespace user
                 }
                 if (string.Compare(itemParts[0], "false", true) == 0)
                 {
-                    AddProcessAudit(SeedDataAuditType.INFO, "add restore files task:" + itemParts[1]);
+                    AddProcessAudit(SeedDataAuditType.info, "add restore files task:" + itemParts[1]);
                     AddSubTask("restorefile", itemParts[1], "", "");
                     continue;
                 }
@@ -1153,7 +1153,7 @@ namespace user
             if (string.IsNullOrEmpty(t))
             {
                 System.Diagnostics.Trace.WriteLine("UploadFilebyTicket : null ticket");
-                return FAILED_REASON.UNKNOWN;
+                return FAILED_REASON.UNKNOWN_REASON;
             }
             // Undoes the character substitutions that keep the ticket intact inside a URL query:
             // ':' becomes '+', and '|' or an escaped "%7C"/"%7c" becomes '/', restoring the base64
@@ -1169,7 +1169,7 @@ namespace user
             if (partsIden.Length < 4)
             {
                 System.Diagnostics.Trace.WriteLine("UploadFilebyTicket : invalid ticket");
-                return FAILED_REASON.UNKNOWN;
+                return FAILED_REASON.UNKNOWN_REASON;
             }
 
             string m_ActualPath = partsIden[0];
@@ -1310,7 +1310,7 @@ namespace user
                             System.Diagnostics.Trace.WriteLine("UploadFilebyTicket : success" + partsIden[0]);
 
 
-                            return FAILED_REASON.OP_SUCCESS;
+                            return FAILED_REASON.SUCCESS;
                         }
                     }
                     else
@@ -1325,7 +1325,7 @@ namespace user
                         {// done;
                             System.Diagnostics.Trace.WriteLine("UploadFilebyTicket : with lock id :success" + partsIden[0]);
 
-                            return FAILED_REASON.OP_SUCCESS;
+                            return FAILED_REASON.SUCCESS;
                         }
                         else
                         {
@@ -1369,7 +1369,7 @@ namespace user
                 // The exception text is the only signal for a virus hit, so a changed message
                 // would turn VIRUS_FOUND into FAILED_TO_CREATE.
                 if (ex.Message.Contains("Virus detected"))
-                    return FAILED_REASON.VIRUS_FOUND;
+                    return FAILED_REASON.VIRUS_DETECTED;
                 return FAILED_REASON.FAILED_TO_CREATE;
             }
             System.Diagnostics.Trace.WriteLine("UploadFilebyTicket : unkown" + partsIden[0]);
@@ -1382,12 +1382,12 @@ namespace user
             ChunkUploadSessionResult init = UploadSessionMgr.BeginUploadSession(m_TenantAdminToken, uri, "" + FileSize, "0", SrcLastModify.ToUniversalTime().ToString("u"), m_StorageConfig, new Guid(DomainId));
             if (init == null)
             {
-                AddProcessAudit(SeedDataAuditType.ERROR,gt.TaskName +  " HandleCopyLargeFile, file:" + uri + ", failed to create upload session");
+                AddProcessAudit(SeedDataAuditType.error,gt.TaskName +  " HandleCopyLargeFile, file:" + uri + ", failed to create upload session");
                 return false;
             }
             if (init.Success == false)
             {
-                AddProcessAudit(SeedDataAuditType.ERROR, gt.TaskName + " HandleCopyLargeFile, file:" + uri + ", failed to create upload session:" + init.Reason);
+                AddProcessAudit(SeedDataAuditType.error, gt.TaskName + " HandleCopyLargeFile, file:" + uri + ", failed to create upload session:" + init.Reason);
                 return false;
             }
 
@@ -1450,13 +1450,13 @@ namespace user
 
                 if (ur == null)
                 {
-                    AddProcessAudit(SeedDataAuditType.ERROR, gt.TaskName + " HandleCopyLargeFile, file:" + uri + ", failed to upload chunk:" + ChunkStart + "," + Seg);
+                    AddProcessAudit(SeedDataAuditType.error, gt.TaskName + " HandleCopyLargeFile, file:" + uri + ", failed to upload chunk:" + ChunkStart + "," + Seg);
                     return false;
                 }
 
                 if (ur.Success == false)
                 {
-                    AddProcessAudit(SeedDataAuditType.ERROR, gt.TaskName + " HandleCopyLargeFile, file:" + uri + ", failed to upload chunk:" + ChunkStart + "," + Seg+","+ur.Reason);
+                    AddProcessAudit(SeedDataAuditType.error, gt.TaskName + " HandleCopyLargeFile, file:" + uri + ", failed to upload chunk:" + ChunkStart + "," + Seg+","+ur.Reason);
                     return false;
                 }
 
@@ -1472,7 +1472,7 @@ namespace user
             Result cmtr = UploadSessionMgr.EndUploadSession(sessionId, m_StorageConfig, new Guid(DomainId));
             if (cmtr.Success == false)
             {
-                AddProcessAudit(SeedDataAuditType.ERROR, gt.TaskName + " HandleCopyLargeFile, file:" + uri + ", failed to commit:" + cmtr.Reason);
+                AddProcessAudit(SeedDataAuditType.error, gt.TaskName + " HandleCopyLargeFile, file:" + uri + ", failed to commit:" + cmtr.Reason);
                 return false;
             }
           

@@ -835,7 +835,7 @@ namespace user
                 if (src == null || src.Count == 0)
                 {
                     Trace.WriteLine("[Auth]SamAuthUser:sam login failed, swithc to upn auth, user not found:" + m_FDomain + "," + samAccount);
-                    Reason = FAILED_REASON.Cannot_Find_User.ToString();
+                    Reason = FAILED_REASON.USER_NOT_FOUND.ToString();
                     return null;
                 }
 
@@ -847,7 +847,7 @@ namespace user
                     if (string.IsNullOrEmpty(upn))
                     {
                         Trace.WriteLine("[Auth]SamAuthUser:sam login failed, swithc to upn auth, null upn" + m_FDomain + "," + samAccount);
-                        Reason = FAILED_REASON.Cannot_Find_User.ToString();
+                        Reason = FAILED_REASON.USER_NOT_FOUND.ToString();
                         return null;
                     }
 
@@ -857,7 +857,7 @@ namespace user
             }
             catch (Exception ee)
             {
-                Reason = FAILED_REASON.Cannot_Find_User.ToString();
+                Reason = FAILED_REASON.USER_NOT_FOUND.ToString();
 
                 Trace.WriteLine("[Auth]SamAuthUser:sam login failed, swithc to upn auth, excep:" + m_FDomain + "," + samAccount + "," + ee.Message);
                 return null;

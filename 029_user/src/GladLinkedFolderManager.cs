@@ -73,7 +73,7 @@ namespace user
                                                 gdb.DomainId.ToString(),
                                                 gdb.UserEmail,
                                                 gdb.UserId.ToString(),
-                                                FileSysOperationType.addLinkedFolder.ToString(),
+                                                FileSysOperationType.linked_folder_added.ToString(),
                                                 DeviceId,
                                                 gdb.UserId.ToString(),
                                                 DeviceId,
@@ -131,7 +131,7 @@ namespace user
                                                 gdb.DomainId.ToString(),
                                                 gdb.UserEmail,
                                                 gdb.UserId.ToString(),
-                                                FileSysOperationType.delLinkedFolder.ToString(),
+                                                FileSysOperationType.linked_folder_removed.ToString(),
                                                 DeviceId,
                                                 gdb.UserId.ToString(),
                                                 DeviceId,
@@ -170,10 +170,10 @@ namespace user
                         lf.HostName = gdb.HostName;
                         lf.LocalFolder = storageDescriptor.Loc;
                         lf.OwnerId = su.UserGuid.ToString();
-                        lf.Type = GladLinkedFolderType.Attached;
+                        lf.Type = GladLinkedFolderType.ATTACHED_FOLDER;
                         if (!string.IsNullOrEmpty(storageDescriptor.LocalMode)
                             && string.Compare(storageDescriptor.LocalMode, "Proxied", true) == 0)
-                            lf.Type = GladLinkedFolderType.AttachedProxied;
+                            lf.Type = GladLinkedFolderType.PROXIED_FOLDER;
                         // A '|' in Loc marks in-place attachment. Only the text before the first
                         // '|' is kept as the local folder, and this type overrides Proxied.
                         if (lf.LocalFolder.Contains("|"))
@@ -210,7 +210,7 @@ namespace user
                   lf.HostName = gdb_loader.HostName;
                   lf.LocalFolder = nv.Value;
                   lf.OwnerId = su.UserGuid.ToString();
-                  lf.Type = GladLinkedFolderType.Linked;
+                  lf.Type = GladLinkedFolderType.LINKED_FOLDR;
                   lFolders.Add(lf);
             }
         }
@@ -235,7 +235,7 @@ namespace user
                 lf.HostName = gdb.HostName;
                 lf.LocalFolder = nv.Value;
                 lf.OwnerId = su.UserGuid.ToString();
-                lf.Type = GladLinkedFolderType.Linked;
+                lf.Type = GladLinkedFolderType.LINKED_FOLDR;
                 lFolders.Add(lf);
             }
         }
@@ -261,7 +261,7 @@ namespace user
                 lf.HostName = "";
                 lf.LocalFolder = nv.Value;
                 lf.OwnerId = UserGuid.ToString();
-                lf.Type = GladLinkedFolderType.Linked;
+                lf.Type = GladLinkedFolderType.LINKED_FOLDR;
                 if (lf.CloudFolder.StartsWith(@"/")) lf.CloudFolder = lf.CloudFolder.Substring(1);
                 lfs.Add(lf);
             }
@@ -290,7 +290,7 @@ namespace user
                     lf.HostName = "";
                     lf.LocalFolder = nv.Value;
                     lf.OwnerId = UserGuid.ToString();
-                    lf.Type = GladLinkedFolderType.Linked;
+                    lf.Type = GladLinkedFolderType.LINKED_FOLDR;
                     if (lf.CloudFolder.StartsWith(@"/")) lf.CloudFolder = lf.CloudFolder.Substring(1);
                     if (lf.CloudFolder.Contains(@"/")) continue;
                     if (!lfs.ContainsKey(lf.CloudFolder)) lfs[lf.CloudFolder] = lf;
@@ -334,7 +334,7 @@ namespace user
                     lf.HostName = gdb_loader.HostName;
                     lf.LocalFolder = storageDescriptor.Loc;
                     lf.OwnerId = su.UserGuid.ToString();
-                    lf.Type = GladLinkedFolderType.Attached;
+                    lf.Type = GladLinkedFolderType.ATTACHED_FOLDER;
                     return lf;
                 }
             } catch (Exception ex)
@@ -388,7 +388,7 @@ namespace user
                     lf.HostName = gdb_loader.HostName;
                     lf.LocalFolder = storageDescriptor.Loc;
                     lf.OwnerId = su.UserGuid.ToString();
-                    lf.Type = GladLinkedFolderType.Attached;
+                    lf.Type = GladLinkedFolderType.ATTACHED_FOLDER;
                     return lf;
                 }
             }

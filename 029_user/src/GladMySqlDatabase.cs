@@ -1137,6 +1137,69 @@ namespace user
         }
 
 
+        public void InitializeBackgroundTaskTable()
+        {
+            if (!TableExists("xaf_BackgroundTask"))
+                ExecuteCmdWithExcep("CREATE TABLE xaf_BackgroundTask" +
+                "(" +
+                "	TaskId VARCHAR(40) NOT NULL," +
+                "	TaskName VARCHAR(40) NULL," +
+                "	TaskDesc VARCHAR(300) NULL," +
+                "	TaskStatus VARCHAR(10) NULL," +
+                "	TaskPara1 TEXT NULL," +
+                "	TaskPara2 TEXT NULL," +
+                "	TaskPara3 VARCHAR(300) NULL," +
+                "	TotalTaskCount bigint NULL," +
+                "	ProcessedCount bigint NULL," +
+                "	FailedTaskCount bigint NULL," +
+                "	SkippedTaskCount bigint NULL," +
+                "	LastError VARCHAR(1200) NULL," +
+                "	TaskLog MEDIUMTEXT NULL," +
+                "	CreateTime datetime NULL," +
+                "	LastUpdate datetime NULL) DEFAULT CHARACTER SET=utf8mb4 COLLATE utf8mb4_general_ci");
+
+            if (!IndexExists("xaf_BackgroundTask", "bgtask_id"))
+                ExecuteCmdWithExcep("CREATE UNIQUE INDEX bgtask_id ON xaf_BackgroundTask (TaskId ASC)");
+        }
+
+        public void InitializeResellerTable()
+        {
+            if (!TableExists("xaf_Reseller"))
+                ExecuteCmdWithExcep("CREATE TABLE xaf_Reseller" +
+                "(" +
+                "	CompanyId VARCHAR(40) NOT NULL," +
+                "	CompanyName VARCHAR(200) NULL," +
+                "	ContactName VARCHAR(200) NULL," +
+                "	Addr1 VARCHAR(200) NULL," +
+                "	Addr2 VARCHAR(200) NULL," +
+                "	City VARCHAR(100) NULL," +
+                "	State VARCHAR(100) NULL," +
+                "	Zip VARCHAR(40) NULL," +
+                "	Country VARCHAR(100) NULL," +
+                "	Phone VARCHAR(60) NULL," +
+                "	Fax VARCHAR(60) NULL," +
+                "	Url VARCHAR(300) NULL," +
+                "	Email VARCHAR(200) NULL," +
+                "	EmailLowerCase VARCHAR(200) NULL," +
+                "	Password VARCHAR(100) NULL," +
+                "	UserLine int NULL," +
+                "	StorageLine int NULL," +
+                "	UserLineUsed int NULL," +
+                "	StorageLineUsed int NULL," +
+                "	Role VARCHAR(60) NULL," +
+                "	Rights VARCHAR(300) NULL," +
+                "	DomainId VARCHAR(40) NULL," +
+                "	CreateBy VARCHAR(40) NULL," +
+                "	CreateDate datetime NULL) DEFAULT CHARACTER SET=utf8mb4 COLLATE utf8mb4_general_ci");
+
+            if (!IndexExists("xaf_Reseller", "reseller_id"))
+                ExecuteCmdWithExcep("CREATE INDEX reseller_id ON xaf_Reseller (CompanyId ASC)");
+            if (!IndexExists("xaf_Reseller", "reseller_email"))
+                ExecuteCmdWithExcep("CREATE INDEX reseller_email ON xaf_Reseller (EmailLowerCase ASC)");
+            if (!IndexExists("xaf_Reseller", "reseller_domain"))
+                ExecuteCmdWithExcep("CREATE INDEX reseller_domain ON xaf_Reseller (DomainId ASC, Role ASC)");
+        }
+
         public void InitializeLocksTable()
         {
 

@@ -6,7 +6,6 @@ using PayPal.Payments.Common.Utility;
 using PayPal.Payments.Common;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;
-using CentreStackSDK;
 using System.Diagnostics;
 using System.Net.Http;
 

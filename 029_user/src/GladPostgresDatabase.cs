@@ -627,6 +627,24 @@ namespace user
             ExecuteCmdWithExcep("CREATE INDEX  IF NOT EXISTS subtask_task ON xaf_SubTasks (	TaskId , TaskName , TaskPara3 )");
         }
 
+        public void InitializeBackgroundTaskTable()
+        {
+            if (!TableExists("xaf_BackgroundTask"))
+                ExecuteCmdWithExcep("CREATE TABLE xaf_BackgroundTask(	TaskId VARCHAR(40) NOT NULL, TaskName VARCHAR(40) NULL,	TaskDesc VARCHAR(300) NULL, TaskStatus VARCHAR(10) NULL, TaskPara1 TEXT NULL, TaskPara2 TEXT NULL, TaskPara3 VARCHAR(300) NULL, TotalTaskCount bigint NULL, ProcessedCount bigint NULL, FailedTaskCount bigint NULL, SkippedTaskCount bigint NULL, LastError VARCHAR(1200) NULL, TaskLog TEXT NULL, CreateTime timestamp NULL, LastUpdate timestamp NULL) ");
+
+            ExecuteCmdWithExcep("CREATE UNIQUE INDEX  IF NOT EXISTS bgtask_id ON xaf_BackgroundTask (	TaskId )");
+        }
+
+        public void InitializeResellerTable()
+        {
+            if (!TableExists("xaf_Reseller"))
+                ExecuteCmdWithExcep("CREATE TABLE xaf_Reseller(	CompanyId VARCHAR(40) NOT NULL, CompanyName VARCHAR(200) NULL, ContactName VARCHAR(200) NULL, Addr1 VARCHAR(200) NULL, Addr2 VARCHAR(200) NULL, City VARCHAR(100) NULL, State VARCHAR(100) NULL, Zip VARCHAR(40) NULL, Country VARCHAR(100) NULL, Phone VARCHAR(60) NULL, Fax VARCHAR(60) NULL, Url VARCHAR(300) NULL, Email VARCHAR(200) NULL, EmailLowerCase VARCHAR(200) NULL, Password VARCHAR(100) NULL, UserLine int NULL, StorageLine int NULL, UserLineUsed int NULL, StorageLineUsed int NULL, Role VARCHAR(60) NULL, Rights VARCHAR(300) NULL, DomainId VARCHAR(40) NULL, CreateBy VARCHAR(40) NULL, CreateDate timestamp NULL) ");
+
+            ExecuteCmdWithExcep("CREATE INDEX  IF NOT EXISTS reseller_id ON xaf_Reseller (	CompanyId )");
+            ExecuteCmdWithExcep("CREATE INDEX  IF NOT EXISTS reseller_email ON xaf_Reseller (	EmailLowerCase )");
+            ExecuteCmdWithExcep("CREATE INDEX  IF NOT EXISTS reseller_domain ON xaf_Reseller (	DomainId , Role )");
+        }
+
         public void InitializeLocksTable()
         {
             // Each owner, object and tag combination can hold only one lock row.

@@ -48,7 +48,7 @@ namespace user
 
         public static bool ProcessFileChange(string DomainId, string UserId, string Action, string FileName, string Desc)
         {
-            if (Action == FileSysOperationType.DELETE_FILE.ToString())
+            if (Action == FileSysOperationType.deletefile.ToString())
             {
                 return GladProxiedSearch.DeleteDocument(new Guid(DomainId), new Guid(UserId), FileName);
             }

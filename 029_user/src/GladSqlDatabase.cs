@@ -976,6 +976,68 @@ namespace user
 	[UniqueKey] [uniqueidentifier] ) ON [PRIMARY]");
         }
 
+        public void InitializeBackgroundTaskTable()
+        {
+            if (!TableExists("xaf_BackgroundTask"))
+                this.ExecuteCmdWithExcep(@"CREATE TABLE [xaf_BackgroundTask](
+	[TaskId] [nvarchar](40) NOT NULL,
+	[TaskName] [nvarchar](40) NULL,
+	[TaskDesc] [nvarchar](300) NULL,
+	[TaskStatus] [nvarchar](10) NULL,
+	[TaskPara1] [nvarchar](max) NULL,
+	[TaskPara2] [nvarchar](max) NULL,
+	[TaskPara3] [nvarchar](300) NULL,
+	[TotalTaskCount] [bigint] NULL,
+	[ProcessedCount] [bigint] NULL,
+	[FailedTaskCount] [bigint] NULL,
+	[SkippedTaskCount] [bigint] NULL,
+	[LastError] [nvarchar](1200) NULL,
+	[TaskLog] [nvarchar](max) NULL,
+	[CreateTime] [datetime] NULL,
+	[LastUpdate] [datetime] NULL
+) ON [PRIMARY]");
+            if (!this.IndexExists("xaf_BackgroundTask", "bgtask_id")) this.ExecuteCmdWithExcep(@"CREATE UNIQUE NONCLUSTERED INDEX [bgtask_id] ON [xaf_BackgroundTask] (
+	[TaskId] ASC)");
+        }
+
+        public void InitializeResellerTable()
+        {
+            if (!TableExists("xaf_Reseller"))
+                this.ExecuteCmdWithExcep(@"CREATE TABLE [xaf_Reseller](
+	[CompanyId] [nvarchar](40) NOT NULL,
+	[CompanyName] [nvarchar](200) NULL,
+	[ContactName] [nvarchar](200) NULL,
+	[Addr1] [nvarchar](200) NULL,
+	[Addr2] [nvarchar](200) NULL,
+	[City] [nvarchar](100) NULL,
+	[State] [nvarchar](100) NULL,
+	[Zip] [nvarchar](40) NULL,
+	[Country] [nvarchar](100) NULL,
+	[Phone] [nvarchar](60) NULL,
+	[Fax] [nvarchar](60) NULL,
+	[Url] [nvarchar](300) NULL,
+	[Email] [nvarchar](200) NULL,
+	[EmailLowerCase] [nvarchar](200) NULL,
+	[Password] [nvarchar](100) NULL,
+	[UserLine] [int] NULL,
+	[StorageLine] [int] NULL,
+	[UserLineUsed] [int] NULL,
+	[StorageLineUsed] [int] NULL,
+	[Role] [nvarchar](60) NULL,
+	[Rights] [nvarchar](300) NULL,
+	[DomainId] [nvarchar](40) NULL,
+	[CreateBy] [nvarchar](40) NULL,
+	[CreateDate] [datetime] NULL
+) ON [PRIMARY]");
+            if (!this.IndexExists("xaf_Reseller", "reseller_id")) this.ExecuteCmdWithExcep(@"CREATE NONCLUSTERED INDEX [reseller_id] ON [xaf_Reseller] (
+	[CompanyId] ASC)");
+            if (!this.IndexExists("xaf_Reseller", "reseller_email")) this.ExecuteCmdWithExcep(@"CREATE NONCLUSTERED INDEX [reseller_email] ON [xaf_Reseller] (
+	[EmailLowerCase] ASC)");
+            if (!this.IndexExists("xaf_Reseller", "reseller_domain")) this.ExecuteCmdWithExcep(@"CREATE NONCLUSTERED INDEX [reseller_domain] ON [xaf_Reseller] (
+	[DomainId] ASC,
+	[Role] ASC)");
+        }
+
         public void InitializeSubtaskTable()
         {
             // The trailing comma after the last column is accepted by SQL Server's CREATE TABLE

@@ -1091,7 +1091,7 @@ namespace user
                 sdescriptor.InplaceVersioned = signupinfo.InplaceVersioned;
 
 
-                sdescriptor.ServiceType = (int)GladCluster.ServiceType.SERVICETYPE_VELTEZO;
+                sdescriptor.ServiceType = (int)ServiceClass.TallanorCloudStor;
                 sdescriptor.Endpoint = EndPoint;
 
                 // An empty service id falls back to the default storage service guid.

@@ -3,7 +3,6 @@ using System.Net.Http;
 using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.Security.Cryptography;
-using ElneBex;
 
 namespace user
 {

@@ -8,9 +8,6 @@ using System.Collections.Generic;
 using System.Web; 
 
 using Google.GData.Client;
-using Google.GData.Extensions;
-using Google.GData.Apps;
-using Google.Documents;
 
 namespace user
 {

@@ -6,11 +6,9 @@ using System.ServiceModel;
 using System.IO;
 using System.Diagnostics;
 using System.Net;
-using S3Clone;
 using VelteZo;
 using userlib;
 
-using AsynWorkerLib;
 
 namespace user
 {
@@ -412,7 +410,7 @@ namespace user
 
                 if (LatestVersion == null)
                 {
-                    result.Reason = FAILED_REASON.ITEM_NOT_FOUND.ToString();
+                    result.Reason = FAILED_REASON.NOT_FOUND.ToString();
                     return result;
                 }
 
@@ -1313,7 +1311,7 @@ namespace user
 
                     if (LatestVersion == null)
                     {
-                        result.Reason = FAILED_REASON.ITEM_NOT_FOUND.ToString();
+                        result.Reason = FAILED_REASON.NOT_FOUND.ToString();
                         return result;
                     }
 
@@ -2625,7 +2623,7 @@ namespace user
             catch (Amazon.S3.AmazonS3Exception s3error)
             {
                 if (s3error.ErrorCode == "NoSuchKey" || s3error.ErrorCode == "NotFound")
-                    result.Reason = FAILED_REASON.ITEM_NOT_FOUND.ToString();
+                    result.Reason = FAILED_REASON.NOT_FOUND.ToString();
                 else
                     result.Reason = s3error.Message;
             }
@@ -3701,7 +3699,7 @@ namespace user
                     {
                         GladTrace.WriteLine("[googlestor]rename, not found:" + path + "," + newname);
                         result.Success = false;
-                        result.Reason = FAILED_REASON.ITEM_NOT_FOUND.ToString();
+                        result.Reason = FAILED_REASON.NOT_FOUND.ToString();
                         return result;
                     }
 
@@ -3898,7 +3896,7 @@ namespace user
                             if (string.Compare(m_FileNode.Key, folder, true) == 0)
                             {
                                 userlib.GladTrace.WriteLine("[googlestor][mkdir]check,existings file:" + p1 + "," + folder + "," + m_FileNode.Key);
-                                result.Reason = FAILED_REASON.FILE_ALREADY_EXISTS.ToString("f");
+                                result.Reason = FAILED_REASON.SAME_NAME_FILE_EXIST.ToString("f");
                                 result.Success = false;
                                 return result;
                             }

@@ -12,6 +12,7 @@ namespace user
     /// Base for data objects that serialize to JSON, list their public properties as text, and fill
     /// themselves from a parsed JSON dictionary.
     /// </summary>
+    [Serializable]
     public class JsonBasicObject
     {
         public JsonBasicObject()

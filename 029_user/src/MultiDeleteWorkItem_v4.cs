@@ -7,6 +7,9 @@ namespace user
 {
     public class MultiDeleteWorkItem_v4 : AsynTaskPoolItem
     {
+        AmazonS3Client mClient;
+        DeleteObjectsRequest multiObjectDeleteRequest;
+
         public MultiDeleteWorkItem_v4(AmazonS3Client client, DeleteObjectsRequest Req)
         {
             mClient = null;

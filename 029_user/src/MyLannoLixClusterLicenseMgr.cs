@@ -10,9 +10,7 @@ using System.Web.Security;
 using System.Security.Cryptography;
 
 using System.Data.SqlClient;
-using cloudconfigurationbackup.DAL;
 using user;
-using user.DAL;
 
 namespace user
 {
@@ -514,7 +512,7 @@ namespace user
           Result ret = new Result();
           if (string.IsNullOrEmpty(AcctId))
           {
-              ret.Reason = FAILED_REASON.Wrong_Parameters.ToString();
+              ret.Reason = FAILED_REASON.INVALID_PARAMETER.ToString();
               return ret;
           }
          
@@ -606,7 +604,7 @@ namespace user
           Result ret = new Result();
           if (string.IsNullOrEmpty(AcctId))
           {
-              ret.Reason = FAILED_REASON.Wrong_Parameters.ToString();
+              ret.Reason = FAILED_REASON.INVALID_PARAMETER.ToString();
               return ret;
           }
 
@@ -692,7 +690,7 @@ namespace user
           Result ret = new Result();
           if (string.IsNullOrEmpty(AcctId))
           {
-              ret.Reason = FAILED_REASON.Wrong_Parameters.ToString();
+              ret.Reason = FAILED_REASON.INVALID_PARAMETER.ToString();
               return ret;
           }
 

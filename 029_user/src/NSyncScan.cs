@@ -293,7 +293,7 @@ namespace user
         {
             GladDevice odev = new GladDevice(mInstanceId, "");
 
-            DeviceVerResult verr = odev.GetDeviceVer();
+            odev.GetDeviceVer();
 
             GladDBDeviceNode dnode = GladDBDevices.GetDevice(odev.InstanceId);
             if (dnode == null)

@@ -71,7 +71,7 @@ public class OpenStackUploadSession:SessionUploaderBase
                 {
                     mPartNo++;
 
-                    return FAILED_REASON.NONE;
+                    return FAILED_REASON.SUCCESS;
                 }
                 return FAILED_REASON.CHUNK_UPLOAD_FAILED;
             }
@@ -154,7 +154,7 @@ public class OpenStackUploadSession:SessionUploaderBase
             {
                 if (response.StatusCode == HttpStatusCode.OK || response.StatusCode == HttpStatusCode.Created)
                 {
-                    return FAILED_REASON.NONE;
+                    return FAILED_REASON.SUCCESS;
                 }
                 return FAILED_REASON.CHUNK_UPLOAD_FAILED;
             }

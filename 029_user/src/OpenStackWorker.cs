@@ -306,7 +306,7 @@ namespace user
         {
             DirResult result = null;
             result = InternalDir(path, folderonly, marker, smaxKeys);
-            if ((result != null) && (result.Success == false) && (result.Reason == FAILED_REASON.AUTHENTICATION_FAILED.ToString()))
+            if ((result != null) && (result.Success == false) && (result.Reason == FAILED_REASON.AUTH_FAILED.ToString()))
             {
                 result = InternalDir(path, folderonly, marker, smaxKeys);
             }
@@ -439,7 +439,7 @@ namespace user
             catch (AuthenticationFailedException)
             {
                 ResetConnection(info1);
-                result.Reason = FAILED_REASON.AUTHENTICATION_FAILED.ToString();
+                result.Reason = FAILED_REASON.AUTH_FAILED.ToString();
                 return result;
             }
             catch (Exception e)
@@ -474,7 +474,7 @@ namespace user
 
 
             Result r = MkdirInternal(path, Info, this);
-            if ((r != null) && ((r.Success == false) && (r.Reason == FAILED_REASON.AUTHENTICATION_FAILED.ToString())))
+            if ((r != null) && ((r.Success == false) && (r.Reason == FAILED_REASON.AUTH_FAILED.ToString())))
             {
                 //Reset Connection
                 ResetConnection(Info);
@@ -489,7 +489,7 @@ namespace user
             Result result = null;
             result = InternalRmDir(path);
 
-            if ((result != null) && (result.Success == false) && (result.Reason == FAILED_REASON.AUTHENTICATION_FAILED.ToString()))
+            if ((result != null) && (result.Success == false) && (result.Reason == FAILED_REASON.AUTH_FAILED.ToString()))
             {
                 result = InternalRmDir(path);
             }
@@ -550,7 +550,7 @@ namespace user
                 if (isemptydir == true)
                 {
                     result.Success = false;
-                    result.Reason = FAILED_REASON.NOT_EMPTY_DIR.ToString("f");
+                    result.Reason = FAILED_REASON.FOLDER_NOT_EMPTY.ToString("f");
                     return result;
                 }
 
@@ -570,7 +570,7 @@ namespace user
             catch (AuthenticationFailedException)
             {
                 ResetConnection(info1);
-                result.Reason = FAILED_REASON.AUTHENTICATION_FAILED.ToString();
+                result.Reason = FAILED_REASON.AUTH_FAILED.ToString();
                 return result;
             }
             catch (Exception ex)
@@ -589,7 +589,7 @@ namespace user
             Result result = null;
             result = InternalDeleteFile(path);
 
-            if ((result != null) && (result.Success == false) && (result.Reason == FAILED_REASON.AUTHENTICATION_FAILED.ToString()))
+            if ((result != null) && (result.Success == false) && (result.Reason == FAILED_REASON.AUTH_FAILED.ToString()))
             {
                 result = InternalDeleteFile(path);
             }
@@ -723,7 +723,7 @@ namespace user
             catch (AuthenticationFailedException)
             {
                 ResetConnection(info1);
-                result.Reason = FAILED_REASON.AUTHENTICATION_FAILED.ToString();
+                result.Reason = FAILED_REASON.AUTH_FAILED.ToString();
                 return result;
             }
             catch (Exception ex)
@@ -742,7 +742,7 @@ namespace user
             Result result = null;
             result = InternalSetLastModified(File, d);
 
-            if ((result != null) && (result.Success == false) && (result.Reason == FAILED_REASON.AUTHENTICATION_FAILED.ToString()))
+            if ((result != null) && (result.Success == false) && (result.Reason == FAILED_REASON.AUTH_FAILED.ToString()))
             {
                 result = InternalSetLastModified(File, d);
             }
@@ -779,7 +779,7 @@ namespace user
             catch (AuthenticationFailedException)
             {
                 ResetConnection(info1);
-                result.Reason = FAILED_REASON.AUTHENTICATION_FAILED.ToString();
+                result.Reason = FAILED_REASON.AUTH_FAILED.ToString();
                 return result;
             }
             catch (Exception ex)
@@ -796,7 +796,7 @@ namespace user
             Result result = null;
             result = TryInternalMoveFileEx(File, newname, copyonly);
 
-            if ((result != null) && (result.Success == false) && (result.Reason == FAILED_REASON.AUTHENTICATION_FAILED.ToString()))
+            if ((result != null) && (result.Success == false) && (result.Reason == FAILED_REASON.AUTH_FAILED.ToString()))
             {
                 result = TryInternalMoveFileEx(File, newname, copyonly);
             }
@@ -859,7 +859,7 @@ namespace user
             catch (AuthenticationFailedException)
             {
                 ResetConnection(info1);
-                result.Reason = FAILED_REASON.AUTHENTICATION_FAILED.ToString();
+                result.Reason = FAILED_REASON.AUTH_FAILED.ToString();
                 return result;
             }
             catch (Exception ex)
@@ -875,7 +875,7 @@ namespace user
         {
             Result result = null;
             result = InternalMoveFolderFiles(Folder, newname, copyonly);
-            if ((result != null) && (result.Success == false) && (result.Reason == FAILED_REASON.AUTHENTICATION_FAILED.ToString()))
+            if ((result != null) && (result.Success == false) && (result.Reason == FAILED_REASON.AUTH_FAILED.ToString()))
             {
                 result = InternalMoveFolderFiles(Folder, newname, copyonly);
             }
@@ -973,7 +973,7 @@ namespace user
             catch (AuthenticationFailedException)
             {
                 ResetConnection(info1);
-                result.Reason = FAILED_REASON.AUTHENTICATION_FAILED.ToString();
+                result.Reason = FAILED_REASON.AUTH_FAILED.ToString();
                 return result;
             }
             catch (Exception ex)
@@ -988,7 +988,7 @@ namespace user
         {
             Result result = null;
             result = InternalRename(path, name);
-            if ((result != null) && (result.Success == false) && (result.Reason == FAILED_REASON.AUTHENTICATION_FAILED.ToString()))
+            if ((result != null) && (result.Success == false) && (result.Reason == FAILED_REASON.AUTH_FAILED.ToString()))
             {
                 result = InternalRename(path, name);
             }
@@ -1186,7 +1186,7 @@ namespace user
             catch (AuthenticationFailedException)
             {
                 ResetConnection(info1);
-                result.Reason = FAILED_REASON.AUTHENTICATION_FAILED.ToString();
+                result.Reason = FAILED_REASON.AUTH_FAILED.ToString();
                 return result;
             }
             catch (Exception ex)
@@ -1202,7 +1202,7 @@ namespace user
             DownloadResult result = null;
             result = InternalCreateDownloadSession(path);
 
-            if ((result != null) && (result.Success == false) && (result.Reason == FAILED_REASON.AUTHENTICATION_FAILED.ToString()))
+            if ((result != null) && (result.Success == false) && (result.Reason == FAILED_REASON.AUTH_FAILED.ToString()))
             {
                 result = InternalCreateDownloadSession(path);
             }
@@ -1262,7 +1262,7 @@ namespace user
             catch (AuthenticationFailedException)
             {
                 ResetConnection(info1);
-                result.Reason = FAILED_REASON.AUTHENTICATION_FAILED.ToString();
+                result.Reason = FAILED_REASON.AUTH_FAILED.ToString();
                 return result;
             }
             catch (Exception ex)
@@ -1291,7 +1291,7 @@ namespace user
             UploadResult result = null;
             result = InternalUploadFile(path, useragent);
 
-            if ((result != null) && (result.Success == false) && (result.Reason == FAILED_REASON.AUTHENTICATION_FAILED.ToString()))
+            if ((result != null) && (result.Success == false) && (result.Reason == FAILED_REASON.AUTH_FAILED.ToString()))
             {
                 result = InternalUploadFile(path, useragent);
             }
@@ -1347,7 +1347,7 @@ namespace user
             catch (AuthenticationFailedException)
             {
                 ResetConnection(info1);
-                result.Reason = FAILED_REASON.AUTHENTICATION_FAILED.ToString();
+                result.Reason = FAILED_REASON.AUTH_FAILED.ToString();
                 return result;
             }
             catch (Exception ex)
@@ -1366,7 +1366,7 @@ namespace user
             BasicFileInfo result = null;
             result = InternalGetBasicFileInfo(path);
 
-            if ((result != null) && (result.Success == false) && (result.Reason == FAILED_REASON.AUTHENTICATION_FAILED.ToString()))
+            if ((result != null) && (result.Success == false) && (result.Reason == FAILED_REASON.AUTH_FAILED.ToString()))
             {
                 result = InternalGetBasicFileInfo(path);
             }
@@ -1432,7 +1432,7 @@ namespace user
             catch (AuthenticationFailedException)
             {
                 ResetConnection(info1);
-                result.Reason = FAILED_REASON.AUTHENTICATION_FAILED.ToString();
+                result.Reason = FAILED_REASON.AUTH_FAILED.ToString();
                 return result;
             }
             catch (Exception)
@@ -1511,7 +1511,7 @@ namespace user
             }
             catch (AuthenticationFailedException)
             {
-                result.Reason = FAILED_REASON.AUTHENTICATION_FAILED.ToString();
+                result.Reason = FAILED_REASON.AUTH_FAILED.ToString();
                 return result;
             }
             catch (Exception ex)
@@ -1549,7 +1549,7 @@ namespace user
             Result result = null;
             result = InternalMoveFileTry(File, newname, copyonly, StorageInfo);
 
-            if ((result != null) && (result.Success == false) && (result.Reason == FAILED_REASON.AUTHENTICATION_FAILED.ToString()))
+            if ((result != null) && (result.Success == false) && (result.Reason == FAILED_REASON.AUTH_FAILED.ToString()))
             {
                 result = InternalMoveFileTry(File, newname, copyonly, StorageInfo);
             }
@@ -1629,7 +1629,7 @@ namespace user
             catch (AuthenticationFailedException)
             {
                 ResetConnection(StorageInfo);
-                result.Reason = FAILED_REASON.AUTHENTICATION_FAILED.ToString();
+                result.Reason = FAILED_REASON.AUTH_FAILED.ToString();
                 return result;
             }
             catch (Exception ex)
@@ -1648,7 +1648,7 @@ namespace user
             Result result = null;
             result = InternalMoveFileExTry(File, newname, copyonly, StorageInfo);
 
-            if ((result != null) && (result.Success == false) && (result.Reason == FAILED_REASON.AUTHENTICATION_FAILED.ToString()))
+            if ((result != null) && (result.Success == false) && (result.Reason == FAILED_REASON.AUTH_FAILED.ToString()))
             {
                 result = InternalMoveFileExTry(File, newname, copyonly, StorageInfo);
             }
@@ -1699,7 +1699,7 @@ namespace user
             catch (AuthenticationFailedException)
             {
                 ResetConnection(StorageInfo);
-                result.Reason = FAILED_REASON.AUTHENTICATION_FAILED.ToString();
+                result.Reason = FAILED_REASON.AUTH_FAILED.ToString();
                 return result;
             }
             catch (Exception ex)
@@ -1717,7 +1717,7 @@ namespace user
             Result result = null;
             result = InternalDeleteFileEx(path, StorageInfo);
 
-            if ((result != null) && (result.Success == false) && (result.Reason == FAILED_REASON.AUTHENTICATION_FAILED.ToString()))
+            if ((result != null) && (result.Success == false) && (result.Reason == FAILED_REASON.AUTH_FAILED.ToString()))
             {
                 result = InternalDeleteFileEx(path, StorageInfo);
             }
@@ -1815,7 +1815,7 @@ namespace user
             catch (AuthenticationFailedException)
             {
                 ResetConnection(StorageInfo);
-                result.Reason = FAILED_REASON.AUTHENTICATION_FAILED.ToString();
+                result.Reason = FAILED_REASON.AUTH_FAILED.ToString();
                 return result;
             }
             catch (Exception ex)

@@ -43,6 +43,12 @@ namespace user
 
         static string mEntId = null;
 
+        internal static void ClearCache()
+        {
+            lock (m_Settings)
+                m_Settings.Clear();
+        }
+
         /// <summary>
         /// Call back from other thread
         /// </summary>

@@ -6,7 +6,6 @@ using System.Data.Odbc;
 using System.Diagnostics;
 using System.Linq;
 using System.Runtime.InteropServices;
-using Storage;
 
 namespace user
 {

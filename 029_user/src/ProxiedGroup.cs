@@ -1,7 +1,5 @@
 namespace user
 {
-    using CentreStack.Common;
-    using CentreStackSDK;
     using Newtonsoft.Json;
     using System.Data.SqlClient;
 

@@ -41,7 +41,7 @@ namespace user
             Connection = GetOpenStackConnection_New(StorageInfo);
             if (Connection != null)
             {
-                if (OpenStackWorker.CreateBucket(StorageInfo, Connection))
+                if (CreateBucket(StorageInfo, Connection))
                 {
                     lock (ConnectionCache)
                     {

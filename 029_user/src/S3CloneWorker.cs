@@ -421,7 +421,7 @@ namespace user
                 if (response.CommonPrefixes != null && response.CommonPrefixes.Count != 0)
                 {
                     r.Success = false;
-                    r.Reason = FAILED_REASON.DELETE_FOLDER_NOT_EMPTY.ToString("f");
+                    r.Reason = FAILED_REASON.FOLDER_NOT_EMPTY.ToString("f");
                     return r;
                 }
 
@@ -839,7 +839,7 @@ namespace user
                     if ((response1.CommonPrefixes.Count > 0) || (response1.S3Objects.Count > 1))
                     {
                         r.Success = false;
-                        r.Reason = FAILED_REASON.DELETE_FOLDER_NOT_EMPTY.ToString("f");
+                        r.Reason = FAILED_REASON.FOLDER_NOT_EMPTY.ToString("f");
                         return r;
                     }
                     else if ((response1.CommonPrefixes.Count == 0) && (response1.S3Objects.Count == 1)) 

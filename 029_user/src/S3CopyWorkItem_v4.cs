@@ -6,6 +6,7 @@ namespace user
 {
 	public class S3CopyWorkItem_v4 : AsynTaskPoolItem
 	{
+		AmazonS3Client mClient = null;
 		StorageInfo mSInfo = null;
 		string mSrc = null;
 		string mDst = null;

@@ -56,7 +56,7 @@ public class S3UploadSession : SessionUploaderBase
                     string etag = response.Headers["Etag"];
                     if (string.IsNullOrEmpty(etag))
                     {
-                        return FAILED_REASON.S3_MISSING_ETAG;
+                        return FAILED_REASON.MISSING_ETAG;
                     }
 
                     mCompletPartsReq.AppendLine("<Part>");
@@ -69,7 +69,7 @@ public class S3UploadSession : SessionUploaderBase
                     mCompletPartsReq.AppendLine("</Part>");
                     mPartNo++;
 
-                    return FAILED_REASON.NONE;
+                    return FAILED_REASON.SUCCESS;
                 }
                 return FAILED_REASON.CHUNK_UPLOAD_FAILED;
             }
@@ -128,7 +128,7 @@ public class S3UploadSession : SessionUploaderBase
         if (!ret.Success)
             return FAILED_REASON.S3_COMMIT_OVERHERNET_FAILED;
 
-        return FAILED_REASON.NONE;
+        return FAILED_REASON.SUCCESS;
     }
 
     public override FAILED_REASON EndSession(string config, System.Guid DomainId)
@@ -163,7 +163,7 @@ public class S3UploadSession : SessionUploaderBase
             {
                 if (response.StatusCode == HttpStatusCode.OK ||
                     response.StatusCode == HttpStatusCode.Created)
-                    return FAILED_REASON.NONE;
+                    return FAILED_REASON.SUCCESS;
                 return FAILED_REASON.CHUNK_UPLOAD_FAILED;
             }
         }

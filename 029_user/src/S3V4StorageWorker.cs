@@ -2496,7 +2496,7 @@ namespace user
                         }
 
                         result.Success = false;
-                        result.Reason = FAILED_REASON.ERROR_DIR_ALREADY_EXIST.ToString("f");
+                        result.Reason = FAILED_REASON.DIR_ALREADY_EXIST.ToString("f");
                         return result;
                     }
 
@@ -4107,7 +4107,7 @@ namespace user
                         if (string.IsNullOrEmpty(deleteMark))
                         {
                             result.Success = false;
-                            result.Reason = FAILED_REASON.ERROR_FILE_ALREADY_EXIST.ToString();
+                            result.Reason = FAILED_REASON.SAME_NAME_FILE_EXIST.ToString();
                             return result;
                         }
 

@@ -14,7 +14,6 @@ using System.IO;
 using System.Net.Http;
 using System.Net.Http.Headers;
 
-using CentreStackCommon = CentreStack.Common;
 
 namespace user
 {

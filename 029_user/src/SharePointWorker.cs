@@ -19,7 +19,6 @@ using System.Management;
 
 using System.Web.Configuration;
 
-using CentreStackCommon = CentreStack.Common;
 
 namespace user
 {

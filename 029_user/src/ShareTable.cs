@@ -56,7 +56,7 @@ namespace user
             try
             {
 
-                cmd = CreateDBCmd("INSERT INTO   xaf_share(ShareUid, Publisher,ShareName, DirLocation, CreateDate,Expiration,DomainId) VALUES (@ShareUid, @Publisher, @ShareName, @DirLocation, @CreateDate, @Expiration, @DomainId)");
+                cmd = CreateDBCmd("INSERT INTO   xaf_Share(ShareUid, Publisher,ShareName, DirLocation, CreateDate,Expiration,DomainId) VALUES (@ShareUid, @Publisher, @ShareName, @DirLocation, @CreateDate, @Expiration, @DomainId)");
                 using (cmd)
                 {
                     AddParameter(cmd, "@ShareUid", ShareUid);
@@ -86,7 +86,7 @@ namespace user
                 {
                     ExpireTime = DateTime.Now.AddYears(100);
                 }
-                DbCommand cmd = CreateDBCmd("UPDATE xaf_share SET ShareName=@ShareName, DirLocation=@DirLocation, Expiration=@Expiration WHERE ShareUid=@ShareUid");
+                DbCommand cmd = CreateDBCmd("UPDATE xaf_Share SET ShareName=@ShareName, DirLocation=@DirLocation, Expiration=@Expiration WHERE ShareUid=@ShareUid");
                 using (cmd)
                 {
                     AddParameter(cmd, "@ShareName", name);
@@ -106,7 +106,7 @@ namespace user
         {
             try
             {
-                DbCommand cmd = CreateDBCmd("UPDATE xaf_share SET ShareName=@ShareName WHERE ShareUid=@ShareUid");
+                DbCommand cmd = CreateDBCmd("UPDATE xaf_Share SET ShareName=@ShareName WHERE ShareUid=@ShareUid");
                 using (cmd)
                 {
                   
@@ -134,7 +134,7 @@ namespace user
             {
                 ExpireTime = DateTime.Now.AddYears(100);
             }
-            DbCommand cmd = CreateDBCmd("INSERT INTO   xaf_share(ShareUid, Publisher,ShareName, DirLocation, CreateDate,Expiration,DomainId) VALUES (@ShareUid, @Publisher, @ShareName, @DirLocation, @CreateDate, @Expiration, @DomainId)");
+            DbCommand cmd = CreateDBCmd("INSERT INTO   xaf_Share(ShareUid, Publisher,ShareName, DirLocation, CreateDate,Expiration,DomainId) VALUES (@ShareUid, @Publisher, @ShareName, @DirLocation, @CreateDate, @Expiration, @DomainId)");
             using (cmd)
             {
                 AddParameter(cmd, "@ShareUid", Uid);
@@ -150,7 +150,7 @@ namespace user
         }
         public static void RenameShare(Guid shareguid, string NewName)
         {
-            DbCommand cmd = CreateDBCmd( "Update xaf_share set ShareName=@ShareName  where ShareUid=@ShareGuid");
+            DbCommand cmd = CreateDBCmd( "Update xaf_Share set ShareName=@ShareName  where ShareUid=@ShareGuid");
             using (cmd)
             {
                 AddParameter(cmd, "@ShareGuid", shareguid);

@@ -429,7 +429,7 @@ namespace user
                 rv = EnumerateSharesNT(server, shares);
                 if (rv == TFShareMgr.NO_ERROR) return DiscoverDFSForShares(shares, UName, Pwd);
 
-                throw new TFException("Failed to enumerate shares", FAILED_REASON.AUTHENTICATION_FAILED);
+                throw new TFException("Failed to enumerate shares", FAILED_REASON.AUTH_FAILED);
             }
 
             // The IPC$ session authenticates the NT calls; it is closed before the result is
@@ -446,7 +446,7 @@ namespace user
             // starts.
             rv = EnumerateSharesWMI(server, shares, UName, Pwd);
             if (rv == TFShareMgr.NO_ERROR) return DiscoverDFSForShares(shares, UName, Pwd);
-            if (rv == ERROR_ACCESS_DENIED) throw new TFException("Failed to enumerate shares", FAILED_REASON.AUTHENTICATION_FAILED);
+            if (rv == ERROR_ACCESS_DENIED) throw new TFException("Failed to enumerate shares", FAILED_REASON.AUTH_FAILED);
 
             // Any other WMI failure returns whatever WMI appended before it failed, possibly
             // nothing, and throws no exception.

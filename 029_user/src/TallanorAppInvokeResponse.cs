@@ -14,14 +14,11 @@ using System.ServiceModel.Web;
 using System.ServiceModel.Channels;
 
 
-using CentreStack.API;
 
-using OpenStackV2;
 
 using Amazon.S3;
 using Amazon.S3.Model;
 
-using S3tools;
 
 namespace user
 {

@@ -98,7 +98,7 @@ namespace user
             }   
             else
             {
-                sin.Status = SysInfoStatus.ok;
+                sin.Status = SysInfoStatus.good;
                 sin.Reason = "";
             }
             sir.InfoNodes.Add(sin);
@@ -112,7 +112,7 @@ namespace user
         private static void ScanNameSpace(SysInfoResult sir)
         {
             SysInfoNode sin = new SysInfoNode();
-            sin.Name = SysInfoName.namespace_app;
+            sin.Name = SysInfoName.ns_app;
 
             try
             {
@@ -190,7 +190,7 @@ namespace user
                 }
                 else
                 {
-                    sin.Status = SysInfoStatus.ok;
+                    sin.Status = SysInfoStatus.good;
                     sin.Reason = "";
                 }
             }
@@ -261,7 +261,7 @@ namespace user
                 }
                 else
                 {
-                    sin.Status = SysInfoStatus.ok;
+                    sin.Status = SysInfoStatus.good;
                     sin.Reason = "";
                 }
             }
@@ -333,7 +333,7 @@ namespace user
                     return;
                 }
 
-                sin.Status = SysInfoStatus.ok;
+                sin.Status = SysInfoStatus.good;
                 sin.Reason = "";
                 sir.InfoNodes.Add(sin);
             }
@@ -366,7 +366,7 @@ namespace user
         private static void ScanTenantStorage(SysInfoResult sir)
         {
             SysInfoNode sin = new SysInfoNode();
-            sin.Name = SysInfoName.TenantHome;
+            sin.Name = SysInfoName.tenant_storage;
             bool bIsOK = false;
 
             List<GladTeam> teams = GladTeamsManager.GetAllTeams();
@@ -408,7 +408,7 @@ namespace user
                    {
                        GladTeam orgTeam = stgs[stgCfgKey];
                        sin = new SysInfoNode();
-                       sin.Name = SysInfoName.TenantHome;
+                       sin.Name = SysInfoName.tenant_storage;
                        sin.InstanceName = gt.Orgnization + " - " + gt.Email;
                        sin.Status = SysInfoStatus.error;
                        sin.Reason = @"Share the same storage with:" + orgTeam.Orgnization + " - " + orgTeam.Email + ". ";
@@ -428,7 +428,7 @@ namespace user
                            if (gt.QuotaUsed > bytes * 9 / 10)
                            {
                                sin = new SysInfoNode();
-                               sin.Name = SysInfoName.TenantHome;
+                               sin.Name = SysInfoName.tenant_storage;
                                sin.InstanceName = gt.Orgnization + " - " + gt.Email;
                                sin.Status = SysInfoStatus.warning;
                                sin.Reason = @"Reaching quota limit:" + FormatBytes(gt.QuotaUsed) + "/" + gt.Quota + "(GB).";
@@ -448,9 +448,9 @@ namespace user
             if (bIsOK == false)
             {
                 sin = new SysInfoNode();
-                sin.Status = SysInfoStatus.ok;
+                sin.Status = SysInfoStatus.good;
                 sin.Reason = "";
-                sin.Name = SysInfoName.TenantHome;
+                sin.Name = SysInfoName.tenant_storage;
                 sir.InfoNodes.Add(sin);
             }
         }
@@ -463,7 +463,7 @@ namespace user
         private static void ScanServerAgents(SysInfoResult sir)
         {
             SysInfoNode sin = new SysInfoNode();
-            sin.Name = SysInfoName.ServerAgents;
+            sin.Name = SysInfoName.server_agent;
             bool bIsOK = false;
 
             List<GladDBDeviceNode> devices = GladDBDevices.GetDevicesByType("Server Agent");
@@ -486,7 +486,7 @@ namespace user
                     if ((DateTime.Now - dtLastReport).TotalHours > 1.0)
                     {
                         sin = new SysInfoNode();
-                        sin.Name = SysInfoName.ServerAgents;
+                        sin.Name = SysInfoName.server_agent;
                         sin.InstanceName = device.HostName;
                         sin.Status = SysInfoStatus.warning;
                         sin.Reason = @"Disconnected for more than 1 hour.";
@@ -496,7 +496,7 @@ namespace user
                     else if (device.SyncStatus != (int)SyncSetStatus.InSync)
                     {
                         sin = new SysInfoNode();
-                        sin.Name = SysInfoName.ServerAgents;
+                        sin.Name = SysInfoName.server_agent;
                         sin.InstanceName = device.HostName;
                         sin.Status = SysInfoStatus.warning;
                         sin.Reason = @"Syncing issue detected.";
@@ -512,7 +512,7 @@ namespace user
             // The ok node has no Reason set, unlike the other checks' ok nodes.
             if (bIsOK == false)
             {
-                sin.Status = SysInfoStatus.ok;
+                sin.Status = SysInfoStatus.good;
                 sir.InfoNodes.Add(sin);
             }
         }
@@ -524,7 +524,7 @@ namespace user
         private static void ScanDevices(SysInfoResult sir)
         {
             SysInfoNode sin = new SysInfoNode();
-            sin.Name = SysInfoName.Clients;
+            sin.Name = SysInfoName.device;
 
             List<GladDBDeviceNode> devices = GladDBDevices.GetBadDeviceList();
             if (devices == null)
@@ -535,7 +535,7 @@ namespace user
             }
             else if (devices.Count == 0)
             {
-                sin.Status = SysInfoStatus.ok;
+                sin.Status = SysInfoStatus.good;
                 sin.Reason = "";
                 sir.InfoNodes.Add(sin);
             }
@@ -555,7 +555,7 @@ namespace user
         private static void ScanDatabase(SysInfoResult sir)
         {
             SysInfoNode sin = new SysInfoNode();
-            sin.Name = SysInfoName.Database;
+            sin.Name = SysInfoName.database;
             sin.Status = SysInfoStatus.error;
             sin.Reason = "Failed to read to/write from database.";
 
@@ -568,7 +568,7 @@ namespace user
                 string savedDate = ClusterSettings.GetSingleSetting("DBVerify", "DBVerify");
                 if (!string.IsNullOrEmpty(savedDate) && string.Compare(savedDate, dateNow, true) == 0)
                 {
-                    sin.Status = SysInfoStatus.ok;
+                    sin.Status = SysInfoStatus.good;
                     sin.Reason = "";
                     break;
                 }
@@ -586,7 +586,7 @@ namespace user
         {
             string LicenseStr = ClusterSettings.GetSingleSetting("LicenseString", "cluster_settings");
             SysInfoNode sin = new SysInfoNode();
-            sin.Name = SysInfoName.License;
+            sin.Name = SysInfoName.license;
 
             if (!string.IsNullOrEmpty(LicenseStr))
             {                
@@ -610,7 +610,7 @@ namespace user
                                 // license shows a negative day count instead of an error.
                                 if (span.TotalDays > 30)
                                 {
-                                    sin.Status = SysInfoStatus.ok;
+                                    sin.Status = SysInfoStatus.good;
                                     sir.InfoNodes.Add(sin);
                                 }
                                 else
@@ -653,10 +653,10 @@ namespace user
                 EntAccountStatus ent = GladEntProfile.GetAccountStatus(out trialDays);
                 if (ent == EntAccountStatus.licensed)
                 {
-                    sin.Status = SysInfoStatus.ok;
+                    sin.Status = SysInfoStatus.good;
                     sir.InfoNodes.Add(sin);
                 }
-                else if (ent == EntAccountStatus.trial_account)
+                else if (ent == EntAccountStatus.intrial)
                 {
                     sin.Status = SysInfoStatus.warning;
                     sin.Reason = "Cluster is not currently licensed. It is running in trial mode.";
@@ -678,7 +678,7 @@ namespace user
         private static void ScanEmailSvc(SysInfoResult sir)
         {
             SysInfoNode sin = new SysInfoNode();
-            sin.Name = SysInfoName.Email;
+            sin.Name = SysInfoName.emain_svc;
 
             string adminIdStr = ClusterSettings.GetSingleSetting("default_admin_id", "default_domain_auth");
             if (string.IsNullOrEmpty(adminIdStr)) return;
@@ -699,7 +699,7 @@ namespace user
                 // as failure.
                 if (Count == 0)
                 {
-                    sin.Status = SysInfoStatus.ok;
+                    sin.Status = SysInfoStatus.good;
                     sir.InfoNodes.Add(sin);
                 }
                 else

@@ -9,6 +9,7 @@ namespace user
 {
     public class DeleteWorkitem : AsynTaskPoolItem
     {
+        Amazon.S3.AmazonS3Client mClient = null;
         string mBucketName = null;
         string mKey = null;
 
@@ -58,6 +59,7 @@ namespace user
 
     public class WasabiCopyWorkItem : AsynTaskPoolItem
     {
+        Amazon.S3.AmazonS3Client mClient = null;
         StorageInfo mSInfo  = null;
         string mSrc = null;
         string mDst = null;

@@ -18,6 +18,14 @@ namespace user
         finaldelete,
         unknown,
         skip,
-        trialexpired
+        trialexpired,
+        none,
+        pay,
+        limited,
+        inactive,
+        softdelete,
+        deletenow,
+        activetrial,
+        cancelledpayment
     }
 }

@@ -7,7 +7,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using VelteZo;
-using MH.Utility;
 using System.Runtime.InteropServices;
 
 namespace user
@@ -97,13 +96,13 @@ namespace user
 
                 if (dr == null)
                 {
-                    AddProcessAudit(SeedDataAuditType.Error, "CreateFolderMigrationSubTasks, failed to list dir:" + Base);
+                    AddProcessAudit(SeedDataAuditType.error, "CreateFolderMigrationSubTasks, failed to list dir:" + Base);
                     return false;
                 }
 
                 if (!dr.Success)
                 {
-                    AddProcessAudit(SeedDataAuditType.Error, "CreateFolderMigrationSubTasks, failed to list dir:" + Base + ", " + dr.Reason);
+                    AddProcessAudit(SeedDataAuditType.error, "CreateFolderMigrationSubTasks, failed to list dir:" + Base + ", " + dr.Reason);
                     return false;
                 }
 
@@ -186,7 +185,7 @@ namespace user
         /// <returns></returns>
         public override bool DecodeTaskParameter()
         {
-            AddProcessAudit(SeedDataAuditType.Information, "Decode task parameter");
+            AddProcessAudit(SeedDataAuditType.info, "Decode task parameter");
             m_dstgd = new VelteZoDescriptor();
                           
             m_Parts = m_Task.TaskPara2.Split('\t');
@@ -212,7 +211,7 @@ namespace user
                         // itself contains a newline is rejected.
                         if (DarePwdParts.Length != 2)
                         {
-                            AddProcessAudit(SeedDataAuditType.Error, "bad dare setting");
+                            AddProcessAudit(SeedDataAuditType.error, "bad dare setting");
                             return false;
                         }
 
@@ -223,19 +222,19 @@ namespace user
             }
             catch (Exception ExcepDescriptor)
             {
-                AddProcessAudit(SeedDataAuditType.Error, "decode dest storage configuration:" + ExcepDescriptor.Message);
+                AddProcessAudit(SeedDataAuditType.error, "decode dest storage configuration:" + ExcepDescriptor.Message);
 
                 return false;
             }
 
             if (!String.IsNullOrEmpty(m_SrcPwd))
             {
-                AddProcessAudit(SeedDataAuditType.Information, "Decode task parameter: src encrypted");
+                AddProcessAudit(SeedDataAuditType.info, "Decode task parameter: src encrypted");
             }
 
             if (!String.IsNullOrEmpty(m_DstPwd))
             {
-                AddProcessAudit(SeedDataAuditType.Information, "Decode task parameter: dst encrypted");
+                AddProcessAudit(SeedDataAuditType.info, "Decode task parameter: dst encrypted");
             }
 
             m_srcgd = new VelteZoDescriptor();
@@ -245,7 +244,7 @@ namespace user
             string oricfg = ClusterSettings.GetSingleUserSetting(m_DomainId, Common.HomeStorageServiceString, "service_storage");
             if (String.IsNullOrEmpty(oricfg))
             {
-                AddProcessAudit(SeedDataAuditType.Error, "faile to load original configuration");
+                AddProcessAudit(SeedDataAuditType.error, "faile to load original configuration");
                 return false;
             }
 
@@ -267,14 +266,14 @@ namespace user
                     // If the mount fails, the migration still goes on; only the alias is lost.
                     if(ClusterSettings.AddOrUpdateUserSetting(m_DomainId, m_Parts[2] ,neworic.toXml(), "service_storage") == false)
                     {
-                        AddProcessAudit(SeedDataAuditType.Error, "failed to mount src folder");
+                        AddProcessAudit(SeedDataAuditType.error, "failed to mount src folder");
                         //Failed, but ignore it
                     }
                 }
             }
             catch (Exception ExcepOriginal)
             {
-                AddProcessAudit(SeedDataAuditType.Error, "decode src storage configuration:" + ExcepOriginal.Message);
+                AddProcessAudit(SeedDataAuditType.error, "decode src storage configuration:" + ExcepOriginal.Message);
                 return false;
             }
             
@@ -301,7 +300,7 @@ namespace user
        
             if (ClusterSettings.AddOrUpdateUserSetting(m_DomainId, Common.HomeStorageServiceString, m_dstgd.toXml(), "service_storage") == false)
             {
-                AddProcessAudit(SeedDataAuditType.Error, "failed to mount dst folder");
+                AddProcessAudit(SeedDataAuditType.error, "failed to mount dst folder");
                     //Failed, but ignore it
             }
 
@@ -359,12 +358,12 @@ namespace user
                         m_TotalFailedTask++;
                     }
 
-                    subTask.Status = SubtaskStatus.FAILED.ToString();
+                    subTask.Status = SubtaskStatus.failed.ToString();
 
                 }
                 else
                 {
-                    subTask.Status = SubtaskStatus.SUCCESS.ToString();
+                    subTask.Status = SubtaskStatus.completed.ToString();
                 }
 
                 lock (m_RunningTask)
@@ -406,7 +405,7 @@ namespace user
 
                 if (dr == null)
                 {
-                    AddProcessAudit(SeedDataAuditType.Error, "GetOriginalFileStream, failed to get download session:" + Uri);
+                    AddProcessAudit(SeedDataAuditType.error, "GetOriginalFileStream, failed to get download session:" + Uri);
                     subTask.Note = "bad download session";
 
                     return null;
@@ -414,7 +413,7 @@ namespace user
 
                 if (!dr.Success)
                 {
-                    AddProcessAudit(SeedDataAuditType.Error, "GetOriginalFileStream, failed to get download session:" + Uri 
+                    AddProcessAudit(SeedDataAuditType.error, "GetOriginalFileStream, failed to get download session:" + Uri 
                         + ", " + dr.Reason);
 
                     subTask.Note ="bad download session:" + dr.Reason;
@@ -431,7 +430,7 @@ namespace user
 
                     if (ind == -1)
                     {
-                        AddProcessAudit(SeedDataAuditType.Error, "GetOriginalFileStream, downloading file:" + Uri
+                        AddProcessAudit(SeedDataAuditType.error, "GetOriginalFileStream, downloading file:" + Uri
                             + ", exception: missing ticket");
                         subTask.Note = "missing ticket";
                         return null;
@@ -449,7 +448,7 @@ namespace user
                     // impersonation arguments, [3] generation time.
                     if (GetFileInfo.Length < 4)
                     {
-                        AddProcessAudit(SeedDataAuditType.Error, "GetOriginalFileStream, downloading file:" + Uri
+                        AddProcessAudit(SeedDataAuditType.error, "GetOriginalFileStream, downloading file:" + Uri
                             + ", exception: bad ticket");
                         subTask.Note = "bad ticket";
                         return null;
@@ -463,7 +462,7 @@ namespace user
                     // below.
                     if ((DateTime.Now - TicketGenTime).TotalHours > 4)
                     {
-                        AddProcessAudit(SeedDataAuditType.Error, "GetOriginalFileStream, downloading file:" + Uri
+                        AddProcessAudit(SeedDataAuditType.error, "GetOriginalFileStream, downloading file:" + Uri
                             + ", ticket expired");
                         subTask.Note = "expired ticket";
                         return null;
@@ -479,7 +478,7 @@ namespace user
                         fi = FileSys.GetFileInfo(impUser.m_ActualPath);
                         if ((fi == null) || (fi.FileExist == false))
                         {
-                            AddProcessAudit(SeedDataAuditType.Error, "GetOriginalFileStream, downloading file:" + Uri
+                            AddProcessAudit(SeedDataAuditType.error, "GetOriginalFileStream, downloading file:" + Uri
                                 + ", Download:file doesnt exist:" + GetFileInfo[1] + "," + GetFileInfo[2] + "," + GetFileInfo[0]);
 
                             subTask.Note = "file no longer exits";
@@ -494,7 +493,7 @@ namespace user
                             // GetLastWin32Error is read at once so later calls cannot overwrite
                             // the open error.
                             int lastErr = Marshal.GetLastWin32Error();
-                            AddProcessAudit(SeedDataAuditType.Error, "GetOriginalFileStream, downloading file:" + Uri
+                            AddProcessAudit(SeedDataAuditType.error, "GetOriginalFileStream, downloading file:" + Uri
                                 + "Download:file open failed:" + GetFileInfo[1] + "," + GetFileInfo[2] + "," + GetFileInfo[0]
                                 + "," + lastErr);
 
@@ -540,7 +539,7 @@ namespace user
                 webRes = (HttpWebResponse)req.GetResponse();
                 if (webRes.StatusCode != HttpStatusCode.OK)
                 {
-                    AddProcessAudit(SeedDataAuditType.Error, "GetOriginalFileStream, bad status code:" + Uri + ", " + webRes.StatusCode);
+                    AddProcessAudit(SeedDataAuditType.error, "GetOriginalFileStream, bad status code:" + Uri + ", " + webRes.StatusCode);
                     subTask.Note = "bad status code:" + webRes.StatusCode;
 
                     webRes.Close(); webRes.Dispose();
@@ -553,10 +552,10 @@ namespace user
                 FileSize = webRes.ContentLength;
 
                 strmSrc = webRes.GetResponseStream();
-                AddProcessAudit(SeedDataAuditType.Debug, "GetOriginalFileStream, file:" + Uri + "," +
+                AddProcessAudit(SeedDataAuditType.verbose, "GetOriginalFileStream, file:" + Uri + "," +
                     dr.Url + "," + webRes.ContentLength);
 
-                Rea = FAILED_REASON.GENERAL;
+                Rea = FAILED_REASON.GENERIC_ERROR;
             }
             catch (WebException exWeb)
             {
@@ -580,7 +579,7 @@ namespace user
             catch (Exception exOpen)
             {
                 Rea = FAILED_REASON.TEMPOPRARY_FAILURE;
-                AddProcessAudit(SeedDataAuditType.Error, "GetOriginalFileStream, excep:" + Uri + ", " + exOpen.Message);
+                AddProcessAudit(SeedDataAuditType.error, "GetOriginalFileStream, excep:" + Uri + ", " + exOpen.Message);
                 subTask.Note = "exception:" + exOpen.Message;
             }
 
@@ -605,7 +604,7 @@ namespace user
                 BasicFileInfo bfiDst = m_targetclient.Storage_GetBasicFileInfo(DstUri);
                 if ((bfiDst == null) || (!bfiDst.Success) || (!bfiDst.FileExist))
                 {
-                    AddProcessAudit(SeedDataAuditType.Debug, MigrationType 
+                    AddProcessAudit(SeedDataAuditType.verbose, MigrationType 
                         + " VerifyFileAlreadyExists, failed to get dst info, file:" + DstUri);
                     return false;
                 } 
@@ -620,10 +619,10 @@ namespace user
                 if ((bfiSrc == null) || (!bfiSrc.Success) || (!bfiSrc.FileExist))
                 {
                     if (bfiSrc == null)
-                        AddProcessAudit(SeedDataAuditType.Debug, MigrationType + " VerifyFileAlreadyExists, failed to get src info, file:" + SrcUri
+                        AddProcessAudit(SeedDataAuditType.verbose, MigrationType + " VerifyFileAlreadyExists, failed to get src info, file:" + SrcUri
                             );
                     else
-                        AddProcessAudit(SeedDataAuditType.Debug, MigrationType + " VerifyFileAlreadyExists, failed to get src info, file:" + bfiSrc.Reason + ", " + SrcUri
+                        AddProcessAudit(SeedDataAuditType.verbose, MigrationType + " VerifyFileAlreadyExists, failed to get src info, file:" + bfiSrc.Reason + ", " + SrcUri
                             );
 
                     return false;
@@ -647,7 +646,7 @@ namespace user
             }
             catch (Exception ex)
             {
-                AddProcessAudit(SeedDataAuditType.Debug, MigrationType 
+                AddProcessAudit(SeedDataAuditType.verbose, MigrationType 
                     + " VerifyFileAlreadyExists, excep:" + SrcUri + ", " + DstUri + ", " + ex.Message);
             }
 

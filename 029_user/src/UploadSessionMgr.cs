@@ -1,8 +1,6 @@
 using System;
 using System.IO;
-using GladCommon;
 using VelteZo;
-using CentreStack.SDS.Core.TallanorClusterSettingsLib;
 
 namespace user
 {
@@ -73,7 +71,7 @@ namespace user
                         return ret;
                     }
                     FAILED_REASON res = session.UploadSessionBlock(ChunkStream, Offset, Size, config, DomainId , DstPwd);
-                    if (res == FAILED_REASON.NONE)
+                    if (res == FAILED_REASON.SUCCESS)
                     {
                         ret.Success = true;
                         ret.Context = session.ToSessionString();
@@ -102,7 +100,7 @@ namespace user
                     }
 
                     FAILED_REASON res = session.EndSession(config, DomainId);
-                    if (res == FAILED_REASON.NONE)
+                    if (res == FAILED_REASON.SUCCESS)
                     {
                         session.OnFileUploaded();
                         ret.Success = true;

@@ -6,11 +6,10 @@ namespace user
 {
     public class AccessKeyMgr64
     {
-        [DllImport("GladCtrl64.dll", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.StdCall, SetLastError = true)]
-        public static extern bool GenerateSecKey(string lpPathName, [Out] byte[] lpBuffer, uint bufferlen);
+        // The native GladCtrl64.dll is replaced by the managed stand-in in stubs/GladCtrl.
+        public static bool GenerateSecKey(string lpPathName, byte[] lpBuffer, uint bufferlen) { return GladCtrl.NativeMethods.GenerateSecKey(lpPathName, lpBuffer, bufferlen); }
 
-        [DllImport("GladCtrl64.dll", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.StdCall, SetLastError = true)]
-        public static extern bool GenerateSecKey1(string lpPathName, [Out] byte[] lpBuffer, uint bufferlen);
+        public static bool GenerateSecKey1(string lpPathName, byte[] lpBuffer, uint bufferlen) { return GladCtrl.NativeMethods.GenerateSecKey1(lpPathName, lpBuffer, bufferlen); }
 
 
         public static bool GetSysEncKey(byte[] buffer, UInt32 bufflen)

@@ -8,7 +8,6 @@ using System.Web;
 
 using System.IO;
 using System.Security.Cryptography;
-using GladCSRUtil;
 using MySql.Data.MySqlClient;
 
 namespace user

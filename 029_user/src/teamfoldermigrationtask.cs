@@ -69,13 +69,13 @@ namespace user
 
             if (sdir == null)
             {
-                AddProcessAudit(SeedDataAuditType.FAILURE, "CreateFolderMigrationSubTasks, failed to list dir:" + SrcBase);
+                AddProcessAudit(SeedDataAuditType.error, "CreateFolderMigrationSubTasks, failed to list dir:" + SrcBase);
                 return false;
             }
 
             if (!sdir.Success)
             {
-                AddProcessAudit(SeedDataAuditType.FAILURE, "CreateFolderMigrationSubTasks, failed to list dir:" + SrcBase + ", " + sdir.Reason);
+                AddProcessAudit(SeedDataAuditType.error, "CreateFolderMigrationSubTasks, failed to list dir:" + SrcBase + ", " + sdir.Reason);
                 return false;
             }
 
@@ -170,7 +170,7 @@ namespace user
             }
             catch (Exception oe)
             {
-                AddProcessAudit(SeedDataAuditType.FAILURE, "decode dest storage configuration:" + oe.Message);
+                AddProcessAudit(SeedDataAuditType.error, "decode dest storage configuration:" + oe.Message);
                 return false;
             }
 
@@ -235,14 +235,14 @@ namespace user
                         srcgd.Name = m_Parts[3];
                         if (!ClusterSettings.AddOrUpdateUserSetting(new Guid(m_Task.TaskPara3), m_Parts[3], srcgd.toXml(), "service_storage"))
                         {
-                            AddProcessAudit(SeedDataAuditType.FAILURE, "failed to mount dst folder");
+                            AddProcessAudit(SeedDataAuditType.error, "failed to mount dst folder");
                         }
                     }
                 }
             }
             catch (Exception oe)
             {
-                AddProcessAudit(SeedDataAuditType.FAILURE, "decode dest storage configuration:" + oe.Message);
+                AddProcessAudit(SeedDataAuditType.error, "decode dest storage configuration:" + oe.Message);
                 return false;
             }
 
@@ -255,7 +255,7 @@ namespace user
 
             if (!ClusterSettings.AddOrUpdateUserSetting(new Guid(m_Task.TaskPara3), m_Parts[0], m_dstgd.toXml(), "service_storage"))
             {
-                AddProcessAudit(SeedDataAuditType.FAILURE, "failed to mount dst folder");
+                AddProcessAudit(SeedDataAuditType.error, "failed to mount dst folder");
             }
             else
             {
@@ -292,11 +292,11 @@ namespace user
                         m_Task.FailedTaskCount++;
                         m_TotalFailedTask++;
                     }
-                    subTask.Status = SubtaskStatus.Failed.ToString();
+                    subTask.Status = SubtaskStatus.failed.ToString();
                 }
                 else
                 {
-                    subTask.Status = SubtaskStatus.Finished.ToString();
+                    subTask.Status = SubtaskStatus.completed.ToString();
                 }
 
                 lock (m_RunningTask)
@@ -328,7 +328,7 @@ namespace user
                 webRes = (HttpWebResponse)webRequest.GetResponse();
                 if (webRes.StatusCode != HttpStatusCode.OK)
                 {
-                    AddProcessAudit(SeedDataAuditType.FAILURE, "GetOriginalFileStream, bad status code:" + Uri + ", " + webRes.StatusCode);
+                    AddProcessAudit(SeedDataAuditType.error, "GetOriginalFileStream, bad status code:" + Uri + ", " + webRes.StatusCode);
                     webRes.Close();
                     webRes.Dispose();
                     webRes = null;
@@ -338,8 +338,8 @@ namespace user
                 // ContentLength is -1 when the server sends no length.
                 FileSize = webRes.ContentLength;
                 fileStream = webRes.GetResponseStream();
-                AddProcessAudit(SeedDataAuditType.INFORMATION, "GetOriginalFileStream, file:" + Uri + "," + url + "," + webRes.ContentLength);
-                Rea = FAILED_REASON.SUCCEEDED;
+                AddProcessAudit(SeedDataAuditType.info, "GetOriginalFileStream, file:" + Uri + "," + url + "," + webRes.ContentLength);
+                Rea = FAILED_REASON.SUCCESS;
             }
             catch (WebException we)
             {
@@ -348,7 +348,7 @@ namespace user
                 HttpWebResponse errorRes = we.Response as HttpWebResponse;
                 if (errorRes != null && HttpStatusCode.NotFound == errorRes.StatusCode)
                 {
-                    Rea = FAILED_REASON.FILE_NOT_FOUND;
+                    Rea = FAILED_REASON.NOT_FOUND;
                 }
                 else if (errorRes != null && HttpStatusCode.Unauthorized == errorRes.StatusCode)
                 {
@@ -356,13 +356,13 @@ namespace user
                 }
                 else
                 {
-                    Rea = FAILED_REASON.UNKNOWN_ERROR;
+                    Rea = FAILED_REASON.UNKNOWN_REASON;
                 }
             }
             catch (Exception oe)
             {
-                Rea = FAILED_REASON.UNKNOWN_ERROR;
-                AddProcessAudit(SeedDataAuditType.FAILURE, "GetOriginalFileStream, excep:" + Uri + ", " + oe.Message);
+                Rea = FAILED_REASON.UNKNOWN_REASON;
+                AddProcessAudit(SeedDataAuditType.error, "GetOriginalFileStream, excep:" + Uri + ", " + oe.Message);
             }
 
             return fileStream;

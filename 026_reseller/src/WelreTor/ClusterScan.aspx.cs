@@ -147,17 +147,17 @@ namespace WelreTor
                 // In the UI it's only X, V and Question 
                 switch (n.Status)
                 {
-                    case user.SysInfoStatus.Fatal:
+                    case user.SysInfoStatus.error:
                         n.StatusIcon = "question";
                         n.StatusColor = "#800000";
                         break;
 
-                    case user.SysInfoStatus.Good:
+                    case user.SysInfoStatus.good:
                         n.StatusIcon = "check";
                         n.StatusColor = "green";
                         break;
 
-                    case user.SysInfoStatus.Warning:
+                    case user.SysInfoStatus.warning:
                         n.StatusIcon = "question-sign";
                         n.StatusColor = "orange";
                         break;
@@ -175,23 +175,23 @@ namespace WelreTor
                         n.DisplayName = LocAppPooSto.Text;
                         break;
 
-                    case user.SysInfoName.WorkNode:
+                    case user.SysInfoName.worker_node:
                         n.DisplayName = LocWorNod.Text;
                         break;
 
-                    case user.SysInfoName.Database:
+                    case user.SysInfoName.database:
                         n.DisplayName = LocDat.Text;
                         break;
 
-                    case user.SysInfoName.License:
+                    case user.SysInfoName.license:
                         n.DisplayName = LocLic.Text;
                         break;
 
-                    case user.SysInfoName.DeviceSync:
+                    case user.SysInfoName.device:
                         n.DisplayName = LocDevSynSta.Text;
                         break;
 
-                    case user.SysInfoName.ServiceAgent:
+                    case user.SysInfoName.server_agent:
                         n.DisplayName = LocSerAgeSta.Text;
                         break;
 
@@ -199,7 +199,7 @@ namespace WelreTor
                         n.DisplayName = LocSerWorNodBui.Text;
                         break;
 
-                    case user.SysInfoName.EmailService:
+                    case user.SysInfoName.emain_svc:
                         n.DisplayName = LocEmaSer.Text;
                         break;
                 }

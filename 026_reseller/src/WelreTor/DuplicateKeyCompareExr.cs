@@ -3,12 +3,12 @@ using System.Collections;
 using System.Collections.Generic;
 
 
-namespace WelreTor
+namespace user
 {/// <summary>
      /// IComparer that compares keys and allows duplicate keys.
      /// </summary>
      /// <typeparam name="TKey">The type of key to be compared.</typeparam>
-    public class DuplicateKeyCompareExr<TKey> : IComparer<TKey> where TKey : IComparable
+    public class DuplicateKeyComparerEx<TKey> : IComparer<TKey> where TKey : IComparable
     {
 
 

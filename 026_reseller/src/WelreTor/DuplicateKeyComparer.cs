@@ -1,8 +1,7 @@
 using System;
 using System.Collections.Generic;
-using user;
 
-namespace WelreTor
+namespace user
 {
     public class DuplicateKeyComparer<TKey> 
         : IComparer<TKey> where TKey : IComparable

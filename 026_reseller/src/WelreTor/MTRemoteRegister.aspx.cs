@@ -124,7 +124,7 @@ namespace WelreTor
                 {
                     int lic_line = 0;
 
-                    if (string.Compare(Acct.AccountStatus, EntAccountStatus.Licensed.ToString(), true) != 0)
+                    if (string.Compare(Acct.AccountStatus, EntAccountStatus.licensed.ToString(), true) != 0)
                         continue;
 
                     int.TryParse(Acct.UserPlan, out lic_line);
@@ -189,7 +189,7 @@ namespace WelreTor
             if (!string.IsNullOrEmpty(existPid) && string.Compare(existPid, base.PageCompanyId.ToString(), true) != 0)
             {
                 GladReseller p1 = GladResellerMgr.GetReseller(new Guid(existPid));
-                if (string.Compare(Acct.AccountStatus, EntAccountStatus.Licensed.ToString(), true) == 0)
+                if (string.Compare(Acct.AccountStatus, EntAccountStatus.licensed.ToString(), true) == 0)
                 {
                     ErrorMessage.Text = LocCluHasAlrBeeReg.Text + " " + entGuid + "," + p1.Email; //"Cluster has already been registered by " + entGuid + "," + p1.Email
                     return false;

@@ -271,7 +271,7 @@ namespace WelreTor
             foreach (user.GladGCEAccount oneTeam in teams)
             {
                 int userCount = 0;
-                if (string.Compare(oneTeam.AccountStatus, EntAccountStatus.ACTIVE.ToString(), true) != 0)
+                if (string.Compare(oneTeam.AccountStatus, EntAccountStatus.active.ToString(), true) != 0)
                     continue;
 
                 int.TryParse(oneTeam.UserPlan, out userCount);

@@ -1,6 +1,5 @@
 using System.Configuration;
 using System.Web;
-using user = TallanorConfig;
 
 namespace VelteZo
 {

@@ -9,7 +9,6 @@ using System.Web;
 
 using System.Diagnostics;
 
-using user = TallanorConfig;
 
 namespace VelteZo
 {

@@ -109,15 +109,16 @@ namespace VelteZo
                     if(sd.Endpoint.ToLower().Contains("/gladstor/g.svc/"))
                     {                        
                         // m_AlwaysUseNewS3Plugin is true unless the AlwaysUseNewS3Plugin app
-                        // setting is exactly "false" (any case). The older S3 worker is only
-                        // reachable when that setting is "false".
+                        // setting is exactly "false" (any case). The older S3 worker was written for
+                        // the version 1 AWS SDK, which is not available, so the V4 worker serves
+                        // that case too.
                         if (m_AlwaysUseNewS3Plugin)
                             m_Worker = new user.S3V4StorageWorker(this);
                         else
                         {
                             //V3 call createwithxml createfolder and is not compatible with the 6.2 code
                             if (string.IsNullOrEmpty(sd.StorageRegion) && !user.GladS3KeyMgr.IsTallanorEnv()) //New worker does not seems to support the configuration
-                                m_Worker = new user.S3StorageWorker(this);
+                                m_Worker = new user.S3V4StorageWorker(this);
                             else //StorageRegion unknown on Client
                                 m_Worker = new user.S3V4StorageWorker(this);
                         }

@@ -281,7 +281,7 @@ namespace WcfWebService
                 guidResult = new GuidResult();
                 guidResult.Success = false;
                 guidResult.Guid = shareFound.ShareUid;
-                guidResult.Reason = FAILED_REASON.NAME_EXISTS.ToString("f");
+                guidResult.Reason = FAILED_REASON.NAME_ALREADY_EXIST.ToString("f");
                 return guidResult;
             }
 
@@ -977,25 +977,25 @@ namespace WcfWebService
 
             if (FirstName == null)
             {
-                result.Reason = FAILED_REASON.WEBCALL_FIRSTNAME_MISSING.ToString("f");
+                result.Reason = FAILED_REASON.FIRSTNAME_REQUIRED.ToString("f");
                 return result;
             }
 
             if (LastName == null)
             {
-                result.Reason = FAILED_REASON.WEBCALL_LASTNAME_MISSING.ToString("f");
+                result.Reason = FAILED_REASON.LASTNAME_REQUIRED.ToString("f");
                 return result;
             }
 
             if (Email == null)
             {
-                result.Reason = FAILED_REASON.WEBCALL_EMAIL_MISSING.ToString("f");
+                result.Reason = FAILED_REASON.EMAIL_REQUIRED.ToString("f");
                 return result;
             }
 
             if (Password == null)
             {
-                result.Reason = FAILED_REASON.WEBCALL_PASSWORD_MISSING.ToString("f");
+                result.Reason = FAILED_REASON.PASSWORD_REQUIRED.ToString("f");
                 return result;
             }
 
@@ -1326,25 +1326,25 @@ namespace WcfWebService
 
             if (FirstName == null)
             {
-                result.Reason = FAILED_REASON.WEBCALL_FIRSTNAME_MISSING.ToString("f");
+                result.Reason = FAILED_REASON.FIRSTNAME_REQUIRED.ToString("f");
                 return result;
             }
 
             if (LastName == null)
             {
-                result.Reason = FAILED_REASON.WEBCALL_LASTNAME_MISSING.ToString("f");
+                result.Reason = FAILED_REASON.LASTNAME_REQUIRED.ToString("f");
                 return result;
             }
 
             if (Email == null)
             {
-                result.Reason = FAILED_REASON.WEBCALL_EMAIL_MISSING.ToString("f");
+                result.Reason = FAILED_REASON.EMAIL_REQUIRED.ToString("f");
                 return result;
             }
 
             if (Password == null)
             {
-                result.Reason = FAILED_REASON.WEBCALL_PASSWORD_MISSING.ToString("f");
+                result.Reason = FAILED_REASON.PASSWORD_REQUIRED.ToString("f");
                 return result;
             }
 
@@ -1441,7 +1441,7 @@ namespace WcfWebService
                     if (refrenceValue <= 1)
                     {
                         result.Success = false;
-                        result.Reason = FAILED_REASON.GENERIC_FAILURE.ToString("f");
+                        result.Reason = FAILED_REASON.GENERIC_ERROR.ToString("f");
                         return result;
                     }
                     result.Success = true;
@@ -1506,25 +1506,25 @@ namespace WcfWebService
 
             if (FirstName == null)
             {
-                result.Reason = FAILED_REASON.WEBCALL_FIRSTNAME_MISSING.ToString("f");
+                result.Reason = FAILED_REASON.FIRSTNAME_REQUIRED.ToString("f");
                 return result;
             }
 
             if (LastName == null)
             {
-                result.Reason = FAILED_REASON.WEBCALL_LASTNAME_MISSING.ToString("f");
+                result.Reason = FAILED_REASON.LASTNAME_REQUIRED.ToString("f");
                 return result;
             }
 
             if (Email == null)
             {
-                result.Reason = FAILED_REASON.WEBCALL_EMAIL_MISSING.ToString("f");
+                result.Reason = FAILED_REASON.EMAIL_REQUIRED.ToString("f");
                 return result;
             }
 
             if (Password == null)
             {
-                result.Reason = FAILED_REASON.WEBCALL_PASSWORD_MISSING.ToString("f");
+                result.Reason = FAILED_REASON.PASSWORD_REQUIRED.ToString("f");
                 return result;
             }
 
@@ -1625,7 +1625,7 @@ namespace WcfWebService
                     if (refrenceValue <= 1)
                     {
                         result.Success = false;
-                        result.Reason = FAILED_REASON.GENERIC_FAILURE.ToString("f");
+                        result.Reason = FAILED_REASON.GENERIC_ERROR.ToString("f");
                         return result;
                     }
                     result.Success = true;

@@ -4,7 +4,6 @@ using System.Web;
 using System.ServiceModel;
 using System.ServiceModel.Web;
 using System.ServiceModel.Channels;
-using WcfWebService;
 
 using user;
 

@@ -49,7 +49,7 @@ namespace reseller.ReleaseLannoLix
         public static void InitializeSchema_ReleaseHistoryTable()
         {
             StringBuilder sbSQL = new StringBuilder("", 1000);
-            if (DBType == GalleTia.SQLcRm)
+            if (DBType == GalleTia.sqlserver)
             {
                 sbSQL.Append("CREATE TABLE dbo.xaf_ReleaseLannoLixHistory( ");
                 sbSQL.Append("PKey int IDENTITY(1, 1) NOT NULL, ");
@@ -89,7 +89,7 @@ namespace reseller.ReleaseLannoLix
         public static void InitializeSchema_ReleaseHistoryDescriptionTable()
         {
             StringBuilder sbSQL = new StringBuilder("", 1000);
-            if (DBType == GalleTia.SQLcRm)
+            if (DBType == GalleTia.sqlserver)
             {
                 sbSQL.Append("CREATE TABLE dbo.xaf_ReleaseLannoLixHistoryDescription( ");
                 sbSQL.Append("PKey int IDENTITY(1, 1) NOT NULL, ");
@@ -116,7 +116,7 @@ namespace reseller.ReleaseLannoLix
         public static void InitializeSchema_ReleaseHistoryDownloadLinksTable()
         {
             StringBuilder sbSQL = new StringBuilder("", 1000);
-            if (DBType == GalleTia.SQLcRm)
+            if (DBType == GalleTia.sqlserver)
             {
                 sbSQL.Append("CREATE TABLE dbo.xaf_ReleaseLannoLixHistoryDownloadLinks( ");
                 sbSQL.Append("PKey int IDENTITY(1,1) NOT NULL, ");
@@ -224,15 +224,15 @@ namespace reseller.ReleaseLannoLix
                 // used depends on the database: SCOPE_IDENTITY for SQLcRm, LAST_INSERT_ID for
                 // MySql and RETURNING for PostgreSQL. Any other subtype appends nothing, and row 0
                 // would then be missing.
-                if (DBType == GalleTia.SQLcRm)
+                if (DBType == GalleTia.sqlserver)
                 {
                     sbSQL.Append("; SELECT SCOPE_IDENTITY();");
                 }
-                else if (DBSubType == GalleTia.MySql)
+                else if (DBSubType == GalleTia.mysql)
                 {
                     sbSQL.Append("; SELECT LAST_INSERT_ID();");
                 }
-                else if (DBSubType == GalleTia.PostgreSQL)
+                else if (DBSubType == GalleTia.postgres)
                 {
                     sbSQL.Append(" RETURNING pkey;");
                 }
@@ -620,7 +620,7 @@ namespace reseller.ReleaseLannoLix
             {
                 // Release History
                 StringBuilder sbSQL = new StringBuilder("", 2000);
-                if (DBType == GalleTia.SQLcRm)
+                if (DBType == GalleTia.sqlserver)
                 {
                     // A constant RowNum of 1 is selected because GetReleasesFromDataTable reads a
                     // RowNum column and would skip the row without it.
@@ -637,7 +637,7 @@ namespace reseller.ReleaseLannoLix
             }
             catch (Exception ex)
             {
-                if (DBType == GalleTia.SQLcRm)
+                if (DBType == GalleTia.sqlserver)
                 {
                     ReleaseHelpers.LogEvent("[ReleaseHistoryDB]GetMostRecentRelease: excep:" + ex.Message);                                                            
                 }
@@ -695,7 +695,7 @@ namespace reseller.ReleaseLannoLix
                 {
                     strWhere = " WHERE IsLive=1 ";
                 }
-                if (DBType == GalleTia.SQLcRm)
+                if (DBType == GalleTia.sqlserver)
                 {
                     // Each returned row carries the full matching count in TotRows; this is the
                     // count for all pages, not just the current one.
@@ -744,7 +744,7 @@ namespace reseller.ReleaseLannoLix
             }
             catch (Exception ex)
             {
-                if (DBType == GalleTia.SQLcRm)
+                if (DBType == GalleTia.sqlserver)
                 {
                     ReleaseHelpers.LogEvent("[ReleaseHistoryDB]GetReleasesList: excep:" + ex.Message);
                 }
@@ -771,7 +771,7 @@ namespace reseller.ReleaseLannoLix
             try
             {
                 StringBuilder sbSQL = new StringBuilder("", 500);
-                if (DBType == GalleTia.SQLcRm)
+                if (DBType == GalleTia.sqlserver)
                 {
                     // RowNum is a 1-based position on SQLcRm and the pkey value elsewhere; the
                     // mapper requires the column in both cases.
@@ -789,7 +789,7 @@ namespace reseller.ReleaseLannoLix
             }
             catch (Exception ex)
             {
-                if (DBType == GalleTia.SQLcRm)
+                if (DBType == GalleTia.sqlserver)
                 {
                     ReleaseHelpers.LogEvent("[ReleaseHistoryDB]GetDescriptionList: excep:" + ex.Message);
                 }
@@ -822,7 +822,7 @@ namespace reseller.ReleaseLannoLix
                 // ReleaseDate.
                 if (ReleaseHistoryPKey == -1)
                 {
-                    if (DBType == GalleTia.SQLcRm)
+                    if (DBType == GalleTia.sqlserver)
                     {
                         sbSQL.Append("SELECT TOP 1 dl.*, (SELECT TOP 1 rh.BuildNumber FROM xaf_ReleaseLannoLixHistory rh WHERE rh.PKey = dl.ReleaseHistoryPKey) as BuildNumber ");
                         sbSQL.Append("FROM xaf_ReleaseLannoLixHistoryDownloadLinks dl WHERE dl.IsLive=1 ");
@@ -837,7 +837,7 @@ namespace reseller.ReleaseLannoLix
                 }
                 else
                 {
-                    if (DBType == GalleTia.SQLcRm)
+                    if (DBType == GalleTia.sqlserver)
                     {
                         sbSQL.Append("SELECT dl.*, (SELECT TOP 1 rh.BuildNumber FROM xaf_ReleaseLannoLixHistory rh WHERE rh.PKey = dl.ReleaseHistoryPKey) as BuildNumber ");
                     }

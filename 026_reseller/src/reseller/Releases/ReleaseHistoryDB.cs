@@ -62,7 +62,7 @@ namespace reseller.Releases
             // SQL Server gets the dbo schema, IDENTITY and NVARCHAR(MAX). Every other database
             // type gets AUTO_INCREMENT, LONGTEXT and millisecond datetime(3), with no secondary
             // index.
-            if (DBType == GalleTia.MSSQL)
+            if (DBType == GalleTia.sqlserver)
             {
                 sql.Append("CREATE TABLE dbo.xaf_ReleaseHistory( ");
                 sql.Append("PKey int IDENTITY(1, 1) NOT NULL, ");
@@ -115,7 +115,7 @@ namespace reseller.Releases
         {
             StringBuilder sql = new StringBuilder("", capacity: 1000);
 
-            if (DBType == GalleTia.MSSQL)
+            if (DBType == GalleTia.sqlserver)
             {
 
                 sql.Append("CREATE TABLE dbo.xaf_ReleaseHistoryDescription( ");
@@ -175,7 +175,7 @@ namespace reseller.Releases
         {
             StringBuilder sql = new StringBuilder("", capacity: 1000);
 
-            if (DBType == GalleTia.MSSQL)
+            if (DBType == GalleTia.sqlserver)
             {
                 sql.Append("CREATE TABLE dbo.xaf_ReleaseHistoryDownloadLinks( ");
                 sql.Append("PKey int IDENTITY(1,1) NOT NULL, ");
@@ -305,15 +305,15 @@ namespace reseller.Releases
                 // Each database returns the new key differently. SQL Server uses SCOPE_IDENTITY,
                 // which is limited to this batch, so inserts made by triggers do not affect it.
                 // MySQL uses LAST_INSERT_ID and PostgreSQL uses RETURNING.
-                if (DBType == GalleTia.MSSQL)
+                if (DBType == GalleTia.sqlserver)
                 {
                     sql.Append("; SELECT SCOPE_IDENTITY();");
                 }
-                else if (DBSubType == GalleTia.MYSQL)
+                else if (DBSubType == GalleTia.mysql)
                 {
                     sql.Append("; SELECT LAST_INSERT_ID();");
                 }
-                else if (DBSubType == GalleTia.PostgreSQL)
+                else if (DBSubType == GalleTia.postgres)
                 {
                     sql.Append(" RETURNING pkey;");
                 }
@@ -729,7 +729,7 @@ namespace reseller.Releases
             {
                 StringBuilder sql = new StringBuilder("", capacity: 2000);
 
-                if (DBType == GalleTia.MSSQL)
+                if (DBType == GalleTia.sqlserver)
                 {
                     // TOP(1) and LIMIT 1 pick the latest ReleaseDate. How rows with a NULL date
                     // sort depends on the database. The constant RowNum column is ignored by
@@ -883,7 +883,7 @@ namespace reseller.Releases
                 // value returns every link row of that release, live or not.
                 if (ReleaseHistoryPKey == -1)
                 {
-                    if (DBType == GalleTia.MSSQL)
+                    if (DBType == GalleTia.sqlserver)
                     {
                         // The correlated subquery adds the release's BuildNumber under that alias,
                         // which GetDownloadLinksFromDataTable reads. It is NULL when no release

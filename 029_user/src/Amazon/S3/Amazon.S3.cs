@@ -414,6 +414,15 @@ namespace Amazon.S3
             _regionDetectorNoPayload = regionDetector;
         }
 
+        // The SDK's signing handler calls this overload; it signs the same way as the one below.
+        public override void Sign(Amazon.Runtime.Internal.IRequest request, Amazon.Runtime.IClientConfig clientConfig,
+            Amazon.Runtime.Internal.Util.RequestMetrics metrics, Amazon.Runtime.ImmutableCredentials credentials)
+        {
+            if (credentials.UseToken)
+                request.Headers["x-amz-security-token"] = credentials.Token;
+            Sign(request, clientConfig, metrics, credentials.AccessKey, credentials.SecretKey);
+        }
+
         //The signing function update header with the apporpiate sign header
         public override void Sign(Amazon.Runtime.Internal.IRequest request, Amazon.Runtime.IClientConfig clientConfig,
             Amazon.Runtime.Internal.Util.RequestMetrics metrics,

@@ -14,12 +14,22 @@ namespace Amazon.S3
     /// </summary>
     public class NoHttpAmazonS3Client : AmazonS3Client
     {
+        public NoHttpAmazonS3Client(string awsAccessKeyId, string awsSecretAccessKey, AmazonS3Config clientConfig)
+            : base(awsAccessKeyId, awsSecretAccessKey, clientConfig)
+        {
+        }
+
+        public NoHttpAmazonS3Client(AWSCredentials credentials, AmazonS3Config clientConfig)
+            : base(credentials, clientConfig)
+        {
+        }
+
         /// <summary>
         /// Swaps in a signer meant for requests that are never sent over HTTP.
         /// </summary>
         protected override AbstractAWSSigner CreateSigner()
         {
-            return new S3SignerForNoHttp();
+            return new S3SignerWithUnsignedPayload(true, null);
         }
 
         /// <summary>
