@@ -1,0 +1,47 @@
+#!/bin/sh
+# Starts the server web app: MariaDB (if it is not running), the database and its registry setting
+# (029_user/dbsettings.sh), then mono-fastcgi-server4 on this folder behind nginx on 127.0.0.1.
+# Build first (dotnet build FileServerSuite.slnx). Settings from the environment:
+#   SERVER_PORT (8780)   nginx's port       FASTCGI_PORT (9780)   the app server's port
+#   SERVER_DB (suite)    the database       MONO_REGISTRY_PATH    where Mono keeps HKLM (default /etc/mono/registry)
+#   SERVER_RUN (/tmp/suite-server-$SERVER_PORT)   pid files, logs and nginx's temp folders
+# Stop it with server/stop.sh (same settings).
+set -e
+HERE=$(cd "$(dirname "$0")" && pwd)
+ROOT=$(dirname "$HERE")
+SERVER_PORT=${SERVER_PORT:-8780}
+FASTCGI_PORT=${FASTCGI_PORT:-9780}
+SERVER_DB=${SERVER_DB:-suite}
+RUN=${SERVER_RUN:-/tmp/suite-server-$SERVER_PORT}
+mkdir -p "$RUN/tmp" "$HERE/bin"
+
+# bin/: the assemblies of the projects this app serves, with what they need.
+for out in 029_user; do
+  cp -u "$ROOT/$out/bin/Debug/net48/"*.dll "$HERE/bin/"
+done
+
+if ! mysqladmin -h 127.0.0.1 -u suite -psuite ping >/dev/null 2>&1; then
+  service mariadb start >/dev/null 2>&1 || sudo service mariadb start >/dev/null
+fi
+sh "$ROOT/029_user/dbsettings.sh" "$HERE/bin" "$SERVER_DB"
+
+cat > "$RUN/nginx.conf" <<CONF
+worker_processes 1; pid $RUN/nginx.pid; error_log $RUN/nginx-error.log;
+events { worker_connections 256; }
+http { access_log off; client_max_body_size 0; client_body_temp_path $RUN/tmp; fastcgi_temp_path $RUN/tmp;
+  proxy_temp_path $RUN/tmp; uwsgi_temp_path $RUN/tmp; scgi_temp_path $RUN/tmp;
+  fastcgi_read_timeout 3600; fastcgi_request_buffering off; fastcgi_buffering off;
+  server { listen 127.0.0.1:$SERVER_PORT;
+    location / { root $HERE; fastcgi_pass 127.0.0.1:$FASTCGI_PORT; include /etc/nginx/fastcgi_params;
+      fastcgi_param SCRIPT_FILENAME \$document_root\$fastcgi_script_name; fastcgi_param PATH_INFO ""; } } }
+CONF
+
+nohup fastcgi-mono-server4 /applications=/:"$HERE" /socket=tcp:127.0.0.1:$FASTCGI_PORT /printlog=true \
+  >"$RUN/fastcgi.log" 2>&1 &
+echo $! >"$RUN/fastcgi.pid"
+nginx -c "$RUN/nginx.conf"
+for i in $(seq 1 60); do
+  code=$(curl -s -o /dev/null -w '%{http_code}' "http://127.0.0.1:$SERVER_PORT/Web.config" || true)
+  case "$code" in 000|502|504) sleep 1 ;; *) echo "server on http://127.0.0.1:$SERVER_PORT/"; exit 0 ;; esac
+done
+echo "server did not answer on port $SERVER_PORT (see $RUN)" >&2; exit 1
