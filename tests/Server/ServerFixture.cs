@@ -1,0 +1,61 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using FileServerSuite.Tests.Libs;
+using FileServerSuite.Tests.User;
+using Xunit;
+
+namespace FileServerSuite.Tests.Server
+{
+    // The server web app, started with its own start command (server/start.sh) on free loopback ports, on a fresh
+    // database of the test run and with the test run's registry folder, so tickets made here are good there too.
+    // Stopped with server/stop.sh at the end.
+    public class ServerFixture : CoreDbFixture, IDisposable
+    {
+        public static readonly string RepoRoot =
+            Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", ".."));
+        public readonly int Port = LoopbackPort.Free();
+        public readonly string BaseUrl;
+        readonly string m_Run = Path.Combine(Path.GetTempPath(), "suite-server-test-" + Guid.NewGuid().ToString("N"));
+
+        public ServerFixture()
+        {
+            BaseUrl = "http://127.0.0.1:" + Port + "/";
+            string output = RunScript("start.sh");
+            if (!output.Contains("server on "))
+                throw new Exception("server/start.sh: " + output);
+        }
+
+        string RunScript(string script)
+        {
+            ProcessStartInfo start = new ProcessStartInfo("sh", Path.Combine(RepoRoot, "server", script))
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+            };
+            start.EnvironmentVariables["SERVER_PORT"] = Port.ToString();
+            start.EnvironmentVariables["FASTCGI_PORT"] = LoopbackPort.Free().ToString();
+            start.EnvironmentVariables["SERVER_DB"] = DatabaseName;
+            start.EnvironmentVariables["SERVER_RUN"] = m_Run;
+            start.EnvironmentVariables["MONO_REGISTRY_PATH"] = CoreTestEnvironment.RegistryFolder;
+            using (Process p = Process.Start(start))
+            {
+                string output = p.StandardOutput.ReadToEnd() + p.StandardError.ReadToEnd();
+                p.WaitForExit();
+                return output;
+            }
+        }
+
+        public new void Dispose()
+        {
+            RunScript("stop.sh");
+            base.Dispose();
+        }
+    }
+
+    [CollectionDefinition("Server")]
+    public class ServerCollection : ICollectionFixture<ServerFixture>
+    {
+    }
+}
