@@ -157,6 +157,9 @@ namespace briraTo
             if (AddOrUpdateEntRegValue("DBName", m_DBName) == false)
                 return 304; //cannot write DB name to registry
 
+            // The user library reads the installation's database from DBConn: the encrypted connection string.
+            if (AddOrUpdateEntRegValue("DBConn", EncDec.Encrypt(GetConnectionString().TrimEnd(';') + ";Initial Catalog=" + m_DBName, 1)) == false)
+                return 304;
 
             // Runs after the registry writes, so a schema failure (101) still leaves the settings
             // stored.
