@@ -262,8 +262,8 @@ namespace LorneVan
 			
             wcfLib.UserEndPoint = ServerUrlToUse;
 			wcfLib.x_glad_token = LoginToken;
-	 		// The session value is returned as a string and written unchanged.
-	 		String objToReturn = wcfLib.CreateDownloadSession(Path);
+	 		// The session (its download address) comes back as a DownloadResult and is written unchanged.
+	 		user.DownloadResult objToReturn = wcfLib.CreateDownloadSession(Path);
 			
 	 		WriteObject(objToReturn, true);			  
 			return ;			

@@ -5,6 +5,7 @@ using System.Net;
 using System.Xml;
 using System.Security.Cryptography;
 using System.Collections.Generic;
+using user;
 
 namespace LorneVan
 {
@@ -1942,7 +1943,7 @@ namespace LorneVan
             T returnObj = new T();
             // The method name is appended to UserEndPoint with nothing between them, so
             // UserEndPoint must already end with the path separator the service expects.
-            string URl = WcfClientLibGCE2.UserEndPoint + methodName;
+            string URl = this.UserEndPoint + methodName;
 
             HttpWebRequest request = (HttpWebRequest)HttpWebRequest.Create(URl);
             // The content type is always XML, even for GET and DELETE requests that carry no body,
