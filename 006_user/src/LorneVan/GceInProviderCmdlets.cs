@@ -56,9 +56,9 @@ namespace LorneVan
                     throw new Exception("Login Failed");
                 }
 
-                // The drive object is built from its own placeholder PSDriveInfo rather than from
-                // the requested drive. The normalised URL is kept, not the raw input.
-                CloudDriveInfo cloud = new CloudDriveInfo();
+                // The drive object copies the requested drive (PowerShell refuses a drive without
+                // its provider). The normalised URL is kept, not the raw input.
+                CloudDriveInfo cloud = new CloudDriveInfo(drive);
                 cloud.Username = username;
                 cloud.Password = password;
                 cloud.ServerURL = strUserEndPoint;
