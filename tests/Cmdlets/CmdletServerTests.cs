@@ -19,9 +19,16 @@ namespace FileServerSuite.Tests.Cmdlets
             server = fixture.BaseUrl.Replace("http://", "").TrimEnd('/');
         }
 
-        static string[] Lines(string output)
+        // The script's output is the failure message, so a failing test shows what the service answered.
+        static void Expect(string output, Func<string, bool> line)
         {
-            return output.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries).Select(l => l.TrimEnd('\r')).ToArray();
+            string[] lines = output.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries).Select(l => l.TrimEnd('\r')).ToArray();
+            Assert.True(lines.Any(line), output);
+        }
+
+        static void Expect(string output, string line)
+        {
+            Expect(output, l => l == line);
         }
 
         static string NewEmail()
@@ -55,11 +62,10 @@ $bad = Get-GceLogin " + email + " wrong " + server + @"
 'wrong=' + $bad.Success
 $d = New-PSDrive -Name C1 -PSProvider CloudDriveProvider -Root / -Username " + email + " -Password 'Pass#1234' -ServerURL " + server + @"
 'drive=' + ($d.Token -ne $null -and $d.Token -ne '')");
-            string[] lines = Lines(output);
-            Assert.Contains(lines, l => l.StartsWith("hello=") && l.Length > "hello=".Length);
-            Assert.Contains("login=True,True," + email, lines);
-            Assert.Contains("wrong=False", lines);
-            Assert.Contains("drive=True", lines);
+            Expect(output, l => l.StartsWith("hello=") && l.Length > "hello=".Length);
+            Expect(output, "login=True,True," + email);
+            Expect(output, "wrong=False");
+            Expect(output, "drive=True");
         }
 
         [Fact]
@@ -72,11 +78,10 @@ $d = New-PSDrive -Name C1 -PSProvider CloudDriveProvider -Root / -Username " + e
 'list=' + (((Get-GceDir '' $t " + server + @").Contents | Where-Object { $_.IsFolder } | ForEach-Object { $_.Key }) -join ',')
 'remove=' + (Remove-GceDir 'new docs' $t " + server + @").Success
 'after=' + (((Get-GceDir '' $t " + server + @").Contents | ForEach-Object { $_.Key }) -join ',')");
-            string[] lines = Lines(output);
-            Assert.Contains("add=True", lines);
-            Assert.Contains(lines, l => l.StartsWith("list=") && l.Substring(5).Split(',').Contains("new docs"));
-            Assert.Contains("remove=True", lines);
-            Assert.Contains(lines, l => l.StartsWith("after=") && !l.Substring(6).Split(',').Contains("new docs"));
+            Expect(output, "add=True");
+            Expect(output, l => l.StartsWith("list=") && l.Substring(5).Split(',').Contains("new docs"));
+            Expect(output, "remove=True");
+            Expect(output, l => l.StartsWith("after=") && !l.Substring(6).Split(',').Contains("new docs"));
         }
 
         [Fact]
@@ -91,10 +96,9 @@ $d = Get-GceDownloadFileSession 'missing.txt' $t " + server + @"
 'missing=' + $d.Success
 $n = Get-GceUploadFileSession 'a.txt' wrongtoken " + server + @"
 'notoken=' + $n.Success");
-            string[] lines = Lines(output);
-            Assert.Contains("upload=True", lines);
-            Assert.Contains("missing=False", lines);
-            Assert.Contains("notoken=False", lines);
+            Expect(output, "upload=True");
+            Expect(output, "missing=False");
+            Expect(output, "notoken=False");
         }
 
         [Fact]
@@ -107,10 +111,9 @@ $n = New-GceUser " + tenant + " Bob User " + email + @" 'Bob#12345' 1 $true $fal
 'new=' + $n.Success + ',' + ($n.Guid -ne [Guid]::Empty)
 'users=' + (((Get-GceTenantUsers " + tenant + " $t " + server + @").UserList | ForEach-Object { $_.Email } | Sort-Object) -join ',')
 'bob=' + (Get-GceLogin " + email + " 'Bob#12345' " + server + @").Success");
-            string[] lines = Lines(output);
-            Assert.Contains("new=True,True", lines);
-            Assert.Contains("users=" + string.Join(",", new[] { admin, email }.OrderBy(e => e, StringComparer.OrdinalIgnoreCase)), lines);
-            Assert.Contains("bob=True", lines);
+            Expect(output, "new=True,True");
+            Expect(output, "users=" + string.Join(",", new[] { admin, email }.OrderBy(e => e, StringComparer.OrdinalIgnoreCase)));
+            Expect(output, "bob=True");
         }
     }
 }
