@@ -1335,14 +1335,14 @@ namespace user
         }
 
         /// <summary>
-        /// Fills the properties from XML, one element per property. Each XPath starts with "//", so
-        /// the search runs over the whole document that owns node, not only below node, and the
-        /// first match in document order wins. A missing element leaves the property unchanged, and
+        /// Fills the properties from XML, one element per property. Each XPath starts with ".//", so
+        /// the search runs below node (one user of a list), and the first match in document
+        /// order wins. A missing element leaves the property unchanged, and
         /// a parse failure is swallowed per field.
         /// </summary>
         public virtual void FromXML(System.Xml.XmlNode node)
         {
-            string addr = "//FirstName";
+            string addr = ".//FirstName";
             if (node.SelectNodes(addr).Count > 0)
             {
                 try
@@ -1354,7 +1354,7 @@ namespace user
 
                 }
             }
-            addr = "//LastName";
+            addr = ".//LastName";
             if (node.SelectNodes(addr).Count > 0)
             {
                 try
@@ -1366,7 +1366,7 @@ namespace user
 
                 }
             }
-            addr = "//Email";
+            addr = ".//Email";
             if (node.SelectNodes(addr).Count > 0)
             {
                 try
@@ -1378,7 +1378,7 @@ namespace user
 
                 }
             }
-            addr = "//LastVisit";
+            addr = ".//LastVisit";
             if (node.SelectNodes(addr).Count > 0)
             {
                 try
@@ -1391,7 +1391,7 @@ namespace user
 
                 }
             }
-            addr = "//Created";
+            addr = ".//Created";
             if (node.SelectNodes(addr).Count > 0)
             {
                 try
@@ -1404,7 +1404,7 @@ namespace user
 
                 }
             }
-            addr = "//AssignedServer";
+            addr = ".//AssignedServer";
             if (node.SelectNodes(addr).Count > 0)
             {
                 try
@@ -1416,7 +1416,7 @@ namespace user
 
                 }
             }
-            addr = "//UserGuid";
+            addr = ".//UserGuid";
             if (node.SelectNodes(addr).Count > 0)
             {
                 try
@@ -1430,7 +1430,7 @@ namespace user
             }
             // bool.Parse takes "true" or "false" in any case, with surrounding white space
             // allowed. Text such as "1" or "yes" throws, and the flag keeps its value.
-            addr = "//IsAdmin";
+            addr = ".//IsAdmin";
             if (node.SelectNodes(addr).Count > 0)
             {
                 try
@@ -1443,7 +1443,7 @@ namespace user
                 }
             }
 
-            addr = "//IsGuest";
+            addr = ".//IsGuest";
             if (node.SelectNodes(addr).Count > 0)
             {
                 try
@@ -1455,7 +1455,7 @@ namespace user
 
                 }
             }
-            addr = "//TrialEndTime";
+            addr = ".//TrialEndTime";
             if (node.SelectNodes(addr).Count > 0)
             {
                 try
@@ -1467,7 +1467,7 @@ namespace user
 
                 }
             }
-            addr = "//IsActivated";
+            addr = ".//IsActivated";
             if (node.SelectNodes(addr).Count > 0)
             {
                 try
@@ -1479,7 +1479,7 @@ namespace user
 
                 }
             }
-            addr = "//IsDeleted";
+            addr = ".//IsDeleted";
             if (node.SelectNodes(addr).Count > 0)
             {
                 try
@@ -1491,7 +1491,7 @@ namespace user
 
                 }
             }
-            addr = "//DomainId";
+            addr = ".//DomainId";
             if (node.SelectNodes(addr).Count > 0)
             {
                 try
@@ -1503,7 +1503,7 @@ namespace user
 
                 }
             }
-            addr = "//IsRootAdmin";
+            addr = ".//IsRootAdmin";
             if (node.SelectNodes(addr).Count > 0)
             {
                 try
@@ -1517,7 +1517,7 @@ namespace user
             }
             // Int64.Parse uses the current thread culture. Group separators or a decimal point
             // make it throw, and Quota stays unchanged.
-            addr = "//Quota";
+            addr = ".//Quota";
             if (node.SelectNodes(addr).Count > 0)
             {
                 try
@@ -1529,7 +1529,7 @@ namespace user
 
                 }
             }
-            addr = "//QuotaUsed";
+            addr = ".//QuotaUsed";
             if (node.SelectNodes(addr).Count > 0)
             {
                 try
@@ -1541,7 +1541,7 @@ namespace user
 
                 }
             }
-            addr = "//EnforceQuotaOnClient";
+            addr = ".//EnforceQuotaOnClient";
             if (node.SelectNodes(addr).Count > 0)
             {
                 try
@@ -1553,7 +1553,7 @@ namespace user
 
                 }
             }
-            addr = "//IsADUser";
+            addr = ".//IsADUser";
             if (node.SelectNodes(addr).Count > 0)
             {
                 try
@@ -1565,7 +1565,7 @@ namespace user
 
                 }
             }
-            addr = "//UserType";
+            addr = ".//UserType";
             if (node.SelectNodes(addr).Count > 0)
             {
                 try
@@ -1577,7 +1577,7 @@ namespace user
 
                 }
             }
-            addr = "//DisableClientSideCache";
+            addr = ".//DisableClientSideCache";
             if (node.SelectNodes(addr).Count > 0)
             {
                 try
@@ -1589,7 +1589,7 @@ namespace user
 
                 }
             }
-            addr = "//ForceVersioned";
+            addr = ".//ForceVersioned";
             if (node.SelectNodes(addr).Count > 0)
             {
                 try
@@ -1602,7 +1602,7 @@ namespace user
                 }
             }
 
-            addr = "//ForceOffline";
+            addr = ".//ForceOffline";
             if (node.SelectNodes(addr).Count > 0)
             {
                 try

@@ -1,10 +1,14 @@
 using System;
 using System.IO;
+using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.Serialization;
 using System.Text;
+using System.Xml;
 using System.Xml.Linq;
 using FileServerSuite.Tests.Libs;
 using SwiftService;
+using user;
 using Xunit;
 
 namespace FileServerSuite.Tests.Cmdlets
@@ -102,6 +106,26 @@ try { Get-GceUserInfo not-a-guid token " + server + @" } catch { 'guid=' + $_.Ex
             Assert.Contains("login=False,True", lines);
             Assert.Contains(lines, l => l.StartsWith("drive=LoginException") && l.EndsWith(",Login Failed,0"));
             Assert.Contains("guid=FormatException", lines);
+        }
+
+        [Fact]
+        public void ActiveUserXmlReply_EachUserKeepsItsOwnFields()
+        {
+            // Get-GceActiveUser reads the service's XML reply (EnumUserResult) through FromXML.
+            EnumUserResult reply = new EnumUserResult { Success = true, UserList = new List<SingleUser>() };
+            reply.UserList.Add(new SingleUser { FirstName = "Ann", Email = "ann@example.com" });
+            reply.UserList.Add(new SingleUser { FirstName = "Bob", Email = "bob@example.com" });
+            XmlDocument doc = new XmlDocument();
+            using (MemoryStream ms = new MemoryStream())
+            {
+                new DataContractSerializer(typeof(EnumUserResult)).WriteObject(ms, reply);
+                doc.LoadXml(Encoding.UTF8.GetString(ms.ToArray()));
+            }
+
+            EnumUserResult read = new EnumUserResult();
+            read.FromXML(doc);
+            Assert.True(read.Success);
+            Assert.Equal(new[] { "Ann ann@example.com", "Bob bob@example.com" }, read.UserList.Select(u => u.FirstName + " " + u.Email));
         }
     }
 }
