@@ -16,7 +16,7 @@ RUN=${SERVER_RUN:-/tmp/suite-server-$SERVER_PORT}
 mkdir -p "$RUN/tmp" "$HERE/bin"
 
 # bin/: the assemblies of the projects this app serves, with what they need.
-for out in 029_user; do
+for out in 029_user 014_VelteZo; do
   cp -u "$ROOT/$out/bin/Debug/net48/"*.dll "$HERE/bin/"
 done
 
@@ -33,7 +33,8 @@ http { access_log off; client_max_body_size 0; client_body_temp_path $RUN/tmp; f
   fastcgi_read_timeout 3600; fastcgi_request_buffering off; fastcgi_buffering off;
   server { listen 127.0.0.1:$SERVER_PORT;
     location / { root $HERE; fastcgi_pass 127.0.0.1:$FASTCGI_PORT; include /etc/nginx/fastcgi_params;
-      fastcgi_param SCRIPT_FILENAME \$document_root\$fastcgi_script_name; fastcgi_param PATH_INFO ""; } } }
+      fastcgi_param SCRIPT_FILENAME \$document_root\$fastcgi_script_name; fastcgi_param PATH_INFO "";
+      fastcgi_param HTTP_X_REAL_IP \$remote_addr; } } }
 CONF
 
 nohup fastcgi-mono-server4 /applications=/:"$HERE" /socket=tcp:127.0.0.1:$FASTCGI_PORT /printlog=true \

@@ -131,7 +131,7 @@ namespace VelteZo
 
                 StorageInfo info = GetInfoFromHeader(textInfo);
 
-                CloudBlobContainer container = Service1.GetAzureContainer(info);
+                CloudBlobContainer container = VelteZoAzure.GetAzureContainer(info);
                 altpath = GetRealPath(altpath, info);
 
                 CloudBlockBlob blockBlob = container.GetBlockBlobReference(altpath);

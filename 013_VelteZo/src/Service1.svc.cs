@@ -21,13 +21,15 @@ namespace VelteZo
     [ServiceBehaviorAttribute(InstanceContextMode = InstanceContextMode.PerCall,
          ConcurrencyMode = ConcurrencyMode.Multiple)]
     [AspNetCompatibilityRequirementsAttribute(RequirementsMode = AspNetCompatibilityRequirementsMode.Allowed)]
-    public class Service1 : IVelteZo, IStorageService2, IStorageService
+    public class VelteZoAzure : IVelteZo, IStorageService2, IStorageService
     {
         public const string ValidUrlCharacters = "abcdefghijklmnopqrstuvwxyzABCDEFGHIJKLMNOPQRSTUVWXYZ0123456789-_.~%";
 
         private string GetRequestObjectPath(string DefaultPath)
         {
-            string path = System.Web.HttpUtility.UrlDecode(System.Web.HttpContext.Current.Request.Headers["x-glad-altpath"]);
+
+            DefaultPath = WcfRequest.TemplatePath(DefaultPath);
+            string path = System.Web.HttpUtility.UrlDecode(WcfRequest.Current.Headers["x-glad-altpath"]);
             if (!String.IsNullOrEmpty(path))
             {
                 if (path.StartsWith("/"))
@@ -53,8 +55,8 @@ namespace VelteZo
         public string HelloWorld()
         {
             string clientAddress = GetIPAddressString();
-            string localAddress = System.Web.HttpContext.Current.Request.Url.AbsoluteUri;
-            return "Hello World @" + System.Web.HttpContext.Current.Request.Url + " @ " +
+            string localAddress = WcfRequest.Current.Url.AbsoluteUri;
+            return "Hello World @" + WcfRequest.Current.Url + " @ " +
                 " IVelteZo(azure stor) @ " + clientAddress;
         }
 
@@ -66,7 +68,7 @@ namespace VelteZo
                 prop[System.ServiceModel.Channels.RemoteEndpointMessageProperty.Name]
                     as System.ServiceModel.Channels.RemoteEndpointMessageProperty;
 
-            string clientAddress = endpoint.Address;
+            string clientAddress = endpoint != null ? endpoint.Address : WcfRequest.Current.UserHostAddress;
             return clientAddress;
         }
 
@@ -461,7 +463,7 @@ namespace VelteZo
         {
             Result result = new Result();
 
-            string newname = System.Web.HttpContext.Current.Request.Headers["x-glad-newname"];
+            string newname = WcfRequest.Current.Headers["x-glad-newname"];
             if (!String.IsNullOrEmpty(newname))
             {
                 name = System.Web.HttpUtility.UrlDecode(newname);
@@ -872,7 +874,7 @@ namespace VelteZo
         {
             UploadResult result = new UploadResult();
 
-            string uploadpara = System.Web.HttpContext.Current.Request.Headers["x-glad-uploadpara"];
+            string uploadpara = WcfRequest.Current.Headers["x-glad-uploadpara"];
             if (!String.IsNullOrEmpty(uploadpara))
             {
                 return UploadFilePart(uploadpara, path);
@@ -900,7 +902,7 @@ namespace VelteZo
         {
             UploadResult result = new UploadResult();
 
-            string uploadcap = System.Web.HttpContext.Current.Request.Headers["x-glad-uploadcap"];
+            string uploadcap = WcfRequest.Current.Headers["x-glad-uploadcap"];
 
             result.IsHomeDirectory = true;
 
@@ -1035,8 +1037,8 @@ namespace VelteZo
         {
             Result result = new Result();
 
-            string newname = System.Web.HttpContext.Current.Request.Headers["x-glad-newname"];
-            string x_glad_copyonly = System.Web.HttpContext.Current.Request.Headers["x-glad-copyonly"];
+            string newname = WcfRequest.Current.Headers["x-glad-newname"];
+            string x_glad_copyonly = WcfRequest.Current.Headers["x-glad-copyonly"];
 
             bool copyonly = false;
             if (!String.IsNullOrEmpty(x_glad_copyonly) && String.Compare(x_glad_copyonly, "true", true) == 0)
@@ -1093,8 +1095,8 @@ namespace VelteZo
         {
             Result result = new Result();
 
-            string newname = System.Web.HttpContext.Current.Request.Headers["x-glad-newname"];
-            string x_glad_copyonly = System.Web.HttpContext.Current.Request.Headers["x-glad-copyonly"];
+            string newname = WcfRequest.Current.Headers["x-glad-newname"];
+            string x_glad_copyonly = WcfRequest.Current.Headers["x-glad-copyonly"];
 
             bool copyonly = false;
             if (!String.IsNullOrEmpty(x_glad_copyonly) && String.Compare(x_glad_copyonly, "true", true) == 0)
@@ -1208,8 +1210,8 @@ namespace VelteZo
         public string HelloWorld2()
         {
             string clientAddress = GetIPAddressString();
-            string localAddress = System.Web.HttpContext.Current.Request.Url.AbsoluteUri;
-            return "Hello World2 @ GHelper " + System.Web.HttpContext.Current.Request.Url + " @ " +
+            string localAddress = WcfRequest.Current.Url.AbsoluteUri;
+            return "Hello World2 @ GHelper " + WcfRequest.Current.Url + " @ " +
                 " IVelteZo @ " + clientAddress;
         }
 
@@ -1244,7 +1246,7 @@ namespace VelteZo
                 DomainUser = ".";
             }
 
-            string Endpoint = System.Web.HttpContext.Current.Request.Url.AbsoluteUri;
+            string Endpoint = WcfRequest.Current.Url.AbsoluteUri;
 
             int lastIndexOfSlash = Endpoint.LastIndexOf("/");
             if (lastIndexOfSlash > 0)

@@ -18,9 +18,9 @@ namespace VelteZo
 {
     [ServiceBehavior(InstanceContextMode = InstanceContextMode.PerCall, ConcurrencyMode = ConcurrencyMode.Multiple)]
     [AspNetCompatibilityRequirements(RequirementsMode = AspNetCompatibilityRequirementsMode.Allowed)]
-    public class Service1 : IVelteZo
+    public class VelteZoBox : IVelteZo
     {
-        static user.OneDriveWorker m_Worker = null;
+        static user.OneDriveWorker m_Worker = new user.OneDriveWorker(null);
         public static string clientId = Utils.GetTallanorSetting("BoxClientId");
         public static string clientSecret = Utils.GetTallanorSetting("BoxClientSecret");
         [WebGet(UriTemplate = "echo/{*value}?folder={folder}")]
@@ -33,8 +33,8 @@ namespace VelteZo
         public string HelloWorld()
         {
             string clientIp = GetIPAddressString();
-            string hostName = System.Web.HttpContext.Current.Request.Url.AbsoluteUri;
-            return "Hello World @" + System.Web.HttpContext.Current.Request.Url + "" +
+            string hostName = WcfRequest.Current.Url.AbsoluteUri;
+            return "Hello World @" + WcfRequest.Current.Url + "" +
                 "" + " @  IVelteZo(box stor) @ " + clientIp;
         }
 
@@ -45,17 +45,18 @@ namespace VelteZo
             MessageProperties prop = context.IncomingMessageProperties;
             RemoteEndpointMessageProperty ep =
             prop[RemoteEndpointMessageProperty.Name] as RemoteEndpointMessageProperty;
-            string ip = ep.Address;
+            string ip = ep != null ? ep.Address : WcfRequest.Current.UserHostAddress;
             return ip;
         }
 
         private string GetHdr(string name)
         {
-            string hdrParam = System.Web.HttpContext.Current.Request.Headers[name];
+            string hdrParam = WcfRequest.Current.Headers[name];
             return HttpUtility.UrlDecode(hdrParam);
         }
         private string GetRequestObjectPath(string DefaultPath)
         {
+            DefaultPath = WcfRequest.TemplatePath(DefaultPath);
             string altPath = HttpUtility.UrlDecode(GetHdr("x-glad-altpath"));
             //No Path Header
             if (string.IsNullOrEmpty(altPath))
@@ -554,8 +555,8 @@ namespace VelteZo
         [WebInvoke(Method = "PUT", UriTemplate = "movefile/{*File}", BodyStyle = WebMessageBodyStyle.Wrapped, ResponseFormat = WebMessageFormat.Xml)]
         public Result MoveFile(string File)
         {
-            string NewName = HttpContext.Current.Request.Headers["x-glad-newname"];
-            string copyInsted = HttpContext.Current.Request.Headers["x-glad-copyonly"];
+            string NewName = WcfRequest.Current.Headers["x-glad-newname"];
+            string copyInsted = WcfRequest.Current.Headers["x-glad-copyonly"];
             bool copyOnly = false;
             if (!string.IsNullOrEmpty(copyInsted))
             {
@@ -568,8 +569,8 @@ namespace VelteZo
         [WebInvoke(Method = "PUT", UriTemplate = "movefolderfiles/{*Folder}", BodyStyle = WebMessageBodyStyle.Wrapped, ResponseFormat = WebMessageFormat.Xml)]
         public Result MoveFolderFiles(string Folder)
         {
-            string NewName = HttpContext.Current.Request.Headers["x-glad-newname"];
-            string copyInsted = HttpContext.Current.Request.Headers["x-glad-copyonly"];
+            string NewName = WcfRequest.Current.Headers["x-glad-newname"];
+            string copyInsted = WcfRequest.Current.Headers["x-glad-copyonly"];
             bool copyOnly = false;
             if (!string.IsNullOrEmpty(copyInsted))
             {
@@ -593,7 +594,7 @@ namespace VelteZo
         public Result JsonRename(string path, string name)
         {
 
-            string newNameStr = System.Web.HttpContext.Current.Request.Headers["x-glad-newname"];
+            string newNameStr = WcfRequest.Current.Headers["x-glad-newname"];
             if (!string.IsNullOrEmpty(newNameStr))
             {
                 name = HttpUtility.UrlDecode(newNameStr);
@@ -892,8 +893,8 @@ namespace VelteZo
         public string HelloWorld2()
         {
             string clientIp = GetIPAddressString();
-            string hostName = System.Web.HttpContext.Current.Request.Url.AbsoluteUri;
-            return "Hello World2 @ GHelper " + System.Web.HttpContext.Current.Request.Url + "" +
+            string hostName = WcfRequest.Current.Url.AbsoluteUri;
+            return "Hello World2 @ GHelper " + WcfRequest.Current.Url + "" +
                 "" + " @  IMelbevexStorage @ " + clientIp;
         }
         
@@ -914,7 +915,7 @@ namespace VelteZo
         {
             Result output = new Result();
 
-            string endPoint = System.Web.HttpContext.Current.Request.Url.AbsoluteUri;
+            string endPoint = WcfRequest.Current.Url.AbsoluteUri;
             int lastDot = endPoint.LastIndexOf("/");
             if (lastDot > 0)
             {

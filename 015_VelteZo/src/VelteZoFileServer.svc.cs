@@ -8,16 +8,11 @@ using System.IO;
 using System.Web;
 
 using user;
-using wcfclient;
-
-using TallanorServerApiLib.PhysicalFileSystem;
 
 
 
 
 using VelteZo;
-using TallanorServerApiLib;
-using TallanorServerApiLib.Util;
 
 namespace VelteZo
 {
@@ -50,9 +45,9 @@ namespace VelteZo
         public string HelloWorld()
         {
             string IPAddress = GetIPAddressString();
-            string AbsoluteUri = HttpContext.Current.Request.Url.AbsoluteUri;
+            string AbsoluteUri = WcfRequest.Current.Url.AbsoluteUri;
 
-            return "Hello World @" + HttpContext.Current.Request.Url + " @  IVelteZo(File Server) @ " + IPAddress;
+            return "Hello World @" + WcfRequest.Current.Url + " @  IVelteZo(File Server) @ " + IPAddress;
         }
 
         public static string GetIPAddressString()
@@ -60,7 +55,7 @@ namespace VelteZo
             OperationContext context = OperationContext.Current;
             MessageProperties properties = context.IncomingMessageProperties;
             RemoteEndpointMessageProperty endpoint = properties[RemoteEndpointMessageProperty.Name] as RemoteEndpointMessageProperty;
-            string ipAddress = endpoint.Address;
+            string ipAddress = endpoint != null ? endpoint.Address : WcfRequest.Current.UserHostAddress;
 
             return ipAddress;
         }
@@ -122,7 +117,7 @@ namespace VelteZo
         [WebInvoke(Method = "PUT", UriTemplate = "jsonrename/{*path}?name={name}", BodyStyle = WebMessageBodyStyle.Bare, ResponseFormat = WebMessageFormat.Json)]
         public Result JsonRename(string path, string name)
         {
-            string newname = HttpContext.Current.Request.Headers["x-glad-newname"];
+            string newname = WcfRequest.Current.Headers["x-glad-newname"];
             if (!string.IsNullOrEmpty(newname))
             {
                 name = HttpUtility.UrlDecode(newname);
@@ -133,7 +128,7 @@ namespace VelteZo
         [WebInvoke(Method = "PUT", UriTemplate = "rename/{*path}?name={name}", BodyStyle = WebMessageBodyStyle.Wrapped, ResponseFormat = WebMessageFormat.Xml)]
         public Result Rename(string path, string name)
         {
-            string newname = HttpContext.Current.Request.Headers["x-glad-newname"];
+            string newname = WcfRequest.Current.Headers["x-glad-newname"];
             if (!string.IsNullOrEmpty(newname))
             {
                 name = HttpUtility.UrlDecode(newname);
@@ -192,13 +187,35 @@ namespace VelteZo
             return m_Worker.GetBasicFileInfo(path);
         }
 
+        [WebInvoke(Method = "PUT", UriTemplate = "movefile/{*File}", BodyStyle = WebMessageBodyStyle.Wrapped, ResponseFormat = WebMessageFormat.Xml)]
+        public Result MoveFile(string File)
+        {
+            string newname = WcfRequest.Current.Headers["x-glad-newname"];
+            string copyonly = WcfRequest.Current.Headers["x-glad-copyonly"];
+            return m_Worker.MoveFile(File, HttpUtility.UrlDecode(newname), string.Compare(copyonly, "true", true) == 0);
+        }
+
+        [WebInvoke(Method = "PUT", UriTemplate = "movefolderfiles/{*Folder}", BodyStyle = WebMessageBodyStyle.Wrapped, ResponseFormat = WebMessageFormat.Xml)]
+        public Result MoveFolderFiles(string Folder)
+        {
+            string newname = WcfRequest.Current.Headers["x-glad-newname"];
+            string copyonly = WcfRequest.Current.Headers["x-glad-copyonly"];
+            return m_Worker.MoveFolderFiles(Folder, HttpUtility.UrlDecode(newname), string.Compare(copyonly, "true", true) == 0);
+        }
+
+        [WebInvoke(Method = "GET", UriTemplate = "storageplugininfo", BodyStyle = WebMessageBodyStyle.WrappedResponse, ResponseFormat = WebMessageFormat.Xml)]
+        public StoragePluginInfo GetStoragePluginInfo()
+        {
+            return m_Worker.GetStoragePluginInfo();
+        }
+
         [WebGet(UriTemplate = "helloworld2")]
         public string HelloWorld2()
         {
              string IPAddress = GetIPAddressString();
-            string AbsoluteUri = HttpContext.Current.Request.Url.AbsoluteUri;
+            string AbsoluteUri = WcfRequest.Current.Url.AbsoluteUri;
 
-            return "Hello World2 @ GHelper " + HttpContext.Current.Request.Url + " @  IMelbevexStorage brasavex @ " + IPAddress;
+            return "Hello World2 @ GHelper " + WcfRequest.Current.Url + " @  IMelbevexStorage brasavex @ " + IPAddress;
         }
 
         private static string GetTokenFromHeader()
@@ -233,7 +250,7 @@ namespace VelteZo
                 DomainUser = ".";
             }
 
-            string root1 = HttpContext.Current.Request.Url.AbsoluteUri;
+            string root1 = WcfRequest.Current.Url.AbsoluteUri;
             int lastPosition = root1.LastIndexOf("/");
             if (lastPosition > 0)
                 root1 = root1.Substring(0, lastPosition + 1);

@@ -9,8 +9,8 @@ using System.ServiceModel.Activation;
 
 
 using System.Web;
-using Google.S3;
-using Google.S3.Model;
+using Amazon.S3;
+using Amazon.S3.Model;
 
 using user;
 
@@ -27,7 +27,8 @@ namespace VelteZo
 		//returns the default path when no alt path is specified
 		private string GetRequestObjectPath(string DefaultPath)
         {
-			string altpath = HttpUtility.UrlDecode(HttpContext.Current.Request.Headers["x-glad-altpath"]);
+		    DefaultPath = WcfRequest.TemplatePath(DefaultPath);
+			string altpath = HttpUtility.UrlDecode(WcfRequest.Current.Headers["x-glad-altpath"]);
 			if (!String.IsNullOrEmpty(altpath))
             {
 				if (altpath.StartsWith("/"))
@@ -56,8 +57,8 @@ namespace VelteZo
 		public string HelloWorld()
 		{
 			String ipstr = Service1.GetIPAddressString();
-			String test = HttpContext.Current.Request.Url.AbsoluteUri;
-			return "Hello World @" + HttpContext.Current.Request.Url + " @  IVelteZo(google stor) @ " + ipstr;
+			String test = WcfRequest.Current.Url.AbsoluteUri;
+			return "Hello World @" + WcfRequest.Current.Url + " @  IVelteZo(google stor) @ " + ipstr;
 		}
 		//This will be convenient for logging and debugging
 		public static string GetIPAddressString()
@@ -65,7 +66,7 @@ namespace VelteZo
 			OperationContext ctx = OperationContext.Current;
 			MessageProperties props = ctx.IncomingMessageProperties;
 			RemoteEndpointMessageProperty endpointProperty = props[RemoteEndpointMessageProperty.Name] as RemoteEndpointMessageProperty;
-			string ip = endpointProperty.Address;
+			string ip = endpointProperty != null ? endpointProperty.Address : WcfRequest.Current.UserHostAddress;
 
 			return ip;
 		}
@@ -77,6 +78,33 @@ namespace VelteZo
 		{
 			return Dir(path, folderonly);
 		}
+
+        // The storage's access point when it names one (an S3-compatible service), else the GCSServiceURL setting, else Google's storage.
+        private static AmazonS3Config NewS3Config(StorageInfo info)
+        {
+            AmazonS3Config config = new AmazonS3Config();
+            config.SignatureVersion = "2";
+            string url = info.accesspoint;
+            if (String.IsNullOrEmpty(url) || !url.ToLower().StartsWith("http"))
+                url = Utils.GetTallanorSetting("GCSServiceURL");
+            if (String.IsNullOrEmpty(url))
+                url = "https://storage.googleapis.com";
+            config.ServiceURL = url;
+            config.ForcePathStyle = true;
+            return config;
+        }
+
+        private static AmazonS3Client NewS3Client(StorageInfo info)
+        {
+            return new AmazonS3Client(info.accesskey, info.secretkey, NewS3Config(info));
+        }
+
+        private static NoHttpAmazonS3Client NewNoHttpS3Client(StorageInfo info)
+        {
+            NoHttpAmazonS3Client client = new NoHttpAmazonS3Client(info.accesskey, info.secretkey, NewS3Config(info));
+            client.fixHttpHandler();
+            return client;
+        }
 
         private static string GetRealPath(string path, StorageInfo info)
         {
@@ -168,25 +196,25 @@ namespace VelteZo
 
 			ListObjectsResponse objectList = null;
 			//Strictly Google
-			using (AmazonS3 s3 = new AmazonS3Client(StoreInfo.accesskey, StoreInfo.secretkey))
+			using (IAmazonS3 s3 = NewS3Client(StoreInfo))
 			{
 
 				ListObjectsRequest requestList = new ListObjectsRequest();
-				requestList.WithBucketName(StoreInfo.bucket);
-				requestList.WithDelimiter("/");
+				requestList.BucketName = StoreInfo.bucket;
+				requestList.Delimiter = "/";
 				if (!String.IsNullOrEmpty(marker))
 				{
-					requestList.WithMarker(marker);
+					requestList.Marker = marker;
 				}
 				if (maxKeysInt > 0)
-					requestList.WithMaxKeys(maxKeysInt);
+					requestList.MaxKeys = maxKeysInt;
 
 				if (!String.IsNullOrEmpty(path))
 				{
 					path = path + "/";
 				}
                 
-				requestList.WithPrefix(GetRealPath(path, StoreInfo));
+				requestList.Prefix = GetRealPath(path, StoreInfo);
 				try
 				{
 					objectList = s3.ListObjects(requestList);
@@ -250,7 +278,7 @@ namespace VelteZo
 
 				node.ETag = entry.ETag;
 				node.Key = tempKey;
-				node.LastModified = entry.LastModified;
+				node.LastModified = entry.LastModified.ToUniversalTime().ToString("u");
 				node.Size = entry.Size;
 				
 				node.IsFolder = entry.Key.EndsWith("/");
@@ -332,13 +360,13 @@ namespace VelteZo
                 if (!actualpath.EndsWith("/"))
                     actualpath += "/";
 
-                using (AmazonS3 s3 = new AmazonS3Client(StorageInfo.accesskey, StorageInfo.secretkey))
+                using (IAmazonS3 s3 = NewS3Client(StorageInfo))
                 {
                     ListObjectsRequest requestList = new ListObjectsRequest();
-                    requestList.WithBucketName(StorageInfo.bucket);
-                    requestList.WithDelimiter("/");
+                    requestList.BucketName = StorageInfo.bucket;
+                    requestList.Delimiter = "/";
                 
-                    requestList.WithPrefix(GetRealPath(actualpath, StorageInfo));
+                    requestList.Prefix = GetRealPath(actualpath, StorageInfo);
                     
                     ListObjectsResponse objectList = s3.ListObjects(requestList);
 
@@ -357,9 +385,9 @@ namespace VelteZo
                     }
 
                     PutObjectRequest request = new PutObjectRequest();
-                    request.WithBucketName(StorageInfo.bucket);
+                    request.BucketName = StorageInfo.bucket;
                     
-                    request.WithKey(GetRealPath(path, StorageInfo) + "/");
+                    request.Key = GetRealPath(path, StorageInfo) + "/";
                     
                     request.InputStream = new System.IO.MemoryStream();
 
@@ -410,16 +438,16 @@ namespace VelteZo
 			try
 			{
 
-				using (AmazonS3 s3 = new AmazonS3Client(StoreInfo.accesskey, StoreInfo.secretkey))
+				using (IAmazonS3 s3 = NewS3Client(StoreInfo))
 				{
 					//try to get all files in the folder and delete them one by one
 
 					int MaxTimesToCall = 100;
 					ListObjectsRequest requestList = new ListObjectsRequest();
-					requestList.WithBucketName(StoreInfo.bucket);
-					requestList.WithDelimiter("/");
-					requestList.WithMaxKeys(MaxTimesToCall);
-					requestList.WithPrefix(GetRealPath(path, StoreInfo) + "/");                    
+					requestList.BucketName = StoreInfo.bucket;
+					requestList.Delimiter = "/";
+					requestList.MaxKeys = MaxTimesToCall;
+					requestList.Prefix = GetRealPath(path, StoreInfo) + "/";                    
 					ListObjectsResponse objectList = s3.ListObjects(requestList);
 
                     if (objectList.CommonPrefixes!=null && objectList.CommonPrefixes.Count!=0)
@@ -433,8 +461,8 @@ namespace VelteZo
 					{
 
 						DeleteObjectRequest request = new DeleteObjectRequest();
-						request.WithBucketName(StoreInfo.bucket);
-						request.WithKey(entry.Key);
+						request.BucketName = StoreInfo.bucket;
+						request.Key = entry.Key;
 
 						//response is no use but we need to wait for timeout or throw exception
 						DeleteObjectResponse response = s3.DeleteObject(request);
@@ -493,7 +521,7 @@ namespace VelteZo
 			
 			try
 			{
-				using (AmazonS3Client s3 = new AmazonS3Client(StoreInfo.accesskey, StoreInfo.secretkey))
+				using (AmazonS3Client s3 = NewS3Client(StoreInfo))
 				{
 
 
@@ -501,8 +529,8 @@ namespace VelteZo
                     long filesize = HeadFileSize(path, StoreInfo, s3);
 
 					DeleteObjectRequest request = new DeleteObjectRequest();
-					request.WithBucketName(StoreInfo.bucket);
-					request.WithKey(GetRealPath(path, StoreInfo));
+					request.BucketName = StoreInfo.bucket;
+					request.Key = GetRealPath(path, StoreInfo);
 					//response is no use but we need to wait for timeout or throw
 					DeleteObjectResponse response = s3.DeleteObject(request);
 
@@ -547,7 +575,7 @@ namespace VelteZo
 		{
 			Result result = new Result();
 			string encodedMetaName =
-			HttpContext.Current.Request.Headers["x-glad-newname"];
+			WcfRequest.Current.Headers["x-glad-newname"];
 			if (!String.IsNullOrEmpty(encodedMetaName))
 			{
 				name = HttpUtility.UrlDecode(encodedMetaName);
@@ -583,14 +611,14 @@ namespace VelteZo
                 }
 
 				//First Check
-				using (AmazonS3 s3 = new AmazonS3Client(StoreInfo.accesskey, StoreInfo.secretkey))
+				using (IAmazonS3 s3 = NewS3Client(StoreInfo))
 				{
 					bool isfolder = false;
 
 					ListObjectsRequest requestList = new ListObjectsRequest();
-					requestList.WithBucketName(StoreInfo.bucket);
-					requestList.WithDelimiter("/");
-					requestList.WithPrefix(path);//not tailed
+					requestList.BucketName = StoreInfo.bucket;
+					requestList.Delimiter = "/";
+					requestList.Prefix = path;//not tailed
 					ListObjectsResponse objectList = s3.ListObjects(requestList);
 				
 					if (objectList.CommonPrefixes.Count > 0)
@@ -633,9 +661,9 @@ namespace VelteZo
 							trailedpath2 = trailedpath2 + "/";
 
 						ListObjectsRequest requestList2 = new ListObjectsRequest();
-						requestList2.WithBucketName(StoreInfo.bucket);
-						requestList2.WithDelimiter("/");
-						requestList2.WithPrefix(trailedpath2);
+						requestList2.BucketName = StoreInfo.bucket;
+						requestList2.Delimiter = "/";
+						requestList2.Prefix = trailedpath2;
 						ListObjectsResponse objectList2 = s3.ListObjects(requestList2);
 
 						if (objectList2.CommonPrefixes.Count > 0 || objectList2.S3Objects.Count > 1)
@@ -668,21 +696,21 @@ namespace VelteZo
 
 
 					ListObjectsRequest requestList3 = new ListObjectsRequest();
-					requestList3.WithBucketName(StoreInfo.bucket);
-					requestList3.WithDelimiter("/");
+					requestList3.BucketName = StoreInfo.bucket;
+					requestList3.Delimiter = "/";
 					if (isfolder)
 					{
 						string trailedname = name;
 						if (!trailedname.EndsWith("/"))
 						{
 							trailedname = trailedname + "/";
-							requestList3.WithPrefix(trailedname);//for OBJECT
+							requestList3.Prefix = trailedname;//for OBJECT
 						}
 
 					}
 					else
 					{
-						requestList3.WithPrefix(name);//for OBJECT
+						requestList3.Prefix = name;//for OBJECT
 					}
 					ListObjectsResponse objectList3 = s3.ListObjects(requestList3);
 
@@ -697,18 +725,18 @@ namespace VelteZo
 
 
 					CopyObjectRequest copyRequest = new CopyObjectRequest();
-					copyRequest.WithSourceBucket(StoreInfo.bucket);
-					copyRequest.WithDestinationBucket(StoreInfo.bucket);
+					copyRequest.SourceBucket = StoreInfo.bucket;
+					copyRequest.DestinationBucket = StoreInfo.bucket;
 
 					if (isfolder)
 					{
-						copyRequest.WithSourceKey(path + "/");
-						copyRequest.WithDestinationKey(name + "/");
+						copyRequest.SourceKey = path + "/";
+						copyRequest.DestinationKey = name + "/";
 					}
 					else
 					{
-						copyRequest.WithSourceKey(path);
-						copyRequest.WithDestinationKey(name);
+						copyRequest.SourceKey = path;
+						copyRequest.DestinationKey = name;
 					}
 
 					CopyObjectResponse copyObjResponse = s3.CopyObject(copyRequest);
@@ -716,9 +744,9 @@ namespace VelteZo
 					//After the process is complete, the new folder should be either folder with name and / or file with the name
 
 					requestList3 = new ListObjectsRequest();
-					requestList3.WithBucketName(StoreInfo.bucket);
-					requestList3.WithDelimiter("/");
-					requestList3.WithPrefix(name);//for OBJECT
+					requestList3.BucketName = StoreInfo.bucket;
+					requestList3.Delimiter = "/";
+					requestList3.Prefix = name;//for OBJECT
 					objectList3 = s3.ListObjects(requestList3);
 
 					if (objectList3.CommonPrefixes.Count == 0 && objectList3.S3Objects.Count == 0)
@@ -730,15 +758,15 @@ namespace VelteZo
 										
 
 					DeleteObjectRequest deleteRequest = new DeleteObjectRequest();
-					deleteRequest.WithBucketName(StoreInfo.bucket);
+					deleteRequest.BucketName = StoreInfo.bucket;
 
 					if (isfolder)
 					{
-						deleteRequest.WithKey(path + "/");
+						deleteRequest.Key = path + "/";
 					}
 					else
 					{
-						deleteRequest.WithKey(path);
+						deleteRequest.Key = path;
 					}
 
                     DeleteObjectResponse deleteObjResponse = s3.DeleteObject(deleteRequest);
@@ -796,16 +824,19 @@ namespace VelteZo
 						
 			try
 			{
-				using (AmazonS3Client s3 = new AmazonS3Client(StoreInfo.accesskey, StoreInfo.secretkey))
+				using (AmazonS3Client s3 = NewS3Client(StoreInfo))
 				{
 
-						GetObjectRequest getObjRequest = new GetObjectRequest();
-						getObjRequest.WithBucketName(StoreInfo.bucket);
-						getObjRequest.WithKey(GetRealPath(path, StoreInfo));
+						GetPreSignedUrlRequest getObjRequest = new GetPreSignedUrlRequest();
+						getObjRequest.BucketName = StoreInfo.bucket;
+						getObjRequest.Key = GetRealPath(path, StoreInfo);
+						getObjRequest.Verb = HttpVerb.GET;
+						getObjRequest.Expires = DateTime.Now.AddMinutes(30).ToUniversalTime();
 						
 						//Check it as a session, similar to UploadSession
 
-						result = s3.GetObjectCreateSession(getObjRequest);
+						result.Url = s3.GetPreSignedURL(getObjRequest);
+						result.Success = true;
 						if (result.Success)
 						{
 
@@ -859,20 +890,20 @@ namespace VelteZo
 			
 			try
 			{
-				using (AmazonS3 s3 = new AmazonS3Client(StoreInfo.accesskey, StoreInfo.secretkey))
+				using (IAmazonS3 s3 = NewS3Client(StoreInfo))
 				{
 
 					string URLString = null;
 					GetPreSignedUrlRequest getPreSignedUrlRequest = new GetPreSignedUrlRequest();
-					getPreSignedUrlRequest.WithBucketName(StoreInfo.bucket);
+					getPreSignedUrlRequest.BucketName = StoreInfo.bucket;
 
 					TimeSpan TimePeriod = new TimeSpan(0, 30, 0); //30 min
 					DateTime FutureTime = DateTime.Now.Add(TimePeriod);
-					getPreSignedUrlRequest.WithExpires(FutureTime.ToUniversalTime());
+					getPreSignedUrlRequest.Expires = FutureTime.ToUniversalTime();
 
-					getPreSignedUrlRequest.WithKey(GetRealPath(path, StoreInfo));
-					getPreSignedUrlRequest.WithProtocol(Protocol.HTTP);
-					getPreSignedUrlRequest.WithVerb(HttpVerb.GET);
+					getPreSignedUrlRequest.Key = GetRealPath(path, StoreInfo);
+					getPreSignedUrlRequest.Protocol = Protocol.HTTP;
+					getPreSignedUrlRequest.Verb = HttpVerb.GET;
 					URLString = s3.GetPreSignedURL(getPreSignedUrlRequest);
 
 					//This can be a wrong format
@@ -949,7 +980,7 @@ namespace VelteZo
 			try
 			{
 
-                using (AmazonS3Client s3 = new AmazonS3Client(StoreInfo.accesskey, StoreInfo.secretkey))
+                using (NoHttpAmazonS3Client s3 = NewNoHttpS3Client(StoreInfo))
 				{
                     WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.OK; //200
 
@@ -1024,16 +1055,25 @@ namespace VelteZo
 					{
 
 
-						PutObjectRequest putObjRequest = new PutObjectRequest();
-						putObjRequest.WithBucketName(StoreInfo.bucket);
+						PutObjectCreateSessionRequest putObjRequest = new PutObjectCreateSessionRequest();
+						putObjRequest.BucketName = StoreInfo.bucket;
 						
-						putObjRequest.WithKey(GetRealPath(path,StoreInfo));
+						putObjRequest.Key = GetRealPath(path,StoreInfo);
 
 						string ctype = WebOperationContext.Current.IncomingRequest.Headers["x-glad-contenttype"];
 						if (!String.IsNullOrEmpty(ctype))
-							putObjRequest.WithContentType(ctype);
+							putObjRequest.ContentType = ctype;
 
-						result = s3.PutObjectCreateSession(putObjRequest);
+						GetUploadSessionResponse session = s3.PutObjectCreateSession(putObjRequest);
+						result.Url = session.URL;
+						result.Method = "PUT";
+						result.NextStep = NEXT_STEP.HTTPUploadAction.ToString("f");
+						result.Meta = new List<NamedValue>();
+						foreach (string name in session.Headers.Keys)
+						{
+							if (name != "host")
+								result.Meta.Add(new NamedValue { Name = name, Value = session.Headers[name] });
+						}
 						result.IsHomeDirectory = true;
 						if (result.Success && result.NextStep == NEXT_STEP.HTTPUploadAction.ToString("f"))
 						{
@@ -1127,12 +1167,12 @@ namespace VelteZo
 			{
 				//GetObjectMetadata
 
-				using (AmazonS3 s3 = new AmazonS3Client(StoreInfo.accesskey, StoreInfo.secretkey))
+				using (IAmazonS3 s3 = NewS3Client(StoreInfo))
 				{
 					GetObjectMetadataRequest getObjRequest = new GetObjectMetadataRequest();
-					getObjRequest.WithBucketName(StoreInfo.bucket);
+					getObjRequest.BucketName = StoreInfo.bucket;
                     
-                    getObjRequest.WithKey(GetRealPath(path, StoreInfo));
+                    getObjRequest.Key = GetRealPath(path, StoreInfo);
 
 					GetObjectMetadataResponse response = s3.GetObjectMetadata(getObjRequest);
 
@@ -1140,7 +1180,7 @@ namespace VelteZo
 					info.FileExist = true;
 					info.Size = response.ContentLength;
 					info.ETag = response.ETag;
-					info.LastModified = response.Headers["Last-Modified"];
+					info.LastModified = response.LastModified.ToUniversalTime().ToString("u");
 
 				}
 				return info;
@@ -1165,9 +1205,9 @@ namespace VelteZo
 			try
 			{
                 GetObjectMetadataRequest getObjRequest = new GetObjectMetadataRequest();
-                getObjRequest.WithBucketName(StorageInfo.bucket);
+                getObjRequest.BucketName = StorageInfo.bucket;
 
-                getObjRequest.WithKey(GetRealPath(path, StorageInfo));
+                getObjRequest.Key = GetRealPath(path, StorageInfo);
 
                 GetObjectMetadataResponse response = client.GetObjectMetadata(getObjRequest);
 
@@ -1195,10 +1235,10 @@ namespace VelteZo
 			Result result = new Result();
 
 			string encodedMetaName =
-		   HttpContext.Current.Request.Headers["x-glad-newname"];
+		   WcfRequest.Current.Headers["x-glad-newname"];
 
 			string copyonly =
-			HttpContext.Current.Request.Headers["x-glad-copyonly"];
+			WcfRequest.Current.Headers["x-glad-copyonly"];
 
 			bool copyonlyboolean = false;
 			if (!string.IsNullOrEmpty(copyonly) && String.Compare(copyonly,"true",true)==0)
@@ -1226,19 +1266,19 @@ namespace VelteZo
 
 			try
 			{
-				using (AmazonS3 s3 = new AmazonS3Client(StoreInfo.accesskey, StoreInfo.secretkey))
+				using (IAmazonS3 s3 = NewS3Client(StoreInfo))
 				{
 					//Over HTTP To copy an object and save it under a different key (rename) do a PUT 
 					// request with the Copy source header (see PUT Object to find if this is considered a rename in versioned buckets) :
 
 					CopyObjectRequest request = new CopyObjectRequest();
-					request.WithSourceBucket(StoreInfo.bucket);
-					request.WithDestinationBucket(StoreInfo.bucket);
-					request.WithSourceKey(File);
-					request.WithDestinationKey(encodedMetaName);
+					request.SourceBucket = StoreInfo.bucket;
+					request.DestinationBucket = StoreInfo.bucket;
+					request.SourceKey = File;
+					request.DestinationKey = encodedMetaName;
 
 					CopyObjectResponse response = s3.CopyObject(request);
-					if (response != null && response.ResponseXml.IndexOf("<Error>") == -1)
+					if (response != null)
 					{
 						if (copyonlyboolean)
 						{
@@ -1248,13 +1288,13 @@ namespace VelteZo
 
 							//0-byte folder creation will not be required because the "missing" folders will be under "parent folder"
 							DeleteObjectRequest deleteObjRequest = new DeleteObjectRequest();
-							deleteObjRequest.WithBucketName(StoreInfo.bucket);
+							deleteObjRequest.BucketName = StoreInfo.bucket;
 
-							deleteObjRequest.WithKey(File);
+							deleteObjRequest.Key = File;
 
 							//response is no use but we need to wait for timeout or throw
 							DeleteObjectResponse deleteResponse = s3.DeleteObject(deleteObjRequest);
-							if (deleteResponse != null && deleteResponse.ResponseXml.IndexOf("<Error>") == -1)
+							if (deleteResponse != null)
 							{
 								result.Success = true;
 							}
@@ -1283,10 +1323,10 @@ namespace VelteZo
 			Result result = new Result();
 
 			string encodedMetaName =
-		   HttpContext.Current.Request.Headers["x-glad-newname"];
+		   WcfRequest.Current.Headers["x-glad-newname"];
 
 			string copyonly =
-			HttpContext.Current.Request.Headers["x-glad-copyonly"];
+			WcfRequest.Current.Headers["x-glad-copyonly"];
 
 			bool copyonlyboolean = false;
 			if (!string.IsNullOrEmpty(copyonly) && String.Compare(copyonly, "true", true) == 0)
@@ -1318,15 +1358,15 @@ namespace VelteZo
 			
 			try
 			{
-				using (AmazonS3 s3 = new AmazonS3Client(StoreInfo.accesskey, StoreInfo.secretkey))
+				using (IAmazonS3 s3 = NewS3Client(StoreInfo))
 				{
 					//list all objects of the folder
 
 					int count = 0;
 					ListObjectsRequest requestList = new ListObjectsRequest();
-					requestList.WithBucketName(StoreInfo.bucket);
-					requestList.WithDelimiter("/");
-					requestList.WithPrefix(Folder + "/");
+					requestList.BucketName = StoreInfo.bucket;
+					requestList.Delimiter = "/";
+					requestList.Prefix = Folder + "/";
 					ListObjectsResponse objectList = s3.ListObjects(requestList);
 
 					foreach (var entry in objectList.S3Objects)
@@ -1342,24 +1382,24 @@ namespace VelteZo
 							string EncodedMetaNameaa = encodedMetaName+"/"+actualfilename;
 
 							CopyObjectRequest request = new CopyObjectRequest();
-							request.WithSourceBucket(StoreInfo.bucket);
-							request.WithDestinationBucket(StoreInfo.bucket);
-							request.WithSourceKey(Fileaa);
-							request.WithDestinationKey(EncodedMetaNameaa);
+							request.SourceBucket = StoreInfo.bucket;
+							request.DestinationBucket = StoreInfo.bucket;
+							request.SourceKey = Fileaa;
+							request.DestinationKey = EncodedMetaNameaa;
 
 							CopyObjectResponse response = s3.CopyObject(request);
-							if (response != null && response.ResponseXml.IndexOf("<Error>") == -1)
+							if (response != null)
 							{
 								//SUCCESS
 								if (!copyonlyboolean)
 								{
 									//MOVE OR RENAME
 									DeleteObjectRequest deleteObjRequest = new DeleteObjectRequest();
-									deleteObjRequest.WithBucketName(StoreInfo.bucket);
-									deleteObjRequest.WithKey(Fileaa);
+									deleteObjRequest.BucketName = StoreInfo.bucket;
+									deleteObjRequest.Key = Fileaa;
 									//response is no use but we need to wait for timeout or throw
 									DeleteObjectResponse deleteResponse = s3.DeleteObject(deleteObjRequest);
-									if (deleteResponse != null && deleteResponse.ResponseXml.IndexOf("<Error>") == -1)
+									if (deleteResponse != null)
 									{
 										//SUCCESS
 									}
@@ -1421,9 +1461,9 @@ namespace VelteZo
 		public string HelloWorld2()
 		{
 			String ipstr = Service1.GetIPAddressString();
-			String test = HttpContext.Current.Request.Url.AbsoluteUri;
+			String test = WcfRequest.Current.Url.AbsoluteUri;
 
-			return "Hello World2 @ GHelper " + HttpContext.Current.Request.Url + " @  IMelbevexStorage @ " + ipstr;
+			return "Hello World2 @ GHelper " + WcfRequest.Current.Url + " @  IMelbevexStorage @ " + ipstr;
 		}
 
 		private static string GetTokenFromHeader()
@@ -1460,7 +1500,7 @@ namespace VelteZo
                 DomainUser = ".";
             }
             
-            string workdingdirectory = HttpContext.Current.Request.Url.AbsoluteUri;
+            string workdingdirectory = WcfRequest.Current.Url.AbsoluteUri;
             int index = workdingdirectory.LastIndexOf("/");
             if (index > 0)
                 workdingdirectory = workdingdirectory.Substring(0, index+1);

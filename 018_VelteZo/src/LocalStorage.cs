@@ -1,5 +1,3 @@
-using GladCloud;
-using LocalStorageService;
 using System;
 using System.Security.Cryptography;
 using System.Threading;

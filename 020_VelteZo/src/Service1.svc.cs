@@ -14,11 +14,12 @@ namespace VelteZo
 {
     [ServiceBehavior(InstanceContextMode = InstanceContextMode.PerCall, ConcurrencyMode = ConcurrencyMode.Multiple)]
     [AspNetCompatibilityRequirements(RequirementsMode = AspNetCompatibilityRequirementsMode.Allowed)]
-    public class Service1 : IVelteZo, IStorageService2, IStorageService
+    public class VelteZoGartaZo : IVelteZo, IStorageService2, IStorageService
     {
         private string GetRequestObjectPath(string DefaultPath)
         {
-            string designated = HttpUtility.UrlDecode(HttpContext.Current.Request.Headers["x-glad-altpath"]);
+            DefaultPath = WcfRequest.TemplatePath(DefaultPath);
+            string designated = HttpUtility.UrlDecode(WcfRequest.Current.Headers["x-glad-altpath"]);
 
             if (!string.IsNullOrEmpty(designated))
             {
@@ -44,8 +45,8 @@ namespace VelteZo
         public string HelloWorld()
         {
             string ip = GetIPAddressString();
-            string url = HttpContext.Current.Request.Url.AbsoluteUri;
-            return "Hello World @" + HttpContext.Current.Request.Url + " @  IVelteZo(brasavex stor) @ " + ip;
+            string url = WcfRequest.Current.Url.AbsoluteUri;
+            return "Hello World @" + WcfRequest.Current.Url + " @  IVelteZo(brasavex stor) @ " + ip;
         }
 
         public static string GetIPAddressString()
@@ -54,7 +55,7 @@ namespace VelteZo
             System.ServiceModel.Channels.MessageProperties prop = context.IncomingMessageProperties;
             System.ServiceModel.Channels.RemoteEndpointMessageProperty endpoint = prop[System.ServiceModel.Channels.RemoteEndpointMessageProperty.Name] as
                 System.ServiceModel.Channels.RemoteEndpointMessageProperty;
-            string ret = endpoint.Address;
+            string ret = endpoint != null ? endpoint.Address : WcfRequest.Current.UserHostAddress;
             return ret;
         }
 
@@ -420,7 +421,7 @@ namespace VelteZo
         public user.Result Rename(string path, string name)
         {
             user.Result result = new user.Result();
-            string newName = HttpContext.Current.Request.Headers["x-glad-newname"];
+            string newName = WcfRequest.Current.Headers["x-glad-newname"];
 
             if (!string.IsNullOrEmpty(newName))
             {
@@ -525,7 +526,7 @@ namespace VelteZo
         private user.DownloadResult CreateDownloadSessionCommon(string path)
         {
             string userAgent = WebOperationContext.Current.IncomingRequest.Headers["x-glad-useragent"];
-            string requestIP = HttpContext.Current.Request.Headers["x-glad-requestip"];
+            string requestIP = WcfRequest.Current.Headers["x-glad-requestip"];
 
             //Don't support
             if (userAgent != null && userAgent == "html4browser")
@@ -625,7 +626,7 @@ namespace VelteZo
             user.UploadResult result = new user.UploadResult();
             result.IsHomeDirectory = true;
 
-            string requestIP = HttpContext.Current.Request.Headers["x-glad-requestip"];
+            string requestIP = WcfRequest.Current.Headers["x-glad-requestip"];
 
             if (!string.IsNullOrEmpty(requestIP))
             {
@@ -795,8 +796,8 @@ namespace VelteZo
         public user.Result MoveFile(string File)
         {
             user.Result result = new user.Result();
-            string newName = HttpContext.Current.Request.Headers["x-glad-newname"];
-            string copyonly = HttpContext.Current.Request.Headers["x-glad-copyonly"];
+            string newName = WcfRequest.Current.Headers["x-glad-newname"];
+            string copyonly = WcfRequest.Current.Headers["x-glad-copyonly"];
 
             bool copyFile = false;
             if (!string.IsNullOrEmpty(copyonly) && string.Compare(copyonly, "true", true) == 0)
@@ -895,8 +896,8 @@ namespace VelteZo
         public user.Result MoveFolderFiles(string Folder)
         {
             user.Result result = new user.Result();
-            string newName = HttpContext.Current.Request.Headers["x-glad-newname"];
-            string copyonly = HttpContext.Current.Request.Headers["x-glad-copyonly"];
+            string newName = WcfRequest.Current.Headers["x-glad-newname"];
+            string copyonly = WcfRequest.Current.Headers["x-glad-copyonly"];
 
             bool copyFile = false;
             if (!string.IsNullOrEmpty(copyonly) && string.Compare(copyonly, "true", true) == 0)
@@ -983,8 +984,8 @@ namespace VelteZo
         public string HelloWorld2()
         {
             string ip = GetIPAddressString();
-            string url = HttpContext.Current.Request.Url.AbsoluteUri;
-            return "Hello World2 @ GHelper " + HttpContext.Current.Request.Url + " @  IMelbevexStorage brasavex @ " + ip;
+            string url = WcfRequest.Current.Url.AbsoluteUri;
+            return "Hello World2 @ GHelper " + WcfRequest.Current.Url + " @  IMelbevexStorage brasavex @ " + ip;
         }
 
         private static string GetTokenFromHeader()
@@ -1016,7 +1017,7 @@ namespace VelteZo
             if (string.IsNullOrEmpty(DomainUser))
                 DomainUser = ".";
 
-            string endpoint = HttpContext.Current.Request.Url.AbsoluteUri;
+            string endpoint = WcfRequest.Current.Url.AbsoluteUri;
             int pos = endpoint.LastIndexOf("/");
             if (pos > 0)
                 endpoint = endpoint.Substring(0, pos + 1);

@@ -206,13 +206,15 @@ namespace user
         private string GetHdr(string name)
         {
             if (m_Client == null)
-                return System.Web.HttpUtility.UrlDecode(System.Web.HttpContext.Current.Request.Headers[name]);
+                return System.Web.HttpUtility.UrlDecode(WcfRequest.Current.Headers[name]);
             return m_Client.GetHdr(name);
         }
 
         private string GetRequestObjectPath(string DefaultPath)
         {
             string ret = null;
+            if (m_Client == null)
+                DefaultPath = WcfRequest.TemplatePath(DefaultPath);
             ret = GetHdr("x-glad-altpath");
             if (!string.IsNullOrEmpty(ret))
             {
