@@ -831,6 +831,7 @@ namespace VelteZo
 						getObjRequest.BucketName = StoreInfo.bucket;
 						getObjRequest.Key = GetRealPath(path, StoreInfo);
 						getObjRequest.Verb = HttpVerb.GET;
+						getObjRequest.Protocol = s3.Config.ServiceURL.StartsWith("http:") ? Protocol.HTTP : Protocol.HTTPS;
 						getObjRequest.Expires = DateTime.Now.AddMinutes(30).ToUniversalTime();
 						
 						//Check it as a session, similar to UploadSession
