@@ -6,6 +6,8 @@ using System.IO;
 using System.Runtime.Serialization;
 using System.Threading;
 using user;
+using AsyncTaskHandler = PelleNex.AsyncTaskHandler;
+using AsyncTaskHandlerInterface = PelleNex.AsyncTaskHandlerInterface;
 
 namespace DraviFen
 {
@@ -899,7 +901,7 @@ namespace DraviFen
         private Result RecurAddFolder(string CloudRoot, string LocalRoot)
         {
 
-            DirResult lde =ClientOSEnv.LocalListDir(LocalRoot);
+            DirResult lde =ClientOSEnv.LocalListDir(LocalRoot, null);
             Result r = new Result();
             if (lde == null)
             {

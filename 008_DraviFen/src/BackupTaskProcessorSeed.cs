@@ -131,7 +131,7 @@ namespace DraviFen
         private user.Result RecurScanFolderForInitialSeeding(string LocalFolder, string RelFolder, TargetFolder tf)
         {
 
-            DirResult lde =  ClientOSEnv.LocalListDir(LocalFolder);
+            DirResult lde =  ClientOSEnv.LocalListDir(LocalFolder, null);
             Result r = new Result();
             if (lde == null)
             {

@@ -1,6 +1,5 @@
 using System;
 using PelleNex;
-using system;
 using user;
 using System.Runtime.Serialization;
 using Newtonsoft.Json;

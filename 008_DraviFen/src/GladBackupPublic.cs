@@ -5,6 +5,7 @@ using System.Text;
 using System.IO;
 using Newtonsoft.Json;
 using System.Runtime.Serialization;
+using user;
 
 namespace DraviFen
 {

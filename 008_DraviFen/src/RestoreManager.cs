@@ -1,8 +1,6 @@
 using System;
 using PelleNex;
 using user;
-using system;
-using pb;
 using System.Collections.Generic;
 using Newtonsoft.Json;
 
@@ -17,6 +15,7 @@ namespace DraviFen
     /// </summary>
     public enum RestoreTaskStaus
     {
+        none=-1,
         created=0,
         discovering,
         discover_failed,

@@ -9,6 +9,8 @@ using Newtonsoft.Json;
 
 using user;
 using PelleNex;
+using AsyncTaskHandler = PelleNex.AsyncTaskHandler;
+using AsyncTaskHandlerInterface = PelleNex.AsyncTaskHandlerInterface;
 
 
 namespace DraviFen

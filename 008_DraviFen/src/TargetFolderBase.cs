@@ -7,6 +7,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Linq;
 using System.Xml.Serialization;
+using user;
 
 namespace DraviFen
 {

@@ -34,7 +34,7 @@ namespace PelleNex
                 // SQL Server has no LIMIT clause, so it needs TOP; every other database type is
                 // sent the LIMIT form. Neither query has an ORDER BY, so which max rows come back
                 // is up to the database.
-                if (mDB.Type==DBType.SQLSERVER)
+                if (mDB.Type==CSDBType.sqlserver)
                 {
                     udt=mDB.GetData("SELECT TOP "+max.ToString()+" * FROM AuditTrace");
                 }

@@ -71,6 +71,31 @@ public class ClientCoreSDKBase
         return r;
     }
 
+    //creates the root folder itself (ResolvePath of no path)
+    public Result CreateFolder()
+    {
+        Result r = new Result();
+        PostRequest<user.Result> req = new PostRequest<user.Result>(
+            AccessPoint, "xacreatefolder", "XACreateFolder");
+        req.AddHeader("x-glad-token", Token);
+        req.AddHeader("x-glad-hostid", ClientOSEnv.InstanceId);
+        req.AddPara("Folder", ResolvePath(null));
+        try{
+            r = req.Execute();
+        }
+        catch(Exception ex){
+            GTrace.TraceException("[api][CreateFolder]root", ex);
+            r.Reason = ex.Message;
+        }
+        return r;
+    }
+
+    //information of the root folder itself
+    public BasicFileInfo GetFileInfo()
+    {
+        return GetFileInfo(null);
+    }
+
     public BasicFileInfo GetFileInfo(string path)
     {
         BasicFileInfo ret = new BasicFileInfo();

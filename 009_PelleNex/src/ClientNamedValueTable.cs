@@ -663,7 +663,7 @@ namespace PelleNex
             try
             {
                 
-                if (mDB.Type ==DBType.SQLSERVER)
+                if (mDB.Type ==CSDBType.sqlserver)
                 {
                     return (Guid)o;
                 }

@@ -125,6 +125,7 @@ namespace PelleNex
         /// </summary>
         winclient,
         winsvragent,
-        mac
+        mac,
+        LINUX
     }
 }

@@ -14,7 +14,6 @@ using System.Net;
 using System.Threading;
 using System.Runtime.Serialization.Json;
 using System.Security.Cryptography;
-using TallanorClientCore;
 
 
 #endregion

@@ -1,4 +1,3 @@
-using FileCommon;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -6,7 +5,6 @@ using System.Net;
 using System.Text;
 using System.Web;
 using user;
-using static FileCommon.NewDotNetTask;
 
 namespace PelleNex
 {

@@ -1,4 +1,3 @@
-using FileCommon;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
@@ -535,7 +534,7 @@ namespace PelleNex
             // type sends neither header.
             request.AddHeader("x-glad-allow", "1");
 
-            if (ClientOSEnv.ClientEnvType == EnvOSType.Windows)
+            if (ClientOSEnv.ClientEnvType == EnvOSType.winclient)
             {
                 request.AddHeader("x-glad-verinfo", "Windows Client;4;" + ClientOSEnv.ClientVersion);
                 request.AddHeader("x-glad-svragent", "false");

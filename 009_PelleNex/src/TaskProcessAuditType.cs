@@ -1,6 +1,5 @@
 using user;
 using System.Runtime.CompilerServices;
-using static user.MiscTools;
 
 namespace PelleNex
 {

@@ -1,6 +1,5 @@
 using user;
 using Newtonsoft.Json.Linq;
-using static user.MiscTools;
 
 namespace PelleNex
 {

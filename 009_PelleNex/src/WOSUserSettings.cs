@@ -4,8 +4,6 @@ using System.Runtime.Serialization.Json;
 
 using System.Diagnostics;
 
-using TallanorClientCore.Backup;
-using TallanorClientCore;
 
 namespace PelleNex
 {

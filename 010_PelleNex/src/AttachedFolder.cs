@@ -4,11 +4,12 @@ using System.Collections.Concurrent;
 using System.IO;
 using System.Net.Sockets;
 using System.Threading;
-using user = Com.Aldavio.GPrivate.Model;
 
 using SMBLibrary.Authentication.GSSAPI;
 using System.Runtime.Serialization;
 using Newtonsoft.Json;
+using FileChangeAction = SMBLibrary.FileAction;
+using user;
 
 namespace PelleNex
 {
@@ -554,11 +555,11 @@ namespace PelleNex
                     continue;
                 }
 
-                if (l.Action == FileChangeAction.FILE_ACTION_MODIFIED)
+                if (l.Action == FileChangeAction.Modified)
                 {
                     OnCloudFileModified(l);
                 }
-                else if (l.Action == FileChangeAction.FILE_ACTION_REMOVED)
+                else if (l.Action == FileChangeAction.Removed)
                 {
                     if (l.Type == ChangeEntryType.file)
                     {
@@ -569,7 +570,7 @@ namespace PelleNex
                         OnCloudFolderDeleted(l);
                     }
                 }
-                else if (l.Action == FileChangeAction.FILE_ACTION_ADDED)
+                else if (l.Action == FileChangeAction.Added)
                 {
                     if (l.Type == ChangeEntryType.file)
                     {
@@ -582,7 +583,7 @@ namespace PelleNex
                         OnCloudFolderCreated(l);
                     }
                 }
-                else if (l.Action == FileChangeAction.FILE_ACTION_RENAMED_NEW_NAME)
+                else if (l.Action == FileChangeAction.RenamedNewName)
                 {
                     if(l.CloudAction == CloudChangeAction.movefolderfiles)
                     {
@@ -773,6 +774,12 @@ namespace PelleNex
             return ret;
         }
 
+        //Path.TrimEndingDirectorySeparator of newer frameworks; a root such as "/" keeps its separator
+        private static string TrimEndingDirectorySeparator(string path)
+        {
+            return path.Length > 1 && path.EndsWith(Path.DirectorySeparatorChar.ToString()) ? path.Substring(0, path.Length - 1) : path;
+        }
+
         /// <summary>
         /// Both paths are resolved to full form before comparing, so "." and ".." segments cannot
         /// escape the check. Case is ignored except on Linux. The root itself counts as inside, and
@@ -786,8 +793,8 @@ namespace PelleNex
                 string root = Path.GetFullPath(string.IsNullOrEmpty(this.LocalFolder) ? "." : this.LocalFolder);
                 string full = Path.GetFullPath(path);
                 StringComparison cmp = ClientOSEnv.ClientEnvType == EnvOSType.LINUX ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase;
-                root = Path.TrimEndingDirectorySeparator(root);
-                if (string.Equals(Path.TrimEndingDirectorySeparator(full), root, cmp))
+                root = TrimEndingDirectorySeparator(root);
+                if (string.Equals(TrimEndingDirectorySeparator(full), root, cmp))
                     return true;
                 return full.StartsWith(root + Path.DirectorySeparatorChar, cmp);
             }
@@ -881,7 +888,7 @@ namespace PelleNex
 
                 }
             }
-            user.DirResult dt = ClientOSEnv.LocalListDir(LocalBase);
+            user.DirResult dt = ClientOSEnv.LocalListDir(LocalBase, null);
             if (dt == null)
             {
                 GTrace.TraceE("[AttachedFolder][" + this.CloudFolder + "][" + LocalFolder + "][" + LocalBase + "] MergeScanLocalStorage failed");
@@ -1005,7 +1012,7 @@ namespace PelleNex
         /// </summary>
         private user.Result ScanLocalStorage(string LocalBase, string CloudBase)
         {
-            user.DirResult dt = ClientOSEnv.LocalListDir(LocalBase);
+            user.DirResult dt = ClientOSEnv.LocalListDir(LocalBase, null);
             if (dt == null)
             {
                 GTrace.TraceE("[AttachedFolder][" + this.CloudFolder + "][" + LocalFolder + "][" + LocalBase + "]Scan failed");

@@ -71,7 +71,7 @@ namespace PelleNex
             ClientFileSystem.Start();
             CloudPorxy.Start();
 
-            if (ClientOSEnv.ClientEnvType != EnvOSType.MacClient)
+            if (ClientOSEnv.ClientEnvType != EnvOSType.mac)
             {
                 RestoreManager.Start();
             }

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using user = Torvirix.Interop.NetApi32.user;
 
 namespace PelleNex
 {
@@ -718,7 +717,7 @@ namespace PelleNex
             }
 
             user.DirResult dr = ClientOSEnv.LocalListDir(Base, null);
-            Torvirix.Interop.NetApi32.user.Result r = new user.Result();
+            user.Result r = new user.Result();
             if (dr == null)
             {
                 GTrace.TraceI("[RecurScanFolder][seeding]List dir null result:" + Base);
@@ -780,7 +779,7 @@ namespace PelleNex
             }
 
             user.DirResult dr = ClientOSEnv.LocalListDir(Base, null);
-            Torvirix.Interop.NetApi32.user.Result r = new user.Result();
+            user.Result r = new user.Result();
             if (dr == null)
             {
                 GTrace.TraceI("[RecurScanCacheFolderPurge][seeding]List dir null result:" + Base);

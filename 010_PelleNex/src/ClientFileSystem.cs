@@ -1,7 +1,3 @@
-using DataContract.ClientFileSystem;
-using DataContract.FolderMonitor;
-using DataContract.ListObjects;
-using DataContract.PublicView;
 using Newtonsoft.Json;
 using SMBLibrary;
 using System;
@@ -10,6 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Text;
+using FileChangeAction = SMBLibrary.FileAction;
 
 namespace PelleNex
 {
@@ -33,7 +30,7 @@ namespace PelleNex
                 SyncTaskMgr.Start();               
                 FileChangeManager.Start();
                 mCacheMgr.Start();
-                if (ClientOSEnv.ClientEnvType == EnvOSType.win1)
+                if (ClientOSEnv.ClientEnvType == EnvOSType.winclient)
                 {
                     CloudFileLockMgr.Start();
                     LocalOpenFileMgr.Start();
@@ -83,7 +80,7 @@ namespace PelleNex
         {
             mCacheMgr.Stop();
             mDirTaskWorkers.Reset();
-            if (ClientOSEnv.ClientEnvType == EnvOSType.win1)
+            if (ClientOSEnv.ClientEnvType == EnvOSType.winclient)
             {
                 DriveUsed = 0;
                 DriveQuota = (long)1 << 30;
@@ -258,7 +255,7 @@ namespace PelleNex
             result = FileSysDB.GetCloudFileInfo(fullPath, false);
             if (result != null)
             {
-                result.LastAccessTime = result.LastModifyTime;              
+                result.LastAccessTime = (long)result.LastModifyTime;              
                 return WOSRESULT.WR_SUCCESS;
             }
             return WOSRESULT.WR_NOT_FOUND;
@@ -276,7 +273,7 @@ namespace PelleNex
             result = FileSysDB.GetCloudFileInfo(fullPath, false);
             if (result != null)
             {
-                result.LastAccessTime = result.LastModifyTime;             
+                result.LastAccessTime = (long)result.LastModifyTime;             
                 return WOSRESULT.WR_SUCCESS;
             }
             if (FileFilters.IsTempFile(fullPath, false))
@@ -785,7 +782,7 @@ namespace PelleNex
                     {
                         if (item.Uploading == 0)
                         {
-                            item.Operation = CloudInfoOps.DELETED;
+                            item.Operation = CloudInfoOps.delete;
                             opList.Add(item);
                         }
                         continue;
@@ -808,7 +805,7 @@ namespace PelleNex
                         item.dwFileAttributes != foundOne.dwFileAttributes ||
                         item.ETag != foundOne.ETag)
                     {
-                        foundOne.Operation = CloudInfoOps.MODIFIED;
+                        foundOne.Operation = CloudInfoOps.update;
                     }else
                     {
                         try
@@ -845,14 +842,14 @@ namespace PelleNex
                 }             
                 switch (item.Operation)
                 {
-                    case CloudInfoOps.DELETED:
-                        eventList.Add(new FileChangeEntry(FileChangeAction.FILE_ACTION_REMOVED, RealPath, itemtype));
+                    case CloudInfoOps.delete:
+                        eventList.Add(new FileChangeEntry(FileChangeAction.Removed, RealPath, itemtype));
                         break;
-                    case CloudInfoOps.ADDED:
-                        eventList.Add(new FileChangeEntry(FileChangeAction.FILE_ACTION_ADDED, RealPath, itemtype));
+                    case CloudInfoOps.add:
+                        eventList.Add(new FileChangeEntry(FileChangeAction.Added, RealPath, itemtype));
                         break;
-                    case CloudInfoOps.MODIFIED:
-                        eventList.Add(new FileChangeEntry(FileChangeAction.FILE_ACTION_MODIFIED, RealPath, itemtype));
+                    case CloudInfoOps.update:
+                        eventList.Add(new FileChangeEntry(FileChangeAction.Modified, RealPath, itemtype));
                         break;
                 }
             }            

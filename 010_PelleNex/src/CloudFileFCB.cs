@@ -4,7 +4,7 @@ using System.Linq;
 using System.Text;
 using System.Threading;
 using SMBLibrary;
-using DriverLib;
+using FileChangeAction = SMBLibrary.FileAction;
 
 namespace PelleNex
 {
@@ -453,7 +453,7 @@ namespace PelleNex
         /// <summary>
         /// Folders and temp files do not record the opening process.
         /// </summary>
-        public void SetFileOpenProcessInfo(DriverLib.DriveOpenFile dof)
+        public void SetFileOpenProcessInfo(DriveOpenFile dof)
         {
             if (IsFolder || TempFile)
             {
@@ -590,7 +590,7 @@ namespace PelleNex
                         TimeSpan span = DateTime.Now - starttime;
                         if ((HideFileDownloadProgress == false) && (span.TotalMilliseconds >= 7000))
                         {
-                            WebUI.WebUICmdCenter.AddWebUICmd("downprogress", CloudFilePath, string.Format("{0}", new object[] { SyncedOffset }), string.Format("{0}", Size));
+                            WebUICmdCenter.AddWebUICmd("downprogress", CloudFilePath, string.Format("{0}", new object[] { SyncedOffset }), string.Format("{0}", Size));
                         }
                         // Stops waiting as soon as the download leaves LOADING (done or failed) or
                         // has covered the requested range. The read then falls through to the
@@ -721,7 +721,7 @@ namespace PelleNex
                 if (FileFilters.HasLeadingOrTrailingSpaces(newcloudpath))
                 {
                     string newfilename = System.IO.Path.GetFileName(newcloudpath.Replace("\uF028", " "));
-                    WebUI.WebUICmdCenter.SysTrayNotify("Rename Failed", "Please remove leading or trailing spaces for: " + newfilename, true);
+                    WebUICmdCenter.SysTrayNotify("Rename Failed", "Please remove leading or trailing spaces for: " + newfilename, true);
                     return new WOSRESULT(0xDEAD0001, "Invalid name: Please remove leading or trailing spaces");
                 }
 
@@ -779,11 +779,11 @@ namespace PelleNex
                             {
                                 if (r.Reason.StartsWith("OPERATION_NOT_ALLOWED"))
                                 {
-                                    WebUI.WebUICmdCenter.SysTrayNotify("Rename Failed", "You are not allowed to rename " + CloudFilePath, true);
+                                    WebUICmdCenter.SysTrayNotify("Rename Failed", "You are not allowed to rename " + CloudFilePath, true);
                                 }
                                 else if (r.Reason.StartsWith("File is locked"))
                                 {
-                                    WebUI.WebUICmdCenter.SysTrayNotify("Rename Failed", "A lock is currently in effect on " + CloudFilePath, true);
+                                    WebUICmdCenter.SysTrayNotify("Rename Failed", "A lock is currently in effect on " + CloudFilePath, true);
                                 }
                             }
                             return new WOSRESULT(0xDEAD0001, "failed to commit");
@@ -803,8 +803,8 @@ namespace PelleNex
                         if (!FileFilters.IsTempFile(OldCloudFilePath, IsFolder) && !FileFilters.IsTempFile(CloudFilePath, IsFolder))
                         {
                             SyncTaskMgr.AddSyncTask("MOVEFOLDER", CloudFilePath, OldCloudFilePath, "");
-                                changes.Add(new FileChangeEntry(FileChangeAction.FILE_ACTION_RENAMED_OLD_NAME, OldCloudFilePath, ChangeType));
-                                changes.Add(new FileChangeEntry(FileChangeAction.FILE_ACTION_RENAMED_NEW_NAME, CloudFilePath, ChangeType, OldCloudFilePath));
+                                changes.Add(new FileChangeEntry(FileChangeAction.RenamedOldName, OldCloudFilePath, ChangeType));
+                                changes.Add(new FileChangeEntry(FileChangeAction.RenamedNewName, CloudFilePath, ChangeType, OldCloudFilePath));
                         }
                         else if (FileFilters.IsTempFile(OldCloudFilePath, IsFolder) && !FileFilters.IsTempFile(CloudFilePath, IsFolder))
                         {
@@ -812,7 +812,7 @@ namespace PelleNex
                             CloudFileSystem.UploadLocalTempFolder(CloudFilePath, OldCloudFilePath);
                             FileSysDB.DeleteFileItem(OldCloudFilePath);
 
-                            changes.Add(new FileChangeEntry(FileChangeAction.FILE_ACTION_ADDED, CloudFilePath, ChangeType));
+                            changes.Add(new FileChangeEntry(FileChangeAction.Added, CloudFilePath, ChangeType));
                         }
                         if (changes.Count != 0)
                         {
@@ -1047,7 +1047,7 @@ namespace PelleNex
                 GTrace.TraceE("[FCB][r][cloud]" + CloudFilePath + "[failed][sync]," + offset.ToString() + "," + maxCount.ToString() + "," + SyncedOffset.ToString() + "," + Size.ToString() + "," + openresult.mErrorCode.ToString() + "," + openresult.Reason);
                 return openresult;
             }
-            if (mCloudFile.SyncStatus == RESPONSE_STATUS.STATUS_UNKNOWN)
+            if (mCloudFile.SyncStatus == CloudFileSyncStatus.unknow)
             {
                 openresult = new WOSRESULT(0xDEAD0094, "Not open yet");
                 GTrace.TraceE("[FCB][r][cloud]" + CloudFilePath + "[failed][bad status]," + offset.ToString() + "," + maxCount.ToString() + "," + SyncedOffset.ToString() + "," + Size.ToString() + "," + openresult.mErrorCode.ToString() + "," + openresult.Reason);
@@ -1183,7 +1183,7 @@ namespace PelleNex
                     // suppress the first send event for rename operation
                     if (NewFile != 0 && FileFilters.IsTempFile(CloudFilePath, IsFolder) == false)
                     {
-                        changes.Add(new FileChangeEntry(FileChangeAction.FILE_ACTION_ADDED, CloudFilePath, ChangeType));
+                        changes.Add(new FileChangeEntry(FileChangeAction.Added, CloudFilePath, ChangeType));
                     }
                 }
                 return;
@@ -1242,8 +1242,8 @@ namespace PelleNex
                             {
                                 SyncTaskMgr.AddSyncTask("DELETEFILE", OldCloudFilePath, "", "");
                             }
-                            changes.Add(new FileChangeEntry(FileChangeAction.FILE_ACTION_RENAMED_OLD_NAME, OldCloudFilePath, ChangeType));
-                            changes.Add(new FileChangeEntry(FileChangeAction.FILE_ACTION_RENAMED_NEW_NAME, CloudFilePath, ChangeType, OldCloudFilePath));
+                            changes.Add(new FileChangeEntry(FileChangeAction.RenamedOldName, OldCloudFilePath, ChangeType));
+                            changes.Add(new FileChangeEntry(FileChangeAction.RenamedNewName, CloudFilePath, ChangeType, OldCloudFilePath));
                         }
                         else if (FileFilters.IsTempFile(OldCloudFilePath, IsFolder) == true)
                         {
@@ -1254,14 +1254,14 @@ namespace PelleNex
                     {
                         if (TempFile == false)
                         {
-                            changes.Add(new FileChangeEntry(FileChangeAction.FILE_ACTION_ADDED, CloudFilePath, ChangeType));
+                            changes.Add(new FileChangeEntry(FileChangeAction.Added, CloudFilePath, ChangeType));
                         }
                     }
                     else
                     {
                         if (TempFile == false)
                         {
-                            changes.Add(new FileChangeEntry(FileChangeAction.FILE_ACTION_MODIFIED, CloudFilePath, ChangeType));
+                            changes.Add(new FileChangeEntry(FileChangeAction.Modified, CloudFilePath, ChangeType));
                         }
                     }
                 }
@@ -1320,8 +1320,8 @@ namespace PelleNex
                         {
                             SyncTaskMgr.AddSyncTask("MOVEFILE", CloudFilePath, OldCloudFilePath, "");
                         }
-                        changes.Add(new FileChangeEntry(FileChangeAction.FILE_ACTION_RENAMED_OLD_NAME, OldCloudFilePath, ChangeType));
-                        changes.Add(new FileChangeEntry(FileChangeAction.FILE_ACTION_RENAMED_NEW_NAME, CloudFilePath, ChangeType, OldCloudFilePath));
+                        changes.Add(new FileChangeEntry(FileChangeAction.RenamedOldName, OldCloudFilePath, ChangeType));
+                        changes.Add(new FileChangeEntry(FileChangeAction.RenamedNewName, CloudFilePath, ChangeType, OldCloudFilePath));
                     }
                     else if (oldistemp == true && newistemp == false)
                     {
@@ -1347,7 +1347,7 @@ namespace PelleNex
                                 }                                
                             }
                         }
-                        changes.Add(new FileChangeEntry(FileChangeAction.FILE_ACTION_ADDED, CloudFilePath, ChangeType));
+                        changes.Add(new FileChangeEntry(FileChangeAction.Added, CloudFilePath, ChangeType));
                     }
                     else
                     {
@@ -1425,7 +1425,7 @@ namespace PelleNex
             {
                 if (PendingCheckInMgr.isCheckedOut(CloudFilePath) == false)
                 {
-                    changes.Add(new FileChangeEntry(FileChangeAction.FILE_ACTION_REMOVED, CloudFilePath, ChangeType));
+                    changes.Add(new FileChangeEntry(FileChangeAction.Removed, CloudFilePath, ChangeType));
                 }                
             }
         }

@@ -66,8 +66,8 @@ namespace PelleNex
             //READ_CONTROL	0x00020000	The right to read the security descriptor and owner. If set, this mask indicates that the client requested READ_CONTROL access to the file or directory.
 
             if (((desiredAccess & AccessMask.GENERIC_WRITE) != 0)
-                || ((desiredAccess & AccessMask.FILE_WRITE_DATA) != 0)
-                || ((desiredAccess & AccessMask.FILE_APPEND_DATA) != 0))
+                || ((desiredAccess & (AccessMask)FileAccessMask.FILE_WRITE_DATA) != 0)
+                || ((desiredAccess & (AccessMask)FileAccessMask.FILE_APPEND_DATA) != 0))
             {
                 requested_aRight |= AccessRight.GLAD_PERM_WRITE;
             }
@@ -76,8 +76,8 @@ namespace PelleNex
                 requested_aRight |= AccessRight.GLAD_PERM_DELETE;
             }
             if (((desiredAccess & AccessMask.GENERIC_READ) != 0)
-                || ((desiredAccess & AccessMask.FILE_READ_DATA) != 0)
-                || ((desiredAccess & AccessMask.FILE_READ_ATTRIBUTES) != 0))
+                || ((desiredAccess & (AccessMask)FileAccessMask.FILE_READ_DATA) != 0)
+                || ((desiredAccess & (AccessMask)FileAccessMask.FILE_READ_ATTRIBUTES) != 0))
             {
                 // GENERIC_READ, FILE_READ_DATA and FILE_READ_ATTRIBUTES map to read. EXECUTE,
                 // WRITE_ATTRIBUTES, WRITE_DAC, WRITE_OWNER and READ_CONTROL map to nothing, so a
@@ -435,8 +435,8 @@ namespace PelleNex
             //READ_CONTROL	0x00020000	The right to read the security descriptor and owner. If set, this mask indicates that the client requested READ_CONTROL access to the file or directory.
 
             if (((desiredAccess & AccessMask.GENERIC_WRITE) != 0)
-                || ((desiredAccess & AccessMask.FILE_WRITE_DATA) != 0)
-                || ((desiredAccess & AccessMask.FILE_APPEND_DATA) != 0))
+                || ((desiredAccess & (AccessMask)FileAccessMask.FILE_WRITE_DATA) != 0)
+                || ((desiredAccess & (AccessMask)FileAccessMask.FILE_APPEND_DATA) != 0))
             {
                 requested_aRight |= AccessRight.GLAD_PERM_WRITE;
             }
@@ -445,8 +445,8 @@ namespace PelleNex
                 requested_aRight |= AccessRight.GLAD_PERM_DELETE;
             }
             if (((desiredAccess & AccessMask.GENERIC_READ) != 0)
-                || ((desiredAccess & AccessMask.FILE_READ_DATA) != 0)
-                || ((desiredAccess & AccessMask.FILE_READ_ATTRIBUTES) != 0))
+                || ((desiredAccess & (AccessMask)FileAccessMask.FILE_READ_DATA) != 0)
+                || ((desiredAccess & (AccessMask)FileAccessMask.FILE_READ_ATTRIBUTES) != 0))
             {
                 requested_aRight |= AccessRight.GLAD_PERM_READ;
             }

@@ -8,12 +8,8 @@ using System.Security.Principal;
 using System.Collections.Concurrent;
 using SMBLibrary;
 using user;
-using DataContract;
 using SMBLibrary.SMB2;
 using DraviFen;
-using netDiskLib;
-using QueryArguments;
-using Utilities;
 
 namespace PelleNex
 {
@@ -28,7 +24,7 @@ namespace PelleNex
         /// </summary>
         public static WOSRESULT SyncFolderList(
             out List<CloudFileInfo> contents,
-            string Container, bool Background)
+            string Container, bool Background = false)
         {
             contents = null;
 
@@ -85,7 +81,7 @@ namespace PelleNex
                     // returned list.
                     try
                     {
-                        fi.Operation = CloudInfoOps.Add;
+                        fi.Operation = CloudInfoOps.add;
                         RemoteFiles.Add(x.Key, fi);
                     }
                     catch (Exception)
@@ -157,7 +153,7 @@ namespace PelleNex
                         if (fi.Uploading == 0)
                         {
                             //deleted, now delete local
-                            fi.Operation = CloudInfoOps.Delete;
+                            fi.Operation = CloudInfoOps.delete;
                             OpList.Add(fi);
                             // The local cache file is removed at once, while the database row is
                             // only marked Delete and removed later by ApplyDirChanges.
@@ -192,7 +188,7 @@ namespace PelleNex
                     {
                         // The remote entry stays in the dictionary marked Update. The local row's
                         // LastModifyTime is compared with the remote CreationTime.
-                        cinfo.Operation = CloudInfoOps.Update;
+                        cinfo.Operation = CloudInfoOps.update;
                     }
                     else
                     {

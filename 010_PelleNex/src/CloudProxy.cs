@@ -155,13 +155,13 @@ namespace PelleNex
         private static void HandleGetVersion(string CmdId, string Cmd, string Para)
         {
             System.Text.StringBuilder builder = new System.Text.StringBuilder();
-            if (ClientOSEnv.ClientEnvType == EnvOSType.WindowsClient)
+            if (ClientOSEnv.ClientEnvType == EnvOSType.winclient)
             {
                 // Reply starts with the client kind and "3" on separate lines, followed by a line
                 // break from AppendLine.
                 builder.AppendLine("Windows Client" + "\n" + "3");
             }
-            else if (ClientOSEnv.ClientEnvType == EnvOSType.ServerAgent)
+            else if (ClientOSEnv.ClientEnvType == EnvOSType.winsvragent)
             {
                 builder.AppendLine("Server Agent" + "\n" + "3");
             }
@@ -544,7 +544,7 @@ namespace PelleNex
             {
                 // When offline, non-server clients retry every 5 seconds without polling; server
                 // agents always poll.
-                if (TraceCounter.WOS_IS_OFFLINE && ClientOSEnv.ClientEnvType != EnvOSType.ServerAgent)
+                if (TraceCounter.WOS_IS_OFFLINE && ClientOSEnv.ClientEnvType != EnvOSType.winsvragent)
                 {
                     GTrace.TraceE("[NodeRequestWorker]offline ignore\n");
                     CommonUtilsShared.Sleep(5000);
@@ -554,7 +554,7 @@ namespace PelleNex
                 // Non-server clients poll only while the channel is active (a command within 120
                 // seconds), when kept open, or once notified. Otherwise they wait in 10-second
                 // slices so a stop is noticed.
-                if (ClientOSEnv.ClientEnvType != EnvOSType.ServerAgent && TraceCounter.WOS_KEEP_CMD_CHANNLE == false && IsActiveChannel() == false)
+                if (ClientOSEnv.ClientEnvType != EnvOSType.winsvragent && TraceCounter.WOS_KEEP_CMD_CHANNLE == false && IsActiveChannel() == false)
                 {
                     if (mNotifyEvent.WaitOne(10000) == false)
                     {

@@ -3,12 +3,7 @@ using System.Runtime.Serialization.Json;
 using System.Xml.Serialization;
 
 
-using DeviceApiContract;
-using CspGlueDataContract;
 
-using Utilities.Extension;
-using Utilities.Filesystem;
-using Utilities.Mime;
 
 
 namespace PelleNex

@@ -1,9 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
-using DataContract;
-using Utilities;
 using SMBLibrary;
+using Utilities;
+using FileChangeAction = SMBLibrary.FileAction;
 
 
 namespace PelleNex

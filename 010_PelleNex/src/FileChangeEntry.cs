@@ -1,5 +1,6 @@
 using System;
 using SMBLibrary;
+using FileChangeAction = SMBLibrary.FileAction;
 
 
 namespace PelleNex
@@ -36,7 +37,7 @@ namespace PelleNex
         }
 
 
-        public FileChangeEntry(FileChangeAction action, string fullPath, ChangeEntryType type, long changeId)
+        public FileChangeEntry(FileChangeAction action, string fullPath, ChangeEntryType type, long changeId = 0)
         {
             Action = action;
             FullPath = fullPath;
@@ -47,7 +48,7 @@ namespace PelleNex
         }
 
 
-        public FileChangeEntry(FileChangeAction action, string fullPath, ChangeEntryType type, string oldPath, long changeId)
+        public FileChangeEntry(FileChangeAction action, string fullPath, ChangeEntryType type, string oldPath, long changeId = 0)
         {
             Action = action;
             FullPath = fullPath;

@@ -5,6 +5,7 @@ using System.Diagnostics;
 using System.Threading;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
+using FileChangeAction = SMBLibrary.FileAction;
 
 namespace PelleNex
 {
@@ -182,7 +183,7 @@ namespace PelleNex
         private void HandleDeleteFile(user.FenraTra gfc, List<FileChangeEntry> changes)
         {
             ResetParentFolderCacheTime(gfc.ResolvedFileName);
-            changes.Add(new FileChangeEntry(FileChangeAction.FILE_ACTION_REMOVED, gfc.ResolvedFileName, ChangeEntryType.file, gfc.ChangeId));
+            changes.Add(new FileChangeEntry(FileChangeAction.Removed, gfc.ResolvedFileName, ChangeEntryType.file, gfc.ChangeId));
 
             LocalCachedFile.DeleteCacheFile(gfc.ResolvedFileName, 0, true);
 
@@ -190,12 +191,12 @@ namespace PelleNex
         private void HandleDeleteFolder(user.FenraTra gfc, List<FileChangeEntry> changes)
         {
             ResetParentFolderCacheTime(gfc.ResolvedFileName);
-            changes.Add(new FileChangeEntry(FileChangeAction.FILE_ACTION_REMOVED, gfc.ResolvedFileName, ChangeEntryType.folder, gfc.ChangeId));
+            changes.Add(new FileChangeEntry(FileChangeAction.Removed, gfc.ResolvedFileName, ChangeEntryType.folder, gfc.ChangeId));
         }
         private void HandleCreateFolder(user.FenraTra gfc, List<FileChangeEntry> changes)
         {
             ResetParentFolderCacheTime(gfc.ResolvedFileName);
-            changes.Add(new FileChangeEntry(FileChangeAction.FILE_ACTION_ADDED, gfc.ResolvedFileName, ChangeEntryType.folder, gfc.ChangeId));
+            changes.Add(new FileChangeEntry(FileChangeAction.Added, gfc.ResolvedFileName, ChangeEntryType.folder, gfc.ChangeId));
         }
         /// <summary>
         /// A Trace starting with "^^" carries the old name in the same container; it yields an
@@ -218,9 +219,9 @@ namespace PelleNex
                 }
 
                 GTrace.TraceI("[ChangeMgr][change][rename]" + oldFile + "===>" + gfc.ResolvedFileName);
-                changes.Add(new FileChangeEntry(FileChangeAction.FILE_ACTION_RENAMED_OLD_NAME, oldFile,
+                changes.Add(new FileChangeEntry(FileChangeAction.RenamedOldName, oldFile,
                     ChangeEntryType.unknown, gfc.ChangeId));
-                changes.Add(new FileChangeEntry(FileChangeAction.FILE_ACTION_RENAMED_NEW_NAME, gfc.ResolvedFileName,
+                changes.Add(new FileChangeEntry(FileChangeAction.RenamedNewName, gfc.ResolvedFileName,
                     ChangeEntryType.unknown, oldFile, gfc.ChangeId));
             }
             else
@@ -245,9 +246,9 @@ namespace PelleNex
                 ResetParentFolderCacheTime(DestFile);
             }
             ResetParentFolderCacheTime(gfc.ResolvedFileName);
-            changes.Add(new FileChangeEntry(FileChangeAction.FILE_ACTION_REMOVED, gfc.ResolvedFileName,
+            changes.Add(new FileChangeEntry(FileChangeAction.Removed, gfc.ResolvedFileName,
                 ChangeEntryType.file, gfc.ChangeId));
-            changes.Add(new FileChangeEntry(FileChangeAction.FILE_ACTION_ADDED, gfc.Trace,
+            changes.Add(new FileChangeEntry(FileChangeAction.Added, gfc.Trace,
                 ChangeEntryType.file, gfc.ChangeId));
         }
         private void HandleMoveFolderFiles(user.FenraTra gfc, List<FileChangeEntry> changes)
@@ -259,18 +260,18 @@ namespace PelleNex
             }
             ResetItemCacheTime(gfc.ResolvedFileName);
             GTrace.TraceI("[ChangeMgr][change][movefolefiles]" + gfc.ResolvedFileName + "===>" + DestFile);
-            changes.Add(new FileChangeEntry(FileChangeAction.FILE_ACTION_RENAMED_OLD_NAME, gfc.ResolvedFileName,
+            changes.Add(new FileChangeEntry(FileChangeAction.RenamedOldName, gfc.ResolvedFileName,
                 ChangeEntryType.folder, gfc.ChangeId));
-            changes.Add(new FileChangeEntry(FileChangeAction.FILE_ACTION_RENAMED_NEW_NAME, DestFile,
+            changes.Add(new FileChangeEntry(FileChangeAction.RenamedNewName, DestFile,
                 ChangeEntryType.folder, gfc.ResolvedFileName, CloudChangeAction.movefolderfiles, gfc.ChangeId));
         }
         private void HandleCopyFolderFiles(user.FenraTra gfc, List<FileChangeEntry> changes)
         {
             var DestFile = GetDestFilePath(gfc);
             GTrace.TraceI("[ChangeMgr][change][copyfolerfiles]" + gfc.ResolvedFileName + "===>" + DestFile);
-            changes.Add(new FileChangeEntry(FileChangeAction.FILE_ACTION_RENAMED_OLD_NAME, gfc.ResolvedFileName,
+            changes.Add(new FileChangeEntry(FileChangeAction.RenamedOldName, gfc.ResolvedFileName,
                 ChangeEntryType.folder, gfc.ChangeId));
-            changes.Add(new FileChangeEntry(FileChangeAction.FILE_ACTION_RENAMED_NEW_NAME, DestFile,
+            changes.Add(new FileChangeEntry(FileChangeAction.RenamedNewName, DestFile,
                 ChangeEntryType.folder, gfc.ResolvedFileName, CloudChangeAction.copyfolderfiles, gfc.ChangeId));
         }
 
@@ -285,12 +286,12 @@ namespace PelleNex
             // A file not yet known locally is reported as added rather than modified.
             if ((FileSysDB.GetCloudFileInfo(gfc.ResolvedFileName, false) == null))
             {
-                changes.Add(new FileChangeEntry(FileChangeAction.FILE_ACTION_ADDED, gfc.ResolvedFileName,
+                changes.Add(new FileChangeEntry(FileChangeAction.Added, gfc.ResolvedFileName,
                     ChangeEntryType.file, gfc.ChangeId));
             }
             else
             {
-                changes.Add(new FileChangeEntry(FileChangeAction.FILE_ACTION_MODIFIED, gfc.ResolvedFileName,
+                changes.Add(new FileChangeEntry(FileChangeAction.Modified, gfc.ResolvedFileName,
                     ChangeEntryType.file, gfc.ChangeId));
             }
         }
@@ -298,7 +299,7 @@ namespace PelleNex
         private void HandleUpdateFolder(user.FenraTra gfc, List<FileChangeEntry> changes)
         {
             ResetItemCacheTime(gfc.ResolvedFileName);
-            changes.Add(new FileChangeEntry(FileChangeAction.FILE_ACTION_MODIFIED, gfc.ResolvedFileName,
+            changes.Add(new FileChangeEntry(FileChangeAction.Modified, gfc.ResolvedFileName,
                 ChangeEntryType.folder, gfc.ChangeId));
         }
 

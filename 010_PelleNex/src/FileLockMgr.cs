@@ -6,7 +6,6 @@ using System.Security.AccessControl;
 using System.Security.Principal;
 using System.Collections.Concurrent;
 using user;
-using DataContract;
 using DraviFen;
 
 

@@ -2,10 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using System.Security.Cryptography;
-using netDiskLib;
 using user;
-using Utilities;
-using DataContract;
 
 namespace PelleNex
 {

@@ -15,7 +15,7 @@ namespace PelleNex
         private string mOwnerId;
         private string mHostId;
         private string mHostName;
-        private LinkedFolderType mType;
+        private user.GladLinkedFolderType mType;
         
         public string CloudFolder
         {
@@ -69,7 +69,7 @@ namespace PelleNex
             }
         }
 
-        public LinkedFolderType Type
+        public user.GladLinkedFolderType Type
         {
             get
             {

@@ -962,7 +962,7 @@ namespace PelleNex
         else
         {
           sysInfo.SyncTaskStatus = ti.TaskState.ToString();
-          sysInfo.Paused = ti.TaskState == ValreTixAgent.SyncTaskStatus.Paused;
+          sysInfo.Paused = ti.TaskState == SyncTaskStatus.Paused;
 
           if (sysInfo.Paused)
           {
@@ -972,17 +972,17 @@ namespace PelleNex
           {
             switch (ti.TaskState)
             {
-              case ValreTixAgent.SyncTaskStatus.Pending:
+              case SyncTaskStatus.Pending:
                 sysInfo.SyncTaskStatus = "Pending";
                 break;
 
-              case ValreTixAgent.SyncTaskStatus.Error:
-              case ValreTixAgent.SyncTaskStatus.TempError:
-              case ValreTixAgent.SyncTaskStatus.HoldOn:
+              case SyncTaskStatus.FAILED_NO_RETRY:
+              case SyncTaskStatus.FAILED:
+              case SyncTaskStatus.INVALID_TASK:
                 sysInfo.SyncTaskStatus = "Error";
                 break;
 
-              case ValreTixAgent.SyncTaskStatus.Completed:
+              case SyncTaskStatus.Completed:
                 sysInfo.SyncTaskStatus = "Completed";
                 break;
 

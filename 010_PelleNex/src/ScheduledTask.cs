@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using user;
+using FileChangeAction = SMBLibrary.FileAction;
 
 
 namespace PelleNex
@@ -499,7 +500,7 @@ namespace PelleNex
                 this.TaskState = SyncTaskStatus.Processing;
                 foreach (SubTask st in subtasks)
                 {
-                    st.TaskState = (int)Worker.TASK_STATE.PROCESSING;
+                    st.TaskState = (int)SyncTaskStatus.Processing;
                 }
                 this.mSubtaskTable.UpdateSubtaskStatus(subtasks);
             }
@@ -566,13 +567,13 @@ namespace PelleNex
                 else
                 {
                     // Unknown names are marked INVALID, not FAILED, on this path.
-                    gt.TaskState = (int)(WOS.TASK_STATE.INVALID);
+                    gt.TaskState = (int)(SyncTaskStatus.INVALID_TASK);
                     gt.Reason = "No task handler";
                 }
             }
             catch (Exception ex)
             {
-                gt.TaskState = (int)(WOS.TASK_STATE.FAILED);
+                gt.TaskState = (int)(SyncTaskStatus.Failed);
                 gt.Reason = ex.Message;
             }
 
@@ -593,7 +594,7 @@ namespace PelleNex
         /// </summary>
         private void AddFinishedTask(SubTask gt)
         {
-            if (gt.TaskState == (int)Worker.TASK_STATE.PROCESSED)
+            if (gt.TaskState == (int)SyncTaskStatus.Completed)
             {
                 GTrace.AuditI("[ScheduleTask][processed]" + gt.TaskName + "," + gt.Para1 + "," + gt.Para2);
             }
@@ -673,13 +674,13 @@ namespace PelleNex
                 }
                 else
                 {
-                    gt.TaskState = (int)(WOS.TASK_STATE.FAILED);
+                    gt.TaskState = (int)(SyncTaskStatus.Failed);
                     gt.Reason = "No task handler";
                 }
             }
             catch (Exception ex)
             {
-                gt.TaskState = (int)(WOS.TASK_STATE.FAILED);
+                gt.TaskState = (int)(SyncTaskStatus.Failed);
                 gt.Reason = ex.Message;
             }
 
@@ -702,13 +703,13 @@ namespace PelleNex
                     System.IO.Directory.Delete(strTmp, true);
                 }
                 GTrace.TraceI("[ScheduleTask][localdelfolder]" + st.Para1 + ", done");
-                st.TaskState = (int)Worker.TASK_STATE.PROCESSED;
+                st.TaskState = (int)SyncTaskStatus.Completed;
             }
             catch (Exception ex)
             {
                 GTrace.TraceE("[ScheduleTask][localdelfolder]" + st.Para1 +
                     ", failed, ex:" + ex.ToString());
-                st.TaskState = (int)Worker.TASK_STATE.FAILED;
+                st.TaskState = (int)SyncTaskStatus.Failed;
                 st.Reason = ex.Message;
             }
         }
@@ -723,7 +724,7 @@ namespace PelleNex
                 if (System.IO.Directory.Exists(st.Para1))
                 {
                     GTrace.TraceI("[ScheduleTask][localcreatefolder]" + st.Para1 + ", already exists");
-                    st.TaskState = (int)Worker.TASK_STATE.PROCESSED;
+                    st.TaskState = (int)SyncTaskStatus.Completed;
                     return;
                 }
                 System.IO.Directory.CreateDirectory(strTmp);
@@ -734,13 +735,13 @@ namespace PelleNex
                 ClientOSEnv.OSEnv.LocalFileSystem.GrantWriteFolderAccess(st.Para1);
 
                 GTrace.TraceI("[ScheduleTask][localcreatefolder]" + st.Para1 + ", done");
-                st.TaskState = (int)Worker.TASK_STATE.PROCESSED;
+                st.TaskState = (int)SyncTaskStatus.Completed;
             }
             catch (Exception ex)
             {
                 GTrace.TraceE("[ScheduleTask][localcreatefolder]" + st.Para1 +
                     ", failed, ex:" + ex.ToString());
-                st.TaskState = (int)Worker.TASK_STATE.FAILED;
+                st.TaskState = (int)SyncTaskStatus.Failed;
                 st.Reason = ex.Message;
             }
         }
@@ -758,7 +759,7 @@ namespace PelleNex
                 {
                     GTrace.TraceE("[ScheduleTask][localmovefolder]" + st.Para2 +
                         "===>" + st.Para1 + ", failed, list src failed");
-                    st.TaskState = (int)Worker.TASK_STATE.PROCESSED;
+                    st.TaskState = (int)SyncTaskStatus.Completed;
                     return;
 
                 }
@@ -766,7 +767,7 @@ namespace PelleNex
                 {
                     GTrace.TraceE("[ScheduleTask][localmovefolder]" + st.Para2 +
                         "===>" + st.Para1 + ", failed, list src failed:" + dr.Reason);
-                    st.TaskState = (int)Worker.TASK_STATE.PROCESSED;
+                    st.TaskState = (int)SyncTaskStatus.Completed;
                     return;
                 }
                 if ((dr.Contents == null) || (dr.Contents.Count == 0))
@@ -774,7 +775,7 @@ namespace PelleNex
 
                     GTrace.TraceW("[ScheduleTask][localmovefolder]" + st.Para2 +
                         "===>" + st.Para1 + ", src folder doesnt have file");
-                    st.TaskState = (int)Worker.TASK_STATE.PROCESSED;
+                    st.TaskState = (int)SyncTaskStatus.Completed;
                     return;
                 }
                 foreach (FileNode fn in dr.Contents)
@@ -788,27 +789,27 @@ namespace PelleNex
                         {
                             GTrace.TraceE("[ScheduleTask][localmovefolder]" + srcpath + "===>" + dstpath +
                                 ", move file fialed");
-                            st.TaskState = (int)Worker.TASK_STATE.PROCESSED;
+                            st.TaskState = (int)SyncTaskStatus.Completed;
                             return;
                         }
                         if (!ret.Success)
                         {
                             GTrace.TraceE("[ScheduleTask][localmovefolder]" + srcpath + "===>" + dstpath +
                                 ", move file failed:" + ret.Reason);
-                            st.TaskState = (int)Worker.TASK_STATE.PROCESSED;
+                            st.TaskState = (int)SyncTaskStatus.Completed;
                             return;
                         }
                     }
                 }
 
-                st.TaskState = (int)Worker.TASK_STATE.PROCESSED;
+                st.TaskState = (int)SyncTaskStatus.Completed;
             }
             catch (Exception ex)
             {
                 GTrace.TraceE("[ScheduleTask][localmovefolder]" + st.Para2 +
                     "===>" + st.Para1 +
                     ", failed, ex:" + ex.ToString());
-                st.TaskState = (int)Worker.TASK_STATE.FAILED;
+                st.TaskState = (int)SyncTaskStatus.Failed;
                 st.Reason = ex.Message;
             }
         }
@@ -825,7 +826,7 @@ namespace PelleNex
                 {
                     GTrace.TraceE("[ScheduleTask][localcopyfolder]" + st.Para2 +
                         "===>" + st.Para1 + ", failed, list src failed");
-                    st.TaskState = (int)Worker.TASK_STATE.PROCESSED;
+                    st.TaskState = (int)SyncTaskStatus.Completed;
                     return;
 
                 }
@@ -833,7 +834,7 @@ namespace PelleNex
                 {
                     GTrace.TraceE("[ScheduleTask][localcopyfolder]" + st.Para2 +
                         "===>" + st.Para1 + ", failed, list src failed:" + dr.Reason);
-                    st.TaskState = (int)Worker.TASK_STATE.PROCESSED;
+                    st.TaskState = (int)SyncTaskStatus.Completed;
                     return;
                 }
                 if ((dr.Contents == null) || (dr.Contents.Count == 0))
@@ -841,7 +842,7 @@ namespace PelleNex
 
                     GTrace.TraceW("[ScheduleTask][localcopyfolder]" + st.Para2 +
                         "===>" + st.Para1 + ", src folder doesnt have file");
-                    st.TaskState = (int)Worker.TASK_STATE.PROCESSED;
+                    st.TaskState = (int)SyncTaskStatus.Completed;
                     return;
                 }
                 foreach (FileNode fn in dr.Contents)
@@ -855,27 +856,27 @@ namespace PelleNex
                         {
                             GTrace.TraceE("[ScheduleTask][localcopyfolder]" + srcpath + "===>" + dstpath +
                                 ", move file fialed");
-                            st.TaskState = (int)Worker.TASK_STATE.PROCESSED;
+                            st.TaskState = (int)SyncTaskStatus.Completed;
                             return;
                         }
                         if (!ret.Success)
                         {
                             GTrace.TraceE("[ScheduleTask][localcopyfolder]" + srcpath + "===>" + dstpath +
                                 ", move file failed:" + ret.Reason);
-                            st.TaskState = (int)Worker.TASK_STATE.PROCESSED;
+                            st.TaskState = (int)SyncTaskStatus.Completed;
                             return;
                         }
                     }
                 }
 
-                st.TaskState = (int)Worker.TASK_STATE.PROCESSED;
+                st.TaskState = (int)SyncTaskStatus.Completed;
             }
             catch (Exception ex)
             {
                 GTrace.TraceE("[ScheduleTask][localcopyfolder]" + st.Para2 +
                     "===>" + st.Para1 +
                     ", failed, ex:" + ex.ToString());
-                st.TaskState = (int)Worker.TASK_STATE.FAILED;
+                st.TaskState = (int)SyncTaskStatus.Failed;
                 st.Reason = ex.Message;
             }
         }
@@ -889,20 +890,20 @@ namespace PelleNex
                 if (!System.IO.File.Exists(st.Para2))
                 {
                     GTrace.TraceI("[ScheduleTask][localrenamefile]" + st.Para2 + "===>" + st.Para1 + ", src not exists");
-                    st.TaskState = (int)Worker.TASK_STATE.PROCESSED;
+                    st.TaskState = (int)SyncTaskStatus.Completed;
                     return;
                 }
 
                 System.IO.File.Move(st.Para2, strTmp);
                 System.IO.File.Move(strTmp, st.Para1);
                 GTrace.TraceI("[ScheduleTask][localrenamefile]" + st.Para2 + "===>" + st.Para1 + ", done");
-                st.TaskState = (int)Worker.TASK_STATE.PROCESSED;
+                st.TaskState = (int)SyncTaskStatus.Completed;
             }
             catch (Exception ex)
             {
                 GTrace.TraceE("[ScheduleTask][localrenamefile]" + st.Para2 + "===>" + st.Para1 + 
                     ", failed, ex:" + ex.ToString());
-                st.TaskState = (int)Worker.TASK_STATE.FAILED;
+                st.TaskState = (int)SyncTaskStatus.Failed;
                 st.Reason = ex.Message;
             }
         }
@@ -916,20 +917,20 @@ namespace PelleNex
                 if (!System.IO.Directory.Exists(st.Para2))
                 {
                     GTrace.TraceI("[ScheduleTask][localrenamefolder]" + st.Para2 + "===>" + st.Para1 + ", src not exists");
-                    st.TaskState = (int)Worker.TASK_STATE.PROCESSED;
+                    st.TaskState = (int)SyncTaskStatus.Completed;
                     return;
                 }
 
                 System.IO.Directory.Move(st.Para2, strTmp);
                 System.IO.Directory.Move(strTmp, st.Para1);
                 GTrace.TraceI("[ScheduleTask][localrenamefolder]" + st.Para2 + "===>" + st.Para1 + ", done");
-                st.TaskState = (int)Worker.TASK_STATE.PROCESSED;
+                st.TaskState = (int)SyncTaskStatus.Completed;
             }
             catch (Exception ex)
             {
                 GTrace.TraceE("[ScheduleTask][localrenamefolder]" + st.Para2 + "===>" + st.Para1 +
                     ", failed, ex:" + ex.ToString());
-                st.TaskState = (int)Worker.TASK_STATE.FAILED;
+                st.TaskState = (int)SyncTaskStatus.Failed;
                 st.Reason = ex.Message;
             }
         }
@@ -947,20 +948,20 @@ namespace PelleNex
                     {
                         GTrace.TraceE("[ScheduleTask][localdel]" + st.Para1 + 
                             "==>" + strTmp + ", failed rename dest file");
-                        st.TaskState = (int)Worker.TASK_STATE.FAILED;
+                        st.TaskState = (int)SyncTaskStatus.Failed;
                         st.Reason = "failed to rename dest file";
                         return;
                     }
                     LocalOSFileSys.DeleteFile(strTmp);
                 }
                 GTrace.TraceI("[ScheduleTask][localdel]" + st.Para1 + ", done");
-                st.TaskState = (int)Worker.TASK_STATE.PROCESSED;
+                st.TaskState = (int)SyncTaskStatus.Completed;
             }
             catch (Exception ex)
             {
                 GTrace.TraceE("[ScheduleTask][localdel]" + st.Para1 + 
                     ", failed, ex:" + ex.ToString());
-                st.TaskState = (int)Worker.TASK_STATE.FAILED;
+                st.TaskState = (int)SyncTaskStatus.Failed;
                 st.Reason = ex.Message;
             }
         }
@@ -986,7 +987,7 @@ namespace PelleNex
                     if (bfifo.Success && !bfifo.FileExist)
                     {
                         GTrace.TraceE("[ScheduleTask][download]" + st.Para1 + ", failed to get file info, not found:" + bfifo.Reason);
-                        st.TaskState = (int)Worker.TASK_STATE.PROCESSED;
+                        st.TaskState = (int)SyncTaskStatus.Completed;
                         return;
                     }
                     else if (!bfifo.Success)
@@ -994,7 +995,7 @@ namespace PelleNex
                         if(bfifo.Reason == FAILED_REASON.NOT_FOUND.ToString())
                         {
                             GTrace.TraceE("[ScheduleTask][download]" + st.Para1 + ", failed to get file info, not found-1:" + bfifo.Reason);
-                            st.TaskState = (int)Worker.TASK_STATE.PROCESSED;
+                            st.TaskState = (int)SyncTaskStatus.Completed;
                             return;
                         }
                     }
@@ -1004,14 +1005,14 @@ namespace PelleNex
                 if (res == null)
                 {
                     GTrace.TraceE("[ScheduleTask][download]" + st.Para1 + "===>" + st.Para2 + ", failed:null result");
-                    st.TaskState = (int)Worker.TASK_STATE.FAILED;
+                    st.TaskState = (int)SyncTaskStatus.Failed;
                     st.Reason = "Null result";
                     return;
                 }
                 if (!res.Success)
                 {
                     GTrace.TraceE("[ScheduleTask][download]" + st.Para1 + "==>" + st.Para2 + ", failed:" + res.Reason);
-                    st.TaskState = (int)Worker.TASK_STATE.FAILED;
+                    st.TaskState = (int)SyncTaskStatus.Failed;
                     st.Reason = res.Reason;
                     return;
                 }
@@ -1026,7 +1027,7 @@ namespace PelleNex
                     {
                         GTrace.TraceE("[ScheduleTask][download]" + st.Para2 +
                             "==>" + strTmpOld + ", failed rename dest file");
-                        st.TaskState = (int)Worker.TASK_STATE.FAILED;
+                        st.TaskState = (int)SyncTaskStatus.Failed;
                         st.Reason = "failed to rename dest file";
                         LocalOSFileSys.DeleteFile(strTmp);
                         return;
@@ -1036,7 +1037,7 @@ namespace PelleNex
                 {
                     GTrace.TraceE("[ScheduleTask][download]" + strTmp + 
                         "==>" + st.Para2 + ", rename to dest file");
-                    st.TaskState = (int)Worker.TASK_STATE.FAILED;
+                    st.TaskState = (int)SyncTaskStatus.Failed;
                     st.Reason = "rename to dest file";
                     LocalOSFileSys.DeleteFile(strTmp);
                     return;
@@ -1047,7 +1048,7 @@ namespace PelleNex
                 }
 
                 GTrace.TraceI("[ScheduleTask][download]" + st.Para1 + "==>" + st.Para2 + ", done");
-                st.TaskState = (int)Worker.TASK_STATE.PROCESSED;
+                st.TaskState = (int)SyncTaskStatus.Completed;
             }
             catch (System.IO.DirectoryNotFoundException ex)
             {
@@ -1055,14 +1056,14 @@ namespace PelleNex
                 // Creates the missing parent directory for the temp path. The task is still marked
                 // FAILED, so a later pass can retry it once the directory exists.
                 LocalOSFileSys.EnsureLocalDirExists(strTmp, true);
-                st.TaskState = (int)Worker.TASK_STATE.FAILED;
+                st.TaskState = (int)SyncTaskStatus.Failed;
                 st.Reason = ex.Message;
             }
             catch (Exception ex)
             {
                 GTrace.TraceE("[ScheduleTask][download]" + st.Para1 + "===>" + st.Para2 +
                     ", failed, ex:" + ex.ToString());
-                st.TaskState = (int)Worker.TASK_STATE.FAILED;
+                st.TaskState = (int)SyncTaskStatus.Failed;
                 st.Reason = ex.Message;
             }
         }
@@ -1106,7 +1107,7 @@ namespace PelleNex
                 if (string.IsNullOrEmpty(st.Para2))
                 {
                     GTrace.AuditW("[ScheduleTask][put]" + st.Para1 + "," + st.Para2 + "," + st.Para3 + "," + st.TotalSize.ToString() + ", failed to open source, empty path");
-                    st.TaskState = (int)Worker.TASK_STATE.PROCESSED;
+                    st.TaskState = (int)SyncTaskStatus.Completed;
                     TaskScheduler.OnSubTaskCompleted(this.TaskId, st);
                     return;
                 }
@@ -1118,7 +1119,7 @@ namespace PelleNex
                 if (null == fs)
                 {
                     GTrace.TraceE("[ScheduleTask][put]" + st.Para1 + "," + st.Para2 + "," + st.Para3 + "," + st.TotalSize.ToString() + ", failed to open source");
-                    st.TaskState = (int)Worker.TASK_STATE.FAILED;
+                    st.TaskState = (int)SyncTaskStatus.Failed;
                     return;
                 }
 
@@ -1151,7 +1152,7 @@ namespace PelleNex
                     if (res == null)
                     {
                         GTrace.TraceE("[ScheduleTask][put]" + st.Para1 + "," + st.Para2 + "," + st.Para3 + "," + st.TotalSize.ToString() + ", failed:null result");
-                        st.TaskState = (int)Worker.TASK_STATE.FAILED;
+                        st.TaskState = (int)SyncTaskStatus.Failed;
                         st.Reason = "Null result";
                     }
                     else
@@ -1160,7 +1161,7 @@ namespace PelleNex
                         {
 
                             GTrace.TraceE("[ScheduleTask][put]" + st.Para1 + "," + st.Para2 + "," + st.Para3 + "," + st.TotalSize.ToString() + ", failed:" + res.Reason);
-                            st.TaskState = (int)Worker.TASK_STATE.FAILED;
+                            st.TaskState = (int)SyncTaskStatus.Failed;
                             st.Reason = res.Reason;
                         }
                         else
@@ -1173,7 +1174,7 @@ namespace PelleNex
 
                             RecentItemsTable.AddChange(st.Para1, "PUT", ClientCtrl.SessionUserId, 0);
 
-                            st.TaskState = (int)Worker.TASK_STATE.PROCESSED;
+                            st.TaskState = (int)SyncTaskStatus.Completed;
                             // Para3 now holds the source's modification time in UTC, in the "u"
                             // form such as "2020-01-02 03:04:05Z".
                             st.Para3 = dtModif.ToUniversalTime().ToString("u");
@@ -1194,7 +1195,7 @@ namespace PelleNex
                 FileSysDB.UpdateItemUploading(st.Para1, 0);
 
                 GTrace.AuditI("[ScheduledTask][PUT]not found:" + st.Para2);
-                st.TaskState = (int)Worker.TASK_STATE.PROCESSED;
+                st.TaskState = (int)SyncTaskStatus.Completed;
             }
             catch (DirectoryNotFoundException)
             {
@@ -1202,12 +1203,12 @@ namespace PelleNex
 
 
                 GTrace.AuditI("[ScheduledTask][PUT]dir not found:" + st.Para2);
-                st.TaskState = (int)Worker.TASK_STATE.PROCESSED;
+                st.TaskState = (int)SyncTaskStatus.Completed;
             }
             catch (Exception ex)
             {
                 GTrace.TraceException("[ScheduledTask][put], ex:" + st.Para1, ex);
-                st.TaskState = (int)Worker.TASK_STATE.FAILED;
+                st.TaskState = (int)SyncTaskStatus.Failed;
                 st.Reason = ex.Message;
             }
         }
@@ -1219,7 +1220,7 @@ namespace PelleNex
             if (res == null)
             {
                 GTrace.TraceE("[ScheduleTask][rmdir]" + st.Para1 + ", failed: null result");
-                st.TaskState = (int)Worker.TASK_STATE.FAILED;
+                st.TaskState = (int)SyncTaskStatus.Failed;
                 st.Reason = "Null result";
                 return;
             }
@@ -1230,11 +1231,11 @@ namespace PelleNex
                 if (res.Reason == "NOT_FOUND")
                 {
                     GTrace.TraceE("[ScheduleTask][rmdir]" + st.Para1 + ", failed but done: " + res.Reason);
-                    st.TaskState = (int)(Worker.TASK_STATE.PROCESSED);
+                    st.TaskState = (int)(SyncTaskStatus.Completed);
                     return;
                 }
                 GTrace.TraceE("[ScheduleTask][rmdir]" + st.Para1 + ", failed: " + res.Reason);
-                st.TaskState = (int)(Worker.TASK_STATE.FAILED);
+                st.TaskState = (int)(SyncTaskStatus.Failed);
                 st.Reason = res.Reason;
 
                 TaskScheduler.OnSubTaskFailed(this.TaskId, st);
@@ -1242,7 +1243,7 @@ namespace PelleNex
             }
             GTrace.TraceI("[ScheduleTask][rmdir]" + st.Para1 + ", done");
             RecentItemsTable.AddChange(st.Para1, "RMDIR", ClientCtrl.SessionUserId, 0);
-            st.TaskState = (int)Worker.TASK_STATE.PROCESSED;
+            st.TaskState = (int)SyncTaskStatus.Completed;
         }
         private void HandleDeleteFile(SubTask st)
         {
@@ -1252,7 +1253,7 @@ namespace PelleNex
             if (res == null)
             {
                 GTrace.TraceE("[ScheduleTask][deletefile]" + st.Para1 + ", failed: null result");
-                st.TaskState = (int)Worker.TASK_STATE.FAILED;
+                st.TaskState = (int)SyncTaskStatus.Failed;
                 st.Reason = "Null result";
                 return;
             }
@@ -1266,7 +1267,7 @@ namespace PelleNex
 
                     RecentItemsTable.AddChange(st.Para1, "DELETEFILE", ClientCtrl.SessionUserId, 0);
 
-                    st.TaskState = (int)Worker.TASK_STATE.PROCESSED;
+                    st.TaskState = (int)SyncTaskStatus.Completed;
                 }
                 else if (res.Reason == FAILED_REASON.FILE_LINKED.ToString())
                 {
@@ -1274,16 +1275,16 @@ namespace PelleNex
 
                     FileSysDB.UpdateItemDeleting(st.Para1, 0);
 
-                    st.TaskState = (int)Worker.TASK_STATE.PROCESSED;
+                    st.TaskState = (int)SyncTaskStatus.Completed;
 
                     WebUICmdCenter.SysTrayNotify("File Deletion Failed", "The file has been shared with another user, so it cannot be deleted: " + st.Para1, false);
 
-                    this.NotifyChange(st.Para1, FileChangeAction.FILE_ACTION_ADDED, ChangeEntryType.file);
+                    this.NotifyChange(st.Para1, FileChangeAction.Added, ChangeEntryType.file);
                 }
                 else
                 {
                     GTrace.TraceE("[ScheduleTask][deletefile]" + st.Para1 + ", failed:" + res.Reason);
-                    st.TaskState = (int)Worker.TASK_STATE.FAILED;
+                    st.TaskState = (int)SyncTaskStatus.Failed;
                     st.Reason = res.Reason;
                 }
                 return;
@@ -1291,7 +1292,7 @@ namespace PelleNex
             GTrace.TraceI("[ScheduleTask][deletefile]" + st.Para1 + ", done");
             RecentItemsTable.AddChange(st.Para1, "DELETEFILE", ClientCtrl.SessionUserId, 0);
             FileSysDB.DeleteFileItem(st.Para1);
-            st.TaskState = (int)Worker.TASK_STATE.PROCESSED;
+            st.TaskState = (int)SyncTaskStatus.Completed;
         }
         /// <summary>
         /// Moves cloud Para2 to Para1. Failures are reported to TaskScheduler as well as marked
@@ -1306,7 +1307,7 @@ namespace PelleNex
             if (res == null)
             {
                 GTrace.TraceE("[ScheduleTask][movefolder]" + st.Para2 + "===>" + st.Para1 + ", failed: null result");
-                st.TaskState = (int)Worker.TASK_STATE.FAILED;
+                st.TaskState = (int)SyncTaskStatus.Failed;
                 st.Reason = "Null result";
                 TaskScheduler.OnSubTaskFailed(this.TaskId, st);
                 return;
@@ -1315,7 +1316,7 @@ namespace PelleNex
             if (!res.Success)
             {
                 GTrace.TraceE("[ScheduleTask][movefolder]" + st.Para2 + "===>" + st.Para1 + ", failed:" + res.Reason);
-                st.TaskState = (int)(Worker.TASK_STATE.FAILED);
+                st.TaskState = (int)(SyncTaskStatus.Failed);
                 st.Reason = res.Reason;
                 TaskScheduler.OnSubTaskFailed(this.TaskId, st);
                 return;
@@ -1324,7 +1325,7 @@ namespace PelleNex
 
             GTrace.TraceI("[ScheduleTask][movefolder]" + st.Para2 + "===>" + st.Para1 + ", done");
             FileSysDB.UpdateItemUploading(st.Para1, 0);
-            st.TaskState = (int)Worker.TASK_STATE.PROCESSED;
+            st.TaskState = (int)SyncTaskStatus.Completed;
             TaskScheduler.OnSubTaskCompleted(this.TaskId, st);
         }
         private void HandleMkDir(SubTask st)
@@ -1333,7 +1334,7 @@ namespace PelleNex
             if (string.IsNullOrEmpty(st.Para1) || st.Para1 == "/")
             {
                 GTrace.TraceI("[ScheduleTask][mkdir]" + st.Para1 + ", ignore root");
-                st.TaskState = (int)Worker.TASK_STATE.PROCESSED;
+                st.TaskState = (int)SyncTaskStatus.Completed;
                 TaskScheduler.OnSubTaskCompleted(this.TaskId, st);
                 return;
             }
@@ -1343,7 +1344,7 @@ namespace PelleNex
             if (res == null)
             {
                 GTrace.TraceE("[ScheduleTask][mkdir]" + st.Para1 + ", failed: null result");
-                st.TaskState = (int)(Worker.TASK_STATE.FAILED);
+                st.TaskState = (int)(SyncTaskStatus.Failed);
                 st.Reason = "Null result";
                 return;
             }
@@ -1357,14 +1358,14 @@ namespace PelleNex
                     RecentItemsTable.AddChange(st.Para1, "MKDIR", ClientCtrl.SessionUserId, 0);
                     ClientFileSystem.OnDirectoryCreated(st.Para1);
 
-                    st.TaskState = (int)Worker.TASK_STATE.PROCESSED;
+                    st.TaskState = (int)SyncTaskStatus.Completed;
                     TaskScheduler.OnSubTaskCompleted(this.TaskId, st);
                     return;
                 }
 
                 GTrace.TraceE("[ScheduleTask][mkdir]" + st.Para1 + ", failed:" + res.Reason);
 
-                st.TaskState = (int)Worker.TASK_STATE.FAILED;
+                st.TaskState = (int)SyncTaskStatus.Failed;
                 st.Reason = res.Reason;
             }
             else
@@ -1374,7 +1375,7 @@ namespace PelleNex
                 ClientFileSystem.OnDirectoryCreated(st.Para1);
 
 
-                st.TaskState = (int)Worker.TASK_STATE.PROCESSED;
+                st.TaskState = (int)SyncTaskStatus.Completed;
                 TaskScheduler.OnSubTaskCompleted(this.TaskId, st);
             }
 
@@ -1397,7 +1398,7 @@ namespace PelleNex
             if (res == null)
             {
                 GTrace.TraceE("[ScheduleTask][movefile]" + st.Para2 + "===>" + st.Para1 + ", failed: null result");
-                st.TaskState = (int)(Worker.TASK_STATE.FAILED);
+                st.TaskState = (int)(SyncTaskStatus.Failed);
                 st.Reason = "Null result";
                 return;
             }
@@ -1406,7 +1407,7 @@ namespace PelleNex
             {
                 GTrace.TraceE("[ScheduleTask][movefile]" + st.Para2 + "===>" + st.Para1 + ", failed:" + res.Reason);
                 st.Reason = res.Reason;
-                st.TaskState = (int)(Worker.TASK_STATE.FAILED);
+                st.TaskState = (int)(SyncTaskStatus.Failed);
                 // Reasons with their own branch below end as PROCESSED, not retried, and clear the
                 // local flags. Any other reason stays FAILED.
                 if (res.Reason == FAILED_REASON.NOT_FOUND.ToString() || res.Reason.Contains("The specified key does not exist"))
@@ -1414,7 +1415,7 @@ namespace PelleNex
                     FileSysDB.UpdateItemDeleting(st.Para2, 0);
                     FileSysDB.UpdateItemUploading(st.Para1, 0);
 
-                    st.TaskState = (int)Worker.TASK_STATE.PROCESSED;
+                    st.TaskState = (int)SyncTaskStatus.Completed;
                     GTrace.TraceE("[ScheduleTask][movefile][failed]" + st.Para2 + "===>" + st.Para1 + ", source does not exist");
                     WebUICmdCenter.SysTrayNotify("Move File Failed", "Could not find the source:   " + st.Para2, false);
                 }
@@ -1423,7 +1424,7 @@ namespace PelleNex
                     FileSysDB.UpdateItemDeleting(st.Para2, 0);
                     FileSysDB.UpdateItemUploading(st.Para1, 0);
 
-                    st.TaskState = (int)Worker.TASK_STATE.PROCESSED;
+                    st.TaskState = (int)SyncTaskStatus.Completed;
                     GTrace.AuditW("[ScheduleTask][movefile][failed]" + st.Para2 + "===>" + st.Para1 + ", ignore, destiny already exists");
                 }
                 else if (res.Reason == FAILED_REASON.FILE_LINKED.ToString())
@@ -1433,11 +1434,11 @@ namespace PelleNex
                     FileSysDB.UpdateItemDeleting(st.Para2, 0);
                     FileSysDB.UpdateItemUploading(st.Para1, 0);
 
-                    st.TaskState = (int)Worker.TASK_STATE.PROCESSED;
+                    st.TaskState = (int)SyncTaskStatus.Completed;
 
                     WebUICmdCenter.SysTrayNotify("File Move Failed", "The file has been shared with another user, so it cannot be deleted: " + st.Para1, false);
 
-                    this.NotifyChange(st.Para2, FileChangeAction.FILE_ACTION_ADDED, ChangeEntryType.file);
+                    this.NotifyChange(st.Para2, FileChangeAction.Added, ChangeEntryType.file);
                 }
                 else if(res.Reason.Contains("File is locked"))
                 {
@@ -1448,11 +1449,11 @@ namespace PelleNex
                     //restore deleted file
                     FileSysDB.UpdateItemDeleting(st.Para1, 1);
 
-                    st.TaskState = (int)Worker.TASK_STATE.PROCESSED;
+                    st.TaskState = (int)SyncTaskStatus.Completed;
                     GTrace.TraceE("[ScheduleTask][movefile][failed]" + st.Para2 + "===>" + st.Para1 + ", file is locked");
                     WebUICmdCenter.SysTrayNotify("File Move Failed", "File is locked and cannot be deleted: " + st.Para2.Trim('/'), false);
 
-                    this.NotifyChange(st.Para2, FileChangeAction.FILE_ACTION_ADDED, ChangeEntryType.file);
+                    this.NotifyChange(st.Para2, FileChangeAction.Added, ChangeEntryType.file);
                 }
             }
             else
@@ -1463,7 +1464,7 @@ namespace PelleNex
 
                 FileSysDB.UpdateItemUploading(st.Para1, 0);
 
-                st.TaskState = (int)Worker.TASK_STATE.PROCESSED;
+                st.TaskState = (int)SyncTaskStatus.Completed;
                 TaskScheduler.OnSubTaskCompleted(this.TaskId, st);
             }
         }
@@ -1478,7 +1479,7 @@ namespace PelleNex
             lock (this.mSubtaskTable)
             {
                 bool rt = this.mSubtaskTable.AddSubTask(TaskName, TaskPara1, TaskPara2, TaskPara3,
-                    ++this.mNextTaskIndex, (int)(Worker.TASK_STATE.PENDING), "", TaskSize);
+                    ++this.mNextTaskIndex, (int)(SyncTaskStatus.Pending), "", TaskSize);
 
                 if (rt)
                 {

@@ -65,11 +65,11 @@ namespace macclientshell
     {
         public CSDBType Type
         {
-            get { return CSDBType.SQLite; }
+            get { return CSDBType.sqlite; }
         }
         public CSDBType SubType
         {
-            get { return CSDBType.SQLite; }
+            get { return CSDBType.sqlite; }
         }
 
         public bool IsSQLExpress

@@ -20,7 +20,7 @@ namespace macclientshell
         {
             get
             {
-                return EnvOSType.MacOS;
+                return EnvOSType.mac;
             }
         }
 
