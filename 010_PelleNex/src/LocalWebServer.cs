@@ -48,11 +48,10 @@ namespace PelleNex
                 {
                     listener = new HttpListener();
 
-                    urlPrefix = "http://localhost:7654/";
+                    urlPrefix = "http://localhost:" + this.ListentPort.ToString() + "/";
 
                     listener.Prefixes.Add(urlPrefix);
                     listener.Start();
-                    this.ListentPort = port;
                     this.ListentPrefix = urlPrefix;
                 }
                 catch (Exception ex)
@@ -115,6 +114,13 @@ namespace PelleNex
         }
 
         #region static functions
+
+        //port of the local web server, 7654 unless the host sets another before Start
+        static public int Port
+        {
+            get { return mWebServer.ListentPort; }
+            set { mWebServer.ListentPort = value; }
+        }
 
         static public void Start()
         {

@@ -1,7 +1,7 @@
 using PelleNex;
 using System;
 using System.IO;
-using System.Data.SQLite;
+using SQLiteConnectionStringBuilder = Mono.Data.Sqlite.SqliteConnectionStringBuilder;
 using System.Data.Common;
 
 namespace macclientshell
@@ -99,7 +99,7 @@ namespace macclientshell
             SQLiteConnectionStringBuilder connStrBuilder = new SQLiteConnectionStringBuilder();
             // This path uses backslashes, unlike the others. On macOS they become part of the file
             // name, not folder separators.
-            connStrBuilder.DataSource = ClientOSEnv.ProfileUserPathRoot + @"\tasklogging\" + TaskId + ".db";
+            connStrBuilder.DataSource = ClientOSEnv.ProfileUserPathRoot + "/tasklogging/" + TaskId + ".db";
             connStrBuilder.FailIfMissing = false;
             EnsureFolderExist(connStrBuilder.DataSource);
             return new DBSQLite(connStrBuilder.ToString());

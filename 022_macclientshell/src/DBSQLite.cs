@@ -1,7 +1,10 @@
 using System;
 using System.Linq;
 using System.Data;
-using System.Data.SQLite;
+using SQLiteConnection = Mono.Data.Sqlite.SqliteConnection;
+using SQLiteCommand = Mono.Data.Sqlite.SqliteCommand;
+using SQLiteTransaction = Mono.Data.Sqlite.SqliteTransaction;
+using SQLiteDataReader = Mono.Data.Sqlite.SqliteDataReader;
 using System.Data.Common;
 using System.Diagnostics;
 using PelleNex;

@@ -63,6 +63,18 @@ namespace macclientshell
         [DllImport("libproc", SetLastError = true)]
         public static extern int proc_pidfdinfo(int pid, int flavor, int fd, IntPtr buffer, uint buffersize);
 
+        //one entry of the fd list of proc_pidinfo (PROC_PIDLISTFDS)
+        [StructLayout(LayoutKind.Sequential)]
+        private struct proc_fdinfo
+        {
+            public int proc_fd;
+            public uint proc_fdtype;
+        }
+
+        //target of a symbolic link, for the /proc/<pid>/fd links on Linux
+        [DllImport("libc", SetLastError = true)]
+        private static extern IntPtr readlink(string path, byte[] buf, UIntPtr bufsiz);
+
 
         /// <summary>
         /// The field order and sizes must match the native struct byte for byte. Only the fields
@@ -594,6 +606,38 @@ namespace macclientshell
 
         public static List<DriveOpenFile> GetOpenFilesByProcess(int pid)
         {
+            // Linux has no libproc: the open files of a process are the links in /proc/<pid>/fd.
+            string fdDir = "/proc/" + pid.ToString() + "/fd";
+            if (Directory.Exists(fdDir))
+            {
+                List<DriveOpenFile> files = new List<DriveOpenFile>();
+                try
+                {
+                    foreach (string fd in Directory.GetFileSystemEntries(fdDir))
+                    {
+                        byte[] buf = new byte[4096];
+                        long len = (long)readlink(fd, buf, (UIntPtr)buf.Length);
+                        string target = len > 0 ? Encoding.UTF8.GetString(buf, 0, (int)len) : null;
+                        // sockets, pipes and the like are no paths
+                        if (target == null || !target.StartsWith("/") || !File.Exists(target))
+                        {
+                            continue;
+                        }
+                        DriveOpenFile fi = new DriveOpenFile();
+                        fi.FileId = int.Parse(Path.GetFileName(fd));
+                        fi.ProcessId = pid;
+                        fi.FilePath = target;
+                        fi.FileSerialNumber = (ulong)new DateTimeOffset(File.GetLastAccessTimeUtc(target)).ToUnixTimeSeconds();
+                        fi.FileSerialNumber1 = (ulong)new DateTimeOffset(File.GetLastWriteTimeUtc(target)).ToUnixTimeSeconds();
+                        files.Add(fi);
+                    }
+                }
+                catch (Exception)
+                {
+                    // the process ended or its fds are not ours to read
+                }
+                return files;
+            }
             // Flavor 1 is the fd-list query. The first call passes no buffer, only to learn the
             // size.
             int buffersize = proc_pidinfo(pid, 1, 0, IntPtr.Zero, 0);

@@ -135,7 +135,7 @@ namespace macclientshell
 
                 byte[] tmp = new byte[data.Length];
                 data.CopyTo(tmp, 0);
-                PelleNex.CommonUtilsShared.Encrypt(tmp, 0, SeedPad);
+                tmp = PelleNex.CommonUtilsShared.Encrypt(tmp, 0, SeedPad);
                 return tmp;
             }
             catch (Exception ex) { System.Diagnostics.Trace.WriteLine("[cshell][SecureDB][Protect]Ex:" + ex.Message); }
@@ -151,7 +151,7 @@ namespace macclientshell
 
                 byte[] tmp = new byte[data.Length];
                 data.CopyTo(tmp, 0);
-                PelleNex.CommonUtilsShared.Decrypt(tmp, 0, SeedPad);
+                tmp = PelleNex.CommonUtilsShared.Decrypt(tmp, 0, SeedPad);
                 return tmp;
             }
             catch (Exception ex) { System.Diagnostics.Trace.WriteLine("[cshell][SecureDB][Unprotect]Ex:" + ex.Message); }
@@ -215,6 +215,7 @@ namespace macclientshell
 
         public void AddSTAWorkItem(AsyncWorkItem WItem)
         {
+            ClientCtrl.AddSTAWorkItem(WItem);
         }
 
         public GSettingRecord GetSettingRecordFromReg(string SettingName)
@@ -222,11 +223,26 @@ namespace macclientshell
             return null;
         }
 
+        private static DraviFen.BackupMgrBase mBackupMgr = null;
+        private static object mBackupMgrLock = new object();
+
+        /// <summary>
+        /// Made after login, on first use: the backup sets are per user, and BaseInitalize loads and
+        /// starts them.
+        /// </summary>
         public BackupMgrInterface BackupManager
         {
             get
             {
-                return null;
+                lock (mBackupMgrLock)
+                {
+                    if (mBackupMgr == null)
+                    {
+                        mBackupMgr = new DraviFen.BackupMgrBase();
+                        mBackupMgr.BaseInitalize();
+                    }
+                    return mBackupMgr;
+                }
             }
         }
 
