@@ -32,6 +32,7 @@ namespace macclientshell
             mMountShareLoc = Environment.GetEnvironmentVariable("CLIENT_MOUNT") ?? mMountShareLoc;
 
             BrandingMgr.Initialize();
+            CSSettings.Initialize();
             ClientCtrl.InitializeClientControl();
             ClientCtrl.ClientVer = ClientOSEnv.ClientVersion;
             ClientCtrl.InstanceId = CSSettings.GetSingleSetting("InstanceId", CSSettings.TagLastSession);

@@ -1,0 +1,118 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
+using macclientshell;
+using PelleNex;
+using Xunit;
+
+namespace FileServerSuite.Tests.Client
+{
+    // The client core's queues, monitors and platform pieces, called as the drive engine calls them.
+    public class ClientCoreTests
+    {
+        [Fact]
+        public void UploadQueueCancelsAPendingMkdirAndKeepsTasksWhileNoSyncTaskRuns()
+        {
+            SyncTaskMgr.AddSyncTask("MKDIR", "/t1/new folder", "", "");
+            SyncTaskMgr.AddSyncTask("PUT", "/t1/a.txt", "/tmp/a.txt", "", 3);
+            Assert.True(SyncTaskMgr.FindRemoveSyncTask("MKDIR", "/t1/new folder"));
+            Assert.False(SyncTaskMgr.FindRemoveSyncTask("MKDIR", "/t1/new folder"));
+            // no system sync task yet: the flush hands nothing on and the PUT stays queued
+            SyncTaskMgr.Flush(true);
+            Assert.True(SyncTaskMgr.FindRemoveSyncTask("PUT", "/t1/a.txt"));
+        }
+
+        [Fact]
+        public void AttachedFolderTaskQueueRefusesTasksAfterStop()
+        {
+            DropSyncTaskMgr mgr = new DropSyncTaskMgr();
+            Assert.True(mgr.AddSyncTask(new SubTask() { TaskName = "PUT", Para1 = "/a" }));
+            mgr.StopMonitor();
+            Assert.False(mgr.AddSyncTask(new SubTask() { TaskName = "PUT", Para1 = "/b" }));
+        }
+
+        [Fact]
+        public void BadgeChangesAreKeptOnlyWhileMonitoringAndHandedOutOncePerFolder()
+        {
+            BadgeMonitor bm = new BadgeMonitor();
+            bm.AddChange("/docs/early.txt", 2);
+            bm.StartMonitoring();
+            bm.AddChange("/docs/a.txt", 2);
+            bm.AddChange("/other/b.txt", 1);
+            Dictionary<string, uint> docs = bm.CollectBadgeChanges(new List<string>() { "/docs" });
+            Assert.Equal(new[] { "/docs/a.txt" }, docs.Keys);
+            Assert.Empty(bm.CollectBadgeChanges(new List<string>() { "/docs" }));
+            Assert.Single(bm.CollectBadgeChanges(new List<string>() { "/other" }));
+        }
+
+        [Fact]
+        public void OpenFilesOfAProcessUnderTheMountFolderAreFoundOnLinux()
+        {
+            string mount = Path.Combine(Path.GetTempPath(), "clientmount" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(mount, "docs"));
+            string file = Path.Combine(mount, "docs", "open.txt");
+            string oldMount = MacClientShellControl.mMountShareLoc;
+            MacClientShellControl.mMountShareLoc = mount;
+            try
+            {
+                using (FileStream fs = File.Open(file, FileMode.Create))
+                {
+                    List<DriveOpenFile> open = LocalFileSys.GetMyOpenFilesByProcess(Process.GetCurrentProcess().Id, "tests");
+                    DriveOpenFile df = open.Find(x => x.FilePath == "/docs/open.txt");
+                    Assert.NotNull(df);
+                    Assert.Equal("tests", df.ProcessName);
+                }
+                Assert.DoesNotContain(LocalFileSys.GetMyOpenFilesByProcess(Process.GetCurrentProcess().Id, "tests"), x => x.FilePath == "/docs/open.txt");
+            }
+            finally
+            {
+                MacClientShellControl.mMountShareLoc = oldMount;
+                Directory.Delete(mount, true);
+            }
+        }
+
+        [Fact]
+        public void SavedSecretsAreProtectedAndComeBack()
+        {
+            MacClientEnv env = new MacClientEnv();
+            byte[] token = System.Text.Encoding.Unicode.GetBytes("token-123");
+            byte[] stored = env.Protect(token);
+            Assert.NotEqual(token, stored);
+            Assert.Equal(token, env.Unprotect(stored));
+        }
+
+        [Fact]
+        public void SystemSyncTaskRunsAQueuedLocalTask()
+        {
+            // the client core on this platform, for a user of its own, as the program sets it up after login
+            ClientOSEnv.SetOSEnvImpl(new MacClientEnv());
+            CSSettings.Initialize();
+            CSSettings.AddOrUpdateSetting("CurrentUser", "synctask-test@example.com", CSSettings.TagLastSession);
+            ClientCtrl.LoadSavedLoginSession();
+            string folder = Path.Combine(Path.GetTempPath(), "clientsync" + Guid.NewGuid().ToString("N"));
+            Assert.True(TaskScheduler.Initialize());
+            Assert.True(TaskScheduler.StartTaskProcess());
+            try
+            {
+                Assert.True(TaskScheduler.AddSyncTask("LOCALCREATEFOLDER", false, folder));
+                for (int i = 0; i < 60 && !Directory.Exists(folder); i++)
+                    Thread.Sleep(500);
+                Assert.True(Directory.Exists(folder));
+                // a finished sub task leaves the table, so nothing stays pending or failed
+                for (int i = 0; i < 20 && TaskScheduler.GetSyncTaskInfo().TotalTaskCount != TaskScheduler.GetSyncTaskInfo().ProcessedCount; i++)
+                    Thread.Sleep(500);
+                Assert.Equal(0, SubTaskMgr.GetPendingTaskCount(TaskScheduler.SystemSyncTaskId));
+                Assert.Equal(0, SubTaskMgr.GetFailedTaskCount(TaskScheduler.SystemSyncTaskId));
+            }
+            finally
+            {
+                TaskScheduler.StopTaskProcess();
+                TaskScheduler.UnInitialize();
+                if (Directory.Exists(folder))
+                    Directory.Delete(folder);
+            }
+        }
+    }
+}
