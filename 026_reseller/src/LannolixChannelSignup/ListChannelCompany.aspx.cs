@@ -5,9 +5,7 @@ using System.Web;
 using System.Web.UI;
 using System.Web.UI.WebControls;
 using System.Data.SqlClient;
-using Evmelia.CSLib;
 using WelreTor;
-using datalayer;
 using user;
 using System.Data;
 

@@ -4,9 +4,7 @@ using System.Web;
 using System.Web.UI;
 using System.Web.UI.WebControls;
 using System.Data.SqlClient;
-using Evmelia.CSLib;
 using WelreTor;
-using datalayer;
 using user;
 
 namespace LannolixChannelSignup

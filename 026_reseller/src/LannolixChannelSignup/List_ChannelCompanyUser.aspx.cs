@@ -6,13 +6,9 @@ using System.Web.UI;
 using System.Web.UI.WebControls;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using GleamTech.DocumentUltimate;
-using GleamTech.DocumentUltimate.AspNet;
-using pipedrivetest;
 using System.Configuration;
 using PipeDriveLib;
 using WelreTor;
-using wcfclient;
 
 using System.Web.Caching;
 namespace LannolixChannelSignup

@@ -5,14 +5,10 @@ using System.Web.UI;
 using System.Web.UI.WebControls;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using GleamTech.DocumentUltimate;
-using GleamTech.DocumentUltimate.AspNet;
-using pipedrivetest;
 using PipeDriveLib;
 using WelreTor;
 
 using System.Web.Caching;
-using wcfclient;
 
 
 namespace LannolixChannelSignup

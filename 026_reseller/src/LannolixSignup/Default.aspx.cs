@@ -13,8 +13,6 @@ using System.Web.UI.WebControls;
 using System.Data.SqlClient;
 using System.Security.Cryptography;
 
-using GleamTech.DocumentUltimate.AspNet;
-using GleamTech.DocumentUltimate.AspNet.UI;
 
 using WelreTor;
 using user;

@@ -10,7 +10,6 @@ using System.Text;
 using System.Web.Security;
 
 using user;
-using WelreTor.userpremiumpay;
 using WelreTor;
 
 namespace LeadSignup

@@ -2,7 +2,6 @@ using System;
 using System.Web;
 using System.Security.Cryptography;
 using System.Text;
-using WelreTor.userpremiumpay;
 using WelreTor;
 
 using System.IO;

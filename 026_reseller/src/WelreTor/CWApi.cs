@@ -1,11 +1,6 @@
 using System;
 using System.Security.Cryptography;
-using System.Media;
-using System.Windows.Forms;
 using System.Threading;
-using System.Drawing.Imaging;
-using gladnamespace;
-using CentreStack.Payment;
 using System.Text;
 
 using System.Web;
@@ -19,7 +14,6 @@ using System.Web.Security;
 using System.Collections.Generic;
 using System.Collections;
 
-using gladpagelib;
 
 
 using System.Data.SqlTypes;
@@ -29,9 +23,6 @@ using System.Web.Script.Serialization;
 using System.Configuration;
 using System.Data.SqlClient;
 
-using CentreStack.Code;
-using GleamTech.DocumentUltimate;
-using CentreStackSDK.Util;
 
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;

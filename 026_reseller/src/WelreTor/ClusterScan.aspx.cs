@@ -12,7 +12,6 @@ using System.Runtime.Serialization;
 using System.Xml.Serialization;
 
 using WelreTor;
-using ReSellerSupport;
 
 namespace WelreTor
 {
@@ -106,8 +105,8 @@ namespace WelreTor
             }
             catch (WebException exp)
             {
-                Trace.WriteLine("[GetObjectFromResponse]:" + exp.Message);
-                Trace.WriteLine("failed " + exp.Message);
+                System.Diagnostics.Trace.WriteLine("[GetObjectFromResponse]:" + exp.Message);
+                System.Diagnostics.Trace.WriteLine("failed " + exp.Message);
 
                 return exp.Message;
             }

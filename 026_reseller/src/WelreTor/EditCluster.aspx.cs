@@ -5,7 +5,6 @@ using System.Web.UI.WebControls;
 using System.Xml.Serialization;
 
 using WelreTor;
-using ReSellerSupport;
 
 namespace WelreTor
 {

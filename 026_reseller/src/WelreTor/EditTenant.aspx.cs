@@ -6,7 +6,6 @@ using System.Web.UI.WebControls;
 using System.Xml.Serialization;
 
 using WelreTor;
-using ReSellerSupport;
 
 namespace WelreTor
 {

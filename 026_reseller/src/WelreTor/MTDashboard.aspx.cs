@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Web;
 using System.Web.UI;
 using System.Web.UI.WebControls;
-using Account;
-using Common;
 using user;
 
 namespace WelreTor

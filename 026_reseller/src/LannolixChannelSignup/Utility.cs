@@ -1,0 +1,15 @@
+namespace LannolixChannelSignup
+{
+    /// <summary>
+    /// The kinds of channel entries in xaf_Reseller (its Role column), and the partner setting that
+    /// holds a lead's CRM deal id (as the signup sites write it).
+    /// </summary>
+    public class Utility
+    {
+        public static string RoleChannelCompany = "ChannelCompany";
+        public static string RoleChannelCompanyUser = "ChannelCompanyUser";
+        public static string RoleChannelRegisteredLead = "ChannelRegisteredLead";
+
+        public static string partner_verify3 = "PartnerPipeDrive";
+    }
+}
