@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Configuration;
 using System.IO;
 using System.Net;
 using WelreTor;
@@ -25,8 +24,14 @@ namespace PipeDriveLib
         public enum RequestType { GET, POST, PUT, DELETE, PATCH };
         public enum ResponseType { JSON, XML, TEXT };
 
-        public string ApiEndPoint = ConfigurationManager.AppSettings["PipeDriveApiEndPoint"] ?? "https://api.pipedrive.com/v1/";
+        public string ApiEndPoint = DefaultEndPoint();
         public string ApiKey = "";
+
+        static string DefaultEndPoint()
+        {
+            string url = user.SecureWebConfigSettings.GetSetting("PipeDriveApiEndPoint");
+            return string.IsNullOrEmpty(url) ? "https://api.pipedrive.com/v1/" : url;
+        }
 
         /// <summary>
         /// Sends the request (with the JSON body for POST and PUT) and fills T from the JSON reply,

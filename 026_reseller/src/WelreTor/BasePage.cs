@@ -303,7 +303,8 @@ namespace WelreTor
             {
                 HttpCookie c = Request.Cookies[TokenCookie];
                 VelteZo.WcfClientLibStorage client = new VelteZo.WcfClientLibStorage(AccessTicket.ConvertInternalToken(c == null ? null : c.Value), null);
-                client.UserEndPoint = ConfigurationManager.AppSettings["NSEndPoint"] ?? "http://localhost/namespace/n.svc/";
+                string url = SecureWebConfigSettings.GetSetting("NSEndPoint");
+                client.UserEndPoint = string.IsNullOrEmpty(url) ? "http://localhost/namespace/n.svc/" : url;
                 return client;
             }
         }
