@@ -1,5 +1,4 @@
 using System;
-using System.Configuration;
 using System.Web;
 using System.Web.UI;
 using user;
@@ -171,14 +170,14 @@ namespace WelreTor
 
         /// <summary>
         /// Staff of the vendor: the signed-in email is listed in the TallanorEmplyees setting
-        /// ("email,name;email,name").
+        /// ("email,name;email,name"), from the cluster settings or else Web.config.
         /// </summary>
         public bool IsTallanorEmployee
         {
             get
             {
                 string email = AccountEmail;
-                string list = ConfigurationManager.AppSettings["TallanorEmplyees"];
+                string list = SecureWebConfigSettings.GetSetting("TallanorEmplyees");
                 if (string.IsNullOrEmpty(email) || string.IsNullOrEmpty(list))
                     return false;
                 foreach (string emp in list.Split(';'))
