@@ -49,7 +49,8 @@ http { access_log off; client_body_temp_path $RUN/tmp; fastcgi_temp_path $RUN/tm
   server { listen 127.0.0.1:$RESELLER_PORT;$LOCATIONS } }
 CONF
 
-nohup fastcgi-mono-server4 /applications="$APPS" /socket=tcp:127.0.0.1:$FASTCGI_PORT /printlog=true \
+# Its own temp folder: ASP.NET compiles the pages there, and another run of these folders must not clean it.
+TMPDIR="$RUN/tmp" nohup fastcgi-mono-server4 /applications="$APPS" /socket=tcp:127.0.0.1:$FASTCGI_PORT /printlog=true \
   >"$RUN/fastcgi.log" 2>&1 &
 echo $! >"$RUN/fastcgi.pid"
 nginx -c "$RUN/nginx.conf"

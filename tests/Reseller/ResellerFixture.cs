@@ -20,7 +20,7 @@ namespace FileServerSuite.Tests.Reseller
     public class ResellerFixture : CoreDbFixture, IDisposable
     {
         public const string CrmKey = "crm-test-key";
-        public const string Staff = "staff@vendor.example";
+        public const string Staff = "staff@vendor.example", Staff2 = "staff2@vendor.example";
         public readonly int Port = LoopbackPort.Free();
         public readonly string BaseUrl;
         public readonly PipedriveService.PipedriveServer Crm;
@@ -45,7 +45,7 @@ namespace FileServerSuite.Tests.Reseller
             SetSecureSetting("ZenDeskUrl", "http://127.0.0.1:" + HelpDeskPort);
             SetSecureSetting("ZenDeskUser", "desk@vendor.example");
             SetSecureSetting("ZenDeskToken", "desk-token");
-            SetSecureSetting("TallanorEmplyees", Staff + ",Sam Staff");
+            SetSecureSetting("TallanorEmplyees", Staff + ",Sam Staff;" + Staff2 + ",Sue Staff");
             ClusterSettings.AddOrUpdateSetting("SmtpServer", "127.0.0.1", "SMTP");
             ClusterSettings.AddOrUpdateSetting("SmtpPort", ((IPEndPoint)m_Smtp.LocalEndpoint).Port.ToString(), "SMTP");
             ClusterSettings.AddOrUpdateSetting("SmtpFrom", "noreply@vendor.example", "SMTP");

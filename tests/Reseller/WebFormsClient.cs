@@ -21,8 +21,11 @@ namespace FileServerSuite.Tests.Reseller
             m_Base = baseUrl;
         }
 
+        string m_Last;
+
         string Send(string path, string body)
         {
+            m_Last = path;
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(path.StartsWith("http") ? path : m_Base + path);
             request.CookieContainer = Cookies;
             request.AllowAutoRedirect = false;
@@ -61,6 +64,13 @@ namespace FileServerSuite.Tests.Reseller
         public string Post(string path, string button, params string[] idValuePairs)
         {
             Get(path);
+            return PostBack(button, idValuePairs);
+        }
+
+        // Posts the page last shown back to itself.
+        public string PostBack(string button, params string[] idValuePairs)
+        {
+            string path = m_Last;
             Dictionary<string, string> form = new Dictionary<string, string>();
             foreach (Match m in Regex.Matches(Html, "<input[^>]*>"))
             {
@@ -77,14 +87,15 @@ namespace FileServerSuite.Tests.Reseller
             }
             foreach (Match m in Regex.Matches(Html, "<textarea[^>]*name=\"([^\"]*)\"[^>]*>(.*?)</textarea>", RegexOptions.Singleline))
                 form[WebUtility.HtmlDecode(m.Groups[1].Value)] = WebUtility.HtmlDecode(m.Groups[2].Value).TrimStart('\r', '\n');
+            List<string> names = new List<string>(Regex.Matches(Html, "name=\"([^\"]*)\"").Cast());
             for (int i = 0; i + 1 < idValuePairs.Length; i += 2)
-                form[UniqueId(idValuePairs[i], form.Keys)] = idValuePairs[i + 1];
+                form[UniqueId(idValuePairs[i], names)] = idValuePairs[i + 1];
 
-            Match link = Regex.Match(Html, "__doPostBack\\(&#39;([^&]*\\$" + button + "|" + button + ")&#39;");
+            Match link = Regex.Match(Html, "__doPostBack\\(&#39;([^&]*\\$" + button + "|" + button + ")&#39;", RegexOptions.RightToLeft);
             if (link.Success)
                 form["__EVENTTARGET"] = link.Groups[1].Value;
             else
-                form[UniqueId(button, Regex.Matches(Html, "name=\"([^\"]*)\"").Cast())] = "x";
+                form[UniqueId(button, names)] = "x";
 
             StringBuilder body = new StringBuilder();
             foreach (KeyValuePair<string, string> f in form)
@@ -98,14 +109,16 @@ namespace FileServerSuite.Tests.Reseller
             return m.Success ? WebUtility.HtmlDecode(m.Groups[1].Value) : null;
         }
 
+        // The name of the control with this ID; of several (a master's and a page's), the page's, which is longer.
         static string UniqueId(string id, IEnumerable<string> names)
         {
+            string found = id;
             foreach (string name in names)
             {
-                if (name == id || name.EndsWith("$" + id))
-                    return name;
+                if ((name == id || name.EndsWith("$" + id)) && (found == id || name.Length > found.Length))
+                    found = name;
             }
-            return id;
+            return found;
         }
     }
 
