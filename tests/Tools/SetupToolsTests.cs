@@ -1,8 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Net;
-using System.Text;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -74,7 +72,7 @@ namespace FileServerSuite.Tests.Tools
     }
 
     // CSBrand (003) on a small package made by wixl, signed with a certificate the test makes (openssl) and
-    // checked with osslsigncode; the upload goes to a loopback listener that answers as the host manager.
+    // checked with osslsigncode.
     public class CSBrandTests
     {
         static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
@@ -91,7 +89,7 @@ namespace FileServerSuite.Tests.Tools
   </Product>
 </Wix>";
 
-        static string Tool(string dir, string file, string args)
+        internal static string Tool(string dir, string file, string args)
         {
             ProcessStartInfo start = new ProcessStartInfo(file, args) { WorkingDirectory = dir, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
             using (Process p = Process.Start(start))
@@ -105,7 +103,7 @@ namespace FileServerSuite.Tests.Tools
         }
 
         // A folder with the package client.msi and the certificate brand.pfx (password "pw", its certificate in brand.pem).
-        static string MakePackage()
+        internal static string MakePackage()
         {
             string dir = BriraToTests.NewFolder();
             File.WriteAllText(Path.Combine(dir, "a.wxs"), Wxs);
@@ -168,77 +166,52 @@ namespace FileServerSuite.Tests.Tools
 
             Assert.Equal(before, File.ReadAllBytes(Path.Combine(dir, "client.msi")));
         }
+    }
 
-        [Fact]
-        public async Task UploadHandsSignedPackageToHostManager()
+    // CSBrand's upload, through its own config file pointed at the running server web app's host manager (HostsMgr.svc).
+    [Collection("Server")]
+    public class CSBrandUploadTests
+    {
+        static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
+        readonly Server.ServerFixture m_Server;
+
+        public CSBrandUploadTests(Server.ServerFixture server)
         {
-            string dir = MakePackage();
-            int port = Libs.LoopbackPort.Free();
-            // The program's own config file, pointed at the listener.
-            string run = BriraToTests.NewFolder();
-            File.Copy(Path.Combine(Bin, "CSBrand.exe"), Path.Combine(run, "CSBrand.exe"));
-            File.WriteAllText(Path.Combine(run, "CSBrand.exe.config"),
-                File.ReadAllText(Path.Combine(Bin, "CSBrand.exe.config")).Replace("http://127.0.0.1:8780/", "http://127.0.0.1:" + port + "/"));
-
-            string[] answers = { "", "package refused" };
-            foreach (string answer in answers)
-            {
-                using (HttpListener listener = new HttpListener())
-                {
-                    listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
-                    listener.Start();
-                    Task<string[]> request = Task.Run(() => HostManager(listener, answer));
-
-                    string output;
-                    ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + Path.Combine(run, "CSBrand.exe") + "\" /c brand.pfx /p pw /u admin@brand.example /up secret")
-                    {
-                        WorkingDirectory = dir,
-                        UseShellExecute = false,
-                        RedirectStandardOutput = true,
-                    };
-                    start.EnvironmentVariables["MONO_PATH"] = Bin;
-                    using (Process p = Process.Start(start))
-                    {
-                        output = p.StandardOutput.ReadToEnd();
-                        p.WaitForExit();
-                    }
-
-                    Assert.True(await Task.WhenAny(request, Task.Delay(10000)) == request, output);
-                    string[] call = await request;
-                    Assert.Equal("/HostsMgr.svc", call[0]);
-                    Assert.Equal("\"http://tempuri.org/IHostsMgr/BrandWindowsClientPackage\"", call[1]);
-                    Assert.Equal("Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes("admin@brand.example:secret")), call[2]);
-                    Assert.Contains("<BrandWindowsClientPackage xmlns=\"http://tempuri.org/\"><Path>" + Path.Combine(dir, "client.msi") + "</Path>", call[3]);
-                    Assert.Contains(answer == "" ? "Branding Succeed" : "Failed:package refused", output);
-                }
-            }
-            Assert.Contains("Signature verification: ok", Tool(dir, "osslsigncode", "verify -in client.msi -CAfile brand.pem"));
+            m_Server = server;
         }
 
-        // Answers one SOAP call of BrandWindowsClientPackage after an HTTP Basic challenge; returns the path, the
-        // SOAPAction, the Authorization header and the body of the authenticated request.
-        static string[] HostManager(HttpListener listener, string answer)
+        static string Brand(string dir, string run, string serverUrl)
         {
-            while (true)
+            File.WriteAllText(Path.Combine(run, "CSBrand.exe.config"),
+                File.ReadAllText(Path.Combine(Bin, "CSBrand.exe.config")).Replace("http://127.0.0.1:8780/", serverUrl));
+            ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + Path.Combine(run, "CSBrand.exe") + "\" /c brand.pfx /p pw /u admin@brand.example /up secret")
             {
-                HttpListenerContext context = listener.GetContext();
-                string body = new StreamReader(context.Request.InputStream).ReadToEnd();
-                string auth = context.Request.Headers["Authorization"];
-                if (auth == null)
-                {
-                    context.Response.StatusCode = 401;
-                    context.Response.AddHeader("WWW-Authenticate", "Basic realm=\"hostsmgr\"");
-                    context.Response.Close();
-                    continue;
-                }
-                byte[] reply = Encoding.UTF8.GetBytes("<s:Envelope xmlns:s=\"http://schemas.xmlsoap.org/soap/envelope/\"><s:Body>"
-                    + "<BrandWindowsClientPackageResponse xmlns=\"http://tempuri.org/\"><BrandWindowsClientPackageResult>" + answer
-                    + "</BrandWindowsClientPackageResult></BrandWindowsClientPackageResponse></s:Body></s:Envelope>");
-                context.Response.ContentType = "text/xml; charset=utf-8";
-                context.Response.OutputStream.Write(reply, 0, reply.Length);
-                context.Response.Close();
-                return new string[] { context.Request.Url.AbsolutePath, context.Request.Headers["SOAPAction"], auth, body };
+                WorkingDirectory = dir,
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+            };
+            start.EnvironmentVariables["MONO_PATH"] = Bin;
+            using (Process p = Process.Start(start))
+            {
+                string output = p.StandardOutput.ReadToEnd();
+                p.WaitForExit();
+                return output;
             }
+        }
+
+        [Fact]
+        public void UploadHandsSignedPackageToServersHostManager()
+        {
+            string dir = CSBrandTests.MakePackage();
+            string run = BriraToTests.NewFolder();
+            File.Copy(Path.Combine(Bin, "CSBrand.exe"), Path.Combine(run, "CSBrand.exe"));
+
+            Assert.Contains("Branding Succeed", Brand(dir, run, m_Server.BaseUrl));
+            Assert.Contains("Signature verification: ok", CSBrandTests.Tool(dir, "osslsigncode", "verify -in client.msi -CAfile brand.pem"));
+
+            string down = Brand(dir, run, "http://127.0.0.1:" + Libs.LoopbackPort.Free() + "/");
+            Assert.Contains("Failed:upload failed", down);
+            Assert.DoesNotContain("Branding Succeed", down);
         }
     }
 }
