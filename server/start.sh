@@ -5,6 +5,8 @@
 #   SERVER_PORT (8780)   nginx's port       FASTCGI_PORT (9780)   the app server's port
 #   SERVER_DB (suite)    the database       MONO_REGISTRY_PATH    where Mono keeps HKLM (default /etc/mono/registry)
 #   SERVER_RUN (/tmp/suite-server-$SERVER_PORT)   pid files, logs and nginx's temp folders
+#   RELAY_PORT (SERVER_PORT+10000)   the TCP port the storage nodes connect to (the cloud node's listener)
+#   BOX_API_URL (https://api.box.com)   the Box API the Box back-end calls
 # Stop it with server/stop.sh (same settings).
 set -e
 HERE=$(cd "$(dirname "$0")" && pwd)
@@ -13,6 +15,7 @@ SERVER_PORT=${SERVER_PORT:-8780}
 FASTCGI_PORT=${FASTCGI_PORT:-9780}
 SERVER_DB=${SERVER_DB:-suite}
 RUN=${SERVER_RUN:-/tmp/suite-server-$SERVER_PORT}
+RELAY_PORT=${RELAY_PORT:-$((SERVER_PORT + 10000))}
 mkdir -p "$RUN/tmp" "$HERE/bin"
 
 # bin/: the assemblies of the projects this app serves, with what they need.
@@ -24,6 +27,17 @@ if ! mysqladmin -h 127.0.0.1 -u suite -psuite ping >/dev/null 2>&1; then
   service mariadb start >/dev/null 2>&1 || sudo service mariadb start >/dev/null
 fi
 sh "$ROOT/029_user/dbsettings.sh" "$HERE/bin" "$SERVER_DB"
+
+# This run's settings (Web.config's appSettings read them from bin/run.config): where the storage nodes'
+# listener binds (SvrAddr, SvrPort), this server's own Azure upload.up, and the Box API.
+cat > "$HERE/bin/run.config" <<CONF
+<appSettings>
+  <add key="SvrAddr" value="127.0.0.1" />
+  <add key="SvrPort" value="$RELAY_PORT" />
+  <add key="AzureUploadUrl" value="http://127.0.0.1:$SERVER_PORT/gladazure/upload.up" />
+  <add key="BoxApiUrl" value="${BOX_API_URL:-https://api.box.com}" />
+</appSettings>
+CONF
 
 cat > "$RUN/nginx.conf" <<CONF
 worker_processes 1; pid $RUN/nginx.pid; error_log $RUN/nginx-error.log;

@@ -8,7 +8,7 @@ namespace VelteZo
     /// The cloud node's table of storage nodes. It owns the GladTCPListener that the nodes connect to
     /// (on the current load-balancer node's SvrAddr:SvrPort); each connection registers itself here
     /// once it names its node id, and the upload and download handlers reach a node by that id.
-    /// Created on first use, by the first cloud.up/cloud.dn request.
+    /// Created when the web app starts (server/Global.asax).
     /// </summary>
     public class GladCloudNodeMgr
     {

@@ -397,7 +397,7 @@ namespace VelteZo
                         if (m_PendingRequests[i].Callback != null)
                         {
                             m_PendingRequests[i].Callback.OnReceiveData(
-                                m_PendingRequests[i], m_ResponseCode, CloudRetCode.RESULT_SUCCESS, m_ReadBuffer);
+                                m_PendingRequests[i], m_ResponseCode, m_ResponseCode, m_ReadBuffer);
                         }
                         else
                         {

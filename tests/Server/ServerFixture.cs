@@ -15,6 +15,8 @@ namespace FileServerSuite.Tests.Server
         public static readonly string RepoRoot =
             Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", ".."));
         public readonly int Port = LoopbackPort.Free();
+        public readonly int RelayPort = LoopbackPort.Free();    // the storage nodes' TCP listener
+        public readonly int BoxPort = LoopbackPort.Free();      // the Box API the Box back-end calls (its stand-in)
         public readonly string BaseUrl;
         readonly string m_Run = Path.Combine(Path.GetTempPath(), "suite-server-test-" + Guid.NewGuid().ToString("N"));
 
@@ -37,6 +39,8 @@ namespace FileServerSuite.Tests.Server
             start.EnvironmentVariables["SERVER_PORT"] = Port.ToString();
             start.EnvironmentVariables["FASTCGI_PORT"] = LoopbackPort.Free().ToString();
             start.EnvironmentVariables["SERVER_DB"] = DatabaseName;
+            start.EnvironmentVariables["RELAY_PORT"] = RelayPort.ToString();
+            start.EnvironmentVariables["BOX_API_URL"] = "http://127.0.0.1:" + BoxPort;
             start.EnvironmentVariables["SERVER_RUN"] = m_Run;
             start.EnvironmentVariables["MONO_REGISTRY_PATH"] = CoreTestEnvironment.RegistryFolder;
             using (Process p = Process.Start(start))
