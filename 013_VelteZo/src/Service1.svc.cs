@@ -24,6 +24,7 @@ namespace VelteZo
     public class VelteZoAzure : IVelteZo, IStorageService2, IStorageService
     {
         public const string ValidUrlCharacters = "abcdefghijklmnopqrstuvwxyzABCDEFGHIJKLMNOPQRSTUVWXYZ0123456789-_.~%";
+        static string m_LocalUploadUrl = Utils.GetTallanorSetting("AzureUploadUrl") ?? "http://localhost:8080/gladazure/upload.up";
 
         private string GetRequestObjectPath(string DefaultPath)
         {
@@ -251,16 +252,25 @@ namespace VelteZo
         public static CloudBlobContainer GetAzureContainer(StorageInfo StorageInfo)
         {
             StorageCredentials c = new StorageCredentials(StorageInfo.accesskey, StorageInfo.secretkey);
-            CloudStorageAccount storageAccount = new CloudStorageAccount(c, true);
+            CloudStorageAccount storageAccount = GetAzureAccount(c, StorageInfo);
             CloudBlobClient blobClient = storageAccount.CreateCloudBlobClient();
             CloudBlobContainer container = blobClient.GetContainerReference(StorageInfo.bucket);
             return container;
         }
 
+        // The storage's access point when it names one (a blob endpoint of its own), else Azure's.
+        private static CloudStorageAccount GetAzureAccount(StorageCredentials c, StorageInfo StorageInfo)
+        {
+            string url = StorageInfo.accesspoint;
+            if (!String.IsNullOrEmpty(url) && url.ToLower().StartsWith("http"))
+                return new CloudStorageAccount(c, new Uri(url), null, null, null);
+            return new CloudStorageAccount(c, true);
+        }
+
         public static CloudBlobClient GetAzureClient(StorageInfo StorageInfo)
         {
             StorageCredentials c = new StorageCredentials(StorageInfo.accesskey, StorageInfo.secretkey);
-            CloudStorageAccount storageAccount = new CloudStorageAccount(c, true);
+            CloudStorageAccount storageAccount = GetAzureAccount(c, StorageInfo);
             CloudBlobClient blobClient = storageAccount.CreateCloudBlobClient();
             return blobClient;
         }
@@ -946,11 +956,11 @@ namespace VelteZo
 
                 if (useragent != null && useragent == "VersionedFolder")
                 {
-                    redirctTo = "http://localhost:8080/gladazure/upload.up";
+                    redirctTo = m_LocalUploadUrl;
                 }
                 else if (useragent != null && useragent == "namespace")
                 {
-                    redirctTo = "http://localhost:8080/gladazure/upload.up";
+                    redirctTo = m_LocalUploadUrl;
                 }
                 else 
                 {
