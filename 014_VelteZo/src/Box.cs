@@ -43,7 +43,7 @@ namespace VelteZo
             // Pages hold at most 999 entries. The caller advances offset by the number of entries
             // received until it reaches TotalCount. For example, with a TotalCount of 2500 the
             // calls use offsets 0, 999 and 1998.
-            string strURI = "https://api.box.com/2.0/folders/" + folderid + "/items?fields=modified_at,path,name,id,etag,size&limit=999&offset=" + offset;
+            string strURI = VelteZoBox.apiUrl + "/2.0/folders/" + folderid + "/items?fields=modified_at,path,name,id,etag,size&limit=999&offset=" + offset;
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(strURI);
             request.Headers.Add("Authorization", "Bearer " + para.AccessToken);
             // GetResponse throws WebException for a non-success status. This method does not catch
@@ -63,7 +63,7 @@ namespace VelteZo
         {
             // For name "Docs" and folderid "0" this builds {"name":"Docs", "parent": {"id": "0"}}.
             string body = "{\"name\":\"" + name + "\"" + ", \"parent\": {\"id\": \"" + folderid + "\"}}";
-            HttpWebRequest request = (HttpWebRequest)WebRequest.Create("https://api.box.com/2.0/folders");
+            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(VelteZoBox.apiUrl + "/2.0/folders");
             request.Method = "POST";
 
             request.Headers.Add("Authorization", "Bearer " + para.AccessToken);
@@ -104,7 +104,7 @@ namespace VelteZo
             try
             {
                 // recursive=true lets a folder that still has contents be deleted along with them.
-                HttpWebRequest request = (HttpWebRequest)WebRequest.Create("https://api.box.com/2.0/folders/" + folderid +"?recursive=true");
+                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(VelteZoBox.apiUrl + "/2.0/folders/" + folderid +"?recursive=true");
                 request.Method = "DELETE";
 
                 request.Headers.Add("Authorization", "Bearer " + para.AccessToken);
@@ -125,7 +125,7 @@ namespace VelteZo
         {
             try
             {
-                HttpWebRequest request = (HttpWebRequest)WebRequest.Create("https://api.box.com/2.0/files/" + fileid);
+                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(VelteZoBox.apiUrl + "/2.0/files/" + fileid);
                 request.Method = "DELETE";
 
                 request.Headers.Add("Authorization", "Bearer " + para.AccessToken);
@@ -149,7 +149,7 @@ namespace VelteZo
         public bool renamedir(string folderid, string name)
         {
             string body = "{\"name\":\"" + name + "\"}";
-            HttpWebRequest request = (HttpWebRequest)WebRequest.Create("https://api.box.com/2.0/folders/" + folderid );
+            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(VelteZoBox.apiUrl + "/2.0/folders/" + folderid );
             request.Method = "PUT";
 
             request.Headers.Add("Authorization", "Bearer " + para.AccessToken);
@@ -182,7 +182,7 @@ namespace VelteZo
         public bool renamefile(string fileid, string name)
         {
             string body = "{\"name\":\"" + name + "\"}";
-            HttpWebRequest request = (HttpWebRequest)WebRequest.Create("https://api.box.com/2.0/files/" + fileid);
+            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(VelteZoBox.apiUrl + "/2.0/files/" + fileid);
             request.Method = "PUT";
 
             request.Headers.Add("Authorization", "Bearer " + para.AccessToken);

@@ -23,6 +23,7 @@ namespace VelteZo
         static user.OneDriveWorker m_Worker = new user.OneDriveWorker(null);
         public static string clientId = Utils.GetTallanorSetting("BoxClientId");
         public static string clientSecret = Utils.GetTallanorSetting("BoxClientSecret");
+        public static string apiUrl = Utils.GetTallanorSetting("BoxApiUrl") ?? "https://api.box.com";
         [WebGet(UriTemplate = "echo/{*value}?folder={folder}")]
         public string Echo(string value, bool folder)
         {
@@ -115,7 +116,7 @@ namespace VelteZo
             token = null;
             error = null;
 
-            const string authUri = "https://api.box.com/oauth2/token";
+            string authUri = apiUrl + "/oauth2/token";
             HttpWebRequest request = WebRequest.Create(authUri) as HttpWebRequest;
             request.Method = "POST";
             request.ContentType = "application/x-www-form-urlencoded;charset=UTF-8";
@@ -734,7 +735,7 @@ namespace VelteZo
 
                 if (string.IsNullOrEmpty(childId))
                 {
-                    output.Url = "https://api.box.com/2.0/files/content";
+                    output.Url = apiUrl + "/2.0/files/content";
                     output.FormPostFileName = ShortName;
                     output.FormPostFileField = "uploadFile1";
                     NamedValue folder_id = new NamedValue();
@@ -744,7 +745,7 @@ namespace VelteZo
                 }
                 else
                 {
-                    output.Url = "https://api.box.com/2.0/files/" + childId + "/content";
+                    output.Url = apiUrl + "/2.0/files/" + childId + "/content";
                     output.FormPostFileName = ShortName;
                     output.FormPostFileField = "uploadFile1";
                 }
@@ -873,7 +874,7 @@ namespace VelteZo
                 }
 
                 output.Success = true;
-                output.Url = "https://api.box.com/2.0/files/" + rid + "/content";
+                output.Url = apiUrl + "/2.0/files/" + rid + "/content";
 
                 output.Meta = new List<NamedValue>();
                 output.Meta.Add(client.GetAuthHeader());
