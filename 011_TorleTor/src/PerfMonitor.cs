@@ -55,7 +55,7 @@ namespace TorleTor
 
                 try
                 {
-                    string url = "http://localhost/namespace/n.svc/nodeperf";
+                    string url = LoadBalancer.GetCurrentNode().m_NameSpaceServer + "nodeperf";
                     WebRequest request = WebRequest.Create(url);
                     request.Method = "GET";
 

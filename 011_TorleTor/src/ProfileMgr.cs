@@ -430,7 +430,7 @@ namespace TorleTor
             try
             {
                 string tempfilepath = ConfigurationManager.AppSettings["TeamplatePath"];
-                string plantemp = tempfilepath + "\\cwnotify";
+                string plantemp = Path.Combine(tempfilepath, "cwnotify");
                     using (StreamReader sr = new StreamReader(plantemp))
                     {
                         email = sr.ReadToEnd();
@@ -790,7 +790,7 @@ namespace TorleTor
                 string email = null;
 
                 string tempfilepath = ConfigurationManager.AppSettings["TeamplatePath"];
-                string plantemp = tempfilepath + "\\adjustprice2022";
+                string plantemp = Path.Combine(tempfilepath, "adjustprice2022");
                 using (StreamReader sr = new StreamReader(plantemp))
                 {
                     email = sr.ReadToEnd();
@@ -991,7 +991,7 @@ namespace TorleTor
                 string email = null;
 
                 string tempfilepath = ConfigurationManager.AppSettings["TeamplatePath"];
-                string plantemp = tempfilepath + "\\adjustprice";
+                string plantemp = Path.Combine(tempfilepath, "adjustprice");
                 using (StreamReader sr = new StreamReader(plantemp))
                 {
                     email = sr.ReadToEnd();
@@ -1019,7 +1019,7 @@ namespace TorleTor
             try
             {
                 string tempfilepath = ConfigurationManager.AppSettings["TeamplatePath"];
-                string plantemp = tempfilepath + "\\partnerfailedpayment";
+                string plantemp = Path.Combine(tempfilepath, "partnerfailedpayment");
                 using (StreamReader sr = new StreamReader(plantemp))
                 {
                     email = sr.ReadToEnd();
@@ -1623,7 +1623,7 @@ namespace TorleTor
         }
 
         /// <summary>
-        /// Sends the template named after StatusEmail (TeamplatePath + "\\" + enum name) to the
+        /// Sends the template named after StatusEmail (the file of the enum name in TeamplatePath) to the
         /// team, with a copy to cloud monitoring. It returns the status that was recorded.
         /// </summary>
         private TeamStatus SendTeamStatusEmail(GladTeam team, TeamStatus StatusEmail)
@@ -1632,7 +1632,7 @@ namespace TorleTor
             try
             {
                 string tempfilepath = ConfigurationManager.AppSettings["TeamplatePath"];
-                string plantemp = tempfilepath + "\\" + StatusEmail.ToString();
+                string plantemp = Path.Combine(tempfilepath, StatusEmail.ToString());
                 using (StreamReader sr = new StreamReader(plantemp))
                 {
                     email = sr.ReadToEnd();
@@ -2055,7 +2055,7 @@ namespace TorleTor
             try
             {
                 string tempfilepath = ConfigurationManager.AppSettings["TeamplatePath"];
-                string plantemp = tempfilepath + "\\hostedexpired";
+                string plantemp = Path.Combine(tempfilepath, "hostedexpired");
                 using (StreamReader sr = new StreamReader(plantemp))
                 {
                     email = sr.ReadToEnd();
@@ -2084,7 +2084,7 @@ namespace TorleTor
             try
             {
                 string tempfilepath = ConfigurationManager.AppSettings["TeamplatePath"];
-                string plantemp = tempfilepath + "\\hostedpendingdelete";
+                string plantemp = Path.Combine(tempfilepath, "hostedpendingdelete");
                 using (StreamReader sr = new StreamReader(plantemp))
                 {
                     email = sr.ReadToEnd();
@@ -2113,7 +2113,7 @@ namespace TorleTor
             try
             {
                 string tempfilepath = ConfigurationManager.AppSettings["TeamplatePath"];
-                string plantemp = tempfilepath + "\\hosteddeleted";
+                string plantemp = Path.Combine(tempfilepath, "hosteddeleted");
                 using (StreamReader sr = new StreamReader(plantemp))
                 {
                     email = sr.ReadToEnd();

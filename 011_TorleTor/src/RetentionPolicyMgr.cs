@@ -11,7 +11,6 @@ using System.ServiceModel.Security;
 using System.Diagnostics;
 using System.Threading;
 using VelteZo;
-using LorsaTix;
 namespace TorleTor
 {
     public class RetentionPolicyMgr

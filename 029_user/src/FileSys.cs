@@ -331,7 +331,8 @@ namespace user
         /// <summary>
         /// Lists the folder in name order, without hidden items. A filter with '*' or '?' is a
         /// wildcard; otherwise it selects the item of that name and its versions ("name@@...").
-        /// At most maxKeys items after marker come back; IsTruncated and Marker tell where to go on.
+        /// At most maxKeys items after marker come back (all of them when maxKeys is 0); IsTruncated
+        /// and Marker tell where to go on.
         /// </summary>
         public static DirResult PagedListDir(string path, string filter, string marker, int maxKeys)
         {
@@ -363,7 +364,7 @@ namespace user
                         continue;
                     if (!string.IsNullOrEmpty(marker) && string.Compare(fi.Name, marker, StringComparison.OrdinalIgnoreCase) <= 0)
                         continue;
-                    if (ret.Contents.Count >= maxKeys)
+                    if (maxKeys > 0 && ret.Contents.Count >= maxKeys)
                     {
                         ret.IsTruncated = true;
                         ret.Marker = ret.Contents[ret.Contents.Count - 1].Key;
