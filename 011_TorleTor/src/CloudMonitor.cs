@@ -83,16 +83,18 @@ namespace TorleTor
             RetentionPolicyMgr rpm = new RetentionPolicyMgr();
             rpm.m_Monitor = this;
             m_TenantCounter = new StorageCounter();
+            long reclaimed = 0;
             foreach (SingleUser su in users)
             {
                 m_UserCounter = new StorageCounter();
                 rpm.EnforcePolicyForUser(su, team);
+                reclaimed += rpm.m_RecalimedSize;
                 Trace_I("[Scan]user:" + su.Email + "," + m_UserCounter);
             }
 
             Trace.WriteLine("[Scan]tenant:" + team.Email + "," + m_TenantCounter);
             if (m_ScanTask != null)
-                m_ScanTask.AddLogEntry("[info]" + team.Email + ": " + m_TenantCounter + ", reclaimed " + rpm.m_RecalimedSize + " bytes");
+                m_ScanTask.AddLogEntry("[info]" + team.Email + ": " + m_TenantCounter + ", reclaimed " + reclaimed + " bytes");
         }
 
         public void Trace_I(string Message)

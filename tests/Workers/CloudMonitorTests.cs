@@ -1,0 +1,294 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Runtime.Serialization;
+using System.Threading;
+using FileServerSuite.Tests.Libs;
+using user;
+using Xunit;
+
+namespace FileServerSuite.Tests.Workers
+{
+    // The server's background workers as their host, CloudMonitor.exe, runs them: input made in the database and in
+    // storage folders, results read from the database, the folders, the mails and the program's log.
+    [Collection("Workers")]
+    public class CloudMonitorTests : IDisposable
+    {
+        const string VersionRoot = "43811DCD-8C5A-4EF9-B903-2EEA9CE88487";
+        readonly CloudMonitorFixture m;
+        readonly string m_Dir = Path.Combine(Path.GetTempPath(), "suite-workers-" + Guid.NewGuid().ToString("N"));
+
+        public CloudMonitorTests(CloudMonitorFixture m)
+        {
+            this.m = m;
+            Directory.CreateDirectory(m_Dir);
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(m_Dir, true);
+        }
+
+        static string NewEmail()
+        {
+            return "w" + Guid.NewGuid().ToString("N").Substring(0, 10) + "@test.example";
+        }
+
+        static SingleUser NewTenant(string adminEmail)
+        {
+            Result r = FenlaLix.RegisterAdminUser("Eve", "Admin", adminEmail, "AdminPass1", "Org", null);
+            Assert.True(r.Success, r.Reason);
+            return GladCloudDomain.GetDomainUsers(UserTable.GetUserByEmail(adminEmail).DomainId)[0];
+        }
+
+        // A file-server storage on a local folder (the account is the storage's logon, unused on Linux).
+        static string Storage(string guid, string name, string accessPoint, string endpoint = "http://127.0.0.1:9/gladfilesvr/f.svc/")
+        {
+            VelteZoDescriptor d = new VelteZoDescriptor();
+            d.Guid = guid;
+            d.Name = name;
+            d.Endpoint = endpoint;
+            d.AccessPoint = accessPoint;
+            d.UserName = "storage";
+            return d.toXml();
+        }
+
+        // A tenant whose home storage is the folder "home" of this test, with the versioned folder of "name" attached.
+        SingleUser TenantWithHome(string name, string folder)
+        {
+            SingleUser admin = NewTenant(NewEmail());
+            string home = Path.Combine(m_Dir, folder);
+            ClusterSettings.AddOrUpdateUserSetting(admin.DomainId, Common.HomeStorageServiceString, Storage(Common.HomeStorageServiceString, "Home", home), "service_storage");
+            ClusterSettings.AddOrUpdateUserSetting(admin.DomainId, name, Storage(Guid.NewGuid().ToString(), name, Path.Combine(m_Dir, name)), "service_storage");
+            Directory.CreateDirectory(Path.Combine(home, VersionRoot, "gsync_" + name));
+            return admin;
+        }
+
+        static void Versions(string folder, string file, SingleUser su, params int[] versions)
+        {
+            Directory.CreateDirectory(folder);
+            foreach (int v in versions)
+                File.WriteAllText(Path.Combine(folder, file + "@m#" + v + "^" + su.UserGuid), "version " + v);
+        }
+
+        static string Queue(string name, string para1, string para2, string para3)
+        {
+            GladBackgroundTask gt = new GladBackgroundTask();
+            gt.TaskName = name;
+            gt.TaskDesc = "test " + name;
+            gt.TaskPara1 = para1;
+            gt.TaskPara2 = para2;
+            gt.TaskPara3 = para3;
+            return BackgroudTaskMgr.AddBackgroundTask(gt);
+        }
+
+        DataRow Task(string id)
+        {
+            return m.Query("SELECT * FROM xaf_BackgroundTask WHERE TaskId=@p0", id).Rows[0];
+        }
+
+        // Queued tasks are picked up: a seeding from a local folder into the tenant's versioned folder completes, one
+        // into a storage that is no file server fails with its reason, a forced tenant scan completes with its counts
+        // in the task log (keeping one version of each file), and an unknown command fails.
+        [Fact]
+        public void QueuedBackgroundTasksArePickedUpAndMarked()
+        {
+            SingleUser a = TenantWithHome("Import", "home");
+            string src = Path.Combine(m_Dir, "src");
+            Directory.CreateDirectory(Path.Combine(src, "sub"));
+            File.WriteAllText(Path.Combine(src, "a.txt"), "alpha");
+            File.WriteAllText(Path.Combine(src, "sub", "b.txt"), "beta");
+            string source = AccessTicket.Encrypt(Storage(Guid.NewGuid().ToString(), "Src", src), 1);
+
+            SingleUser c = TenantWithHome("Docs", "home-c");
+            string docs = Path.Combine(m_Dir, "home-c", VersionRoot, "gsync_Docs");
+            Versions(docs, "old.txt", c, 100, 200);
+            Versions(docs, "new.txt", c, 300);
+
+            SingleUser b = NewTenant(NewEmail());
+            ClusterSettings.AddOrUpdateUserSetting(b.DomainId, Common.HomeStorageServiceString,
+                Storage(Common.HomeStorageServiceString, "Home", "bucket", "http://127.0.0.1:9/gladstor/g.svc/"), "service_storage");
+
+            string seed = Queue("SeedingData", source, "Import", a.DomainId.ToString());
+            string seedS3 = Queue("SeedingData", source, "Import", b.DomainId.ToString());
+            string scan = Queue("ScanTenant", c.DomainId.ToString(), "", "");
+            string unknown = Queue("NoSuchTask", "", "", "");
+
+            using (m.Start(new Dictionary<string, string>()))
+                Assert.True(CloudMonitorFixture.WaitFor(() => new[] { seed, seedS3, scan, unknown }.All(t => new[] { "3", "4" }.Contains(BackgroudTaskMgr.GetTaskStatus(t))), 90));
+
+            Assert.Equal("3", Task(seed)["TaskStatus"]);
+            Assert.Equal(3L, Convert.ToInt64(Task(seed)["ProcessedCount"]));
+            string dst = Path.Combine(m_Dir, "home", VersionRoot, "gsync_Import");
+            Assert.Equal("alpha", File.ReadAllText(Directory.GetFiles(dst, "a.txt@m#*^" + a.UserGuid).Single()));
+            Assert.Equal("beta", File.ReadAllText(Directory.GetFiles(Path.Combine(dst, "sub"), "b.txt@m#*^" + a.UserGuid).Single()));
+
+            Assert.Equal("4", Task(seedS3)["TaskStatus"]);
+            Assert.Contains("dest storage type not currently supported", (string)Task(seedS3)["LastError"]);
+
+            Assert.Equal("3", Task(scan)["TaskStatus"]);
+            Assert.Contains("[info]" + c.Email + ": files:2/", (string)Task(scan)["TaskLog"]);
+            Assert.Equal(new[] { "new.txt@m#300^" + c.UserGuid, "old.txt@m#200^" + c.UserGuid }, Directory.GetFiles(docs).Select(Path.GetFileName).OrderBy(n => n));
+            Assert.Equal("4", Task(unknown)["TaskStatus"]);
+        }
+
+        // The nightly enforcer keeps the policy's number of versions, and warns the user and the monitor's address
+        // when a detached versioned folder is three days from its purge.
+        [Fact]
+        public void RetentionEnforcerPurgesOldVersionsAndWarnsBeforeAFolderPurge()
+        {
+            ClusterSettings.AddOrUpdateSetting("CloudMonEmail", "ops@test.example", "cluster_settings");
+            SingleUser a = TenantWithHome("Docs", "home");
+            string docs = Path.Combine(m_Dir, "home", VersionRoot, "gsync_Docs");
+            Versions(docs, "r.txt", a, 100, 200, 300);
+            ClusterSettings.AddOrUpdateUserSetting(a.DomainId, "VersionCount@2", "2", "group_policy");
+            Versions(Path.Combine(m_Dir, "home", VersionRoot, "gsync_Gone"), "g.txt", a, 100);
+            ClusterSettings.AddOrUpdateUserSetting(a.DomainId, "Gone", "86", "PendingPurgeVersionFolderEx");
+
+            Dictionary<string, string> settings = new Dictionary<string, string>
+            {
+                { "Enforcer", "true" }, { "EnforcerStartHour", CloudMonitorFixture.ThisHour() }, { "EnforcerEndHour", "23" },
+            };
+            using (m.Start(settings))
+                Assert.True(CloudMonitorFixture.WaitFor(() => Directory.GetFiles(docs).Length == 2, 60));
+
+            Assert.Equal(new[] { "r.txt@m#200^" + a.UserGuid, "r.txt@m#300^" + a.UserGuid }, Directory.GetFiles(docs).Select(Path.GetFileName).OrderBy(n => n));
+            Assert.NotNull(m.Smtp.WaitFor(30, "RCPT TO:<" + a.Email + ">", "The version folder Gone of " + a.Email + " will be purged in 3 day(s)."));
+            Assert.NotNull(m.Smtp.WaitFor(30, "RCPT TO:<ops@test.example>", "The version folder Gone of " + a.Email));
+            Assert.Equal("87", ClusterSettings.GetSingleUserSetting(a.DomainId, "Gone", "PendingPurgeVersionFolderEx"));
+        }
+
+        // A team folder's backup target runs on the continuous schedule; the run (here failing, as no backup server
+        // answers) is recorded with the target and reported by mail.
+        [Fact]
+        public void BackupTargetRunsOnScheduleAndIsReported()
+        {
+            ClusterSettings.AddOrUpdateSetting("BackupAP", "http://127.0.0.1:" + LoopbackPort.Free(), "backup_settings");
+            ClusterSettings.AddOrUpdateSetting("ScheduleType", "3", "backup_settings");
+            ClusterSettings.AddOrUpdateSetting("TimeTypeList", "0", "backup_settings");
+            ClusterSettings.AddOrUpdateSetting("BackupInterval", "0", "backup_settings");
+            ClusterSettings.AddOrUpdateSetting("BackupNotifyEmails", "backup@test.example", "backup_settings");
+            NewTenant(GladBackupMgr.DevBackupDefaultTenantEmail);
+            SingleUser a = TenantWithHome("Team", "home");
+            string reason;
+            string folderId = GladTeamFolderMgr.AddTeamFolder(a.DomainId.ToString(), "Team", "/Team", false, 0, out reason);
+            Assert.True(folderId != null, reason);
+            GladBackupMgr.StartBackup(new Guid(folderId));
+
+            string mail;
+            using (m.Start(new Dictionary<string, string>()))
+                mail = m.Smtp.WaitFor(90, "RCPT TO:<backup@test.example>", "Team - Org (" + a.Email + ")");
+
+            Assert.NotNull(mail);
+            Assert.Contains("Subject: Cloud Backup Run Result:", mail);
+            Assert.Contains("<td style='padding:5px;color: red'>Fail</td><td style='padding:5px'>Seeding</td>", mail);
+            Assert.EndsWith("\nFalse\nSeeding", ClusterSettings.GetSingleUserSetting(new Guid(folderId), "LastRun", GladBackupTarget.SettingTag));
+        }
+
+        // Files written into a tenant's file-server storage outside the cloud land in the change log; temporary files
+        // don't.
+        [Fact]
+        public void FileChangesInATenantStorageAreLogged()
+        {
+            SingleUser a = NewTenant(NewEmail());
+            string share = Path.Combine(m_Dir, "share");
+            Directory.CreateDirectory(share);
+            ClusterSettings.AddOrUpdateUserSetting(a.DomainId, "Shared", Storage("F98CC6A0-78EA-4B31-AD79-F4F493AA340C", "Shared", share), "service_storage");
+
+            DataTable log;
+            using (CloudMonitorRun run = m.Start(new Dictionary<string, string>()))
+            {
+                Assert.True(CloudMonitorFixture.WaitFor(() => run.Output.Contains("[FileChangeMonitor]Starting:" + a.Email), 60), run.Output);
+                Thread.Sleep(2000);
+                File.WriteAllText(Path.Combine(share, "~x.tmp"), "scratch");
+                File.WriteAllText(Path.Combine(share, "report.txt"), "data");
+                Func<DataTable> read = () => m.Query("SELECT Action, FileName FROM xaf_FileChangeLog WHERE DomainId=@p0", a.DomainId.ToString());
+                Assert.True(CloudMonitorFixture.WaitFor(() => read().Rows.Count > 0, 30));
+                Thread.Sleep(6000);
+                log = read();
+            }
+
+            List<string> entries = log.Rows.Cast<DataRow>().Select(r => r["Action"] + " " + r["FileName"]).ToList();
+            Assert.Contains("AddFile Shared/report.txt", entries);
+            Assert.DoesNotContain(entries, e => e.Contains(".tmp"));
+        }
+
+        // The performance monitor stores the request counts the node's namespace service reports under this host.
+        [Fact]
+        public void PerfMonitorStoresTheNamespaceNodePerformance()
+        {
+            int port = LoopbackPort.Free();
+            HttpListener listener = new HttpListener();
+            listener.Prefixes.Add("http://127.0.0.1:" + port + "/namespace/n.svc/");
+            listener.Start();
+            new Thread(() =>
+            {
+                try
+                {
+                    while (true)
+                    {
+                        HttpListenerContext c = listener.GetContext();
+                        NodePerformanceResult perf = new NodePerformanceResult { Success = true, RequestCount = 7, TotalRequestCount = 42, RequestTime = 13 };
+                        if (c.Request.Url.AbsolutePath.EndsWith("/nodeperf"))
+                            new DataContractSerializer(typeof(NodePerformanceResult), "GetNodePerformanceResult", "http://tempuri.org/").WriteObject(c.Response.OutputStream, perf);
+                        else
+                            c.Response.StatusCode = 404;
+                        c.Response.Close();
+                    }
+                }
+                catch (Exception)
+                {
+                }
+            }) { IsBackground = true }.Start();
+
+            string host = Dns.GetHostName().ToLower();
+            ClusterSettings.DeleteSetting(host, "perf_counter");
+            string value = null;
+            using (m.Start(new Dictionary<string, string> { { "LocalNamespaceServer", "http://127.0.0.1:" + port + "/namespace/n.svc/" } }))
+                CloudMonitorFixture.WaitFor(() => (value = ClusterSettings.GetSingleSetting(host, "perf_counter")) != null, 40);
+            listener.Stop();
+
+            Assert.NotNull(value);
+            Assert.Equal(new[] { "0", "13", "7", "42" }, value.Split('\n').Skip(1).Take(4));
+        }
+
+        // The hosted service's daily profile scan (an installation has none): a tenant whose expiry has passed and
+        // whose stored status is "expired" gets the expired template by mail and is listed in the service report; a
+        // tenant whose expiry lies ahead has its stored status cleared.
+        [Fact]
+        public void HostedProfileScanMailsAnExpiredTenant()
+        {
+            SingleUser expired = NewTenant(NewEmail());
+            ClusterSettings.AddOrUpdateUserSetting(expired.DomainId, "ResellerExpireDate", DateTime.Now.AddDays(-3).ToString(), "acct_info");
+            ClusterSettings.AddOrUpdateUserSetting(expired.DomainId, "TeamStatus", "expired", "acct_info");
+            ClusterSettings.AddOrUpdateUserSetting(expired.DomainId, "LastProfileCheckTime", DateTime.Now.AddDays(-2).ToString(), "acct_info");
+            SingleUser renewed = NewTenant(NewEmail());
+            ClusterSettings.AddOrUpdateUserSetting(renewed.DomainId, "ResellerExpireDate", DateTime.Now.AddDays(30).ToString(), "acct_info");
+            ClusterSettings.AddOrUpdateUserSetting(renewed.DomainId, "TeamStatus", "expired", "acct_info");
+
+            string registry = Path.Combine(m_Dir, "hosted-registry");
+            Directory.CreateDirectory(registry);
+            Dictionary<string, string> settings = new Dictionary<string, string>
+            {
+                { "UserDBConnectionString", m.ConnectionString }, { "StartHour", CloudMonitorFixture.ThisHour() }, { "EndHour", "23" },
+            };
+            string mail, report;
+            using (m.Start(settings, registry))
+            {
+                mail = m.Smtp.WaitFor(60, "RCPT TO:<" + expired.Email + ">");
+                report = m.Smtp.WaitFor(30, "Subject: TorleTor Service Report:", expired.Email + "\texpired");
+            }
+
+            Assert.NotNull(mail);
+            Assert.Contains("Subject: Tallanor Cloud Account Notification: Your Tallanor Cloud Account Expired:" + expired.Email, mail);
+            Assert.Contains("Dear Eve,", mail);
+            Assert.Contains("Your account " + expired.Email + " has expired.", mail);
+            Assert.NotNull(report);
+            Assert.Equal("expired", ClusterSettings.GetSingleUserSetting(expired.DomainId, "TeamStatus", "acct_info"));
+            Assert.Null(ClusterSettings.GetSingleUserSetting(renewed.DomainId, "TeamStatus", "acct_info"));
+        }
+    }
+}
