@@ -48,7 +48,7 @@ namespace reseller.ReleaseLannoLix
             // 60 releases per page. PrintPageNums must get the same size, or the page count will
             // be wrong.
             int _pgSize = 60;
-            List<ReleaseHistory> _releases = ReleaseHistoryDB.GetReleasesList(_pgSize, CurPgNum, 0, true, out RecordCount);
+            List<ReleaseHistory> _releases = ReleaseHistoryDB.GetReleasesList(_pgSize, CurPgNum, 0, true, ref RecordCount);
             RptReleasesList.DataSource = _releases;
             RptReleasesList.DataBind();
             PrintPageNums(_pgSize, RecordCount, CurPgNum);

@@ -1,5 +1,4 @@
-using PelleNex;
-using LorsaTix;
+using user;
 using System;
 
 namespace reseller.ReleaseLannoLix

@@ -1,5 +1,3 @@
-using CentreStack;
-using Evmelia.CSLib; 
 using Newtonsoft.Json;
 using reseller.ReleaseLannoLix;
 using reseller.ReleaseLannoLix.Classes;
@@ -51,7 +49,7 @@ namespace reseller.ReleaseLannoLix.Ajax
             }
             else
             {
-                ReleaseHistoryDB.AddDownloadLink(ReleaseHistoryPKey, UpgradeURL, UpgradeText, StandaloneURL, StandaloneText, AutoUpgradeURL, AutoUpgradeText, WindowsClient1URL, WindowsClient1Text, WindowsClient2URL, WindowsClient2Text, ServerAgent1URL, ServerAgent1Text, ServerAgent2URL, ServerAgent2Text, MacClient1URL, MacClient1Text, MacClient2URL, MacClient2Text, MacClient3URL, MacClient3Text);
+                ReleaseHistoryDB.AddDownloadLink(ReleaseHistoryPKey, UpgradeURL, UpgradeText, StandaloneURL, StandaloneText, AutoUpgradeURL, AutoUpgradeText, WindowsClient1URL, WindowsClient1Text, WindowsClient2URL, WindowsClient2Text, ServerAgent1URL, ServerAgent1Text, ServerAgent2URL, ServerAgent2Text, MacClient1URL, MacClient1Text, MacClient2URL, MacClient2Text, MacClient3URL, MacClient3Text, 0);
             }
 
             List<ReleaseHistoryDownloadLinks> release = ReleaseHistoryDB.GetDownloadLinks(ReleaseHistoryPKey);

@@ -1,6 +1,3 @@
-using CoreLibrary;
-using Evmelia.CSLib; 
-using Evmelia.Reseller; 
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -9,7 +6,6 @@ using System.Linq;
 using System.Web;
 using System.Web.UI; 
  
-using datalayer;
  
 using user;
 using reseller.ReleaseLannoLix.Classes; 
@@ -237,7 +233,7 @@ namespace reseller.ReleaseLannoLix.Ajax
                 }
 
                
-                string createRelasePKey = ReleaseHistoryDB.AddRelease(ReleaseHelpers.FullVersion,ReleaseHelpers.WindowsClientNumber,ReleaseHelpers.MacClientNumber2, DownloadURL, DownloadText, ReleaseHelpers.HTMDec(Notes), Convert.ToDateTime(releaseDate), bullets);
+                string createRelasePKey = ReleaseHistoryDB.AddRelease(ReleaseHelpers.FullVersion,ReleaseHelpers.WindowsClientNumber,ReleaseHelpers.MacClientNumber2, DownloadURL, DownloadText, ReleaseHelpers.HTMDec(Notes), Convert.ToDateTime(releaseDate), bullets, 0);
 
                 if (isLocalRelease && ReleaseHelpers.IsNumeric(createRelasePKey))
                 {
@@ -245,7 +241,7 @@ namespace reseller.ReleaseLannoLix.Ajax
                                             StandAlone_URL, StandAlone_Txt, WindowsPackage_URL, WindowsPackage_Txt,
                                             WindowsClient1_URL, WindowsClient1_Txt, WindowsClient2_URL, WindowsClient2_Txt,
                                             ServerAgent1_URL, ServerAgent1_Txt, ServerAgent2_URL, ServerAgent2_Txt,
-                                            MacClient1_URL, MacClient1_Txt, MacClient2_URL, MacClient2_Txt, MacClient3_URL, MacClient3_Txt);
+                                            MacClient1_URL, MacClient1_Txt, MacClient2_URL, MacClient2_Txt, MacClient3_URL, MacClient3_Txt, 0);
                 }
                 
 

@@ -4,7 +4,6 @@ using System.Web.UI;
 using Amazon;
 using Amazon.S3;
 using Amazon.S3.Model;
-using Evmelia.Reseller.Controllers;
 using reseller.ReleaseLannoLix.Classes;
 
 namespace reseller.ReleaseLannoLix.Ajax

@@ -3,7 +3,6 @@ using System.IO;
 using Amazon.S3;
 using Amazon.S3.Transfer;
 
-using GladNet;
 
 namespace reseller.ReleaseLannoLix.Classes
 {
@@ -41,7 +40,7 @@ namespace reseller.ReleaseLannoLix.Classes
             if (_folderPath != "")
             {
                 AmazonS3Config s3config = new AmazonS3Config();
-                    s3config.CommunicationProtocol = Amazon.S3.Model.Protocol.HTTP;
+                    s3config.UseHttp = true;
 
                 TransferUtility transferUtility = new TransferUtility(new AmazonS3Client(_awsAccessKeyId, _awsSecretAccessKey, s3config));
 
@@ -71,7 +70,7 @@ namespace reseller.ReleaseLannoLix.Classes
                             Directory = _folderPath,
                             SearchPattern = _searchPattern,
                             SearchOption = SearchOption.AllDirectories,
-                            CannedACL = Amazon.S3.Model.S3CannedACL.PublicRead,
+                            CannedACL = S3CannedACL.PublicRead,
                             KeyPrefix = _destinationFolder
                         };
 

@@ -4,7 +4,6 @@ using System.Web.UI;
 using System.Web.UI.HtmlControls;
 using System.Web.UI.WebControls;
 using reseller;
-using reseller.CentreStackWs;
 using reseller.Releases;
 
 namespace reseller.Releases.Ajax

@@ -1,4 +1,3 @@
-using Tallanor.Libraries;
 using reseller;
 using System;
 using System.Collections.Generic;
