@@ -42,7 +42,7 @@ namespace reseller.ReleaseLannoLix
                 System.IO.Directory.CreateDirectory(appDataFolderPath);
             }
 
-            if (!appDataFolderPath.EndsWith("\\"))
+            if (!appDataFolderPath.EndsWith(System.IO.Path.DirectorySeparatorChar.ToString()))
             {
                 ltlError.Text = "<script>alert('Please make sure the LocalDownloadRootFolder from web.config ends with a \\ (backslash)')</script>";
             }

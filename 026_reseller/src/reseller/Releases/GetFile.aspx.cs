@@ -20,9 +20,10 @@ namespace reseller.Releases
 
             if (Param_f != "")
             {
-                Param_f = Param_f.Replace("/", "\\");
-                if (!Param_f.StartsWith("\\"))
-                    Param_f = "\\" + Param_f;
+                string sep = Path.DirectorySeparatorChar.ToString();
+                Param_f = Param_f.Replace("/", sep);
+                if (!Param_f.StartsWith(sep))
+                    Param_f = sep + Param_f;
 
 
                 string RootPath = ReleaseHelpers.GetConfigSetting("LocalDownloadRootFolder");
@@ -101,9 +102,10 @@ namespace reseller.Releases
         {
             try
             {
-                string basePath = Path.GetFullPath(rootPath + "\\");
-                if (!basePath.EndsWith("\\"))
-                    basePath += "\\";
+                string sep = Path.DirectorySeparatorChar.ToString();
+                string basePath = Path.GetFullPath(rootPath + sep);
+                if (!basePath.EndsWith(sep))
+                    basePath += sep;
                 string resolved = Path.GetFullPath(fullPath);
                 return resolved.StartsWith(basePath, StringComparison.OrdinalIgnoreCase);
             }

@@ -394,9 +394,8 @@ namespace reseller.Releases
         {
             if (ReleaseLog != null && ReleaseLog.Count > 0)
             {
-                // The config root already ends with a backslash, so this adds a second one. The
-                // file is overwritten on each call.
-                string filePath = ReleaseHelpers.GetConfigSetting("LocalDownloadRootFolder") + "\\release_log_" + ReleaseHelpers.CentreStackNumber.Replace(".", "_") + ".txt";
+                // The file is overwritten on each call.
+                string filePath = Path.Combine(ReleaseHelpers.GetConfigSetting("LocalDownloadRootFolder"), "release_log_" + ReleaseHelpers.CentreStackNumber.Replace(".", "_") + ".txt");
                 using (StreamWriter file = new StreamWriter(filePath))
                 {
                     foreach (var kvp in ReleaseLog)

@@ -41,19 +41,15 @@ namespace reseller.Releases
             FindMostRecentBuildNumber();
             ReleaseHelpers.InitRelease();
 
-            // The value is concatenated directly with "scripts\\" and "thirdparty\\", so it must
-            // end with a backslash. That rule is only enforced near the end of this method, after
-            // every file check has already run.
+            // The value must end with a directory separator. That rule is only enforced near the
+            // end of this method, after every file check has already run.
             string rootDownloadFolder = ReleaseHelpers.GetConfigSetting("LocalDownloadRootFolder");
 
             //Check if the download root folder exists
             if (!Directory.Exists(rootDownloadFolder))
                 Directory.CreateDirectory(rootDownloadFolder);
 
-            // With the trailing backslash in place, each file check below builds a path with a
-            // doubled backslash, for example "D:\\dl\\scripts\\\\PsExec.exe". Windows path
-            // handling accepts this.
-            string scriptsFolder = rootDownloadFolder + "scripts\\";
+            string scriptsFolder = Path.Combine(rootDownloadFolder, "scripts");
 
             //Check if the scripts folder exists
             if (!Directory.Exists(scriptsFolder))
@@ -65,49 +61,49 @@ namespace reseller.Releases
             }
 
             //Check if createIso.exe exists
-            if (!File.Exists(scriptsFolder + "\\CreateISO.exe"))
+            if (!File.Exists(Path.Combine(scriptsFolder, "CreateISO.exe")))
             {
                 ltlError.Text = "<script>alert('Please make sure a file named \"CreateISO.exe\" exists in '" + rootDownloadFolder + "scripts')</script>";
                 return;
             }
 
             //Check if discUtils.common.dll exists
-            if (!File.Exists(scriptsFolder + "\\DiscUtils.Common.dll"))
+            if (!File.Exists(Path.Combine(scriptsFolder, "DiscUtils.Common.dll")))
             {
                 ltlError.Text = "<script>alert('Please make sure a file named \"DiscUtils.Common.dll\" exists in '" + rootDownloadFolder + "scripts')</script>";
                 return;
             }
 
             //Check if DiscUtils.dll exists
-            if (!File.Exists(scriptsFolder + "\\DiscUtils.dll"))
+            if (!File.Exists(Path.Combine(scriptsFolder, "DiscUtils.dll")))
             {
                 ltlError.Text = "<script>alert('Please make sure a file named \"DiscUtils.dll\" exists in '" + rootDownloadFolder + "scripts')</script>";
                 return;
             }
 
             //Check if GladUpdateRes.exe exists
-            if (!File.Exists(scriptsFolder + "\\GladUpdateRes.exe"))
+            if (!File.Exists(Path.Combine(scriptsFolder, "GladUpdateRes.exe")))
             {
                 ltlError.Text = "<script>alert('Please make sure a file named \"GladUpdateRes.exe\" exists in '" + rootDownloadFolder + "scripts')</script>";
                 return;
             }
 
             //Check if PsExec.exe exists
-            if (!File.Exists(scriptsFolder + "\\PsExec.exe"))
+            if (!File.Exists(Path.Combine(scriptsFolder, "PsExec.exe")))
             {
                 ltlError.Text = "<script>alert('Please make sure a file named \"PsExec.exe\" exists in '" + rootDownloadFolder + "scripts')</script>";
                 return;
             }
 
             //Check if SignTool.exe exists
-            if (!File.Exists(scriptsFolder + "\\SignTool.exe"))
+            if (!File.Exists(Path.Combine(scriptsFolder, "SignTool.exe")))
             {
                 ltlError.Text = "<script>alert('Please make sure a file named \"SignTool.exe\" exists in '" + rootDownloadFolder + "scripts')</script>";
                 return;
             }
 
             //Check if the third party folder exists
-            string thirdpartyFolder = rootDownloadFolder + "thirdparty\\";
+            string thirdpartyFolder = Path.Combine(rootDownloadFolder, "thirdparty");
             // The tool checks run in a fixed order and return at the first failure, so an admin
             // sees only one missing item per page load.
             if (!Directory.Exists(thirdpartyFolder))
@@ -117,42 +113,42 @@ namespace reseller.Releases
             }
 
             //Check if "NDP451-KB2858728-x86-x64-AllOS-ENU.exe" exists
-            if (!File.Exists(thirdpartyFolder + "\\NDP451-KB2858728-x86-x64-AllOS-ENU.exe"))
+            if (!File.Exists(Path.Combine(thirdpartyFolder, "NDP451-KB2858728-x86-x64-AllOS-ENU.exe")))
             {
                 ltlError.Text = "<script>alert('Please make sure a file named \"NDP451-KB2858728-x86-x64-AllOS-ENU.exe\" exists in '" + rootDownloadFolder + "thirdparty')</script>";
                 return;
             }
 
             //Check if "sql2012.zip" exists
-            if (!File.Exists(thirdpartyFolder + "\\sql2012.zip"))
+            if (!File.Exists(Path.Combine(thirdpartyFolder, "sql2012.zip")))
             {
                 ltlError.Text = "<script>alert('Please make sure a file named \"sql2012.zip\" exists in '" + rootDownloadFolder + "thirdparty')</script>";
                 return;
             }
 
             //Check if "sql2012_32.zip" exists
-            if (!File.Exists(thirdpartyFolder + "\\sql2012_32.zip"))
+            if (!File.Exists(Path.Combine(thirdpartyFolder, "sql2012_32.zip")))
             {
                 ltlError.Text = "<script>alert('Please make sure a file named \"sql2012_32.zip\" exists in '" + rootDownloadFolder + "thirdparty')</script>";
                 return;
             }
 
             //Check if "sql64.zip" exists
-            if (!File.Exists(thirdpartyFolder + "\\sql64.zip"))
+            if (!File.Exists(Path.Combine(thirdpartyFolder, "sql64.zip")))
             {
                 ltlError.Text = "<script>alert('Please make sure a file named \"sql64.zip\" exists in '" + rootDownloadFolder + "thirdparty')</script>";
                 return;
             }
 
             //Check if "sql86.zip" exists
-            if (!File.Exists(thirdpartyFolder + "\\sql86.zip"))
+            if (!File.Exists(Path.Combine(thirdpartyFolder, "sql86.zip")))
             {
                 ltlError.Text = "<script>alert('Please make sure a file named \"sql86.zip\" exists in '" + rootDownloadFolder + "thirdparty')</script>";
                 return;
             }
 
-            //Check for a trailing "\"
-            if (!rootDownloadFolder.EndsWith("\\"))
+            //Check for a trailing separator
+            if (!rootDownloadFolder.EndsWith(Path.DirectorySeparatorChar.ToString()))
             {
                 ltlError.Text = "<script>alert('Please make sure the LocalDownloadRootFolder from web.config ends with a \\ (backslash)')</script>";
                 return;

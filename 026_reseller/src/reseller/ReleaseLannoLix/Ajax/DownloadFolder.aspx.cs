@@ -34,7 +34,7 @@ namespace reseller.ReleaseLannoLix.Ajax
             string gcBuild = ReleaseHelpers.GetQStr("v");
             string localDownloadRootFolder = ReleaseHelpers.GetConfigSetting("LocalDownloadRootFolder");
 
-            if (!IsInsideFolder(localDownloadRootFolder, ReleaseHelpers.JoinPath(new string[] { localDownloadRootFolder, gcBuild }, @"\")))
+            if (!IsInsideFolder(localDownloadRootFolder, Path.Combine(localDownloadRootFolder, gcBuild)))
             {
                 ReleaseHelpers.LogEvent("[DownloadFolder]Page_Load: version does not resolve to a folder inside the local download root: " + gcBuild);
                 return;
@@ -69,41 +69,41 @@ namespace reseller.ReleaseLannoLix.Ajax
 
                             if (file.ToLower().Contains("wclientinstaller") && file.ToLower().EndsWith(".exe"))
                             {
-                                string pathToCreate = ReleaseHelpers.JoinPath(new string[] { localSubDirectoryNamePath, ReleaseHelpers.BuildNumber }, @"\");
+                                string pathToCreate = Path.Combine(localSubDirectoryNamePath, ReleaseHelpers.BuildNumber);
 
                                 if (!Directory.Exists(pathToCreate))
                                 {
                                     Directory.CreateDirectory(pathToCreate);
                                 }
 
-                                folderName = ReleaseHelpers.JoinPath(new string[] { pathToCreate, ("WClientInstaller_" + ReleaseHelpers.WindowsClientNumber + ".exe") }, @"\");
+                                folderName = Path.Combine(pathToCreate, ("WClientInstaller_" + ReleaseHelpers.WindowsClientNumber + ".exe"));
                             }
                             else if (file.ToLower().Contains("build" + ReleaseHelpers.BuildNumber + ".zip") ||
                                 file.ToLower().Contains(serverInstallerPrefix.ToLower() + ReleaseHelpers.BuildNumber + ".exe"))
                             {
-                                string pathToCreate = ReleaseHelpers.JoinPath(new string[] { localSubDirectoryNamePath, "zip" }, @"\");
+                                string pathToCreate = Path.Combine(localSubDirectoryNamePath, "zip");
 
                                 if (!Directory.Exists(pathToCreate))
                                 {
                                     Directory.CreateDirectory(pathToCreate);
                                 }
 
-                                folderName = ReleaseHelpers.JoinPath(new string[] { pathToCreate, Path.GetFileName(file) }, @"\");
+                                folderName = Path.Combine(pathToCreate, Path.GetFileName(file));
                             }
                             else if (file.ToLower().Contains("upgrade" + ReleaseHelpers.BuildNumber + ".zip"))
                             {
-                                folderName = ReleaseHelpers.JoinPath(new string[] { localSubDirectoryNamePath, Path.GetFileName(file) }, @"\");
+                                folderName = Path.Combine(localSubDirectoryNamePath, Path.GetFileName(file));
                             }
                             else
                             {
-                                string pathToCreate = ReleaseHelpers.JoinPath(new string[] { localSubDirectoryNamePath, ReleaseHelpers.BuildNumber }, @"\");
+                                string pathToCreate = Path.Combine(localSubDirectoryNamePath, ReleaseHelpers.BuildNumber);
 
                                 if (!Directory.Exists(pathToCreate))
                                 {
                                     Directory.CreateDirectory(pathToCreate);
                                 }
 
-                                folderName = ReleaseHelpers.JoinPath(new string[] { pathToCreate, Path.GetFileName(file) }, @"\");
+                                folderName = Path.Combine(pathToCreate, Path.GetFileName(file));
                             }
 
                             string[] workLoad = new string[] { file, folderName, folder };
@@ -139,7 +139,7 @@ namespace reseller.ReleaseLannoLix.Ajax
             }
 
             string urlPath = ReleaseHelpers.JoinPath(new string[] { downloadUrl, "builds", "pdbs", pdbFileNameFolder }, @"/");
-            string destPath = ReleaseHelpers.JoinPath(new string[] { localPdbDownloadPath, pdbFileNameFolder }, @"\");
+            string destPath = Path.Combine(localPdbDownloadPath, pdbFileNameFolder);
             string destFolder = "pdbs";
 
             AddToQueueIfNotExists(new string[] { urlPath, destPath, destFolder }, ref allFilesToDownload);
@@ -148,7 +148,7 @@ namespace reseller.ReleaseLannoLix.Ajax
             string winClientPdbFileNameFolder = "pdb" + ReleaseHelpers.BuildNumber + ".zip";
 
             string winUrlPath = ReleaseHelpers.JoinPath(new string[] { brandedDownloadUrl, "builds", "pdbs", ReleaseHelpers.WindowsClientNumber, winClientPdbFileNameFolder }, "/");
-            string brandedWindowsClientPdbSaveToPath = ReleaseHelpers.JoinPath(new string[] { localPdbDownloadPath, winClientPdbFileNameFolder }, "\\");
+            string brandedWindowsClientPdbSaveToPath = Path.Combine(localPdbDownloadPath, winClientPdbFileNameFolder);
 
             AddToQueueIfNotExists(new string[] { winUrlPath, brandedWindowsClientPdbSaveToPath, destFolder }, ref allFilesToDownload);
 
@@ -181,7 +181,7 @@ namespace reseller.ReleaseLannoLix.Ajax
                     {
                         if (folder.Trim() != "")
                         {
-                            string currentlocalSubFolderInRelease = "BrandedWindowsClientReleases\\" + folder;
+                            string currentlocalSubFolderInRelease = Path.Combine("BrandedWindowsClientReleases", folder);
                             string resonableDownloadRootUrl = ReleaseHelpers.JoinPath(new string[] { brandedDownloadUrl, "builds", folder, ReleaseHelpers.WindowsClientNumber }, "/");
                             string localSubDirectoryNamePath = CheckAppDataSubDirectoryExists(currentlocalSubFolderInRelease, false);
 
@@ -208,16 +208,16 @@ namespace reseller.ReleaseLannoLix.Ajax
                                 {
                                     if (file.Contains("gcpdb" + ReleaseHelpers.BuildNumber + "."))
                                     {
-                                        folderName = ReleaseHelpers.JoinPath(new string[] { localPdbDownloadPath, Path.GetFileName(file) }, @"\");
+                                        folderName = Path.Combine(localPdbDownloadPath, Path.GetFileName(file));
                                     }
                                     else if (file.Contains("pdb" + windowsClientMinor + "."))
                                     {
-                                        folderName = ReleaseHelpers.JoinPath(new string[] { localPdbDownloadPath, Path.GetFileName(file) }, @"\");
+                                        folderName = Path.Combine(localPdbDownloadPath, Path.GetFileName(file));
                                     }
                                 }
                                 else
                                 {
-                                    folderName = ReleaseHelpers.JoinPath(new string[] { localSubDirectoryNamePath, Path.GetFileName(file) }, @"\");
+                                    folderName = Path.Combine(localSubDirectoryNamePath, Path.GetFileName(file));
                                 }
 
                                 string[] workLoad = new string[] { file, folderName, currentlocalSubFolderInRelease };
@@ -228,15 +228,9 @@ namespace reseller.ReleaseLannoLix.Ajax
                 }
             }
 
-            string brandedReleaseRootPath = ReleaseHelpers.JoinPath(new string[] 
-            { 
-                ReleaseHelpers.GetConfigSetting("LocalDownloadRootFolder"), ReleaseHelpers.FullVersion, "BrandedWindowsClientReleases",
-            }, @"\");
+            string brandedReleaseRootPath = Path.Combine(ReleaseHelpers.GetConfigSetting("LocalDownloadRootFolder"), ReleaseHelpers.FullVersion, "BrandedWindowsClientReleases");
 
-            string brandedReleasePdbFolderPath = ReleaseHelpers.JoinPath(new string[] 
-            { 
-                ReleaseHelpers.GetConfigSetting("LocalDownloadRootFolder"), ReleaseHelpers.FullVersion, "BrandedWindowsClientReleases", "pdbs"
-            }, @"\");
+            string brandedReleasePdbFolderPath = Path.Combine(ReleaseHelpers.GetConfigSetting("LocalDownloadRootFolder"), ReleaseHelpers.FullVersion, "BrandedWindowsClientReleases", "pdbs");
 
             TryDeleteFolderIfEmpty(brandedReleasePdbFolderPath);
             TryDeleteFolderIfEmpty(brandedReleaseRootPath);
@@ -314,11 +308,11 @@ namespace reseller.ReleaseLannoLix.Ajax
           
             if (addToRoot)
             {
-                subDirectoryPath = ReleaseHelpers.JoinPath(new string[]{ localDownloadFolderName, subFolderName }, @"\");
+                subDirectoryPath = Path.Combine(localDownloadFolderName, subFolderName);
             }
             else
             {
-                subDirectoryPath = ReleaseHelpers.JoinPath(new string[]{localDownloadFolderName, ReleaseHelpers.FullVersion, subFolderName }, @"\");
+                subDirectoryPath = Path.Combine(localDownloadFolderName, ReleaseHelpers.FullVersion, subFolderName);
             }
 
             subDirectoryPath = subDirectoryPath.Replace(@"\\", @"\");

@@ -42,9 +42,9 @@ namespace reseller.ReleaseLannoLix.Ajax
 
                 foreach (System.Text.RegularExpressions.Match ma in m)
                 {
-                    string clientVersion = m[0].Groups[1].ToString();
-                    string buildDir = m[0].Groups[2].ToString();
-                    string macVersion = m[0].Groups[3].ToString();
+                    string clientVersion = m[0].Groups[2].ToString();
+                    string buildDir = m[0].Groups[3].ToString();
+                    string macVersion = m[0].Groups[4].ToString();
 
                     string[] splittedClientVersion = clientVersion.Split(new char[] { '.' });
                     string[] splittedBuildDir = buildDir.Split(new char[] { '.' });

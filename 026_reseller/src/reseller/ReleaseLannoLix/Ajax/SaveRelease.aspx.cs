@@ -77,7 +77,7 @@ namespace reseller.ReleaseLannoLix.Ajax
                 string downloadSiteNode = ReleaseHelpers.GetConfigSetting("AwsBucketName");
                 string awsS3DownloadURL = ReleaseHelpers.JoinPath(new string[] { "https://s3.amazonaws.com", downloadSiteNode, downloadSubFolderName }, "/");
 
-                string fullBuildFolderPath = ReleaseHelpers.JoinPath(new string[] { LocalDownloadRootFolder, ReleaseHelpers.FullVersion, downloadSubFolderName }, "\\");
+                string fullBuildFolderPath = Path.Combine(LocalDownloadRootFolder, ReleaseHelpers.FullVersion, downloadSubFolderName);
                 if (Directory.Exists(fullBuildFolderPath))
                 {
                     string[] upgradeFiles = Directory.GetFiles(fullBuildFolderPath);
@@ -94,7 +94,7 @@ namespace reseller.ReleaseLannoLix.Ajax
                     }
                 }
 
-                string fullZipFolderPath = ReleaseHelpers.JoinPath(new string[] { fullBuildFolderPath, "zip" }, "\\");
+                string fullZipFolderPath = Path.Combine(fullBuildFolderPath, "zip");
                 if (Directory.Exists(fullZipFolderPath))
                 {
                     string[] upgradeFiles = Directory.GetFiles(fullZipFolderPath);
@@ -113,7 +113,7 @@ namespace reseller.ReleaseLannoLix.Ajax
                     }
                 }
 
-                string fullEachTypeBuildNumberP = ReleaseHelpers.JoinPath(new string[] { fullBuildFolderPath, ReleaseHelpers.BuildNumber }, "\\");
+                string fullEachTypeBuildNumberP = Path.Combine(fullBuildFolderPath, ReleaseHelpers.BuildNumber);
 
                 string awsS3DownloadURL2 = ReleaseHelpers.JoinPath(new string[] { awsS3DownloadURL, ReleaseHelpers.BuildNumber }, "/");
 
@@ -190,7 +190,7 @@ namespace reseller.ReleaseLannoLix.Ajax
                 //Write log data to txt file and save to the release folder root.
                 if (ReleaseHelpers.ReleaseLog != null && ReleaseHelpers.ReleaseLog.Count > 0)
                 {
-                    string fullLogFilePath = ReleaseHelpers.JoinPath(new string[] { ReleaseHelpers.GetConfigSetting("LocalDownloadRootFolder"), "release_log_" + ReleaseHelpers.FullVersion.Replace(".", "_") + ".txt" }, "\\");
+                    string fullLogFilePath = Path.Combine(ReleaseHelpers.GetConfigSetting("LocalDownloadRootFolder"), "release_log_" + ReleaseHelpers.FullVersion.Replace(".", "_") + ".txt");
                     using (StreamWriter sw = new StreamWriter(fullLogFilePath))
                     {
                         foreach (KeyValuePair<string, string> kvp in ReleaseHelpers.ReleaseLog)

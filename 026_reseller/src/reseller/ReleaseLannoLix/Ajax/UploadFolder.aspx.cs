@@ -27,8 +27,8 @@ namespace reseller.ReleaseLannoLix.Ajax
             if (_useAsync == null) _useAsync = "";
             _useAsync = _useAsync.ToLower();
 
-            _buildFolderRootPath = ReleaseHelpers.JoinPath(new string[] { _appDataFolderPath, ReleaseHelpers.FullVersion }, "\\");
-            _pdbsFolderPath = ReleaseHelpers.JoinPath(new string[] { _appDataFolderPath, "PDBS" }, "\\");
+            _buildFolderRootPath = System.IO.Path.Combine(_appDataFolderPath, ReleaseHelpers.FullVersion);
+            _pdbsFolderPath = System.IO.Path.Combine(_appDataFolderPath, "PDBS");
         }
 
         protected void Page_Load(object sender, EventArgs e)

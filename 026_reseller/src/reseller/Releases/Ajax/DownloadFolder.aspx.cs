@@ -84,7 +84,7 @@ namespace reseller.Releases.Ajax
             string CSInstallerPrefix = ReleaseHelpers.GetConfigSetting("CSInstallerPrefix");
             string CSConInstallerPrefix = ReleaseHelpers.GetConfigSetting("CSConInstallerPrefix");
 
-            string unsignedFolderPath = CheckAppDataSubDirectoryExists("tallanor\\unsigned", false);
+            string unsignedFolderPath = CheckAppDataSubDirectoryExists(Path.Combine("tallanor", "unsigned"), false);
             // The remote installer has no version in its name; the local copy gets the full
             // version appended, e.g. prefix + "9.3.10.803.exe".
             downloadFiles.Add(new string[] { downloadRootUrl + "/builds/tallanor/install/" + CSConInstallerPrefix + ".exe", unsignedFolderPath + CSConInstallerPrefix + ReleaseHelpers.CentreStackNumber + ".exe", "tallanor\\unsigned" });
@@ -126,7 +126,7 @@ namespace reseller.Releases.Ajax
                 {
                     if (brWin.Trim() != "")
                     {
-                        string brWinClientVirtualPath = @"WindowsClientReleases\" + brWin;
+                        string brWinClientVirtualPath = Path.Combine("WindowsClientReleases", brWin);
                         //0: custom url 1: file/virtual path 2: relative virtual directory
                         string brWCVer = brWin + "/" + ReleaseHelpers.WindowsClientNumber;
 
@@ -221,9 +221,9 @@ namespace reseller.Releases.Ajax
         }
 
         /// <summary>
-        /// Builds and creates the target folder and returns it with a trailing backslash, so
-        /// callers append a file name directly. addToRoot true gives root\sub\; false gives root +
-        /// version\version\sub\, with no separator after root.
+        /// Builds and creates the target folder and returns it with a trailing separator, so
+        /// callers append a file name directly. addToRoot true gives root/sub/; false gives
+        /// root/version/version/sub/.
         /// </summary>
         protected string CheckAppDataSubDirectoryExists(string subFolderName, bool addToRoot)
         {
@@ -231,11 +231,11 @@ namespace reseller.Releases.Ajax
             string destinationFilePath = "";
             if (addToRoot)
             {
-                destinationFilePath = rootFolder + "\\" + subFolderName + "\\";
+                destinationFilePath = Path.Combine(rootFolder, subFolderName) + Path.DirectorySeparatorChar;
             }
             else
             {
-                destinationFilePath = rootFolder + ReleaseHelpers.CentreStackNumber + "\\" + ReleaseHelpers.CentreStackNumber + "\\" + subFolderName + "\\";
+                destinationFilePath = Path.Combine(rootFolder, ReleaseHelpers.CentreStackNumber, ReleaseHelpers.CentreStackNumber, subFolderName) + Path.DirectorySeparatorChar;
             }
 
             if (!Directory.Exists(destinationFilePath))

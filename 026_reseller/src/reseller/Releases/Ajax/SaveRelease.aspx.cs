@@ -76,8 +76,8 @@ namespace reseller.Releases.Ajax
                 }
 
                 localDownloadRootFolder = ReleaseHelpers.GetConfigSetting("LocalDownloadRootFolder");
-                localBuildFolder = localDownloadRootFolder + ReleaseHelpers.CentreStackNumber + "\\" + ReleaseHelpers.CentreStackNumber + "\\";
-                localTallanorFolder = localBuildFolder + "tallanor\\";
+                localBuildFolder = Path.Combine(localDownloadRootFolder, ReleaseHelpers.CentreStackNumber, ReleaseHelpers.CentreStackNumber);
+                localTallanorFolder = Path.Combine(localBuildFolder, "tallanor");
                 isDownloadLinks = true;
 
                 #region AWS hardcoded
@@ -164,7 +164,7 @@ namespace reseller.Releases.Ajax
             if (ReleaseHelpers.GetConfigSettingLower("DeleteAllLocalFilesAtTheEnd").Equals("true"))
             {
                 forceDeleteDirectory(localBuildFolder);
-                forceDeleteDirectory(localDownloadRootFolder + "\\PDBS\\");
+                forceDeleteDirectory(Path.Combine(localDownloadRootFolder, "PDBS"));
             }
             #endregion
 

@@ -30,19 +30,19 @@ namespace reseller.Releases.Ajax
             if (_useAsync == null) _useAsync = "";
             _useAsync = _useAsync.ToLower();
 
-            _buildFolderRootPath = _appDataFolderPath + ReleaseHelpers.CentreStackNumber + "\\";
-            _buildFolderPath = _appDataFolderPath + ReleaseHelpers.CentreStackNumber + "\\" + ReleaseHelpers.CentreStackNumber + "\\";
-            _pdbsFolderPath = _appDataFolderPath + "\\PDBS\\";
-            _tallanorFolderPath = _appDataFolderPath + "\\tallanor\\";
+            _buildFolderRootPath = Path.Combine(_appDataFolderPath, ReleaseHelpers.CentreStackNumber);
+            _buildFolderPath = Path.Combine(_appDataFolderPath, ReleaseHelpers.CentreStackNumber, ReleaseHelpers.CentreStackNumber);
+            _pdbsFolderPath = Path.Combine(_appDataFolderPath, "PDBS");
+            _tallanorFolderPath = Path.Combine(_appDataFolderPath, "tallanor");
         }
 
         protected void Page_Load(object sender, EventArgs e)
         {
             bool uploadCompleted = false;
 
-            string offlinerInstallerFolder = this._buildFolderPath + "offlineinstaller\\";
-            string offlinerInstallerFolder_TEMP = this._buildFolderPath + "offlineinstaller_TEMP\\";
-            string downloadCloudFolder = this._buildFolderPath + "tallanor\\unsigned\\";
+            string offlinerInstallerFolder = Path.Combine(this._buildFolderPath, "offlineinstaller");
+            string offlinerInstallerFolder_TEMP = Path.Combine(this._buildFolderPath, "offlineinstaller_TEMP");
+            string downloadCloudFolder = Path.Combine(this._buildFolderPath, "tallanor", "unsigned");
 
             string testModeUrl = ReleaseHelpers.GetConfigSetting("TestModeUrl");
             if (!string.IsNullOrEmpty(testModeUrl))
