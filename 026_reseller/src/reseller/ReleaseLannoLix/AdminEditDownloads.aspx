@@ -23,7 +23,6 @@
         <p>ServerAgent2: <input id="ServerAgent2Txt" value="<%= Server.HtmlEncode(_links.ServerAgent2Txt) %>" /> <input id="ServerAgent2URL" size="80" value="<%= Server.HtmlEncode(_links.ServerAgent2URL) %>" /></p>
         <p>MacClient1: <input id="MacClient1Txt" value="<%= Server.HtmlEncode(_links.MacClient1Txt) %>" /> <input id="MacClient1URL" size="80" value="<%= Server.HtmlEncode(_links.MacClient1URL) %>" /></p>
         <p>MacClient2: <input id="MacClient2Txt" value="<%= Server.HtmlEncode(_links.MacClient2Txt) %>" /> <input id="MacClient2URL" size="80" value="<%= Server.HtmlEncode(_links.MacClient2URL) %>" /></p>
-        <p>MacClient3: <input id="MacClient3Txt" value="<%= Server.HtmlEncode(_links.MacClient3Txt) %>" /> <input id="MacClient3URL" size="80" value="<%= Server.HtmlEncode(_links.MacClient3URL) %>" /></p>
         <input type="button" value="Save" onclick="SaveLinks()" />
     </form>
     <script>
@@ -41,7 +40,7 @@
         function SaveLinks() {
             var k = document.getElementById('PKey').innerHTML;
             var d = { ReleaseHistoryPKey: k, QType: '<%= _links.PKey > 0 ? "update" : "add" %>' };
-            var names = ['Upgrade', 'Standalone', 'AutoUpgrade', 'WindowsClient1', 'WindowsClient2', 'ServerAgent1', 'ServerAgent2', 'MacClient1', 'MacClient2', 'MacClient3'];
+            var names = ['Upgrade', 'Standalone', 'AutoUpgrade', 'WindowsClient1', 'WindowsClient2', 'ServerAgent1', 'ServerAgent2', 'MacClient1', 'MacClient2'];
             for (var i = 0; i < names.length; i++) {
                 d[names[i] + 'URL'] = val(names[i] + 'URL');
                 d[names[i] + 'Txt'] = val(names[i] + 'Txt');
