@@ -6,6 +6,7 @@
     <style>.hideIt { display: none; } .relVisible { color: green; cursor: pointer; } .relHidden { color: gray; cursor: pointer; } .moreLink { cursor: pointer; color: blue; }</style>
 </head>
 <body>
+    <script>var downloadFolder = '<%= HttpUtility.JavaScriptStringEncode(reseller.Releases.ReleaseHelpers.GetConfigSetting("LocalDownloadRootFolder")) %>';</script>
     <form id="form1" runat="server">
         <asp:Literal ID="ltlError" runat="server" />
         <h1>New release</h1>
