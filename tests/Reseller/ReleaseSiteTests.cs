@@ -57,10 +57,10 @@ namespace FileServerSuite.Tests.Reseller
         {
             for (int i = 0; i < 60; i++)
             {
+                Thread.Sleep(500);
                 web.Get(page);
                 if (web.Html.Contains(text))
                     return web.Html;
-                Thread.Sleep(500);
             }
             return web.Html;
         }
@@ -73,7 +73,7 @@ namespace FileServerSuite.Tests.Reseller
             admin.Get(createPage);
             Assert.Contains("id=\"Version\" value=\"" + version + "\"", admin.Html);
             if (createPage == "Releases.aspx")
-                Assert.Contains("Please make sure a folder named \\\"scripts\\\" exists", admin.Html.Replace("\"", "\\\""));
+                Assert.Contains("a folder named \"scripts\" exists", admin.Html);
             else
             {
                 admin.Get("Ajax/GetAllVersionNumbers.aspx?gcbuildurl=" + Uri.EscapeDataString(site.BaseUrl + "builds/lannolix/build10388.57033_4.0.1234.0_1.2.3/"));
