@@ -8,8 +8,6 @@ using System.Web.UI;
 using System.Web.UI.WebControls;
 using System.Web.UI.WebControls.WebParts;
 using System.Web.UI.HtmlControls;
-using reseller.Releases;
-using reseller.Releases.Classes;
 using System.Net.NetworkInformation;
 using System.IO;
 
@@ -44,7 +42,7 @@ namespace reseller.ReleaseLannoLix
                 System.IO.Directory.CreateDirectory(appDataFolderPath);
             }
 
-            if (!appDataFolderPath.EndsWith("\\"))
+            if (!appDataFolderPath.EndsWith(System.IO.Path.DirectorySeparatorChar.ToString()))
             {
                 ltlError.Text = "<script>alert('Please make sure the LocalDownloadRootFolder from web.config ends with a \\ (backslash)')</script>";
             }

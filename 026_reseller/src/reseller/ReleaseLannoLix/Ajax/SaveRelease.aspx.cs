@@ -1,6 +1,3 @@
-using CoreLibrary;
-using Evmelia.CSLib; 
-using Evmelia.Reseller; 
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -9,7 +6,6 @@ using System.Linq;
 using System.Web;
 using System.Web.UI; 
  
-using datalayer;
  
 using user;
 using reseller.ReleaseLannoLix.Classes; 
@@ -81,7 +77,7 @@ namespace reseller.ReleaseLannoLix.Ajax
                 string downloadSiteNode = ReleaseHelpers.GetConfigSetting("AwsBucketName");
                 string awsS3DownloadURL = ReleaseHelpers.JoinPath(new string[] { "https://s3.amazonaws.com", downloadSiteNode, downloadSubFolderName }, "/");
 
-                string fullBuildFolderPath = ReleaseHelpers.JoinPath(new string[] { LocalDownloadRootFolder, ReleaseHelpers.FullVersion, downloadSubFolderName }, "\\");
+                string fullBuildFolderPath = Path.Combine(LocalDownloadRootFolder, ReleaseHelpers.FullVersion, downloadSubFolderName);
                 if (Directory.Exists(fullBuildFolderPath))
                 {
                     string[] upgradeFiles = Directory.GetFiles(fullBuildFolderPath);
@@ -98,7 +94,7 @@ namespace reseller.ReleaseLannoLix.Ajax
                     }
                 }
 
-                string fullZipFolderPath = ReleaseHelpers.JoinPath(new string[] { fullBuildFolderPath, "zip" }, "\\");
+                string fullZipFolderPath = Path.Combine(fullBuildFolderPath, "zip");
                 if (Directory.Exists(fullZipFolderPath))
                 {
                     string[] upgradeFiles = Directory.GetFiles(fullZipFolderPath);
@@ -117,7 +113,7 @@ namespace reseller.ReleaseLannoLix.Ajax
                     }
                 }
 
-                string fullEachTypeBuildNumberP = ReleaseHelpers.JoinPath(new string[] { fullBuildFolderPath, ReleaseHelpers.BuildNumber }, "\\");
+                string fullEachTypeBuildNumberP = Path.Combine(fullBuildFolderPath, ReleaseHelpers.BuildNumber);
 
                 string awsS3DownloadURL2 = ReleaseHelpers.JoinPath(new string[] { awsS3DownloadURL, ReleaseHelpers.BuildNumber }, "/");
 
@@ -194,7 +190,7 @@ namespace reseller.ReleaseLannoLix.Ajax
                 //Write log data to txt file and save to the release folder root.
                 if (ReleaseHelpers.ReleaseLog != null && ReleaseHelpers.ReleaseLog.Count > 0)
                 {
-                    string fullLogFilePath = ReleaseHelpers.JoinPath(new string[] { ReleaseHelpers.GetConfigSetting("LocalDownloadRootFolder"), "release_log_" + ReleaseHelpers.FullVersion.Replace(".", "_") + ".txt" }, "\\");
+                    string fullLogFilePath = Path.Combine(ReleaseHelpers.GetConfigSetting("LocalDownloadRootFolder"), "release_log_" + ReleaseHelpers.FullVersion.Replace(".", "_") + ".txt");
                     using (StreamWriter sw = new StreamWriter(fullLogFilePath))
                     {
                         foreach (KeyValuePair<string, string> kvp in ReleaseHelpers.ReleaseLog)
@@ -237,7 +233,7 @@ namespace reseller.ReleaseLannoLix.Ajax
                 }
 
                
-                string createRelasePKey = ReleaseHistoryDB.AddRelease(ReleaseHelpers.FullVersion,ReleaseHelpers.WindowsClientNumber,ReleaseHelpers.MacClientNumber2, DownloadURL, DownloadText, ReleaseHelpers.HTMDec(Notes), Convert.ToDateTime(releaseDate), bullets);
+                string createRelasePKey = ReleaseHistoryDB.AddRelease(ReleaseHelpers.FullVersion,ReleaseHelpers.WindowsClientNumber,ReleaseHelpers.MacClientNumber2, DownloadURL, DownloadText, ReleaseHelpers.HTMDec(Notes), Convert.ToDateTime(releaseDate), bullets, 0);
 
                 if (isLocalRelease && ReleaseHelpers.IsNumeric(createRelasePKey))
                 {
@@ -245,7 +241,7 @@ namespace reseller.ReleaseLannoLix.Ajax
                                             StandAlone_URL, StandAlone_Txt, WindowsPackage_URL, WindowsPackage_Txt,
                                             WindowsClient1_URL, WindowsClient1_Txt, WindowsClient2_URL, WindowsClient2_Txt,
                                             ServerAgent1_URL, ServerAgent1_Txt, ServerAgent2_URL, ServerAgent2_Txt,
-                                            MacClient1_URL, MacClient1_Txt, MacClient2_URL, MacClient2_Txt, MacClient3_URL, MacClient3_Txt);
+                                            MacClient1_URL, MacClient1_Txt, MacClient2_URL, MacClient2_Txt, MacClient3_URL, MacClient3_Txt, 0);
                 }
                 
 

@@ -4,7 +4,6 @@ using System.Web.UI;
 using Amazon;
 using Amazon.S3;
 using Amazon.S3.Model;
-using Evmelia.Reseller.Controllers;
 using reseller.ReleaseLannoLix.Classes;
 
 namespace reseller.ReleaseLannoLix.Ajax
@@ -28,8 +27,8 @@ namespace reseller.ReleaseLannoLix.Ajax
             if (_useAsync == null) _useAsync = "";
             _useAsync = _useAsync.ToLower();
 
-            _buildFolderRootPath = ReleaseHelpers.JoinPath(new string[] { _appDataFolderPath, ReleaseHelpers.FullVersion }, "\\");
-            _pdbsFolderPath = ReleaseHelpers.JoinPath(new string[] { _appDataFolderPath, "PDBS" }, "\\");
+            _buildFolderRootPath = System.IO.Path.Combine(_appDataFolderPath, ReleaseHelpers.FullVersion);
+            _pdbsFolderPath = System.IO.Path.Combine(_appDataFolderPath, "PDBS");
         }
 
         protected void Page_Load(object sender, EventArgs e)
