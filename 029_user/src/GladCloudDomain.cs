@@ -13,6 +13,16 @@ namespace user
     public class GladCloudDomain
     {
         /// <summary>
+        /// Who a reseller's sale of a tenant is for (the ResaleType value of the tenant's account info).
+        /// </summary>
+        public enum RESALE_TYPE
+        {
+            RESALE_TO_NONE = 0,
+            RESALE_TO_OTHERS = 1,
+            RESALE_TO_SELF = 2
+        }
+
+        /// <summary>
         /// Change numbers live in the database score board (GladConfigChangeNotificationMgr), so
         /// every process and node sees the same ones.
         /// </summary>

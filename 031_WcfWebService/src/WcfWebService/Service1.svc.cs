@@ -11,7 +11,6 @@ namespace WcfWebService
     using System.ServiceModel;
     using System.ServiceModel.Web;
     using System.ServiceModel.Activation;
-    using datacontract;
     using user;
 
     [ServiceBehavior(InstanceContextMode = InstanceContextMode.PerCall, ConcurrencyMode = ConcurrencyMode.Multiple)]
@@ -807,7 +806,7 @@ namespace WcfWebService
         [WebGet(UriTemplate = "helloworld")]
         public string HelloWorld()
         {
-            return "Hello World @" + HttpContext.Current.Request.Path + " @ user management" + "@Namespace = " + LoadBalancer.GetCurrentNode().m_NameSpaceServer;
+            return "Hello World @" + OperationContext.Current.IncomingMessageHeaders.To.AbsolutePath + " @ user management" + "@Namespace = " + LoadBalancer.GetCurrentNode().m_NameSpaceServer;
         }        
 
         [WebInvoke(UriTemplate = "weblogout", BodyStyle = WebMessageBodyStyle.Wrapped, ResponseFormat = WebMessageFormat.Xml)]
@@ -1146,7 +1145,7 @@ namespace WcfWebService
             }
 
 
-            if (bFoundResellerGuid && sResaleType!= ((int)TorneDorDomain.RESALE_TYPE.RESALE_TO_NONE).ToString())
+            if (bFoundResellerGuid && sResaleType!= ((int)GladCloudDomain.RESALE_TYPE.RESALE_TO_NONE).ToString())
             {
                 try
                 {                        
@@ -1169,12 +1168,12 @@ namespace WcfWebService
                     string sPrice = Settings["RecurringAmount"];                        
 
                     bool NeedToSendEmail = true;
-                    int ResaleType = (int)TorneDorDomain.RESALE_TYPE.RESALE_TO_OTHERS;
+                    int ResaleType = (int)GladCloudDomain.RESALE_TYPE.RESALE_TO_OTHERS;
 
                     if (Settings.ContainsKey("ResellerSelf"))
                     {
                         NeedToSendEmail = false;
-                        ResaleType = (int)TorneDorDomain.RESALE_TYPE.RESALE_TO_SELF;
+                        ResaleType = (int)GladCloudDomain.RESALE_TYPE.RESALE_TO_SELF;
                     }
                     Guid domainGuid = UserGuid;
 
@@ -1425,7 +1424,7 @@ namespace WcfWebService
                     sdonNew.Publisher_NvGuid = nv.NvGuid.ToString();
 
                     sdonNew.Folder = DirName;
-                    sdonNew.ServiceType = (int)StorageServiceType.StorageServicePath;
+                    sdonNew.ServiceType = (int)ServiceClass.TallanorCloudTeamConfig;
 
                     Guid userid = UserTable.GetUserIdFromEmail(Email);
 
@@ -1564,7 +1563,7 @@ namespace WcfWebService
 
                 if (CreateHomeDir)
                 {
-                    string HomeDescriptor = TorneDorDomain.GetSubUserStorageConfig(DomainId);
+                    string HomeDescriptor = GladCloudDomain.GetSubUserStorageConfig(DomainId);
 
                     if (string.IsNullOrEmpty(HomeDescriptor))
                     {
@@ -1607,7 +1606,7 @@ namespace WcfWebService
                     sdonNew.Publisher_NvGuid = new Guid().ToString(); ;
 
                     sdonNew.Folder = DirName;
-                    sdonNew.ServiceType = (int)StorageServiceType.StorageServicePath;
+                    sdonNew.ServiceType = (int)ServiceClass.TallanorCloudTeamConfig;
 
                     sdonNew.StorageName = sdon.StorageName;
 

@@ -25,8 +25,42 @@ namespace WcfWebService
 		/// Initializes a new instance of the <see cref="DataClassesUserDataContext"/> class.
 		/// </summary>
 		public DataClassesUserDataContext(string connection) : 
-				base(connection, mappingSource)
+				base(Connect(connection), mappingSource)
 		{
+			m_OwnConnection = true;
+		}
+
+		bool m_OwnConnection;
+
+		/// <summary>
+		/// A connection to the project's database: without a connection string, the installation's (registry
+		/// DBConn). LINQ to SQL writes SQL Server's dialect, which MariaDB reads in its MSSQL mode (set on an
+		/// unpooled connection, so no other user of the database gets it).
+		/// </summary>
+		static System.Data.IDbConnection Connect(string connection)
+		{
+			if (string.IsNullOrEmpty(connection))
+				connection = user.GladDatabaseMgr.GetRegConnString();
+			if (!(user.GladDatabaseMgr.GetDBByConnString(connection) is user.GladMySqlDatabase))
+				return new System.Data.SqlClient.SqlConnection(connection);
+			MySql.Data.MySqlClient.MySqlConnectionStringBuilder cs = new MySql.Data.MySqlClient.MySqlConnectionStringBuilder(connection);
+			cs.Pooling = false;
+			MySql.Data.MySqlClient.MySqlConnection con = new MySql.Data.MySqlClient.MySqlConnection(cs.ConnectionString);
+			con.Open();
+			using (MySql.Data.MySqlClient.MySqlCommand cmd = new MySql.Data.MySqlClient.MySqlCommand("SET SESSION sql_mode='MSSQL'", con))
+				cmd.ExecuteNonQuery();
+			return con;
+		}
+
+		/// <summary>
+		/// The context does not close a connection it was given: Connect's is closed here.
+		/// </summary>
+		protected override void Dispose(bool disposing)
+		{
+			System.Data.IDbConnection con = disposing && m_OwnConnection ? this.Connection : null;
+			base.Dispose(disposing);
+			if (con != null)
+				con.Dispose();
 		}
 		
 		/// <summary>
