@@ -27,10 +27,10 @@ namespace WcfWebService
 		public DataClassesUserDataContext(string connection) : 
 				base(Connect(connection), mappingSource)
 		{
-			m_OwnConnection = true;
+			m_Connection = this.Connection;
 		}
 
-		bool m_OwnConnection;
+		System.Data.IDbConnection m_Connection;
 
 		/// <summary>
 		/// A connection to the project's database: without a connection string, the installation's (registry
@@ -57,10 +57,9 @@ namespace WcfWebService
 		/// </summary>
 		protected override void Dispose(bool disposing)
 		{
-			System.Data.IDbConnection con = disposing && m_OwnConnection ? this.Connection : null;
 			base.Dispose(disposing);
-			if (con != null)
-				con.Dispose();
+			if (disposing && m_Connection != null)
+				m_Connection.Dispose();
 		}
 		
 		/// <summary>
