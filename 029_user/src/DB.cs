@@ -178,9 +178,23 @@ namespace user
 
         }
 
+        /// <summary>
+        /// As the stored procedure of this name: the pkid of the value's record, 0 when it was not written.
+        /// </summary>
         public static int xaf_put_named_value2(Guid UserId, string Name, string Value, string Tag)
         {
-            return NamedValueTable.AddOrUpdateSetting(UserId, Name, Value, Tag);
+            if (NamedValueTable.AddOrUpdateSetting(UserId, Name, Value, Tag) == 0)
+                return 0;
+            using (System.Data.Common.DbCommand cmd = BribeVio.CreateDBCmd("SELECT pkid FROM xaf_NamedValue WHERE UserGuid=@UserGuid AND Name=@Name AND Tag=@Tag"))
+            {
+                BribeVio.AddParameter(cmd, "UserGuid", UserId);
+                BribeVio.AddParameter(cmd, "Name", Name);
+                BribeVio.AddParameter(cmd, "Tag", Tag);
+                DataTable table = BribeVio.GetData(cmd);
+                if (table == null || table.Rows.Count == 0)
+                    return 0;
+                return (int)BribeVio.SafeConvertToLong(table.Rows[0]["pkid"]);
+            }
         }
 
         public static int xaf_put_named_value2_old(System.Guid UserId, string Name, string Value, string Tag)
