@@ -16,9 +16,18 @@ RUN=${SERVER_RUN:-/tmp/suite-server-$SERVER_PORT}
 mkdir -p "$RUN/tmp" "$HERE/bin"
 
 # bin/: the assemblies of the projects this app serves, with what they need.
-for out in 029_user 031_WcfWebService; do
+for out in 029_user 031_WcfWebService 004_WebDav; do
   cp -u "$ROOT/$out/bin/Debug/net48/"*.dll "$HERE/bin/"
 done
+# The WebDAV application (/dav, DorriTixModule) keeps the same assemblies in its own bin/.
+mkdir -p "$HERE/dav/bin"
+cp -u "$HERE/bin/"*.dll "$HERE/dav/bin/"
+# Settings of this run (appSettings the Web.config files take in): the server's own address.
+cat > "$HERE/local.config" <<CONF
+<appSettings>
+  <add key="LocalNamespaceServer" value="http://127.0.0.1:$SERVER_PORT/namespace/n.svc/" />
+</appSettings>
+CONF
 
 if ! mysqladmin -h 127.0.0.1 -u suite -psuite ping >/dev/null 2>&1; then
   service mariadb start >/dev/null 2>&1 || sudo service mariadb start >/dev/null
@@ -36,7 +45,7 @@ http { access_log off; client_max_body_size 0; client_body_temp_path $RUN/tmp; f
       fastcgi_param SCRIPT_FILENAME \$document_root\$fastcgi_script_name; fastcgi_param PATH_INFO ""; } } }
 CONF
 
-nohup fastcgi-mono-server4 /applications=/:"$HERE" /socket=tcp:127.0.0.1:$FASTCGI_PORT /printlog=true \
+nohup fastcgi-mono-server4 /applications=/:"$HERE",/dav:"$HERE/dav" /socket=tcp:127.0.0.1:$FASTCGI_PORT /printlog=true \
   >"$RUN/fastcgi.log" 2>&1 &
 echo $! >"$RUN/fastcgi.pid"
 nginx -c "$RUN/nginx.conf"

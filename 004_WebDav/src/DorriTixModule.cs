@@ -164,7 +164,7 @@ namespace WebDav
 
             // The product-specific realm is sent only when the login itself fails. A missing or
             // malformed header gets a bare "Basic" challenge.
-            String productName = user.BradeZo.GetProductName(Guid.Empty);
+            String productName = user.GladBrandingMgr.GetProductName(Guid.Empty);
             String realmMessage = "Basic realm=\"Tallanor Cloud\"";
             if (!String.IsNullOrEmpty(productName))
                 realmMessage = "Basic realm=\"" + productName + "\"";
@@ -299,7 +299,7 @@ namespace WebDav
             if (String.IsNullOrEmpty(UserId))
             {
                 Trace.WriteLine("[WebDav]---------------------------invalid-token:" + context.Request.HttpMethod + "," + context.Request.RawUrl + "," + context.Request.ContentLength);
-                 String productName = user.BradeZo.GetProductName(Guid.Empty);
+                 String productName = user.GladBrandingMgr.GetProductName(Guid.Empty);
                String realmMessage = "Basic realm=\"Tallanor Cloud\"";
                 if (!String.IsNullOrEmpty(productName))
                     realmMessage = "Basic realm=\"" + productName + "\"";
@@ -501,7 +501,7 @@ namespace WebDav
             String relativePath = GetRelPath(context.Request.RawUrl);
 
             WcfClientLibStorage wcfLib = new WcfClientLibStorage();
-            wcfLib.UserEndPoint = "http://localhost/namespace/n.svc/";
+            wcfLib.UserEndPoint = LoadBalancer.GetCurrentNode().m_NameSpaceServer;
             wcfLib.x_glad_token = AccessTicket.GetIdentityTicket(0, GetCurrentUserId(context));
 
             Result res = wcfLib.Storage_MkDir(relativePath);
@@ -532,7 +532,7 @@ namespace WebDav
             String relativePath = GetRelPath(context.Request.RawUrl);
 
             WcfClientLibStorage wcfLib = new WcfClientLibStorage();
-            wcfLib.UserEndPoint = "http://localhost/namespace/n.svc/";
+            wcfLib.UserEndPoint = LoadBalancer.GetCurrentNode().m_NameSpaceServer;
             wcfLib.x_glad_token = AccessTicket.GetIdentityTicket(0, GetCurrentUserId(context));
 
             Result res = null;
@@ -595,7 +595,7 @@ namespace WebDav
             String destPath = GetRelPath(dest);
 
             WcfClientLibStorage wcfLib = new WcfClientLibStorage();
-            wcfLib.UserEndPoint = "http://localhost/namespace/n.svc/";
+            wcfLib.UserEndPoint = LoadBalancer.GetCurrentNode().m_NameSpaceServer;
             wcfLib.x_glad_token = AccessTicket.GetIdentityTicket(0, GetCurrentUserId(context));
 
             Result res = wcfLib.Storage_Move(relativePath, destPath, true);
@@ -655,7 +655,7 @@ namespace WebDav
             Trace.WriteLine("[WebDav]HandleMove:" + relativePath +"("+relativeParentPath+","+relativeFileName+") ---> " + dest + "(" + destParentPath + "," + destFileName + ")");
 
             WcfClientLibStorage wcfLib = new WcfClientLibStorage();
-            wcfLib.UserEndPoint = "http://localhost/namespace/n.svc/";
+            wcfLib.UserEndPoint = LoadBalancer.GetCurrentNode().m_NameSpaceServer;
             //since this is using the dav module, we need to convert the token from moduleserver to webdav
             wcfLib.x_glad_token = AccessTicket.GetIdentityTicket(0, GetCurrentUserId(context));
 
@@ -719,7 +719,7 @@ namespace WebDav
         {
             Result res = new Result();
             WcfClientLibStorage wcfLib = new WcfClientLibStorage();
-            wcfLib.UserEndPoint = "http://localhost/namespace/n.svc/";
+            wcfLib.UserEndPoint = LoadBalancer.GetCurrentNode().m_NameSpaceServer;
             wcfLib.x_glad_token = Token;
 
             Trace.WriteLine("[WebDav][MoveFolder]" + Path + "--->" + DestPath);
@@ -862,7 +862,7 @@ namespace WebDav
                 pathName = relativePath.Substring(slashIdx + 1);
             }
             WcfClientLibStorage wcfLib = new WcfClientLibStorage();
-            wcfLib.UserEndPoint = "http://localhost/namespace/n.svc/";
+            wcfLib.UserEndPoint = LoadBalancer.GetCurrentNode().m_NameSpaceServer;
             //since this is using the dav module, we need to convert the token from moduleserver to webdav
             String x_glad_token = AccessTicket.GetIdentityTicket(0, GetCurrentUserId(context));
             wcfLib.x_glad_token = x_glad_token;
@@ -919,7 +919,7 @@ namespace WebDav
             String relativePath = GetRelPath(context.Request.RawUrl);
             
             WcfClientLibStorage wcfLib = new WcfClientLibStorage();
-            wcfLib.UserEndPoint = "http://localhost/namespace/n.svc/";
+            wcfLib.UserEndPoint = LoadBalancer.GetCurrentNode().m_NameSpaceServer;
             //since this is using the dav module, we need to convert the token from moduleserver to webdav
             String x_glad_token = AccessTicket.GetIdentityTicket(0, GetCurrentUserId(context));
             wcfLib.x_glad_token = x_glad_token;
@@ -1080,7 +1080,7 @@ namespace WebDav
 
             // Path characters are substituted for the download endpoint. E.g. "a#b+c&d" becomes
             // "a|b:c%26d".
-            String DownloadUri = "http://localhost/storage/download.dn?nod=1&f=" + relativePath.Replace("#", "|").Replace("+", ":").Replace("&", "%26");
+            String DownloadUri = LoadBalancer.GetCurrentNode().m_NameSpaceServer.Replace("namespace/n.svc/", "storage/download.dn?nod=1&f=") + relativePath.Replace("#", "|").Replace("+", ":").Replace("&", "%26");
             try
             {
                 WebRequest request = WebRequest.Create(DownloadUri);
@@ -1195,7 +1195,7 @@ namespace WebDav
 
             // Applies the same '#' to '|' and '+' to ':' substitution as downloads, e.g. "a#b+c"
             // becomes "a|b:c".
-            String UploadUri = "http://localhost/storage/proxiedupload.up?f=" + relativePath.Replace("#", "|").Replace("+", ":");
+            String UploadUri = LoadBalancer.GetCurrentNode().m_NameSpaceServer.Replace("namespace/n.svc/", "storage/proxiedupload.up?f=") + relativePath.Replace("#", "|").Replace("+", ":");
             try
             {
                 context.Response.Clear();
