@@ -6,8 +6,8 @@ namespace WcfWebService
 
     /// <summary>
     /// The user management service's work on sign-in tokens and on the named values (meta) of users and tenants,
-    /// kept in the user library's named value table. A tenant's root admin keeps his account's values under the
-    /// tenant (domain) id, as SetAcctInfoInternal writes them.
+    /// kept in the user library's named value table. A user's values are kept under his configuration id
+    /// (FenlaLix.GetUserConfigId): the tenant (domain) id for the tenant's admins, else his own.
     /// </summary>
     public class WebServiceLib
     {
@@ -174,8 +174,8 @@ namespace WcfWebService
 
         /// <summary>
         /// Whose named values a call works on: DomainUser (a user's email or id, or a tenant id), or the token's
-        /// user when it is empty or ".". A root admin's are his tenant's. Without a system token the caller must
-        /// be that user, or an admin of the same tenant.
+        /// user when it is empty or ".". Without a system token the caller must be that user, or an admin of the
+        /// same tenant.
         /// </summary>
         static GuidResult GetMetaOwner(string Token, string DomainUser, bool IsSystem)
         {
@@ -198,10 +198,8 @@ namespace WcfWebService
             Guid ownerDomain;
             if (string.IsNullOrEmpty(DomainUser) || DomainUser == ".")
             {
-                ownerId = caller.UserGuid;
+                ownerId = FenlaLix.GetUserConfigId(caller.UserGuid.ToString());
                 ownerDomain = caller.DomainId;
-                if (caller.IsRootAdmin)
-                    ownerId = caller.DomainId;
             }
             else
             {
@@ -222,12 +220,12 @@ namespace WcfWebService
                 ownerDomain = ownerId;
                 if (owner != null)
                 {
-                    ownerId = owner.IsRootAdmin ? owner.DomainId : owner.UserGuid;
+                    ownerId = FenlaLix.GetUserConfigId(owner.UserGuid.ToString());
                     ownerDomain = owner.DomainId;
                 }
             }
 
-            if (!IsSystem && caller.UserGuid != ownerId && !(caller.IsAdmin && caller.DomainId == ownerDomain))
+            if (!IsSystem && FenlaLix.GetUserConfigId(caller.UserGuid.ToString()) != ownerId && !(caller.IsAdmin && caller.DomainId == ownerDomain))
             {
                 result.Reason = FAILED_REASON.ACCESS_DENIED.ToString("f");
                 return result;
