@@ -216,6 +216,22 @@ namespace FileServerSuite.Tests.Usermgmt
         }
 
         [Fact]
+        public void RequestBodiesOfTheWrongShapeGetTheOperationsAnswer()
+        {
+            WcfClientLibBase client = new WcfClientLibBase();
+            LoginResult nested = client.HttpPost(m_Server.BaseUrl + "usermgmt.svc/weblogin",
+                "<WebLogin xmlns=\"http://tempuri.org/\"><username><x/></username></WebLogin>", typeof(LoginResult), "WebLoginResult") as LoginResult;
+            Assert.False(nested.Success);
+            LoginResult otherWrapper = client.HttpPost(m_Server.BaseUrl + "usermgmt.svc/weblogin",
+                Body("Login", "username", "a@example.com", "password", "x"), typeof(LoginResult), "WebLoginResult") as LoginResult;
+            Assert.False(otherWrapper.Success);
+
+            string email = NewEmail("ann");
+            NewTenant(email, 5);
+            Assert.True(Login(email, "Secret1").Success);
+        }
+
+        [Fact]
         public void CallsWithoutOrWithABadTokenAreRefused()
         {
             Assert.Equal("NO_TOKEN", Get<EnumUserResult>("enumuser?noroot=false", "EnumUserResult", null).Reason);

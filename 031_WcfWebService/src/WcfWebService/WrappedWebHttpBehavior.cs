@@ -83,21 +83,29 @@ namespace WcfWebService
 
             if (message.IsEmpty)
                 return;
-            XmlDictionaryReader reader = message.GetReaderAtBodyContents();
-            reader.MoveToContent();
-            if (reader.IsEmptyElement)
-                return;
-            reader.ReadStartElement(m_Request.Body.WrapperName, m_Request.Body.WrapperNamespace);
-            while (reader.MoveToContent() == XmlNodeType.Element)
+            try
             {
-                MessagePartDescription part = null;
-                foreach (MessagePartDescription p in parts)
-                    if (p.Name == reader.LocalName && p.Namespace == reader.NamespaceURI)
-                        part = p;
-                if (part == null)
-                    reader.Skip();
-                else
-                    parameters[parts.IndexOf(part)] = new DataContractSerializer(part.Type, part.Name, part.Namespace).ReadObject(reader);
+                XmlDictionaryReader reader = message.GetReaderAtBodyContents();
+                reader.MoveToContent();
+                if (reader.IsEmptyElement)
+                    return;
+                reader.ReadStartElement(m_Request.Body.WrapperName, m_Request.Body.WrapperNamespace);
+                while (reader.MoveToContent() == XmlNodeType.Element)
+                {
+                    MessagePartDescription part = null;
+                    foreach (MessagePartDescription p in parts)
+                        if (p.Name == reader.LocalName && p.Namespace == reader.NamespaceURI)
+                            part = p;
+                    if (part == null)
+                        reader.Skip();
+                    else
+                        parameters[parts.IndexOf(part)] = new DataContractSerializer(part.Type, part.Name, part.Namespace).ReadObject(reader);
+                }
+            }
+            catch (Exception)
+            {
+                // A body that is no such request leaves the rest as they are: Mono leaves a request unanswered on an
+                // XmlException, and fails to write the fault of another exception here, which ends the server.
             }
         }
 
