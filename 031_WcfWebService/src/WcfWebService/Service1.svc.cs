@@ -794,6 +794,8 @@ namespace WcfWebService
 		public string Echo(string value)
 		{
             string echoValue = WebOperationContext.Current.IncomingRequest.Headers["echo"];
+            // Mono's UriTemplate keeps the template's literal part in a {*value}.
+            if (value.StartsWith("echo/")) value = value.Substring("echo/".Length);
 
             if (echoValue != null)
 			{
