@@ -19,7 +19,7 @@ RELAY_PORT=${RELAY_PORT:-$((SERVER_PORT + 10000))}
 mkdir -p "$RUN/tmp" "$HERE/bin"
 
 # bin/: the assemblies of the projects this app serves, with what they need.
-for out in 029_user 014_VelteZo stubs/HostsMgr; do
+for out in 029_user 014_VelteZo stubs/HostsMgr 031_WcfWebService 004_WebDav; do
   cp -u "$ROOT/$out/bin/Debug/net48/"*.dll "$HERE/bin/"
 done
 
@@ -29,15 +29,19 @@ fi
 sh "$ROOT/029_user/dbsettings.sh" "$HERE/bin" "$SERVER_DB"
 
 # This run's settings (Web.config's appSettings read them from bin/run.config): where the storage nodes'
-# listener binds (SvrAddr, SvrPort), this server's own Azure upload.up, and the Box API.
+# listener binds (SvrAddr, SvrPort), this server's own Azure upload.up, the Box API, and the server's own address.
 cat > "$HERE/bin/run.config" <<CONF
 <appSettings>
+  <add key="LocalNamespaceServer" value="http://127.0.0.1:$SERVER_PORT/namespace/n.svc/" />
   <add key="SvrAddr" value="127.0.0.1" />
   <add key="SvrPort" value="$RELAY_PORT" />
   <add key="AzureUploadUrl" value="http://127.0.0.1:$SERVER_PORT/gladazure/upload.up" />
   <add key="BoxApiUrl" value="${BOX_API_URL:-https://api.box.com}" />
 </appSettings>
 CONF
+# The WebDAV application (/dav, DorriTixModule) keeps the same assemblies and settings in its own bin/.
+mkdir -p "$HERE/dav/bin"
+cp -u "$HERE/bin/"*.dll "$HERE/bin/run.config" "$HERE/dav/bin/"
 
 cat > "$RUN/nginx.conf" <<CONF
 worker_processes 1; pid $RUN/nginx.pid; error_log $RUN/nginx-error.log;
@@ -51,7 +55,7 @@ http { access_log off; client_max_body_size 0; client_body_temp_path $RUN/tmp; f
       fastcgi_param HTTP_X_REAL_IP \$remote_addr; } } }
 CONF
 
-nohup fastcgi-mono-server4 /applications=/:"$HERE" /socket=tcp:127.0.0.1:$FASTCGI_PORT /printlog=true \
+nohup fastcgi-mono-server4 /applications=/:"$HERE",/dav:"$HERE/dav" /socket=tcp:127.0.0.1:$FASTCGI_PORT /printlog=true \
   >"$RUN/fastcgi.log" 2>&1 &
 echo $! >"$RUN/fastcgi.pid"
 nginx -c "$RUN/nginx.conf"
