@@ -12,27 +12,12 @@ namespace WcfWebService
     using System.Xml;
 
     /// <summary>
-    /// The web (REST) endpoint behavior of the user management service under Mono, whose webHttp behavior reads
-    /// WebGet/WebInvoke from the contract's methods only (this service puts them on its own methods) and takes
-    /// only the first parameter of a wrapped XML request body. Registered in Web.config as webHttpWrapped.
+    /// The web (REST) endpoint behavior of the user management service under Mono, whose webHttp behavior takes
+    /// only the first parameter of a wrapped XML request body. Registered in Web.config as webHttpWrapped; the
+    /// operations already point at the service's own methods, which carry WebInvoke (user.ServiceWebTemplates).
     /// </summary>
     public class WrappedWebHttpBehavior : WebHttpBehavior
     {
-        public override void ApplyDispatchBehavior(ServiceEndpoint endpoint, EndpointDispatcher endpointDispatcher)
-        {
-            Type service = endpointDispatcher.ChannelDispatcher.Host.Description.ServiceType;
-            foreach (OperationDescription od in endpoint.Contract.Operations)
-            {
-                if (od.SyncMethod == null || !od.SyncMethod.DeclaringType.IsAssignableFrom(service))
-                    continue;
-                InterfaceMapping map = service.GetInterfaceMap(od.SyncMethod.DeclaringType);
-                int i = Array.IndexOf(map.InterfaceMethods, od.SyncMethod);
-                if (i >= 0)
-                    od.SyncMethod = map.TargetMethods[i];
-            }
-            base.ApplyDispatchBehavior(endpoint, endpointDispatcher);
-        }
-
         protected override IDispatchMessageFormatter GetRequestDispatchFormatter(OperationDescription operationDescription, ServiceEndpoint endpoint)
         {
             WebInvokeAttribute invoke = operationDescription.SyncMethod.GetCustomAttribute<WebInvokeAttribute>();
