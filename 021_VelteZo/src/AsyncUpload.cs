@@ -165,7 +165,7 @@ namespace VelteZo
 	    		}
 	    	
 				if ( m_DAREEncryptor != null )
-				  if (m_DAREEncryptor.EncryptInplace(m_Buffer, 0, size) == false) throw new Exception("Failed to encrypt data");
+				  if (m_DAREEncryptor.EncryptInplace(m_Buffer, 0, size) == null) throw new Exception("Failed to encrypt data");
 				  
 			    m_Index = m_Index + size;
 

@@ -8,6 +8,7 @@ using System.Web;
 using System.Threading;
 using GemBox.Document;
 using System.Xml;
+using user;
 
 
 namespace VelteZo

@@ -6,6 +6,7 @@ using System.Diagnostics;
 using System.Linq;
 using System.Text;
 using System.Threading;
+using user;
 
 
 namespace VelteZo
@@ -21,10 +22,10 @@ namespace VelteZo
         
         public FileStreamMgr()
         {
-            string limit = GladCloud.User.ClusterSettings.GetSingleSetting("PreviewThreshold", "cluster_settings");
+            string limit = user.ClusterSettings.GetSingleSetting("PreviewThreshold", "cluster_settings");
             if (!String.IsNullOrEmpty(limit)) Int64.TryParse(limit, out m_PreviewLimit);
             
-            m_LimitVer = GladCloud.User.GladCloudDomain.GetTeamConfigureChangeNo(GladCloud.User.Common.ClusterSettingId);
+            m_LimitVer = user.GladCloudDomain.GetTeamConfigureChangeNo(user.Common.ClusterSettingId);
 
             ThreadStart del = new ThreadStart(PurgeWorkFunc);
             m_Thread = new Thread(del);
@@ -55,10 +56,10 @@ namespace VelteZo
                 if (!String.IsNullOrEmpty(UserId))
                 {
                     Guid UserGuid = new Guid(UserId);
-                    GladCloud.User.DBUser dbUser = GladCloud.User.UserTable.GetUserByUserId(UserGuid);
+                    user.DBUser dbUser = user.UserTable.GetUserByUserId(UserGuid);
                     if (dbUser != null)
                     { 
-                        string stringThreshold = GladCloud.User.ClusterSettings.GetSingleUserSetting(dbUser.DomainId, "PreviewThreshold", "group_policy");
+                        string stringThreshold = user.ClusterSettings.GetSingleUserSetting(dbUser.DomainId, "PreviewThreshold", "group_policy");
                         if (!String.IsNullOrEmpty(stringThreshold))
                         {
                             Int64.TryParse(stringThreshold, out m_PreviewLimit);
@@ -76,11 +77,11 @@ namespace VelteZo
 
             if (tenantCheck == false)
             { 
-                long NewTeamNo = GladCloud.User.GladCloudDomain.GetTeamConfigureChangeNo(GladCloud.User.Common.ClusterSettingId);
+                long NewTeamNo = user.GladCloudDomain.GetTeamConfigureChangeNo(user.Common.ClusterSettingId);
 
                 if (NewTeamNo == m_LimitVer) return m_PreviewLimit * 1024; //same, do not need to refresh from the database
 
-                string limit = GladCloud.User.ClusterSettings.GetSingleSetting("PreviewThreshold", "cluster_settings");
+                string limit = user.ClusterSettings.GetSingleSetting("PreviewThreshold", "cluster_settings");
                 if (!String.IsNullOrEmpty(limit)) Int64.TryParse(limit, out m_PreviewLimit);
 
                 m_LimitVer = NewTeamNo;
@@ -88,9 +89,9 @@ namespace VelteZo
             return m_PreviewLimit * 1024;
         }
 
-        public List<GladCloud.User.PreviewCacheSession> GetPreviewSessions ()
+        public List<user.PreviewCacheSession> GetPreviewSessions ()
         {
-            List<GladCloud.User.PreviewCacheSession> LL = new List<GladCloud.User.PreviewCacheSession>();
+            List<user.PreviewCacheSession> LL = new List<user.PreviewCacheSession>();
 
             lock (m_Streams)
             {
@@ -98,7 +99,7 @@ namespace VelteZo
                 {
                     try
                     {
-                        GladCloud.User.PreviewCacheSession cs = new GladCloud.User.PreviewCacheSession();
+                        user.PreviewCacheSession cs = new user.PreviewCacheSession();
                         cs.FileName = FS.m_Path;
                         cs.SessionId = FS.m_Key;
                         cs.SessionTime = (long)(DateTime.Now - FS.m_LastAccess).TotalSeconds;
@@ -110,7 +111,7 @@ namespace VelteZo
                         {
                             try
                             {
-                                GladCloud.User.SingleUser su = GladCloud.User.FenlaLix.GetUserObject(new Guid(cs.SessionUserId));
+                                user.SingleUser su = user.FenlaLix.GetUserObject(new Guid(cs.SessionUserId));
                                 if (su != null) cs.UserName = su.Email;
                             }
                             catch (Exception) { }

@@ -3,8 +3,6 @@ using System.Web;
 using System.IO;
 using System.Diagnostics;
 using user;
-using datacontract;
-using StorageImpl;
 
 namespace VelteZo
 {

@@ -6,8 +6,6 @@ using System.IO;
 using System.Net;
 using System.Diagnostics;
 using user;
-using datacontract;
-using StorageImpl;
 
 
 

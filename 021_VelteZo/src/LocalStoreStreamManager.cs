@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Threading;
 using user;
-using StorageImpl;
 
 namespace VelteZo
 {

@@ -4,7 +4,6 @@ using System.Net;
 using System.IO;
 using System.Drawing;
 using System.DirectoryServices;
-using GemBox.Document;
 
 namespace VelteZo
 {

@@ -11,7 +11,6 @@ using System.Net.Security;
 using System.Web.UI;
 
 using user;
-using Tallanor.PlugIns;
 
 namespace VelteZo
 {

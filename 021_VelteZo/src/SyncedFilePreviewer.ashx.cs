@@ -18,6 +18,7 @@ using System.Web.Services;
 using NReco.VideoConverter;
 using System.Threading;
 using System.Collections.Generic;
+using user;
 
 namespace VelteZo
 {

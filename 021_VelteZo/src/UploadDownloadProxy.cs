@@ -17,7 +17,6 @@ using System.ServiceModel.Channels;
 using System.ServiceModel.Web;
 
 using System.ServiceModel.Activation;
-using ZXing;
 
 namespace VelteZo
 {

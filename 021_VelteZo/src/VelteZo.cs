@@ -1,4 +1,4 @@
-using CentreStackSDK;
+using user;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -6,9 +6,6 @@ using System.Linq;
 using System.Text;
 using System.Net;
 using System.Web;
-using CentreStackSDK.User;
-using CentreStackSDK.ActiveDir;
-using CentreStackSDK.ServerUtil;
 
 namespace VelteZo
 {
@@ -319,7 +316,7 @@ namespace VelteZo
         {            
         }
 
-        public S3UploadSession(CentreStackSDK.User.UploadResult ur, string Token, string Path, string Size, string OrigSize, string LastModified)
+        public S3UploadSession(user.UploadResult ur, string Token, string Path, string Size, string OrigSize, string LastModified)
             : base(ur, Token, Path, Size, OrigSize, LastModified)
         {
 
@@ -471,7 +468,7 @@ namespace VelteZo
 
                 S3V4StorageWorker sw = new S3V4StorageWorker(wc);
                 
-                CentreStackSDK.User.Result result = sw.CommitMultiPartUpload(key, uploadID, mCompletPartsReq.ToString());
+                user.Result result = sw.CommitMultiPartUpload(key, uploadID, mCompletPartsReq.ToString());
 
                 if (result == null)
                     return FAILED_REASON.UPLOAD_FAILED;
@@ -747,7 +744,7 @@ namespace VelteZo
             wc.x_glad_filehash = FileHash;
 
 
-            CentreStackSDK.User.UploadResult ur = wc.Storage_CreateUploadSession(Path, "namespace");
+            user.UploadResult ur = wc.Storage_CreateUploadSession(Path, "namespace");
 
             
             if (ur == null)
@@ -898,12 +895,12 @@ namespace VelteZo
         {
             SessionUploaderInterface session = null;            
 
-            string data = CentreStackSDK.ServerUtil.ClusterSettings.GetSingleSetting(SessionId, "session_upload_session");
+            string data = user.ClusterSettings.GetSingleSetting(SessionId, "session_upload_session");
 
             if (!string.IsNullOrEmpty(data))
             {
                 if (Remove)
-                    CentreStackSDK.ServerUtil.ClusterSettings.DeleteSetting(SessionId, "session_upload_session");
+                    user.ClusterSettings.DeleteSetting(SessionId, "session_upload_session");
 
                 return GetUploadSessionFromString(data);
             }
@@ -945,7 +942,7 @@ namespace VelteZo
         /// The session is stored under its own id right away, so later chunk calls can reload it
         /// from any node in the cluster.
         /// </summary>
-        private static string AddS3Session(CentreStackSDK.User.UploadResult ur, string Token, string Path, string Size, string OrigSize, string LastModified)
+        private static string AddS3Session(user.UploadResult ur, string Token, string Path, string Size, string OrigSize, string LastModified)
         {
             SessionUploaderInterface ses = new S3UploadSession(ur, Token, Path, Size, OrigSize, LastModified);
 
@@ -956,7 +953,7 @@ namespace VelteZo
             return sesId;
         }
 
-        private static string AddOpenstackSession(CentreStackSDK.User.UploadResult ur, string Token, string Path, string Size, string OrigSize, string LastModified)
+        private static string AddOpenstackSession(user.UploadResult ur, string Token, string Path, string Size, string OrigSize, string LastModified)
         {
             SessionUploaderInterface ses = new OpenStackUploadSession(ur, Token, Path, Size, OrigSize, LastModified);
 
@@ -967,7 +964,7 @@ namespace VelteZo
             return sesId;
         }
 
-        private static string AddAzureSession(CentreStackSDK.User.UploadResult ur, string Token, string Path, string Size, string OrigSize, string LastModified)
+        private static string AddAzureSession(user.UploadResult ur, string Token, string Path, string Size, string OrigSize, string LastModified)
         {
             SessionUploaderInterface ses = new AzureStackUploadSession(ur, Token, Path, Size, OrigSize, LastModified);
 
@@ -978,7 +975,7 @@ namespace VelteZo
             return sesId;
         }
 
-        private static string AddFileSysSession(CentreStackSDK.User.UploadResult ur, string Token, string Path, string Size, string OrigSize, string LastModified)
+        private static string AddFileSysSession(user.UploadResult ur, string Token, string Path, string Size, string OrigSize, string LastModified)
         {
             SessionUploaderInterface ses = new FileSyskUploadSession(ur, Token, Path, Size, OrigSize, LastModified);
 
@@ -1024,7 +1021,7 @@ namespace VelteZo
 
                     try
                     {
-                        words = CentreStackSDK.User.AccessTicket.Decrypt(words, 0);
+                        words = user.AccessTicket.Decrypt(words, 0);
                     }
                     catch (Exception) { words = null; }
                 }

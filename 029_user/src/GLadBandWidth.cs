@@ -105,6 +105,15 @@ namespace user
         {
         }
 
+        /// <summary>
+        /// The Upload column of a usage record: 1 for traffic into the storage, 0 for traffic out.
+        /// </summary>
+        public enum BANDWIDTH_TYPE
+        {
+            DOWNLOAD = 0,
+            UPLOAD = 1,
+        }
+
         static BandwidthMon m_BandwidthMon = new BandwidthMon();
         /// <summary>
         /// Evaluated once at type load; each public entry point tries again while it is false, so

@@ -275,6 +275,10 @@ namespace VelteZo
             }
         }
 
+        public WcfClientLibStorage(string token)
+            : this(token, null)
+        {
+        }
         public WcfClientLibStorage(string token, string config)
             : base()
         {
