@@ -82,8 +82,9 @@ namespace VelteZo
         [WebGet(UriTemplate = "helloworld")]
         public string HelloWorld()
         {
-            string data = HttpContext.Current.Request.Url.AbsoluteUri;
-            return "Upload download proxy:" + HttpContext.Current.Request.Url;
+            Uri url = OperationContext.Current.IncomingMessageHeaders.To;
+            string data = url.AbsoluteUri;
+            return "Upload download proxy:" + url;
         }
 
         bool CanAccessPerfInfo()
