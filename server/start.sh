@@ -24,6 +24,12 @@ if ! mysqladmin -h 127.0.0.1 -u suite -psuite ping >/dev/null 2>&1; then
   service mariadb start >/dev/null 2>&1 || sudo service mariadb start >/dev/null
 fi
 sh "$ROOT/029_user/dbsettings.sh" "$HERE/bin" "$SERVER_DB"
+# Settings that name this app's own port (Web.config takes them from bin/local.config).
+cat > "$HERE/bin/local.config" <<CONF
+<appSettings>
+  <add key="LocalNamespaceServer" value="http://127.0.0.1:$SERVER_PORT/namespace/n.svc/" />
+</appSettings>
+CONF
 
 cat > "$RUN/nginx.conf" <<CONF
 worker_processes 1; pid $RUN/nginx.pid; error_log $RUN/nginx-error.log;

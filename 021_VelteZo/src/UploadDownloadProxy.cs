@@ -216,6 +216,7 @@ namespace VelteZo
             return result;
         }
 
+        [WrappedRequest]
         [WebInvoke(UriTemplate = "beginuploadsession", BodyStyle = WebMessageBodyStyle.WrappedRequest, RequestFormat = WebMessageFormat.Xml, ResponseFormat = WebMessageFormat.Json)]
         public ChunkUploadSessionResult BeginUploadSession(string Path, string Size, string OrigSize, string LastModified)
         {
@@ -325,6 +326,7 @@ namespace VelteZo
             
         }
 
+        [WrappedRequest]
         [WebInvoke(UriTemplate = "beginuploadsessionxml", BodyStyle = WebMessageBodyStyle.Wrapped, RequestFormat = WebMessageFormat.Xml)]
         public ChunkUploadSessionResult BeginUploadSessionXML(string Path, string Size, string OrigSize, string LastModified)
         {
@@ -333,6 +335,7 @@ namespace VelteZo
 
        
 
+        [WrappedRequest]
         [WebInvoke(UriTemplate = "enduploadsession", BodyStyle = WebMessageBodyStyle.WrappedRequest, RequestFormat = WebMessageFormat.Xml, ResponseFormat = WebMessageFormat.Json)]
         public Result EndUploadSession(string SessionId)
         {
@@ -345,6 +348,7 @@ namespace VelteZo
         }
 
 
+        [WrappedRequest]
         [WebInvoke(UriTemplate = "enduploadsessionxml", BodyStyle = WebMessageBodyStyle.Wrapped, RequestFormat = WebMessageFormat.Xml)]
         public Result EndUploadSessionXML(string SessionId)
         {
