@@ -27,10 +27,10 @@ namespace VelteZo
             long size = 0;
             try
             {
-                string ticket = context.Request.Params["t"];
+                string ticket = context.Request.QueryString["t"];
                 string offset = context.Request.Headers["x-glad-offset"];
                 Stream input;
-                if (context.Request.Files != null && context.Request.Files.Count > 0)
+                if (context.Request.ContentType.StartsWith("multipart/form-data") && context.Request.Files.Count > 0)
                 {
                     input = context.Request.Files[0].InputStream;
                     size = context.Request.Files[0].ContentLength;
