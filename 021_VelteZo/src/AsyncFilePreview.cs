@@ -332,7 +332,7 @@ namespace VelteZo
 
                 user.FileSys.EnsureDirExist(xlsTempDir);
 
-                var pdfTempFile = xlsTempDir + @"\" + System.Environment.TickCount + "_" + Guid.NewGuid().ToString("N") + ".pdf";
+                var pdfTempFile = System.IO.Path.Combine(xlsTempDir, System.Environment.TickCount + "_" + Guid.NewGuid().ToString("N") + ".pdf");
                 ef.Save(pdfTempFile);
 
                 FileStream fs = new FileStream(pdfTempFile, FileMode.Open, FileAccess.Read);
@@ -394,7 +394,7 @@ namespace VelteZo
                 String xlsTempDir = System.IO.Path.GetTempPath() + "glad_temp";
 
                 user.FileSys.EnsureDirExist(xlsTempDir);
-                var pdfTempFile = xlsTempDir + @"\" + System.Environment.TickCount + "_" + Guid.NewGuid().ToString("N") + ".pdf";
+                var pdfTempFile = System.IO.Path.Combine(xlsTempDir, System.Environment.TickCount + "_" + Guid.NewGuid().ToString("N") + ".pdf");
                 document.Save(pdfTempFile);
 
                 FileStream fs = new FileStream(pdfTempFile, FileMode.Open, FileAccess.Read);

@@ -581,7 +581,7 @@ namespace VelteZo
             string strUUID = Guid.NewGuid().ToString();
             string TargetFolder = TalnoLor.TempRoot + "glad" + strUUID;
 
-            string FileTargetPath = TargetFolder + "\\" + strUUID + sExt;
+            string FileTargetPath = System.IO.Path.Combine(TargetFolder, strUUID + sExt);
 
 
             user.FileSys.EnsureDirExist(TargetFolder);

@@ -393,7 +393,7 @@ namespace VelteZo
                 Trace.WriteLine("[SavePDFAsHtml]" + fileDir + "," + ex.ToString());
             }
 
-            string file = fileDir + "\\" + fileId + ".html";
+            string file = System.IO.Path.Combine(fileDir, fileId + ".html");
             Worksheet sheet = document.Worksheets[0];
             sheet.SaveToHtml(file);
 
@@ -437,8 +437,8 @@ namespace VelteZo
                 Trace.WriteLine("[SavePDFAsHtml]" + fileDir + "," + ex.ToString());
             }
 
-            string filePDF = fileDir + "\\" + fileId + ".pdf";
-            string fileHtml = fileDir + "\\" + fileId + ".html";
+            string filePDF = System.IO.Path.Combine(fileDir, fileId + ".pdf");
+            string fileHtml = System.IO.Path.Combine(fileDir, fileId + ".html");
             ppt.SaveToFile(filePDF, Spire.Presentation.FileFormat.PDF);
 
             PdfDocument pdf = new PdfDocument();
@@ -473,7 +473,7 @@ namespace VelteZo
                 Trace.WriteLine("[SavePDFAsHtml]" + fileDir + "," + ex.ToString());
             }
 
-            string file = fileDir + "\\" + fileId + ".html";
+            string file = System.IO.Path.Combine(fileDir, fileId + ".html");
             pdf.SaveToFile(file, Spire.Pdf.FileFormat.HTML);
             
             FileStream fs = new FileStream(file, FileMode.Open, FileAccess.Read);

@@ -367,7 +367,7 @@ namespace VelteZo
            
             user.FileSys.EnsureDirExist(tempFileName);
 
-            tempFileName = tempFileName + "\\" + DateTime.Now.Ticks + ".pdf";
+            tempFileName = System.IO.Path.Combine(tempFileName, DateTime.Now.Ticks + ".pdf");
 
             ef.Save(tempFileName);
 
@@ -420,7 +420,7 @@ namespace VelteZo
      
             user.FileSys.EnsureDirExist(tempFileName);
 
-            tempFileName = tempFileName + "\\" + System.Environment.TickCount + ".pdf";
+            tempFileName = System.IO.Path.Combine(tempFileName, System.Environment.TickCount + ".pdf");
 
             document.Save(tempFileName);
 

@@ -278,7 +278,7 @@ namespace VelteZo
 
                         string basedir = info.Directory.FullName;
 
-                        string templocation = basedir + "\\templates\\empty." + newFileExt;
+                        string templocation = System.IO.Path.Combine(basedir, "templates", "empty." + newFileExt);
 
                         source = new FileStream(templocation, FileMode.Open, FileAccess.Read, FileShare.Read);
                         contentLength = source.Length;
@@ -294,7 +294,7 @@ namespace VelteZo
 
                             string basedir = info.Directory.FullName;
 
-                            string templocation = basedir + "\\templates\\empty." + newFileExt;
+                            string templocation = System.IO.Path.Combine(basedir, "templates", "empty." + newFileExt);
 
                             source = new FileStream(templocation, FileMode.Open, FileAccess.Read, FileShare.Read);
                             contentLength = source.Length;

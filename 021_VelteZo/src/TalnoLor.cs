@@ -41,7 +41,7 @@ namespace VelteZo
             if(FileSys.CreateDirectory(m_LocationPath))
             {
                 //Convert the PDF to Jpegs, page by page
-                var outputPath = m_LocationPath + @"\aa%d.jpg";
+                var outputPath = System.IO.Path.Combine(m_LocationPath, "aa%d.jpg");
 
                 try
                 {
@@ -69,7 +69,7 @@ namespace VelteZo
                 return null;
 
             //Compute the exact jpeg file location
-            var prefix = m_LocationPath + @"\aa" + (PageNo +1) + ".jpg";
+            var prefix = System.IO.Path.Combine(m_LocationPath, "aa" + (PageNo +1) + ".jpg");
 
             return System.Drawing.Image.FromFile(prefix);
         }
@@ -138,7 +138,7 @@ namespace VelteZo
 
                 FileSys.EnsureDirExist(rootFolder);
 
-                return rootFolder + @"\";
+                return rootFolder + Path.DirectorySeparatorChar;
             }
             catch (Exception ex)
             {

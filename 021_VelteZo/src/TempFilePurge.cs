@@ -55,7 +55,7 @@ namespace VelteZo
                                 continue;
                             }
 
-                            FileSys.DelFile(strTempFolder + @"\" + node.Key);
+                            FileSys.DelFile(Path.Combine(strTempFolder, node.Key));
                             Trace.WriteLine("[PurgeWorkFunc]del:" + strTempFolder + "," + node.Key);
                             continue;
                         }
@@ -67,7 +67,7 @@ namespace VelteZo
                         if (diffResult.TotalMinutes <= 60) //in 60 minutes
                             continue;
 
-                        OldFilePreviewer.RecurDeleteFolder(strTempFolder + @"\" + node.Key);
+                        OldFilePreviewer.RecurDeleteFolder(Path.Combine(strTempFolder, node.Key));
                         Trace.WriteLine("[PurgeWorkFunc]delete:" + strTempFolder + "," + node.Key);
                     }
                 }
