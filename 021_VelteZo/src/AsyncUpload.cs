@@ -569,7 +569,7 @@ namespace VelteZo
 				  byte[] lbytes1 = null;
 				  UploadResult UploadResult1 = null;
 				  
-				  context.Request.Headers["x-glad-size"] = StreamInputDataLength.ToString();
+				  context.Items["x-glad-size"] = StreamInputDataLength.ToString();
 				  
 				  WebRequest req = StorageUploadHelper.CreateStorageUploadRequest(context, y_glad_token.Value, altdestpath, StreamInputDataLength, out creq1, out lbytes1, out UploadResult1);
 				  if (req == null)

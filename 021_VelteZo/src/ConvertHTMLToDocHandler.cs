@@ -218,7 +218,7 @@ namespace VelteZo
                 byte[] AuditDataBuffer;
                 user.UploadResult uploadResult;
 
-                context.Request.Headers["x-glad-size"] = String.Concat(ReqInputStreamLength);
+                context.Items["x-glad-size"] = String.Concat(ReqInputStreamLength);
 
 
                 WebRequest vRequest = StorageUploadHelper.CreateStorageUploadRequest(context, ticketCookie.Value, toPath, ReqInputStreamLength, out vUploadRequest2, out AuditDataBuffer, out uploadResult);

@@ -85,7 +85,7 @@ namespace VelteZo
                     return;
                 }
 
-                context.Request.Headers["x-glad-token"] = token;
+                context.Items["x-glad-token"] = token;
                
 
                 // server to server file upload
@@ -101,8 +101,8 @@ namespace VelteZo
 
                 //Regular file to create on the destination site
                 Stream fileInputStream = initialStream;
-                context.Request.Headers["x-glad-size"] = fileSize.ToString();
-                context.Request.Headers["x-glad-original-size"] = "0";
+                context.Items["x-glad-size"] = fileSize.ToString();
+                context.Items["x-glad-original-size"] = "0";
 
                 WebRequest webRequestForThumb = null;
                 byte[] thumbnailBytes = null;

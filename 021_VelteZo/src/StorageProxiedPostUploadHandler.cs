@@ -99,7 +99,7 @@ namespace VelteZo
                 string pVendor = spostRequest.GetFormValue("x_glad_vendor");
                 if (!string.IsNullOrEmpty(pVendor))
                 {
-                    context.Request.Headers["x-glad-vendor"] = pVendor;
+                    context.Items["x-glad-vendor"] = pVendor;
                 }
 
                 string pSessionId = spostRequest.GetFormValue("x_glad_sid");
@@ -144,7 +144,7 @@ namespace VelteZo
                 }
 
                 // Put the token to the header for later receive calls
-                context.Request.Headers["x-glad-token"] = token;
+                context.Items["x-glad-token"] = token;
 
                 string basaicUpload = spostRequest.GetFormValue("basic_upload");
                 if (!string.IsNullOrEmpty(basaicUpload))
@@ -186,8 +186,8 @@ namespace VelteZo
 
                 if (!string.IsNullOrEmpty(p_Size) && !string.IsNullOrEmpty(p_OriginalSize))
                 {
-                    context.Request.Headers["x-glad-size"] = p_Size;
-                    context.Request.Headers["x-glad-original-size"] = p_OriginalSize;
+                    context.Items["x-glad-size"] = p_Size;
+                    context.Items["x-glad-original-size"] = p_OriginalSize;
                 }
 
                 Stream inputFileStream = inputStream;
@@ -203,8 +203,8 @@ namespace VelteZo
 
                 if (isBasicUpload == true)
                 {
-                    context.Request.Headers["x-glad-size"] = inputLength + "";
-                    context.Request.Headers["x-glad-original-size"] = "0";
+                    context.Items["x-glad-size"] = inputLength + "";
+                    context.Items["x-glad-original-size"] = "0";
                 }
 
                 WebRequest passBackUploadResult = null;

@@ -334,7 +334,7 @@ namespace VelteZo
                 
                 UploadResult serverResult = null;
 
-                context.Request.Headers["x-glad-size"] = ""+contentLength;
+                context.Items["x-glad-size"] = ""+contentLength;
 
 
                 WebRequest realUpload = StorageUploadHelper.CreateStorageUploadRequest(context, cookie.Value, targetpath, contentLength, out sessionRequest, out sessionData, out serverResult);

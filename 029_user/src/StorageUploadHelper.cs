@@ -117,6 +117,15 @@ namespace user
             return !string.IsNullOrEmpty(id) && string.Compare(id, UserId, true) == 0;
         }
 
+        /// <summary>
+        /// A request header, or the value a handler put in its place in the context's items (the request's
+        /// headers cannot be written on this platform).
+        /// </summary>
+        static string RequestValue(HttpContext context, string Name)
+        {
+            return context.Items[Name] as string ?? context.Request.Headers[Name];
+        }
+
         static WcfClientLibStorage NamespaceClient(HttpRequest Request, string Token)
         {
             WcfClientLibStorage client = new WcfClientLibStorage();
@@ -142,10 +151,11 @@ namespace user
         {
             HttpRequest req = context.Request;
             WcfClientLibStorage client = NamespaceClient(req, Token);
+            client.x_glad_vendor = RequestValue(context, "x-glad-vendor");
             client.x_glad_starttime = UploadTime;
             long size = 0, origSize = 0;
-            long.TryParse(req.Headers["x-glad-size"], out size);
-            long.TryParse(req.Headers["x-glad-original-size"], out origSize);
+            long.TryParse(RequestValue(context, "x-glad-size"), out size);
+            long.TryParse(RequestValue(context, "x-glad-original-size"), out origSize);
             if (ReportSizeChange)
             {
                 try
@@ -187,7 +197,8 @@ namespace user
             HttpRequest req = context.Request;
             WcfClientLibStorage client = NamespaceClient(req, Token);
             client.x_glad_size = "" + Size;
-            client.x_glad_original_size = req.Headers["x-glad-original-size"];
+            client.x_glad_vendor = RequestValue(context, "x-glad-vendor");
+            client.x_glad_original_size = RequestValue(context, "x-glad-original-size");
             client.x_glad_lastmodified = req.Headers["x-glad-lastdate"];
             client.x_glad_filehash = req.Headers["x-glad-filehash"];
             UploadResult = client.Storage_CreateUploadSession(Path, "namespace");
