@@ -19,7 +19,7 @@ RELAY_PORT=${RELAY_PORT:-$((SERVER_PORT + 10000))}
 mkdir -p "$RUN/tmp" "$HERE/bin"
 
 # bin/: the assemblies of the projects this app serves, with what they need.
-for out in 029_user 014_VelteZo stubs/HostsMgr 031_WcfWebService 004_WebDav; do
+for out in 029_user 014_VelteZo stubs/HostsMgr 031_WcfWebService 004_WebDav 021_VelteZo; do
   cp -u "$ROOT/$out/bin/Debug/net48/"*.dll "$HERE/bin/"
 done
 
@@ -27,7 +27,6 @@ if ! mysqladmin -h 127.0.0.1 -u suite -psuite ping >/dev/null 2>&1; then
   service mariadb start >/dev/null 2>&1 || sudo service mariadb start >/dev/null
 fi
 sh "$ROOT/029_user/dbsettings.sh" "$HERE/bin" "$SERVER_DB"
-
 # This run's settings (Web.config's appSettings read them from bin/run.config): where the storage nodes'
 # listener binds (SvrAddr, SvrPort), this server's own Azure upload.up, the Box API, and the server's own address.
 cat > "$HERE/bin/run.config" <<CONF

@@ -165,7 +165,7 @@ namespace VelteZo
 	    		}
 	    	
 				if ( m_DAREEncryptor != null )
-				  if (m_DAREEncryptor.EncryptInplace(m_Buffer, 0, size) == false) throw new Exception("Failed to encrypt data");
+				  if (m_DAREEncryptor.EncryptInplace(m_Buffer, 0, size) == null) throw new Exception("Failed to encrypt data");
 				  
 			    m_Index = m_Index + size;
 
@@ -525,7 +525,7 @@ namespace VelteZo
 						string physicalpath = context.Request.PhysicalPath;
 						FileInfo fileInfo = new FileInfo(physicalpath);
 						string DirPath = fileInfo.Directory.FullName;
-						string TemplatePath = DirPath + "\\templates\\empty."+NewFile;
+						string TemplatePath = System.IO.Path.Combine(DirPath, "templates", "empty." + NewFile);
 						StreamInputData = new FileStream(TemplatePath, FileMode.Open, FileAccess.Read, FileShare.Read);
 						
 						StreamInputDataLength = StreamInputData.Length;
@@ -536,7 +536,7 @@ namespace VelteZo
 						    string physicalpath = context.Request.PhysicalPath;
 							FileInfo fileInfo = new FileInfo(physicalpath);
 							string DirPath = fileInfo.Directory.FullName;
-							string TemplatePath = DirPath + "\\templates\\empty."+NewFile;
+							string TemplatePath = System.IO.Path.Combine(DirPath, "templates", "empty." + NewFile);
 							StreamInputData = new FileStream(TemplatePath, FileMode.Open, FileAccess.Read, FileShare.Read);
 					      
 					      StreamInputDataLength = StreamInputData.Length;
@@ -569,7 +569,7 @@ namespace VelteZo
 				  byte[] lbytes1 = null;
 				  UploadResult UploadResult1 = null;
 				  
-				  context.Request.Headers["x-glad-size"] = StreamInputDataLength.ToString();
+				  context.Items["x-glad-size"] = StreamInputDataLength.ToString();
 				  
 				  WebRequest req = StorageUploadHelper.CreateStorageUploadRequest(context, y_glad_token.Value, altdestpath, StreamInputDataLength, out creq1, out lbytes1, out UploadResult1);
 				  if (req == null)

@@ -8,6 +8,7 @@ using System.Web;
 using System.Threading;
 using GemBox.Document;
 using System.Xml;
+using user;
 
 
 namespace VelteZo
@@ -217,7 +218,7 @@ namespace VelteZo
                 byte[] AuditDataBuffer;
                 user.UploadResult uploadResult;
 
-                context.Request.Headers["x-glad-size"] = String.Concat(ReqInputStreamLength);
+                context.Items["x-glad-size"] = String.Concat(ReqInputStreamLength);
 
 
                 WebRequest vRequest = StorageUploadHelper.CreateStorageUploadRequest(context, ticketCookie.Value, toPath, ReqInputStreamLength, out vUploadRequest2, out AuditDataBuffer, out uploadResult);
@@ -580,7 +581,7 @@ namespace VelteZo
             string strUUID = Guid.NewGuid().ToString();
             string TargetFolder = TalnoLor.TempRoot + "glad" + strUUID;
 
-            string FileTargetPath = TargetFolder + "\\" + strUUID + sExt;
+            string FileTargetPath = System.IO.Path.Combine(TargetFolder, strUUID + sExt);
 
 
             user.FileSys.EnsureDirExist(TargetFolder);

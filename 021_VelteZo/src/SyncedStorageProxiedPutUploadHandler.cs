@@ -278,7 +278,7 @@ namespace VelteZo
 
                         string basedir = info.Directory.FullName;
 
-                        string templocation = basedir + "\\templates\\empty." + newFileExt;
+                        string templocation = System.IO.Path.Combine(basedir, "templates", "empty." + newFileExt);
 
                         source = new FileStream(templocation, FileMode.Open, FileAccess.Read, FileShare.Read);
                         contentLength = source.Length;
@@ -294,7 +294,7 @@ namespace VelteZo
 
                             string basedir = info.Directory.FullName;
 
-                            string templocation = basedir + "\\templates\\empty." + newFileExt;
+                            string templocation = System.IO.Path.Combine(basedir, "templates", "empty." + newFileExt);
 
                             source = new FileStream(templocation, FileMode.Open, FileAccess.Read, FileShare.Read);
                             contentLength = source.Length;
@@ -334,7 +334,7 @@ namespace VelteZo
                 
                 UploadResult serverResult = null;
 
-                context.Request.Headers["x-glad-size"] = ""+contentLength;
+                context.Items["x-glad-size"] = ""+contentLength;
 
 
                 WebRequest realUpload = StorageUploadHelper.CreateStorageUploadRequest(context, cookie.Value, targetpath, contentLength, out sessionRequest, out sessionData, out serverResult);
