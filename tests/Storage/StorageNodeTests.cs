@@ -2,8 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Text;
+using System.Xml.Linq;
 using FileServerSuite.Tests.Server;
 using user;
 using VelteZo;
@@ -197,11 +199,11 @@ namespace FileServerSuite.Tests.Storage
             Assert.Equal(200, Send("PUT", part, Bytes("file"), null, "x-glad-sessionid", session.GetSessionId(), "x-glad-offset", "8").Status);
 
             string end = ProxyCall(server.BaseUrl + "storage/u.svc/", "EndUploadSessionXML", "<SessionId>" + session.GetSessionId() + "</SessionId>", null);
-            Assert.Contains("<Success>true</Success>", end);
+            Assert.Contains(">true</Success>", end);
             Assert.Equal("chunked file", File.ReadAllText(Path.Combine(root, "a", "session.txt")));
 
             end = ProxyCall(server.BaseUrl + "storage/u.svc/", "EndUploadSessionXML", "<SessionId>" + session.GetSessionId() + "</SessionId>", null);
-            Assert.Contains("<Reason>SESSION_ERROR</Reason>", end);
+            Assert.Contains(">SESSION_ERROR</Reason>", end);
         }
 
         [Fact]
@@ -213,8 +215,8 @@ namespace FileServerSuite.Tests.Storage
 
             string begin = ProxyCall(server.BaseUrl + "storage/u.svc/", "BeginUploadSessionXML",
                 "<Path>a/big.bin</Path><Size>100</Size><OrigSize>0</OrigSize><LastModified></LastModified>", "not a token");
-            Assert.Contains("<Success>false</Success>", begin);
-            Assert.Contains("<Reason>no_comment_data</Reason>", begin);
+            Assert.Contains(">false</Success>", begin);
+            Assert.Contains(">no_comment_data</Reason>", begin);
         }
 
         [Fact]
@@ -228,15 +230,14 @@ namespace FileServerSuite.Tests.Storage
             string before = Send("GET", server.BaseUrl + "storage/u.svc/proxyperf").Text;
             Assert.Equal(200, Send("GET", DownloadUrl("a/counted.txt")).Status);
             string after = Send("GET", server.BaseUrl + "storage/u.svc/proxyperf").Text;
-            Assert.Contains("<Success>true</Success>", after);
+            Assert.Contains(">true</Success>", after);
             Assert.Equal(AsyncDownloads(before) + 1, AsyncDownloads(after));
         }
 
         static long AsyncDownloads(string perf)
         {
-            string part = perf.Substring(perf.IndexOf("<ASyncDownload>"));
-            int i = part.IndexOf("<TotalRequestCount>") + "<TotalRequestCount>".Length;
-            return long.Parse(part.Substring(i, part.IndexOf('<', i) - i));
+            XElement counter = XElement.Parse(perf).Descendants().First(e => e.Name.LocalName == "ASyncDownload");
+            return long.Parse(counter.Elements().First(e => e.Name.LocalName == "TotalRequestCount").Value);
         }
 
         [Fact]
