@@ -16,7 +16,7 @@ RUN=${SERVER_RUN:-/tmp/suite-server-$SERVER_PORT}
 mkdir -p "$RUN/tmp" "$HERE/bin"
 
 # bin/: the assemblies of the projects this app serves, with what they need.
-for out in 029_user; do
+for out in 029_user stubs/NamespaceService; do
   cp -u "$ROOT/$out/bin/Debug/net48/"*.dll "$HERE/bin/"
 done
 

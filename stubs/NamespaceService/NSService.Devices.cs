@@ -1,0 +1,172 @@
+// Namespace service stand-in: devices (client core 009 NamespaceAPIBase, 029 ClientData through devicecmd).
+// A device polls xanoderequest for the commands queued for it and answers them with xanoderesponse; devicecmd queues
+// a command for a device and waits for that answer.
+using System;
+using System.Collections.Generic;
+using System.ServiceModel;
+using System.ServiceModel.Web;
+using System.Text;
+using user;
+
+namespace NamespaceService
+{
+    public partial class NSService
+    {
+        // Commands waiting for each device (instance id, lower case), and the devices that polled.
+        static Dictionary<string, Queue<NodeRequestResult>> m_NodeRequests = new Dictionary<string, Queue<NodeRequestResult>>();
+        static Dictionary<string, NodeRequestResult> m_SentRequests = new Dictionary<string, NodeRequestResult>();
+        static HashSet<string> m_PolledHosts = new HashSet<string>();
+
+        static int NodeRequestWaitSeconds = 20;
+        static int DeviceCmdWaitSeconds = 120;
+
+        /// <summary>
+        /// The device's next command. The device is registered (or its report time updated) in the device table
+        /// from the x-glad-hostname and x-glad-verinfo headers. With no command, waits a little for one and answers
+        /// an empty Cmd.
+        /// </summary>
+        [OperationContract]
+        [WebInvoke(UriTemplate = "xanoderequest", BodyStyle = WebMessageBodyStyle.Wrapped, RequestFormat = WebMessageFormat.Xml, ResponseFormat = WebMessageFormat.Xml)]
+        [WrappedRequest]
+        public NodeRequestResult XANodeRequest(string InstanceId, string Synced)
+        {
+            NodeRequestResult ret = new NodeRequestResult();
+            SingleUser su = CallerUser(ret);
+            if (su == null)
+                return ret;
+            if (string.IsNullOrEmpty(InstanceId))
+                return Fail(ret, FAILED_REASON.INFO_NULL.ToString());
+
+            string key = InstanceId.ToLower();
+            if (GladDBDevices.GetDevice(InstanceId) == null)
+            {
+                string verinfo = Hdr("x-glad-verinfo");
+                string type = "Client", ver = "";
+                if (!string.IsNullOrEmpty(verinfo))
+                {
+                    string[] parts = verinfo.Split(';');
+                    type = parts[0];
+                    if (parts.Length > 2)
+                        ver = parts[2];
+                }
+                GladDBDevices.AddOrUpdateDeviceEntry(su.DomainId.ToString(), su.UserGuid.ToString(), su.Email, type,
+                    Hdr("x-glad-hostname"), Environment.OSVersion.Platform.ToString(), ver, InstanceId, "online");
+            }
+            else
+            {
+                GladDBDevices.UpdateDeviceEntryReportTime(InstanceId);
+            }
+
+            DateTime end = DateTime.Now.AddSeconds(NodeRequestWaitSeconds);
+            while (true)
+            {
+                lock (m_NodeRequests)
+                {
+                    m_PolledHosts.Add(key);
+                    Queue<NodeRequestResult> q;
+                    if (m_NodeRequests.TryGetValue(key, out q) && q.Count > 0)
+                    {
+                        NodeRequestResult req = q.Dequeue();
+                        m_SentRequests[req.CmdId] = req;
+                        ret.Cmd = req.Cmd;
+                        ret.Para = req.Para;
+                        ret.CmdId = req.CmdId;
+                        ret.Success = true;
+                        return ret;
+                    }
+                }
+                if (DateTime.Now >= end)
+                    break;
+                System.Threading.Thread.Sleep(200);
+            }
+            ret.Success = true;
+            return ret;
+        }
+
+        /// <summary>
+        /// The device's answer to a command it was given; CmdResult comes Base64 encoded (UTF-8).
+        /// </summary>
+        [OperationContract]
+        [WebInvoke(UriTemplate = "xanoderesponse", BodyStyle = WebMessageBodyStyle.Wrapped, RequestFormat = WebMessageFormat.Xml, ResponseFormat = WebMessageFormat.Xml)]
+        [WrappedRequest]
+        public Result XANodeResponse(string InstanceId, string CmdId, string CmdResult, string Success)
+        {
+            Result ret = new Result();
+            if (CallerUser(ret) == null)
+                return ret;
+
+            NodeRequestResult req;
+            lock (m_NodeRequests)
+            {
+                if (string.IsNullOrEmpty(CmdId) || !m_SentRequests.TryGetValue(CmdId, out req))
+                    return Fail(ret, FAILED_REASON.NOT_FOUND.ToString());
+                m_SentRequests.Remove(CmdId);
+            }
+            NodeResponseResult resp = new NodeResponseResult();
+            resp.CmdId = CmdId;
+            resp.CmdResult = string.IsNullOrEmpty(CmdResult) ? CmdResult : Encoding.UTF8.GetString(Convert.FromBase64String(CmdResult));
+            resp.Success = string.Compare(Success, "true", true) == 0;
+            req.Response = resp;
+            req.RespEvent.Set();
+            ret.Success = true;
+            return ret;
+        }
+
+        /// <summary>
+        /// Queues a command for a device of the caller's tenant and waits for the device's answer.
+        /// </summary>
+        [OperationContract]
+        [WebInvoke(UriTemplate = "devicecmd", BodyStyle = WebMessageBodyStyle.Wrapped, RequestFormat = WebMessageFormat.Xml, ResponseFormat = WebMessageFormat.Xml)]
+        [WrappedRequest]
+        public NodeResponseResult DeviceCmd(string InstanceId, string Cmd, string Para)
+        {
+            NodeResponseResult ret = new NodeResponseResult();
+            SingleUser su = CallerUser(ret);
+            if (su == null)
+                return ret;
+            GladDBDeviceNode dev = string.IsNullOrEmpty(InstanceId) ? null : GladDBDevices.GetDevice(InstanceId);
+            if (dev == null)
+                return Fail(ret, FAILED_REASON.NOT_FOUND.ToString());
+            if (ParseGuid(dev.DomainId) != su.DomainId)
+                return Fail(ret, FAILED_REASON.ACCESS_DENIED.ToString());
+
+            NodeRequestResult req = new NodeRequestResult();
+            req.Cmd = Cmd;
+            req.Para = Para;
+            req.CmdId = Guid.NewGuid().ToString();
+            string key = InstanceId.ToLower();
+            lock (m_NodeRequests)
+            {
+                if (!m_NodeRequests.ContainsKey(key))
+                    m_NodeRequests[key] = new Queue<NodeRequestResult>();
+                m_NodeRequests[key].Enqueue(req);
+            }
+            if (!req.RespEvent.WaitOne(TimeSpan.FromSeconds(DeviceCmdWaitSeconds)))
+            {
+                lock (m_NodeRequests)
+                {
+                    m_SentRequests.Remove(req.CmdId);
+                    List<NodeRequestResult> rest = new List<NodeRequestResult>(m_NodeRequests[key]);
+                    rest.Remove(req);
+                    m_NodeRequests[key] = new Queue<NodeRequestResult>(rest);
+                }
+                return Fail(ret, FAILED_REASON.TIMED_OUT.ToString());
+            }
+            return req.Response;
+        }
+
+        [OperationContract]
+        [WebInvoke(UriTemplate = "xagetowndevices", BodyStyle = WebMessageBodyStyle.Wrapped, RequestFormat = WebMessageFormat.Xml, ResponseFormat = WebMessageFormat.Xml)]
+        [WrappedRequest]
+        public EnumDeviceResult XAGetOwnDevices()
+        {
+            EnumDeviceResult ret = new EnumDeviceResult();
+            SingleUser su = CallerUser(ret);
+            if (su == null)
+                return ret;
+            ret.DeviceList = GladDBDevices.GetUserDevices(su.UserGuid);
+            ret.Success = ret.DeviceList != null;
+            return ret;
+        }
+    }
+}
