@@ -1,4 +1,4 @@
-// Namespace service stand-in: reads wrapped XML request bodies with more than one parameter. Mono's webHttp formatter
+// Namespace service stand-in: reads request parameters from the URI and from a wrapped XML body with any number of them. Mono's webHttp formatter
 // reads the body once per parameter with the first parameter's serializer, so such requests fail there; this formatter
 // reads the wrapper once and takes each parameter from the child element of its name (absent ones stay null).
 using System;
@@ -52,16 +52,22 @@ namespace NamespaceService
 
         public void DeserializeRequest(Message message, object[] parameters)
         {
-            // With no parameters to fill, the webHttp formatter only sets up the web operation context and the
-            // URI template match, and leaves the body unread.
-            m_Inner.DeserializeRequest(message, new object[0]);
+            // What the webHttp formatter does before it reads parameters: the web operation context of the request
+            // and its URI template match.
+            OperationContext oc = OperationContext.Current;
+            if (WebOperationContext.Current == null)
+                oc.Extensions.Add(new WebOperationContext(oc));
+            UriTemplateMatch match = null;
+            WebInvokeAttribute wi = m_Operation.Behaviors.Find<WebInvokeAttribute>();
+            if (wi != null && wi.UriTemplate != null)
+                match = new UriTemplate(wi.UriTemplate).Match(oc.EndpointDispatcher.EndpointAddress.Uri, message.Headers.To);
+            WebOperationContext.Current.IncomingRequest.UriTemplateMatch = match;
 
             MessageDescription md = null;
             foreach (MessageDescription m in m_Operation.Messages)
                 if (m.Direction == MessageDirection.Input)
                     md = m;
 
-            UriTemplateMatch match = WebOperationContext.Current == null ? null : WebOperationContext.Current.IncomingRequest.UriTemplateMatch;
             for (int i = 0; i < parameters.Length; i++)
             {
                 MessagePartDescription p = md.Body.Parts[i];
@@ -72,13 +78,22 @@ namespace NamespaceService
                     parameters[i] = Activator.CreateInstance(p.Type);
             }
 
-            if (message.IsEmpty)
+            // An empty body comes as a raw message (EmptyBodyModule) and holds no parameters.
+            object prop;
+            WebBodyFormatMessageProperty wp = message.Properties.TryGetValue(WebBodyFormatMessageProperty.Name, out prop) ? prop as WebBodyFormatMessageProperty : null;
+            if (message.IsEmpty || (wp != null && wp.Format == WebContentFormat.Raw))
                 return;
             using (XmlDictionaryReader reader = message.GetReaderAtBodyContents())
             {
-                reader.MoveToContent();
-                if (reader.IsEmptyElement)
+                try
+                {
+                    if (reader.MoveToContent() != XmlNodeType.Element || reader.IsEmptyElement)
+                        return;
+                }
+                catch (XmlException)
+                {
                     return;
+                }
                 reader.ReadStartElement();
                 while (reader.MoveToContent() == XmlNodeType.Element)
                 {

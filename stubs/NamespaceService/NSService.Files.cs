@@ -1,0 +1,466 @@
+// Namespace service stand-in: folders and files of the signed-in user (client core 009 ClientCoreSDK/NamespaceAPI, cmdlets
+// 006 WcfClientLibGCE2, 029 WcfClientLibStorage and 004 WebDav pointed at the namespace). The namespace root is the
+// user's home storage; a first path segment that names another storage of the user (service_storage settings: team
+// folders, attached storages) goes to that one. Each storage is reached through WcfClientLibStorage and its worker
+// (FileSysWorker for file-server storage), which hands out the storage node's upload and download URLs.
+using System;
+using System.Collections.Generic;
+using System.ServiceModel;
+using System.ServiceModel.Web;
+using System.Web;
+using user;
+using VelteZo;
+
+namespace NamespaceService
+{
+    public partial class NSService
+    {
+        /// <summary>
+        /// A path of the namespace resolved to one storage of the user: its client (with its worker) and the path inside it.
+        /// </summary>
+        class NSTarget
+        {
+            public WcfClientLibStorage Client;
+            public string Path;
+            public bool IsRoot;
+            public List<VelteZoDescriptor> Others = new List<VelteZoDescriptor>();
+        }
+
+        /// <summary>
+        /// The request's object path: every caller sends it URL encoded in the x-glad-altpath header.
+        /// </summary>
+        static string ObjectPath()
+        {
+            string alt = Hdr("x-glad-altpath");
+            return alt == null ? null : HttpUtility.UrlDecode(alt);
+        }
+
+        static string NewName()
+        {
+            string n = Hdr("x-glad-newname");
+            return n == null ? null : HttpUtility.UrlDecode(n);
+        }
+
+        static bool CopyOnly()
+        {
+            return string.Compare(Hdr("x-glad-copyonly"), "true", true) == 0;
+        }
+
+        static NSTarget Resolve(SingleUser su, string path, Result ret)
+        {
+            path = (path ?? "").Replace('\\', '/').Trim('/');
+            string first = path.Split('/')[0];
+            string home = null, config = null, rest = path;
+            NSTarget t = new NSTarget();
+
+            List<NamedValue> stores = ClusterSettings.GetUserSettings(su.UserGuid, ClusterSettings.service_storage);
+            if (stores != null)
+            {
+                foreach (NamedValue nv in stores)
+                {
+                    if (nv.Name == Common.HomeStorageServiceString)
+                    {
+                        home = nv.Value;
+                        continue;
+                    }
+                    VelteZoDescriptor desc = new VelteZoDescriptor();
+                    try
+                    {
+                        desc.fromXml(nv.Value);
+                    }
+                    catch (Exception)
+                    {
+                        continue;
+                    }
+                    if (desc.IsDeleted || string.IsNullOrEmpty(desc.Name))
+                        continue;
+                    t.Others.Add(desc);
+                    if (config == null && first.Length > 0 && string.Compare(desc.Name, first, true) == 0)
+                    {
+                        config = nv.Value;
+                        rest = path.Substring(first.Length).TrimStart('/');
+                    }
+                }
+            }
+            if (config == null)
+            {
+                config = home;
+                t.IsRoot = path.Length == 0;
+            }
+            if (config == null)
+            {
+                ret.Success = false;
+                ret.Reason = FAILED_REASON.STORAGE_INFO.ToString();
+                return null;
+            }
+
+            t.Client = new WcfClientLibStorage(Token, config);
+            t.Client.x_glad_userid = su.UserGuid.ToString();
+            t.Client.x_glad_domainid = su.DomainId.ToString();
+            t.Client.x_glad_useragent = Hdr("x-glad-useragent");
+            t.Client.x_glad_dirfilter = Hdr("x-glad-dirfilter");
+            t.Client.x_glad_uploadcap = Hdr("x-glad-uploadcap");
+            t.Client.x_glad_srctime = Hdr("x-glad-srctime");
+            if (t.Client.Worker == null)
+            {
+                ret.Success = false;
+                ret.Reason = FAILED_REASON.STORAGE_INFO.ToString();
+                return null;
+            }
+            t.Path = rest;
+            return t;
+        }
+
+        static NSTarget CallerTarget(string path, Result ret)
+        {
+            SingleUser su = CallerUser(ret);
+            if (su == null)
+                return null;
+            return Resolve(su, path, ret);
+        }
+
+        static DirResult ListDir(string path, bool folderonly)
+        {
+            DirResult ret = new DirResult();
+            NSTarget t = CallerTarget(path, ret);
+            if (t == null)
+                return ret;
+            ret = t.Client.Worker.Dir(t.Path, folderonly, Hdr("key-marker") ?? "", Hdr("max-keys") ?? "");
+            if (ret != null && ret.Success && t.IsRoot)
+            {
+                if (ret.Contents == null)
+                    ret.Contents = new List<FileNode>();
+                foreach (VelteZoDescriptor d in t.Others)
+                {
+                    FileNode fn = new FileNode();
+                    fn.Key = d.Name;
+                    fn.IsFolder = true;
+                    fn.Attribute = FileNode.ATTR_MOUNT;
+                    ret.Contents.Add(fn);
+                }
+            }
+            if (ret != null)
+                ret.Path = "/" + (path ?? "").Replace('\\', '/').Trim('/');
+            return ret;
+        }
+
+        static Result MkDirAt(string path)
+        {
+            Result ret = new Result();
+            NSTarget t = CallerTarget(path, ret);
+            return t == null ? ret : t.Client.Worker.MkDir(t.Path);
+        }
+
+        static Result RmDirAt(string path)
+        {
+            Result ret = new Result();
+            NSTarget t = CallerTarget(path, ret);
+            if (t == null)
+                return ret;
+            if (t.Path.Length == 0)
+                return Fail(ret, FAILED_REASON.CANT_DELETE_SYSTEM_FOLDER.ToString());
+            return t.Client.Worker.RmDir(t.Path);
+        }
+
+        static Result DeleteFileAt(string path)
+        {
+            Result ret = new Result();
+            NSTarget t = CallerTarget(path, ret);
+            return t == null ? ret : t.Client.Worker.DeleteFile(t.Path);
+        }
+
+        static Result RenameAt(string path, string name)
+        {
+            Result ret = new Result();
+            NSTarget t = CallerTarget(path, ret);
+            if (t == null)
+                return ret;
+            if (string.IsNullOrEmpty(name) || t.Path.Length == 0)
+                return Fail(ret, FAILED_REASON.INFO_NULL.ToString());
+            return t.Client.Worker.Rename(t.Path, name);
+        }
+
+        /// <summary>
+        /// Moves or copies a file or folder to the new path (x-glad-newname), within one storage of the user.
+        /// </summary>
+        static Result MoveAt(string path, bool folder)
+        {
+            Result ret = new Result();
+            SingleUser su = CallerUser(ret);
+            if (su == null)
+                return ret;
+            string newname = NewName();
+            if (string.IsNullOrEmpty(newname))
+                return Fail(ret, FAILED_REASON.INFO_NULL.ToString());
+            NSTarget src = Resolve(su, path, ret);
+            NSTarget dst = src == null ? null : Resolve(su, newname, ret);
+            if (dst == null)
+                return ret;
+            if (src.Client.x_glad_storeconfig != dst.Client.x_glad_storeconfig)
+                return Fail(ret, FAILED_REASON.OPERATION_NOT_ALLOWED.ToString());
+            if (folder)
+                return src.Client.Worker.MoveFolderFiles(src.Path, dst.Path, CopyOnly());
+            return src.Client.Worker.MoveFile(src.Path, dst.Path, CopyOnly());
+        }
+
+        static BasicFileInfo FileInfoAt(string path)
+        {
+            BasicFileInfo ret = new BasicFileInfo();
+            NSTarget t = CallerTarget(path, ret);
+            return t == null ? ret : t.Client.Worker.GetBasicFileInfo(t.Path);
+        }
+
+        static DownloadResult DownloadAt(string path)
+        {
+            DownloadResult ret = new DownloadResult();
+            NSTarget t = CallerTarget(path, ret);
+            return t == null ? ret : t.Client.Worker.CreateDownloadSession(t.Path);
+        }
+
+        static UploadResult UploadAt(string path, string useragent)
+        {
+            UploadResult ret = new UploadResult();
+            NSTarget t = CallerTarget(path, ret);
+            if (t == null)
+                return ret;
+            if (t.Path.Length == 0)
+                return Fail(ret, FAILED_REASON.INVALID_PATH.ToString());
+            return t.Client.Worker.UploadFile(t.Path, useragent ?? Hdr("x-glad-useragent"));
+        }
+
+        static bool IsTrue(string s)
+        {
+            return string.Compare(s, "true", true) == 0;
+        }
+
+        // The client core's calls (XML bodies).
+
+        [OperationContract]
+        [WebInvoke(UriTemplate = "xadir", BodyStyle = WebMessageBodyStyle.Wrapped, RequestFormat = WebMessageFormat.Xml, ResponseFormat = WebMessageFormat.Xml)]
+        [WrappedRequest]
+        public DirResult XADir(string path, string folderonly)
+        {
+            return ListDir(path, IsTrue(folderonly));
+        }
+
+        [OperationContract]
+        [WebInvoke(UriTemplate = "xagetfileinfo", BodyStyle = WebMessageBodyStyle.Wrapped, RequestFormat = WebMessageFormat.Xml, ResponseFormat = WebMessageFormat.Xml)]
+        [WrappedRequest]
+        public BasicFileInfo XAGetBasicFileInfo(string path)
+        {
+            return FileInfoAt(path);
+        }
+
+        [OperationContract]
+        [WebInvoke(UriTemplate = "xacreatefolder", BodyStyle = WebMessageBodyStyle.Wrapped, RequestFormat = WebMessageFormat.Xml, ResponseFormat = WebMessageFormat.Xml)]
+        [WrappedRequest]
+        public Result XACreateFolder(string Folder)
+        {
+            return MkDirAt(Folder);
+        }
+
+        [OperationContract]
+        [WebInvoke(UriTemplate = "xadeletefolder", BodyStyle = WebMessageBodyStyle.Wrapped, RequestFormat = WebMessageFormat.Xml, ResponseFormat = WebMessageFormat.Xml)]
+        [WrappedRequest]
+        public Result XADeleteFolder(string Folder)
+        {
+            return RmDirAt(Folder);
+        }
+
+        [OperationContract]
+        [WebInvoke(UriTemplate = "xadeletefile", BodyStyle = WebMessageBodyStyle.Wrapped, RequestFormat = WebMessageFormat.Xml, ResponseFormat = WebMessageFormat.Xml)]
+        [WrappedRequest]
+        public Result XADeleteFile(string FilePath)
+        {
+            return DeleteFileAt(FilePath);
+        }
+
+        [OperationContract]
+        [WebInvoke(UriTemplate = "xarename", BodyStyle = WebMessageBodyStyle.Wrapped, RequestFormat = WebMessageFormat.Xml, ResponseFormat = WebMessageFormat.Xml)]
+        [WrappedRequest]
+        public Result XARename(string FilePath, string Name)
+        {
+            return RenameAt(FilePath, Name);
+        }
+
+        [OperationContract]
+        [WebInvoke(UriTemplate = "xamovefile", BodyStyle = WebMessageBodyStyle.Wrapped, RequestFormat = WebMessageFormat.Xml, ResponseFormat = WebMessageFormat.Xml)]
+        [WrappedRequest]
+        public Result XAMoveFile(string File)
+        {
+            return MoveAt(File, false);
+        }
+
+        [OperationContract]
+        [WebInvoke(UriTemplate = "xamovefolderfiles", BodyStyle = WebMessageBodyStyle.Wrapped, RequestFormat = WebMessageFormat.Xml, ResponseFormat = WebMessageFormat.Xml)]
+        [WrappedRequest]
+        public Result XAMoveFolderFiles(string Folder)
+        {
+            return MoveAt(Folder, true);
+        }
+
+        /// <summary>
+        /// An upload session: the storage's upload URL for the file (for file-server storage, the node's
+        /// /storage/filesvr.up with a one-time ticket).
+        /// </summary>
+        [OperationContract]
+        [WebInvoke(UriTemplate = "xauploadfile", BodyStyle = WebMessageBodyStyle.Wrapped, RequestFormat = WebMessageFormat.Xml, ResponseFormat = WebMessageFormat.Xml)]
+        [WrappedRequest]
+        public UploadResult XACreateFileUploadSession(string FilePath, string FileHash)
+        {
+            return UploadAt(FilePath, null);
+        }
+
+        // The storage contract's calls (WcfClientLibStorage, WebDav): the path in x-glad-altpath. Callers send dir, fileinfo
+        // and session with and without a closing slash; Mono's UriTemplate matches both only with a trailing '*'.
+
+        [OperationContract]
+        [WebGet(UriTemplate = "dir*?f={folderonly}", BodyStyle = WebMessageBodyStyle.Wrapped, ResponseFormat = WebMessageFormat.Xml)]
+        public DirResult Dir(string folderonly)
+        {
+            return ListDir(ObjectPath(), IsTrue(folderonly));
+        }
+
+        [OperationContract]
+        [WebInvoke(Method = "PUT", UriTemplate = "dir*", BodyStyle = WebMessageBodyStyle.Wrapped, ResponseFormat = WebMessageFormat.Xml)]
+        [WrappedRequest]
+        public Result MkDir()
+        {
+            return MkDirAt(ObjectPath());
+        }
+
+        [OperationContract]
+        [WebInvoke(Method = "DELETE", UriTemplate = "dir*", BodyStyle = WebMessageBodyStyle.Wrapped, ResponseFormat = WebMessageFormat.Xml)]
+        [WrappedRequest]
+        public Result RmDir()
+        {
+            return RmDirAt(ObjectPath());
+        }
+
+        [OperationContract]
+        [WebInvoke(Method = "DELETE", UriTemplate = "file", BodyStyle = WebMessageBodyStyle.Wrapped, ResponseFormat = WebMessageFormat.Xml)]
+        [WrappedRequest]
+        public Result DeleteFile()
+        {
+            return DeleteFileAt(ObjectPath());
+        }
+
+        [OperationContract]
+        [WebInvoke(Method = "PUT", UriTemplate = "rename?name={name}", BodyStyle = WebMessageBodyStyle.Wrapped, ResponseFormat = WebMessageFormat.Xml)]
+        [WrappedRequest]
+        public Result Rename(string name)
+        {
+            return RenameAt(ObjectPath(), NewName() ?? name);
+        }
+
+        [OperationContract]
+        [WebInvoke(Method = "PUT", UriTemplate = "movefile", BodyStyle = WebMessageBodyStyle.Wrapped, ResponseFormat = WebMessageFormat.Xml)]
+        [WrappedRequest]
+        public Result MoveFile()
+        {
+            return MoveAt(ObjectPath(), false);
+        }
+
+        [OperationContract]
+        [WebInvoke(Method = "PUT", UriTemplate = "movefolderfiles", BodyStyle = WebMessageBodyStyle.Wrapped, ResponseFormat = WebMessageFormat.Xml)]
+        [WrappedRequest]
+        public Result MoveFolderFiles()
+        {
+            return MoveAt(ObjectPath(), true);
+        }
+
+        [OperationContract]
+        [WebGet(UriTemplate = "fileinfo*", BodyStyle = WebMessageBodyStyle.WrappedResponse, ResponseFormat = WebMessageFormat.Xml)]
+        public BasicFileInfo GetBasicFileInfo()
+        {
+            return FileInfoAt(ObjectPath());
+        }
+
+        [OperationContract]
+        [WebGet(UriTemplate = "session*", BodyStyle = WebMessageBodyStyle.Bare, ResponseFormat = WebMessageFormat.Xml)]
+        public DownloadResult CreateDownloadSession()
+        {
+            return DownloadAt(ObjectPath());
+        }
+
+        [OperationContract]
+        [WebInvoke(Method = "PUT", UriTemplate = "session*?u={useragent}", BodyStyle = WebMessageBodyStyle.Bare, RequestFormat = WebMessageFormat.Xml, ResponseFormat = WebMessageFormat.Xml)]
+        [WrappedRequest]
+        public UploadResult CreateUploadSession(string useragent)
+        {
+            return UploadAt(ObjectPath(), useragent);
+        }
+
+        // The cmdlets' calls (JSON replies; the path in x-glad-altpath).
+
+        [OperationContract]
+        [WebGet(UriTemplate = "jsondir?f={folderonly}", BodyStyle = WebMessageBodyStyle.WrappedRequest, ResponseFormat = WebMessageFormat.Json)]
+        public DirResult JsonDir(string folderonly)
+        {
+            return ListDir(ObjectPath(), IsTrue(folderonly));
+        }
+
+        [OperationContract]
+        [WebInvoke(Method = "PUT", UriTemplate = "jsondir", BodyStyle = WebMessageBodyStyle.Bare, ResponseFormat = WebMessageFormat.Json)]
+        [WrappedRequest]
+        public Result JsonMkDir()
+        {
+            return MkDirAt(ObjectPath());
+        }
+
+        [OperationContract]
+        [WebInvoke(Method = "DELETE", UriTemplate = "jsondir", BodyStyle = WebMessageBodyStyle.Bare, ResponseFormat = WebMessageFormat.Json)]
+        [WrappedRequest]
+        public Result JsonRmDir()
+        {
+            return RmDirAt(ObjectPath());
+        }
+
+        [OperationContract]
+        [WebInvoke(Method = "DELETE", UriTemplate = "jsonfile", BodyStyle = WebMessageBodyStyle.Bare, ResponseFormat = WebMessageFormat.Json)]
+        [WrappedRequest]
+        public Result JsonDeleteFile()
+        {
+            return DeleteFileAt(ObjectPath());
+        }
+
+        [OperationContract]
+        [WebInvoke(Method = "PUT", UriTemplate = "jsonrename?name={name}", BodyStyle = WebMessageBodyStyle.Bare, ResponseFormat = WebMessageFormat.Json)]
+        [WrappedRequest]
+        public Result JsonRename(string name)
+        {
+            return RenameAt(ObjectPath(), NewName() ?? name);
+        }
+
+        [OperationContract]
+        [WebInvoke(Method = "PUT", UriTemplate = "jsonmove", BodyStyle = WebMessageBodyStyle.Bare, ResponseFormat = WebMessageFormat.Json)]
+        [WrappedRequest]
+        public Result JsonMoveFile()
+        {
+            return MoveAt(ObjectPath(), false);
+        }
+
+        [OperationContract]
+        [WebInvoke(Method = "PUT", UriTemplate = "jsonmovefolderfiles", BodyStyle = WebMessageBodyStyle.Bare, ResponseFormat = WebMessageFormat.Json)]
+        [WrappedRequest]
+        public Result JsonMoveFolderFiles()
+        {
+            return MoveAt(ObjectPath(), true);
+        }
+
+        [OperationContract]
+        [WebGet(UriTemplate = "jsonsession", BodyStyle = WebMessageBodyStyle.Bare, ResponseFormat = WebMessageFormat.Json)]
+        public DownloadResult JsonCreateDownloadSession()
+        {
+            return DownloadAt(ObjectPath());
+        }
+
+        [OperationContract]
+        [WebInvoke(Method = "PUT", UriTemplate = "jsonsession?u={useragent}", BodyStyle = WebMessageBodyStyle.Bare, RequestFormat = WebMessageFormat.Xml, ResponseFormat = WebMessageFormat.Json)]
+        [WrappedRequest]
+        public UploadResult JsonCreateUploadSession(string useragent)
+        {
+            return UploadAt(ObjectPath(), useragent);
+        }
+    }
+}
