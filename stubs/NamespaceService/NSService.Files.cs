@@ -1,8 +1,9 @@
 // Namespace service stand-in: folders and files of the signed-in user (client core 009 ClientCoreSDK/NamespaceAPI, cmdlets
 // 006 WcfClientLibGCE2, 029 WcfClientLibStorage and 004 WebDav pointed at the namespace). The namespace root is the
-// user's home storage; a first path segment that names another storage of the user (service_storage settings: team
-// folders, attached storages) goes to that one. Each storage is reached through WcfClientLibStorage and its worker
-// (FileSysWorker for file-server storage), which hands out the storage node's upload and download URLs.
+// user's home storage; a first path segment that names another storage of the user (its service_storage settings:
+// attached storages) or a team folder the user may read goes to that one. Each storage is reached through
+// WcfClientLibStorage and its worker (FileSysWorker for file-server storage), which hands out the storage node's upload
+// and download URLs.
 using System;
 using System.Collections.Generic;
 using System.ServiceModel;
@@ -23,7 +24,7 @@ namespace NamespaceService
             public WcfClientLibStorage Client;
             public string Path;
             public bool IsRoot;
-            public List<VelteZoDescriptor> Others = new List<VelteZoDescriptor>();
+            public List<string> Others = new List<string>();
         }
 
         /// <summary>
@@ -53,6 +54,8 @@ namespace NamespaceService
             string home = null, config = null, rest = path;
             NSTarget t = new NSTarget();
 
+            // The user's own storages, then the team folders the user may read.
+            List<KeyValuePair<string, string>> named = new List<KeyValuePair<string, string>>();
             List<NamedValue> stores = ClusterSettings.GetUserSettings(su.UserGuid, ClusterSettings.service_storage);
             if (stores != null)
             {
@@ -72,14 +75,23 @@ namespace NamespaceService
                     {
                         continue;
                     }
-                    if (desc.IsDeleted || string.IsNullOrEmpty(desc.Name))
-                        continue;
-                    t.Others.Add(desc);
-                    if (config == null && first.Length > 0 && string.Compare(desc.Name, first, true) == 0)
-                    {
-                        config = nv.Value;
-                        rest = path.Substring(first.Length).TrimStart('/');
-                    }
+                    if (!desc.IsDeleted && !string.IsNullOrEmpty(desc.Name))
+                        named.Add(new KeyValuePair<string, string>(desc.Name, nv.Value));
+                }
+            }
+            foreach (KeyValuePair<Share, ShareACL> tf in TeamFoldersOf(su))
+            {
+                string xml = TeamFolderStorage(su.DomainId, tf.Key);
+                if (xml != null)
+                    named.Add(new KeyValuePair<string, string>(tf.Key.ShareName, xml));
+            }
+            foreach (KeyValuePair<string, string> n in named)
+            {
+                t.Others.Add(n.Key);
+                if (config == null && first.Length > 0 && string.Compare(n.Key, first, true) == 0)
+                {
+                    config = n.Value;
+                    rest = path.Substring(first.Length).TrimStart('/');
                 }
             }
             if (config == null)
@@ -130,10 +142,10 @@ namespace NamespaceService
             {
                 if (ret.Contents == null)
                     ret.Contents = new List<FileNode>();
-                foreach (VelteZoDescriptor d in t.Others)
+                foreach (string name in t.Others)
                 {
                     FileNode fn = new FileNode();
-                    fn.Key = d.Name;
+                    fn.Key = name;
                     fn.IsFolder = true;
                     fn.Attribute = FileNode.ATTR_MOUNT;
                     ret.Contents.Add(fn);
