@@ -37,7 +37,8 @@ namespace FileServerSuite.Tests.Namespace
         static string NewUser(out string root)
         {
             string admin = NewEmail(), email = NewEmail();
-            Assert.True(FenlaLix.RegisterAdminUser("Ann", "Admin", admin, "AdminPass1", "Org", null).Success);
+            Result reg = FenlaLix.RegisterAdminUser("Ann", "Admin", admin, "AdminPass1", "Org", null);
+            Assert.True(reg.Success, reg.Reason);
             DBUser adminUser = UserTable.GetUserByEmail(admin);
             root = Path.Combine(Path.GetTempPath(), "ns-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(root);
@@ -77,7 +78,16 @@ namespace FileServerSuite.Tests.Namespace
 
         static T ReadResult<T>(WebRequest req, string tag) where T : class
         {
-            using (WebResponse resp = req.GetResponse())
+            WebResponse resp;
+            try
+            {
+                resp = req.GetResponse();
+            }
+            catch (WebException e) when (e.Response != null)
+            {
+                throw new Exception(new StreamReader(e.Response.GetResponseStream()).ReadToEnd(), e);
+            }
+            using (resp)
             using (XmlTextReader reader = new XmlTextReader(resp.GetResponseStream()))
             {
                 while (reader.Read())
@@ -191,20 +201,70 @@ namespace FileServerSuite.Tests.Namespace
         }
 
         [Fact]
-        public void CmdletSignsInAndListsTheHomeFolder()
+        public void CmdletManagesUsersAndTeamFolders()
         {
             string root;
             string email = NewUser(out root);
-            string body = "<JsonLogin xmlns=\"" + ns + "\"><username>" + email + "</username><password>Secret#1</password></JsonLogin>";
+            DBUser user = UserTable.GetUserByEmail(email);
+            string admin = GladCloudDomain.GetDomainAdminId(user.DomainId.ToString());
+            string adminEmail = UserTable.GetUserEmailById(new Guid(admin));
+            string body = "<JsonLogin xmlns=\"" + ns + "\"><username>" + adminEmail + "</username><password>AdminPass1</password></JsonLogin>";
             LoginResult lr = Cmdlet<LoginResult>("jsonlogin", "POST", body);
             Assert.True(lr.Success, lr.Reason);
+            Assert.False(Cmdlet<LoginResult>("jsonlogin", "POST", body.Replace("AdminPass1", "nope")).Success);
+            string tok = lr.Cookie, tenant = user.DomainId.ToString();
 
-            Result mk = Cmdlet<Result>("jsondir", "PUT", null, "x-glad-token", lr.Cookie, "x-glad-altpath", Uri.EscapeDataString("/Reports"));
-            Assert.True(mk.Success, mk.Reason);
-            DirResult dr = Cmdlet<DirResult>("jsondir", "GET", null, "x-glad-token", lr.Cookie, "x-glad-altpath", Uri.EscapeDataString("/"));
-            Assert.True(dr.Success, dr.Reason);
-            Assert.Contains(dr.Contents, f => f.Key == "Reports" && f.IsFolder);
-            Assert.False(Cmdlet<LoginResult>("jsonlogin", "POST", body.Replace("Secret#1", "nope")).Success);
+            EnumUserResult users = Cmdlet<EnumUserResult>("jsonenumuser/" + tenant, "GET", null, "x-glad-token", tok);
+            Assert.True(users.Success, users.Reason);
+            Assert.Contains(users.UserList, u => u.Email == email);
+            Assert.Equal("Bob", Cmdlet<QueryUserResult>("jsonqueryuser", "POST",
+                "<JsonQueryUserInformation xmlns=\"" + ns + "\"><UserGuid>" + user.UserGuid + "</UserGuid></JsonQueryUserInformation>", "x-glad-token", tok).FirstName);
+
+            // A team folder the user may read shows in the user's namespace.
+            GuidResult tf = Cmdlet<GuidResult>("jsoncreateteamfolderfortenant", "POST", "<CreateTeamFolderForTenant xmlns=\"" + ns + "\"><TenantId>" + tenant +
+                "</TenantId><TeamFolderName>Team</TeamFolderName></CreateTeamFolderForTenant>", "x-glad-token", tok);
+            Assert.True(tf.Success, tf.Reason);
+            Assert.True(Cmdlet<Result>("jsonaddteamfolderaclfortenant", "POST", "<AddTeamFolderAclForTenant xmlns=\"" + ns + "\"><TenantId>" + tenant +
+                "</TenantId><TeamFolderName>Team</TeamFolderName><UserGuid>" + user.UserGuid + "</UserGuid><Owner>false</Owner><CanRead>true</CanRead><CanWrite>true</CanWrite></AddTeamFolderAclForTenant>",
+                "x-glad-token", tok).Success);
+            string utok = Login(email, "Secret#1").Cookie;
+            Assert.True(Cmdlet<Result>("jsondir", "PUT", null, "x-glad-token", utok, "x-glad-altpath", Uri.EscapeDataString("/Team/Plans")).Success);
+            Assert.True(Directory.Exists(Path.Combine(root, "Team", "Plans")));
+            DirResult dr = Cmdlet<DirResult>("jsondir", "GET", null, "x-glad-token", utok, "x-glad-altpath", Uri.EscapeDataString("/"));
+            Assert.Contains(dr.Contents, f => f.Key == "Team" && f.IsFolder);
+
+            // The user is no admin of the tenant, and a disabled user's token stops working.
+            Assert.Equal(FAILED_REASON.ACCESS_DENIED.ToString(), Cmdlet<EnumUserResult>("jsonenumuser/" + tenant, "GET", null, "x-glad-token", utok).Reason);
+            Assert.True(Cmdlet<Result>("jsondisableuser", "POST", "<DisableUser xmlns=\"" + ns + "\"><UserId>" + user.UserGuid + "</UserId></DisableUser>", "x-glad-token", tok).Success);
+            Assert.Equal(FAILED_REASON.INVALID_TICKET.ToString(), Cmdlet<DirResult>("jsondir", "GET", null, "x-glad-token", utok, "x-glad-altpath", "%2f").Reason);
+            Directory.Delete(root, true);
+        }
+
+        [Fact]
+        public void LocksKeepOtherHostsOut()
+        {
+            string root;
+            string email = NewUser(out root);
+            string tok = Login(email, "Secret#1").Cookie;
+            Func<string, string, Result> lockAs = (host, path) => Post<Result>("xmllockfileex", "XMLDistributedLockFileEx",
+                new[] { "Path", path, "HostId", host, "HostName", "pc-" + host }, "x-glad-token", tok);
+
+            Result first = lockAs("h1", "/Docs/a.txt");
+            Assert.True(first.Success, first.Reason);
+            Assert.True(lockAs("h1", "/Docs/a.txt").Success);
+            Result other = lockAs("h2", "/Docs/a.txt");
+            Assert.Equal(FAILED_REASON.FILE_LOCKED.ToString(), other.Reason);
+            Assert.Contains("pc-h1", other.Context);
+            Assert.Contains("pc-h1", Post<Result>("whohaslock", "WhoHasLockFile", new[] { "Path", "/Docs/a.txt", "HostId", "h2" }, "x-glad-token", tok).Reason);
+
+            Result all = Post<Result>("xagetdistributedlocks", "XAGetDistributedLocks", new string[0], "x-glad-token", tok);
+            List<NamedValue> locks = Newtonsoft.Json.JsonConvert.DeserializeObject<List<NamedValue>>(all.Context);
+            Assert.Equal("h1:/Docs/a.txt", locks[0].Name);
+            Assert.Equal("ownedlock", locks[0].Value.Split('\n')[5]);
+
+            Assert.False(Post<Result>("unlockfile", "UnLockFile", new[] { "Path", "/Docs/a.txt" }, "x-glad-token", tok, "x-glad-hostid", "h2").Success);
+            Assert.True(Post<Result>("xmlunlockfileex", "XMLDistributedUnLockFileEx", new[] { "Path", "/Docs/a.txt", "HostId", "h1" }, "x-glad-token", tok).Success);
+            Assert.True(lockAs("h2", "/Docs/a.txt").Success);
             Directory.Delete(root, true);
         }
 
