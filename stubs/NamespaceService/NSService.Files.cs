@@ -56,7 +56,10 @@ namespace NamespaceService
 
             // The user's own storages, then the team folders the user may read.
             List<KeyValuePair<string, string>> named = new List<KeyValuePair<string, string>>();
-            List<NamedValue> stores = ClusterSettings.GetUserSettings(su.UserGuid, ClusterSettings.service_storage);
+            List<NamedValue> stores = ClusterSettings.GetUserSettings(su.UserGuid, ClusterSettings.service_storage) ?? new List<NamedValue>();
+            if (su.IsAdmin)
+                stores.AddRange((ClusterSettings.GetUserSettings(su.DomainId, ClusterSettings.service_storage) ?? new List<NamedValue>())
+                    .FindAll(nv => nv.Name != Common.HomeStorageServiceString));
             if (stores != null)
             {
                 foreach (NamedValue nv in stores)
@@ -473,6 +476,116 @@ namespace NamespaceService
         public UploadResult JsonCreateUploadSession(string useragent)
         {
             return UploadAt(ObjectPath(), useragent);
+        }
+
+        /// <summary>
+        /// The versions of a file (the worker's listing with the "$$verlist$$" filter: the current file and those
+        /// kept under __vers__).
+        /// </summary>
+        [OperationContract]
+        [WebInvoke(UriTemplate = "getverlist", BodyStyle = WebMessageBodyStyle.Wrapped, RequestFormat = WebMessageFormat.Xml, ResponseFormat = WebMessageFormat.Xml)]
+        [WrappedRequest]
+        public EnumFileVersionResult GetVersionList(string Path)
+        {
+            EnumFileVersionResult ret = new EnumFileVersionResult();
+            NSTarget t = CallerTarget(Path, ret);
+            if (t == null)
+                return ret;
+            t.Client.x_glad_dirfilter = "$$verlist$$";
+            DirResult dr = t.Client.Worker.Dir(t.Path, false, "", "");
+            if (dr == null || !dr.Success)
+                return Fail(ret, dr == null ? FAILED_REASON.NOT_FOUND.ToString() : dr.Reason);
+            ret.VersionList = new List<FileVersionNode>();
+            foreach (FileNode fn in dr.Contents ?? new List<FileNode>())
+            {
+                FileVersionNode v = new FileVersionNode();
+                v.Key = fn.Key;
+                v.LastModified = fn.LastModified;
+                v.ETag = fn.ETag;
+                v.Size = fn.Size;
+                v.Version = fn.Version;
+                ret.VersionList.Add(v);
+            }
+            ret.Success = true;
+            return ret;
+        }
+
+        /// <summary>
+        /// Attaches a storage (Value, its descriptor) under Name to the caller (to the tenant for an admin), as the
+        /// linked-folder manager reads them.
+        /// </summary>
+        static Result AddStorage(string Name, string Value)
+        {
+            Result ret = new Result();
+            SingleUser su = CallerUser(ret);
+            if (su == null)
+                return ret;
+            if (string.IsNullOrEmpty(Name) || string.IsNullOrEmpty(Value) || Name == Common.HomeStorageServiceString)
+                return Fail(ret, FAILED_REASON.INFO_NULL.ToString());
+            VelteZoDescriptor d = new VelteZoDescriptor();
+            try
+            {
+                d.fromXml(Value);
+            }
+            catch (Exception)
+            {
+                return Fail(ret, FAILED_REASON.STORAGE_INFO.ToString());
+            }
+            ret.Success = ClusterSettings.AddOrUpdateUserSetting(su.IsAdmin ? su.DomainId : su.UserGuid, Name, Value, ClusterSettings.service_storage);
+            return ret;
+        }
+
+        [OperationContract]
+        [WebInvoke(UriTemplate = "xaaddstorage", BodyStyle = WebMessageBodyStyle.Wrapped, RequestFormat = WebMessageFormat.Xml, ResponseFormat = WebMessageFormat.Xml)]
+        [WrappedRequest]
+        public Result XAAddStorage(string Name, string Value)
+        {
+            return AddStorage(Name, Value);
+        }
+
+        [OperationContract]
+        [WebInvoke(UriTemplate = "xmladdstorage", BodyStyle = WebMessageBodyStyle.Wrapped, RequestFormat = WebMessageFormat.Xml, ResponseFormat = WebMessageFormat.Xml)]
+        [WrappedRequest]
+        public Result XMLAddStorage(string Name, string Value)
+        {
+            return AddStorage(Name, Value);
+        }
+
+        [OperationContract]
+        [WebInvoke(UriTemplate = "xaremovestorage", BodyStyle = WebMessageBodyStyle.Wrapped, RequestFormat = WebMessageFormat.Xml, ResponseFormat = WebMessageFormat.Xml)]
+        [WrappedRequest]
+        public Result XARemoveStorage(string Name)
+        {
+            Result ret = new Result();
+            SingleUser su = CallerUser(ret);
+            if (su == null)
+                return ret;
+            if (string.IsNullOrEmpty(Name) || Name == Common.HomeStorageServiceString)
+                return Fail(ret, FAILED_REASON.INFO_NULL.ToString());
+            ret.Success = ClusterSettings.DeleteUserSetting(su.IsAdmin ? su.DomainId : su.UserGuid, Name, ClusterSettings.service_storage);
+            return ret;
+        }
+
+        /// <summary>
+        /// The folders attached on or linked to the device (HostId) of the caller (GladLinkedFolderManager).
+        /// </summary>
+        [OperationContract]
+        [WebInvoke(UriTemplate = "xagetattachedfolders", BodyStyle = WebMessageBodyStyle.Wrapped, RequestFormat = WebMessageFormat.Xml, ResponseFormat = WebMessageFormat.Xml)]
+        [WrappedRequest]
+        public AttachedFoldersResult XAGetAttachedFoldersforHost(string HostId)
+        {
+            AttachedFoldersResult ret = new AttachedFoldersResult();
+            SingleUser su = CallerUser(ret);
+            if (su == null)
+                return ret;
+            GladDBDeviceNode dev = string.IsNullOrEmpty(HostId) ? null : GladDBDevices.GetDevice(HostId);
+            if (dev == null)
+                return Fail(ret, FAILED_REASON.NOT_FOUND.ToString());
+            if (ParseGuid(dev.UserId) != su.UserGuid)
+                return Fail(ret, FAILED_REASON.ACCESS_DENIED.ToString());
+            ret.AttachedFolders = GladLinkedFolderManager.GetLinkedFoldersForDevice(HostId);
+            ret.Success = true;
+            return ret;
         }
     }
 }
