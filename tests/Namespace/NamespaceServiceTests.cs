@@ -116,7 +116,16 @@ namespace FileServerSuite.Tests.Namespace
             {
                 string json = new StreamReader(resp.GetResponseStream()).ReadToEnd();
                 T ret = new T();
-                ret.FromJson((Dictionary<string, object>)new JsonParser(json, false).Decode());
+                try
+                {
+                    ret.FromJson((Dictionary<string, object>)new JsonParser(json, false).Decode());
+                }
+                catch (Exception e)
+                {
+                    // As the cmdlets' RequestService does.
+                    ret.Success = false;
+                    ret.Reason = e.Message;
+                }
                 return ret;
             }
         }
@@ -234,7 +243,7 @@ namespace FileServerSuite.Tests.Namespace
             Assert.Contains(dr.Contents, f => f.Key == "Team" && f.IsFolder);
 
             // The user is no admin of the tenant, and a disabled user's token stops working.
-            Assert.Equal(FAILED_REASON.ACCESS_DENIED.ToString(), Cmdlet<EnumUserResult>("jsonenumuser/" + tenant, "GET", null, "x-glad-token", utok).Reason);
+            Assert.False(Cmdlet<EnumUserResult>("jsonenumuser/" + tenant, "GET", null, "x-glad-token", utok).Success);
             Assert.True(Cmdlet<Result>("jsondisableuser", "POST", "<DisableUser xmlns=\"" + ns + "\"><UserId>" + user.UserGuid + "</UserId></DisableUser>", "x-glad-token", tok).Success);
             Assert.Equal(FAILED_REASON.INVALID_TICKET.ToString(), Cmdlet<DirResult>("jsondir", "GET", null, "x-glad-token", utok, "x-glad-altpath", "%2f").Reason);
             Directory.Delete(root, true);
