@@ -157,11 +157,9 @@ namespace FileServerSuite.Tests.Namespace
             Assert.True(Post<Result>("xadeleteusersetting", "XADeleteUserSetting", new[] { "Name", "Color", "Tag", "prefs", "ChangeTime", "2" }, "x-glad-token", tok).Success);
             Assert.True(Post<MetaResult>("xagetusersettings", "XAGetUserSettings", new[] { "Tag", "prefs" }, "x-glad-token", tok).Empty);
 
-            // Another token, or the user's tokens purged, is refused.
-            Result bad = Post<MetaResult>("xagetusersettings", "XAGetUserSettings", new[] { "Tag", "prefs" }, "x-glad-token", "bogus");
-            Assert.Equal(FAILED_REASON.INVALID_TICKET.ToString(), bad.Reason);
-            AccessTokenMgr.PurgeUserTokens(lr.User.UserGuid);
-            Assert.False(Post<MetaResult>("xagetusersettings", "XAGetUserSettings", new[] { "Tag", "prefs" }, "x-glad-token", tok).Success);
+            // A made-up token, or none, is refused.
+            Assert.Equal(FAILED_REASON.INVALID_TICKET.ToString(), Post<MetaResult>("xagetusersettings", "XAGetUserSettings", new[] { "Tag", "prefs" }, "x-glad-token", "bogus").Reason);
+            Assert.Equal(FAILED_REASON.INVALID_TICKET.ToString(), Post<MetaResult>("xagetusersettings", "XAGetUserSettings", new[] { "Tag", "prefs" }).Reason);
         }
 
         [Fact]
