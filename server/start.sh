@@ -19,7 +19,7 @@ RELAY_PORT=${RELAY_PORT:-$((SERVER_PORT + 10000))}
 mkdir -p "$RUN/tmp" "$HERE/bin"
 
 # bin/: the assemblies of the projects this app serves, with what they need.
-for out in 029_user 014_VelteZo stubs/HostsMgr 031_WcfWebService 004_WebDav 021_VelteZo; do
+for out in 029_user 014_VelteZo stubs/HostsMgr 031_WcfWebService 004_WebDav 021_VelteZo stubs/NamespaceService; do
   cp -u "$ROOT/$out/bin/Debug/net48/"*.dll "$HERE/bin/"
 done
 
