@@ -216,7 +216,6 @@ namespace VelteZo
             return result;
         }
 
-        [WrappedRequest]
         [WebInvoke(UriTemplate = "beginuploadsession", BodyStyle = WebMessageBodyStyle.WrappedRequest, RequestFormat = WebMessageFormat.Xml, ResponseFormat = WebMessageFormat.Json)]
         public ChunkUploadSessionResult BeginUploadSession(string Path, string Size, string OrigSize, string LastModified)
         {
@@ -326,7 +325,6 @@ namespace VelteZo
             
         }
 
-        [WrappedRequest]
         [WebInvoke(UriTemplate = "beginuploadsessionxml", BodyStyle = WebMessageBodyStyle.Wrapped, RequestFormat = WebMessageFormat.Xml)]
         public ChunkUploadSessionResult BeginUploadSessionXML(string Path, string Size, string OrigSize, string LastModified)
         {
@@ -335,7 +333,6 @@ namespace VelteZo
 
        
 
-        [WrappedRequest]
         [WebInvoke(UriTemplate = "enduploadsession", BodyStyle = WebMessageBodyStyle.WrappedRequest, RequestFormat = WebMessageFormat.Xml, ResponseFormat = WebMessageFormat.Json)]
         public Result EndUploadSession(string SessionId)
         {
@@ -348,7 +345,6 @@ namespace VelteZo
         }
 
 
-        [WrappedRequest]
         [WebInvoke(UriTemplate = "enduploadsessionxml", BodyStyle = WebMessageBodyStyle.Wrapped, RequestFormat = WebMessageFormat.Xml)]
         public Result EndUploadSessionXML(string SessionId)
         {

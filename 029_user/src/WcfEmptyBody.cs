@@ -6,8 +6,8 @@ using System.Web;
 namespace user
 {
     /// <summary>
-    /// The REST clients send their PUT and POST calls whose arguments are all in the URL and the
-    /// headers with an empty body, some with no content type. Mono's WCF reads such a body as a
+    /// The REST clients send their PUT, POST and DELETE calls whose arguments are all in the URL and
+    /// the headers with an empty body, some with no content type. Mono's WCF reads such a body as a
     /// message before it looks at the operation: with no content type the whole web app ends, with
     /// an XML type it drops the call. This module (the web app's config adds it) gives such a
     /// request an empty XML element as its body, which the operations never read.
@@ -22,7 +22,7 @@ namespace user
         static void OnBeginRequest(object sender, EventArgs e)
         {
             HttpRequest req = ((HttpApplication)sender).Request;
-            if (req.ContentLength != 0 || (req.HttpMethod != "PUT" && req.HttpMethod != "POST")
+            if (req.ContentLength != 0 || (req.HttpMethod != "PUT" && req.HttpMethod != "POST" && req.HttpMethod != "DELETE")
                 || req.Path.IndexOf(".svc/", StringComparison.OrdinalIgnoreCase) < 0)
                 return;
             req.ContentType = "application/xml";

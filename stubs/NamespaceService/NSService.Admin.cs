@@ -97,7 +97,6 @@ namespace NamespaceService
 
         [OperationContract]
         [WebInvoke(UriTemplate = "jsonqueryuser", BodyStyle = WebMessageBodyStyle.WrappedRequest, RequestFormat = WebMessageFormat.Xml, ResponseFormat = WebMessageFormat.Json)]
-        [WrappedRequest]
         public QueryUserResult JsonQueryUserInformation(string UserGuid)
         {
             QueryUserResult ret = new QueryUserResult();
@@ -114,7 +113,6 @@ namespace NamespaceService
 
         [OperationContract]
         [WebInvoke(UriTemplate = "jsonqueryuserbyemail", BodyStyle = WebMessageBodyStyle.WrappedRequest, RequestFormat = WebMessageFormat.Xml, ResponseFormat = WebMessageFormat.Json)]
-        [WrappedRequest]
         public SingleUserResult JsonQueryUserByEmail(string Email)
         {
             SingleUserResult ret = new SingleUserResult();
@@ -129,7 +127,6 @@ namespace NamespaceService
 
         [OperationContract]
         [WebInvoke(UriTemplate = "gettenant", BodyStyle = WebMessageBodyStyle.WrappedRequest, RequestFormat = WebMessageFormat.Xml, ResponseFormat = WebMessageFormat.Json)]
-        [WrappedRequest]
         public EnumTenantsResult GetTenant(string TenantId)
         {
             EnumTenantsResult ret = new EnumTenantsResult();
@@ -179,7 +176,6 @@ namespace NamespaceService
         /// </summary>
         [OperationContract]
         [WebInvoke(UriTemplate = "enumactiveuser", BodyStyle = WebMessageBodyStyle.Wrapped, RequestFormat = WebMessageFormat.Xml, ResponseFormat = WebMessageFormat.Xml)]
-        [WrappedRequest]
         public EnumUserResult EnumActiveUser(string DomainId)
         {
             EnumUserResult ret = new EnumUserResult();
@@ -197,7 +193,6 @@ namespace NamespaceService
         /// </summary>
         [OperationContract]
         [WebInvoke(UriTemplate = "jsoncreateuser", BodyStyle = WebMessageBodyStyle.WrappedRequest, RequestFormat = WebMessageFormat.Xml, ResponseFormat = WebMessageFormat.Json)]
-        [WrappedRequest]
         public GuidResult CreateNativeUser(string DomainId, string FirstName, string LastName, string Email, string Password,
             string CreateDefaultDir, string QuotaGB, string ForceVersioned, string EnableOffline, string SendWelcomEmail)
         {
@@ -222,7 +217,6 @@ namespace NamespaceService
 
         [OperationContract]
         [WebInvoke(UriTemplate = "jsondeleteuser", BodyStyle = WebMessageBodyStyle.WrappedRequest, RequestFormat = WebMessageFormat.Xml, ResponseFormat = WebMessageFormat.Json)]
-        [WrappedRequest]
         public Result DeleteUser(string UserId, string PurgeStoage)
         {
             Result ret = new Result();
@@ -239,7 +233,6 @@ namespace NamespaceService
 
         [OperationContract]
         [WebInvoke(UriTemplate = "jsonenableuser", BodyStyle = WebMessageBodyStyle.WrappedRequest, RequestFormat = WebMessageFormat.Xml, ResponseFormat = WebMessageFormat.Json)]
-        [WrappedRequest]
         public Result EnableUser(string UserId)
         {
             Result ret = new Result();
@@ -259,7 +252,6 @@ namespace NamespaceService
         /// </summary>
         [OperationContract]
         [WebInvoke(UriTemplate = "jsondisableuser", BodyStyle = WebMessageBodyStyle.WrappedRequest, RequestFormat = WebMessageFormat.Xml, ResponseFormat = WebMessageFormat.Json)]
-        [WrappedRequest]
         public Result DisableUser(string UserId)
         {
             Result ret = new Result();
@@ -280,7 +272,6 @@ namespace NamespaceService
         /// </summary>
         [OperationContract]
         [WebInvoke(UriTemplate = "jsoncreatetenant", BodyStyle = WebMessageBodyStyle.WrappedRequest, RequestFormat = WebMessageFormat.Xml, ResponseFormat = WebMessageFormat.Json)]
-        [WrappedRequest]
         public GuidResult CreateTenant(string OrgName, string FirstName, string LastName, string AdminEmail, string AdminPassword,
             string UserPlan, string StoragePlan, string ExpTime, string StorageConfigure)
         {
@@ -308,7 +299,6 @@ namespace NamespaceService
 
         [OperationContract]
         [WebInvoke(UriTemplate = "jsonsettenantstorage", BodyStyle = WebMessageBodyStyle.WrappedRequest, RequestFormat = WebMessageFormat.Xml, ResponseFormat = WebMessageFormat.Json)]
-        [WrappedRequest]
         public Result SetTenantStorageConfig(string TenantId, string StorageConfig)
         {
             Result ret = new Result();
@@ -342,7 +332,6 @@ namespace NamespaceService
 
         [OperationContract]
         [WebInvoke(UriTemplate = "jsonenabletenant", BodyStyle = WebMessageBodyStyle.WrappedRequest, RequestFormat = WebMessageFormat.Xml, ResponseFormat = WebMessageFormat.Json)]
-        [WrappedRequest]
         public Result EnableTenant(string TenantId)
         {
             return SetTenantEnabled(TenantId, true);
@@ -350,7 +339,6 @@ namespace NamespaceService
 
         [OperationContract]
         [WebInvoke(UriTemplate = "jsondisabletenant", BodyStyle = WebMessageBodyStyle.WrappedRequest, RequestFormat = WebMessageFormat.Xml, ResponseFormat = WebMessageFormat.Json)]
-        [WrappedRequest]
         public Result DisableTenant(string TenantId)
         {
             return SetTenantEnabled(TenantId, false);
@@ -360,7 +348,6 @@ namespace NamespaceService
 
         [OperationContract]
         [WebInvoke(UriTemplate = "jsongetteamfolders", BodyStyle = WebMessageBodyStyle.WrappedRequest, RequestFormat = WebMessageFormat.Xml, ResponseFormat = WebMessageFormat.Json)]
-        [WrappedRequest]
         public ShareResult GetTeamFolders(string TenantId)
         {
             ShareResult ret = new ShareResult();
@@ -385,7 +372,6 @@ namespace NamespaceService
 
         [OperationContract]
         [WebInvoke(UriTemplate = "jsongetteamfolderacls", BodyStyle = WebMessageBodyStyle.WrappedRequest, RequestFormat = WebMessageFormat.Xml, ResponseFormat = WebMessageFormat.Json)]
-        [WrappedRequest]
         public ACLResult GetTeamFolderAcls(string TeamFolderId)
         {
             ACLResult ret = new ACLResult();
@@ -398,7 +384,6 @@ namespace NamespaceService
 
         [OperationContract]
         [WebInvoke(UriTemplate = "jsongetteamfolderaclsfortenant", BodyStyle = WebMessageBodyStyle.WrappedRequest, RequestFormat = WebMessageFormat.Xml, ResponseFormat = WebMessageFormat.Json)]
-        [WrappedRequest]
         public ACLResult GetTeamFolderAclsForTenant(string TenantId, string TeamFolderName)
         {
             ACLResult ret = new ACLResult();
@@ -414,7 +399,6 @@ namespace NamespaceService
         /// </summary>
         [OperationContract]
         [WebInvoke(UriTemplate = "jsoncreateteamfolderfortenant", BodyStyle = WebMessageBodyStyle.WrappedRequest, RequestFormat = WebMessageFormat.Xml, ResponseFormat = WebMessageFormat.Json)]
-        [WrappedRequest]
         public GuidResult CreateTeamFolderForTenant(string TenantId, string TeamFolderName, string DisableShare, string DisableCache, string EnableCifs)
         {
             GuidResult ret = new GuidResult();
@@ -445,7 +429,6 @@ namespace NamespaceService
 
         [OperationContract]
         [WebInvoke(UriTemplate = "jsondeleteteamfolderfortenant", BodyStyle = WebMessageBodyStyle.WrappedRequest, RequestFormat = WebMessageFormat.Xml, ResponseFormat = WebMessageFormat.Json)]
-        [WrappedRequest]
         public Result DeleteTeamFolderForTenant(string TenantId, string TeamFolderName)
         {
             Result ret = new Result();
@@ -461,7 +444,6 @@ namespace NamespaceService
 
         [OperationContract]
         [WebInvoke(UriTemplate = "jsonaddteamfolderaclfortenant", BodyStyle = WebMessageBodyStyle.WrappedRequest, RequestFormat = WebMessageFormat.Xml, ResponseFormat = WebMessageFormat.Json)]
-        [WrappedRequest]
         public Result AddTeamFolderAclForTenant(string TenantId, string TeamFolderName, string UserGuid, string Owner, string CanRead, string CanWrite)
         {
             Result ret = new Result();
@@ -479,7 +461,6 @@ namespace NamespaceService
 
         [OperationContract]
         [WebInvoke(UriTemplate = "jsondeleteteamfolderaclfortenant", BodyStyle = WebMessageBodyStyle.WrappedRequest, RequestFormat = WebMessageFormat.Xml, ResponseFormat = WebMessageFormat.Json)]
-        [WrappedRequest]
         public Result DeleteTeamFolderAclForTenant(string TenantId, string TeamFolderName, string UserGuid)
         {
             Result ret = new Result();
@@ -498,7 +479,6 @@ namespace NamespaceService
         /// </summary>
         [OperationContract]
         [WebInvoke(UriTemplate = "getpublishedfolders", BodyStyle = WebMessageBodyStyle.Wrapped, RequestFormat = WebMessageFormat.Xml, ResponseFormat = WebMessageFormat.Xml)]
-        [WrappedRequest]
         public ShareForSysResult GetPublishedFolders(string UserId)
         {
             ShareForSysResult ret = new ShareForSysResult();

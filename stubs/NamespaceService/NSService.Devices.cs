@@ -27,7 +27,6 @@ namespace NamespaceService
         /// </summary>
         [OperationContract]
         [WebInvoke(UriTemplate = "xanoderequest", BodyStyle = WebMessageBodyStyle.Wrapped, RequestFormat = WebMessageFormat.Xml, ResponseFormat = WebMessageFormat.Xml)]
-        [WrappedRequest]
         public NodeRequestResult XANodeRequest(string InstanceId, string Synced)
         {
             NodeRequestResult ret = new NodeRequestResult();
@@ -88,7 +87,6 @@ namespace NamespaceService
         /// </summary>
         [OperationContract]
         [WebInvoke(UriTemplate = "xanoderesponse", BodyStyle = WebMessageBodyStyle.Wrapped, RequestFormat = WebMessageFormat.Xml, ResponseFormat = WebMessageFormat.Xml)]
-        [WrappedRequest]
         public Result XANodeResponse(string InstanceId, string CmdId, string CmdResult, string Success)
         {
             Result ret = new Result();
@@ -117,7 +115,6 @@ namespace NamespaceService
         /// </summary>
         [OperationContract]
         [WebInvoke(UriTemplate = "devicecmd", BodyStyle = WebMessageBodyStyle.Wrapped, RequestFormat = WebMessageFormat.Xml, ResponseFormat = WebMessageFormat.Xml)]
-        [WrappedRequest]
         public NodeResponseResult DeviceCmd(string InstanceId, string Cmd, string Para)
         {
             NodeResponseResult ret = new NodeResponseResult();
@@ -157,7 +154,6 @@ namespace NamespaceService
 
         [OperationContract]
         [WebInvoke(UriTemplate = "xagetowndevices", BodyStyle = WebMessageBodyStyle.Wrapped, RequestFormat = WebMessageFormat.Xml, ResponseFormat = WebMessageFormat.Xml)]
-        [WrappedRequest]
         public EnumDeviceResult XAGetOwnDevices()
         {
             EnumDeviceResult ret = new EnumDeviceResult();

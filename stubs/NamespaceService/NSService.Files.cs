@@ -252,7 +252,6 @@ namespace NamespaceService
 
         [OperationContract]
         [WebInvoke(UriTemplate = "xadir", BodyStyle = WebMessageBodyStyle.Wrapped, RequestFormat = WebMessageFormat.Xml, ResponseFormat = WebMessageFormat.Xml)]
-        [WrappedRequest]
         public DirResult XADir(string path, string folderonly)
         {
             return ListDir(path, IsTrue(folderonly));
@@ -260,7 +259,6 @@ namespace NamespaceService
 
         [OperationContract]
         [WebInvoke(UriTemplate = "xagetfileinfo", BodyStyle = WebMessageBodyStyle.Wrapped, RequestFormat = WebMessageFormat.Xml, ResponseFormat = WebMessageFormat.Xml)]
-        [WrappedRequest]
         public BasicFileInfo XAGetBasicFileInfo(string path)
         {
             return FileInfoAt(path);
@@ -268,7 +266,6 @@ namespace NamespaceService
 
         [OperationContract]
         [WebInvoke(UriTemplate = "xacreatefolder", BodyStyle = WebMessageBodyStyle.Wrapped, RequestFormat = WebMessageFormat.Xml, ResponseFormat = WebMessageFormat.Xml)]
-        [WrappedRequest]
         public Result XACreateFolder(string Folder)
         {
             return MkDirAt(Folder);
@@ -276,7 +273,6 @@ namespace NamespaceService
 
         [OperationContract]
         [WebInvoke(UriTemplate = "xadeletefolder", BodyStyle = WebMessageBodyStyle.Wrapped, RequestFormat = WebMessageFormat.Xml, ResponseFormat = WebMessageFormat.Xml)]
-        [WrappedRequest]
         public Result XADeleteFolder(string Folder)
         {
             return RmDirAt(Folder);
@@ -284,7 +280,6 @@ namespace NamespaceService
 
         [OperationContract]
         [WebInvoke(UriTemplate = "xadeletefile", BodyStyle = WebMessageBodyStyle.Wrapped, RequestFormat = WebMessageFormat.Xml, ResponseFormat = WebMessageFormat.Xml)]
-        [WrappedRequest]
         public Result XADeleteFile(string FilePath)
         {
             return DeleteFileAt(FilePath);
@@ -292,7 +287,6 @@ namespace NamespaceService
 
         [OperationContract]
         [WebInvoke(UriTemplate = "xarename", BodyStyle = WebMessageBodyStyle.Wrapped, RequestFormat = WebMessageFormat.Xml, ResponseFormat = WebMessageFormat.Xml)]
-        [WrappedRequest]
         public Result XARename(string FilePath, string Name)
         {
             return RenameAt(FilePath, Name);
@@ -300,7 +294,6 @@ namespace NamespaceService
 
         [OperationContract]
         [WebInvoke(UriTemplate = "xamovefile", BodyStyle = WebMessageBodyStyle.Wrapped, RequestFormat = WebMessageFormat.Xml, ResponseFormat = WebMessageFormat.Xml)]
-        [WrappedRequest]
         public Result XAMoveFile(string File)
         {
             return MoveAt(File, false);
@@ -308,7 +301,6 @@ namespace NamespaceService
 
         [OperationContract]
         [WebInvoke(UriTemplate = "xamovefolderfiles", BodyStyle = WebMessageBodyStyle.Wrapped, RequestFormat = WebMessageFormat.Xml, ResponseFormat = WebMessageFormat.Xml)]
-        [WrappedRequest]
         public Result XAMoveFolderFiles(string Folder)
         {
             return MoveAt(Folder, true);
@@ -320,7 +312,6 @@ namespace NamespaceService
         /// </summary>
         [OperationContract]
         [WebInvoke(UriTemplate = "xauploadfile", BodyStyle = WebMessageBodyStyle.Wrapped, RequestFormat = WebMessageFormat.Xml, ResponseFormat = WebMessageFormat.Xml)]
-        [WrappedRequest]
         public UploadResult XACreateFileUploadSession(string FilePath, string FileHash)
         {
             return UploadAt(FilePath, null);
@@ -338,7 +329,6 @@ namespace NamespaceService
 
         [OperationContract]
         [WebInvoke(Method = "PUT", UriTemplate = "dir*", BodyStyle = WebMessageBodyStyle.Wrapped, ResponseFormat = WebMessageFormat.Xml)]
-        [WrappedRequest]
         public Result MkDir()
         {
             return MkDirAt(ObjectPath());
@@ -346,7 +336,6 @@ namespace NamespaceService
 
         [OperationContract]
         [WebInvoke(Method = "DELETE", UriTemplate = "dir*", BodyStyle = WebMessageBodyStyle.Wrapped, ResponseFormat = WebMessageFormat.Xml)]
-        [WrappedRequest]
         public Result RmDir()
         {
             return RmDirAt(ObjectPath());
@@ -354,7 +343,6 @@ namespace NamespaceService
 
         [OperationContract]
         [WebInvoke(Method = "DELETE", UriTemplate = "file", BodyStyle = WebMessageBodyStyle.Wrapped, ResponseFormat = WebMessageFormat.Xml)]
-        [WrappedRequest]
         public Result DeleteFile()
         {
             return DeleteFileAt(ObjectPath());
@@ -362,7 +350,6 @@ namespace NamespaceService
 
         [OperationContract]
         [WebInvoke(Method = "PUT", UriTemplate = "rename?name={name}", BodyStyle = WebMessageBodyStyle.Wrapped, ResponseFormat = WebMessageFormat.Xml)]
-        [WrappedRequest]
         public Result Rename(string name)
         {
             return RenameAt(ObjectPath(), NewName() ?? name);
@@ -370,7 +357,6 @@ namespace NamespaceService
 
         [OperationContract]
         [WebInvoke(Method = "PUT", UriTemplate = "movefile", BodyStyle = WebMessageBodyStyle.Wrapped, ResponseFormat = WebMessageFormat.Xml)]
-        [WrappedRequest]
         public Result MoveFile()
         {
             return MoveAt(ObjectPath(), false);
@@ -378,7 +364,6 @@ namespace NamespaceService
 
         [OperationContract]
         [WebInvoke(Method = "PUT", UriTemplate = "movefolderfiles", BodyStyle = WebMessageBodyStyle.Wrapped, ResponseFormat = WebMessageFormat.Xml)]
-        [WrappedRequest]
         public Result MoveFolderFiles()
         {
             return MoveAt(ObjectPath(), true);
@@ -400,7 +385,6 @@ namespace NamespaceService
 
         [OperationContract]
         [WebInvoke(Method = "PUT", UriTemplate = "session*?u={useragent}", BodyStyle = WebMessageBodyStyle.Bare, RequestFormat = WebMessageFormat.Xml, ResponseFormat = WebMessageFormat.Xml)]
-        [WrappedRequest]
         public UploadResult CreateUploadSession(string useragent)
         {
             return UploadAt(ObjectPath(), useragent);
@@ -417,7 +401,6 @@ namespace NamespaceService
 
         [OperationContract]
         [WebInvoke(Method = "PUT", UriTemplate = "jsondir", BodyStyle = WebMessageBodyStyle.Bare, ResponseFormat = WebMessageFormat.Json)]
-        [WrappedRequest]
         public Result JsonMkDir()
         {
             return MkDirAt(ObjectPath());
@@ -425,7 +408,6 @@ namespace NamespaceService
 
         [OperationContract]
         [WebInvoke(Method = "DELETE", UriTemplate = "jsondir", BodyStyle = WebMessageBodyStyle.Bare, ResponseFormat = WebMessageFormat.Json)]
-        [WrappedRequest]
         public Result JsonRmDir()
         {
             return RmDirAt(ObjectPath());
@@ -433,7 +415,6 @@ namespace NamespaceService
 
         [OperationContract]
         [WebInvoke(Method = "DELETE", UriTemplate = "jsonfile", BodyStyle = WebMessageBodyStyle.Bare, ResponseFormat = WebMessageFormat.Json)]
-        [WrappedRequest]
         public Result JsonDeleteFile()
         {
             return DeleteFileAt(ObjectPath());
@@ -441,7 +422,6 @@ namespace NamespaceService
 
         [OperationContract]
         [WebInvoke(Method = "PUT", UriTemplate = "jsonrename?name={name}", BodyStyle = WebMessageBodyStyle.Bare, ResponseFormat = WebMessageFormat.Json)]
-        [WrappedRequest]
         public Result JsonRename(string name)
         {
             return RenameAt(ObjectPath(), NewName() ?? name);
@@ -449,7 +429,6 @@ namespace NamespaceService
 
         [OperationContract]
         [WebInvoke(Method = "PUT", UriTemplate = "jsonmove", BodyStyle = WebMessageBodyStyle.Bare, ResponseFormat = WebMessageFormat.Json)]
-        [WrappedRequest]
         public Result JsonMoveFile()
         {
             return MoveAt(ObjectPath(), false);
@@ -457,7 +436,6 @@ namespace NamespaceService
 
         [OperationContract]
         [WebInvoke(Method = "PUT", UriTemplate = "jsonmovefolderfiles", BodyStyle = WebMessageBodyStyle.Bare, ResponseFormat = WebMessageFormat.Json)]
-        [WrappedRequest]
         public Result JsonMoveFolderFiles()
         {
             return MoveAt(ObjectPath(), true);
@@ -472,7 +450,6 @@ namespace NamespaceService
 
         [OperationContract]
         [WebInvoke(Method = "PUT", UriTemplate = "jsonsession?u={useragent}", BodyStyle = WebMessageBodyStyle.Bare, RequestFormat = WebMessageFormat.Xml, ResponseFormat = WebMessageFormat.Json)]
-        [WrappedRequest]
         public UploadResult JsonCreateUploadSession(string useragent)
         {
             return UploadAt(ObjectPath(), useragent);
@@ -484,7 +461,6 @@ namespace NamespaceService
         /// </summary>
         [OperationContract]
         [WebInvoke(UriTemplate = "getverlist", BodyStyle = WebMessageBodyStyle.Wrapped, RequestFormat = WebMessageFormat.Xml, ResponseFormat = WebMessageFormat.Xml)]
-        [WrappedRequest]
         public EnumFileVersionResult GetVersionList(string Path)
         {
             EnumFileVersionResult ret = new EnumFileVersionResult();
@@ -537,7 +513,6 @@ namespace NamespaceService
 
         [OperationContract]
         [WebInvoke(UriTemplate = "xaaddstorage", BodyStyle = WebMessageBodyStyle.Wrapped, RequestFormat = WebMessageFormat.Xml, ResponseFormat = WebMessageFormat.Xml)]
-        [WrappedRequest]
         public Result XAAddStorage(string Name, string Value)
         {
             return AddStorage(Name, Value);
@@ -545,7 +520,6 @@ namespace NamespaceService
 
         [OperationContract]
         [WebInvoke(UriTemplate = "xmladdstorage", BodyStyle = WebMessageBodyStyle.Wrapped, RequestFormat = WebMessageFormat.Xml, ResponseFormat = WebMessageFormat.Xml)]
-        [WrappedRequest]
         public Result XMLAddStorage(string Name, string Value)
         {
             return AddStorage(Name, Value);
@@ -553,7 +527,6 @@ namespace NamespaceService
 
         [OperationContract]
         [WebInvoke(UriTemplate = "xaremovestorage", BodyStyle = WebMessageBodyStyle.Wrapped, RequestFormat = WebMessageFormat.Xml, ResponseFormat = WebMessageFormat.Xml)]
-        [WrappedRequest]
         public Result XARemoveStorage(string Name)
         {
             Result ret = new Result();
@@ -571,7 +544,6 @@ namespace NamespaceService
         /// </summary>
         [OperationContract]
         [WebInvoke(UriTemplate = "xagetattachedfolders", BodyStyle = WebMessageBodyStyle.Wrapped, RequestFormat = WebMessageFormat.Xml, ResponseFormat = WebMessageFormat.Xml)]
-        [WrappedRequest]
         public AttachedFoldersResult XAGetAttachedFoldersforHost(string HostId)
         {
             AttachedFoldersResult ret = new AttachedFoldersResult();

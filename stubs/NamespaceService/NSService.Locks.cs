@@ -163,7 +163,6 @@ namespace NamespaceService
 
         [OperationContract]
         [WebInvoke(UriTemplate = "xmllockfileex", BodyStyle = WebMessageBodyStyle.Wrapped, RequestFormat = WebMessageFormat.Xml, ResponseFormat = WebMessageFormat.Xml)]
-        [WrappedRequest]
         public Result XMLDistributedLockFileEx(string Path, string HostId, string HostName)
         {
             Result ret = new Result();
@@ -175,7 +174,6 @@ namespace NamespaceService
 
         [OperationContract]
         [WebInvoke(UriTemplate = "xmlunlockfileex", BodyStyle = WebMessageBodyStyle.Wrapped, RequestFormat = WebMessageFormat.Xml, ResponseFormat = WebMessageFormat.Xml)]
-        [WrappedRequest]
         public Result XMLDistributedUnLockFileEx(string Path, string HostId)
         {
             Result ret = new Result();
@@ -193,7 +191,6 @@ namespace NamespaceService
         /// </summary>
         [OperationContract]
         [WebInvoke(UriTemplate = "xagetdistributedlocks", BodyStyle = WebMessageBodyStyle.Wrapped, RequestFormat = WebMessageFormat.Xml, ResponseFormat = WebMessageFormat.Xml)]
-        [WrappedRequest]
         public Result XAGetDistributedLocks()
         {
             Result ret = new Result();
@@ -223,7 +220,6 @@ namespace NamespaceService
         /// </summary>
         [OperationContract]
         [WebInvoke(UriTemplate = "whohaslock", BodyStyle = WebMessageBodyStyle.Wrapped, RequestFormat = WebMessageFormat.Xml, ResponseFormat = WebMessageFormat.Xml)]
-        [WrappedRequest]
         public Result WhoHasLockFile(string Path, string HostId)
         {
             Result ret = new Result();
@@ -251,7 +247,6 @@ namespace NamespaceService
         /// </summary>
         [OperationContract]
         [WebInvoke(UriTemplate = "lockfile", BodyStyle = WebMessageBodyStyle.Wrapped, RequestFormat = WebMessageFormat.Xml, ResponseFormat = WebMessageFormat.Xml)]
-        [WrappedRequest]
         public Result LockFile(string Path, string FullName, string Email, string UserId)
         {
             Result ret = new Result();
@@ -267,7 +262,6 @@ namespace NamespaceService
         /// </summary>
         [OperationContract]
         [WebInvoke(UriTemplate = "unlockfile", BodyStyle = WebMessageBodyStyle.Wrapped, RequestFormat = WebMessageFormat.Xml, ResponseFormat = WebMessageFormat.Xml)]
-        [WrappedRequest]
         public Result UnLockFile(string Path, string UserId)
         {
             Result ret = new Result();

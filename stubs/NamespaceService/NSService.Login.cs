@@ -10,7 +10,6 @@ namespace NamespaceService
     {
         [OperationContract]
         [WebInvoke(UriTemplate = "xmlcloudlogin", BodyStyle = WebMessageBodyStyle.Wrapped, RequestFormat = WebMessageFormat.Xml, ResponseFormat = WebMessageFormat.Xml)]
-        [WrappedRequest]
         public LoginResult XMLCloudLogin(string username, string password)
         {
             Count();
@@ -19,7 +18,6 @@ namespace NamespaceService
 
         [OperationContract]
         [WebInvoke(UriTemplate = "xmltokenlogin", BodyStyle = WebMessageBodyStyle.Wrapped, RequestFormat = WebMessageFormat.Xml, ResponseFormat = WebMessageFormat.Xml)]
-        [WrappedRequest]
         public LoginResult XMLTokenLogin(string Token)
         {
             Count();
@@ -28,7 +26,6 @@ namespace NamespaceService
 
         [OperationContract]
         [WebInvoke(UriTemplate = "xaloginwithticket", BodyStyle = WebMessageBodyStyle.Wrapped, RequestFormat = WebMessageFormat.Xml, ResponseFormat = WebMessageFormat.Xml)]
-        [WrappedRequest]
         public LoginResult XALoginWithTicket(string Ticket)
         {
             Count();
@@ -37,7 +34,6 @@ namespace NamespaceService
 
         [OperationContract]
         [WebInvoke(UriTemplate = "jsonlogin", BodyStyle = WebMessageBodyStyle.WrappedRequest, RequestFormat = WebMessageFormat.Xml, ResponseFormat = WebMessageFormat.Json)]
-        [WrappedRequest]
         public LoginResult JsonLogin(string username, string password)
         {
             Count();

@@ -15,7 +15,6 @@ namespace NamespaceService
         /// </summary>
         [OperationContract]
         [WebInvoke(UriTemplate = "xmlgetbrandingsettings", BodyStyle = WebMessageBodyStyle.Wrapped, RequestFormat = WebMessageFormat.Xml, ResponseFormat = WebMessageFormat.Xml)]
-        [WrappedRequest]
         public MetaResult XMLGetBrandingSettings(string Brid)
         {
             Count();
@@ -42,7 +41,6 @@ namespace NamespaceService
         /// </summary>
         [OperationContract]
         [WebInvoke(UriTemplate = "xagetdevicepolicysettings", BodyStyle = WebMessageBodyStyle.Wrapped, RequestFormat = WebMessageFormat.Xml, ResponseFormat = WebMessageFormat.Xml)]
-        [WrappedRequest]
         public MetaResult XAGetDevicePolicySettings(string HostId)
         {
             MetaResult ret = new MetaResult();
@@ -73,7 +71,6 @@ namespace NamespaceService
         /// </summary>
         [OperationContract]
         [WebInvoke(UriTemplate = "xasetdevicepolicysetting", BodyStyle = WebMessageBodyStyle.Wrapped, RequestFormat = WebMessageFormat.Xml, ResponseFormat = WebMessageFormat.Xml)]
-        [WrappedRequest]
         public Result XASetDevicePolicySetting(string HostId, string SettingName, string SettingValue)
         {
             Result ret = new Result();
@@ -92,7 +89,6 @@ namespace NamespaceService
 
         [OperationContract]
         [WebInvoke(UriTemplate = "xasetusersetting", BodyStyle = WebMessageBodyStyle.Wrapped, RequestFormat = WebMessageFormat.Xml, ResponseFormat = WebMessageFormat.Xml)]
-        [WrappedRequest]
         public Result XASetUserSetting(string Name, string Value, string Tag, string ChangeTime)
         {
             Result ret = new Result();
@@ -107,7 +103,6 @@ namespace NamespaceService
 
         [OperationContract]
         [WebInvoke(UriTemplate = "xadeleteusersetting", BodyStyle = WebMessageBodyStyle.Wrapped, RequestFormat = WebMessageFormat.Xml, ResponseFormat = WebMessageFormat.Xml)]
-        [WrappedRequest]
         public Result XADeleteUserSetting(string Name, string Tag, string ChangeTime)
         {
             Result ret = new Result();
@@ -122,7 +117,6 @@ namespace NamespaceService
 
         [OperationContract]
         [WebInvoke(UriTemplate = "xagetusersettings", BodyStyle = WebMessageBodyStyle.Wrapped, RequestFormat = WebMessageFormat.Xml, ResponseFormat = WebMessageFormat.Xml)]
-        [WrappedRequest]
         public MetaResult XAGetUserSettings(string Tag)
         {
             MetaResult ret = new MetaResult();

@@ -1,36 +1,51 @@
-namespace WcfWebService
-{
-    using System;
-    using System.Configuration;
-    using System.Reflection;
-    using System.Runtime.Serialization;
-    using System.ServiceModel.Channels;
-    using System.ServiceModel.Configuration;
-    using System.ServiceModel.Description;
-    using System.ServiceModel.Dispatcher;
-    using System.ServiceModel.Web;
-    using System.Xml;
+using System;
+using System.Configuration;
+using System.Reflection;
+using System.Runtime.Serialization;
+using System.ServiceModel.Channels;
+using System.ServiceModel.Configuration;
+using System.ServiceModel.Description;
+using System.ServiceModel.Dispatcher;
+using System.ServiceModel.Web;
+using System.Xml;
 
+namespace user
+{
     /// <summary>
-    /// The web (REST) endpoint behavior of the user management service under Mono, whose webHttp behavior takes
-    /// only the first parameter of a wrapped XML request body. Registered in Web.config as webHttpWrapped; the
-    /// operations already point at the service's own methods, which carry WebInvoke (user.ServiceWebTemplates).
+    /// The web (REST) endpoint behavior of the services under Mono, whose webHttp formatter reads only the first
+    /// parameter of a wrapped XML request body, and reads a parameter that the UriTemplate names but the address
+    /// leaves out (e.g. "rename?name={name}" called as "rename") from the body, which fails. Registered in
+    /// Web.config as webHttpWrapped. The operations already point at the service's own methods where those carry
+    /// WebInvoke (ServiceWebTemplates).
     /// </summary>
     public class WrappedWebHttpBehavior : WebHttpBehavior
     {
         protected override IDispatchMessageFormatter GetRequestDispatchFormatter(OperationDescription operationDescription, ServiceEndpoint endpoint)
         {
             WebInvokeAttribute invoke = operationDescription.SyncMethod.GetCustomAttribute<WebInvokeAttribute>();
-            if (invoke != null && (invoke.BodyStyle == WebMessageBodyStyle.Wrapped || invoke.BodyStyle == WebMessageBodyStyle.WrappedRequest)
-                && invoke.RequestFormat == WebMessageFormat.Xml)
+            if (invoke != null && invoke.RequestFormat == WebMessageFormat.Xml
+                && (invoke.BodyStyle == WebMessageBodyStyle.Wrapped || invoke.BodyStyle == WebMessageBodyStyle.WrappedRequest
+                    || !HasBodyParameter(operationDescription, invoke.UriTemplate)))
                 return new WrappedRequestFormatter(operationDescription, endpoint, invoke.UriTemplate);
             return base.GetRequestDispatchFormatter(operationDescription, endpoint);
+        }
+
+        static bool HasBodyParameter(OperationDescription operation, string template)
+        {
+            UriTemplate uri = new UriTemplate(template ?? operation.Name);
+            foreach (MessageDescription md in operation.Messages)
+                if (md.Direction == MessageDirection.Input)
+                    foreach (MessagePartDescription p in md.Body.Parts)
+                        if (!uri.PathSegmentVariableNames.Contains(p.Name.ToUpperInvariant()) && !uri.QueryValueVariableNames.Contains(p.Name.ToUpperInvariant()))
+                            return true;
+            return false;
         }
     }
 
     /// <summary>
-    /// Reads every parameter of a wrapped XML request body (&lt;Operation xmlns="contract namespace"&gt;&lt;Name&gt;value...),
-    /// and those the UriTemplate binds from the address. A parameter the body leaves out gets its type's default.
+    /// Reads the parameters that the UriTemplate binds from the address, and every other one from the child element
+    /// of its name in a wrapped XML request body (&lt;Operation xmlns="..."&gt;&lt;Name&gt;value...; the callers name
+    /// the wrapper after their own function). A parameter that neither holds gets its type's default.
     /// </summary>
     class WrappedRequestFormatter : IDispatchMessageFormatter
     {
@@ -74,17 +89,17 @@ namespace WcfWebService
                 reader.MoveToContent();
                 if (reader.IsEmptyElement)
                     return;
-                reader.ReadStartElement(m_Request.Body.WrapperName, m_Request.Body.WrapperNamespace);
+                reader.ReadStartElement();
                 while (reader.MoveToContent() == XmlNodeType.Element)
                 {
                     MessagePartDescription part = null;
                     foreach (MessagePartDescription p in parts)
-                        if (p.Name == reader.LocalName && p.Namespace == reader.NamespaceURI)
+                        if (p.Name == reader.LocalName)
                             part = p;
                     if (part == null)
                         reader.Skip();
                     else
-                        parameters[parts.IndexOf(part)] = new DataContractSerializer(part.Type, part.Name, part.Namespace).ReadObject(reader);
+                        parameters[parts.IndexOf(part)] = new DataContractSerializer(part.Type, part.Name, reader.NamespaceURI).ReadObject(reader);
                 }
             }
             catch (Exception)
