@@ -82,9 +82,8 @@ namespace VelteZo
         [WebGet(UriTemplate = "helloworld")]
         public string HelloWorld()
         {
-            Uri url = OperationContext.Current.IncomingMessageHeaders.To;
-            string data = url.AbsoluteUri;
-            return "Upload download proxy:" + url;
+            string data = WcfRequest.Current.Url.AbsoluteUri;
+            return "Upload download proxy:" + WcfRequest.Current.Url;
         }
 
         bool CanAccessPerfInfo()

@@ -23,16 +23,9 @@ namespace NamespaceService
         static long m_RequestCount = 0;
         static DateTime m_CountStart = DateTime.Now;
 
-        /// <summary>
-        /// A request header. Under Mono HttpContext.Current is null inside operations, so headers come from the
-        /// operation context.
-        /// </summary>
         static string Hdr(string name)
         {
-            WebOperationContext ctx = WebOperationContext.Current;
-            if (ctx == null)
-                return null;
-            return ctx.IncomingRequest.Headers[name];
+            return WcfRequest.Current.Headers[name];
         }
 
         static string Token

@@ -794,8 +794,7 @@ namespace WcfWebService
 		public string Echo(string value)
 		{
             string echoValue = WebOperationContext.Current.IncomingRequest.Headers["echo"];
-            // Mono's UriTemplate keeps the template's literal part in a {*value}.
-            if (value.StartsWith("echo/")) value = value.Substring("echo/".Length);
+            value = WcfRequest.TemplatePath(value);
 
             if (echoValue != null)
 			{
@@ -808,7 +807,7 @@ namespace WcfWebService
         [WebGet(UriTemplate = "helloworld")]
         public string HelloWorld()
         {
-            return "Hello World @" + OperationContext.Current.IncomingMessageHeaders.To.AbsolutePath + " @ user management" + "@Namespace = " + LoadBalancer.GetCurrentNode().m_NameSpaceServer;
+            return "Hello World @" + WcfRequest.Current.Url.AbsolutePath + " @ user management" + "@Namespace = " + LoadBalancer.GetCurrentNode().m_NameSpaceServer;
         }        
 
         [WebInvoke(UriTemplate = "weblogout", BodyStyle = WebMessageBodyStyle.Wrapped, ResponseFormat = WebMessageFormat.Xml)]
