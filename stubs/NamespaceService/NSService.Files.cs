@@ -57,9 +57,10 @@ namespace NamespaceService
             // The user's own storages, then the team folders the user may read.
             List<KeyValuePair<string, string>> named = new List<KeyValuePair<string, string>>();
             List<NamedValue> stores = ClusterSettings.GetUserSettings(su.UserGuid, ClusterSettings.service_storage) ?? new List<NamedValue>();
+            // An admin's storages are its tenant's (their home storage is the admin's when it has none of its own).
             if (su.IsAdmin)
                 stores.AddRange((ClusterSettings.GetUserSettings(su.DomainId, ClusterSettings.service_storage) ?? new List<NamedValue>())
-                    .FindAll(nv => nv.Name != Common.HomeStorageServiceString));
+                    .FindAll(nv => nv.Name != Common.HomeStorageServiceString || !stores.Exists(s => s.Name == Common.HomeStorageServiceString)));
             if (stores != null)
             {
                 foreach (NamedValue nv in stores)
