@@ -629,7 +629,8 @@ namespace user
         public static bool MkLinkedVersionedDir(Guid UserGuid, string Name, WcfClientLibStorage client, string HomeDir)
         {
             string id = System.Guid.NewGuid().ToString();
-            System.Web.HttpContext.Current.Request.Headers["x-glad-altpath"] = "";
+            if (System.Web.HttpContext.Current != null)
+                System.Web.HttpContext.Current.Request.Headers["x-glad-altpath"] = "";
             client.Storage_MkDir(HomeDir + "/EC598600-9C74-4D65-887B-6ECB75A80A17");
             client.Storage_MkDir(HomeDir + "/EC598600-9C74-4D65-887B-6ECB75A80A17/" + id);
 

@@ -169,7 +169,8 @@ namespace NamespaceService
             Guid id = ParseGuid(guid);
             if (CallerAdmin(ret, id) == null)
                 return ret;
-            ret.UserList = GladCloudDomain.GetDomainUsers(id);
+            // Get-GceTenantGuestUsers asks for the tenant's guests (x-glad-guest).
+            ret.UserList = string.IsNullOrEmpty(Hdr("x-glad-guest")) ? GladCloudDomain.GetDomainUsers(id) : GladCloudDomain.GetDomainGuestUsers(id);
             ret.Success = ret.UserList != null;
             return ret;
         }

@@ -349,6 +349,32 @@ namespace NamespaceService
             return ret;
         }
 
+        /// <summary>
+        /// A linked folder (service type 101, FenlaLix.MkLinkedVersionedDir) is a folder of the user's home storage,
+        /// versioned in place as the link says.
+        /// </summary>
+        static string LinkedFolderConfig(string config, string home)
+        {
+            VelteZoDescriptor link = new VelteZoDescriptor();
+            try
+            {
+                link.fromXml(config);
+            }
+            catch (Exception)
+            {
+                return config;
+            }
+            string actual = link.ServiceType != 101 ? null : VelteZo.WcfClientLibStorage.GetActualStorageDesciptorXML(home);
+            if (string.IsNullOrEmpty(actual))
+                return config;
+            VelteZoDescriptor d = new VelteZoDescriptor();
+            d.fromXml(actual);
+            d.Name = link.Name;
+            d.Folder = ((d.Folder ?? "") + "/" + link.Folder).Trim('/');
+            d.InplaceVersioned = link.InplaceVersioned;
+            return d.toXml();
+        }
+
         [OperationContract]
         [WebInvoke(UriTemplate = "jsonaddstorage", BodyStyle = WebMessageBodyStyle.WrappedRequest, RequestFormat = WebMessageFormat.Xml, ResponseFormat = WebMessageFormat.Json)]
         [WrappedRequest]

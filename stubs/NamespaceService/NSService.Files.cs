@@ -109,6 +109,7 @@ namespace NamespaceService
                 ret.Reason = FAILED_REASON.STORAGE_INFO.ToString();
                 return null;
             }
+            config = LinkedFolderConfig(config, home);
 
             t.Client = new WcfClientLibStorage(Token, config);
             t.Client.x_glad_userid = su.UserGuid.ToString();
