@@ -52,6 +52,17 @@ public class DownloadResult : Result
     }
 
     /// <summary>
+    /// The cmdlets' download session (JSON): the base members and the session's Url.
+    /// </summary>
+    public override void FromJson(System.Collections.Generic.Dictionary<string, object> JsonObj)
+    {
+        base.FromJson(JsonObj);
+        object url;
+        if (JsonObj.TryGetValue("Url", out url))
+            Url = url as string;
+    }
+
+    /// <summary>
     /// Order 3 and 4 place these lists before StatusCode, StatusDescription and Url (10 to 12).
     /// Members of the base Result are written before any of these.
     /// </summary>

@@ -381,7 +381,18 @@ namespace NamespaceService
         [JsonRepliesWithoutNulls]
         public Result JsonAddStorage(string Name, string Value)
         {
-            return AddStorage(Name, Value);
+            // The storage-config cmdlets name every descriptor "Home Storage": it is attached under the given name.
+            VelteZoDescriptor d = new VelteZoDescriptor();
+            try
+            {
+                d.fromXml(Value);
+            }
+            catch (Exception)
+            {
+                return Fail(new Result(), FAILED_REASON.STORAGE_INFO.ToString());
+            }
+            d.Name = Name;
+            return AddStorage(Name, d.toXml());
         }
 
         [OperationContract]

@@ -215,8 +215,9 @@ namespace NamespaceService
                 return ret;
             if (src.Client.x_glad_storeconfig != dst.Client.x_glad_storeconfig)
                 return Fail(ret, FAILED_REASON.OPERATION_NOT_ALLOWED.ToString());
+            // The worker makes the parent of its target; a closing slash names the target folder itself.
             if (folder)
-                return src.Client.Worker.MoveFolderFiles(src.Path, dst.Path, CopyOnly());
+                return src.Client.Worker.MoveFolderFiles(src.Path, dst.Path + "/", CopyOnly());
             return src.Client.Worker.MoveFile(src.Path, dst.Path, CopyOnly());
         }
 
