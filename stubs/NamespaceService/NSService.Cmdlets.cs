@@ -443,8 +443,19 @@ namespace NamespaceService
                 return ret;
             int quota;
             int.TryParse(StoragePlan, out quota);
-            GuidResult r = FenlaLix.ImportAdUserByUPN(caller.DomainId, UserUPN, quota, StorageXml(StorageConfigure), true);
-            return r;
+            // "LDAPHomeDrive" (Add-GceAdUserByUPNWithHomeDirectory): the user's home folder of the directory.
+            if (StorageConfigure == "LDAPHomeDrive")
+                return FenlaLix.ImportAdUserByUPNUsingLDAPHome(caller.DomainId, UserUPN, quota);
+            string config;
+            try
+            {
+                config = StorageXml(StorageConfigure);
+            }
+            catch (FormatException)
+            {
+                return Fail(ret, FAILED_REASON.STORAGE_INFO.ToString());
+            }
+            return FenlaLix.ImportAdUserByUPN(caller.DomainId, UserUPN, quota, config, true);
         }
 
         /// <summary>

@@ -350,7 +350,8 @@ $g = Get-GceGroupInfoById " + group + " $t " + server + @"
 'nogroup=' + (Get-GceGroupInfoById nothing $t " + server + @").Reason
 'ticket=' + (Get-GceWebTicket anything $t " + server + @").Reason
 'perf=' + (Get-GceNodePerformance $t " + server + @").Success
-'ad=' + (Set-GceTenantActiveDirectory " + tenant + @" 127.0.0.1:1 admin pw corp.example $false $false '' $t " + server + @").Success");
+'ad=' + (Set-GceTenantActiveDirectory " + tenant + @" 127.0.0.1:1 admin pw corp.example $false $false '' $t " + server + @").Success
+'import=' + (Add-GceAdUserByUPNWithHomeDirectory someone@corp.example $false $t " + server + @").Reason");
             Expect(output, "dare=True");
             Expect(output, "otherdare=True");
             Expect(output, "undare=True");
@@ -371,6 +372,7 @@ $g = Get-GceGroupInfoById " + group + " $t " + server + @"
             // No directory answers there: the settings are not kept.
             Expect(output, "ad=False");
             Assert.Null(ClusterSettings.GetSingleUserSetting(tenant, "ldap_endpoint", "ldap"));
+            Expect(output, "import=No active Directory(LDAP) setting found.");
         }
     }
 }
