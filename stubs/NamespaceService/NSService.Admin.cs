@@ -209,6 +209,9 @@ namespace NamespaceService
             string admin = GladCloudDomain.GetDomainAdminId(domain.ToString());
             if (admin == null)
                 return Fail(ret, FAILED_REASON.DOMAIN_NOT_FOUND.ToString());
+            // The tenant's user plan (acct_info UserPlan) bounds its users.
+            if (!FenlaLix.VerifyUserQuota(domain))
+                return Fail(ret, FAILED_REASON.USER_PLAN_EXCEED.ToString());
             Result r = FenlaLix.CreateUser(domain, new Guid(admin), FirstName, LastName, Email, Password, false, true,
                 new List<NamedValue>(), IsTrue(CreateDefaultDir), false, false);
             if (!r.Success)

@@ -166,16 +166,20 @@ $l = Get-GceFilePublicUrl docs/d.txt $t " + server + @"
         }
 
         [Fact]
-        public void TenantAdminCreatesUser_TenantUsersAreListed()
+        public void TenantAdminCreatesUser_TenantUsersAreListed_UserPlanHolds()
         {
             string admin = NewEmail(), email = NewEmail();
             Guid tenant = NewTenant(admin, "Pass#1234");
+            ClusterSettings.AddOrUpdateUserSetting(tenant, "UserPlan", "2", "acct_info");
             string output = Pwsh.Run(Login(admin, "Pass#1234") + @"
 $n = New-GceUser " + tenant + " Bob User " + email + @" 'Bob#12345' 1 $true $false $false $false $t " + server + @"
 'new=' + $n.Success + ',' + ($n.Guid -ne [Guid]::Empty)
+'third=' + (New-GceUser " + tenant + " Cy User " + NewEmail() + @" 'Cy#123456' 1 $true $false $false $false $t " + server + @").Reason
 'users=' + (((Get-GceTenantUsers " + tenant + " $t " + server + @").UserList | ForEach-Object { $_.Email } | Sort-Object) -join ',')
 'bob=' + (Get-GceLogin " + email + " 'Bob#12345' " + server + @").Success");
             Expect(output, "new=True,True");
+            // The tenant's user plan is two users.
+            Expect(output, "third=USER_PLAN_EXCEED");
             Expect(output, "users=" + string.Join(",", new[] { admin, email }.OrderBy(e => e, StringComparer.OrdinalIgnoreCase)));
             Expect(output, "bob=True");
         }
