@@ -57,9 +57,10 @@ namespace NamespaceService
             // The user's own storages, then the team folders the user may read.
             List<KeyValuePair<string, string>> named = new List<KeyValuePair<string, string>>();
             List<NamedValue> stores = ClusterSettings.GetUserSettings(su.UserGuid, ClusterSettings.service_storage) ?? new List<NamedValue>();
+            // An admin's storages are its tenant's (their home storage is the admin's when it has none of its own).
             if (su.IsAdmin)
                 stores.AddRange((ClusterSettings.GetUserSettings(su.DomainId, ClusterSettings.service_storage) ?? new List<NamedValue>())
-                    .FindAll(nv => nv.Name != Common.HomeStorageServiceString));
+                    .FindAll(nv => nv.Name != Common.HomeStorageServiceString || !stores.Exists(s => s.Name == Common.HomeStorageServiceString)));
             if (stores != null)
             {
                 foreach (NamedValue nv in stores)
@@ -108,6 +109,7 @@ namespace NamespaceService
                 ret.Reason = FAILED_REASON.STORAGE_INFO.ToString();
                 return null;
             }
+            config = LinkedFolderConfig(config, home);
 
             t.Client = new WcfClientLibStorage(Token, config);
             t.Client.x_glad_userid = su.UserGuid.ToString();
@@ -213,8 +215,9 @@ namespace NamespaceService
                 return ret;
             if (src.Client.x_glad_storeconfig != dst.Client.x_glad_storeconfig)
                 return Fail(ret, FAILED_REASON.OPERATION_NOT_ALLOWED.ToString());
+            // The worker makes the parent of its target; a closing slash names the target folder itself.
             if (folder)
-                return src.Client.Worker.MoveFolderFiles(src.Path, dst.Path, CopyOnly());
+                return src.Client.Worker.MoveFolderFiles(src.Path, dst.Path + "/", CopyOnly());
             return src.Client.Worker.MoveFile(src.Path, dst.Path, CopyOnly());
         }
 
