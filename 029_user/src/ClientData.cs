@@ -286,7 +286,7 @@ namespace user
         {
             VelteZo.WcfClientLibStorage cc = new VelteZo.WcfClientLibStorage();
 
-            cc.UserEndPoint = "http://localhost/namespace/n.svc/";
+            cc.UserEndPoint = LoadBalancer.LocalNamespaceServer;
             cc.x_glad_token = m_Token;
 
             try
@@ -674,7 +674,7 @@ namespace user
             try
             {
                 VelteZo.WcfClientLibStorage cc = new VelteZo.WcfClientLibStorage();
-                cc.UserEndPoint = "http://localhost/namespace/n.svc/";
+                cc.UserEndPoint = LoadBalancer.LocalNamespaceServer;
                 cc.x_glad_token = AccessTicket.GetIdentityTicket(1,new Guid(UserId));
 
                 // get the list of all devices
@@ -701,7 +701,7 @@ namespace user
             try
             {
                 VelteZo.WcfClientLibStorage cc = new VelteZo.WcfClientLibStorage();
-                cc.UserEndPoint = "http://localhost/namespace/n.svc/";
+                cc.UserEndPoint = LoadBalancer.LocalNamespaceServer;
                 cc.x_glad_token = AccessTicket.GetIdentityTicket(1,new Guid(UserId));
 
                 // get the list of server agents

@@ -367,7 +367,7 @@ namespace user
         void RestScan()
         {
             WcfClientLibStorage mLibStorage = new WcfClientLibStorage();
-            mLibStorage.UserEndPoint = "http://localhost/namespace/n.svc/";
+            mLibStorage.UserEndPoint = LoadBalancer.LocalNamespaceServer;
             // The watermark is sent as UTC ticks in text, while mLastScanTime itself is kept in
             // local time and advanced from the returned items.
             ChangeNotificationResult result = mLibStorage.Storage_LoadRecentChangeNumber(mLastScanTime.ToUniversalTime().Ticks.ToString());
@@ -430,7 +430,7 @@ namespace user
             Trace.WriteLine("[cn][RestGetChangeNumber]:" + Id + "," + System.Security.Principal.WindowsIdentity.GetCurrent().Name);
 
             WcfClientLibStorage mLibStorage = new WcfClientLibStorage();
-            mLibStorage.UserEndPoint = "http://localhost/namespace/n.svc/";
+            mLibStorage.UserEndPoint = LoadBalancer.LocalNamespaceServer;
             return mLibStorage.Storage_GetChangeNumber(Id);
         }
 
@@ -439,7 +439,7 @@ namespace user
             Trace.WriteLine("[cn][RestSetChangeNumber]:" + Id + "," + System.Security.Principal.WindowsIdentity.GetCurrent().Name);
 
             WcfClientLibStorage mLibStorage = new WcfClientLibStorage();
-            mLibStorage.UserEndPoint = "http://localhost/namespace/n.svc/";
+            mLibStorage.UserEndPoint = LoadBalancer.LocalNamespaceServer;
             return mLibStorage.Storage_SetChangeNumber(Id);
         }
     }

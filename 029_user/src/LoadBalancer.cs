@@ -753,6 +753,19 @@ namespace user
             return false;
         }
 
+        /// <summary>
+        /// This node's namespace service: the LocalNamespaceServer setting, else the local web server's. Read
+        /// without the node cache, whose change numbers come from that service.
+        /// </summary>
+        public static string LocalNamespaceServer
+        {
+            get
+            {
+                String ns = Utils.GetTallanorSetting("LocalNamespaceServer");
+                return String.IsNullOrEmpty(ns) ? "http://localhost/namespace/n.svc/" : ns;
+            }
+        }
+
         public static NodeInfo GetCurrentNode()
         {
             lock (m_LBLock)
@@ -812,11 +825,7 @@ namespace user
                             m_ThisNode.m_InternalDNS = vals[5];
                     }
 
-                    m_ThisNode.m_NameSpaceServer = System.Configuration.ConfigurationManager.AppSettings["LocalNamespaceServer"];
-                    if (String.IsNullOrEmpty(m_ThisNode.m_NameSpaceServer))
-                    {
-                        m_ThisNode.m_NameSpaceServer = "http://localhost/namespace/n.svc/";
-                    }
+                    m_ThisNode.m_NameSpaceServer = LocalNamespaceServer;
 
                     m_ThisNode.m_LocalStorFileProxy = System.Configuration.ConfigurationManager.AppSettings["FileProxyEndPoint"];
                     if (String.IsNullOrEmpty(m_ThisNode.m_LocalStorFileProxy))

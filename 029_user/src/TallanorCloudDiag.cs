@@ -116,7 +116,7 @@ namespace user
 
             try
             {
-                string ns = "http://localhost/namespace/n.svc/nodeperf";
+                string ns = LoadBalancer.LocalNamespaceServer + "nodeperf";
 
                 System.Net.HttpWebRequest webReq = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(ns);
                 webReq.Method = "GET";
@@ -216,7 +216,7 @@ namespace user
 
             try
             {
-                string proxy = "http://localhost/storage/u.svc/proxyperf";
+                string proxy = LoadBalancer.LocalNamespaceServer.Replace("namespace/n.svc/", "storage/u.svc/") + "proxyperf";
                 System.Net.HttpWebRequest webReq = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(proxy);
                 webReq.Method = "GET";
 
