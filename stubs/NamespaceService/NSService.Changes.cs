@@ -13,7 +13,6 @@ namespace NamespaceService
     {
         [OperationContract]
         [WebInvoke(UriTemplate = "getchangenumber", BodyStyle = WebMessageBodyStyle.Wrapped, RequestFormat = WebMessageFormat.Xml, ResponseFormat = WebMessageFormat.Xml)]
-        [WrappedRequest]
         public Result GetChangeNumber(string Id)
         {
             Count();
@@ -28,7 +27,6 @@ namespace NamespaceService
 
         [OperationContract]
         [WebInvoke(UriTemplate = "setchangenumber", BodyStyle = WebMessageBodyStyle.Wrapped, RequestFormat = WebMessageFormat.Xml, ResponseFormat = WebMessageFormat.Xml)]
-        [WrappedRequest]
         public Result SetChangeNumber(string Id)
         {
             Count();
@@ -46,7 +44,6 @@ namespace NamespaceService
         /// </summary>
         [OperationContract]
         [WebInvoke(UriTemplate = "getrecentchangenumber", BodyStyle = WebMessageBodyStyle.Wrapped, RequestFormat = WebMessageFormat.Xml, ResponseFormat = WebMessageFormat.Xml)]
-        [WrappedRequest]
         public ChangeNotificationResult GetRecentChangeNumber(string LastTime)
         {
             Count();

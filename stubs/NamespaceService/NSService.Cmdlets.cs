@@ -58,7 +58,6 @@ namespace NamespaceService
 
         [OperationContract]
         [WebInvoke(UriTemplate = "jsondeletetenant", BodyStyle = WebMessageBodyStyle.WrappedRequest, RequestFormat = WebMessageFormat.Xml, ResponseFormat = WebMessageFormat.Json)]
-        [WrappedRequest]
         [JsonRepliesWithoutNulls]
         public Result DeleteTenant(string TenantId)
         {
@@ -98,7 +97,6 @@ namespace NamespaceService
 
         [OperationContract]
         [WebInvoke(UriTemplate = "jsonsetadminrights", BodyStyle = WebMessageBodyStyle.WrappedRequest, RequestFormat = WebMessageFormat.Xml, ResponseFormat = WebMessageFormat.Json)]
-        [WrappedRequest]
         [JsonRepliesWithoutNulls]
         public Result SetTenantAdminRights(string TenantId, string TeamAttachExternalStorage, string TeamEditLDAPSetting, string TeamViewGroupPolicy,
             string TeamEditAdminInfo, string TeamEditBranding)
@@ -108,7 +106,6 @@ namespace NamespaceService
 
         [OperationContract]
         [WebInvoke(UriTemplate = "jsonsetadminrightsex", BodyStyle = WebMessageBodyStyle.WrappedRequest, RequestFormat = WebMessageFormat.Xml, ResponseFormat = WebMessageFormat.Json)]
-        [WrappedRequest]
         [JsonRepliesWithoutNulls]
         public Result SetTenantAdminRightsEx(string TenantId, string TeamAttachExternalStorage, string TeamEditLDAPSetting, string TeamViewGroupPolicy,
             string TeamEditAdminInfo, string TeamEditBranding, string ForceVersioned, string AllowGuest)
@@ -122,7 +119,6 @@ namespace NamespaceService
         /// </summary>
         [OperationContract]
         [WebInvoke(UriTemplate = "settenantuserplan", BodyStyle = WebMessageBodyStyle.WrappedRequest, RequestFormat = WebMessageFormat.Xml, ResponseFormat = WebMessageFormat.Json)]
-        [WrappedRequest]
         [JsonRepliesWithoutNulls]
         public Result SetTenantUserPlan(string TenantId, string NewUserPlan)
         {
@@ -137,7 +133,6 @@ namespace NamespaceService
         /// </summary>
         [OperationContract]
         [WebInvoke(UriTemplate = "settenantstorageplangb", BodyStyle = WebMessageBodyStyle.WrappedRequest, RequestFormat = WebMessageFormat.Xml, ResponseFormat = WebMessageFormat.Json)]
-        [WrappedRequest]
         [JsonRepliesWithoutNulls]
         public Result SetTenantStoragePlanGB(string TenantId, string GBCount)
         {
@@ -156,7 +151,6 @@ namespace NamespaceService
         /// </summary>
         [OperationContract]
         [WebInvoke(UriTemplate = "settenantexptime", BodyStyle = WebMessageBodyStyle.WrappedRequest, RequestFormat = WebMessageFormat.Xml, ResponseFormat = WebMessageFormat.Json)]
-        [WrappedRequest]
         [JsonRepliesWithoutNulls]
         public Result SetTenantExpirationTime(string TenantId, string ExpTime)
         {
@@ -168,7 +162,6 @@ namespace NamespaceService
 
         [OperationContract]
         [WebInvoke(UriTemplate = "updateadminemail", BodyStyle = WebMessageBodyStyle.WrappedRequest, RequestFormat = WebMessageFormat.Xml, ResponseFormat = WebMessageFormat.Json)]
-        [WrappedRequest]
         [JsonRepliesWithoutNulls]
         public Result UpdateTenantAdminEmail(string TenantId, string AdminEmail)
         {
@@ -192,7 +185,6 @@ namespace NamespaceService
 
         [OperationContract]
         [WebInvoke(UriTemplate = "changeusername", BodyStyle = WebMessageBodyStyle.WrappedRequest, RequestFormat = WebMessageFormat.Xml, ResponseFormat = WebMessageFormat.Json)]
-        [WrappedRequest]
         [JsonRepliesWithoutNulls]
         public Result ChangeUserName(string UserId, string FirstName, string LastName)
         {
@@ -209,7 +201,6 @@ namespace NamespaceService
         /// </summary>
         [OperationContract]
         [WebInvoke(UriTemplate = "jsonresetsetpwd", BodyStyle = WebMessageBodyStyle.WrappedRequest, RequestFormat = WebMessageFormat.Xml, ResponseFormat = WebMessageFormat.Json)]
-        [WrappedRequest]
         [JsonRepliesWithoutNulls]
         public Result ResetUserPassword(string UserName, string Password)
         {
@@ -225,7 +216,6 @@ namespace NamespaceService
 
         [OperationContract]
         [WebInvoke(UriTemplate = "setuserstorageplangb", BodyStyle = WebMessageBodyStyle.WrappedRequest, RequestFormat = WebMessageFormat.Xml, ResponseFormat = WebMessageFormat.Json)]
-        [WrappedRequest]
         [JsonRepliesWithoutNulls]
         public Result SetUserStoragePlanGB(string UserId, string GBCount)
         {
@@ -244,7 +234,6 @@ namespace NamespaceService
         /// </summary>
         [OperationContract]
         [WebInvoke(UriTemplate = "jsonupdateuserstorageconfig", BodyStyle = WebMessageBodyStyle.WrappedRequest, RequestFormat = WebMessageFormat.Xml, ResponseFormat = WebMessageFormat.Json)]
-        [WrappedRequest]
         [JsonRepliesWithoutNulls]
         public Result UpdateUserStorageConfig(string UserId, string StorageConfigure)
         {
@@ -272,7 +261,6 @@ namespace NamespaceService
         /// </summary>
         [OperationContract]
         [WebInvoke(UriTemplate = "jsonsetuserzone", BodyStyle = WebMessageBodyStyle.WrappedRequest, RequestFormat = WebMessageFormat.Xml, ResponseFormat = WebMessageFormat.Json)]
-        [WrappedRequest]
         [JsonRepliesWithoutNulls]
         public Result SetUserAssignedZone(string UserId, string ZoneName)
         {
@@ -294,7 +282,6 @@ namespace NamespaceService
         /// </summary>
         [OperationContract]
         [WebInvoke(UriTemplate = "jsoncreateguestuser", BodyStyle = WebMessageBodyStyle.WrappedRequest, RequestFormat = WebMessageFormat.Xml, ResponseFormat = WebMessageFormat.Json)]
-        [WrappedRequest]
         [JsonRepliesWithoutNulls]
         public GuidResult CreateGuestUser(string DomainId, string FirstName, string LastName, string Email, string Password, string SendWelcomEmail)
         {
@@ -330,7 +317,6 @@ namespace NamespaceService
         /// </summary>
         [OperationContract]
         [WebInvoke(UriTemplate = "jsoncreateversiondfolderforuser", BodyStyle = WebMessageBodyStyle.WrappedRequest, RequestFormat = WebMessageFormat.Xml, ResponseFormat = WebMessageFormat.Json)]
-        [WrappedRequest]
         [JsonRepliesWithoutNulls]
         public Result CreateVersionFolderForUser(string UserId, string FolderName)
         {
@@ -377,7 +363,6 @@ namespace NamespaceService
 
         [OperationContract]
         [WebInvoke(UriTemplate = "jsonaddstorage", BodyStyle = WebMessageBodyStyle.WrappedRequest, RequestFormat = WebMessageFormat.Xml, ResponseFormat = WebMessageFormat.Json)]
-        [WrappedRequest]
         [JsonRepliesWithoutNulls]
         public Result JsonAddStorage(string Name, string Value)
         {
@@ -397,7 +382,6 @@ namespace NamespaceService
 
         [OperationContract]
         [WebInvoke(UriTemplate = "jsonremovestorage", BodyStyle = WebMessageBodyStyle.WrappedRequest, RequestFormat = WebMessageFormat.Xml, ResponseFormat = WebMessageFormat.Json)]
-        [WrappedRequest]
         [JsonRepliesWithoutNulls]
         public Result JsonRemoveStorage(string Name)
         {
@@ -411,7 +395,6 @@ namespace NamespaceService
         /// </summary>
         [OperationContract]
         [WebInvoke(UriTemplate = "jsonconfigadfortenant", BodyStyle = WebMessageBodyStyle.WrappedRequest, RequestFormat = WebMessageFormat.Xml, ResponseFormat = WebMessageFormat.Json)]
-        [WrappedRequest]
         [JsonRepliesWithoutNulls]
         public Result ConfigADForTenant(string TenantId, string Server, string User, string Password, string FriendlyDomain, string UseLDAPS,
             string ScopeOU, string IsForest)
@@ -464,7 +447,6 @@ namespace NamespaceService
         /// </summary>
         [OperationContract]
         [WebInvoke(UriTemplate = "jsonimportuserbyupn", BodyStyle = WebMessageBodyStyle.WrappedRequest, RequestFormat = WebMessageFormat.Xml, ResponseFormat = WebMessageFormat.Json)]
-        [WrappedRequest]
         [JsonRepliesWithoutNulls]
         public GuidResult ImportAdUserByUPN(string UserUPN, string StoragePlan, string StorageConfigure)
         {
@@ -473,7 +455,6 @@ namespace NamespaceService
 
         [OperationContract]
         [WebInvoke(UriTemplate = "jsonimportuserbyupnex", BodyStyle = WebMessageBodyStyle.WrappedRequest, RequestFormat = WebMessageFormat.Xml, ResponseFormat = WebMessageFormat.Json)]
-        [WrappedRequest]
         [JsonRepliesWithoutNulls]
         public GuidResult ImportAdUserByUPNEx(string UserUPN, string StoragePlan, string StorageConfigure, string ForceVersioned, string EnableOffline)
         {
@@ -513,7 +494,6 @@ namespace NamespaceService
 
         [OperationContract]
         [WebInvoke(UriTemplate = "jsonenabledare", BodyStyle = WebMessageBodyStyle.WrappedRequest, RequestFormat = WebMessageFormat.Xml, ResponseFormat = WebMessageFormat.Json)]
-        [WrappedRequest]
         [JsonRepliesWithoutNulls]
         public Result EnableDARE(string Password)
         {
@@ -522,7 +502,6 @@ namespace NamespaceService
 
         [OperationContract]
         [WebInvoke(UriTemplate = "jsondisabledare", BodyStyle = WebMessageBodyStyle.WrappedRequest, RequestFormat = WebMessageFormat.Xml, ResponseFormat = WebMessageFormat.Json)]
-        [WrappedRequest]
         [JsonRepliesWithoutNulls]
         public Result DisableDARE()
         {
@@ -535,7 +514,6 @@ namespace NamespaceService
         /// </summary>
         [OperationContract]
         [WebInvoke(UriTemplate = "jsonregworkernode", BodyStyle = WebMessageBodyStyle.WrappedRequest, RequestFormat = WebMessageFormat.Xml, ResponseFormat = WebMessageFormat.Json)]
-        [WrappedRequest]
         [JsonRepliesWithoutNulls]
         public Result JsonRegisterWorkerNode(string NodeName, string ExternalUrl, string InternalUrl, string AllowMMC)
         {
@@ -558,7 +536,6 @@ namespace NamespaceService
         /// </summary>
         [OperationContract]
         [WebInvoke(UriTemplate = "getgroupbyid", BodyStyle = WebMessageBodyStyle.Wrapped, RequestFormat = WebMessageFormat.Xml, ResponseFormat = WebMessageFormat.Xml)]
-        [WrappedRequest]
         public TallanorGroupResult GetTallanorGroupById(string GroupId)
         {
             TallanorGroupResult ret = new TallanorGroupResult();
@@ -584,7 +561,6 @@ namespace NamespaceService
         /// </summary>
         [OperationContract]
         [WebInvoke(UriTemplate = "getwebappticket", BodyStyle = WebMessageBodyStyle.WrappedRequest, RequestFormat = WebMessageFormat.Xml, ResponseFormat = WebMessageFormat.Json)]
-        [WrappedRequest]
         [JsonRepliesWithoutNulls]
         public Result GetRawWebAppTicket(string Uri)
         {
@@ -605,7 +581,6 @@ namespace NamespaceService
         /// </summary>
         [OperationContract]
         [WebInvoke(UriTemplate = "enablefilepubliclink", BodyStyle = WebMessageBodyStyle.WrappedRequest, RequestFormat = WebMessageFormat.Xml, ResponseFormat = WebMessageFormat.Json)]
-        [WrappedRequest]
         [JsonRepliesWithoutNulls]
         public Result EnableFilePublicLink(string FileUri)
         {
