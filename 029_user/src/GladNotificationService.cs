@@ -367,7 +367,7 @@ namespace user
         void RestScan()
         {
             WcfClientLibStorage mLibStorage = new WcfClientLibStorage();
-            mLibStorage.UserEndPoint = "http://localhost/namespace/n.svc/";
+            mLibStorage.UserEndPoint = NamespaceServer;
             // The watermark is sent as UTC ticks in text, while mLastScanTime itself is kept in
             // local time and advanced from the returned items.
             ChangeNotificationResult result = mLibStorage.Storage_LoadRecentChangeNumber(mLastScanTime.ToUniversalTime().Ticks.ToString());
@@ -422,6 +422,19 @@ namespace user
         }
 
         /// <summary>
+        /// This node's namespace service: the LocalNamespaceServer setting, as LoadBalancer reads it (not through
+        /// LoadBalancer, whose node info asks for a change number itself).
+        /// </summary>
+        static string NamespaceServer
+        {
+            get
+            {
+                string server = ConfigurationManager.AppSettings["LocalNamespaceServer"];
+                return String.IsNullOrEmpty(server) ? "http://localhost/namespace/n.svc/" : server;
+            }
+        }
+
+        /// <summary>
         /// Each call builds a new client against the local namespace service and blocks until it
         /// answers. The caller's Windows identity is logged to trace access problems.
         /// </summary>
@@ -430,7 +443,7 @@ namespace user
             Trace.WriteLine("[cn][RestGetChangeNumber]:" + Id + "," + System.Security.Principal.WindowsIdentity.GetCurrent().Name);
 
             WcfClientLibStorage mLibStorage = new WcfClientLibStorage();
-            mLibStorage.UserEndPoint = "http://localhost/namespace/n.svc/";
+            mLibStorage.UserEndPoint = NamespaceServer;
             return mLibStorage.Storage_GetChangeNumber(Id);
         }
 
@@ -439,7 +452,7 @@ namespace user
             Trace.WriteLine("[cn][RestSetChangeNumber]:" + Id + "," + System.Security.Principal.WindowsIdentity.GetCurrent().Name);
 
             WcfClientLibStorage mLibStorage = new WcfClientLibStorage();
-            mLibStorage.UserEndPoint = "http://localhost/namespace/n.svc/";
+            mLibStorage.UserEndPoint = NamespaceServer;
             return mLibStorage.Storage_SetChangeNumber(Id);
         }
     }

@@ -214,7 +214,12 @@ namespace user
             if (step == NEXT_STEP.Post.ToString("f") || step == NEXT_STEP.HTTP_Multipart.ToString("f")
                 || step == NEXT_STEP.POST_UPLOAD.ToString("f") || step == NEXT_STEP.nfs_plugin.ToString("f"))
                 return null;
-            HttpWebRequest upload = (HttpWebRequest)WebRequest.Create(UploadResult.Url);
+            // A file-server ticket is for this node's own handler: sent to the address the node knows itself by.
+            string url = UploadResult.Url;
+            int own = url.IndexOf("storage/filesvr.up?");
+            if (own != -1)
+                url = LoadBalancer.GetCurrentNode().m_NameSpaceServer.Replace("namespace/n.svc/", "") + url.Substring(own);
+            HttpWebRequest upload = (HttpWebRequest)WebRequest.Create(url);
             upload.Method = string.IsNullOrEmpty(UploadResult.Method) ? "PUT" : UploadResult.Method;
             upload.AllowWriteStreamBuffering = false;
             SetHeaders(upload, UploadResult.Meta);

@@ -240,7 +240,11 @@ namespace NamespaceService
                 return ret;
             if (t.Path.Length == 0)
                 return Fail(ret, FAILED_REASON.INVALID_PATH.ToString());
-            return t.Client.Worker.UploadFile(t.Path, useragent ?? Hdr("x-glad-useragent"));
+            UploadResult ur = t.Client.Worker.UploadFile(t.Path, useragent ?? Hdr("x-glad-useragent"));
+            // The storage node that carries the upload reports it (reportchange for the quota, firechangenotification).
+            if (ur != null && ur.Success)
+                ur.ReportSizeChange = ur.NeedsReport = true;
+            return ur;
         }
 
         static bool IsTrue(string s)
