@@ -167,7 +167,7 @@ namespace VelteZo
                         m_Perf.EndRequest(true, 0);
                         context.Response.AddHeader("Content-Type", "text/plain");
                         context.Response.Write("Please Set Cookie");
-                        context.Response.Status = "Unauthorized";
+                        context.Response.Status = "401 Unauthorized";
                         context.Response.StatusCode = 401;
                         return;
 

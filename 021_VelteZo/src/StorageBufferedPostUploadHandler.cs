@@ -80,7 +80,7 @@ namespace VelteZo
                 {
                     context.Response.AddHeader("Content-Type", "text/plain");
                     context.Response.Write("Please Set Cookie");
-                    context.Response.Status = "Unauthorized";
+                    context.Response.Status = "401 Unauthorized";
                     context.Response.StatusCode = 401;
                     return;
                 }

@@ -351,7 +351,7 @@ namespace VelteZo
                 // relative offset of the zip64 central directory record (64bit)
                 m_BinaryWriter.Write(((ulong)m_Offset + m_CDSize));
                 // total number of disks (32bit)
-                m_BinaryWriter.Write((uint)0x00);
+                m_BinaryWriter.Write((uint)0x01);
                 // Zip64 End of central directory locator - end
 
                 // End of central directory record - begin

@@ -330,15 +330,16 @@ namespace user
                 {
                     s3config.UseAccelerateEndpoint = true;
                 }
+                // The SDK takes the access point whole, with its scheme and port.
                 else if (StorageInfo.accesspoint.ToLower().StartsWith("https://"))
                 {
                     s3config.UseHttp = true;
-                    s3config.ServiceURL = StorageInfo.accesspoint.Substring(8);
+                    s3config.ServiceURL = StorageInfo.accesspoint;
                 }
                 else if (StorageInfo.accesspoint.ToLower().StartsWith("http://"))
                 {
                     s3config.UseHttp = true;
-                    s3config.ServiceURL = StorageInfo.accesspoint.Substring(7);
+                    s3config.ServiceURL = StorageInfo.accesspoint;
                 }
             }
             return s3config;

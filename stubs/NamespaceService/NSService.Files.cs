@@ -116,6 +116,7 @@ namespace NamespaceService
             t.Client.x_glad_dirfilter = Hdr("x-glad-dirfilter");
             t.Client.x_glad_uploadcap = Hdr("x-glad-uploadcap");
             t.Client.x_glad_srctime = Hdr("x-glad-srctime");
+            t.Client.x_glad_uploadpara = Hdr("x-glad-uploadpara");
             if (t.Client.Worker == null)
             {
                 ret.Success = false;
