@@ -359,7 +359,7 @@ namespace VelteZo
                 // number of this disk (16bit)
                 m_BinaryWriter.Write((ushort)0x0);
                 // number of the disk with the start of the central directory (16bit)
-                m_BinaryWriter.Write((ushort)0xffff);
+                m_BinaryWriter.Write((ushort)0x0);
                 // total number of entries on this disk (16bit)
                 m_BinaryWriter.Write((ushort)0xffff);
                 // total number of entries (16bit)

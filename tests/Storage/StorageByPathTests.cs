@@ -1,0 +1,279 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Net;
+using System.Text;
+using System.Threading;
+using System.Xml.Linq;
+using FileServerSuite.Tests.Server;
+using user;
+using VelteZo;
+using Xunit;
+
+namespace FileServerSuite.Tests.Storage
+{
+    // The storage node's jobs that name a path rather than a ticket, so they go through the namespace service of the
+    // running server (/namespace/n.svc): uploads (PUT, synced PUT, form POST, u.svc sessions), downloads and ZIPs, and
+    // what the node reports back (size, change, last-modified time). A signed-in user of a tenant whose home storage is
+    // a folder of this machine (file-server back-end).
+    [Collection("Server")]
+    public class StorageByPathTests
+    {
+        const string ns = "http://tempuri.org/";
+        readonly ServerFixture server;
+        readonly string root = Path.Combine(Path.GetTempPath(), "storage-path-" + Guid.NewGuid().ToString("N"));
+        readonly string token;
+        readonly DBUser user;
+
+        public StorageByPathTests(ServerFixture server)
+        {
+            this.server = server;
+            string admin = "sa" + Guid.NewGuid().ToString("N").Substring(0, 10) + "@test.example";
+            string email = "su" + Guid.NewGuid().ToString("N").Substring(0, 10) + "@test.example";
+            Assert.True(FenlaLix.RegisterAdminUser("Ann", "Admin", admin, "AdminPass1", "Org", null).Success);
+            DBUser adminUser = UserTable.GetUserByEmail(admin);
+            Directory.CreateDirectory(root);
+            VelteZoDescriptor d = new VelteZoDescriptor();
+            d.Guid = d.Name = Common.HomeStorageServiceString;
+            d.Endpoint = "http://127.0.0.1/gladfilesvr/f.svc/";
+            d.AccessPoint = root;
+            d.UserName = "filesvr";
+            ClusterSettings.AddOrUpdateUserSetting(adminUser.DomainId, Common.HomeStorageServiceString, d.toXml(), "service_storage");
+            Assert.True(FenlaLix.CreateUser(adminUser.DomainId, adminUser.UserGuid, "Bob", "User", email, "Secret#1", false, true, new List<NamedValue>(), true, false, false).Success);
+            user = UserTable.GetUserByEmail(email);
+            token = SignIn(server, email, "Secret#1");
+        }
+
+        // The client core's sign-in at the namespace service; the reply's Cookie is the token the node takes.
+        internal static string SignIn(ServerFixture server, string email, string password)
+        {
+            string body = "<XMLCloudLogin xmlns=\"" + ns + "\"><username>" + email + "</username><password>" + password + "</password></XMLCloudLogin>";
+            Answer a = Send("POST", server.BaseUrl + "namespace/n.svc/xmlcloudlogin", Encoding.UTF8.GetBytes(body), "application/xml");
+            return XElement.Parse(a.Text).Descendants().First(e => e.Name.LocalName == "Cookie").Value;
+        }
+
+        string Home(params string[] path)
+        {
+            return Path.Combine(new[] { root, Common.HomeStorageServiceString, user.UserGuid.ToString() }.Concat(path).ToArray());
+        }
+
+        internal class Answer
+        {
+            public int Status;
+            public byte[] Body;
+            public string Text { get { return Encoding.UTF8.GetString(Body); } }
+        }
+
+        internal static Answer Send(string method, string url, byte[] body, string contentType, params string[] headers)
+        {
+            HttpWebRequest req = (HttpWebRequest)WebRequest.Create(url);
+            req.Method = method;
+            req.Timeout = 120000;
+            for (int i = 0; i + 1 < headers.Length; i += 2)
+                req.Headers[headers[i]] = headers[i + 1];
+            if (contentType != null)
+                req.ContentType = contentType;
+            if (body != null)
+                using (Stream s = req.GetRequestStream())
+                    s.Write(body, 0, body.Length);
+            HttpWebResponse resp;
+            try
+            {
+                resp = (HttpWebResponse)req.GetResponse();
+            }
+            catch (WebException e) when (e.Response != null)
+            {
+                resp = (HttpWebResponse)e.Response;
+            }
+            using (resp)
+            using (MemoryStream ms = new MemoryStream())
+            {
+                resp.GetResponseStream().CopyTo(ms);
+                return new Answer { Status = (int)resp.StatusCode, Body = ms.ToArray() };
+            }
+        }
+
+        static byte[] Bytes(string s)
+        {
+            return Encoding.UTF8.GetBytes(s);
+        }
+
+        internal static void WaitFor(Func<bool> done)
+        {
+            for (int i = 0; i < 100 && !done(); i++)
+                Thread.Sleep(200);
+            Assert.True(done());
+        }
+
+        string Node(string handler)
+        {
+            return server.BaseUrl + "storage/" + handler;
+        }
+
+        // A u.svc call as the client sends it: the operation's element, the reply's members without a namespace.
+        XElement Proxy(string op, string members)
+        {
+            Answer a = Send("POST", Node("u.svc/" + op.ToLower()), Bytes("<" + op + " xmlns=\"" + ns + "\">" + members + "</" + op + ">"),
+                "application/xml; charset=utf-8", "x-glad-token", token);
+            Assert.Equal(200, a.Status);
+            return XElement.Parse(a.Text).Descendants().First(e => e.Name.LocalName == op + "Result");
+        }
+
+        static string Field(XElement e, string name)
+        {
+            return e.Elements().First(x => x.Name.LocalName == name).Value;
+        }
+
+        // The PUT is carried to the storage the namespace names; the node then books the size on the user's quota, records
+        // the change in the change log and sets the client's last-modified time.
+        [Fact]
+        public void PutUploadByPathReportsToTheNamespace()
+        {
+            Answer a = Send("PUT", Node("proxiedupload.up"), Bytes("put by path"), null,
+                "x-glad-token", token, "x-glad-altpath", "up/put.txt", "x-glad-lastdate", "2020-01-02 03:04:05Z");
+            Assert.Equal(200, a.Status);
+            Assert.Equal("put by path", File.ReadAllText(Home("up", "put.txt")));
+            Assert.Equal(11, QuotaTable.GetUserQuota(user.UserGuid).Used);
+            WaitFor(() => File.GetLastWriteTimeUtc(Home("up", "put.txt")) == new DateTime(2020, 1, 2, 3, 4, 5, DateTimeKind.Utc));
+            WaitFor(() => (GladReadOnlyLogginDB.GetUserFolderChanges(user.DomainId, user.UserGuid, 10, 0, "up") ?? new List<FenraTra>())
+                .Any(c => c.Action == "updatefile" && c.ResolvedFileName.TrimStart('/') == "up/put.txt"));
+        }
+
+        [Fact]
+        public void SyncedPutUploadByPathStoresTheFile()
+        {
+            Assert.Equal(200, Send("PUT", Node("syncedupload.up"), Bytes("synced"), null, "x-glad-token", token, "x-glad-altpath", "up/synced.txt").Status);
+            Assert.Equal("synced", File.ReadAllText(Home("up", "synced.txt")));
+        }
+
+        [Fact]
+        public void FormPostUploadStoresTheFile()
+        {
+            string form = "--b0\r\nContent-Disposition: form-data; name=\"x_glad_token\"\r\n\r\n" + token + "\r\n"
+                + "--b0\r\nContent-Disposition: form-data; name=\"x_glad_altpath\"\r\n\r\nup/posted.txt\r\n"
+                + "--b0\r\nContent-Disposition: form-data; name=\"file\"; filename=\"x.txt\"\r\nContent-Type: text/plain\r\n\r\nposted\r\n--b0--\r\n";
+            Assert.Equal(200, Send("POST", Node("postupload.up"), Bytes(form), "multipart/form-data; boundary=b0").Status);
+            Assert.Equal("posted", File.ReadAllText(Home("up", "posted.txt")));
+        }
+
+        // Without a token every upload handler answers 401 (its Status line is "401 Unauthorized").
+        [Fact]
+        public void UploadsWithoutTokenOrToAnotherUsersTokenAreRefused()
+        {
+            Assert.Equal(401, Send("PUT", Node("proxiedupload.up"), Bytes("x"), null, "x-glad-altpath", "up/no.txt").Status);
+            Assert.Equal(401, Send("PUT", Node("syncedupload.up"), Bytes("x"), null, "x-glad-altpath", "up/no.txt").Status);
+            string form = "--b0\r\nContent-Disposition: form-data; name=\"x_glad_altpath\"\r\n\r\nup/no.txt\r\n"
+                + "--b0\r\nContent-Disposition: form-data; name=\"file\"; filename=\"x.txt\"\r\n\r\nx\r\n--b0--\r\n";
+            Assert.Equal(401, Send("POST", Node("postupload.up"), Bytes(form), "multipart/form-data; boundary=b0").Status);
+            Assert.Equal(401, Send("PUT", Node("proxiedupload.up"), Bytes("x"), null, "x-glad-token", "bogus", "x-glad-altpath", "up/no.txt").Status);
+            Assert.Equal(400, Send("PUT", Node("proxiedupload.up"), Bytes("x"), null, "x-glad-token", token).Status);
+            Assert.False(File.Exists(Home("up", "no.txt")));
+        }
+
+        [Fact]
+        public void DownloadByPathStreamsTheFile()
+        {
+            Directory.CreateDirectory(Home("dl"));
+            File.WriteAllText(Home("dl", "a.txt"), "download me");
+            Answer a = Send("GET", Node("download.dn?f=dl/a.txt"), null, null, "x-glad-token", token);
+            Assert.Equal(200, a.Status);
+            Assert.Equal("download me", a.Text);
+            // The storage's reason comes back as the body; without a token the node asks nobody.
+            Answer none = Send("GET", Node("download.dn?f=dl/none.txt"), null, null, "x-glad-token", token);
+            Assert.Equal(500, none.Status);
+            Assert.Equal(FAILED_REASON.NOT_FOUND.ToString(), none.Text);
+            Answer anon = Send("GET", Node("download.dn?f=dl/a.txt"), null, null);
+            Assert.Equal(401, anon.Status);
+            Assert.Equal(FAILED_REASON.WRONG_TOKEN_OR_EXPIRED.ToString(), anon.Text);
+        }
+
+        static Dictionary<string, string> Unzip(byte[] zip)
+        {
+            using (ZipArchive archive = new ZipArchive(new MemoryStream(zip)))
+                return archive.Entries.ToDictionary(e => e.FullName, e => new StreamReader(e.Open()).ReadToEnd());
+        }
+
+        void Tree()
+        {
+            Directory.CreateDirectory(Home("tree", "sub"));
+            File.WriteAllText(Home("tree", "a.txt"), "A");
+            File.WriteAllText(Home("tree", "sub", "b.txt"), "BB");
+        }
+
+        [Fact]
+        public void FolderComesAsZip()
+        {
+            Tree();
+            Answer a = Send("GET", Node("zip.dn?f=tree"), null, null, "x-glad-token", token);
+            Assert.Equal(200, a.Status);
+            Dictionary<string, string> files = Unzip(a.Body);
+            Assert.Equal("A", files["tree/a.txt"]);
+            Assert.Equal("BB", files["tree/sub/b.txt"]);
+            // The zip64 end locator names its one disk (readers such as Info-ZIP refuse 0).
+            int locator = a.Body.Length - 22 - 20;
+            Assert.Equal(0x07064b50u, BitConverter.ToUInt32(a.Body, locator));
+            Assert.Equal(1u, BitConverter.ToUInt32(a.Body, locator + 16));
+        }
+
+        // A list of files and folders is registered (multireq.dn) and its ticket fetched as one ZIP (multi.dn).
+        [Fact]
+        public void SelectedFilesComeAsOneZip()
+        {
+            Tree();
+            string list = Convert.ToBase64String(Bytes("tree\na.txt\t0\t1\nsub\t1\t0"));
+            Answer ticket = Send("POST", Node("multireq.dn"), Bytes("list=" + Uri.EscapeDataString(list)), "application/x-www-form-urlencoded", "x-glad-token", token);
+            Assert.Equal(200, ticket.Status);
+            Answer zip = Send("GET", Node("multi.dn?f=" + ticket.Text), null, null, "x-glad-token", token);
+            Assert.Equal(200, zip.Status);
+            Dictionary<string, string> files = Unzip(zip.Body);
+            Assert.Equal("A", files["a.txt"]);
+            Assert.Equal("BB", files["sub/b.txt"]);
+
+            // An unknown ticket is told in the body: the answer already streams when the ticket is read.
+            Assert.Equal("Access is denied: bad ticket", Send("GET", Node("multi.dn?f=" + Guid.NewGuid()), null, null, "x-glad-token", token).Text);
+            Assert.Equal(403, Send("GET", Node("multi.dn?f=" + ticket.Text), null, null).Status);
+            Assert.Equal(403, Send("POST", Node("multireq.dn"), Bytes("list=" + Uri.EscapeDataString(list)), "application/x-www-form-urlencoded", "x-glad-token", "bogus").Status);
+        }
+
+        // u.svc's session: the namespace names the route (file server: chunks by ticket), chunks go to part.up, the end
+        // commits the file and sets the last-modified time the session began with.
+        [Fact]
+        public void UploadSessionByPathEndsInTheFile()
+        {
+            XElement begin = Proxy("BeginUploadSessionXML", "<Path>up/session.txt</Path><Size>12</Size><OrigSize>0</OrigSize><LastModified>2021-05-06 07:08:09Z</LastModified>");
+            Assert.Equal("true", Field(begin, "Success"));
+            string sid = Field(begin, "SessionId");
+            Assert.Equal(200, Send("PUT", Node("part.up"), Bytes("chunked "), null, "x-glad-sessionid", sid, "x-glad-offset", "0").Status);
+            Assert.Equal(200, Send("PUT", Node("part.up"), Bytes("file"), null, "x-glad-sessionid", sid, "x-glad-offset", "8").Status);
+            Assert.Equal("true", Field(Proxy("EndUploadSessionXML", "<SessionId>" + sid + "</SessionId>"), "Success"));
+            Assert.Equal("chunked file", File.ReadAllText(Home("up", "session.txt")));
+            WaitFor(() => File.GetLastWriteTimeUtc(Home("up", "session.txt")) == new DateTime(2021, 5, 6, 7, 8, 9, DateTimeKind.Utc));
+
+            XElement none = Proxy("BeginUploadSessionXML", "<Path></Path><Size>1</Size><OrigSize>0</OrigSize><LastModified></LastModified>");
+            Assert.Equal("false", Field(none, "Success"));
+            Assert.Equal(FAILED_REASON.INVALID_PATH.ToString(), Field(none, "Reason"));
+        }
+
+        // The change numbers a node that is not the namespace asks for (GladConfigChangeNotificationMgr's REST calls):
+        // one kept per id, a new one on set, and the recent list with it.
+        [Fact]
+        public void ChangeNumbersComeFromTheNamespace()
+        {
+            WcfClientLibStorage nsc = new WcfClientLibStorage();
+            nsc.UserEndPoint = server.BaseUrl + "namespace/n.svc/";
+            Guid id = Guid.NewGuid();
+            DateTime before = DateTime.UtcNow.AddSeconds(-1);
+            long first = nsc.Storage_GetChangeNumber(id);
+            Assert.NotEqual(0L, first);
+            Assert.Equal(first, nsc.Storage_GetChangeNumber(id));
+            long second = nsc.Storage_SetChangeNumber(id);
+            Assert.True(second > first);
+            Assert.Equal(second, nsc.Storage_GetChangeNumber(id));
+            WaitFor(() => (nsc.Storage_LoadRecentChangeNumber(before.Ticks.ToString()).Changes ?? new List<ChangeNotificationItem>())
+                .Any(c => c.Id == id && c.ChangeNo == second));
+            Assert.False(nsc.Storage_LoadRecentChangeNumber("not ticks").Success);
+        }
+    }
+}
