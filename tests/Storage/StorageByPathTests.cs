@@ -256,6 +256,36 @@ namespace FileServerSuite.Tests.Storage
             Assert.Equal(FAILED_REASON.INVALID_PATH.ToString(), Field(none, "Reason"));
         }
 
+        // The antivirus filter of the upload path (FilterAlvovio, chosen by the AntivirusEngine setting) against the ICAP
+        // stand-in: a clean stream is stored, a stream holding the EICAR test string is refused. The synced PUT holds the
+        // bytes until the verdict; the streaming PUT answers 422 once the verdict comes after its last write.
+        [Fact]
+        public void UploadsPassTheVirusScan()
+        {
+            IcapEngine.IcapServer engine = new IcapEngine.IcapServer(0);
+            engine.Start();
+            ClusterSettings.AddOrUpdateSetting("AlvovioAddr", "127.0.0.1", "group_policy");
+            ClusterSettings.AddOrUpdateSetting("AlvovioPort", "" + engine.Port, "group_policy");
+            ClusterSettings.AddOrUpdateSetting("AntivirusEngine", "D22F1E36-C4F3-497B-8018-B61A3E94F677", "group_policy");
+            try
+            {
+                byte[] eicar = Bytes(@"X5O!P%@AP[4\PZX54(P^)7CC)7}$EICAR-" + "STANDARD-ANTIVIRUS-TEST-FILE!$H+H*");
+                Assert.Equal(200, Send("PUT", Node("syncedupload.up"), Bytes("clean"), null, "x-glad-token", token, "x-glad-altpath", "av/clean.txt").Status);
+                Assert.Equal("clean", File.ReadAllText(Home("av", "clean.txt")));
+                Assert.Equal(403, Send("PUT", Node("syncedupload.up"), eicar, null, "x-glad-token", token, "x-glad-altpath", "av/eicar.txt").Status);
+                Assert.False(File.Exists(Home("av", "eicar.txt")));
+                Assert.Equal(200, Send("PUT", Node("proxiedupload.up"), Bytes("clean too"), null, "x-glad-token", token, "x-glad-altpath", "av/clean2.txt").Status);
+                Assert.Equal(422, Send("PUT", Node("proxiedupload.up"), eicar, null, "x-glad-token", token, "x-glad-altpath", "av/eicar2.txt").Status);
+            }
+            finally
+            {
+                ClusterSettings.DeleteSetting("AntivirusEngine", "group_policy");
+                ClusterSettings.DeleteSetting("AlvovioAddr", "group_policy");
+                ClusterSettings.DeleteSetting("AlvovioPort", "group_policy");
+                engine.Stop();
+            }
+        }
+
         // The change numbers a node that is not the namespace asks for (GladConfigChangeNotificationMgr's REST calls):
         // one kept per id, a new one on set, and the recent list with it.
         [Fact]
