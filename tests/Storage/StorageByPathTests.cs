@@ -127,7 +127,7 @@ namespace FileServerSuite.Tests.Storage
         }
 
         // The PUT is carried to the storage the namespace names; the node then books the size on the user's quota, records
-        // the change in the change log and sets the client's last-modified time.
+        // the change in the change log and sets the client's last-modified time (the size and time are posted unawaited).
         [Fact]
         public void PutUploadByPathReportsToTheNamespace()
         {
@@ -135,7 +135,7 @@ namespace FileServerSuite.Tests.Storage
                 "x-glad-token", token, "x-glad-altpath", "up/put.txt", "x-glad-lastdate", "2020-01-02 03:04:05Z");
             Assert.Equal(200, a.Status);
             Assert.Equal("put by path", File.ReadAllText(Home("up", "put.txt")));
-            Assert.Equal(11, QuotaTable.GetUserQuota(user.UserGuid).Used);
+            WaitFor(() => QuotaTable.GetUserQuota(user.UserGuid).Used == 11);
             WaitFor(() => File.GetLastWriteTimeUtc(Home("up", "put.txt")) == new DateTime(2020, 1, 2, 3, 4, 5, DateTimeKind.Utc));
             WaitFor(() => (GladReadOnlyLogginDB.GetUserFolderChanges(user.DomainId, user.UserGuid, 10, 0, "up") ?? new List<FenraTra>())
                 .Any(c => c.Action == "updatefile" && c.ResolvedFileName.TrimStart('/') == "up/put.txt"));
