@@ -351,7 +351,7 @@ namespace VelteZo
                 // relative offset of the zip64 central directory record (64bit)
                 m_BinaryWriter.Write(((ulong)m_Offset + m_CDSize));
                 // total number of disks (32bit)
-                m_BinaryWriter.Write((uint)0x00);
+                m_BinaryWriter.Write((uint)0x01);
                 // Zip64 End of central directory locator - end
 
                 // End of central directory record - begin
@@ -359,7 +359,7 @@ namespace VelteZo
                 // number of this disk (16bit)
                 m_BinaryWriter.Write((ushort)0x0);
                 // number of the disk with the start of the central directory (16bit)
-                m_BinaryWriter.Write((ushort)0xffff);
+                m_BinaryWriter.Write((ushort)0x0);
                 // total number of entries on this disk (16bit)
                 m_BinaryWriter.Write((ushort)0xffff);
                 // total number of entries (16bit)

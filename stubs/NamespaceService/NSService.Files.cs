@@ -118,6 +118,7 @@ namespace NamespaceService
             t.Client.x_glad_dirfilter = Hdr("x-glad-dirfilter");
             t.Client.x_glad_uploadcap = Hdr("x-glad-uploadcap");
             t.Client.x_glad_srctime = Hdr("x-glad-srctime");
+            t.Client.x_glad_uploadpara = Hdr("x-glad-uploadpara");
             if (t.Client.Worker == null)
             {
                 ret.Success = false;
@@ -243,7 +244,11 @@ namespace NamespaceService
                 return ret;
             if (t.Path.Length == 0)
                 return Fail(ret, FAILED_REASON.INVALID_PATH.ToString());
-            return t.Client.Worker.UploadFile(t.Path, useragent ?? Hdr("x-glad-useragent"));
+            UploadResult ur = t.Client.Worker.UploadFile(t.Path, useragent ?? Hdr("x-glad-useragent"));
+            // The storage node that carries the upload reports it (reportchange for the quota, firechangenotification).
+            if (ur != null && ur.Success)
+                ur.ReportSizeChange = ur.NeedsReport = true;
+            return ur;
         }
 
         static bool IsTrue(string s)
