@@ -15,6 +15,7 @@ namespace NamespaceService
 {
     [ServiceContract(Namespace = "http://tempuri.org/")]
     [AspNetCompatibilityRequirements(RequirementsMode = AspNetCompatibilityRequirementsMode.Allowed)]
+    [ServiceBehavior(InstanceContextMode = InstanceContextMode.PerCall, ConcurrencyMode = ConcurrencyMode.Multiple)]
     public partial class NSService
     {
         // Served requests: the counters nodeperf reports.
