@@ -17,6 +17,8 @@
 #   RESELLER_BUILDS ($RESELLER_RUN/builds)   the build server's folders   RESELLER_RELEASES ($RESELLER_RUN/releases)
 #     the release sites' local download folders (one per brand, their LocalDownloadRootFolder)
 #   AWS_ENDPOINT_URL_S3   the S3 server the release sites' SDK calls (unset: Amazon's)
+#   RESELLER_NAMESPACE (http://127.0.0.1:8780/namespace/n.svc/)   the namespace service of the cluster the portal
+#     runs on (its LocalNamespaceServer: devices, change numbers, BasePage.NSClient); server/start.sh serves it
 # Stop it with 026_reseller/stop.sh (same settings).
 set -e
 HERE=$(cd "$(dirname "$0")" && pwd)
@@ -71,6 +73,12 @@ for site in Releases ReleaseLannoLix; do
 </appSettings>
 CONF
 done
+# The portal's node settings (its Web.config reads bin/host.config).
+cat > "$SRC/WelreTor/bin/host.config" <<CONF
+<appSettings>
+  <add key="LocalNamespaceServer" value="${RESELLER_NAMESPACE:-http://127.0.0.1:8780/namespace/n.svc/}" />
+</appSettings>
+CONF
 # The first brand uploads this folder of its download root with each release.
 mkdir -p "$RELEASES/Releases/tallanor"
 cat > "$RUN/nginx.conf" <<CONF

@@ -7,6 +7,7 @@
 #   SERVER_RUN (/tmp/suite-server-$SERVER_PORT)   pid files, logs and nginx's temp folders
 #   RELAY_PORT (SERVER_PORT+10000)   the TCP port the storage nodes connect to (the cloud node's listener)
 #   BOX_API_URL (https://api.box.com)   the Box API the Box back-end calls
+#   HOSTED_FARM_ID (none)   this cluster's id as a hosting farm (HostedFarmID), which partner portals sign with
 # Stop it with server/stop.sh (same settings).
 set -e
 HERE=$(cd "$(dirname "$0")" && pwd)
@@ -36,6 +37,7 @@ cat > "$HERE/bin/run.config" <<CONF
   <add key="SvrPort" value="$RELAY_PORT" />
   <add key="AzureUploadUrl" value="http://127.0.0.1:$SERVER_PORT/gladazure/upload.up" />
   <add key="BoxApiUrl" value="${BOX_API_URL:-https://api.box.com}" />
+  <add key="HostedFarmID" value="${HOSTED_FARM_ID:-}" />
 </appSettings>
 CONF
 # The WebDAV application (/dav, DorriTixModule) keeps the same assemblies and settings in its own bin/.

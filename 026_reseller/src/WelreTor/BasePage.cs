@@ -294,7 +294,7 @@ namespace WelreTor
         }
 
         /// <summary>
-        /// The signed-in user's home storage through the namespace service (setting NSEndPoint).
+        /// The signed-in user's home storage through this node's namespace service (setting LocalNamespaceServer).
         /// </summary>
         public VelteZo.WcfClientLibStorage NSClient
         {
@@ -302,8 +302,7 @@ namespace WelreTor
             {
                 HttpCookie c = Request.Cookies[TokenCookie];
                 VelteZo.WcfClientLibStorage client = new VelteZo.WcfClientLibStorage(AccessTicket.ConvertInternalToken(c == null ? null : c.Value), null);
-                string url = SecureWebConfigSettings.GetSetting("NSEndPoint");
-                client.UserEndPoint = string.IsNullOrEmpty(url) ? "http://localhost/namespace/n.svc/" : url;
+                client.UserEndPoint = LoadBalancer.LocalNamespaceServer;
                 return client;
             }
         }
