@@ -27,6 +27,10 @@ if ! mysqladmin -h 127.0.0.1 -u suite -psuite ping >/dev/null 2>&1; then
   service mariadb start >/dev/null 2>&1 || sudo service mariadb start >/dev/null
 fi
 sh "$ROOT/029_user/dbsettings.sh" "$HERE/bin" "$SERVER_DB"
+# This host's entry of the cluster's web nodes: its external root, on which the storage workers hand out upload and
+# download URLs (root;namespace;portal;relay;local storage); and, unless one is set, this server as the backup server.
+(cd "$HERE/bin" && csharp -r:./user.dll -e "bool ok = user.ClusterSettings.AddOrUpdateSetting(System.Net.Dns.GetHostName().ToLower(), \"http://127.0.0.1:$SERVER_PORT;http://127.0.0.1:$SERVER_PORT/namespace/n.svc/;http://127.0.0.1:$SERVER_PORT/portal/;127.0.0.1;http://127.0.0.1:$SERVER_PORT/localstor/n.svc/\", user.Common.WEB_NODES);
+if (string.IsNullOrEmpty(user.ClusterSettings.GetSingleSetting(\"BackupAP\", \"backup_settings\"))) ok = user.ClusterSettings.AddOrUpdateSetting(\"BackupAP\", \"http://127.0.0.1:$SERVER_PORT\", \"backup_settings\");" </dev/null)
 # This run's settings (Web.config's appSettings read them from bin/run.config): where the storage nodes'
 # listener binds (SvrAddr, SvrPort), this server's own Azure upload.up, the Box API, and the server's own address.
 cat > "$HERE/bin/run.config" <<CONF
@@ -45,7 +49,7 @@ cp -u "$HERE/bin/"*.dll "$HERE/bin/run.config" "$HERE/dav/bin/"
 cat > "$RUN/nginx.conf" <<CONF
 worker_processes 1; pid $RUN/nginx.pid; error_log $RUN/nginx-error.log;
 events { worker_connections 256; }
-http { access_log off; client_max_body_size 0; client_body_temp_path $RUN/tmp; fastcgi_temp_path $RUN/tmp;
+http { access_log off; client_max_body_size 0; underscores_in_headers on; client_body_temp_path $RUN/tmp; fastcgi_temp_path $RUN/tmp;
   proxy_temp_path $RUN/tmp; uwsgi_temp_path $RUN/tmp; scgi_temp_path $RUN/tmp;
   fastcgi_read_timeout 3600; fastcgi_request_buffering off; fastcgi_buffering off;
   server { listen 127.0.0.1:$SERVER_PORT;

@@ -97,6 +97,11 @@ namespace macclientshell
         }
         public void AddParameter(DbCommand cmd, string parameterName, object value)
         {
+            // Mono.Data.Sqlite converts a UInt64 with overflow checking; stored as System.Data.SQLite stores it (its bits).
+            if (value is ulong)
+            {
+                value = unchecked((long)(ulong)value);
+            }
             ((SQLiteCommand)cmd).Parameters.AddWithValue(parameterName, value);
         }
         /// <summary>
