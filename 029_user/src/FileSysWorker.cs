@@ -138,7 +138,7 @@ namespace user
                     if (System.ServiceModel.Web.WebOperationContext.Current != null)
                     {
                         Uri baseUri = System.ServiceModel.Web.WebOperationContext.Current.IncomingRequest.UriTemplateMatch.BaseUri;
-                        incoming = baseUri.Scheme + "://" + baseUri.DnsSafeHost;
+                        incoming = baseUri.GetLeftPart(UriPartial.Authority);
                         if (string.Compare(baseUri.DnsSafeHost, "localhost", true) == 0 || baseUri.IsLoopback)
                         {
                             Trace.WriteLine("[filesvr]:GetExternalDNS, local host:[" + incoming + "]");

@@ -33,6 +33,7 @@ namespace macclientshell
 
             BrandingMgr.Initialize();
             CSSettings.Initialize();
+            WOSSettings.Initialize();
             ClientCtrl.InitializeClientControl();
             ClientCtrl.ClientVer = ClientOSEnv.ClientVersion;
             ClientCtrl.InstanceId = CSSettings.GetSingleSetting("InstanceId", CSSettings.TagLastSession);
