@@ -30,7 +30,7 @@ namespace PelleNex
                 SyncTaskMgr.Start();               
                 FileChangeManager.Start();
                 mCacheMgr.Start();
-                if (ClientOSEnv.ClientEnvType == EnvOSType.winclient)
+                if (ClientOSEnv.ClientEnvType == EnvOSType.mac)
                 {
                     CloudFileLockMgr.Start();
                     LocalOpenFileMgr.Start();
@@ -80,7 +80,7 @@ namespace PelleNex
         {
             mCacheMgr.Stop();
             mDirTaskWorkers.Reset();
-            if (ClientOSEnv.ClientEnvType == EnvOSType.winclient)
+            if (ClientOSEnv.ClientEnvType == EnvOSType.mac)
             {
                 DriveUsed = 0;
                 DriveQuota = (long)1 << 30;
