@@ -71,7 +71,7 @@ namespace PelleNex
         /// </summary>
         public AttachedFolder(string lf, string cf, user.GladLinkedFolderType t)
         {
-            if(ClientOSEnv.ClientEnvType == EnvOSType.LINUX)
+            if(ClientOSEnv.ClientEnvType == EnvOSType.LINUX || ClientOSEnv.ClientEnvType == EnvOSType.mac)
             {
                 LocalFolder = lf.Replace("\\", "/").Trim();
             }

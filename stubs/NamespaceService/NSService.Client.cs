@@ -108,5 +108,83 @@ namespace NamespaceService
             t.Client.x_glad_uploadpara = t.Path;
             return t.Client.Storage_WokerEnumsnapshots();
         }
+
+        /// <summary>
+        /// A device's attached folder (the node's local storage, localstor): the server keeps its files in the owner's
+        /// home storage, in the folder of its name, so the namespace resolves it as a folder of the home storage.
+        /// </summary>
+        static bool IsLocalStorage(VelteZoDescriptor d)
+        {
+            return string.Compare((d.Guid ?? "").Trim('{', '}'), "5F2D946D-EBE5-45ee-8F6E-EC37E9CDFEB5", true) == 0;
+        }
+
+        static Result MkLocalStorageFolder(SingleUser su, string Name)
+        {
+            Result ret = new Result();
+            NSTarget t = Resolve(su, Name, ret);
+            if (t == null)
+                return ret;
+            ret = t.Client.Worker.MkDir(t.Path);
+            if (ret != null && !ret.Success && ret.Reason == FAILED_REASON.OBJ_EXIST.ToString())
+                ret.Success = true;
+            return ret;
+        }
+
+        /// <summary>
+        /// The storage node's report of an upload it finished (the upload session asks for it, NeedsReport): the
+        /// change goes to the file change log.
+        /// </summary>
+        [OperationContract]
+        [WebInvoke(UriTemplate = "firechangenotification", BodyStyle = WebMessageBodyStyle.Wrapped, RequestFormat = WebMessageFormat.Xml, ResponseFormat = WebMessageFormat.Xml)]
+        [WrappedRequest]
+        public Result FireChangeNotification(string OpType, string Target, string Desc)
+        {
+            Result ret = new Result();
+            if (CallerUser(ret) == null)
+                return ret;
+            if (string.IsNullOrEmpty(OpType) || string.IsNullOrEmpty(Target))
+                return Fail(ret, FAILED_REASON.INFO_NULL.ToString());
+            ret.Success = true;
+            return Logged(ret, OpType, Target, Desc ?? "");
+        }
+
+        /// <summary>
+        /// A file operation of the namespace that succeeded goes to the file change log of the signed-in user, with
+        /// the host that asked for it (x-glad-hostid): the other devices of the user read it in their poll.
+        /// </summary>
+        static T Logged<T>(T r, string Action, string Path, string Trace) where T : Result
+        {
+            if (r == null || !r.Success || string.IsNullOrEmpty(Token) || !AccessTokenMgr.IsValidTicketToken(Token))
+                return r;
+            LoginResult lr = FenlaLix.GetUserById(AccessTicket.GetUserGuidByIdentityTicket(Token).Guid);
+            if (lr == null || lr.User == null)
+                return r;
+            string path = "/" + (Path ?? "").Replace('\\', '/').Trim('/');
+            GladDBFileChangeLog.AddChangeLogEntry(lr.User.DomainId.ToString(), lr.User.Email, lr.User.UserGuid.ToString(), Action, path,
+                lr.User.UserGuid.ToString(), path, Trace, Hdr("x-glad-fip") ?? "", Hdr("x-glad-hostid") ?? "");
+            return r;
+        }
+
+        /// <summary>
+        /// An upload session whose storage node reports the finished upload (firechangenotification).
+        /// </summary>
+        static UploadResult Reported(UploadResult r)
+        {
+            if (r != null && r.Success)
+                r.NeedsReport = true;
+            return r;
+        }
+
+        static string NameOf(string Path)
+        {
+            string p = (Path ?? "").Replace('\\', '/').TrimEnd('/');
+            return p.Substring(p.LastIndexOf('/') + 1);
+        }
+
+        static string RenamedPath(string Path, string Name)
+        {
+            string p = (Path ?? "").Replace('\\', '/').TrimEnd('/');
+            return p.Substring(0, p.LastIndexOf('/') + 1) + Name;
+        }
     }
 }

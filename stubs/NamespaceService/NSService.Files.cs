@@ -78,7 +78,7 @@ namespace NamespaceService
                     {
                         continue;
                     }
-                    if (!desc.IsDeleted && !string.IsNullOrEmpty(desc.Name))
+                    if (!desc.IsDeleted && !string.IsNullOrEmpty(desc.Name) && !IsLocalStorage(desc))
                         named.Add(new KeyValuePair<string, string>(desc.Name, nv.Value));
                 }
             }
@@ -163,7 +163,7 @@ namespace NamespaceService
         {
             Result ret = new Result();
             NSTarget t = CallerTarget(path, ret);
-            return t == null ? ret : t.Client.Worker.MkDir(t.Path);
+            return t == null ? ret : Logged(t.Client.Worker.MkDir(t.Path), "createdir", path, "");
         }
 
         static Result RmDirAt(string path)
@@ -174,14 +174,14 @@ namespace NamespaceService
                 return ret;
             if (t.Path.Length == 0)
                 return Fail(ret, FAILED_REASON.CANT_DELETE_SYSTEM_FOLDER.ToString());
-            return t.Client.Worker.RmDir(t.Path);
+            return Logged(t.Client.Worker.RmDir(t.Path), "deletefolder", path, "");
         }
 
         static Result DeleteFileAt(string path)
         {
             Result ret = new Result();
             NSTarget t = CallerTarget(path, ret);
-            return t == null ? ret : t.Client.Worker.DeleteFile(t.Path);
+            return t == null ? ret : Logged(t.Client.Worker.DeleteFile(t.Path), "deletefile", path, "");
         }
 
         static Result RenameAt(string path, string name)
@@ -192,7 +192,7 @@ namespace NamespaceService
                 return ret;
             if (string.IsNullOrEmpty(name) || t.Path.Length == 0)
                 return Fail(ret, FAILED_REASON.INFO_NULL.ToString());
-            return t.Client.Worker.Rename(t.Path, name);
+            return Logged(t.Client.Worker.Rename(t.Path, name), "rename", RenamedPath(path, name), "^^" + NameOf(path));
         }
 
         /// <summary>
@@ -214,8 +214,10 @@ namespace NamespaceService
             if (src.Client.x_glad_storeconfig != dst.Client.x_glad_storeconfig)
                 return Fail(ret, FAILED_REASON.OPERATION_NOT_ALLOWED.ToString());
             if (folder)
-                return src.Client.Worker.MoveFolderFiles(src.Path, dst.Path, CopyOnly());
-            return src.Client.Worker.MoveFile(src.Path, dst.Path, CopyOnly());
+                return Logged(src.Client.Worker.MoveFolderFiles(src.Path, dst.Path, CopyOnly()), CopyOnly() ? "copyfolderfiles" : "movefolderfiles", path, ":" + newname);
+            if (CopyOnly())
+                return Logged(src.Client.Worker.MoveFile(src.Path, dst.Path, true), "updatefile", newname, "");
+            return Logged(src.Client.Worker.MoveFile(src.Path, dst.Path, false), "movefile", path, "/" + newname.Replace('\\', '/').Trim('/'));
         }
 
         static BasicFileInfo FileInfoAt(string path)
@@ -240,7 +242,7 @@ namespace NamespaceService
                 return ret;
             if (t.Path.Length == 0)
                 return Fail(ret, FAILED_REASON.INVALID_PATH.ToString());
-            return t.Client.Worker.UploadFile(t.Path, useragent ?? Hdr("x-glad-useragent"));
+            return Reported(t.Client.Worker.UploadFile(t.Path, useragent ?? Hdr("x-glad-useragent")));
         }
 
         static bool IsTrue(string s)
@@ -532,6 +534,8 @@ namespace NamespaceService
                 return Fail(ret, FAILED_REASON.STORAGE_INFO.ToString());
             }
             ret.Success = ClusterSettings.AddOrUpdateUserSetting(su.IsAdmin ? su.DomainId : su.UserGuid, Name, Value, ClusterSettings.service_storage);
+            if (ret.Success && IsLocalStorage(d))
+                ret = MkLocalStorageFolder(su, Name);
             return ret;
         }
 
