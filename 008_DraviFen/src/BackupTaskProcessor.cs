@@ -937,8 +937,8 @@ namespace DraviFen
             }
             foreach (var v in lde.Contents)
             {
-                // The local path uses '\', and the cloud path uses '/' relative to CloudRoot.
-                string local_path = LocalRoot + "\\" + v.Key;
+                // The local path is joined for this platform, and the cloud path uses '/' relative to CloudRoot.
+                string local_path = System.IO.Path.Combine(LocalRoot, v.Key);
 
                 string cloud_path = (string.IsNullOrEmpty(CloudRoot))?v.Key: (CloudRoot + "/" + v.Key);
                 if (v.IsFolder)

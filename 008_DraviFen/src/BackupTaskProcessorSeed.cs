@@ -167,7 +167,7 @@ namespace DraviFen
             }
             foreach (var v in lde.Contents)
             {
-                string local_path = LocalFolder + "\\" + v.Key;
+                string local_path = System.IO.Path.Combine(LocalFolder, v.Key);
                 string cloud_path = (string.IsNullOrEmpty(RelFolder))?v.Key:(RelFolder +"/" + v.Key);
 
                 // Per-target exclusions are checked before the temp rules, and they apply to both

@@ -157,7 +157,7 @@ namespace DraviFen
     [DataContract(Namespace = "")]
     public class BackupTaskProcessorBase
     {
-        private user.GladBackupStatus mBackupStatus = 0;
+        private user.GladBackupStatus mBackupStatus = user.GladBackupStatus.GBST_NOT_CONFIGURED;
         private int mFullBackupDays = 0;
         /// <summary>
         /// DateTime.Now is never equal to default(DateTime), so these times are always serialized.

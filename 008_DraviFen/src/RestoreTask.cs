@@ -452,7 +452,7 @@ namespace DraviFen
             foreach (FileNode ff in dr.Contents)
             {
                 string fromrel = CloudRel + "/" + ff.Key;
-                string torel = LocalRel + "\\" + ff.Key;
+                string torel = System.IO.Path.Combine(LocalRel, ff.Key);
                 // Each listed key is joined onto the local folder, and a key that resolves outside
                 // that folder (for example one holding ".." parts) is skipped with a warning
                 // instead of being written.

@@ -192,7 +192,7 @@ namespace DraviFen
             {
                 // Only the top-level entries of the root are reported, each as Created. Descending
                 // into subfolders is left to the task processor.
-                String TargetFolder = this.TargetFolderRoot + "\\" + fn.Key;
+                String TargetFolder = System.IO.Path.Combine(this.TargetFolderRoot, fn.Key);
 
 
                 this.OnChange(System.IO.WatcherChangeTypes.Created, TargetFolder, "");

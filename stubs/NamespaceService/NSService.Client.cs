@@ -3,8 +3,12 @@
 // backup server of the library's backup code (GladBackupMgr: the backup tenant's depot of the device) with the
 // snapshots of the storage that holds them.
 using System;
+using System.Runtime.Serialization;
 using System.ServiceModel;
 using System.ServiceModel.Web;
+using System.Text;
+using System.Web;
+using System.Xml;
 using user;
 
 namespace NamespaceService
@@ -58,8 +62,13 @@ namespace NamespaceService
         [WrappedRequest]
         public BackupSessionResult XACreateDeviceBackupSession(string InstanceId, string SetId, string SetName)
         {
+            return CreateDeviceBackupSession(Token, InstanceId, SetId, SetName);
+        }
+
+        internal static BackupSessionResult CreateDeviceBackupSession(string Token, string InstanceId, string SetId, string SetName)
+        {
             BackupSessionResult ret = new BackupSessionResult();
-            SingleUser su = CallerUser(ret);
+            SingleUser su = UserOfToken(Token, ret);
             if (su == null)
                 return ret;
             GladDBDeviceNode dev = string.IsNullOrEmpty(InstanceId) ? null : GladDBDevices.GetDevice(InstanceId);
@@ -124,10 +133,44 @@ namespace NamespaceService
             NSTarget t = Resolve(su, Name, ret);
             if (t == null)
                 return ret;
-            ret = t.Client.Worker.MkDir(t.Path);
+            ret = Existing(t, t.Client.Worker.MkDir(t.Path));
             if (ret != null && !ret.Success && ret.Reason == FAILED_REASON.OBJ_EXIST.ToString())
                 ret.Success = true;
             return ret;
+        }
+
+        /// <summary>
+        /// The client core's form of a folder that could not be made (xacreatefolder; DraviFen makes the missing
+        /// parents on FFR_FILE_NOT_FOUND and takes FFR_ALREADY_EXISTS as done).
+        /// </summary>
+        static Result ClientFolderResult(string Folder, Result r)
+        {
+            if (r == null || r.Success)
+                return r;
+            if (r.Reason == FAILED_REASON.OBJ_EXIST.ToString())
+            {
+                r.Reason = FAILED_REASON.FFR_ALREADY_EXISTS.ToString();
+                return r;
+            }
+            string path = "/" + (Folder ?? "").Replace('\\', '/').Trim('/');
+            BasicFileInfo parent = path.LastIndexOf('/') <= 0 ? null : FileInfoAt(path.Substring(0, path.LastIndexOf('/')));
+            if (parent != null && !(parent.Success && parent.FileExist))
+                r.Reason = FAILED_REASON.FFR_FILE_NOT_FOUND.ToString();
+            return r;
+        }
+
+        /// <summary>
+        /// A folder that could not be made because it is there already answers OBJ_EXIST, as the namespace's callers
+        /// (the backup code's depots and targets) expect.
+        /// </summary>
+        static Result Existing(NSTarget t, Result r)
+        {
+            if (r == null || r.Success)
+                return r;
+            BasicFileInfo bi = t.Client.Worker.GetBasicFileInfo(t.Path);
+            if (bi != null && bi.Success && bi.FileExist)
+                r.Reason = FAILED_REASON.OBJ_EXIST.ToString();
+            return r;
         }
 
         /// <summary>
@@ -185,6 +228,91 @@ namespace NamespaceService
         {
             string p = (Path ?? "").Replace('\\', '/').TrimEnd('/');
             return p.Substring(0, p.LastIndexOf('/') + 1) + Name;
+        }
+
+        /// <summary>
+        /// The device that signs in (x-glad-agent, the client core's "type;host;os;64bit&lt;version&gt;;instance id") goes
+        /// to the device table, and the capability it tells (x-glad-devcap) to its DeviceCap setting.
+        /// </summary>
+        static LoginResult DeviceSignIn(LoginResult lr)
+        {
+            string agent = Hdr("x-glad-agent");
+            if (lr == null || !lr.Success || lr.User == null || string.IsNullOrEmpty(agent))
+                return lr;
+            string[] parts = agent.Split(';');
+            if (parts.Length < 5 || ParseGuid(parts[4]) == Guid.Empty)
+                return lr;
+            string ver = parts[3].StartsWith("64bit") ? parts[3].Substring(5) : parts[3];
+            GladDBDevices.AddOrUpdateDeviceEntry(lr.User.DomainId.ToString(), lr.User.UserGuid.ToString(), lr.User.Email, parts[0], parts[1],
+                parts[2], ver, parts[4], "online");
+            string cap = Hdr("x-glad-devcap");
+            if (!string.IsNullOrEmpty(cap))
+                ClusterSettings.AddOrUpdateUserSetting(ParseGuid(parts[4]), "DeviceCap", cap, "device_info");
+            return lr;
+        }
+
+        /// <summary>
+        /// Asks a device to open its command channel (a "cmdchannel" change of its user, read in its poll).
+        /// </summary>
+        static void OpenCommandChannel(GladDBDeviceNode dev)
+        {
+            GladDBFileChangeLog.AddChangeLogEntry(dev.DomainId, dev.UserEmail, dev.UserId, FileSysOperationType.cmdchannel.ToString(),
+                dev.InstanceId, dev.UserId, dev.InstanceId, "", "", Hdr("x-glad-hostid") ?? "");
+        }
+    }
+
+    /// <summary>
+    /// Serves the operations that wait for other requests of the namespace service in front of it: Mono's WCF serves
+    /// one request of a service at a time, so a device command, which waits for the device's own requests
+    /// (xanoderequest, xanoderesponse), and a device backup session, whose depot the backup code makes through the
+    /// backup server's namespace service (this one, by default), could not go on. The reply has the service's form
+    /// (&lt;Op&gt;Response/&lt;Op&gt;Result).
+    /// </summary>
+    public class NamespaceWaitingOpsModule : IHttpModule
+    {
+        const string ns = "http://tempuri.org/";
+
+        public void Init(HttpApplication context)
+        {
+            context.BeginRequest += delegate (object sender, EventArgs e)
+            {
+                HttpApplication app = (HttpApplication)sender;
+                string path = app.Request.Path.ToLower();
+                if (app.Request.HttpMethod != "POST" || !(path.EndsWith("/namespace/n.svc/devicecmd") || path.EndsWith("/namespace/n.svc/xacreatedevicebackupsession")))
+                    return;
+                XmlDocument doc = new XmlDocument();
+                doc.Load(app.Request.InputStream);
+                Func<string, string> para = name =>
+                {
+                    XmlNode n = doc.DocumentElement == null ? null : doc.DocumentElement[name, ns];
+                    return n == null ? null : n.InnerText;
+                };
+                string token = app.Request.Headers["x-glad-token"];
+                Result ret;
+                string op;
+                if (path.EndsWith("/devicecmd"))
+                {
+                    op = "DeviceCmd";
+                    ret = NSService.SendDeviceCmd(token, para("InstanceId"), para("Cmd"), para("Para"));
+                }
+                else
+                {
+                    op = "XACreateDeviceBackupSession";
+                    ret = NSService.CreateDeviceBackupSession(token, para("InstanceId"), para("SetId"), para("SetName"));
+                }
+                app.Response.ContentType = "application/xml; charset=utf-8";
+                using (XmlWriter w = XmlWriter.Create(app.Response.OutputStream, new XmlWriterSettings { Encoding = new UTF8Encoding(false) }))
+                {
+                    w.WriteStartElement(op + "Response", ns);
+                    new DataContractSerializer(ret.GetType(), op + "Result", ns).WriteObject(w, ret);
+                    w.WriteEndElement();
+                }
+                app.CompleteRequest();
+            };
+        }
+
+        public void Dispose()
+        {
         }
     }
 }

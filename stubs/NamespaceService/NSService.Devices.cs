@@ -17,13 +17,14 @@ namespace NamespaceService
         static Dictionary<string, NodeRequestResult> m_SentRequests = new Dictionary<string, NodeRequestResult>();
         static HashSet<string> m_PolledHosts = new HashSet<string>();
 
-        static int NodeRequestWaitSeconds = 20;
+        // Mono's WCF serves one request of the service at a time, so a request does not wait for a command.
+        static int NodeRequestWaitSeconds = 0;
         static int DeviceCmdWaitSeconds = 120;
 
         /// <summary>
         /// The device's next command. The device is registered (or its report time updated) in the device table
-        /// from the x-glad-hostname and x-glad-verinfo headers. With no command, waits a little for one and answers
-        /// an empty Cmd.
+        /// from the x-glad-hostname and x-glad-verinfo headers. With no command, answers
+        /// the idle command NOP.
         /// </summary>
         [OperationContract]
         [WebInvoke(UriTemplate = "xanoderequest", BodyStyle = WebMessageBodyStyle.Wrapped, RequestFormat = WebMessageFormat.Xml, ResponseFormat = WebMessageFormat.Xml)]
@@ -79,7 +80,8 @@ namespace NamespaceService
                     break;
                 System.Threading.Thread.Sleep(200);
             }
-            ret.Success = true;
+            // no command: the idle reply, after which the device asks again in 2 seconds
+            ret.Cmd = "NOP";
             return ret;
         }
 
@@ -120,8 +122,13 @@ namespace NamespaceService
         [WrappedRequest]
         public NodeResponseResult DeviceCmd(string InstanceId, string Cmd, string Para)
         {
+            return SendDeviceCmd(Token, InstanceId, Cmd, Para);
+        }
+
+        internal static NodeResponseResult SendDeviceCmd(string Token, string InstanceId, string Cmd, string Para)
+        {
             NodeResponseResult ret = new NodeResponseResult();
-            SingleUser su = CallerUser(ret);
+            SingleUser su = UserOfToken(Token, ret);
             if (su == null)
                 return ret;
             GladDBDeviceNode dev = string.IsNullOrEmpty(InstanceId) ? null : GladDBDevices.GetDevice(InstanceId);
@@ -141,6 +148,7 @@ namespace NamespaceService
                     m_NodeRequests[key] = new Queue<NodeRequestResult>();
                 m_NodeRequests[key].Enqueue(req);
             }
+            OpenCommandChannel(dev);
             if (!req.RespEvent.WaitOne(TimeSpan.FromSeconds(DeviceCmdWaitSeconds)))
             {
                 lock (m_NodeRequests)

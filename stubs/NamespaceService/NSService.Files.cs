@@ -163,7 +163,7 @@ namespace NamespaceService
         {
             Result ret = new Result();
             NSTarget t = CallerTarget(path, ret);
-            return t == null ? ret : Logged(t.Client.Worker.MkDir(t.Path), "createdir", path, "");
+            return t == null ? ret : Logged(Existing(t, t.Client.Worker.MkDir(t.Path)), "createdir", path, "");
         }
 
         static Result RmDirAt(string path)
@@ -273,7 +273,7 @@ namespace NamespaceService
         [WrappedRequest]
         public Result XACreateFolder(string Folder)
         {
-            return MkDirAt(Folder);
+            return ClientFolderResult(Folder, MkDirAt(Folder));
         }
 
         [OperationContract]

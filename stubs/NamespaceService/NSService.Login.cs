@@ -14,7 +14,7 @@ namespace NamespaceService
         public LoginResult XMLCloudLogin(string username, string password)
         {
             Count();
-            return AuthenticationManager.Login(username, password);
+            return DeviceSignIn(AuthenticationManager.Login(username, password));
         }
 
         [OperationContract]
@@ -23,7 +23,7 @@ namespace NamespaceService
         public LoginResult XMLTokenLogin(string Token)
         {
             Count();
-            return AuthenticationManager.Login(Token);
+            return DeviceSignIn(AuthenticationManager.Login(Token));
         }
 
         [OperationContract]
@@ -32,7 +32,7 @@ namespace NamespaceService
         public LoginResult XALoginWithTicket(string Ticket)
         {
             Count();
-            return AuthenticationManager.Login(Ticket);
+            return DeviceSignIn(AuthenticationManager.Login(Ticket));
         }
 
         [OperationContract]
