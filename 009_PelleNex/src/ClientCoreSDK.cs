@@ -246,7 +246,7 @@ public class ClientCoreSDKBase
             request.Method = "GET";
 
             request.Headers["x-glad-token"] = Token;
-            request.Headers["x-glad-altpath"] = HttpUtility.UrlEncode(path);
+            request.Headers["x-glad-altpath"] = HttpUtility.UrlEncode(ResolvePath(path));
             request.Headers["x-glad-hostid"] = ClientOSEnv.InstanceId;
             if (!string.IsNullOrEmpty(marker)){
                 request.Headers["key-marker"] = marker;
