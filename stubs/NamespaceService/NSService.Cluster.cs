@@ -48,6 +48,11 @@ namespace NamespaceService
         public SysInfoResult SystemScan()
         {
             Count();
+            return ScanSystem();
+        }
+
+        internal static SysInfoResult ScanSystem()
+        {
             SysInfoResult ret = TallanorCloudDiag.ScanSystem();
             ret.HostName = System.Net.Dns.GetHostName().ToLower();
             return ret;

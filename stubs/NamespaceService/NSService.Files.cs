@@ -79,7 +79,7 @@ namespace NamespaceService
                     {
                         continue;
                     }
-                    if (!desc.IsDeleted && !string.IsNullOrEmpty(desc.Name))
+                    if (!desc.IsDeleted && !string.IsNullOrEmpty(desc.Name) && !IsLocalStorage(desc))
                         named.Add(new KeyValuePair<string, string>(desc.Name, nv.Value));
                 }
             }
@@ -166,7 +166,7 @@ namespace NamespaceService
         {
             Result ret = new Result();
             NSTarget t = CallerTarget(path, ret);
-            return t == null ? ret : t.Client.Worker.MkDir(t.Path);
+            return t == null ? ret : Logged(Existing(t, t.Client.Worker.MkDir(t.Path)), "createdir", path, "");
         }
 
         static Result RmDirAt(string path)
@@ -177,14 +177,14 @@ namespace NamespaceService
                 return ret;
             if (t.Path.Length == 0)
                 return Fail(ret, FAILED_REASON.CANT_DELETE_SYSTEM_FOLDER.ToString());
-            return t.Client.Worker.RmDir(t.Path);
+            return Logged(t.Client.Worker.RmDir(t.Path), "deletefolder", path, "");
         }
 
         static Result DeleteFileAt(string path)
         {
             Result ret = new Result();
             NSTarget t = CallerTarget(path, ret);
-            return t == null ? ret : t.Client.Worker.DeleteFile(t.Path);
+            return t == null ? ret : Logged(t.Client.Worker.DeleteFile(t.Path), "deletefile", path, "");
         }
 
         static Result RenameAt(string path, string name)
@@ -195,7 +195,7 @@ namespace NamespaceService
                 return ret;
             if (string.IsNullOrEmpty(name) || t.Path.Length == 0)
                 return Fail(ret, FAILED_REASON.INFO_NULL.ToString());
-            return t.Client.Worker.Rename(t.Path, name);
+            return Logged(t.Client.Worker.Rename(t.Path, name), "rename", RenamedPath(path, name), "^^" + NameOf(path));
         }
 
         /// <summary>
@@ -218,8 +218,10 @@ namespace NamespaceService
                 return Fail(ret, FAILED_REASON.OPERATION_NOT_ALLOWED.ToString());
             // The worker makes the parent of its target; a closing slash names the target folder itself.
             if (folder)
-                return src.Client.Worker.MoveFolderFiles(src.Path, dst.Path + "/", CopyOnly());
-            return src.Client.Worker.MoveFile(src.Path, dst.Path, CopyOnly());
+                return Logged(src.Client.Worker.MoveFolderFiles(src.Path, dst.Path + "/", CopyOnly()), CopyOnly() ? "copyfolderfiles" : "movefolderfiles", path, ":" + newname);
+            if (CopyOnly())
+                return Logged(src.Client.Worker.MoveFile(src.Path, dst.Path, true), "updatefile", newname, "");
+            return Logged(src.Client.Worker.MoveFile(src.Path, dst.Path, false), "movefile", path, "/" + newname.Replace('\\', '/').Trim('/'));
         }
 
         static BasicFileInfo FileInfoAt(string path)
@@ -244,11 +246,8 @@ namespace NamespaceService
                 return ret;
             if (t.Path.Length == 0)
                 return Fail(ret, FAILED_REASON.INVALID_PATH.ToString());
-            UploadResult ur = t.Client.Worker.UploadFile(t.Path, useragent ?? Hdr("x-glad-useragent"));
             // The storage node that carries the upload reports it (reportchange for the quota, firechangenotification).
-            if (ur != null && ur.Success)
-                ur.ReportSizeChange = ur.NeedsReport = true;
-            return ur;
+            return Reported(t.Client.Worker.UploadFile(t.Path, useragent ?? Hdr("x-glad-useragent")));
         }
 
         static bool IsTrue(string s)
@@ -276,7 +275,7 @@ namespace NamespaceService
         [WebInvoke(UriTemplate = "xacreatefolder", BodyStyle = WebMessageBodyStyle.Wrapped, RequestFormat = WebMessageFormat.Xml, ResponseFormat = WebMessageFormat.Xml)]
         public Result XACreateFolder(string Folder)
         {
-            return MkDirAt(Folder);
+            return ClientFolderResult(Folder, MkDirAt(Folder));
         }
 
         [OperationContract]
@@ -516,6 +515,8 @@ namespace NamespaceService
                 return Fail(ret, FAILED_REASON.STORAGE_INFO.ToString());
             }
             ret.Success = ClusterSettings.AddOrUpdateUserSetting(su.IsAdmin ? su.DomainId : su.UserGuid, Name, Value, ClusterSettings.service_storage);
+            if (ret.Success && IsLocalStorage(d))
+                ret = MkLocalStorageFolder(su, Name);
             return ret;
         }
 

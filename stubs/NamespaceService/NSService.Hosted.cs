@@ -32,7 +32,6 @@ namespace NamespaceService
         /// </summary>
         [OperationContract]
         [WebInvoke(UriTemplate = "querycluster", BodyStyle = WebMessageBodyStyle.Wrapped, RequestFormat = WebMessageFormat.Xml, ResponseFormat = WebMessageFormat.Xml)]
-        [WrappedRequest]
         public QueryClusterResult QueryCluster(string ExtDn, string Email, string Password, string EnableDisable)
         {
             Count();
@@ -68,7 +67,6 @@ namespace NamespaceService
         /// </summary>
         [OperationContract]
         [WebInvoke(UriTemplate = "enumhostedtenants", BodyStyle = WebMessageBodyStyle.Wrapped, RequestFormat = WebMessageFormat.Xml, ResponseFormat = WebMessageFormat.Xml)]
-        [WrappedRequest]
         public EnumTenantsResult EnumHostedTenants(string PartnerId)
         {
             Count();
@@ -86,7 +84,6 @@ namespace NamespaceService
         /// </summary>
         [OperationContract]
         [WebInvoke(UriTemplate = "enumhostedtenantsex", BodyStyle = WebMessageBodyStyle.Wrapped, RequestFormat = WebMessageFormat.Xml, ResponseFormat = WebMessageFormat.Xml)]
-        [WrappedRequest]
         public EnumTenantsResult EnumHostedTenantsEx(string PartnerId)
         {
             Count();
@@ -106,7 +103,6 @@ namespace NamespaceService
         /// </summary>
         [OperationContract]
         [WebInvoke(UriTemplate = "partnerupdatetenant", BodyStyle = WebMessageBodyStyle.Wrapped, RequestFormat = WebMessageFormat.Xml, ResponseFormat = WebMessageFormat.Xml)]
-        [WrappedRequest]
         public Result PartnerUpdateHostedTenant(string PartnerToken, string AdminId, string UserPlan, string StoragePlan, string TrialTime, string Status)
         {
             Count();

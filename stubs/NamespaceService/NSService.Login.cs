@@ -13,7 +13,7 @@ namespace NamespaceService
         public LoginResult XMLCloudLogin(string username, string password)
         {
             Count();
-            return AuthenticationManager.Login(username, password);
+            return DeviceSignIn(AuthenticationManager.Login(username, password));
         }
 
         [OperationContract]
@@ -21,7 +21,7 @@ namespace NamespaceService
         public LoginResult XMLTokenLogin(string Token)
         {
             Count();
-            return AuthenticationManager.Login(Token);
+            return DeviceSignIn(AuthenticationManager.Login(Token));
         }
 
         [OperationContract]
@@ -29,7 +29,7 @@ namespace NamespaceService
         public LoginResult XALoginWithTicket(string Ticket)
         {
             Count();
-            return AuthenticationManager.Login(Ticket);
+            return DeviceSignIn(AuthenticationManager.Login(Ticket));
         }
 
         [OperationContract]

@@ -15,7 +15,6 @@ namespace NamespaceService
 {
     [ServiceContract(Namespace = "http://tempuri.org/")]
     [AspNetCompatibilityRequirements(RequirementsMode = AspNetCompatibilityRequirementsMode.Allowed)]
-    [ServiceBehavior(InstanceContextMode = InstanceContextMode.PerCall, ConcurrencyMode = ConcurrencyMode.Multiple)]
     public partial class NSService
     {
         // Served requests: the counters nodeperf reports.
