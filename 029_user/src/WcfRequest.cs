@@ -9,8 +9,9 @@ namespace user
 {
     /// <summary>
     /// The HTTP request of the WCF operation that runs now, for the services that read it through
-    /// HttpContext.Current.Request. Under Mono HttpContext.Current is null inside WCF operations, so
-    /// the headers, the URL and the caller's address come from the operation's own context then.
+    /// HttpContext.Current.Request. Under Mono HttpContext.Current inside WCF operations is null, or a
+    /// request that the service's dispatcher took over from, so the headers, the URL and the caller's
+    /// address of an operation come from its own context.
     /// Mono's UriTemplate also keeps the literal prefix of a wildcard ("dir/{*path}" on /dir/a/b
     /// gives "dir/a/b"): TemplatePath strips it.
     /// </summary>
@@ -25,7 +26,7 @@ namespace user
         {
             get
             {
-                if (HttpContext.Current != null)
+                if (OperationContext.Current == null)
                     return HttpContext.Current.Request.Headers;
                 return WebOperationContext.Current.IncomingRequest.Headers;
             }
@@ -35,7 +36,7 @@ namespace user
         {
             get
             {
-                if (HttpContext.Current != null)
+                if (OperationContext.Current == null)
                     return HttpContext.Current.Request.Url;
                 return WebOperationContext.Current.IncomingRequest.UriTemplateMatch.RequestUri;
             }
@@ -45,7 +46,7 @@ namespace user
         {
             get
             {
-                if (HttpContext.Current != null)
+                if (OperationContext.Current == null)
                     return HttpContext.Current.Request.UserHostAddress;
                 RemoteEndpointMessageProperty endpoint = OperationContext.Current.IncomingMessageProperties[RemoteEndpointMessageProperty.Name] as RemoteEndpointMessageProperty;
                 if (endpoint != null)

@@ -267,9 +267,13 @@ namespace FileServerSuite.Tests.Storage
             ClusterSettings.AddOrUpdateSetting("AlvovioAddr", "127.0.0.1", "group_policy");
             ClusterSettings.AddOrUpdateSetting("AlvovioPort", "" + engine.Port, "group_policy");
             ClusterSettings.AddOrUpdateSetting("AntivirusEngine", "D22F1E36-C4F3-497B-8018-B61A3E94F677", "group_policy");
+            byte[] eicar = Bytes(@"X5O!P%@AP[4\PZX54(P^)7CC)7}$EICAR-" + "STANDARD-ANTIVIRUS-TEST-FILE!$H+H*");
+            // The server keeps the cluster's settings in its cache until the cluster's change number moves, as another
+            // node's change of them does; it sees the move at its next scan.
+            GladCloudDomain.OnTeamConfigureChanged(Common.ClusterSettingId);
+            WaitFor(() => Send("PUT", Node("syncedupload.up"), eicar, null, "x-glad-token", token, "x-glad-altpath", "av/probe.txt").Status == 403);
             try
             {
-                byte[] eicar = Bytes(@"X5O!P%@AP[4\PZX54(P^)7CC)7}$EICAR-" + "STANDARD-ANTIVIRUS-TEST-FILE!$H+H*");
                 Assert.Equal(200, Send("PUT", Node("syncedupload.up"), Bytes("clean"), null, "x-glad-token", token, "x-glad-altpath", "av/clean.txt").Status);
                 Assert.Equal("clean", File.ReadAllText(Home("av", "clean.txt")));
                 Assert.Equal(403, Send("PUT", Node("syncedupload.up"), eicar, null, "x-glad-token", token, "x-glad-altpath", "av/eicar.txt").Status);
@@ -282,6 +286,8 @@ namespace FileServerSuite.Tests.Storage
                 ClusterSettings.DeleteSetting("AntivirusEngine", "group_policy");
                 ClusterSettings.DeleteSetting("AlvovioAddr", "group_policy");
                 ClusterSettings.DeleteSetting("AlvovioPort", "group_policy");
+                GladCloudDomain.OnTeamConfigureChanged(Common.ClusterSettingId);
+                WaitFor(() => Send("PUT", Node("syncedupload.up"), eicar, null, "x-glad-token", token, "x-glad-altpath", "av/probe.txt").Status == 200);
                 engine.Stop();
             }
         }
