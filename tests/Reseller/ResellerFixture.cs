@@ -136,16 +136,24 @@ namespace FileServerSuite.Tests.Reseller
 
         string RunScript(string script)
         {
+            return RunScript(script, Port, DatabaseName, m_Run, null);
+        }
+
+        // 026_reseller/start.sh or stop.sh on this port and database; nameSpace: the cluster the portal runs on.
+        public static string RunScript(string script, int port, string database, string run, string nameSpace)
+        {
             ProcessStartInfo start = new ProcessStartInfo("sh", Path.Combine(ServerFixture.RepoRoot, "026_reseller", script))
             {
                 UseShellExecute = false,
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,
             };
-            start.EnvironmentVariables["RESELLER_PORT"] = Port.ToString();
+            start.EnvironmentVariables["RESELLER_PORT"] = port.ToString();
             start.EnvironmentVariables["RESELLER_FASTCGI_PORT"] = LoopbackPort.Free().ToString();
-            start.EnvironmentVariables["RESELLER_DB"] = DatabaseName;
-            start.EnvironmentVariables["RESELLER_RUN"] = m_Run;
+            start.EnvironmentVariables["RESELLER_DB"] = database;
+            start.EnvironmentVariables["RESELLER_RUN"] = run;
+            if (nameSpace != null)
+                start.EnvironmentVariables["RESELLER_NAMESPACE"] = nameSpace;
             start.EnvironmentVariables["MONO_REGISTRY_PATH"] = CoreTestEnvironment.RegistryFolder;
             using (Process p = Process.Start(start))
             {

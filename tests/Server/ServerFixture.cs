@@ -42,6 +42,7 @@ namespace FileServerSuite.Tests.Server
             start.EnvironmentVariables["RELAY_PORT"] = RelayPort.ToString();
             start.EnvironmentVariables["BOX_API_URL"] = "http://127.0.0.1:" + BoxPort;
             start.EnvironmentVariables["SERVER_RUN"] = m_Run;
+            start.EnvironmentVariables["HOSTED_FARM_ID"] = "test-farm";
             start.EnvironmentVariables["MONO_REGISTRY_PATH"] = CoreTestEnvironment.RegistryFolder;
             using (Process p = Process.Start(start))
             {
