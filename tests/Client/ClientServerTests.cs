@@ -109,21 +109,10 @@ namespace FileServerSuite.Tests.Client
             DBUser adminUser = UserTable.GetUserByEmail(admin);
             root = Path.Combine(Path.GetTempPath(), "clientns-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(root);
-            ClusterSettings.AddOrUpdateUserSetting(adminUser.DomainId, Common.HomeStorageServiceString, FileStorage(root), "service_storage");
+            ClusterSettings.AddOrUpdateUserSetting(adminUser.DomainId, Common.HomeStorageServiceString, ServerFixture.FileServerHome(root), "service_storage");
             Result r = FenlaLix.CreateUser(adminUser.DomainId, adminUser.UserGuid, "Bob", "User", email, password, false, true, new List<NamedValue>(), true, false, false);
             Assert.True(r.Success, r.Reason);
             return email;
-        }
-
-        static string FileStorage(string root)
-        {
-            VelteZoDescriptor d = new VelteZoDescriptor();
-            d.Guid = Common.HomeStorageServiceString;
-            d.Name = Common.HomeStorageServiceString;
-            d.Endpoint = "http://127.0.0.1/gladfilesvr/f.svc/";
-            d.AccessPoint = root;
-            d.UserName = "filesvr";
-            return d.toXml();
         }
 
         // The default backup tenant (GladBackupMgr), whose admin keeps the devices' depots in a file-server folder.
@@ -136,8 +125,8 @@ namespace FileServerSuite.Tests.Client
                 admin = UserTable.GetUserByEmail(GladBackupMgr.DevBackupDefaultTenantEmail);
                 string root = Path.Combine(Path.GetTempPath(), "clientbackup-" + Guid.NewGuid().ToString("N"));
                 Directory.CreateDirectory(root);
-                ClusterSettings.AddOrUpdateUserSetting(admin.DomainId, Common.HomeStorageServiceString, FileStorage(root), "service_storage");
-                ClusterSettings.AddOrUpdateUserSetting(admin.UserGuid, Common.HomeStorageServiceString, FileStorage(root), "service_storage");
+                ClusterSettings.AddOrUpdateUserSetting(admin.DomainId, Common.HomeStorageServiceString, ServerFixture.FileServerHome(root), "service_storage");
+                ClusterSettings.AddOrUpdateUserSetting(admin.UserGuid, Common.HomeStorageServiceString, ServerFixture.FileServerHome(root), "service_storage");
             }
             VelteZoDescriptor d = new VelteZoDescriptor();
             d.fromXml(ClusterSettings.GetSingleUserSetting(admin.UserGuid, Common.HomeStorageServiceString, "service_storage"));

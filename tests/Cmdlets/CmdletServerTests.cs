@@ -54,12 +54,7 @@ namespace FileServerSuite.Tests.Cmdlets
             Assert.True(r.Success, r.Reason);
             Guid tenant = UserTable.GetUserByEmail(adminEmail).DomainId;
             root = NewFolder();
-            VelteZoDescriptor d = new VelteZoDescriptor();
-            d.Guid = d.Name = Common.HomeStorageServiceString;
-            d.Endpoint = "http://127.0.0.1/gladfilesvr/f.svc/";
-            d.AccessPoint = root;
-            d.UserName = "filesvr";
-            ClusterSettings.AddOrUpdateUserSetting(tenant, Common.HomeStorageServiceString, d.toXml(), ClusterSettings.service_storage);
+            ClusterSettings.AddOrUpdateUserSetting(tenant, Common.HomeStorageServiceString, ServerFixture.FileServerHome(root), ClusterSettings.service_storage);
             return tenant;
         }
 

@@ -42,13 +42,7 @@ namespace FileServerSuite.Tests.Namespace
             DBUser adminUser = UserTable.GetUserByEmail(admin);
             root = Path.Combine(Path.GetTempPath(), "ns-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(root);
-            VelteZoDescriptor d = new VelteZoDescriptor();
-            d.Guid = Common.HomeStorageServiceString;
-            d.Name = Common.HomeStorageServiceString;
-            d.Endpoint = "http://127.0.0.1/gladfilesvr/f.svc/";
-            d.AccessPoint = root;
-            d.UserName = "filesvr";
-            ClusterSettings.AddOrUpdateUserSetting(adminUser.DomainId, Common.HomeStorageServiceString, d.toXml(), "service_storage");
+            ClusterSettings.AddOrUpdateUserSetting(adminUser.DomainId, Common.HomeStorageServiceString, ServerFixture.FileServerHome(root), "service_storage");
             Result r = FenlaLix.CreateUser(adminUser.DomainId, adminUser.UserGuid, "Bob", "User", email, "Secret#1", false, true, new List<NamedValue>(), true, false, false);
             Assert.True(r.Success, r.Reason);
             return email;

@@ -28,6 +28,17 @@ namespace FileServerSuite.Tests.Server
                 throw new Exception("server/start.sh: " + output);
         }
 
+        // A home storage that is a file-server folder (the file-server back-end behind the storage node).
+        public static string FileServerHome(string root)
+        {
+            user.VelteZoDescriptor d = new user.VelteZoDescriptor();
+            d.Guid = d.Name = user.Common.HomeStorageServiceString;
+            d.Endpoint = "http://127.0.0.1/gladfilesvr/f.svc/";
+            d.AccessPoint = root;
+            d.UserName = "filesvr";
+            return d.toXml();
+        }
+
         string RunScript(string script)
         {
             ProcessStartInfo start = new ProcessStartInfo("sh", Path.Combine(RepoRoot, "server", script))

@@ -11,6 +11,7 @@ using FileServerSuite.Tests.Server;
 using user;
 using VelteZo;
 using Xunit;
+using static FileServerSuite.Tests.Storage.StorageNodeTests;
 
 namespace FileServerSuite.Tests.Storage
 {
@@ -35,12 +36,7 @@ namespace FileServerSuite.Tests.Storage
             Assert.True(FenlaLix.RegisterAdminUser("Ann", "Admin", admin, "AdminPass1", "Org", null).Success);
             DBUser adminUser = UserTable.GetUserByEmail(admin);
             Directory.CreateDirectory(root);
-            VelteZoDescriptor d = new VelteZoDescriptor();
-            d.Guid = d.Name = Common.HomeStorageServiceString;
-            d.Endpoint = "http://127.0.0.1/gladfilesvr/f.svc/";
-            d.AccessPoint = root;
-            d.UserName = "filesvr";
-            ClusterSettings.AddOrUpdateUserSetting(adminUser.DomainId, Common.HomeStorageServiceString, d.toXml(), "service_storage");
+            ClusterSettings.AddOrUpdateUserSetting(adminUser.DomainId, Common.HomeStorageServiceString, ServerFixture.FileServerHome(root), "service_storage");
             Assert.True(FenlaLix.CreateUser(adminUser.DomainId, adminUser.UserGuid, "Bob", "User", email, "Secret#1", false, true, new List<NamedValue>(), true, false, false).Success);
             user = UserTable.GetUserByEmail(email);
             token = SignIn(server, email, "Secret#1");
@@ -57,42 +53,6 @@ namespace FileServerSuite.Tests.Storage
         string Home(params string[] path)
         {
             return Path.Combine(new[] { root, Common.HomeStorageServiceString, user.UserGuid.ToString() }.Concat(path).ToArray());
-        }
-
-        internal class Answer
-        {
-            public int Status;
-            public byte[] Body;
-            public string Text { get { return Encoding.UTF8.GetString(Body); } }
-        }
-
-        internal static Answer Send(string method, string url, byte[] body, string contentType, params string[] headers)
-        {
-            HttpWebRequest req = (HttpWebRequest)WebRequest.Create(url);
-            req.Method = method;
-            req.Timeout = 120000;
-            for (int i = 0; i + 1 < headers.Length; i += 2)
-                req.Headers[headers[i]] = headers[i + 1];
-            if (contentType != null)
-                req.ContentType = contentType;
-            if (body != null)
-                using (Stream s = req.GetRequestStream())
-                    s.Write(body, 0, body.Length);
-            HttpWebResponse resp;
-            try
-            {
-                resp = (HttpWebResponse)req.GetResponse();
-            }
-            catch (WebException e) when (e.Response != null)
-            {
-                resp = (HttpWebResponse)e.Response;
-            }
-            using (resp)
-            using (MemoryStream ms = new MemoryStream())
-            {
-                resp.GetResponseStream().CopyTo(ms);
-                return new Answer { Status = (int)resp.StatusCode, Body = ms.ToArray() };
-            }
         }
 
         static byte[] Bytes(string s)

@@ -61,7 +61,7 @@ namespace FileServerSuite.Tests.Storage
             return OnServer(dr.Url);
         }
 
-        class Answer
+        internal class Answer
         {
             public int Status;
             public byte[] Body;
@@ -69,7 +69,7 @@ namespace FileServerSuite.Tests.Storage
             public string Text { get { return Encoding.UTF8.GetString(Body); } }
         }
 
-        static Answer Send(string method, string url, byte[] body = null, string contentType = null, params string[] headers)
+        internal static Answer Send(string method, string url, byte[] body = null, string contentType = null, params string[] headers)
         {
             HttpWebRequest req = (HttpWebRequest)WebRequest.Create(url);
             req.Method = method;

@@ -12,6 +12,7 @@ using FileServerSuite.Tests.Server;
 using user;
 using Xunit;
 using static FileServerSuite.Tests.Storage.StorageByPathTests;
+using static FileServerSuite.Tests.Storage.StorageNodeTests;
 
 namespace FileServerSuite.Tests.Storage
 {

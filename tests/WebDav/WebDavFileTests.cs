@@ -30,12 +30,7 @@ namespace FileServerSuite.Tests.WebDav
             Assert.True(FenlaLix.RegisterAdminUser("Ann", "Admin", admin, "AdminPass1", "Org", null).Success);
             DBUser adminUser = UserTable.GetUserByEmail(admin);
             Directory.CreateDirectory(root);
-            VelteZoDescriptor d = new VelteZoDescriptor();
-            d.Guid = d.Name = Common.HomeStorageServiceString;
-            d.Endpoint = "http://127.0.0.1/gladfilesvr/f.svc/";
-            d.AccessPoint = root;
-            d.UserName = "filesvr";
-            ClusterSettings.AddOrUpdateUserSetting(adminUser.DomainId, Common.HomeStorageServiceString, d.toXml(), "service_storage");
+            ClusterSettings.AddOrUpdateUserSetting(adminUser.DomainId, Common.HomeStorageServiceString, ServerFixture.FileServerHome(root), "service_storage");
             Assert.True(FenlaLix.CreateUser(adminUser.DomainId, adminUser.UserGuid, "Dav", "User", email, "Secret#1", false, true, new List<NamedValue>(), true, false, false).Success);
             home = Path.Combine(root, Common.HomeStorageServiceString, UserTable.GetUserByEmail(email).UserGuid.ToString());
             auth = "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes(email + ":Secret#1"));
