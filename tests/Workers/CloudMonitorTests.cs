@@ -153,11 +153,13 @@ namespace FileServerSuite.Tests.Workers
                 { "Enforcer", "true" }, { "EnforcerStartHour", CloudMonitorFixture.ThisHour() }, { "EnforcerEndHour", "23" },
             };
             using (m.Start(settings))
+            {
                 Assert.True(CloudMonitorFixture.WaitFor(() => Directory.GetFiles(docs).Length == 2, 60));
+                Assert.NotNull(m.Smtp.WaitFor(60, "RCPT TO:<" + a.Email + ">", "The version folder Gone of " + a.Email + " will be purged in 3 day(s)."));
+                Assert.NotNull(m.Smtp.WaitFor(30, "RCPT TO:<ops@test.example>", "The version folder Gone of " + a.Email));
+            }
 
             Assert.Equal(new[] { "r.txt@m#200^" + a.UserGuid, "r.txt@m#300^" + a.UserGuid }, Directory.GetFiles(docs).Select(Path.GetFileName).OrderBy(n => n));
-            Assert.NotNull(m.Smtp.WaitFor(30, "RCPT TO:<" + a.Email + ">", "The version folder Gone of " + a.Email + " will be purged in 3 day(s)."));
-            Assert.NotNull(m.Smtp.WaitFor(30, "RCPT TO:<ops@test.example>", "The version folder Gone of " + a.Email));
             Assert.Equal("87", ClusterSettings.GetSingleUserSetting(a.DomainId, "Gone", "PendingPurgeVersionFolderEx"));
         }
 
