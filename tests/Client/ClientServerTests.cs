@@ -4,11 +4,10 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Reflection;
-using System.Runtime.Serialization;
 using System.Text;
 using System.Threading;
-using System.Xml;
 using FileServerSuite.Tests.Libs;
+using FileServerSuite.Tests.Namespace;
 using FileServerSuite.Tests.Server;
 using SMBLibrary;
 using SMBLibrary.Client;
@@ -88,7 +87,6 @@ namespace FileServerSuite.Tests.Client
     [Collection("Server")]
     public class ClientServerTests : IClassFixture<ClientRun>
     {
-        const string ns = "http://tempuri.org/";
         readonly ServerFixture server;
         readonly ClientRun client;
         readonly string Svc;
@@ -98,21 +96,6 @@ namespace FileServerSuite.Tests.Client
             this.server = server;
             this.client = client;
             Svc = server.BaseUrl + "namespace/n.svc/";
-        }
-
-        // A tenant whose home storage is a file-server folder (root), with a user of it.
-        static string NewUser(string password, out string root)
-        {
-            string admin = "a" + Guid.NewGuid().ToString("N").Substring(0, 10) + "@client.example";
-            string email = "u" + Guid.NewGuid().ToString("N").Substring(0, 10) + "@client.example";
-            Assert.True(FenlaLix.RegisterAdminUser("Ann", "Admin", admin, "AdminPass1", "Org", null).Success);
-            DBUser adminUser = UserTable.GetUserByEmail(admin);
-            root = Path.Combine(Path.GetTempPath(), "clientns-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(root);
-            ClusterSettings.AddOrUpdateUserSetting(adminUser.DomainId, Common.HomeStorageServiceString, ServerFixture.FileServerHome(root), "service_storage");
-            Result r = FenlaLix.CreateUser(adminUser.DomainId, adminUser.UserGuid, "Bob", "User", email, password, false, true, new List<NamedValue>(), true, false, false);
-            Assert.True(r.Success, r.Reason);
-            return email;
         }
 
         // The default backup tenant (GladBackupMgr), whose admin keeps the devices' depots in a file-server folder.
@@ -137,31 +120,7 @@ namespace FileServerSuite.Tests.Client
         // <FuncResult>.
         T Post<T>(string webFunc, string func, string[] paras, params string[] headers) where T : class
         {
-            StringBuilder body = new StringBuilder();
-            using (XmlWriter w = XmlWriter.Create(body))
-            {
-                w.WriteStartElement(func, ns);
-                for (int i = 0; i < paras.Length; i += 2)
-                    w.WriteElementString(paras[i], paras[i + 1]);
-                w.WriteEndElement();
-            }
-            HttpWebRequest req = (HttpWebRequest)WebRequest.Create(Svc + webFunc);
-            req.Method = "POST";
-            req.Timeout = 200000;
-            req.ContentType = "application/xml; charset=utf-8";
-            for (int i = 0; i < headers.Length; i += 2)
-                req.Headers[headers[i]] = headers[i + 1];
-            byte[] data = Encoding.UTF8.GetBytes(body.ToString());
-            using (Stream s = req.GetRequestStream())
-                s.Write(data, 0, data.Length);
-            using (WebResponse resp = req.GetResponse())
-            using (XmlTextReader reader = new XmlTextReader(resp.GetResponseStream()))
-            {
-                while (reader.Read())
-                    if (reader.IsStartElement(func + "Result"))
-                        break;
-                return new DataContractSerializer(typeof(T), func + "Result", ns).ReadObject(reader) as T;
-            }
+            return NamespaceServiceTests.PostTo<T>(Svc + webFunc, func, paras, headers);
         }
 
         LoginResult Login(string email, string password, string agent = null)
@@ -233,7 +192,7 @@ namespace FileServerSuite.Tests.Client
         // A user signed in by the client (password), with the client's device id.
         string SignedIn(out string email, out string root)
         {
-            email = NewUser("Secret#1", out root);
+            email = ServerFixture.NewFileServerUser(out root);
             client.Stop();
             client.Start(server.BaseUrl.TrimEnd('/'), email, "Secret#1");
             client.WaitFor("Client started");
@@ -263,7 +222,7 @@ namespace FileServerSuite.Tests.Client
         public void TicketSignsInOnceAndAWrongPasswordIsRefused()
         {
             string root;
-            string email = NewUser("Secret#1", out root);
+            string email = ServerFixture.NewFileServerUser(out root);
             string ticket = AccessTicket.GetIdentityTicket(0, UserTable.GetUserByEmail(email).UserGuid);
             client.Stop();
             client.Start(server.BaseUrl.TrimEnd('/'), ticket);
@@ -417,7 +376,7 @@ namespace FileServerSuite.Tests.Client
         public void ThePollReturnsOtherHostsChangesOnlyAndAnIdleCommandPollAnswersAtOnce()
         {
             string root;
-            string email = NewUser("Secret#1", out root);
+            string email = ServerFixture.NewFileServerUser(out root);
             string token = Login(email, "Secret#1").Cookie;
             Assert.True(Post<Result>("xacreatefolder", "XACreateFolder", new[] { "Folder", "/mine" }, "x-glad-token", token, "x-glad-hostid", "hostA").Success);
             Assert.True(Post<Result>("xacreatefolder", "XACreateFolder", new[] { "Folder", "/theirs" }, "x-glad-token", token, "x-glad-hostid", "hostB").Success);
@@ -441,7 +400,7 @@ namespace FileServerSuite.Tests.Client
         public void FoldersAnswerTheClientCoresReasonsAndBackupSessionsOnlyForOwnDevices()
         {
             string root;
-            string email = NewUser("Secret#1", out root);
+            string email = ServerFixture.NewFileServerUser(out root);
             string device = Guid.NewGuid().ToString();
             string token = Login(email, "Secret#1", "Mac Client;h1;MacOS 1;64bit1.0;" + device).Cookie;
             Assert.True(Post<Result>("xacreatefolder", "XACreateFolder", new[] { "Folder", "/a" }, "x-glad-token", token).Success);
@@ -455,7 +414,7 @@ namespace FileServerSuite.Tests.Client
             Assert.StartsWith(UserTable.GetUserByEmail(email).DomainId + "/" + device + "/", own.TargetRoot);
             Assert.Equal(server.BaseUrl.TrimEnd('/'), own.BackupSvrAP);
 
-            string other = Login(NewUser("Secret#2", out root), "Secret#2").Cookie;
+            string other = Login(ServerFixture.NewFileServerUser(out root), "Secret#1").Cookie;
             Assert.Equal(FAILED_REASON.ACCESS_DENIED.ToString(), Post<BackupSessionResult>("xacreatedevicebackupsession", "XACreateDeviceBackupSession", session, "x-glad-token", other).Reason);
             session[1] = Guid.NewGuid().ToString();
             Assert.Equal(FAILED_REASON.NOT_FOUND.ToString(), Post<BackupSessionResult>("xacreatedevicebackupsession", "XACreateDeviceBackupSession", session, "x-glad-token", token).Reason);

@@ -33,23 +33,13 @@ namespace FileServerSuite.Tests.Namespace
             return "n" + Guid.NewGuid().ToString("N").Substring(0, 10) + "@test.example";
         }
 
-        // A tenant whose home storage is a file-server folder, and a user of it with a home folder there.
-        static string NewUser(out string root)
-        {
-            string admin = NewEmail(), email = NewEmail();
-            Result reg = FenlaLix.RegisterAdminUser("Ann", "Admin", admin, "AdminPass1", "Org", null);
-            Assert.True(reg.Success, reg.Reason);
-            DBUser adminUser = UserTable.GetUserByEmail(admin);
-            root = Path.Combine(Path.GetTempPath(), "ns-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(root);
-            ClusterSettings.AddOrUpdateUserSetting(adminUser.DomainId, Common.HomeStorageServiceString, ServerFixture.FileServerHome(root), "service_storage");
-            Result r = FenlaLix.CreateUser(adminUser.DomainId, adminUser.UserGuid, "Bob", "User", email, "Secret#1", false, true, new List<NamedValue>(), true, false, false);
-            Assert.True(r.Success, r.Reason);
-            return email;
-        }
-
         // PelleNex PostRequest: <Func xmlns=tempuri><para>value</para>...</Func>, the reply read from <FuncResult>.
         T Post<T>(string webFunc, string func, string[] paras, params string[] headers) where T : class
+        {
+            return PostTo<T>(Svc + webFunc, func, paras, headers);
+        }
+
+        internal static T PostTo<T>(string url, string func, string[] paras, params string[] headers) where T : class
         {
             StringBuilder body = new StringBuilder();
             using (XmlWriter w = XmlWriter.Create(body))
@@ -59,8 +49,9 @@ namespace FileServerSuite.Tests.Namespace
                     w.WriteElementString(paras[i], paras[i + 1]);
                 w.WriteEndElement();
             }
-            WebRequest req = WebRequest.Create(Svc + webFunc);
+            WebRequest req = WebRequest.Create(url);
             req.Method = "POST";
+            req.Timeout = 200000;
             req.ContentType = "application/xml; charset=utf-8";
             for (int i = 0; i < headers.Length; i += 2)
                 req.Headers[headers[i]] = headers[i + 1];
@@ -134,7 +125,7 @@ namespace FileServerSuite.Tests.Namespace
         public void ClientSignsInAndKeepsItsSettings()
         {
             string root;
-            string email = NewUser(out root);
+            string email = ServerFixture.NewFileServerUser(out root);
             LoginResult lr = Login(email, "Secret#1");
             Assert.True(lr.Success, lr.Reason);
             Assert.Equal(email, lr.User.Email);
@@ -160,7 +151,7 @@ namespace FileServerSuite.Tests.Namespace
         public void FilesThroughTheStorageClient()
         {
             string root;
-            string email = NewUser(out root);
+            string email = ServerFixture.NewFileServerUser(out root);
             LoginResult lr = Login(email, "Secret#1");
             WcfClientLibStorage c = new WcfClientLibStorage();
             c.UserEndPoint = Svc;
@@ -205,7 +196,7 @@ namespace FileServerSuite.Tests.Namespace
         public void CmdletManagesUsersAndTeamFolders()
         {
             string root;
-            string email = NewUser(out root);
+            string email = ServerFixture.NewFileServerUser(out root);
             DBUser user = UserTable.GetUserByEmail(email);
             string admin = GladCloudDomain.GetDomainAdminId(user.DomainId.ToString());
             string adminEmail = UserTable.GetUserEmailById(new Guid(admin));
@@ -245,7 +236,7 @@ namespace FileServerSuite.Tests.Namespace
         public void LocksKeepOtherHostsOut()
         {
             string root;
-            string email = NewUser(out root);
+            string email = ServerFixture.NewFileServerUser(out root);
             string tok = Login(email, "Secret#1").Cookie;
             Func<string, string, Result> lockAs = (host, path) => Post<Result>("xmllockfileex", "XMLDistributedLockFileEx",
                 new[] { "Path", path, "HostId", host, "HostName", "pc-" + host }, "x-glad-token", tok);

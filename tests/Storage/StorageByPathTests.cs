@@ -24,20 +24,14 @@ namespace FileServerSuite.Tests.Storage
     {
         const string ns = "http://tempuri.org/";
         readonly ServerFixture server;
-        readonly string root = Path.Combine(Path.GetTempPath(), "storage-path-" + Guid.NewGuid().ToString("N"));
+        readonly string root;
         readonly string token;
         readonly DBUser user;
 
         public StorageByPathTests(ServerFixture server)
         {
             this.server = server;
-            string admin = "sa" + Guid.NewGuid().ToString("N").Substring(0, 10) + "@test.example";
-            string email = "su" + Guid.NewGuid().ToString("N").Substring(0, 10) + "@test.example";
-            Assert.True(FenlaLix.RegisterAdminUser("Ann", "Admin", admin, "AdminPass1", "Org", null).Success);
-            DBUser adminUser = UserTable.GetUserByEmail(admin);
-            Directory.CreateDirectory(root);
-            ClusterSettings.AddOrUpdateUserSetting(adminUser.DomainId, Common.HomeStorageServiceString, ServerFixture.FileServerHome(root), "service_storage");
-            Assert.True(FenlaLix.CreateUser(adminUser.DomainId, adminUser.UserGuid, "Bob", "User", email, "Secret#1", false, true, new List<NamedValue>(), true, false, false).Success);
+            string email = ServerFixture.NewFileServerUser(out root);
             user = UserTable.GetUserByEmail(email);
             token = SignIn(server, email, "Secret#1");
         }

@@ -2,10 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Text;
 using System.Xml.Linq;
 using FileServerSuite.Tests.Server;
+using FileServerSuite.Tests.Storage;
 using user;
 using VelteZo;
 using Xunit;
@@ -18,50 +18,23 @@ namespace FileServerSuite.Tests.WebDav
     public class WebDavFileTests
     {
         readonly ServerFixture server;
-        readonly string root = Path.Combine(Path.GetTempPath(), "dav-files-" + Guid.NewGuid().ToString("N"));
         readonly string auth;
         readonly string home;
 
         public WebDavFileTests(ServerFixture server)
         {
             this.server = server;
-            string admin = "da" + Guid.NewGuid().ToString("N").Substring(0, 10) + "@test.example";
-            string email = "du" + Guid.NewGuid().ToString("N").Substring(0, 10) + "@test.example";
-            Assert.True(FenlaLix.RegisterAdminUser("Ann", "Admin", admin, "AdminPass1", "Org", null).Success);
-            DBUser adminUser = UserTable.GetUserByEmail(admin);
-            Directory.CreateDirectory(root);
-            ClusterSettings.AddOrUpdateUserSetting(adminUser.DomainId, Common.HomeStorageServiceString, ServerFixture.FileServerHome(root), "service_storage");
-            Assert.True(FenlaLix.CreateUser(adminUser.DomainId, adminUser.UserGuid, "Dav", "User", email, "Secret#1", false, true, new List<NamedValue>(), true, false, false).Success);
+            string root;
+            string email = ServerFixture.NewFileServerUser(out root);
             home = Path.Combine(root, Common.HomeStorageServiceString, UserTable.GetUserByEmail(email).UserGuid.ToString());
             auth = "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes(email + ":Secret#1"));
         }
 
         (int Status, string Text) Dav(string method, string path, string body = null, params string[] headers)
         {
-            HttpWebRequest req = (HttpWebRequest)WebRequest.Create(server.BaseUrl + "dav/" + path);
-            req.Method = method;
-            req.Timeout = 120000;
-            req.Headers["Authorization"] = auth;
-            for (int i = 0; i + 1 < headers.Length; i += 2)
-                req.Headers[headers[i]] = headers[i + 1];
-            if (body != null)
-            {
-                byte[] data = Encoding.UTF8.GetBytes(body);
-                using (Stream s = req.GetRequestStream())
-                    s.Write(data, 0, data.Length);
-            }
-            HttpWebResponse resp;
-            try
-            {
-                resp = (HttpWebResponse)req.GetResponse();
-            }
-            catch (WebException e) when (e.Response != null)
-            {
-                resp = (HttpWebResponse)e.Response;
-            }
-            using (resp)
-            using (StreamReader r = new StreamReader(resp.GetResponseStream()))
-                return ((int)resp.StatusCode, r.ReadToEnd());
+            StorageNodeTests.Answer a = StorageNodeTests.Send(method, server.BaseUrl + "dav/" + path, body == null ? null : Encoding.UTF8.GetBytes(body), null,
+                new[] { "Authorization", auth }.Concat(headers).ToArray());
+            return (a.Status, a.Text);
         }
 
         string Destination(string path)
