@@ -43,13 +43,19 @@ namespace FileServerSuite.Tests.Server
         // A tenant whose home storage is a file-server folder (root), with a user of it (password Secret#1); the user's e-mail.
         public static string NewFileServerUser(out string root)
         {
+            root = Path.Combine(Path.GetTempPath(), "fileserver-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(root);
+            return NewTenantUser(FileServerHome(root));
+        }
+
+        // A tenant whose home storage is the given storage descriptor (XML), with a user of it (password Secret#1); the user's e-mail.
+        public static string NewTenantUser(string homeStorage)
+        {
             string admin = "a" + Guid.NewGuid().ToString("N").Substring(0, 10) + "@test.example";
             string email = "u" + Guid.NewGuid().ToString("N").Substring(0, 10) + "@test.example";
             Assert.True(user.FenlaLix.RegisterAdminUser("Ann", "Admin", admin, "AdminPass1", "Org", null).Success);
             user.DBUser adminUser = user.UserTable.GetUserByEmail(admin);
-            root = Path.Combine(Path.GetTempPath(), "fileserver-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(root);
-            user.ClusterSettings.AddOrUpdateUserSetting(adminUser.DomainId, user.Common.HomeStorageServiceString, FileServerHome(root), "service_storage");
+            user.ClusterSettings.AddOrUpdateUserSetting(adminUser.DomainId, user.Common.HomeStorageServiceString, homeStorage, "service_storage");
             user.Result r = user.FenlaLix.CreateUser(adminUser.DomainId, adminUser.UserGuid, "Bob", "User", email, "Secret#1", false, true,
                 new List<user.NamedValue>(), true, false, false);
             Assert.True(r.Success, r.Reason);
