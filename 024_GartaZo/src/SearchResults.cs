@@ -1,4 +1,4 @@
-// Written from its callers (Session.SearchMetadata/SearchTags, ItemBase, File, Folder): these SDK types were not in the repository.
+// Written from its callers (Session.SearchFileSystem/SearchMetadata/SearchTags, ItemBase, File, Folder): these SDK types were not in the repository.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -28,6 +28,14 @@ namespace GartaZo
             createdDate = DateTime.Parse(node.SelectSingleNode("CreatedDate").InnerText, CultureInfo.InvariantCulture);
             sizeBytes = long.Parse(node.SelectSingleNode("SizeBytes").InnerText);
         }
+
+        internal SearchItem(WSIMFS.SearchItem item)
+        {
+            itemPath = item.ItemPath;
+            itemName = item.ItemName;
+            createdDate = item.CreatedDate;
+            sizeBytes = item.SizeBytes;
+        }
     }
 
     /// <summary>
@@ -50,6 +58,22 @@ namespace GartaZo
             foreach (XmlNode node in searchResults.SelectNodes("Folder"))
             {
                 folders.Add(new Folder(accountLogin, pathRoot, new SearchItem(node)));
+            }
+        }
+
+        /// <summary>
+        /// The same from the SOAP search's reply (Session.SearchFileSystem), whose lists are null
+        /// when it found none.
+        /// </summary>
+        internal SearchResults(AccountLogin accountLogin, string pathRoot, WSIMFS.SearchResults searchResults)
+        {
+            foreach (WSIMFS.SearchItem item in searchResults.File ?? new WSIMFS.SearchItem[0])
+            {
+                files.Add(new File(accountLogin, pathRoot, new SearchItem(item)));
+            }
+            foreach (WSIMFS.SearchItem item in searchResults.Folder ?? new WSIMFS.SearchItem[0])
+            {
+                folders.Add(new Folder(accountLogin, pathRoot, new SearchItem(item)));
             }
         }
     }

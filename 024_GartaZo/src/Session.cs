@@ -322,7 +322,7 @@ namespace GartaZo {
         /// <param name="maxResults">Maximum number of results to return.</param>
         public SearchResults SearchFileSystem(string searchTerm, FileType fileType, long minFileSize,
             long maxFileSize, DateTime minCreatedDate, DateTime maxCreatedDate, int maxResults) {
-#if SOAP_PROXIES
+
             // The file system search goes through the SOAP service, not Transport.ExecuteCommand.
             GartaZo.WSIMFS.IMFS wsimfService = new WSIMFS.IMFS();
 
@@ -331,16 +331,20 @@ namespace GartaZo {
             string strFileType = fileType == FileType.All ? null : fileType.ToString();
 
             //Do SOAP search
-            GartaZo.WSIMFS.SearchResults sr = wsimfService.SearchFileSystem(accountLogin.SessionToken, username, searchTerm, strFileType,
+            GartaZo.WSIMFS.SearchResults sr;
+            try {
+                sr = wsimfService.SearchFileSystem(accountLogin.SessionToken, username, searchTerm, strFileType,
                                     minFileSize, maxFileSize, minCreatedDate, maxCreatedDate, maxResults);
+            } catch (System.Web.Services.Protocols.SoapException soapException) {
+                // A refused search (for example an expired session token) comes back as a SOAP
+                // fault, handed on the way Uploader hands on the transfer's.
+                throw new BrasavexException(soapException);
+            }
 
             // Prefix for result URLs. For example, app name "app" and user "bob" give
             // "//app/bob/".
             string urlBase = "//" + AccountLogin.AppName + "/" + username + "/";
             return new SearchResults(accountLogin, urlBase, sr);
-#else
-            throw new SDKException("SearchFileSystem needs the WSIMFS SOAP proxy, which this build leaves out.");
-#endif
         }
 
         public SearchResults SearchMetadata(string searchKey, string searchTerm, int maxResults) {

@@ -4,9 +4,7 @@ using System.IO;
 using System.Net;
 using System.Text;
 using System.Xml;
-#if SOAP_PROXIES
 using GartaZo.WSTransfer;
-#endif
 using System.Web;
 
 namespace GartaZo
@@ -265,9 +263,6 @@ namespace GartaZo
         /// </summary>
         private void PerformSOAPUpload(FileInfo fInfo, string destinationPath)
         {
-#if !SOAP_PROXIES
-            throw new SDKException("Uploads of 2 GB and more need the WSTransfer SOAP proxy, which this build leaves out.");
-#else
             long bytesRead = 0;
             try
             {
@@ -346,7 +341,6 @@ namespace GartaZo
 
 
 
-#endif
         }
 
         public UploadStorageNode GetUploadStorageNode()

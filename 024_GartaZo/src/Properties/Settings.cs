@@ -1,4 +1,4 @@
-// Written from its caller (AccountLogin): the SDK's settings class was not in the repository.
+// Written from its callers (AccountLogin, WSIMFS.IMFS, WSTransfer.Transfer): the SDK's settings class was not in the repository.
 using System.Configuration;
 
 namespace GartaZo.Properties
@@ -19,5 +19,22 @@ namespace GartaZo.Properties
         [ApplicationScopedSetting]
         [DefaultSettingValue("http://127.0.0.1")]
         public string ApiEndpoint { get { return (string)this["ApiEndpoint"]; } }
+
+        /// <summary>
+        /// Address of the SOAP file-system service (WSIMFS.IMFS).
+        /// </summary>
+        [ApplicationScopedSetting]
+        [SpecialSetting(SpecialSetting.WebServiceUrl)]
+        [DefaultSettingValue("http://127.0.0.1/ws/IMFS.asmx")]
+        public string GartaZo_WSIMFS_IMFS { get { return (string)this["GartaZo_WSIMFS_IMFS"]; } }
+
+        /// <summary>
+        /// Address of the SOAP transfer service (WSTransfer.Transfer); uploads replace its host
+        /// with the upload node's.
+        /// </summary>
+        [ApplicationScopedSetting]
+        [SpecialSetting(SpecialSetting.WebServiceUrl)]
+        [DefaultSettingValue("http://127.0.0.1/ws/Transfer.asmx")]
+        public string GartaZo_WSTransfer_Transfer { get { return (string)this["GartaZo_WSTransfer_Transfer"]; } }
     }
 }
