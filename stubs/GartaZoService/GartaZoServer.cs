@@ -1,5 +1,7 @@
 // Stand-in for the outside storage service that the GartaZo SDK (024) and 020 VelteZo call: the
-// /ws/<group>/<command>.ashx commands they send, /Upload.ashx and the download links it hands out.
+// /ws/<group>/<command>.ashx commands they send, /Upload.ashx and the download links it hands out,
+// and the two SOAP 1.1 operations of the SDK's proxies, IMFS SearchFileSystem at /ws/IMFS.asmx and
+// Transfer AppendFile at /ws/Transfer.asmx.
 // Files live in a real folder tree, <root>/<appName>/<user>/..., and only the user and password it
 // was started with can log in.
 using System;
@@ -14,6 +16,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Web;
+using System.Xml;
 using System.Xml.Linq;
 
 namespace GartaZoService
@@ -33,6 +36,18 @@ namespace GartaZoService
             public string RestrictedIP;
         }
 
+        static readonly XNamespace Soap = "http://schemas.xmlsoap.org/soap/envelope/";
+        static readonly XNamespace Imfs = "http://services.brasavex.com/ws/IMFS";
+        static readonly XNamespace Transfer = "http://services.brasavex.com/ws/Transfer";
+
+        // The extensions of the file types a search can be limited to (the SDK's FileType names).
+        static readonly Dictionary<string, string[]> FileTypes = new Dictionary<string, string[]>
+        {
+            { "Image", new[] { ".jpg", ".jpeg", ".png", ".gif", ".bmp", ".tif", ".tiff" } },
+            { "Audio", new[] { ".mp3", ".wav", ".aac", ".ogg", ".flac", ".m4a", ".wma" } },
+            { "Video", new[] { ".mp4", ".avi", ".mov", ".mkv", ".wmv", ".mpg", ".mpeg", ".3gp", ".flv" } },
+        };
+
         const int LoginRefused = 80001, InvalidPath = 80002, AlreadyExists = 80003, UnknownCommand = 80005, SessionExpired = 80006;
 
         readonly HttpListener listener = new HttpListener();
@@ -40,6 +55,7 @@ namespace GartaZoService
         readonly Dictionary<string, string> sessions = new Dictionary<string, string>();     // session token -> app name
         readonly Dictionary<string, string> uploadTokens = new Dictionary<string, string>(); // upload token -> session token
         readonly Dictionary<string, Download> downloads = new Dictionary<string, Download>();
+        readonly Dictionary<string, string> appends = new Dictionary<string, string>();      // upload token and file -> chunks so far
 
         public GartaZoServer(string root, int port, string user, string password)
         {
@@ -93,6 +109,11 @@ namespace GartaZoService
                     SendDownload(context);
                     return;
                 }
+                if (command == "ws/imfs.asmx" || command == "ws/transfer.asmx")
+                {
+                    SoapCall(context);
+                    return;
+                }
                 List<object> content = new List<object>();
                 if (command == "upload.ashx")
                 {
@@ -117,9 +138,9 @@ namespace GartaZoService
             }
         }
 
-        static void Reply(HttpListenerResponse response, XElement document)
+        static void Reply(HttpListenerResponse response, XElement document, SaveOptions options = SaveOptions.None)
         {
-            byte[] data = Encoding.UTF8.GetBytes(document.ToString());
+            byte[] data = Encoding.UTF8.GetBytes(document.ToString(options));
             response.ContentType = "text/xml; charset=utf-8";
             response.ContentLength64 = data.Length;
             response.OutputStream.Write(data, 0, data.Length);
@@ -244,6 +265,98 @@ namespace GartaZoService
                     throw new Fault(UnknownCommand, "Unknown command: " + command);
             }
             return content;
+        }
+
+        // A document/literal SOAP 1.1 call as SoapHttpClientProtocol sends it: the operation's element
+        // in the body, its parameters as child elements; a refusal is a fault whose detail holds the
+        // code and the message.
+        void SoapCall(HttpListenerContext context)
+        {
+            XElement call = XDocument.Load(context.Request.InputStream).Root.Element(Soap + "Body").Elements().First();
+            Func<string, string> arg = name => (string)call.Element(call.Name.Namespace + name);
+            XElement body;
+            try
+            {
+                if (call.Name == Imfs + "SearchFileSystem")
+                    body = new XElement(Imfs + "SearchFileSystemResponse", SearchFileSystem(arg));
+                else if (call.Name == Transfer + "AppendFile")
+                {
+                    AppendFile(arg);
+                    body = new XElement(Transfer + "AppendFileResponse");
+                }
+                else
+                    throw new Fault(UnknownCommand, "Unknown operation: " + call.Name);
+            }
+            catch (Exception e)
+            {
+                int code = e is Fault ? ((Fault)e).Code : 1;
+                context.Response.StatusCode = 500;
+                body = new XElement(Soap + "Fault",
+                    new XElement("faultcode", "soap:Client"),
+                    new XElement("faultstring", e.Message),
+                    new XElement("detail", new XElement("Response", new XElement("ResponseCode", code), new XElement("ErrorMessage", e.Message))));
+            }
+            // Unindented: the client keeps the fault detail's whitespace as nodes.
+            Reply(context.Response, new XElement(Soap + "Envelope", new XAttribute(XNamespace.Xmlns + "soap", Soap), new XElement(Soap + "Body", body)), SaveOptions.DisableFormatting);
+        }
+
+        // The user's files under the session's home whose name holds the term, of the type (none: any)
+        // and within the size and creation-date bounds, at most maxResults of them.
+        XElement SearchFileSystem(Func<string, string> arg)
+        {
+            string sessionToken = arg("sessionToken");
+            if (sessionToken == null || !sessions.ContainsKey(sessionToken))
+                throw new Fault(SessionExpired, "Session expired");
+            if (arg("username") != user)
+                throw new Fault(InvalidPath, "Unknown user: " + arg("username"));
+            string home = Path.GetFullPath(Path.Combine(root, sessions[sessionToken], user));
+            string term = arg("searchTerm") ?? "";
+            string[] extensions = null;
+            if (arg("fileType") != null && !FileTypes.TryGetValue(arg("fileType"), out extensions))
+                throw new Fault(UnknownCommand, "Unknown file type: " + arg("fileType"));
+            long minSize = long.Parse(arg("minFileSize")), maxSize = long.Parse(arg("maxFileSize"));
+            DateTime minDate = XmlConvert.ToDateTime(arg("minCreatedDate"), XmlDateTimeSerializationMode.Utc);
+            DateTime maxDate = XmlConvert.ToDateTime(arg("maxCreatedDate"), XmlDateTimeSerializationMode.Utc);
+
+            XElement results = new XElement(Imfs + "SearchFileSystemResult");
+            foreach (FileInfo file in new DirectoryInfo(home).GetFiles("*", SearchOption.AllDirectories)
+                .Where(f => f.Name.IndexOf(term, StringComparison.OrdinalIgnoreCase) >= 0
+                    && (extensions == null || extensions.Contains(f.Extension.ToLowerInvariant()))
+                    && f.Length >= minSize && f.Length <= maxSize
+                    && f.CreationTimeUtc >= minDate && f.CreationTimeUtc <= maxDate)
+                .OrderBy(f => f.FullName, StringComparer.Ordinal)
+                .Take(int.Parse(arg("maxResults"))))
+            {
+                results.Add(new XElement(Imfs + "File",
+                    new XElement(Imfs + "ItemPath", file.FullName.Substring(home.Length + 1).Replace(Path.DirectorySeparatorChar, '/')),
+                    new XElement(Imfs + "ItemName", file.Name),
+                    new XElement(Imfs + "CreatedDate", XmlConvert.ToString(file.CreationTimeUtc, XmlDateTimeSerializationMode.Utc)),
+                    new XElement(Imfs + "SizeBytes", file.Length)));
+            }
+            return results;
+        }
+
+        // Appends a chunk of an upload to the file at filePath; the chunks gather aside and the final
+        // one puts the whole file in place.
+        void AppendFile(Func<string, string> arg)
+        {
+            string uploadToken = arg("accessToken");
+            if (uploadToken == null || !uploadTokens.ContainsKey(uploadToken) || !sessions.ContainsKey(uploadTokens[uploadToken]))
+                throw new Fault(SessionExpired, "Invalid upload token");
+            string target = Resolve(sessions[uploadTokens[uploadToken]], arg("filePath"));
+            string key = uploadToken + "\n" + target, chunks;
+            if (!appends.TryGetValue(key, out chunks))
+                appends[key] = chunks = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            byte[] data = Convert.FromBase64String(arg("data") ?? "");
+            using (FileStream file = new FileStream(chunks, FileMode.Append))
+                file.Write(data, 0, data.Length);
+            if (XmlConvert.ToBoolean(arg("final")))
+            {
+                appends.Remove(key);
+                Directory.CreateDirectory(Path.GetDirectoryName(target));
+                File.Copy(chunks, target, true);
+                File.Delete(chunks);
+            }
         }
 
         XElement ListFolder(string app, NameValueCollection form)

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -82,6 +83,30 @@ namespace FileServerSuite.Tests.Libs
             string[] tree = Directory.GetFileSystemEntries(home, "*", SearchOption.AllDirectories)
                 .Select(p => p.Substring(home.Length + 1)).OrderBy(p => p, StringComparer.Ordinal).ToArray();
             Assert.Equal(new[] { "b", "b/a2", "b/c", "b/c/g.txt" }, tree);
+        }
+
+        [Fact]
+        public void FileSystemSearchFindsMatchingFiles_RefusesExpiredSession()
+        {
+            // The SDK's SOAP proxy takes its address from the SDK's settings.
+            ApplicationSettingsBase settings = (ApplicationSettingsBase)typeof(Session).Assembly.GetType("GartaZo.Properties.Settings").GetProperty("Default").GetValue(null);
+            settings["GartaZo_WSIMFS_IMFS"] = "http://127.0.0.1:" + port + "/ws/IMFS.asmx";
+            Session session = Login("secret");
+            Directory.CreateDirectory(Path.Combine(home, "photos"));
+            System.IO.File.WriteAllBytes(Path.Combine(home, "Holiday.jpg"), new byte[100]);
+            System.IO.File.WriteAllBytes(Path.Combine(home, "photos", "holiday-beach.png"), new byte[200]);
+            System.IO.File.WriteAllBytes(Path.Combine(home, "photos", "holiday-big.jpg"), new byte[5000]);
+
+            SearchResults found = session.SearchFileSystem("holiday", FileType.Image, 1, 1000, DateTime.Now.AddHours(-1), DateTime.Now.AddHours(1), 10);
+            Assert.Equal(new[] { "//app/alice/Holiday.jpg", "//app/alice/photos/holiday-beach.png" }, found.Files.Select(f => f.Path).OrderBy(p => p, StringComparer.Ordinal));
+            Assert.Equal(200, found.Files.Single(f => f.Name == "holiday-beach.png").SizeBytes);
+
+            // The search does not log in again: a restarted service refuses the old session.
+            server.Stop();
+            server = new GartaZoServer(Path.Combine(root, "service"), port, "alice", "secret");
+            server.Start();
+            BrasavexException refused = Assert.Throws<BrasavexException>(() => session.SearchFileSystem("holiday", FileType.All, 0, 1000, DateTime.MinValue, DateTime.MaxValue, 10));
+            Assert.Equal(80006, refused.ErrorCode);
         }
 
         [Fact]
