@@ -157,14 +157,6 @@ namespace GartaZo.WSIMFS {
                 base(exception, cancelled, userState) {
             this.results = results;
         }
-        
-        /// <remarks/>
-        public FSFolderList Result {
-            get {
-                this.RaiseExceptionIfNecessary();
-                return ((FSFolderList)(this.results[0]));
-            }
-        }
     }
     
     /// <remarks/>
@@ -203,14 +195,6 @@ namespace GartaZo.WSIMFS {
                 base(exception, cancelled, userState) {
             this.results = results;
         }
-        
-        /// <remarks/>
-        public UploadNode Result {
-            get {
-                this.RaiseExceptionIfNecessary();
-                return ((UploadNode)(this.results[0]));
-            }
-        }
     }
     
     /// <remarks/>
@@ -228,14 +212,6 @@ namespace GartaZo.WSIMFS {
         internal GetStorageNodeCompletedEventArgs(object[] results, System.Exception exception, bool cancelled, object userState) : 
                 base(exception, cancelled, userState) {
             this.results = results;
-        }
-        
-        /// <remarks/>
-        public StorageNode Result {
-            get {
-                this.RaiseExceptionIfNecessary();
-                return ((StorageNode)(this.results[0]));
-            }
         }
     }
     
@@ -271,14 +247,6 @@ namespace GartaZo.WSIMFS {
                 base(exception, cancelled, userState) {
             this.results = results;
         }
-        
-        /// <remarks/>
-        public string[] Result {
-            get {
-                this.RaiseExceptionIfNecessary();
-                return ((string[])(this.results[0]));
-            }
-        }
     }
     
     /// <remarks/>
@@ -297,14 +265,6 @@ namespace GartaZo.WSIMFS {
                 base(exception, cancelled, userState) {
             this.results = results;
         }
-        
-        /// <remarks/>
-        public Download[] Result {
-            get {
-                this.RaiseExceptionIfNecessary();
-                return ((Download[])(this.results[0]));
-            }
-        }
     }
     
     /// <remarks/>
@@ -322,14 +282,6 @@ namespace GartaZo.WSIMFS {
         internal SearchFileSystemCompletedEventArgs(object[] results, System.Exception exception, bool cancelled, object userState) : 
                 base(exception, cancelled, userState) {
             this.results = results;
-        }
-        
-        /// <remarks/>
-        public SearchResults Result {
-            get {
-                this.RaiseExceptionIfNecessary();
-                return ((SearchResults)(this.results[0]));
-            }
         }
     }
     
