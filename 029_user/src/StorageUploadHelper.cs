@@ -29,7 +29,7 @@ namespace user
                 int read = Src.Read(buffer, 0, (int)Math.Min(buffer.Length, Size - copied));
                 if (read <= 0)
                     break;
-                if (Filters != null && !Filters.OnData(buffer, copied, read))
+                if (Filters != null && !Filters.OnData(buffer, 0, read))
                     throw new Exception("Virus detected");
                 if (Hash != null)
                     Hash.TransformBlock(buffer, 0, read, null, 0);

@@ -210,30 +210,24 @@ namespace FileServerSuite.Tests.Storage
             Assert.Equal(FAILED_REASON.INVALID_PATH.ToString(), Field(none, "Reason"));
         }
 
+        static readonly byte[] eicar = Bytes(@"X5O!P%@AP[4\PZX54(P^)7CC)7}$EICAR-" + "STANDARD-ANTIVIRUS-TEST-FILE!$H+H*");
+
         // The antivirus filter of the upload path (FilterAlvovio, chosen by the AntivirusEngine setting) against the ICAP
-        // stand-in: a clean stream is stored, a stream holding the EICAR test string is refused. The synced PUT holds the
-        // bytes until the verdict; the streaming PUT answers 422 once the verdict comes after its last write.
-        [Fact]
-        public void UploadsPassTheVirusScan()
+        // stand-in, for the uploads given.
+        void WithVirusScan(Action uploads)
         {
             IcapEngine.IcapServer engine = new IcapEngine.IcapServer(0);
             engine.Start();
             ClusterSettings.AddOrUpdateSetting("AlvovioAddr", "127.0.0.1", "group_policy");
             ClusterSettings.AddOrUpdateSetting("AlvovioPort", "" + engine.Port, "group_policy");
             ClusterSettings.AddOrUpdateSetting("AntivirusEngine", "D22F1E36-C4F3-497B-8018-B61A3E94F677", "group_policy");
-            byte[] eicar = Bytes(@"X5O!P%@AP[4\PZX54(P^)7CC)7}$EICAR-" + "STANDARD-ANTIVIRUS-TEST-FILE!$H+H*");
             // The server keeps the cluster's settings in its cache until the cluster's change number moves, as another
             // node's change of them does; it sees the move at its next scan.
             GladCloudDomain.OnTeamConfigureChanged(Common.ClusterSettingId);
             WaitFor(() => Send("PUT", Node("syncedupload.up"), eicar, null, "x-glad-token", token, "x-glad-altpath", "av/probe.txt").Status == 403);
             try
             {
-                Assert.Equal(200, Send("PUT", Node("syncedupload.up"), Bytes("clean"), null, "x-glad-token", token, "x-glad-altpath", "av/clean.txt").Status);
-                Assert.Equal("clean", File.ReadAllText(Home("av", "clean.txt")));
-                Assert.Equal(403, Send("PUT", Node("syncedupload.up"), eicar, null, "x-glad-token", token, "x-glad-altpath", "av/eicar.txt").Status);
-                Assert.False(File.Exists(Home("av", "eicar.txt")));
-                Assert.Equal(200, Send("PUT", Node("proxiedupload.up"), Bytes("clean too"), null, "x-glad-token", token, "x-glad-altpath", "av/clean2.txt").Status);
-                Assert.Equal(422, Send("PUT", Node("proxiedupload.up"), eicar, null, "x-glad-token", token, "x-glad-altpath", "av/eicar2.txt").Status);
+                uploads();
             }
             finally
             {
@@ -244,6 +238,39 @@ namespace FileServerSuite.Tests.Storage
                 WaitFor(() => Send("PUT", Node("syncedupload.up"), eicar, null, "x-glad-token", token, "x-glad-altpath", "av/probe.txt").Status == 200);
                 engine.Stop();
             }
+        }
+
+        // A clean stream is stored, a stream holding the EICAR test string is refused. The synced PUT holds the bytes
+        // until the verdict; the streaming PUT answers 422 once the verdict comes after its last write.
+        [Fact]
+        public void UploadsPassTheVirusScan()
+        {
+            WithVirusScan(() =>
+            {
+                Assert.Equal(200, Send("PUT", Node("syncedupload.up"), Bytes("clean"), null, "x-glad-token", token, "x-glad-altpath", "av/clean.txt").Status);
+                Assert.Equal("clean", File.ReadAllText(Home("av", "clean.txt")));
+                Assert.Equal(403, Send("PUT", Node("syncedupload.up"), eicar, null, "x-glad-token", token, "x-glad-altpath", "av/eicar.txt").Status);
+                Assert.False(File.Exists(Home("av", "eicar.txt")));
+                Assert.Equal(200, Send("PUT", Node("proxiedupload.up"), Bytes("clean too"), null, "x-glad-token", token, "x-glad-altpath", "av/clean2.txt").Status);
+                Assert.Equal(422, Send("PUT", Node("proxiedupload.up"), eicar, null, "x-glad-token", token, "x-glad-altpath", "av/eicar2.txt").Status);
+            });
+        }
+
+        // A synced PUT larger than the copy's 256 KB buffer is scanned block by block: a clean 600 KB file is stored, one
+        // with the EICAR string in its last block is refused.
+        [Fact]
+        public void LargeUploadsAreScannedBlockByBlock()
+        {
+            byte[] clean = Bytes(new string('a', 600 * 1024));
+            byte[] infected = (byte[])clean.Clone();
+            Buffer.BlockCopy(eicar, 0, infected, infected.Length - eicar.Length, eicar.Length);
+            WithVirusScan(() =>
+            {
+                Assert.Equal(200, Send("PUT", Node("syncedupload.up"), clean, null, "x-glad-token", token, "x-glad-altpath", "av/large.txt").Status);
+                Assert.Equal(clean, File.ReadAllBytes(Home("av", "large.txt")));
+                Assert.Equal(403, Send("PUT", Node("syncedupload.up"), infected, null, "x-glad-token", token, "x-glad-altpath", "av/large-eicar.txt").Status);
+                Assert.False(File.Exists(Home("av", "large-eicar.txt")));
+            });
         }
 
         // The change numbers a node that is not the namespace asks for (GladConfigChangeNotificationMgr's REST calls):
