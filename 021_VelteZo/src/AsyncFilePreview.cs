@@ -104,6 +104,14 @@ namespace VelteZo
             m_Page = m_Request.Params["p"];
         }
 
+        // A request answered without a preview: the host ends it when the callback says so.
+        static AsyncFilePreview Answered(HttpContext context, AsyncCallback cb, object State)
+        {
+            AsyncFilePreview afp = new AsyncFilePreview(context, true, true, cb, State, null);
+            afp.Complete();
+            return afp;
+        }
+
         public static IAsyncResult BeginPreview(HttpContext context, AsyncCallback cb, object State)
         {
             string FileNameFromRequest = null;
@@ -125,20 +133,20 @@ namespace VelteZo
                 if (string.IsNullOrEmpty(FileNameFromRequest))
                 {
                     context.Response.StatusCode = 400; //bad request
-                    return new AsyncFilePreview(context, true, true, cb, State, null);
+                    return Answered(context, cb, State);
                 }
 
                 if (!user.TallanorAppMgr.IsSupportedPreviewFormat(FileNameFromRequest))
                 {
                     context.Response.StatusCode = 400; //bad request
-                    return new AsyncFilePreview(context, true, true, cb, State, null);
+                    return Answered(context, cb, State);
                 }
                
             }
             catch (Exception)
             {
                 context.Response.StatusCode = 500;
-                return new AsyncFilePreview(context, true, true, cb, State, null);
+                return Answered(context, cb, State);
             }
 
             String PreLoad = context.Request.Params["m"];

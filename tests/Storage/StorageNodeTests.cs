@@ -265,5 +265,13 @@ namespace FileServerSuite.Tests.Storage
             Assert.Equal(400, Send("GET", server.BaseUrl + "storage/t.dn?s=" + name + "\\..\\..\\passwd").Status);
             Assert.Equal(404, Send("GET", server.BaseUrl + "storage/t.dn?s=" + name + "\\none.txt").Status);
         }
+
+        // preview.dn answers at once what it refuses: no file named, a type that is not a preview format.
+        [Fact]
+        public void PreviewRefusesWhatItCannotPreview()
+        {
+            Assert.Equal(400, Send("GET", server.BaseUrl + "storage/preview.dn").Status);
+            Assert.Equal(400, Send("GET", server.BaseUrl + "storage/preview.dn?f=a/photo.jpg").Status);
+        }
     }
 }
