@@ -1217,6 +1217,7 @@ namespace WebDav
                 }
 
                 WebResponse webResponse = request.GetResponse();
+                webResponse.Close();
 
                 context.Response.StatusCode = 200;
 

@@ -78,6 +78,23 @@ namespace FileServerSuite.Tests.WebDav
             Assert.False(Directory.Exists(Path.Combine(home, "docs", "moved")));
         }
 
+        // Each PUT lets go of its connection to the storage handler, so the uploads after it and the listings still answer.
+        [Fact]
+        public void PutsInARowAreListed()
+        {
+            Assert.Equal(200, Dav("MKCOL", "row").Status);
+            XNamespace dav = "DAV:";
+            for (int i = 1; i <= 5; i++)
+            {
+                Assert.Equal(200, Dav("PUT", "row/f" + i + ".txt", "file " + i).Status);
+                (int Status, string Text) list = Dav("PROPFIND", "row", null, "Depth", "1");
+                Assert.Equal(207, list.Status);
+                List<string> hrefs = XDocument.Parse(list.Text).Descendants(dav + "href").Select(h => h.Value).ToList();
+                for (int j = 1; j <= i; j++)
+                    Assert.Contains("/dav/row/f" + j + ".txt", hrefs);
+            }
+        }
+
         [Fact]
         public void VerbsOnWhatIsNotThereFail()
         {
