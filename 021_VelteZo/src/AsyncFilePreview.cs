@@ -164,7 +164,7 @@ namespace VelteZo
                 {
                     m_Queue.IncreaseDropCount();
                     context.Response.StatusCode = 503; // too busy leave me alone
-                    return new AsyncFilePreview(context, true, true, cb, State, null); 
+                    return Answered(context, cb, State);
                 }
 
                 AsyncFilePreview afp2 = new AsyncFilePreview(context, false, false, cb, State, FileNameFromRequest);              
@@ -174,7 +174,7 @@ namespace VelteZo
                 {
                     m_Queue.IncreaseDropCount();
                     context.Response.StatusCode = 503; // too busy leave me alone
-                    return new AsyncFilePreview(context, true, true, cb, State, null); 
+                    return Answered(context, cb, State);
                 }
             }
         }
