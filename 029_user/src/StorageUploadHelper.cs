@@ -236,6 +236,8 @@ namespace user
                 {
                     if (string.Compare(nv.Name, "Content-Type", true) == 0)
                         Request.ContentType = "";
+                    else if (string.Compare(nv.Name, "Date", true) == 0)
+                        Request.Date = DateTime.MinValue;
                     else
                         Request.Headers.Remove(nv.Name);
                 }
