@@ -4354,6 +4354,9 @@ namespace user
                     // cased path still points at the stored object.
                     gpsur.Key = NormalizeKey(AmazonS3Client, StorageInfo, GetRealPath(path, StorageInfo), false);
                     gpsur.Verb = HttpVerb.GET;
+                    // The SDK signs an https link unless told the access point's own protocol.
+                    if (!string.IsNullOrEmpty(StorageInfo.accesspoint) && StorageInfo.accesspoint.ToLower().StartsWith("http://"))
+                        gpsur.Protocol = Protocol.HTTP;
 
                     string url = AmazonS3Client.GetPreSignedURL(gpsur);
 

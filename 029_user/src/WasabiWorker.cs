@@ -2735,6 +2735,9 @@ namespace user
                     request.Expires = dt.ToUniversalTime();
                     request.Key = this.GetRealPath(path, StorageInfo, client,false);
                     request.Verb = HttpVerb.GET;
+                    // The SDK signs an https link unless told the access point's own protocol.
+                    if (!string.IsNullOrEmpty(StorageInfo.accesspoint) && StorageInfo.accesspoint.ToLower().StartsWith("http://"))
+                        request.Protocol = Protocol.HTTP;
 
                     string url = client.GetPreSignedURL(request);
 
