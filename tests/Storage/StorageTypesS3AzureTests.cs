@@ -1,0 +1,181 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Text;
+using System.Threading;
+using Amazon.S3;
+using Amazon.S3.Model;
+using FileServerSuite.Tests.Libs;
+using FileServerSuite.Tests.Server;
+using Microsoft.WindowsAzure.Storage;
+using Microsoft.WindowsAzure.Storage.Auth;
+using Microsoft.WindowsAzure.Storage.Blob;
+using user;
+using Xunit;
+using static FileServerSuite.Tests.Storage.StorageNodeTests;
+
+namespace FileServerSuite.Tests.Storage
+{
+    // A tenant's home storage of each object-storage type, through the namespace and the storage node (HomeStorageJobs):
+    // Azure blob (AzureStorageWorker) against Azurite, Wasabi (WasabiWorker), the S3 clone of VendorData 1.3.4
+    // (S3CloneWorker over stubs/S3Clone) and S3 (S3V4StorageWorker) against moto's S3 server. The bytes are read back
+    // at the service, under <home storage>/<user guid>/<path>.
+    [Collection("Server")]
+    public class StorageTypesS3AzureTests : IDisposable
+    {
+        const string Account = "account1";
+        static readonly string Key = Convert.ToBase64String(Encoding.UTF8.GetBytes("azurite test key of account1"));
+        readonly ServerFixture server;
+        readonly string azuriteRoot = Path.Combine(Path.GetTempPath(), "suite-azurite-" + Guid.NewGuid().ToString("N"));
+        int port;
+        Process service;
+
+        public StorageTypesS3AzureTests(ServerFixture server)
+        {
+            this.server = server;
+        }
+
+        public void Dispose()
+        {
+            if (service != null)
+            {
+                service.Kill();
+                service.WaitForExit();
+            }
+            if (Directory.Exists(azuriteRoot))
+                Directory.Delete(azuriteRoot, true);
+        }
+
+        void Start(ProcessStartInfo start)
+        {
+            start.UseShellExecute = false;
+            start.RedirectStandardError = start.RedirectStandardOutput = true;
+            service = Process.Start(start);
+            service.OutputDataReceived += (s, e) => { };
+            service.ErrorDataReceived += (s, e) => { };
+            service.BeginOutputReadLine();
+            service.BeginErrorReadLine();
+        }
+
+        // moto's S3 server with the bucket made; the home storage descriptor of the given endpoint on it.
+        VelteZoDescriptor OnMoto(string endpoint, string bucket)
+        {
+            port = LoopbackPort.Free();
+            Start(new ProcessStartInfo("moto_server", "-H 127.0.0.1 -p " + port));
+            for (int i = 0; ; i++)
+            {
+                try
+                {
+                    Send("PUT", "http://127.0.0.1:" + port + "/" + bucket, new byte[0]);
+                    break;
+                }
+                catch (WebException) when (i < 60)
+                {
+                    Thread.Sleep(500);
+                }
+            }
+            VelteZoDescriptor d = new VelteZoDescriptor();
+            d.Guid = d.Name = Common.HomeStorageServiceString;
+            d.Endpoint = "http://127.0.0.1" + endpoint;
+            d.AccessPoint = "http://127.0.0.1:" + port;
+            d.Bucket = bucket;
+            d.AccessKeyId = "AKIDTEST";
+            d.SecretKey = "secret";
+            return d;
+        }
+
+        static string ObjectKey(DBUser u, string path)
+        {
+            return Common.HomeStorageServiceString + "/" + u.UserGuid + "/" + path;
+        }
+
+        // Read with the storage's keys: moto keeps the objects the workers put private.
+        byte[] InBucket(string bucket, DBUser u, string path)
+        {
+            AmazonS3Config config = new AmazonS3Config { ServiceURL = "http://127.0.0.1:" + port, ForcePathStyle = true };
+            using (AmazonS3Client s3 = new AmazonS3Client("AKIDTEST", "secret", config))
+            {
+                try
+                {
+                    using (GetObjectResponse o = s3.GetObject(bucket, ObjectKey(u, path)))
+                    using (MemoryStream ms = new MemoryStream())
+                    {
+                        o.ResponseStream.CopyTo(ms);
+                        return ms.ToArray();
+                    }
+                }
+                catch (AmazonS3Exception e) when (e.StatusCode == HttpStatusCode.NotFound)
+                {
+                    return null;
+                }
+            }
+        }
+
+        [Fact]
+        public void AzureBlobHomeStorageJobs()
+        {
+            port = LoopbackPort.Free();
+            ProcessStartInfo start = new ProcessStartInfo("/opt/azurite/node_modules/.bin/azurite-blob",
+                "--blobHost 127.0.0.1 --blobPort " + port + " --location " + azuriteRoot);
+            start.EnvironmentVariables["AZURITE_ACCOUNTS"] = Account + ":" + Key;
+            Start(start);
+            string accessPoint = "http://127.0.0.1:" + port + "/" + Account;
+            CloudBlobContainer container = new CloudStorageAccount(new StorageCredentials(Account, Key), new Uri(accessPoint), null, null, null)
+                .CreateCloudBlobClient().GetContainerReference("bucket1");
+            for (int i = 0; ; i++)
+            {
+                try
+                {
+                    container.CreateIfNotExists();
+                    break;
+                }
+                catch (StorageException) when (i < 60)
+                {
+                    Thread.Sleep(500);
+                }
+            }
+            VelteZoDescriptor d = new VelteZoDescriptor();
+            d.Guid = d.Name = Common.HomeStorageServiceString;
+            d.Endpoint = "http://127.0.0.1/gladazure/g.svc/";
+            d.AccessPoint = accessPoint;
+            d.Bucket = "bucket1";
+            d.AccessKeyId = Account;
+            d.SecretKey = Key;
+
+            HomeStorageJobs.Run(server, d.toXml(), (u, path) =>
+            {
+                CloudBlockBlob blob = container.GetBlockBlobReference(ObjectKey(u, path));
+                if (!blob.Exists())
+                    return null;
+                using (MemoryStream ms = new MemoryStream())
+                {
+                    blob.DownloadToStream(ms);
+                    return ms.ToArray();
+                }
+            });
+        }
+
+        [Fact]
+        public void WasabiHomeStorageJobs()
+        {
+            VelteZoDescriptor d = OnMoto("/wasabi/w.svc/", "wasabi");
+            HomeStorageJobs.Run(server, d.toXml(), (u, path) => InBucket("wasabi", u, path));
+        }
+
+        [Fact]
+        public void S3CloneHomeStorageJobs()
+        {
+            VelteZoDescriptor d = OnMoto("/glads3clone/g.svc/", "clone");
+            d.VendorData = "1.3.4";
+            HomeStorageJobs.Run(server, d.toXml(), (u, path) => InBucket("clone", u, path));
+        }
+
+        [Fact]
+        public void S3HomeStorageJobs()
+        {
+            VelteZoDescriptor d = OnMoto("/gladstor/g.svc/", "home");
+            HomeStorageJobs.Run(server, d.toXml(), (u, path) => InBucket("home", u, path));
+        }
+    }
+}
