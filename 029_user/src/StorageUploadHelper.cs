@@ -239,6 +239,10 @@ namespace user
                     else
                         Request.Headers.Remove(nv.Name);
                 }
+                else if (string.Compare(nv.Name, "SharePointTicket", true) == 0)
+                    SharePointClient.AuthExRequest(Request, nv.Value);
+                else if (string.Compare(nv.Name, "SharePointOnlineTicket", true) == 0)
+                    SharePointOnlineClient.AuthExRequest(Request, nv.Value);
                 else if (string.Compare(nv.Name, "Content-Type", true) == 0)
                     Request.ContentType = nv.Value;
                 else if (string.Compare(nv.Name, "User-Agent", true) == 0)

@@ -119,6 +119,7 @@ namespace NamespaceService
             t.Client.x_glad_uploadcap = Hdr("x-glad-uploadcap");
             t.Client.x_glad_srctime = Hdr("x-glad-srctime");
             t.Client.x_glad_uploadpara = Hdr("x-glad-uploadpara");
+            t.Client.x_glad_size = Hdr("x-glad-size");
             if (t.Client.Worker == null)
             {
                 ret.Success = false;
