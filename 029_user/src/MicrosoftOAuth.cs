@@ -1,5 +1,4 @@
 using System;
-using System.Configuration;
 using System.IO;
 using System.Net;
 using System.Runtime.Serialization.Json;
@@ -14,14 +13,8 @@ namespace user
     /// </summary>
     public class MicrosoftOAuth
     {
-        static readonly string Authority = GetSetting("MicrosoftLoginUrl") ?? "https://login.microsoftonline.com/";
+        static readonly string Authority = OneDriveClientFactory.GetSetting("MicrosoftLoginUrl") ?? "https://login.microsoftonline.com/";
         string m_Tenant, m_ClientId, m_Secret, m_Callback;
-
-        static string GetSetting(string name)
-        {
-            string val = ClusterSettings.GetSingleSetting(name, "cluster_storage");
-            return string.IsNullOrEmpty(val) ? ConfigurationManager.AppSettings[name] : val;
-        }
 
         public MicrosoftOAuth(string tenant, string clientId) : this(tenant, clientId, null, null)
         {

@@ -1,19 +1,12 @@
 using System;
-using System.Configuration;
 
 namespace user
 {
     public static class OneDriveAPI
     {
-        public static readonly Uri BaseUri = new Uri(GetSetting("MicrosoftGraphUrl") ?? @"https://graph.microsoft.com/");
+        public static readonly Uri BaseUri = new Uri(OneDriveClientFactory.GetSetting("MicrosoftGraphUrl") ?? @"https://graph.microsoft.com/");
 
         public static readonly string AbsoluteBaseUri = BaseUri.AbsoluteUri;
-
-        static string GetSetting(string name)
-        {
-            string val = ClusterSettings.GetSingleSetting(name, "cluster_storage");
-            return string.IsNullOrEmpty(val) ? ConfigurationManager.AppSettings[name] : val;
-        }
 
         public static string FormatPath(string path)
         {

@@ -59,7 +59,7 @@ namespace user
             return new OneDriveClient(info.GSD.Bucket, token);
         }
 
-        private static string GetSetting(string name)
+        internal static string GetSetting(string name)
         {
             string val = ClusterSettings.GetSingleSetting(name, "cluster_storage");
             return string.IsNullOrEmpty(val) ? ConfigurationManager.AppSettings[name] : val;
