@@ -280,7 +280,7 @@ namespace NamespaceService
                 if (path.EndsWith("/devicecmd"))
                 {
                     op = "DeviceCmd";
-                    ret = NSService.SendDeviceCmd(token, para("InstanceId"), para("Cmd"), para("Para"));
+                    ret = NSService.SendDeviceCmd(token, para("InstanceId"), para("Cmd"), para("Para"), app.Request.IsLocal);
                 }
                 else
                 {

@@ -113,7 +113,8 @@ namespace NamespaceService
         }
 
         /// <summary>
-        /// Queues a command for a device of the caller's tenant and waits for the device's answer.
+        /// Queues a command for a device of the caller's tenant and waits for the device's answer. The cluster's own
+        /// code on this host (GladDevice, as the portal's device pages call it) sends its commands without a token.
         /// </summary>
         [OperationContract]
         [WebInvoke(UriTemplate = "devicecmd", BodyStyle = WebMessageBodyStyle.Wrapped, RequestFormat = WebMessageFormat.Xml, ResponseFormat = WebMessageFormat.Xml)]
@@ -122,16 +123,17 @@ namespace NamespaceService
             return SendDeviceCmd(Token, InstanceId, Cmd, Para);
         }
 
-        internal static NodeResponseResult SendDeviceCmd(string Token, string InstanceId, string Cmd, string Para)
+        internal static NodeResponseResult SendDeviceCmd(string Token, string InstanceId, string Cmd, string Para, bool FromThisHost = false)
         {
             NodeResponseResult ret = new NodeResponseResult();
-            SingleUser su = UserOfToken(Token, ret);
-            if (su == null)
+            bool cluster = FromThisHost && string.IsNullOrEmpty(Token);
+            SingleUser su = cluster ? null : UserOfToken(Token, ret);
+            if (su == null && !cluster)
                 return ret;
             GladDBDeviceNode dev = string.IsNullOrEmpty(InstanceId) ? null : GladDBDevices.GetDevice(InstanceId);
             if (dev == null)
                 return Fail(ret, FAILED_REASON.NOT_FOUND.ToString());
-            if (ParseGuid(dev.DomainId) != su.DomainId)
+            if (!cluster && ParseGuid(dev.DomainId) != su.DomainId)
                 return Fail(ret, FAILED_REASON.ACCESS_DENIED.ToString());
 
             NodeRequestResult req = new NodeRequestResult();
