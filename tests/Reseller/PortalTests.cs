@@ -1,7 +1,12 @@
 using System;
+using System.Collections.Generic;
+using System.IO;
 using System.Net;
 using System.Text;
+using System.Threading;
 using FileServerSuite.Tests.Libs;
+using FileServerSuite.Tests.Namespace;
+using FileServerSuite.Tests.Server;
 using user;
 using Xunit;
 
@@ -218,6 +223,139 @@ namespace FileServerSuite.Tests.Reseller
 
             web.Get("AddExcludedFolder.aspx?id=device1&path=C:\\data");
             Assert.Contains("Failed to add the task", web.Html);
+        }
+    }
+
+    // The tenant admin's portal pages against a running server, whose namespace signs the users in and carries the
+    // device commands: the reseller sites started on the server web app's database, as ClusterPortalTests starts them.
+    [Collection("Server")]
+    public class TenantPortalTests
+    {
+        readonly ServerFixture server;
+        readonly string Svc;
+
+        public TenantPortalTests(ServerFixture server)
+        {
+            this.server = server;
+            Svc = server.BaseUrl + "namespace/n.svc/";
+        }
+
+        LoginResult Login(string email, string password, params string[] headers)
+        {
+            return NamespaceServiceTests.PostTo<LoginResult>(Svc + "xmlcloudlogin", "XMLCloudLogin", new[] { "username", email, "password", password }, headers);
+        }
+
+        // The portal of this server, signed in with the token of a namespace sign-in (cookie y-glad-token).
+        void InPortal(string token, Action<WebFormsClient> use)
+        {
+            int port = LoopbackPort.Free();
+            string run = Path.Combine(Path.GetTempPath(), "suite-reseller-test-" + Guid.NewGuid().ToString("N"));
+            Assert.Contains("reseller sites on ", ResellerFixture.RunScript("start.sh", port, server.DatabaseName, run, Svc));
+            try
+            {
+                WebFormsClient web = new WebFormsClient("http://127.0.0.1:" + port + "/management/");
+                web.Cookies.Add(new Cookie("y-glad-token", token, "/", "127.0.0.1"));
+                use(web);
+            }
+            finally
+            {
+                ResellerFixture.RunScript("stop.sh", port, server.DatabaseName, run, null);
+            }
+        }
+
+        [Fact]
+        public void ATenantAdminsBatchOfUsersIsCreatedWithinTheUserPlan()
+        {
+            string root;
+            Guid domain = UserTable.GetUserByEmail(ServerFixture.NewFileServerUser(out root)).DomainId;
+            string admin = FenlaLix.GetUserObject(new Guid(GladCloudDomain.GetDomainAdminId(domain.ToString()))).Email;
+            // the admin, Bob and two more
+            ClusterSettings.AddOrUpdateUserSetting(domain, "UserPlan", "4", "acct_info");
+            string cy = ResellerFixture.NewEmail(), di = ResellerFixture.NewEmail(), ed = ResellerFixture.NewEmail();
+            InPortal(Login(admin, "AdminPass1").Cookie, web =>
+            {
+                web.Post("NativeUserInfo.aspx", "LinkButton1");
+                Assert.Equal("/management/AddUserType.aspx?vdid=" + domain, web.Location);
+                web.Get("AddUserType.aspx?vdid=" + domain);
+                Assert.Contains("href=\"NativeUserInfo.aspx?vdid=" + domain + "\"", web.Html);
+
+                string batch = "Cy,One," + cy + ",Cy#12345;\nDi,Two," + di + ",Di#12345;\n";
+                web.Post("NativeUserInfo.aspx", "ContinueBth", "BatchEmailInformation", batch + "Ed,Three,ed.example,Ed#12345;");
+                Assert.Contains("Bad email format: ed.example", web.Html);
+                web.Post("NativeUserInfo.aspx", "ContinueBth", "BatchEmailInformation", batch);
+                Assert.Equal("/management/CreateUserOption.aspx?vdid=" + domain, web.Location);
+                web.Get("CreateUserOption.aspx?vdid=" + domain);
+                Assert.Contains("<td>" + cy + "</td><td>Created</td>", web.Html);
+                Assert.Contains("<td>" + di + "</td><td>Created</td>", web.Html);
+                Assert.True(Login(cy, "Cy#12345").Success);
+                Assert.True(Login(di, "Di#12345").Success);
+                web.Get("CreateUserOption.aspx?vdid=" + domain);
+                Assert.Contains("User information is missing", web.Html);
+
+                web.Post("NativeUserInfo.aspx", "ContinueBth", "BatchEmailInformation", "Ed,Three," + ed + ",Ed#12345;");
+                web.Get("CreateUserOption.aspx?vdid=" + domain);
+                Assert.Contains("<td>" + ed + "</td><td>Failed to create the user: USER_PLAN_EXCEED</td>", web.Html);
+                Assert.False(Login(ed, "Ed#12345").Success);
+            });
+        }
+
+        [Fact]
+        public void TheExcludedFolderListShowsTheFoldersTheDeviceLeavesOut()
+        {
+            string root;
+            string email = ServerFixture.NewFileServerUser(out root);
+            string device = Guid.NewGuid().ToString();
+            string token = Login(email, "Secret#1", "x-glad-agent", "Windows Client;testhost;Windows 10;64bit1.0;" + device).Cookie;
+            // The device's side of its commands (xanoderequest, xanoderesponse), as a client that keeps excluded folders
+            // answers them: the Windows client is not in this repository, and the Mac client leaves these commands unanswered.
+            List<string> excluded = new List<string>();
+            ManualResetEvent stop = new ManualResetEvent(false);
+            Thread client = new Thread(() =>
+            {
+                while (!stop.WaitOne(200))
+                {
+                    try
+                    {
+                        NodeRequestResult req = NamespaceServiceTests.PostTo<NodeRequestResult>(Svc + "xanoderequest", "XANodeRequest",
+                            new[] { "InstanceId", device, "Synced", "true" }, "x-glad-token", token);
+                        string answer = req.Cmd == "GetExcluded" ? string.Join("\n", excluded) : req.Cmd == "ListLocalDir" ? "" : null;
+                        if (req.Cmd == "AddExcluded")
+                        {
+                            excluded.Add(req.Para);
+                            answer = "";
+                        }
+                        if (answer != null)
+                            NamespaceServiceTests.PostTo<Result>(Svc + "xanoderesponse", "XANodeResponse", new[] { "InstanceId", device, "CmdId", req.CmdId,
+                                "CmdResult", Convert.ToBase64String(Encoding.UTF8.GetBytes(answer)), "Success", "true" }, "x-glad-token", token);
+                    }
+                    catch (WebException)
+                    {
+                    }
+                }
+            });
+            client.Start();
+            try
+            {
+                InPortal(token, web =>
+                {
+                    web.Get("ExcludedFolderList.aspx?id=" + device);
+                    Assert.DoesNotContain("<td>", web.Html);
+                    Assert.Contains("href=\"AddExcludedFolder.aspx?id=" + device + "\"", web.Html);
+
+                    web.Post("AddExcludedFolder.aspx?id=" + device, "OkBtn", "Location", "C:\\Users\\bob\\Videos");
+                    Assert.Equal("/management/ExcludedFolderList.aspx?id=" + device, web.Location);
+                    web.Get("ExcludedFolderList.aspx?id=" + device);
+                    Assert.Contains("<td>C:\\Users\\bob\\Videos</td>", web.Html);
+
+                    web.Get("ExcludedFolderList.aspx?id=" + Guid.NewGuid());
+                    Assert.Contains("Failed to load the folders: NOT_FOUND", web.Html);
+                });
+            }
+            finally
+            {
+                stop.Set();
+                client.Join();
+            }
         }
     }
 }
