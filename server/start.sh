@@ -7,6 +7,8 @@
 #   SERVER_RUN (/tmp/suite-server-$SERVER_PORT)   pid files, logs and nginx's temp folders
 #   RELAY_PORT (SERVER_PORT+10000)   the TCP port the storage nodes connect to (the cloud node's listener)
 #   BOX_API_URL (https://api.box.com)   the Box API the Box back-end calls
+#   GOOGLE_API_URL (Google's)   Drive's API (/drive/v3, /upload/drive/v3) and token endpoint (/token) the Drive worker calls
+#   GCS_SERVICE_URL (https://storage.googleapis.com)   the Google Cloud Storage the googlestor worker calls
 #   HOSTED_FARM_ID (none)   this cluster's id as a hosting farm (HostedFarmID), which partner portals sign with
 # Stop it with server/stop.sh (same settings).
 set -e
@@ -41,6 +43,10 @@ cat > "$HERE/bin/run.config" <<CONF
   <add key="SvrPort" value="$RELAY_PORT" />
   <add key="AzureUploadUrl" value="http://127.0.0.1:$SERVER_PORT/gladazure/upload.up" />
   <add key="BoxApiUrl" value="${BOX_API_URL:-https://api.box.com}" />
+  <add key="GoogleDriveApi" value="${GOOGLE_API_URL:-https://www.googleapis.com}/drive/v3" />
+  <add key="GoogleDriveUploadApi" value="${GOOGLE_API_URL:-https://www.googleapis.com}/upload/drive/v3" />
+  <add key="GoogleTokenUri" value="${GOOGLE_API_URL:-https://oauth2.googleapis.com}/token" />
+  <add key="GCSServiceURL" value="${GCS_SERVICE_URL:-https://storage.googleapis.com}" />
   <add key="HostedFarmID" value="${HOSTED_FARM_ID:-}" />
 </appSettings>
 CONF

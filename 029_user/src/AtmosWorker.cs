@@ -157,7 +157,8 @@ namespace user
                     FileNode fn = new FileNode();
                     fn.Key = e["Filename"].InnerText;
                     fn.IsFolder = isFolder;
-                    foreach (XmlNode m in e.SelectNodes(".//Metadata"))
+                    // By name, as the entries: the answer's elements are in Atmos's namespace, which a plain XPath misses.
+                    foreach (XmlNode m in ((XmlElement)e).GetElementsByTagName("Metadata"))
                     {
                         string name = m["Name"] == null ? "" : m["Name"].InnerText;
                         string value = m["Value"] == null ? "" : m["Value"].InnerText;

@@ -2387,14 +2387,18 @@ namespace user
             return config;
         }
         /// <summary>
+        /// Google's storage service, or the GCSServiceURL setting (as the googlestor back-end reads it).
+        /// </summary>
+        public static string ServiceURL = Utils.GetTallanorSetting("GCSServiceURL") ?? "https://storage.googleapis.com";
+        /// <summary>
         /// Whatever the access point from the config says, the client always targets
-        /// storage.googleapis.com over HTTPS with signature version 2.
+        /// ServiceURL (storage.googleapis.com over HTTPS) with signature version 2.
         /// </summary>
         private static Amazon.S3.AmazonS3Client GetS3CloneClient(StorageInfo StorageInfo)
         {
             Amazon.S3.AmazonS3Config config = GetAmazonS3ConfigByStorageInfo(StorageInfo);
             config.UseHttp = false;
-            config.ServiceURL = "https://storage.googleapis.com";
+            config.ServiceURL = ServiceURL;
             config.SignatureVersion = "2";
 
             Amazon.S3.AmazonS3Client client = new Amazon.S3.AmazonS3Client(StorageInfo.accesskey, StorageInfo.secretkey, config);
@@ -2608,6 +2612,7 @@ namespace user
 
                     request.Key = GetRealPath(path, StorageInfo, client, false);
                     request.Verb = Amazon.S3.HttpVerb.GET;
+                    request.Protocol = ServiceURL.StartsWith("http:") ? Amazon.S3.Protocol.HTTP : Amazon.S3.Protocol.HTTPS;
                     string url = client.GetPreSignedURL(request);
 
                     result.StatusCode = HttpStatusCode.OK;
@@ -2647,7 +2652,7 @@ namespace user
             Amazon.S3.AmazonS3Config config = GetAmazonS3ConfigByStorageInfo(StorageInfo);
             config.UseHttp = false;
             config.SignatureVersion = "2";
-            config.ServiceURL = "https://storage.googleapis.com";
+            config.ServiceURL = ServiceURL;
 
             Amazon.S3.NoHttpAmazonS3Client client = new Amazon.S3.NoHttpAmazonS3Client(StorageInfo.accesskey, StorageInfo.secretkey, config);
             client.fixHttpHandler();

@@ -14,7 +14,10 @@ namespace user
     /// </summary>
     public class OAuthUtil
     {
-        const string TokenUri = "https://oauth2.googleapis.com/token";
+        /// <summary>
+        /// Google's token endpoint; the GoogleTokenUri app setting points it elsewhere.
+        /// </summary>
+        public static string TokenUri = ConfigurationManager.AppSettings["GoogleTokenUri"] ?? "https://oauth2.googleapis.com/token";
 
         /// <summary>
         /// The default parameters: client id, secret and redirect address from appSettings

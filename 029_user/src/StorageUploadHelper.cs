@@ -236,7 +236,7 @@ namespace user
                 {
                     if (string.Compare(nv.Name, "Content-Type", true) == 0)
                         Request.ContentType = "";
-                    else
+                    else if (string.Compare(nv.Name, "Date", true) != 0)    // a new request has no Date, and Remove refuses it
                         Request.Headers.Remove(nv.Name);
                 }
                 else if (string.Compare(nv.Name, "Content-Type", true) == 0)
