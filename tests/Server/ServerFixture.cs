@@ -18,6 +18,8 @@ namespace FileServerSuite.Tests.Server
         public readonly int Port = LoopbackPort.Free();
         public readonly int RelayPort = LoopbackPort.Free();    // the storage nodes' TCP listener
         public readonly int BoxPort = LoopbackPort.Free();      // the Box API the Box back-end calls (its stand-in)
+        public readonly int GooglePort = LoopbackPort.Free();   // Google Drive's API and token endpoint the Drive worker calls (its stand-in)
+        public readonly int GcsPort = LoopbackPort.Free();      // the Cloud Storage the googlestor worker calls (moto)
         public readonly string BaseUrl;
         readonly string m_Run = Path.Combine(Path.GetTempPath(), "suite-server-test-" + Guid.NewGuid().ToString("N"));
 
@@ -75,6 +77,8 @@ namespace FileServerSuite.Tests.Server
             start.EnvironmentVariables["SERVER_DB"] = DatabaseName;
             start.EnvironmentVariables["RELAY_PORT"] = RelayPort.ToString();
             start.EnvironmentVariables["BOX_API_URL"] = "http://127.0.0.1:" + BoxPort;
+            start.EnvironmentVariables["GOOGLE_API_URL"] = "http://127.0.0.1:" + GooglePort;
+            start.EnvironmentVariables["GCS_SERVICE_URL"] = "http://127.0.0.1:" + GcsPort;
             start.EnvironmentVariables["SERVER_RUN"] = m_Run;
             start.EnvironmentVariables["HOSTED_FARM_ID"] = "test-farm";
             start.EnvironmentVariables["MONO_REGISTRY_PATH"] = CoreTestEnvironment.RegistryFolder;
