@@ -536,7 +536,7 @@ namespace user
             if (string.IsNullOrEmpty(m_StorageConfig))
             {
                 VelteZo.WcfClientLibStorage ctClient = new VelteZo.WcfClientLibStorage();
-                ctClient.UserEndPoint = "http://localhost/namespace/n.svc/";
+                ctClient.UserEndPoint = LoadBalancer.LocalNamespaceServer;
                 ctClient.x_glad_token = m_TenantAdminToken;
                 ctClient.x_glad_domainid = TargetDomainId.ToString();
                 return ctClient;

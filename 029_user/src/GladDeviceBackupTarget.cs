@@ -489,7 +489,7 @@ namespace user
             if (string.IsNullOrEmpty(m_StorageConfig))
             {
                 VelteZo.WcfClientLibStorage client = new VelteZo.WcfClientLibStorage();
-                client.UserEndPoint = "http://localhost/namespace/n.svc/";
+                client.UserEndPoint = LoadBalancer.LocalNamespaceServer;
                 client.x_glad_token = m_TenantAdminToken;
                 return client;
             }

@@ -97,7 +97,7 @@ namespace user
             WcfClientLibStorage IGS = new WcfClientLibStorage();
             // The call runs under an identity ticket for the user being asked about.
             IGS.x_glad_token = AccessTicket.GetIdentityTicket(1, UserId);
-            IGS.UserEndPoint = "http://localhost/namespace/n.svc/";
+            IGS.UserEndPoint = LoadBalancer.LocalNamespaceServer;
 
             TallanorRoleResult GRR = IGS.User_GetRole(UserId.ToString());
             // A null reply and a reported failure both come back as null, so callers cannot tell

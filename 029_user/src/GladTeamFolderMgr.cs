@@ -264,11 +264,11 @@ namespace user
         //Pulled from the List of Teamfolders Published to user
         public static List<ShareForSys> GetTeamFoldersPubloshedToUser(Guid UserId)
         {
-            // Calls the namespace service on the local host with an identity ticket for this user.
+            // Calls this node's namespace service with an identity ticket for this user.
             // Returns null when the call reports failure.
             string Ticket = AccessTicket.GetIdentityTicket(0, UserId);
             WcfClientLibStorage cl = new WcfClientLibStorage(Ticket, null);
-            cl.UserEndPoint = "http://localhost/namespace/n.svc/";
+            cl.UserEndPoint = LoadBalancer.LocalNamespaceServer;
             ShareForSysResult result = cl.GetPublishedFolders(UserId.ToString());
             if (result == null || result.Success == false) return null;
             return result.ShareList;

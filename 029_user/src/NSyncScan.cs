@@ -982,7 +982,7 @@ namespace user
             dr.Contents = new List<FileNode>();
 
             WcfClientLibStorage clientlib = new WcfClientLibStorage() ;
-            clientlib.UserEndPoint =  "http://localhost/namespace/n.svc/";
+            clientlib.UserEndPoint =  LoadBalancer.LocalNamespaceServer;
             clientlib.x_glad_token = AccessTicket.GetIdentityTicket(1, UserId);
 
 

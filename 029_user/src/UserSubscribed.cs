@@ -255,7 +255,7 @@ namespace user
 
 
                 VelteZo.WcfClientLibStorage proxy = new VelteZo.WcfClientLibStorage();
-                proxy.UserEndPoint = "http://localhost/namespace/n.svc/";
+                proxy.UserEndPoint = LoadBalancer.LocalNamespaceServer;
                 // The lookup runs under the subscriber's own identity, so the ACL returned is what
                 // this subscriber can see in the owner's folder.
                 proxy.x_glad_token = AccessTicket.GetIdentityTicket(0, mUser.UserGuid);

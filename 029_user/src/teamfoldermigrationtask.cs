@@ -182,7 +182,7 @@ namespace user
             else
                 m_origclient.x_glad_token = m_Token;
             // The source is always read through the local namespace service.
-            m_origclient.UserEndPoint = "http://localhost/namespace/n.svc/";
+            m_origclient.UserEndPoint = LoadBalancer.LocalNamespaceServer;
 
             m_targetclient = new VelteZo.WcfClientLibStorage(m_Token, m_dstgd.RawXml, m_DomainId);
 
@@ -320,7 +320,7 @@ namespace user
             {
                 // The original file is downloaded through the local storage endpoint using the
                 // domain admin token.
-                string url = "http://localhost/storage/download.dn?f=" + HttpUtility.UrlEncode(Uri);
+                string url = LoadBalancer.LocalNamespaceServer.Replace("namespace/n.svc/", "storage/download.dn?f=") + HttpUtility.UrlEncode(Uri);
                 webRequest = (HttpWebRequest)WebRequest.Create(url);
                 webRequest.Method = "GET";
                 webRequest.Headers.Add("x-glad-token", m_Token);

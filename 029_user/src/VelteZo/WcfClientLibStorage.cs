@@ -618,7 +618,7 @@ namespace VelteZo
         /// </summary>
         public user.Result User_AddStorageNameSpace(string Name, string Value)
         {
-            string endpoint = "http://localhost/namespace/n.svc/xmladdstorage";
+            string endpoint = user.LoadBalancer.LocalNamespaceServer + "xmladdstorage";
             using (MemoryStream ms = new MemoryStream())
             {
                 XmlTextWriter writer = new XmlTextWriter(ms, new System.Text.UTF8Encoding());
@@ -2246,7 +2246,7 @@ namespace VelteZo
         /// </summary>
         public user.MetaResult User_EnumADSUsers(string InstanceId, string Filter)
         {
-            string endpoint = "http://localhost/namespace/n.svc/enumadsuser";
+            string endpoint = user.LoadBalancer.LocalNamespaceServer + "enumadsuser";
             using (MemoryStream ms = new MemoryStream())
             {
                 XmlTextWriter writer = new XmlTextWriter(ms, new System.Text.UTF8Encoding());
@@ -3962,7 +3962,7 @@ namespace VelteZo
 
             // The version list comes from the fixed local namespace service, not from
             // UserEndPoint, even though the configuration check above uses this client's headers.
-            string endpoint = "http://localhost/namespace/n.svc/getverlist";
+            string endpoint = user.LoadBalancer.LocalNamespaceServer + "getverlist";
 
             string rootname = "GetVersionList";
             using (MemoryStream ms = new MemoryStream())
