@@ -45,6 +45,9 @@ namespace TorleTor
         public static void Main(string[] args)
         {
             Trace.WriteLine("[CloudMonitor]started:" + System.Net.Dns.GetHostName().ToLower());
+            // A backup holds its source downloads open while it uploads to the backup server, often the same node,
+            // so the workers' calls are not held to two connections a host.
+            System.Net.ServicePointManager.DefaultConnectionLimit = 1000;
 
             new TaskProcessor();
             new ProfileMgr();

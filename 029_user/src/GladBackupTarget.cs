@@ -355,7 +355,8 @@ namespace user
 
             string snapshot = string.IsNullOrEmpty(m_SnapshotName) ? DateTime.Now.ToUniversalTime().ToString("u") : m_SnapshotName;
             Result sr = m_BackupClient.CreateSnapshot(m_TargetRoot, snapshot);
-            if (sr == null || !sr.Success)
+            // A depot storage without snapshots (a file server) keeps the current state only, as the client's backups.
+            if (sr == null || !(sr.Success || sr.Reason == FAILED_REASON.Storage_Type_Unsupported.ToString()))
             {
                 ret.Reason = "Failed to create snapshot:" + (sr == null ? "" : sr.Reason);
                 return ret;
