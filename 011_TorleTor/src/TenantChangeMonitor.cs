@@ -110,10 +110,12 @@ namespace TorleTor
                 FileSystemWatcher w = new FileSystemWatcher(root.LocalPath);
                 w.IncludeSubdirectories = true;
                 w.NotifyFilter = NotifyFilters.FileName | NotifyFilters.DirectoryName | NotifyFilters.LastWrite | NotifyFilters.Size | NotifyFilters.Security;
-                w.Created += (s, e) => Cache(root, e.FullPath, FileSysOperationType.AddFile, null);
-                w.Changed += (s, e) => Cache(root, e.FullPath, FileSysOperationType.CloseAndModified, null);
-                w.Deleted += (s, e) => Cache(root, e.FullPath, FileSysOperationType.deletefile, null);
-                w.Renamed += (s, e) => Cache(root, e.OldFullPath, FileSysOperationType.rename, e.Name.Substring(e.Name.LastIndexOfAny(new char[] { '/', '\\' }) + 1));
+                // Mono's polling watcher, which it falls back to when no inotify instance is left, names the item by its
+                // whole path (and FullPath repeats the folder); Path.Combine keeps such a name and joins a relative one.
+                w.Created += (s, e) => Cache(root, Path.Combine(root.LocalPath, e.Name), FileSysOperationType.AddFile, null);
+                w.Changed += (s, e) => Cache(root, Path.Combine(root.LocalPath, e.Name), FileSysOperationType.CloseAndModified, null);
+                w.Deleted += (s, e) => Cache(root, Path.Combine(root.LocalPath, e.Name), FileSysOperationType.deletefile, null);
+                w.Renamed += (s, e) => Cache(root, Path.Combine(root.LocalPath, e.OldName), FileSysOperationType.rename, e.Name.Substring(e.Name.LastIndexOfAny(new char[] { '/', '\\' }) + 1));
                 w.Error += (s, e) =>
                 {
                     Trace.WriteLine("[TenantChangeMonitor]watch failed:" + root.LocalPath + "," + e.GetException().Message);
