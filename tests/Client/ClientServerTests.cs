@@ -99,7 +99,7 @@ namespace FileServerSuite.Tests.Client
         }
 
         // The default backup tenant (GladBackupMgr), whose admin keeps the devices' depots in a file-server folder.
-        static string BackupRoot()
+        public static string BackupRoot()
         {
             DBUser admin = UserTable.GetUserByEmail(GladBackupMgr.DevBackupDefaultTenantEmail);
             if (admin == null)

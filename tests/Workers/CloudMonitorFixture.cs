@@ -18,10 +18,11 @@ using Xunit;
 
 namespace FileServerSuite.Tests.Workers
 {
-    // A fresh database of the test run, a loopback SMTP listener set as the installation's mail server, and a copy of
-    // the cloud monitor's program folder, whose CloudMonitor.exe.config each run rewrites. Runs start the program as
-    // its README does (mono CloudMonitor.exe in its folder) with the test run's registry folder.
-    public class CloudMonitorFixture : CoreDbFixture, IDisposable
+    // A fresh database of the test run with the server web app on it (ServerFixture), a loopback SMTP listener set as
+    // the installation's mail server, and a copy of the cloud monitor's program folder, whose CloudMonitor.exe.config
+    // each run rewrites. Runs start the program as its README does (mono CloudMonitor.exe in its folder) with the test
+    // run's registry folder.
+    public class CloudMonitorFixture : ServerFixture, IDisposable
     {
         public readonly string Folder = Path.Combine(Path.GetTempPath(), "suite-cloudmonitor-" + Guid.NewGuid().ToString("N"));
         public readonly SmtpSink Smtp = new SmtpSink();
@@ -44,8 +45,9 @@ namespace FileServerSuite.Tests.Workers
         }
 
         // Starts the monitor with these appSettings over the shipped ones; the namespace service and the retention
-        // enforcer are off unless a test sets them. registryFolder replaces the test run's registry folder.
-        public CloudMonitorRun Start(Dictionary<string, string> settings, string registryFolder = null)
+        // enforcer are off unless a test sets them. registryFolder replaces the test run's registry folder; environment
+        // adds variables to the program's.
+        public CloudMonitorRun Start(Dictionary<string, string> settings, string registryFolder = null, Dictionary<string, string> environment = null)
         {
             Dictionary<string, string> all = new Dictionary<string, string>
             {
@@ -65,7 +67,7 @@ namespace FileServerSuite.Tests.Workers
                 entry.SetAttributeValue("value", kv.Value);
             }
             config.Save(Path.Combine(Folder, "CloudMonitor.exe.config"));
-            return new CloudMonitorRun(Folder, registryFolder ?? CoreTestEnvironment.RegistryFolder);
+            return new CloudMonitorRun(Folder, registryFolder ?? CoreTestEnvironment.RegistryFolder, environment);
         }
 
         // The local hour for the daily scans' start settings; waits out the last seconds of an hour.
@@ -120,7 +122,7 @@ namespace FileServerSuite.Tests.Workers
         readonly Process m_Process;
         readonly StringBuilder m_Output = new StringBuilder();
 
-        public CloudMonitorRun(string folder, string registryFolder)
+        public CloudMonitorRun(string folder, string registryFolder, Dictionary<string, string> environment)
         {
             ProcessStartInfo start = new ProcessStartInfo("mono", "CloudMonitor.exe")
             {
@@ -130,6 +132,8 @@ namespace FileServerSuite.Tests.Workers
                 RedirectStandardError = true,
             };
             start.EnvironmentVariables["MONO_REGISTRY_PATH"] = registryFolder;
+            foreach (KeyValuePair<string, string> kv in environment ?? new Dictionary<string, string>())
+                start.EnvironmentVariables[kv.Key] = kv.Value;
             m_Process = new Process { StartInfo = start };
             m_Process.OutputDataReceived += (s, e) => { lock (m_Output) m_Output.AppendLine(e.Data); };
             m_Process.ErrorDataReceived += (s, e) => { lock (m_Output) m_Output.AppendLine(e.Data); };

@@ -6,7 +6,9 @@ using System.Linq;
 using System.Net;
 using System.Runtime.Serialization;
 using System.Threading;
+using FileServerSuite.Tests.Client;
 using FileServerSuite.Tests.Libs;
+using FileServerSuite.Tests.Server;
 using user;
 using Xunit;
 
@@ -90,6 +92,18 @@ namespace FileServerSuite.Tests.Workers
             return m.Query("SELECT * FROM xaf_BackgroundTask WHERE TaskId=@p0", id).Rows[0];
         }
 
+        // Backups on the continuous schedule to the backup server at backupAP, their results mailed to backup@test.example;
+        // the default backup tenant (GladBackupMgr) keeps the depots.
+        static void ContinuousBackups(string backupAP)
+        {
+            ClusterSettings.AddOrUpdateSetting("BackupAP", backupAP, "backup_settings");
+            ClusterSettings.AddOrUpdateSetting("ScheduleType", "3", "backup_settings");
+            ClusterSettings.AddOrUpdateSetting("TimeTypeList", "0", "backup_settings");
+            ClusterSettings.AddOrUpdateSetting("BackupInterval", "0", "backup_settings");
+            ClusterSettings.AddOrUpdateSetting("BackupNotifyEmails", "backup@test.example", "backup_settings");
+            ClientServerTests.BackupRoot();
+        }
+
         // Queued tasks are picked up: a seeding from a local folder into the tenant's versioned folder completes, one
         // into a storage that is no file server fails with its reason, a forced tenant scan completes with its counts
         // in the task log (keeping one version of each file), and an unknown command fails.
@@ -163,17 +177,12 @@ namespace FileServerSuite.Tests.Workers
             Assert.Equal("87", ClusterSettings.GetSingleUserSetting(a.DomainId, "Gone", "PendingPurgeVersionFolderEx"));
         }
 
-        // A team folder's backup target runs on the continuous schedule; the run (here failing, as no backup server
-        // answers) is recorded with the target and reported by mail.
+        // A team folder's backup target runs on the continuous schedule; the run (here failing, as neither this node's
+        // namespace service nor the backup server answers) is recorded with the target and reported by mail.
         [Fact]
         public void BackupTargetRunsOnScheduleAndIsReported()
         {
-            ClusterSettings.AddOrUpdateSetting("BackupAP", "http://127.0.0.1:" + LoopbackPort.Free(), "backup_settings");
-            ClusterSettings.AddOrUpdateSetting("ScheduleType", "3", "backup_settings");
-            ClusterSettings.AddOrUpdateSetting("TimeTypeList", "0", "backup_settings");
-            ClusterSettings.AddOrUpdateSetting("BackupInterval", "0", "backup_settings");
-            ClusterSettings.AddOrUpdateSetting("BackupNotifyEmails", "backup@test.example", "backup_settings");
-            NewTenant(GladBackupMgr.DevBackupDefaultTenantEmail);
+            ContinuousBackups("http://127.0.0.1:" + LoopbackPort.Free());
             SingleUser a = TenantWithHome("Team", "home");
             string reason;
             string folderId = GladTeamFolderMgr.AddTeamFolder(a.DomainId.ToString(), "Team", "/Team", false, 0, out reason);
@@ -190,10 +199,44 @@ namespace FileServerSuite.Tests.Workers
             Assert.EndsWith("\nFalse\nSeeding", ClusterSettings.GetSingleUserSetting(new Guid(folderId), "LastRun", GladBackupTarget.SettingTag));
         }
 
-        // Files written into a tenant's file-server storage outside the cloud land in the change log; temporary files
-        // don't.
+        // With the server web app on its own port as this node (LocalNamespaceServer) and as the backup server, a team
+        // folder's first backup lists the folder through the node, copies its files into the depot (the backup tenant's
+        // file-server storage, which takes no snapshots), records the run as done and mails its success.
         [Fact]
-        public void FileChangesInATenantStorageAreLogged()
+        public void TeamFolderBackupCopiesTheFolderIntoItsDepotOnThisNode()
+        {
+            ContinuousBackups(m.BaseUrl.TrimEnd('/'));
+            SingleUser a = NewTenant(NewEmail());
+            ClusterSettings.AddOrUpdateUserSetting(a.DomainId, Common.HomeStorageServiceString, ServerFixture.FileServerHome(m_Dir), "service_storage");
+            string team = Path.Combine(m_Dir, "Team");
+            Directory.CreateDirectory(Path.Combine(team, "sub"));
+            File.WriteAllText(Path.Combine(team, "plan.txt"), "the plan");
+            File.WriteAllText(Path.Combine(team, "sub", "notes.txt"), "some notes");
+            string reason;
+            string folderId = GladTeamFolderMgr.AddTeamFolder(a.DomainId.ToString(), "Team", "/Team", false, 0, out reason);
+            Assert.True(folderId != null, reason);
+            Result depot = GladBackupMgr.StartBackup(new Guid(folderId));
+            Assert.True(depot.Success, depot.Reason);
+
+            string mail;
+            using (m.Start(new Dictionary<string, string> { { "LocalNamespaceServer", m.BaseUrl + "namespace/n.svc/" } }))
+                mail = m.Smtp.WaitFor(120, "RCPT TO:<backup@test.example>", "Team - Org (" + a.Email + ")");
+
+            Assert.NotNull(mail);
+            Assert.Contains("<td style='padding:5px;color: green'>Success</td><td style='padding:5px'>Seeding</td>", mail);
+            Assert.EndsWith("\nTrue\nSeeding", ClusterSettings.GetSingleUserSetting(new Guid(folderId), "LastRun", GladBackupTarget.SettingTag));
+            string copy = Path.Combine(ClientServerTests.BackupRoot(), depot.Context);
+            Assert.Equal("the plan", File.ReadAllText(Path.Combine(copy, "plan.txt")));
+            Assert.Equal("some notes", File.ReadAllText(Path.Combine(copy, "sub", "notes.txt")));
+        }
+
+        // Files and folders made in a tenant's file-server storage outside the cloud land in the change log by their path
+        // in the storage; temporary files don't. Also with Mono's polling watcher (MONO_MANAGED_WATCHER), which Mono
+        // falls back to when no inotify instance is left, and whose events name the item by its whole path.
+        [Theory]
+        [InlineData(null)]
+        [InlineData("1")]
+        public void FileChangesInATenantStorageAreLogged(string managedWatcher)
         {
             SingleUser a = NewTenant(NewEmail());
             string share = Path.Combine(m_Dir, "share");
@@ -201,12 +244,16 @@ namespace FileServerSuite.Tests.Workers
             ClusterSettings.AddOrUpdateUserSetting(a.DomainId, "Shared", Storage("F98CC6A0-78EA-4B31-AD79-F4F493AA340C", "Shared", share), "service_storage");
 
             DataTable log;
-            using (CloudMonitorRun run = m.Start(new Dictionary<string, string>()))
+            Dictionary<string, string> environment = new Dictionary<string, string>();
+            if (managedWatcher != null)
+                environment["MONO_MANAGED_WATCHER"] = managedWatcher;
+            using (CloudMonitorRun run = m.Start(new Dictionary<string, string>(), null, environment))
             {
                 Assert.True(CloudMonitorFixture.WaitFor(() => run.Output.Contains("[FileChangeMonitor]Starting:" + a.Email), 60), run.Output);
                 Thread.Sleep(2000);
                 File.WriteAllText(Path.Combine(share, "~x.tmp"), "scratch");
                 File.WriteAllText(Path.Combine(share, "report.txt"), "data");
+                Directory.CreateDirectory(Path.Combine(share, "designs"));
                 Func<DataTable> read = () => m.Query("SELECT Action, FileName FROM xaf_FileChangeLog WHERE DomainId=@p0", a.DomainId.ToString());
                 Assert.True(CloudMonitorFixture.WaitFor(() => read().Rows.Count > 0, 30));
                 Thread.Sleep(6000);
@@ -215,6 +262,7 @@ namespace FileServerSuite.Tests.Workers
 
             List<string> entries = log.Rows.Cast<DataRow>().Select(r => r["Action"] + " " + r["FileName"]).ToList();
             Assert.Contains("AddFile Shared/report.txt", entries);
+            Assert.Contains("createdir Shared/designs", entries);
             Assert.DoesNotContain(entries, e => e.Contains(".tmp"));
         }
 
