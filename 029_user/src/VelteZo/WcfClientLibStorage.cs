@@ -3960,7 +3960,7 @@ namespace VelteZo
                 return result;
             }
 
-            // The version list comes from the fixed local namespace service, not from
+            // The version list comes from this node's namespace service, not from
             // UserEndPoint, even though the configuration check above uses this client's headers.
             string endpoint = user.LoadBalancer.LocalNamespaceServer + "getverlist";
 
