@@ -1554,8 +1554,8 @@ namespace user
             }
             t = t.Replace(':', '+').Replace('|', '/').Replace("%7C", "/").Replace("%7c", "/");
 
-            string tick = AccessTicket.Decrypt(t, 1);
-            string[] tparts = tick.Split(new char[] { '\n' });
+            // The file server's upload tickets are one-time ticket ids (FileSysWorker.GetOneTimeTicket), as for downloads.
+            string[] tparts = FileSysWorker.GetFileDownloadUploadTicketInfo(t);
 
             if (tparts.Length < 4)
             {

@@ -119,6 +119,8 @@ namespace NamespaceService
             t.Client.x_glad_uploadcap = Hdr("x-glad-uploadcap");
             t.Client.x_glad_srctime = Hdr("x-glad-srctime");
             t.Client.x_glad_uploadpara = Hdr("x-glad-uploadpara");
+            // The tenant's home storage, in which a storage kept over another one (GITWorker) keeps its objects.
+            t.Client.x_glad_homeconfig = ClusterSettings.GetSingleUserSetting(su.DomainId, Common.HomeStorageServiceString, ClusterSettings.service_storage);
             if (t.Client.Worker == null)
             {
                 ret.Success = false;

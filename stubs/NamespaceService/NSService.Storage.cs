@@ -1,8 +1,8 @@
 // Namespace service stand-in: what the storage node tells and asks the namespace about files and configuration changes
 // (029 WcfClientLibStorage, called by StorageUploadHelper.OnFileUploaded and the upload sessions' OnFileUploaded, and by
 // GladConfigChangeNotificationMgr on a node that is not the namespace): the size change booked on the uploader's quota,
-// the file's last-modified time set on its storage and the change recorded in the file change log (the change numbers
-// are NSService.Changes.cs); and the storage client's XML file move that WebDAV's MOVE sends.
+// the file's last-modified time set on its storage and the change recorded in the file change log, after an upload to a
+// GIT storage is committed to its tree (the change numbers are NSService.Changes.cs); and the storage client's XML file move that WebDAV's MOVE sends.
 using System;
 using System.ServiceModel;
 using System.ServiceModel.Web;
@@ -60,6 +60,17 @@ namespace NamespaceService
                 return ret;
             if (string.IsNullOrEmpty(OpType) || string.IsNullOrEmpty(Target))
                 return Fail(ret, FAILED_REASON.INFO_NULL.ToString());
+            // An upload to a GIT storage names its object and content hash (x-glad-git): the file is committed to its tree.
+            if (!string.IsNullOrEmpty(Hdr("x-glad-git")))
+            {
+                NSTarget t = Resolve(su, Target, ret);
+                if (t == null)
+                    return ret;
+                t.Client.x_glad_git = Hdr("x-glad-git");
+                Result commit = t.Client.Storage_CommitGITUpload(t.Path);
+                if (!commit.Success)
+                    return commit;
+            }
             string path = "/" + Target.Replace('\\', '/').Trim('/');
             string id = su.UserGuid.ToString();
             ret.Success = GladDBFileChangeLog.AddChangeLogEntry(su.DomainId.ToString(), su.Email, id, OpType, path, id, path, Desc ?? "",
