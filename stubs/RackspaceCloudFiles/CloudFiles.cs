@@ -194,8 +194,9 @@ namespace Rackspace.CloudFiles
 
         /// <summary>
         /// One page of the container listing. Keys are relative to the folder part of the prefix
-        /// (after its last '/'); folders come without their trailing '/'. An object named exactly as
-        /// the prefix is not listed but sets containSelf. marker is the last name of a full page.
+        /// (after its last '/'); folders come without their trailing '/'. The folder named by a prefix
+        /// that ends in '/' (its marker object) is not listed but sets containSelf. marker is the last
+        /// name of a full page.
         /// </summary>
         public OpenStackDirResult GetContainerItemListXml(string containerName, Dictionary<GetListParameters, string> parameters)
         {
@@ -229,7 +230,7 @@ namespace Rackspace.CloudFiles
                 string subdir = (string)item["subdir"];
                 string name = subdir ?? (string)item["name"];
                 last = name;
-                if (subdir == null && name == prefix)
+                if (subdir == null && name.Length == cut)
                 {
                     result.containSelf = true;
                     continue;
@@ -360,12 +361,14 @@ namespace Rackspace.CloudFiles
             if (m_Token != null && m_Expires > DateTime.UtcNow)
                 return;
 
-            // With a user name: password sign-in to the tenant named by the access key; without one,
-            // the access key / secret key pair.
+            // With a user name: password sign-in to the tenant named by the access key (the storage-config cmdlet marks it
+            // "tenantID::" or "tenantName::"); without one, the access key / secret key pair.
+            bool tenantId = m_AccessKey.StartsWith("tenantID::");
+            string tenant = tenantId ? m_AccessKey.Substring(10) : m_AccessKey.StartsWith("tenantName::") ? m_AccessKey.Substring(12) : m_AccessKey;
             JObject auth = string.IsNullOrEmpty(m_UserName)
                 ? new JObject(new JProperty("apiAccessKeyCredentials", new JObject(new JProperty("accessKey", m_AccessKey), new JProperty("secretKey", m_Secret))))
                 : new JObject(new JProperty("passwordCredentials", new JObject(new JProperty("username", m_UserName), new JProperty("password", m_Secret))),
-                              new JProperty("tenantName", m_AccessKey));
+                              new JProperty(tenantId ? "tenantId" : "tenantName", tenant));
             byte[] body = Encoding.UTF8.GetBytes(new JObject(new JProperty("auth", auth)).ToString());
 
             HttpWebRequest req = (HttpWebRequest)WebRequest.Create(m_IdentityUrl.TrimEnd('/') + "/tokens");
