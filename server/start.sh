@@ -44,9 +44,12 @@ cat > "$HERE/bin/run.config" <<CONF
   <add key="HostedFarmID" value="${HOSTED_FARM_ID:-}" />
 </appSettings>
 CONF
-# The WebDAV application (/dav, DorriTixModule) keeps the same assemblies and settings in its own bin/.
+# The WebDAV application (/dav, DorriTixModule) keeps the same assemblies and settings in its own bin/, but asks the
+# namespace's second host, /self/namespace/n.svc/: Mono's WCF serves one request of a service host at a time, and a
+# request of /namespace/n.svc/ on a WebDAV storage of this server waits for /dav's.
 mkdir -p "$HERE/dav/bin"
-cp -u "$HERE/bin/"*.dll "$HERE/bin/run.config" "$HERE/dav/bin/"
+cp -u "$HERE/bin/"*.dll "$HERE/dav/bin/"
+sed 's|/namespace/n.svc/|/self/namespace/n.svc/|' "$HERE/bin/run.config" >"$HERE/dav/bin/run.config"
 
 cat > "$RUN/nginx.conf" <<CONF
 worker_processes 1; pid $RUN/nginx.pid; error_log $RUN/nginx-error.log;
