@@ -99,7 +99,7 @@ namespace FileServerSuite.Tests.Client
         }
 
         // The default backup tenant (GladBackupMgr), whose admin keeps the devices' depots in a file-server folder.
-        static string BackupRoot()
+        internal static string BackupRoot()
         {
             DBUser admin = UserTable.GetUserByEmail(GladBackupMgr.DevBackupDefaultTenantEmail);
             if (admin == null)
@@ -141,7 +141,7 @@ namespace FileServerSuite.Tests.Client
                 return wc.DownloadString("http://localhost:" + client.WebPort + path);
         }
 
-        static void WaitUntil(Func<bool> done, int seconds, string what)
+        internal static void WaitUntil(Func<bool> done, int seconds, string what)
         {
             DateTime end = DateTime.Now.AddSeconds(seconds);
             while (!done())
