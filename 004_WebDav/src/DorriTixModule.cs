@@ -1217,6 +1217,8 @@ namespace WebDav
                 }
 
                 WebResponse webResponse = request.GetResponse();
+                // Gives its connection back: this application's calls to the server are held to two connections.
+                webResponse.Close();
 
                 context.Response.StatusCode = 200;
 
