@@ -107,8 +107,7 @@ namespace SwiftService
                     }
                     JObject access = new JObject(
                         new JProperty("token", new JObject(new JProperty("id", NewToken()),
-                            new JProperty("expires", DateTime.UtcNow.AddHours(24).ToString("yyyy-MM-ddTHH:mm:ssZ")),
-                            new JProperty("tenant", new JObject(new JProperty("id", user), new JProperty("name", user))))),
+                            new JProperty("expires", DateTime.UtcNow.AddHours(24).ToString("yyyy-MM-ddTHH:mm:ssZ")))),
                         new JProperty("serviceCatalog", new JArray(new JObject(new JProperty("type", "object-store"), new JProperty("name", "swift"),
                             new JProperty("endpoints", new JArray(new JObject(new JProperty("region", "RegionOne"),
                                 new JProperty("publicURL", "http://" + request.Url.Authority + account))))))));
@@ -211,6 +210,7 @@ namespace SwiftService
             if (!int.TryParse(request.QueryString["limit"], out limit) || limit <= 0)
                 limit = 10000;
             List<string> entries = new List<string>();
+            HashSet<string> subdirs = new HashSet<string>();
             foreach (string n in Objects(folder).Where(n => n.StartsWith(prefix, StringComparison.Ordinal)).OrderBy(n => n, StringComparer.Ordinal))
             {
                 int cut = string.IsNullOrEmpty(delimiter) ? -1 : n.IndexOf(delimiter, prefix.Length, StringComparison.Ordinal);
@@ -220,6 +220,8 @@ namespace SwiftService
                 if (entries.Count == limit)
                     break;
                 entries.Add(entry);
+                if (cut != -1)
+                    subdirs.Add(entry);
             }
             if (!json)
             {
@@ -229,8 +231,7 @@ namespace SwiftService
             JArray list = new JArray();
             foreach (string e in entries)
             {
-                if (e != prefix && !string.IsNullOrEmpty(delimiter) && e.EndsWith(delimiter) && e.Length > prefix.Length
-                    && e.IndexOf(delimiter, prefix.Length, StringComparison.Ordinal) == e.Length - delimiter.Length)
+                if (subdirs.Contains(e))
                 {
                     list.Add(new JObject(new JProperty("subdir", e)));
                     continue;
