@@ -120,6 +120,8 @@ namespace NamespaceService
             t.Client.x_glad_srctime = Hdr("x-glad-srctime");
             t.Client.x_glad_uploadpara = Hdr("x-glad-uploadpara");
             t.Client.x_glad_size = Hdr("x-glad-size");
+            // The tenant's home storage, in which a storage kept over another one (GITWorker) keeps its objects.
+            t.Client.x_glad_homeconfig = ClusterSettings.GetSingleUserSetting(su.DomainId, Common.HomeStorageServiceString, ClusterSettings.service_storage);
             if (t.Client.Worker == null)
             {
                 ret.Success = false;

@@ -141,7 +141,7 @@ namespace FileServerSuite.Tests.Client
                 return wc.DownloadString("http://localhost:" + client.WebPort + path);
         }
 
-        static void WaitUntil(Func<bool> done, int seconds, string what)
+        internal static void WaitUntil(Func<bool> done, int seconds, string what)
         {
             DateTime end = DateTime.Now.AddSeconds(seconds);
             while (!done())
