@@ -16,8 +16,13 @@ namespace FileServerSuite.Tests.Storage
     {
         public static void Run(ServerFixture server, string homeStorage, Func<DBUser, string, byte[]> inService)
         {
-            string email = ServerFixture.NewTenantUser(homeStorage);
-            DBUser u = UserTable.GetUserByEmail(email);
+            Run(server, UserTable.GetUserByEmail(ServerFixture.NewTenantUser(homeStorage)), inService);
+        }
+
+        // The same for a user (password Secret#1) whose home storage is set already.
+        public static void Run(ServerFixture server, DBUser u, Func<DBUser, string, byte[]> inService)
+        {
+            string email = u.Email;
             string token = StorageByPathTests.SignIn(server, email, "Secret#1");
             WcfClientLibStorage c = new WcfClientLibStorage();
             c.UserEndPoint = server.BaseUrl + "namespace/n.svc/";

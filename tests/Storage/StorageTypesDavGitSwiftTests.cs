@@ -79,8 +79,8 @@ namespace FileServerSuite.Tests.Storage
             }
         }
 
-        // Written here, not with HomeStorageJobs: the GIT store is the user's own home storage, kept in the tenant's
-        // file-server home storage (x-glad-homeconfig), so the tenant's home cannot be the GIT store itself.
+        // The GIT store is the user's own home storage, kept in the tenant's file-server home storage (x-glad-homeconfig),
+        // so the tenant's home cannot be the GIT store itself.
         [Fact]
         public void GitHomeStorage_KeepsItsTreeAndContentInTheTenantsFileServerHome()
         {
@@ -93,31 +93,7 @@ namespace FileServerSuite.Tests.Storage
             d.Folder = "/" + u.UserGuid;
             ClusterSettings.AddOrUpdateUserSetting(u.UserGuid, Common.HomeStorageServiceString, d.toXml(), "service_storage");
             string store = Path.Combine(root, u.UserGuid.ToString());
-            string token = StorageByPathTests.SignIn(server, email, "Secret#1");
-            WcfClientLibStorage c = new WcfClientLibStorage();
-            c.UserEndPoint = server.BaseUrl + "namespace/n.svc/";
-            c.x_glad_token = token;
-
-            Result r = c.Storage_MkDir("Jobs");
-            Assert.True(r.Success, r.Reason);
-            byte[] data = Encoding.UTF8.GetBytes("git " + Guid.NewGuid());
-            Answer up = Send("PUT", server.BaseUrl + "storage/proxiedupload.up", data, null, "x-glad-token", token, "x-glad-altpath", "Jobs/a.txt");
-            Assert.True(up.Status == 200, up.Text);
-            Assert.Equal(data, InGitTree(store, "Jobs/a.txt"));
-            DirResult dr = c.Storage_Dir("Jobs");
-            Assert.True(dr.Success, dr.Reason);
-            Assert.Contains(dr.Contents, f => f.Key == "a.txt" && f.Size == data.Length);
-            Answer down = Send("GET", server.BaseUrl + "storage/download.dn?f=Jobs/a.txt", null, null, "x-glad-token", token);
-            Assert.True(down.Status == 200, down.Text);
-            Assert.Equal(data, down.Body);
-
-            r = c.Storage_Rename("Jobs/a.txt", "b.txt");
-            Assert.True(r.Success, r.Reason);
-            Assert.Equal(data, InGitTree(store, "Jobs/b.txt"));
-            Assert.Null(InGitTree(store, "Jobs/a.txt"));
-            r = c.Storage_DeleteFile("Jobs/b.txt");
-            Assert.True(r.Success, r.Reason);
-            Assert.Null(InGitTree(store, "Jobs/b.txt"));
+            HomeStorageJobs.Run(server, u, (user, path) => InGitTree(store, path));
         }
 
         // The Swift stand-in with a container, and the home storage descriptor the storage-config cmdlet makes for it.
