@@ -86,6 +86,7 @@ worker_processes 1; pid $RUN/nginx.pid; error_log $RUN/nginx-error.log;
 events { worker_connections 256; }
 http { access_log off; client_body_temp_path $RUN/tmp; fastcgi_temp_path $RUN/tmp;
   proxy_temp_path $RUN/tmp; uwsgi_temp_path $RUN/tmp; scgi_temp_path $RUN/tmp;
+  fastcgi_read_timeout 3600;
   server { listen 127.0.0.1:$RESELLER_PORT;$LOCATIONS } }
 CONF
 
