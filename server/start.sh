@@ -35,7 +35,8 @@ sh "$ROOT/029_user/dbsettings.sh" "$HERE/bin" "$SERVER_DB"
 (cd "$HERE/bin" && csharp -r:./user.dll -e "bool ok = user.ClusterSettings.AddOrUpdateSetting(System.Net.Dns.GetHostName().ToLower(), \"http://127.0.0.1:$SERVER_PORT;http://127.0.0.1:$SERVER_PORT/namespace/n.svc/;http://127.0.0.1:$SERVER_PORT/portal/;127.0.0.1;http://127.0.0.1:$SERVER_PORT/localstor/n.svc/\", user.Common.WEB_NODES);
 if (string.IsNullOrEmpty(user.ClusterSettings.GetSingleSetting(\"BackupAP\", \"backup_settings\"))) ok = user.ClusterSettings.AddOrUpdateSetting(\"BackupAP\", \"http://127.0.0.1:$SERVER_PORT\", \"backup_settings\");" </dev/null)
 # This run's settings (Web.config's appSettings read them from bin/run.config): where the storage nodes'
-# listener binds (SvrAddr, SvrPort), this server's own Azure upload.up, the Box API, and the server's own address.
+# listener binds (SvrAddr, SvrPort), this server's own Azure upload.up, the Box API, the server's own address, the
+# Google Drive API, its upload API and token endpoint, Google Cloud Storage, and the hosted farm's id (HostedFarmID).
 cat > "$HERE/bin/run.config" <<CONF
 <appSettings>
   <add key="LocalNamespaceServer" value="http://127.0.0.1:$SERVER_PORT/namespace/n.svc/" />

@@ -322,6 +322,7 @@ namespace GartaZo {
         /// <param name="maxResults">Maximum number of results to return.</param>
         public SearchResults SearchFileSystem(string searchTerm, FileType fileType, long minFileSize,
             long maxFileSize, DateTime minCreatedDate, DateTime maxCreatedDate, int maxResults) {
+
             // The file system search goes through the SOAP service, not Transport.ExecuteCommand.
             GartaZo.WSIMFS.IMFS wsimfService = new WSIMFS.IMFS();
 

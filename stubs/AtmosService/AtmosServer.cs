@@ -119,7 +119,6 @@ namespace AtmosService
                     if (!folder)
                         using (FileStream fs = File.Create(full))
                             request.InputStream.CopyTo(fs);
-                    response.Headers["location"] = "/rest/objects/" + ObjectId(path);
                     response.StatusCode = 201;
                 }
                 else if (method == "PUT" && !folder)
@@ -230,14 +229,12 @@ namespace AtmosService
             {
                 string child = path.Length == 0 ? name : path + "/" + name;
                 XElement entry = new XElement(ns + "DirectoryEntry",
-                    new XElement(ns + "ObjectID", ObjectId(child)),
                     new XElement(ns + "FileType", Directory.Exists(Full(child)) ? "directory" : "regular"),
                     new XElement(ns + "Filename", name));
                 if (meta)
                 {
                     entry.Add(new XElement(ns + "SystemMetadataList", Meta(child).Select(m => new XElement(ns + "Metadata",
                         new XElement(ns + "Name", m.Key), new XElement(ns + "Value", m.Value)))));
-                    entry.Add(new XElement(ns + "UserMetadataList"));
                 }
                 list.Add(entry);
             }
@@ -250,7 +247,7 @@ namespace AtmosService
             response.Close();
         }
 
-        // The system metadata of an object or folder.
+        // The system metadata of an object or folder that AtmosWorker reads.
         List<KeyValuePair<string, string>> Meta(string path)
         {
             bool folder = Directory.Exists(Full(path));
@@ -258,26 +255,10 @@ namespace AtmosService
             Func<DateTime, string> time = d => d.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture);
             return new List<KeyValuePair<string, string>>
             {
-                new KeyValuePair<string, string>("atime", time(info.LastAccessTimeUtc)),
                 new KeyValuePair<string, string>("mtime", time(info.LastWriteTimeUtc)),
-                new KeyValuePair<string, string>("ctime", time(info.LastWriteTimeUtc)),
-                new KeyValuePair<string, string>("itime", time(info.CreationTimeUtc)),
                 new KeyValuePair<string, string>("type", folder ? "directory" : "regular"),
-                new KeyValuePair<string, string>("uid", uid.Substring(uid.IndexOf('/') + 1)),
-                new KeyValuePair<string, string>("gid", "apache"),
-                new KeyValuePair<string, string>("objectid", ObjectId(path)),
-                new KeyValuePair<string, string>("objname", path.Length == 0 ? "" : Path.GetFileName(path)),
                 new KeyValuePair<string, string>("size", folder ? "0" : ((FileInfo)info).Length.ToString()),
-                new KeyValuePair<string, string>("nlink", "1"),
-                new KeyValuePair<string, string>("policyname", "default"),
             };
-        }
-
-        // An object's id: the hex of its path's SHA-1 (ids are not kept across renames).
-        static string ObjectId(string path)
-        {
-            using (SHA1 sha = SHA1.Create())
-                return string.Concat(sha.ComputeHash(Encoding.UTF8.GetBytes(path)).Select(b => b.ToString("x2")));
         }
 
         string Full(string path)

@@ -130,9 +130,10 @@ namespace FileServerSuite.Tests.Client
         }
 
         // A device command as the portal sends it (ClientData.DeviceCmd); the device answers through its command channel.
-        NodeResponseResult DeviceCmd(string token, string instanceId, string cmd, string para)
+        internal static NodeResponseResult DeviceCmd(ServerFixture server, string token, string instanceId, string cmd, string para)
         {
-            return Post<NodeResponseResult>("devicecmd", "DeviceCmd", new[] { "InstanceId", instanceId, "Cmd", cmd, "Para", para }, "x-glad-token", token);
+            return NamespaceServiceTests.PostTo<NodeResponseResult>(server.BaseUrl + "namespace/n.svc/devicecmd", "DeviceCmd",
+                new[] { "InstanceId", instanceId, "Cmd", cmd, "Para", para }, "x-glad-token", token);
         }
 
         string Get(string path)
@@ -355,9 +356,9 @@ namespace FileServerSuite.Tests.Client
             File.WriteAllText(Path.Combine(source, "sub", "b.txt"), "second");
             string set = Guid.NewGuid().ToString();
             string para = Convert.ToBase64String(Encoding.UTF8.GetBytes("{\"sn\":\"Docs\",\"si\":\"" + set + "\"}\n{\"st\":0}\n{\"otfr\":\"" + source + "\"}"));
-            NodeResponseResult r = DeviceCmd(token, device, "AddBackupSet", para);
+            NodeResponseResult r = DeviceCmd(server, token, device, "AddBackupSet", para);
             Assert.True(r.Success, r.Reason);
-            Assert.True(DeviceCmd(token, device, "ForceStartBackupSet", set).Success);
+            Assert.True(DeviceCmd(server, token, device, "ForceStartBackupSet", set).Success);
 
             string folder = Path.GetFileName(source);
             string depot = Path.Combine(backupRoot, UserTable.GetUserByEmail(email).DomainId.ToString(), device, set, folder);
@@ -366,7 +367,7 @@ namespace FileServerSuite.Tests.Client
 
             string target = Path.Combine(Path.GetTempPath(), "restore-" + Guid.NewGuid().ToString("N"));
             para = Convert.ToBase64String(Encoding.UTF8.GetBytes(device + "\n" + set + "|Docs\n|Current\n3|2|" + target + "\n" + source + "|" + folder + "\n"));
-            r = DeviceCmd(token, device, "AddRestoreTask", para);
+            r = DeviceCmd(server, token, device, "AddRestoreTask", para);
             Assert.True(r.Success, r.Reason);
             WaitUntil(() => File.Exists(Path.Combine(target, "sub", "b.txt")) && File.Exists(Path.Combine(target, "a.txt")), 90, "restore");
             Assert.Equal("first", File.ReadAllText(Path.Combine(target, "a.txt")));

@@ -128,12 +128,6 @@ namespace FileServerSuite.Tests.Storage
             OnSwift("Get-GceOpenStackStorageConfig bob swkey files -AccessPoint {ap} -DataAtRest $false", "files", port => "http://127.0.0.1:" + port + "/auth/v1.0");
         }
 
-        NodeResponseResult DeviceCmd(string token, string instanceId, string cmd, string para)
-        {
-            return NamespaceServiceTests.PostTo<NodeResponseResult>(server.BaseUrl + "namespace/n.svc/devicecmd", "DeviceCmd",
-                new[] { "InstanceId", instanceId, "Cmd", cmd, "Para", para }, "x-glad-token", token);
-        }
-
         // Written here, not with HomeStorageJobs: the view serves listing and download only, of the devices of the user
         // its AccessKeyId names, at its namespace's root (a tenant admin's, whose home storage has no user folder).
         [Fact]
@@ -157,9 +151,9 @@ namespace FileServerSuite.Tests.Storage
                 device = GladDBDevices.GetUserDevices(o.UserGuid).Single();
                 string ownerToken = StorageByPathTests.SignIn(server, owner, "Secret#1");
                 string para = Convert.ToBase64String(Encoding.UTF8.GetBytes("{\"sn\":\"Docs\",\"si\":\"" + set + "\"}\n{\"st\":0}\n{\"otfr\":\"" + source + "\"}"));
-                NodeResponseResult nr = DeviceCmd(ownerToken, device.InstanceId, "AddBackupSet", para);
+                NodeResponseResult nr = ClientServerTests.DeviceCmd(server, ownerToken, device.InstanceId, "AddBackupSet", para);
                 Assert.True(nr.Success, nr.Reason);
-                Assert.True(DeviceCmd(ownerToken, device.InstanceId, "ForceStartBackupSet", set).Success);
+                Assert.True(ClientServerTests.DeviceCmd(server, ownerToken, device.InstanceId, "ForceStartBackupSet", set).Success);
                 string depot = Path.Combine(backupRoot, o.DomainId.ToString(), device.InstanceId, set, folder);
                 ClientServerTests.WaitUntil(() => File.Exists(Path.Combine(depot, "sub", "b.txt")) && File.Exists(Path.Combine(depot, "a.txt")), 120, "backup in the depot");
             }

@@ -151,11 +151,8 @@ namespace GartaZo.WSIMFS {
     [System.ComponentModel.DesignerCategoryAttribute("code")]
     public partial class ListFolderCompletedEventArgs : System.ComponentModel.AsyncCompletedEventArgs {
         
-        private object[] results;
-        
         internal ListFolderCompletedEventArgs(object[] results, System.Exception exception, bool cancelled, object userState) : 
                 base(exception, cancelled, userState) {
-            this.results = results;
         }
     }
     
@@ -189,11 +186,8 @@ namespace GartaZo.WSIMFS {
     [System.ComponentModel.DesignerCategoryAttribute("code")]
     public partial class GetUploadNodeCompletedEventArgs : System.ComponentModel.AsyncCompletedEventArgs {
         
-        private object[] results;
-        
         internal GetUploadNodeCompletedEventArgs(object[] results, System.Exception exception, bool cancelled, object userState) : 
                 base(exception, cancelled, userState) {
-            this.results = results;
         }
     }
     
@@ -207,11 +201,8 @@ namespace GartaZo.WSIMFS {
     [System.ComponentModel.DesignerCategoryAttribute("code")]
     public partial class GetStorageNodeCompletedEventArgs : System.ComponentModel.AsyncCompletedEventArgs {
         
-        private object[] results;
-        
         internal GetStorageNodeCompletedEventArgs(object[] results, System.Exception exception, bool cancelled, object userState) : 
                 base(exception, cancelled, userState) {
-            this.results = results;
         }
     }
     
@@ -241,11 +232,8 @@ namespace GartaZo.WSIMFS {
     [System.ComponentModel.DesignerCategoryAttribute("code")]
     public partial class GetDownloadNodesCompletedEventArgs : System.ComponentModel.AsyncCompletedEventArgs {
         
-        private object[] results;
-        
         internal GetDownloadNodesCompletedEventArgs(object[] results, System.Exception exception, bool cancelled, object userState) : 
                 base(exception, cancelled, userState) {
-            this.results = results;
         }
     }
     
@@ -259,11 +247,8 @@ namespace GartaZo.WSIMFS {
     [System.ComponentModel.DesignerCategoryAttribute("code")]
     public partial class GetDownloadLinksCompletedEventArgs : System.ComponentModel.AsyncCompletedEventArgs {
         
-        private object[] results;
-        
         internal GetDownloadLinksCompletedEventArgs(object[] results, System.Exception exception, bool cancelled, object userState) : 
                 base(exception, cancelled, userState) {
-            this.results = results;
         }
     }
     
@@ -277,11 +262,8 @@ namespace GartaZo.WSIMFS {
     [System.ComponentModel.DesignerCategoryAttribute("code")]
     public partial class SearchFileSystemCompletedEventArgs : System.ComponentModel.AsyncCompletedEventArgs {
         
-        private object[] results;
-        
         internal SearchFileSystemCompletedEventArgs(object[] results, System.Exception exception, bool cancelled, object userState) : 
                 base(exception, cancelled, userState) {
-            this.results = results;
         }
     }
     

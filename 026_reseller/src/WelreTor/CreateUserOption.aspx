@@ -1,6 +1,5 @@
 <%@ Page Language="C#" MasterPageFile="~/WizardAppPanel.Master" AutoEventWireup="true" Inherits="WelreTor.CreateUserOption" %>
 <asp:Content ContentPlaceHolderID="MainContent" runat="server">
-    <asp:Localize ID="LocBadPar" runat="server" Visible="false" Text="Bad parameter" />
     <asp:Localize ID="LocUseInfIsMis" runat="server" Visible="false" Text="User information is missing" />
     <asp:Localize ID="LocUseCre" runat="server" Visible="false" Text="Created" />
     <asp:Localize ID="LocFaiToCreUse" runat="server" Visible="false" Text="Failed to create the user" />

@@ -8,8 +8,8 @@ namespace WelreTor
 {
     /// <summary>
     /// The step after NativeUserInfo: creates the users it checked (WizardUsers, "first name,last name,email,password;"
-    /// a user) in the signed-in admin's tenant (vdid), each bound by the tenant's user plan as the namespace's user
-    /// management adds a user, shows each user's result and clears WizardUsers.
+    /// a user) in the tenant vdid names (NativeUserInfo sends the admin's own), each bound by the tenant's user plan as
+    /// the namespace's user management adds a user, shows each user's result and clears WizardUsers.
     /// </summary>
     public partial class CreateUserOption : BasePage
     {
@@ -31,12 +31,6 @@ namespace WelreTor
                 return;
 
             string vdid = Request.QueryString["vdid"];
-            if (string.Compare(vdid, SessionDomainId, true) != 0)
-            {
-                ErrorMsg.Text = LocBadPar.Text;
-                return;
-            }
-
             if (String.IsNullOrEmpty(WizardUsers))
             {
                 ErrorMsg.Text = LocUseInfIsMis.Text;

@@ -2,7 +2,6 @@ namespace WelreTor
 {
     public partial class CreateUserOption
     {
-        protected global::System.Web.UI.WebControls.Localize LocBadPar;
         protected global::System.Web.UI.WebControls.Localize LocUseInfIsMis;
         protected global::System.Web.UI.WebControls.Localize LocUseCre;
         protected global::System.Web.UI.WebControls.Localize LocFaiToCreUse;

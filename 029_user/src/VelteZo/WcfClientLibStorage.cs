@@ -613,7 +613,7 @@ namespace VelteZo
         }
 
         /// <summary>
-        /// Posts to a fixed local namespace service, not to UserEndPoint. A null Name or Value is
+        /// Posts to this node's namespace service, not to UserEndPoint. A null Name or Value is
         /// omitted from the request instead of being sent as an empty element.
         /// </summary>
         public user.Result User_AddStorageNameSpace(string Name, string Value)
@@ -2241,7 +2241,7 @@ namespace VelteZo
         }        
 
         /// <summary>
-        /// Posts to the fixed local namespace service. A null InstanceId is left out, but Filter is
+        /// Posts to this node's namespace service. A null InstanceId is left out, but Filter is
         /// always written.
         /// </summary>
         public user.MetaResult User_EnumADSUsers(string InstanceId, string Filter)
