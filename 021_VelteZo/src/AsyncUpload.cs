@@ -303,7 +303,7 @@ namespace VelteZo
 			try {
 				m_OutStream.EndWrite(ar);
 				
-				if ( mFilterStack != null )
+				if ( mFilterStack != null && m_TotalSize == 0 )
 				{
 					try
 					{

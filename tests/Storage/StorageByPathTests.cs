@@ -257,7 +257,7 @@ namespace FileServerSuite.Tests.Storage
         }
 
         // A synced PUT larger than the copy's 256 KB buffer is scanned block by block: a clean 600 KB file is stored, one
-        // with the EICAR string in its last block is refused.
+        // with the EICAR string in its last block is refused; the streaming PUT of it, many writes, answers 422.
         [Fact]
         public void LargeUploadsAreScannedBlockByBlock()
         {
@@ -270,6 +270,7 @@ namespace FileServerSuite.Tests.Storage
                 Assert.Equal(clean, File.ReadAllBytes(Home("av", "large.txt")));
                 Assert.Equal(403, Send("PUT", Node("syncedupload.up"), infected, null, "x-glad-token", token, "x-glad-altpath", "av/large-eicar.txt").Status);
                 Assert.False(File.Exists(Home("av", "large-eicar.txt")));
+                Assert.Equal(422, Send("PUT", Node("proxiedupload.up"), infected, null, "x-glad-token", token, "x-glad-altpath", "av/large-eicar2.txt").Status);
             });
         }
 
