@@ -834,7 +834,7 @@ namespace VelteZo
                 string encryuser = user.AccessTicket.Encrypt(Path + "\n" + token, 1);
 
                 encryuser = encryuser.Replace("+", "(").Replace(".", ")").Replace("=", "[").Replace("/", "]") + ext;
-                string url = "http://localhost/storage/download.dn/mpid/" + encryuser;
+                string url = LoadBalancer.LocalNamespaceServer.Replace("namespace/n.svc/", "storage/download.dn/mpid/") + encryuser;
 
                 var ffMpeg = new FFMpegConverter();
                 ffMpeg.GetVideoThumbnail(url, m_Response.OutputStream);

@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.Drawing;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -271,6 +273,32 @@ namespace FileServerSuite.Tests.Storage
                 Assert.Equal(403, Send("PUT", Node("syncedupload.up"), infected, null, "x-glad-token", token, "x-glad-altpath", "av/large-eicar.txt").Status);
                 Assert.False(File.Exists(Home("av", "large-eicar.txt")));
             });
+        }
+
+        // SyncedFilePreviewer.ashx renders a stored file as a JPEG of the asked size: a PDF's page through Debian's gs,
+        // with the document's page count (a session renders every page).
+        [Fact]
+        public void PdfPagePreviewCarriesThePageCount()
+        {
+            string pdf = "%PDF-1.1\n1 0 obj<</Type/Catalog/Pages 2 0 R>>endobj 2 0 obj<</Type/Pages/Kids[3 0 R 3 0 R]/Count 2"
+                + "/MediaBox[0 0 200 100]>>endobj 3 0 obj<</Type/Page/Parent 2 0 R>>endobj trailer<</Root 1 0 R>>";
+            Assert.Equal(200, Send("PUT", Node("proxiedupload.up"), Bytes(pdf), null, "x-glad-token", token, "x-glad-altpath", "prev/two.pdf").Status);
+            Answer a = Send("GET", Node("SyncedFilePreviewer.ashx?f=prev/two.pdf&sid=" + Guid.NewGuid() + "&p=1&w=200&h=150"), null, null, "x-glad-token", token);
+            Assert.Equal("2", a.Headers["x-glad-pagecount"]);
+            using (Bitmap page = new Bitmap(new MemoryStream(a.Body)))
+                Assert.Equal(new Size(200, 150), page.Size);
+        }
+
+        // A video's preview is its first frame, which ffmpeg reads from this node's own download of the file.
+        [Fact]
+        public void VideoPreviewIsItsFirstFrame()
+        {
+            string clip = Path.Combine(root, "clip.mp4");
+            Process.Start(new ProcessStartInfo("ffmpeg", "-v error -f lavfi -i testsrc=duration=2:size=320x240:rate=10 " + clip) { UseShellExecute = false }).WaitForExit();
+            Assert.Equal(200, Send("PUT", Node("proxiedupload.up"), File.ReadAllBytes(clip), null, "x-glad-token", token, "x-glad-altpath", "prev/clip.mp4").Status);
+            Answer a = Send("GET", Node("SyncedFilePreviewer.ashx?f=prev/clip.mp4"), null, null, "x-glad-token", token);
+            using (Bitmap frame = new Bitmap(new MemoryStream(a.Body)))
+                Assert.Equal(new Size(320, 240), frame.Size);
         }
 
         // The change numbers a node that is not the namespace asks for (GladConfigChangeNotificationMgr's REST calls):
