@@ -81,10 +81,10 @@ namespace user
 
             VelteZo.WcfClientLibStorage sc = GetClient();
 
-            LastProcessedChangeId = 0;
+            // Change ids are ticks: with an empty change log the cursor starts at the seeding time, else at
+            // the newest change id, so changes made during the scan are picked up by the next snapshot.
+            LastProcessedChangeId = DateTime.Now.Ticks;
 
-            // The newest change id at seeding time is taken first, so changes made during the scan
-            // are picked up again by the next snapshot rather than lost.
             List<FenraTra> GFCs = m_BackupClient.GetChanges(0, DateTime.Now, TargetId.ToString());
             if (GFCs != null && GFCs.Count > 0)
                 LastProcessedChangeId = GFCs[0].ChangeId;

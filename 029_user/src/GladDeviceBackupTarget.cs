@@ -201,9 +201,10 @@ namespace user
 
             VelteZo.WcfClientLibStorage client = GetClient();
 
-            // LastProcessedChangeId is set before the scan from the first logged change, so
-            // changes made while the full copy is queued are picked up by the first snapshot.
-            LastProcessedChangeId = 0;
+            // LastProcessedChangeId is set before the scan from the first logged change, or to the
+            // seeding time (ids are ticks) when none is logged, so changes made while the full copy
+            // is queued are picked up by the first snapshot.
+            LastProcessedChangeId = DateTime.Now.Ticks;
 
             List<FenraTra> gfcent = m_BackupClient.GetChanges(0, DateTime.Now, TargetId.ToString());
             if (gfcent != null && gfcent.Count > 0)

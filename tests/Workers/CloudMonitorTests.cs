@@ -5,10 +5,12 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Runtime.Serialization;
+using System.Text;
 using System.Threading;
 using FileServerSuite.Tests.Client;
 using FileServerSuite.Tests.Libs;
 using FileServerSuite.Tests.Server;
+using FileServerSuite.Tests.Storage;
 using user;
 using Xunit;
 
@@ -201,7 +203,8 @@ namespace FileServerSuite.Tests.Workers
 
         // With the server web app on its own port as this node (LocalNamespaceServer) and as the backup server, a team
         // folder's first backup lists the folder through the node, copies its files into the depot (the backup tenant's
-        // file-server storage, which takes no snapshots), records the run as done and mails its success.
+        // file-server storage, which takes no snapshots), records the run as done and mails its success. A change and
+        // a new file uploaded through the cloud after it are both copied by the next run.
         [Fact]
         public void TeamFolderBackupCopiesTheFolderIntoItsDepotOnThisNode()
         {
@@ -218,16 +221,23 @@ namespace FileServerSuite.Tests.Workers
             Result depot = GladBackupMgr.StartBackup(new Guid(folderId));
             Assert.True(depot.Success, depot.Reason);
 
-            string mail;
-            using (m.Start(new Dictionary<string, string> { { "LocalNamespaceServer", m.BaseUrl + "namespace/n.svc/" } }))
-                mail = m.Smtp.WaitFor(120, "RCPT TO:<backup@test.example>", "Team - Org (" + a.Email + ")");
-
-            Assert.NotNull(mail);
-            Assert.Contains("<td style='padding:5px;color: green'>Success</td><td style='padding:5px'>Seeding</td>", mail);
-            Assert.EndsWith("\nTrue\nSeeding", ClusterSettings.GetSingleUserSetting(new Guid(folderId), "LastRun", GladBackupTarget.SettingTag));
             string copy = Path.Combine(ClientServerTests.BackupRoot(), depot.Context);
-            Assert.Equal("the plan", File.ReadAllText(Path.Combine(copy, "plan.txt")));
-            Assert.Equal("some notes", File.ReadAllText(Path.Combine(copy, "sub", "notes.txt")));
+            using (m.Start(new Dictionary<string, string> { { "LocalNamespaceServer", m.BaseUrl + "namespace/n.svc/" } }))
+            {
+                string mail = m.Smtp.WaitFor(120, "RCPT TO:<backup@test.example>", "Team - Org (" + a.Email + ")");
+                Assert.NotNull(mail);
+                Assert.Contains("<td style='padding:5px;color: green'>Success</td><td style='padding:5px'>Seeding</td>", mail);
+                Assert.EndsWith("\nTrue\nSeeding", ClusterSettings.GetSingleUserSetting(new Guid(folderId), "LastRun", GladBackupTarget.SettingTag));
+                Assert.Equal("the plan", File.ReadAllText(Path.Combine(copy, "plan.txt")));
+                Assert.Equal("some notes", File.ReadAllText(Path.Combine(copy, "sub", "notes.txt")));
+
+                string token = StorageByPathTests.SignIn(m, a.Email, "AdminPass1");
+                foreach (string[] f in new[] { new[] { "sub/notes.txt", "new notes" }, new[] { "agenda.txt", "the agenda" } })
+                    Assert.Equal(200, StorageNodeTests.Send("PUT", m.BaseUrl + "storage/syncedupload.up", Encoding.UTF8.GetBytes(f[1]), null,
+                        "x-glad-token", token, "x-glad-altpath", "Team/" + f[0]).Status);
+                string notes = Path.Combine(copy, "sub", "notes.txt"), agenda = Path.Combine(copy, "agenda.txt");
+                Assert.True(CloudMonitorFixture.WaitFor(() => File.Exists(agenda) && File.ReadAllText(agenda) == "the agenda" && File.ReadAllText(notes) == "new notes", 120));
+            }
         }
 
         // Files and folders made in a tenant's file-server storage outside the cloud land in the change log by their path
