@@ -202,7 +202,7 @@ namespace GoogleDriveService
                 throw new Fault(400, "invalid_grant");
             string access = "ya29." + Guid.NewGuid().ToString("N");
             accessTokens.Add(access);
-            return new Dictionary<string, object> { { "access_token", access }, { "expires_in", 3599 }, { "token_type", "Bearer" }, { "scope", "https://www.googleapis.com/auth/drive" } };
+            return new Dictionary<string, object> { { "access_token", access }, { "expires_in", 3599 }, { "token_type", "Bearer" } };
         }
 
         // files.list with q made of the terms "'<id>' in parents", "name='<name>'", "mimeType='<type>'" and "trashed=false",
@@ -232,7 +232,7 @@ namespace GoogleDriveService
                 .Where(f => name == null || Path.GetFileName(f) == name).Where(f => mime == null || MimeType(f) == mime)
                 .OrderBy(f => f, StringComparer.Ordinal).ToList();
             int offset = int.Parse(query["pageToken"] ?? "0"), size = int.Parse(query["pageSize"] ?? "100");
-            Dictionary<string, object> page = new Dictionary<string, object> { { "kind", "drive#fileList" }, { "files", items.Skip(offset).Take(size).Select(Resource).ToArray() } };
+            Dictionary<string, object> page = new Dictionary<string, object> { { "files", items.Skip(offset).Take(size).Select(Resource).ToArray() } };
             if (offset + size < items.Count)
                 page["nextPageToken"] = (offset + size).ToString();
             return page;
@@ -347,7 +347,6 @@ namespace GoogleDriveService
             FileSystemInfo info = folder ? (FileSystemInfo)new DirectoryInfo(Full(path)) : new FileInfo(Full(path));
             Dictionary<string, object> r = new Dictionary<string, object>
             {
-                { "kind", "drive#file" },
                 { "id", Id(path) },
                 { "name", path == "" ? "My Drive" : Path.GetFileName(path) },
                 { "mimeType", MimeType(path) },

@@ -284,8 +284,7 @@ namespace MicrosoftService
                     throw new Fault(409, "nameAlreadyExists");
                 string session = Guid.NewGuid().ToString("N");
                 uploads[session] = new UploadSession { Path = full };
-                Reply(context, 200, new Dictionary<string, object> { { "uploadUrl", Base(request) + "/upload/" + session },
-                    { "expirationDateTime", DateTime.UtcNow.AddHours(1).ToString("yyyy-MM-dd'T'HH:mm:ss'Z'") } });
+                Reply(context, 200, new Dictionary<string, object> { { "uploadUrl", Base(request) + "/upload/" + session } });
             }
             else
                 throw new Fault(405, "invalidRequest");
@@ -308,7 +307,7 @@ namespace MicrosoftService
             long total = long.Parse(range.Groups[3].Value);
             if (session.Data.Length < total)
             {
-                Reply(context, 202, new Dictionary<string, object> { { "nextExpectedRanges", new[] { session.Data.Length + "-" } } });
+                Reply(context, 202, null);
                 return;
             }
             uploads.Remove(id);
@@ -330,13 +329,12 @@ namespace MicrosoftService
                 { "id", id },
                 { "name", Path.GetDirectoryName(full) == Path.Combine(root, "drives") ? "root" : info.Name },
                 { "size", folder ? 0 : ((FileInfo)info).Length },
-                { "createdDateTime", info.CreationTimeUtc.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'") },
                 { "lastModifiedDateTime", info.LastWriteTimeUtc.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'") },
             };
             if (folder)
-                item["folder"] = new Dictionary<string, object> { { "childCount", Children(full).Count() } };
+                item["folder"] = new Dictionary<string, object>();
             else
-                item["file"] = new Dictionary<string, object> { { "mimeType", "application/octet-stream" } };
+                item["file"] = new Dictionary<string, object>();
             return item;
         }
 
@@ -357,7 +355,7 @@ namespace MicrosoftService
                 Drain(request);
                 string digest = "0x" + Guid.NewGuid().ToString("N").ToUpper() + "," + DateTime.UtcNow.ToString("dd MMM yyyy HH:mm:ss") + " -0000";
                 digests.Add(digest);
-                Reply(context, 200, new Dictionary<string, object> { { "FormDigestValue", digest }, { "FormDigestTimeoutSeconds", 1800 } });
+                Reply(context, 200, new Dictionary<string, object> { { "FormDigestValue", digest } });
             }
             else if (method == "POST" && string.Equals(call, "web/folders", StringComparison.OrdinalIgnoreCase))
             {
@@ -437,18 +435,12 @@ namespace MicrosoftService
             return path == "" ? root : Path.Combine(root, path);
         }
 
-        string ServerRelative(string full)
-        {
-            return "/" + full.Substring(root.Length).TrimStart(Path.DirectorySeparatorChar).Replace(Path.DirectorySeparatorChar, '/');
-        }
-
         Dictionary<string, object> FileProperties(string full)
         {
             FileInfo info = new FileInfo(full);
             return new Dictionary<string, object>
             {
                 { "Name", info.Name },
-                { "ServerRelativeUrl", ServerRelative(full) },
                 { "Length", info.Length.ToString() },
                 { "ETag", "\"{" + new Guid(Hash(full)) + "}," + info.LastWriteTimeUtc.Ticks + "\"" },
                 { "TimeLastModified", info.LastWriteTimeUtc.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'") },
@@ -461,8 +453,6 @@ namespace MicrosoftService
             Dictionary<string, object> folder = new Dictionary<string, object>
             {
                 { "Name", info.Name },
-                { "ServerRelativeUrl", ServerRelative(full) },
-                { "ItemCount", Children(full).Count() },
                 { "TimeLastModified", info.LastWriteTimeUtc.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'") },
             };
             foreach (string part in (expand ?? "").Split(','))

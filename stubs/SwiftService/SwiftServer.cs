@@ -108,7 +108,7 @@ namespace SwiftService
                     JObject access = new JObject(
                         new JProperty("token", new JObject(new JProperty("id", NewToken()),
                             new JProperty("expires", DateTime.UtcNow.AddHours(24).ToString("yyyy-MM-ddTHH:mm:ssZ")))),
-                        new JProperty("serviceCatalog", new JArray(new JObject(new JProperty("type", "object-store"), new JProperty("name", "swift"),
+                        new JProperty("serviceCatalog", new JArray(new JObject(new JProperty("type", "object-store"),
                             new JProperty("endpoints", new JArray(new JObject(new JProperty("region", "RegionOne"),
                                 new JProperty("publicURL", "http://" + request.Url.Authority + account))))))));
                     Reply(response, HttpStatusCode.OK, new JObject(new JProperty("access", access)).ToString(), "application/json");
