@@ -20,8 +20,8 @@ namespace FileServerSuite.Tests.Server
     [Collection("Server")]
     public class AzureBackEndTests : IDisposable
     {
-        const string Account = "account1";
-        static readonly string Key = Convert.ToBase64String(Encoding.UTF8.GetBytes("azurite test key of account1"));
+        internal const string Account = "account1";
+        internal static readonly string Key = Convert.ToBase64String(Encoding.UTF8.GetBytes("azurite test key of account1"));
         readonly ServerFixture m_Server;
         readonly int m_Port = LoopbackPort.Free();
         readonly string m_Root = Path.Combine(Path.GetTempPath(), "suite-azurite-" + Guid.NewGuid().ToString("N"));
@@ -30,15 +30,21 @@ namespace FileServerSuite.Tests.Server
         public AzureBackEndTests(ServerFixture server)
         {
             m_Server = server;
+            m_Azurite = StartAzurite(m_Port, m_Root);
+        }
+
+        // Azurite's blob service on the port with the account Account, once it has made the container bucket1.
+        internal static Process StartAzurite(int port, string root)
+        {
             ProcessStartInfo start = new ProcessStartInfo("/opt/azurite/node_modules/.bin/azurite-blob",
-                "--blobHost 127.0.0.1 --blobPort " + m_Port + " --location " + m_Root) { UseShellExecute = false, RedirectStandardError = true, RedirectStandardOutput = true };
+                "--blobHost 127.0.0.1 --blobPort " + port + " --location " + root) { UseShellExecute = false, RedirectStandardError = true, RedirectStandardOutput = true };
             start.EnvironmentVariables["AZURITE_ACCOUNTS"] = Account + ":" + Key;
-            m_Azurite = Process.Start(start);
-            m_Azurite.OutputDataReceived += (s, e) => { };
-            m_Azurite.ErrorDataReceived += (s, e) => { };
-            m_Azurite.BeginOutputReadLine();
-            m_Azurite.BeginErrorReadLine();
-            CloudStorageAccount account = new CloudStorageAccount(new StorageCredentials(Account, Key), new Uri(AccessPoint), null, null, null);
+            Process azurite = Process.Start(start);
+            azurite.OutputDataReceived += (s, e) => { };
+            azurite.ErrorDataReceived += (s, e) => { };
+            azurite.BeginOutputReadLine();
+            azurite.BeginErrorReadLine();
+            CloudStorageAccount account = new CloudStorageAccount(new StorageCredentials(Account, Key), new Uri("http://127.0.0.1:" + port + "/" + Account), null, null, null);
             for (int i = 0; ; i++)
             {
                 try
@@ -51,6 +57,7 @@ namespace FileServerSuite.Tests.Server
                     Thread.Sleep(500);
                 }
             }
+            return azurite;
         }
 
         string AccessPoint

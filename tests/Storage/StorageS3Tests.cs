@@ -32,7 +32,13 @@ namespace FileServerSuite.Tests.Storage
         {
             this.server = server;
             s3 = "http://127.0.0.1:" + s3Port + "/home";
-            moto = Process.Start(new ProcessStartInfo("moto_server", "-H 127.0.0.1 -p " + s3Port) { UseShellExecute = false, RedirectStandardError = true, RedirectStandardOutput = true });
+            moto = StartMoto(s3Port, "home");
+        }
+
+        // moto's S3 server on the port, once it answers the PUT that makes the bucket.
+        internal static Process StartMoto(int port, string bucket)
+        {
+            Process moto = Process.Start(new ProcessStartInfo("moto_server", "-H 127.0.0.1 -p " + port) { UseShellExecute = false, RedirectStandardError = true, RedirectStandardOutput = true });
             moto.OutputDataReceived += (s, e) => { };
             moto.ErrorDataReceived += (s, e) => { };
             moto.BeginOutputReadLine();
@@ -41,7 +47,7 @@ namespace FileServerSuite.Tests.Storage
             {
                 try
                 {
-                    Send("PUT", s3, new byte[0], null);
+                    Send("PUT", "http://127.0.0.1:" + port + "/" + bucket, new byte[0], null);
                     break;
                 }
                 catch (WebException) when (i < 60)
@@ -49,6 +55,7 @@ namespace FileServerSuite.Tests.Storage
                     Thread.Sleep(500);
                 }
             }
+            return moto;
         }
 
         public void Dispose()

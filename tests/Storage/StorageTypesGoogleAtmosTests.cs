@@ -2,14 +2,12 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
-using System.Threading;
 using AtmosService;
 using FileServerSuite.Tests.Libs;
 using FileServerSuite.Tests.Server;
 using GoogleDriveService;
 using user;
 using Xunit;
-using static FileServerSuite.Tests.Storage.StorageNodeTests;
 
 namespace FileServerSuite.Tests.Storage
 {
@@ -70,25 +68,9 @@ namespace FileServerSuite.Tests.Storage
         public void GoogleCloudStorageHomeStorageServesTheJobs()
         {
             string gcs = "http://127.0.0.1:" + server.GcsPort;
-            Process moto = Process.Start(new ProcessStartInfo("moto_server", "-H 127.0.0.1 -p " + server.GcsPort) { UseShellExecute = false, RedirectStandardError = true, RedirectStandardOutput = true });
-            moto.OutputDataReceived += (s, e) => { };
-            moto.ErrorDataReceived += (s, e) => { };
-            moto.BeginOutputReadLine();
-            moto.BeginErrorReadLine();
+            Process moto = StorageS3Tests.StartMoto(server.GcsPort, "gcshome");
             try
             {
-                for (int i = 0; ; i++)
-                {
-                    try
-                    {
-                        Send("PUT", gcs + "/gcshome", new byte[0], null);
-                        break;
-                    }
-                    catch (WebException) when (i < 60)
-                    {
-                        Thread.Sleep(500);
-                    }
-                }
                 GoogleStorWorker.ServiceURL = gcs;
                 Amazon.S3.AmazonS3Client s3 = new Amazon.S3.AmazonS3Client("GOOGTEST", "gcssecret", new Amazon.S3.AmazonS3Config { ServiceURL = gcs, ForcePathStyle = true });
                 HomeStorageJobs.Run(server, Home("http://127.0.0.1/googlestor/g.svc/", d => { d.Bucket = "gcshome"; d.AccessKeyId = "GOOGTEST"; d.SecretKey = "gcssecret"; }),

@@ -2,8 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
-using System.Text;
-using System.Threading;
 using Amazon.S3;
 using Amazon.S3.Model;
 using FileServerSuite.Tests.Libs;
@@ -13,7 +11,6 @@ using Microsoft.WindowsAzure.Storage.Auth;
 using Microsoft.WindowsAzure.Storage.Blob;
 using user;
 using Xunit;
-using static FileServerSuite.Tests.Storage.StorageNodeTests;
 
 namespace FileServerSuite.Tests.Storage
 {
@@ -24,8 +21,6 @@ namespace FileServerSuite.Tests.Storage
     [Collection("Server")]
     public class StorageTypesS3AzureTests : IDisposable
     {
-        const string Account = "account1";
-        static readonly string Key = Convert.ToBase64String(Encoding.UTF8.GetBytes("azurite test key of account1"));
         readonly ServerFixture server;
         readonly string azuriteRoot = Path.Combine(Path.GetTempPath(), "suite-azurite-" + Guid.NewGuid().ToString("N"));
         int port;
@@ -47,34 +42,11 @@ namespace FileServerSuite.Tests.Storage
                 Directory.Delete(azuriteRoot, true);
         }
 
-        void Start(ProcessStartInfo start)
-        {
-            start.UseShellExecute = false;
-            start.RedirectStandardError = start.RedirectStandardOutput = true;
-            service = Process.Start(start);
-            service.OutputDataReceived += (s, e) => { };
-            service.ErrorDataReceived += (s, e) => { };
-            service.BeginOutputReadLine();
-            service.BeginErrorReadLine();
-        }
-
         // moto's S3 server with the bucket made; the home storage descriptor of the given endpoint on it.
         VelteZoDescriptor OnMoto(string endpoint, string bucket)
         {
             port = LoopbackPort.Free();
-            Start(new ProcessStartInfo("moto_server", "-H 127.0.0.1 -p " + port));
-            for (int i = 0; ; i++)
-            {
-                try
-                {
-                    Send("PUT", "http://127.0.0.1:" + port + "/" + bucket, new byte[0]);
-                    break;
-                }
-                catch (WebException) when (i < 60)
-                {
-                    Thread.Sleep(500);
-                }
-            }
+            service = StorageS3Tests.StartMoto(port, bucket);
             VelteZoDescriptor d = new VelteZoDescriptor();
             d.Guid = d.Name = Common.HomeStorageServiceString;
             d.Endpoint = "http://127.0.0.1" + endpoint;
@@ -116,32 +88,17 @@ namespace FileServerSuite.Tests.Storage
         public void AzureBlobHomeStorageJobs()
         {
             port = LoopbackPort.Free();
-            ProcessStartInfo start = new ProcessStartInfo("/opt/azurite/node_modules/.bin/azurite-blob",
-                "--blobHost 127.0.0.1 --blobPort " + port + " --location " + azuriteRoot);
-            start.EnvironmentVariables["AZURITE_ACCOUNTS"] = Account + ":" + Key;
-            Start(start);
-            string accessPoint = "http://127.0.0.1:" + port + "/" + Account;
-            CloudBlobContainer container = new CloudStorageAccount(new StorageCredentials(Account, Key), new Uri(accessPoint), null, null, null)
+            service = AzureBackEndTests.StartAzurite(port, azuriteRoot);
+            string accessPoint = "http://127.0.0.1:" + port + "/" + AzureBackEndTests.Account;
+            CloudBlobContainer container = new CloudStorageAccount(new StorageCredentials(AzureBackEndTests.Account, AzureBackEndTests.Key), new Uri(accessPoint), null, null, null)
                 .CreateCloudBlobClient().GetContainerReference("bucket1");
-            for (int i = 0; ; i++)
-            {
-                try
-                {
-                    container.CreateIfNotExists();
-                    break;
-                }
-                catch (StorageException) when (i < 60)
-                {
-                    Thread.Sleep(500);
-                }
-            }
             VelteZoDescriptor d = new VelteZoDescriptor();
             d.Guid = d.Name = Common.HomeStorageServiceString;
             d.Endpoint = "http://127.0.0.1/gladazure/g.svc/";
             d.AccessPoint = accessPoint;
             d.Bucket = "bucket1";
-            d.AccessKeyId = Account;
-            d.SecretKey = Key;
+            d.AccessKeyId = AzureBackEndTests.Account;
+            d.SecretKey = AzureBackEndTests.Key;
 
             HomeStorageJobs.Run(server, d.toXml(), (u, path) =>
             {
