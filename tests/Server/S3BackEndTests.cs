@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Text;
-using System.Threading;
 using System.Xml.Linq;
 using FileServerSuite.Tests.Libs;
 using user;
@@ -24,23 +23,7 @@ namespace FileServerSuite.Tests.Server
         public S3BackEndTests(ServerFixture server)
         {
             m_Server = server;
-            m_Moto = Process.Start(new ProcessStartInfo("moto_server", "-H 127.0.0.1 -p " + m_S3Port) { UseShellExecute = false, RedirectStandardError = true, RedirectStandardOutput = true });
-            m_Moto.OutputDataReceived += (s, e) => { };
-            m_Moto.ErrorDataReceived += (s, e) => { };
-            m_Moto.BeginOutputReadLine();
-            m_Moto.BeginErrorReadLine();
-            for (int i = 0; ; i++)
-            {
-                try
-                {
-                    Send("PUT", "http://127.0.0.1:" + m_S3Port + "/bucket1", null, null);
-                    break;
-                }
-                catch (WebException) when (i < 60)
-                {
-                    Thread.Sleep(500);
-                }
-            }
+            m_Moto = Storage.StorageS3Tests.StartMoto(m_S3Port, "bucket1");
         }
 
         public void Dispose()
