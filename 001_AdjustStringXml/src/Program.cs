@@ -81,9 +81,10 @@ namespace AdjustStringXml
 
             Console.WriteLine("old file saved to {0}", OldFileCopy);
 
-            // With fewer than three arguments the manifest path is empty, so File.Copy throws, but
-            // only after strings.xml has already been rewritten.
-            updateManifest(ManifestXmlFile);
+            // With fewer than three arguments the manifest path is empty, so the manifest is not
+            // updated.
+            if (!String.IsNullOrEmpty(ManifestXmlFile))
+                updateManifest(ManifestXmlFile);
         }
 
         static void updateManifest(String manifestFile)
@@ -107,9 +108,10 @@ namespace AdjustStringXml
                 {
                     String package = elem.Attributes["package"].Value;
                     Console.WriteLine("old package is {0}", package);
-                    // Throws if the input file had no "packageid" entry or the manifest element
-                    // has no package attribute.
-                    elem.Attributes["package"].Value = NewValue["packageid"];                    
+                    // Throws if the manifest element has no package attribute. Without a
+                    // "packageid" entry in the input file the package is kept.
+                    if (NewValue.ContainsKey("packageid"))
+                        elem.Attributes["package"].Value = NewValue["packageid"];                    
                 }
                 // Recursion visits only children, so the manifest element's own attributes are
                 // never prefixed, only those of its descendants.
