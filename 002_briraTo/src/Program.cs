@@ -457,6 +457,8 @@ namespace briraTo
 
                     try
                     {
+                        if (CheckUserExists("NT AUTHORITY\\SYSTEM") == false)
+                            throw new InvalidOperationException("login not found: NT AUTHORITY\\SYSTEM");
                         AddDbOwnerRoleUserDB("NT AUTHORITY\\SYSTEM");
                     }
                     catch (Exception e)
