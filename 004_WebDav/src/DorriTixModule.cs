@@ -201,9 +201,9 @@ namespace WebDav
             String accpair = System.Text.Encoding.UTF8.GetString(encodedDataAsBytes);
             Trace.WriteLine("[WebDav]---------------------------Auth:" + accpair.Split(':')[0]);
 
-            // The decoded pair must split into exactly two parts. A password containing ':' gives
-            // more than two and gets a 401.
-            String[] acc = accpair.Split(':');
+            // The decoded pair is split at the first ':' only, so a password may contain ':'. A
+            // pair with no ':' gives one part and gets a 401.
+            String[] acc = accpair.Split(new char[] { ':' }, 2);
             if (acc.Length != 2)
             {
                 context.Response.StatusCode = 401;
@@ -306,6 +306,13 @@ namespace WebDav
                
                 context.Response.StatusCode = 401;
                 context.Response.Headers.Add("WWW-Authenticate", realmMessage);
+                return;
+            }
+
+            // A redirect issued in BeginRequest is sent as is, with no content served.
+            if (context.Response.IsRequestBeingRedirected)
+            {
+                ClearRequest(context);
                 return;
             }
 
@@ -781,6 +788,7 @@ namespace WebDav
                 }
             }
 
+            if (fnd.Contents != null)
             foreach (FileNode item in fnd.Contents)
             {
                 if (item.IsFolder)
