@@ -348,6 +348,12 @@ namespace user
             set { }
         }
 
+        [OnDeserializing]
+        private void OnDeserializingSuffixMap(StreamingContext context)
+        {
+            _SuffixMap = new Dictionary<String, int>();
+        }
+
         private bool _FullScan_ScanFileEtag = false;
         [DataMember(Order=33)]
         public bool FullScan_ScanFileEtag
