@@ -94,8 +94,8 @@ namespace user
         [DataMember(Order = 3)]
         public Guid UserGuid
         {
-            get { return _userguid; }
-            set { _userguid = value; }
+            get { return base.UserGuid; }
+            set { base.UserGuid = value; }
         }
     }
 
