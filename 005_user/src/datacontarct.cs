@@ -23,6 +23,9 @@ public class ShareForUser
 		this.CanShare = su.CanShare;
 		this.DisableCache = su.DisableCache;
 		this.CanShareRoot = su.CanShareRoot;
+		this.HideDenied = su.HideDenied;
+		this.DenyFolderCreation = su.DenyFolderCreation;
+		this.WhiteIPList = su.WhiteIPList;
 	}
 	public ShareForUser() { }
 
@@ -662,9 +665,10 @@ public class LockInfo
 }
 
 /// <summary>
-/// This class has no DataContract attribute, unlike the others, so Order 2 is unused here. Its
+/// Order 2 is unused here. Its
 /// members follow the Order values after the Result base members.
 /// </summary>
+[DataContract(Namespace = "")]
 public class Group: Result
 {
 	private string _groupName;
