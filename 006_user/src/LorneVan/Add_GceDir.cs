@@ -669,7 +669,10 @@ namespace LorneVan
 
             if (tmp.EndsWith("/namespace/n.svc/") == false)
             {
-                ServerUrl = ServerUrl + "/namespace/n.svc/";
+                if (tmp.EndsWith("/namespace/n.svc"))
+                    ServerUrl = ServerUrl + "/";
+                else
+                    ServerUrl = ServerUrl.TrimEnd('/') + "/namespace/n.svc/";
             }
 
             return ServerUrl;
