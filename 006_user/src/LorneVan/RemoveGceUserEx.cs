@@ -20,10 +20,10 @@ namespace LorneVan
         [Parameter(Position = 1, Mandatory = true)]
         public bool PurgeStorage;
 
-        [Parameter(Position = 1, Mandatory = true)]
+        [Parameter(Position = 2, Mandatory = true)]
         public string LoginToken;
 
-        [Parameter(Position = 2, Mandatory = false)]
+        [Parameter(Position = 3, Mandatory = false)]
         public string ServerUrl;
 
         protected override void ProcessRecord()
