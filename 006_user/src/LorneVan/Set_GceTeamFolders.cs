@@ -108,16 +108,16 @@ namespace LorneVan
         [Parameter(Position = 1, Mandatory = true)]
         public string TeamFolderName;
 
-        [Parameter(Position = 1, Mandatory = true)]
+        [Parameter(Position = 2, Mandatory = true)]
         public string UserGuid;
 
-        [Parameter(Position = 1, Mandatory = true)]
+        [Parameter(Position = 3, Mandatory = true)]
         public bool Owner;
 
-        [Parameter(Position = 1, Mandatory = true)]
+        [Parameter(Position = 4, Mandatory = true)]
         public bool CanRead;
 
-        [Parameter(Position = 1, Mandatory = true)]
+        [Parameter(Position = 5, Mandatory = true)]
         public bool CanWrite;
 
 
@@ -163,7 +163,7 @@ namespace LorneVan
         [Parameter(Position = 1, Mandatory = true)]
         public string TeamFolderName;
 
-        [Parameter(Position = 1, Mandatory = true)]
+        [Parameter(Position = 2, Mandatory = true)]
         public string UserGuid;
 
         [Parameter(Position = 6, Mandatory = true)]
