@@ -421,6 +421,7 @@ namespace LorneVan
             {
                 // Only the first <Name>...</Name> pair has its text URL-encoded, e.g. "<Name>a
                 // b</Name>" becomes "<Name>a+b</Name>".
+                string storeconfig = x_glad_storeconfig;
                 int i = x_glad_storeconfig.IndexOf("<Name>");
                 if (i != -1)
                 {
@@ -430,13 +431,13 @@ namespace LorneVan
                     {
                         string suffix = x_glad_storeconfig.Substring(j);
                         string name = x_glad_storeconfig.Substring(i + "<Name>".Length, j - i - "<Name>".Length);
-                        // The encoded value is written back to the property, so each later request
-                        // encodes the already-encoded name again, e.g. "a+b" then "a%2bb".
-                        x_glad_storeconfig = prefix + HttpUtility.UrlEncode(name) + suffix;
+                        // The encoded value is kept local, so the property keeps the unencoded name
+                        // and each request encodes it once.
+                        storeconfig = prefix + HttpUtility.UrlEncode(name) + suffix;
                     }
                 }
 
-                webRequest.Headers["x-glad-storeconfig"] = x_glad_storeconfig;
+                webRequest.Headers["x-glad-storeconfig"] = storeconfig;
             }
 
             if (x_glad_homeconfig != null)

@@ -775,6 +775,7 @@ namespace VelteZo
             {
                 //We need to search for <Name>
 
+                string storeconfig = x_glad_storeconfig;
                 int i = x_glad_storeconfig.IndexOf("<Name>");
 
                 if (i != -1)
@@ -794,7 +795,8 @@ namespace VelteZo
                         // - i - 6 characters long; this assumes "</Name>" comes after "<Name>".
                         string OrgNameTag = x_glad_storeconfig.Substring(i + 6, j - i - 6);
 
-                        x_glad_storeconfig = first + HttpUtility.UrlEncode(OrgNameTag, Encoding.UTF8) + last;
+                        // Kept local, so the property keeps the unencoded name and each request encodes it once.
+                        storeconfig = first + HttpUtility.UrlEncode(OrgNameTag, Encoding.UTF8) + last;
                     }
 
 
@@ -804,7 +806,7 @@ namespace VelteZo
 
 
 
-                webRequest.Headers["x-glad-storeconfig"] = x_glad_storeconfig;
+                webRequest.Headers["x-glad-storeconfig"] = storeconfig;
             }
 
             if (x_glad_homeconfig != null)
