@@ -884,11 +884,11 @@ namespace user
 					}
 
 					// Treats the number as an unsigned 32-bit value and maps it into the signed
-					// range, e.g. 4294967295 becomes 0 because UInt32.MaxValue is subtracted
-					// rather than 2^32. Unparsable text leaves 0.
+					// range by subtracting 2^32, e.g. 4294967295 becomes -1. Unparsable text
+					// leaves 0.
 					if (hash > Int32.MaxValue)
 					{
-						hash = hash - System.UInt32.MaxValue;
+						hash = hash - 0x100000000;
 					}
 
 					Version = hash;

@@ -247,12 +247,12 @@ namespace user
 			// Everything after '#' must be a decimal integer. Any other text makes Int64.Parse
 			// throw FormatException.
 			Int64 v = Int64.Parse(xtra);
-			// Values above Int32.MaxValue are shifted down by 4294967295. For example, 4294967294
-			// becomes -1 and 2147483648 becomes -2147483647. EDTTag still keeps the unshifted
+			// Values above Int32.MaxValue are shifted down by 4294967296. For example, 4294967295
+			// becomes -1 and 2147483648 becomes -2147483648. EDTTag still keeps the unshifted
 			// text.
 			if (v > 2147483647)
 			{
-				v -= 4294967295;
+				v -= 4294967296;
 			}
 			Version = v;
 			EDTTagField = xtra;

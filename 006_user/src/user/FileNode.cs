@@ -173,10 +173,10 @@ namespace user
                     catch (Exception) {
                     }
 
-                    // Values above Int32.MaxValue are wrapped down: 4294967295 becomes 0 and
-                    // 4294967296 becomes 1.
+                    // Values above Int32.MaxValue are wrapped down: 4294967295 becomes -1 and
+                    // 4294967296 becomes 0.
                     if (Version > 0X7fffffff) {
-                        Version -= 0XFFFFFFFF;      // It is an overflown upper 32 bit integer
+                        Version -= 0X100000000;      // It is an overflown upper 32 bit integer
                     }
 
                     this.Version = Version;
