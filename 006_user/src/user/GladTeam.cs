@@ -618,9 +618,9 @@ namespace user
                 }
             }
 
-            // The key is spelled "Orgnization"; a JSON field named "Organization" is not picked up
-            // here.
-            P = "Orgnization";
+            // The key "Organization" is read when present; otherwise the older spelling
+            // "Orgnization" is used.
+            P = JsonObj.ContainsKey("Organization") ? "Organization" : "Orgnization";
             if (JsonObj.ContainsKey(P))
             {
                 try
