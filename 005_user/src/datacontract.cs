@@ -346,6 +346,7 @@ namespace user
         }
     }
 
+    [DataContract(Namespace = "")]
     public class RegisterAdminResult : Result
     {
         /// <summary>

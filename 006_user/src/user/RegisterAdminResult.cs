@@ -7,6 +7,7 @@ namespace user
     /// <summary>
     /// DomainGuid starts as Guid.Empty until set.
     /// </summary>
+    [DataContractAttribute(Namespace = "")]
     public class RegisterAdminResult : Result
     {
         private Guid _domainid = Guid.Empty;
