@@ -914,15 +914,15 @@ namespace user
 
 
         /// <summary>
-        /// Reads group fields from XML. Each "//Tag" searches the whole owning document, so with
-        /// several groups in one document every call takes the first group's values. Missing tags
+        /// Reads group fields from XML. Each ".//Tag" searches only beneath the given node, so with
+        /// several groups in one document each call takes its own group's values. Missing tags
         /// keep the current value.
         /// </summary>
         public void FromXML(XmlNode node)
         {
             string aTag = String.Empty;
 
-            aTag = "//GroupName";
+            aTag = ".//GroupName";
             if (node.SelectNodes(aTag).Count > 0)
             {
                 try
@@ -934,7 +934,7 @@ namespace user
                 }
             }
 
-            aTag = "//GroupId";
+            aTag = ".//GroupId";
             if (node.SelectNodes(aTag).Count > 0)
             {
                 try
@@ -946,7 +946,7 @@ namespace user
                 }
             }
 
-            aTag = "//Users";
+            aTag = ".//Users";
             if (node.SelectNodes(aTag).Count > 0)
             {
                 try
@@ -958,7 +958,7 @@ namespace user
                 }
             }
 
-            aTag = "//Sid";
+            aTag = ".//Sid";
             if (node.SelectNodes(aTag).Count > 0)
             {
                 try

@@ -70,15 +70,15 @@ namespace user
         }
 
         /// <summary>
-        /// Reads group fields from XML. Each "//Tag" searches the whole owning document, so with
-        /// several groups in one document every call takes the first group's values. Missing tags
+        /// Reads group fields from XML. Each ".//Tag" searches only beneath the given node, so with
+        /// several groups in one document each call takes its own group's values. Missing tags
         /// keep the current value.
         /// </summary>
         public void FromXML(XmlNode node)
         {
             string aTag = String.Empty;
 
-            aTag = "//GroupName";
+            aTag = ".//GroupName";
             if (node.SelectNodes(aTag).Count > 0)
             {
                 try
@@ -90,7 +90,7 @@ namespace user
                 }
             }
 
-            aTag = "//GroupId";
+            aTag = ".//GroupId";
             if (node.SelectNodes(aTag).Count > 0)
             {
                 try
@@ -102,7 +102,7 @@ namespace user
                 }
             }
 
-            aTag = "//Users";
+            aTag = ".//Users";
             if (node.SelectNodes(aTag).Count > 0)
             {
                 try
@@ -114,7 +114,7 @@ namespace user
                 }
             }
 
-            aTag = "//Sid";
+            aTag = ".//Sid";
             if (node.SelectNodes(aTag).Count > 0)
             {
                 try
