@@ -1440,9 +1440,16 @@ namespace user
             key = "TaskList";
             if (JsonObj.ContainsKey(key))
             {
-                // Any value that is not exactly a List<NamedValue> sets TaskList to null,
+                // A value that cannot be converted to a List<NamedValue> sets TaskList to null,
                 // replacing the empty-list default, so callers must allow for null after parsing.
-                TaskList = JsonObj[key] as List<NamedValue>;
+                try
+                {
+                    TaskList = Newtonsoft.Json.JsonConvert.DeserializeObject<List<NamedValue>>(Newtonsoft.Json.JsonConvert.SerializeObject(JsonObj[key]));
+                }
+                catch (Exception)
+                {
+                    TaskList = null;
+                }
             }
 
             key = "UpdateStatus";
