@@ -187,7 +187,9 @@ namespace DraviFen
                     return result;
                 }
                 // Base properties serialize under their short JSON names, such as "sn" and "si".
-                result.Context = JsonConvert.SerializeObject(mBackupSets, Formatting.None);
+                lock (mBackupSetsLock) {
+                    result.Context = JsonConvert.SerializeObject(mBackupSets, Formatting.None);
+                }
                 result.Success = true;
             }
             catch (Exception e)
