@@ -246,9 +246,8 @@ namespace DraviFen
                 }
             }
 
-            // This reads the same setting key as the prefix list just above, so every entry
-            // becomes both a prefix rule and a suffix rule.
-            string StrEnd = WOSSettings.GetString(@"DisablePutListPre");
+            // This reads the suffix setting key, so every entry here becomes a suffix rule.
+            string StrEnd = WOSSettings.GetString(@"DisablePutListEnd");
 
             if (!string.IsNullOrEmpty(StrEnd))
             {
