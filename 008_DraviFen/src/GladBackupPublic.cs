@@ -126,9 +126,9 @@ namespace DraviFen
         }
         public String GetString()
         {
-            // Values equal to their type defaults are left out of the JSON, so a missing key must
-            // be read back as the default.
-            String s = JsonConvert.SerializeObject(this, Formatting.Indented, new JsonSerializerSettings { DefaultValueHandling = DefaultValueHandling.Ignore });
+            // All values are written to the JSON, because several fields start from non-default
+            // initial values and a missing key would read back as that initial value.
+            String s = JsonConvert.SerializeObject(this, Formatting.Indented, new JsonSerializerSettings { DefaultValueHandling = DefaultValueHandling.Include });
             // Only output longer than 5000 characters is compressed; shorter text stays plain JSON
             // so it can be read and written unchanged.
             if (s.Length > 5000)
