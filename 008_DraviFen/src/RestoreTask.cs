@@ -305,6 +305,10 @@ namespace DraviFen
             if (this.TaskStatus == RestoreTaskStaus.discover_failed)
             {
                 mSubTaskMgr.ResetSubtasks();
+                lock (this.mPendingSubtaskLock)
+                {
+                    this.mSubTasks.Clear();
+                }
                 TotalTaskCount = 0;
                 FailedCount = 0;
                 SkipCount = 0;
@@ -314,6 +318,10 @@ namespace DraviFen
             else if (TaskStatus == RestoreTaskStaus.process_failed)
             {
                 TaskStatus = RestoreTaskStaus.processing;
+            }
+            else if (!InitClientSucceed)
+            {
+                // A client init failure keeps the saved phase, and the worker resumes from it.
             }
             else
             {
