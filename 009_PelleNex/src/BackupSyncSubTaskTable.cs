@@ -33,9 +33,8 @@ namespace PelleNex
             else
             {
                 // Braces and dashes are stripped because they cannot stand in an unquoted
-                // identifier. Example: "{ab-cd}" becomes "bss_ab_cd". The first Replace looks for
-                // "{ " with a trailing space, so a brace with no space after it is kept.
-                mTableName = "bss_" + TaskId.Replace("{ ", "").Replace("}", "").Replace("-", "_");
+                // identifier. Example: "{ab-cd}" becomes "bss_ab_cd".
+                mTableName = "bss_" + TaskId.Replace("{", "").Replace("}", "").Replace("-", "_");
             }
         }
 
@@ -66,9 +65,10 @@ namespace PelleNex
 
                 // The indexes cover lookups by SubtaskId range, by Status and by TaskName with
                 // TaskPara1. These are the filters used by the queries in this class.
-                ExecuteCmdWithExcep("CREATE  INDEX  IF NOT EXISTS " + mTableName + "_main ON " + mTableName + " ( SubtaskId )");
-                ExecuteCmdWithExcep("CREATE INDEX  IF NOT EXISTS " + mTableName + "_status ON " + mTableName + " (\t Status )");
-                ExecuteCmdWithExcep("CREATE INDEX  IF NOT EXISTS " + mTableName + "_task ON " + mTableName + " (\t TaskName , TaskPara1 )");
+                String IfNotExists = (DBType == CSDBType.sqlserver) ? "" : "IF NOT EXISTS ";
+                ExecuteCmdWithExcep("CREATE  INDEX  " + IfNotExists + mTableName + "_main ON " + mTableName + " ( SubtaskId )");
+                ExecuteCmdWithExcep("CREATE INDEX  " + IfNotExists + mTableName + "_status ON " + mTableName + " (\t Status )");
+                ExecuteCmdWithExcep("CREATE INDEX  " + IfNotExists + mTableName + "_task ON " + mTableName + " (\t TaskName , TaskPara1 )");
 
                 return true;
             }
@@ -467,8 +467,8 @@ namespace PelleNex
         }
 
         /// <summary>
-        /// Returns null for a null table. A row whose required columns cannot be cast, for example
-        /// a DBNull TaskPara2, is traced and dropped, not returned.
+        /// Returns null for a null table. A row whose required columns cannot be cast is traced
+        /// and dropped, not returned.
         /// </summary>
         private List<GladSubtask> GetSubtasksFromDataTable(DataTable dt)
         {
@@ -487,8 +487,8 @@ namespace PelleNex
                     SubTask.TaskName = (String)dr["TaskName"];
                     SubTask.SubtaskId = DBUtils.SafeConvertToLong(dr["SubtaskId"]);
                     SubTask.TaskPara1 = (String)dr["TaskPara1"];
-                    SubTask.TaskPara2 = (String)dr["TaskPara2"];
-                    SubTask.TaskPara3 = (String)dr["TaskPara3"];
+                    SubTask.TaskPara2 = dr["TaskPara2"] as String;
+                    SubTask.TaskPara3 = dr["TaskPara3"] as String;
                     SubTask.Status = (String)dr["Status"];
                     try
                     {
@@ -544,7 +544,7 @@ namespace PelleNex
                     SubTask.TaskName = (String)dr["TaskName"];
                     SubTask.Index = DBUtils.SafeConvertToLong(dr["SubtaskId"]);
                     SubTask.Para1 = (String)dr["TaskPara1"];
-                    SubTask.Para2 = (String)dr["TaskPara2"];
+                    SubTask.Para2 = dr["TaskPara2"] as String;
                     try
                     {
                         SubTask.Reason = (String)dr["Note"];
