@@ -341,7 +341,12 @@ public class ClientCoreSDKBase
             }//if FileHash
 
             request.Method = "PUT";
-            request.ContentLength = FileSize;
+            if (FileSize >= 0){
+                request.ContentLength = FileSize;
+            }
+            else{
+                ((HttpWebRequest)request).SendChunked = true;
+            }
 
             // 24*60*60*1000 = 86400000 ms, so that large uploads on slow links are not cut off.
             request.Timeout = 24*60*60*1000;// set timeout to one day
