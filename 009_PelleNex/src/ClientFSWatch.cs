@@ -66,7 +66,10 @@ namespace PelleNex
             // monitor.
             if (string.Compare(f, mMonitorRoot, true) == 0)
             {
-                mChangeSubscribers.Add(fcsi);
+                lock (mChangeSubscribers)
+                {
+                    mChangeSubscribers.Add(fcsi);
+                }
                 return true;
             }
             // Subfolder match: the root plus "/" must prefix the path, so "C:/data2" does not join
@@ -74,7 +77,10 @@ namespace PelleNex
             if (f.ToLower().
                 StartsWith(mMonitorRoot.ToLower() + "/"))
             {
-                mChangeSubscribers.Add(fcsi);
+                lock (mChangeSubscribers)
+                {
+                    mChangeSubscribers.Add(fcsi);
+                }
                 return true;
             }
             // False tells the manager to try the next monitor or create a new one.
@@ -85,7 +91,10 @@ namespace PelleNex
                 FolderChangeSubscriberInterface fcsi)
         {
             // Removes the first reference-equal entry only; true when it was found.
-            return mChangeSubscribers.Remove(fcsi);
+            lock (mChangeSubscribers)
+            {
+                return mChangeSubscribers.Remove(fcsi);
+            }
         }
         #region FolderChangeMonitor
         //create and register event handler and thread
@@ -124,6 +133,7 @@ namespace PelleNex
             ThreadStart ts = new ThreadStart(QueueProcessWorker);
             //new thread
             mProcessThread = new Thread(ts);
+            mProcessThread.IsBackground = true;
             // A stop that was already running has been joined above, so only one worker drains the
             // queue at a time.
             mProcessThread.Start();
@@ -313,8 +323,7 @@ namespace PelleNex
                     //last big size event
                     string LastBigFullPath = null;
                     // Only adjacent Changed/Created events for the same path are merged. A Deleted
-                    // or Renamed in between does not reset the last path, so A, delete B, A still
-                    // drops the second A.
+                    // or Renamed in between resets the last path, so the next event is delivered.
                     foreach (FSEvent ev in EventsToProc)
                     {
                         //consolidate changes and creates for large files
@@ -339,6 +348,11 @@ namespace PelleNex
                                 continue;
                             }
                         }
+                        else
+                        {
+                            //a delete or rename ends the run
+                            LastBigFullPath = null;
+                        }
                         //handle event
                         HandleEvent(ev);
                     }
@@ -359,10 +373,15 @@ namespace PelleNex
                     + fse.ChangeType.ToString() 
                     + "," + fse.FullPath
                     + "," + fse.Name);
-            // The list is read without the lock, so a subscriber added or removed during a batch
-            // can make this loop throw.
+            // The list is copied under its lock, so a subscriber added or removed during a batch
+            // takes effect on a later event.
+            FolderChangeSubscriberInterface[] subscribers;
+            lock (mChangeSubscribers)
+            {
+                subscribers = mChangeSubscribers.ToArray();
+            }
             foreach (FolderChangeSubscriberInterface fcsi
-                        in mChangeSubscribers)
+                        in subscribers)
             {
                 // Every subscriber gets every event under the root, even events outside its own
                 // subfolder; OldFullPath is null except for renames.
