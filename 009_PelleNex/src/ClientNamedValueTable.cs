@@ -474,15 +474,29 @@ namespace PelleNex
         {
             DbCommand cmd = null;
             Trace.WriteLine("[cshell][nvtbl]DeleteSettingWithNameStart:" + Name + "," + Tag);
-            cmd = mDB.CreateDBCmd("DELETE FROM clientnamedvalue WHERE UserGuid=@UserGuid AND Name LIKE @Name AND Tag=@Tag");
+            cmd = mDB.CreateDBCmd("DELETE FROM clientnamedvalue WHERE UserGuid=@UserGuid AND Name LIKE @Name ESCAPE '\\' AND Tag=@Tag");
             using (cmd)
             {
                 mDB.AddParameter(cmd, "UserGuid", UserGuid);
 
-                mDB.AddParameter(cmd, "Name", Name + "%");
+                mDB.AddParameter(cmd, "Name", EscapeLikePattern(Name) + "%");
                 mDB.AddParameter(cmd, "Tag", Tag);
                 mDB.ExecuteNonQuery(cmd);
             }
+        }
+
+        /// <summary>
+        /// make the characters of a LIKE pattern match literally, using '\' as the escape character
+        /// </summary>
+        /// <param name="s"></param>
+        /// <returns></returns>
+        private static string EscapeLikePattern(string s)
+        {
+            if (s == null)
+            {
+                return s;
+            }
+            return s.Replace("\\", "\\\\").Replace("%", "\\%").Replace("_", "\\_").Replace("[", "\\[");
         }
 
         /// <summary>

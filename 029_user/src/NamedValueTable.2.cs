@@ -385,12 +385,13 @@ namespace user
         {
             DbCommand dbCommand = null;
             GladTrace.WriteLine("NamedValueTable::DeleteSettingWithNameStart:" + Name + "," + Tag);
-            dbCommand = CreateDBCmd("DELETE FROM xaf_NamedValue WHERE UserGuid=@UserGuid AND Name LIKE @Name AND Tag=@Tag");
+            // '!' escapes the prefix's own wildcards, so only names that start with it are deleted
+            dbCommand = CreateDBCmd("DELETE FROM xaf_NamedValue WHERE UserGuid=@UserGuid AND Name LIKE @Name ESCAPE '!' AND Tag=@Tag");
 
             using (dbCommand)
             {
                 AddParameter(dbCommand, "UserGuid", UserGuid);
-                AddParameter(dbCommand, "Name", Name + "%");
+                AddParameter(dbCommand, "Name", Name.Replace("!", "!!").Replace("%", "!%").Replace("_", "!_").Replace("[", "![") + "%");
                 AddParameter(dbCommand, "Tag", Tag);
                 ExecuteNonQuery(dbCommand);
             }
