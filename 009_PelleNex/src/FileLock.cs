@@ -62,7 +62,7 @@ namespace PelleNex
             {
                 Container = "/";
                 RelName = Uri;
-                Ext = null;
+                Ext = RelName.LastIndexOf('.') == -1 ? null : RelName.Substring(RelName.LastIndexOf('.'));
                 return;
             }
 
@@ -70,7 +70,7 @@ namespace PelleNex
             {
                 Container = "/";
                 RelName = Uri.Substring(1);
-                Ext = null;
+                Ext = RelName.LastIndexOf('.') == -1 ? null : RelName.Substring(RelName.LastIndexOf('.'));
                 return;
             }
 
