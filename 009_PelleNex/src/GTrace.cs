@@ -12,15 +12,21 @@ namespace PelleNex
   public class GTrace
   {
     /// <summary>
-    /// Each instance starts a thread that loops forever and flushes the audit file every 30
-    /// seconds. The thread is not a background thread, so it can keep the process alive after the
+    /// The first instance starts a thread that loops forever and flushes the audit file every 30
+    /// seconds. The thread is a background thread, so it does not keep the process alive after the
     /// other threads end.
     /// </summary>
     Thread mThread = null;
+    private static int mWorkerStarted = 0;
     public GTrace()
     {
+      if (Interlocked.Exchange(ref mWorkerStarted, 1) != 0)
+      {
+        return;
+      }
       ThreadStart ts = new ThreadStart(WorkerFunc);
       mThread = new Thread(ts);
+      mThread.IsBackground = true;
       mThread.Start();
     }
     private void WorkerFunc()
