@@ -90,8 +90,12 @@ namespace PelleNex
                         //body str
                         string bodyStr = sr.ReadToEnd();
                         //return
-                        t = (T)HttpPost(url, bodyStr, 
+                        object o = HttpPost(url, bodyStr, 
                                     typeof(T), body + "Result");
+                        if (o is T)
+                        {
+                            t = (T)o;
+                        }
                     }
                     requestWriter.Close();
                 }
