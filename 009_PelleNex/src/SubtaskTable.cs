@@ -107,8 +107,8 @@ namespace PelleNex
 
         /// <summary>
         /// All inserts share one transaction. The per-row failure is caught inside
-        /// InternalAddSubTask, so a failed row is only traced, and the commit still keeps the rows
-        /// that succeeded.
+        /// InternalAddSubTask, and a failed row ends the batch without a commit, so no row is kept
+        /// and false is returned.
         /// </summary>
         public bool AddSyncTasks(List<SubTask> tasks)
         {
@@ -120,7 +120,10 @@ namespace PelleNex
                     foreach (SubTask t in tasks)
                     {
                         GTrace.TraceI("[Task][AddBatch]" + t.TaskName + ", " + t.Para1 + "," + t.Para2 + ", " + t.TotalSize.ToString());
-                        InternalAddSubTask(t.TaskName, t.Para1, t.Para2, t.Para3, t.Index, t.TaskState, t.Reason, t.TotalSize, dbConn, DbT);
+                        if (!InternalAddSubTask(t.TaskName, t.Para1, t.Para2, t.Para3, t.Index, t.TaskState, t.Reason, t.TotalSize, dbConn, DbT))
+                        {
+                            return false;
+                        }
                     }
 
                     DbT.Commit();
