@@ -34,8 +34,8 @@ namespace PelleNex
             Array.Clear(mDesc, 0, mDesc.Length);
             var tarr = Encoding.Unicode.GetBytes(Desc);
             // The description is truncated to fit 512 bytes, which is 256 UTF-16 characters. A
-            // longer description makes BlockCopy throw.
-            Buffer.BlockCopy(tarr, 0, mDesc, 0, tarr.Length);
+            // longer description is cut off at that length.
+            Buffer.BlockCopy(tarr, 0, mDesc, 0, Math.Min(tarr.Length, mDesc.Length));
 
             mItemData = Itemdata;
         }
@@ -82,7 +82,10 @@ namespace PelleNex
             wr.Write(mItemId.ToByteArray());
             wr.Write(mDesc);
             wr.Write(ItemDataSize);
-            wr.Write(mItemData);
+            if (mItemData != null)
+            {
+                wr.Write(mItemData);
+            }
 
             Trace.WriteLine("[cshell][SecureDBItem]write:" + mHdrSize.ToString() + "," + mItemId.ToString() + "," + ItemDataSize.ToString());
             return true;
