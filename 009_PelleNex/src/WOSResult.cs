@@ -346,7 +346,7 @@ namespace PelleNex {
 		{
             switch (this.mErrorCode) {
                 case WOS_SUCCESS: return SMBLibrary.NTStatus.STATUS_SUCCESS;
-                case WOS_ALREADY_EXIST: return SMBLibrary.NTStatus.STATUS_OBJECT_NAME_EXISTS;
+                case WOS_ALREADY_EXIST: return SMBLibrary.NTStatus.STATUS_OBJECT_NAME_COLLISION;
                 case WOS_NOT_FOUND: return SMBLibrary.NTStatus.STATUS_NO_SUCH_FILE;
                 case WOS_END_OF_FILE: return SMBLibrary.NTStatus.STATUS_END_OF_FILE;
                 case WOS_ACCESS_DENIED: return SMBLibrary.NTStatus.STATUS_ACCESS_DENIED;
