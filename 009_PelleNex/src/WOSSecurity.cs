@@ -237,8 +237,8 @@ namespace PelleNex
         }
 
         /// <summary>
-        /// Runs at most once per instance. mLoaded is set before any I/O, so a failed load is never
-        /// retried and later calls return true over whatever state was left behind.
+        /// Runs until one load succeeds. mLoaded is set before any I/O and cleared again on
+        /// failure, so a failed load is retried on the next call.
         /// </summary>
         public bool Load()
         {
@@ -249,8 +249,8 @@ namespace PelleNex
                     return true;
                 }
 
-                // Set early on purpose: every return path below, success or failure, leaves the
-                // store marked as loaded.
+                // Set early; every failure path below but a short header clears it again so the
+                // next call retries the load.
                 mLoaded = true;
 
                 mItemCount = 0;
@@ -273,6 +273,7 @@ namespace PelleNex
                     {
                         Trace.WriteLine("[cshell][SecureDB][Load]can not read file:" + path);
 
+                        mLoaded = false;
                         return false;
                     }
 
@@ -298,6 +299,7 @@ namespace PelleNex
                             GTrace.TraceException("[SecureDB][reinit]", ex);
                         }
 
+                        mLoaded = false;
                         return false;
                     }
 
@@ -306,6 +308,8 @@ namespace PelleNex
                     using (MemoryStream ms = new MemoryStream(rawBytes))
                     {
                         BinaryReader sr = new BinaryReader(ms);
+                        // A header cut short holds no items, so the store stays loaded and
+                        // empty, and the next save writes a whole file again.
                         if (ReadHeader(sr) == false)
                         {
                             return false;
@@ -317,6 +321,7 @@ namespace PelleNex
 
                 catch (Exception ex)
                 {
+                    mLoaded = false;
                 }
 
             }
