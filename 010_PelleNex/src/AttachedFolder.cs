@@ -119,13 +119,13 @@ namespace PelleNex
                 // The cloud filter is "/" + CloudFolder plus a trailing separator. GetLocalPath
                 // cuts exactly this many characters from each cloud path, so the two must stay
                 // consistent.
-                if (CloudFolder.EndsWith(LocalOSFileSys.PathSeperator))
+                if (CloudFolder.EndsWith("/"))
                 {
                     mCloudRootFilter = "/" + CloudFolder;
                 }
                 else
                 {
-                    mCloudRootFilter = "/" + CloudFolder + LocalOSFileSys.PathSeperator;
+                    mCloudRootFilter = "/" + CloudFolder + "/";
                 }
 
                 // The task manager must exist before the subscriptions below. AddSyncTask silently
@@ -499,7 +499,7 @@ namespace PelleNex
         /// </summary>
         private string GetCloudPath(string LocalPath)
         {
-            string tmpCloudPath = LocalPath.Substring(this.LocalFolder.Length);
+            string tmpCloudPath = LocalPath.Substring(this.LocalFolder.Length).Replace(LocalOSFileSys.PathSeperator.ToString(), "/");
             if (tmpCloudPath.StartsWith("/"))
             {
                 tmpCloudPath = this.CloudFolder + tmpCloudPath;
@@ -763,6 +763,8 @@ namespace PelleNex
         private string GetLocalPath(string CloudPath)
         {
             if (string.IsNullOrEmpty(CloudPath))
+                return null;
+            if (!CloudPath.StartsWith(this.mCloudRootFilter))
                 return null;
 
             string RelativePath = CloudPath.Substring(this.mCloudRootFilter.Length);
@@ -1099,7 +1101,7 @@ namespace PelleNex
                 rst.Reason = "Failed to scan cloud folder:" + a.Reason;
                 return rst;
             }
-            foreach (var l in cfis)
+            foreach (var l in cfis ?? new List<CloudFileInfo>())
             {
                 string p1 = LocalBase + LocalOSFileSys.PathSeperator + l.RecordName;
                 string p2 = CloudBase + "/" + l.RecordName;
