@@ -184,8 +184,8 @@ namespace PelleNex
         }
 
         /// <summary>
-        /// data always has maxCount bytes; the count returned by Read is ignored, so bytes past end
-        /// of file stay zero.
+        /// data holds only the bytes actually read, so it is shorter than maxCount past end of
+        /// file.
         /// </summary>
         public WOSRESULT ReadFile(out byte[] data, long offset, int maxCount) 
         {
@@ -194,7 +194,11 @@ namespace PelleNex
             {
                 mFileStream.Seek(offset, System.IO.SeekOrigin.Begin);
                 data = new byte[maxCount];
-                mFileStream.Read(data, 0, data.Length);
+                int read = mFileStream.Read(data, 0, data.Length);
+                if (read < data.Length)
+                {
+                    Array.Resize(ref data, read);
+                }
 
                 return WOSRESULT.WR_SUCCESS;
             }
