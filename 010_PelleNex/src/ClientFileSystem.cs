@@ -234,6 +234,7 @@ namespace PelleNex
                     contents = cc;
                     return wr;
                 }
+                return wr;
             }
             if (ops == ListDirOptions.ondemand_sync)
             {
