@@ -127,6 +127,7 @@ namespace PelleNex
             catch (Exception ex)
             {
                 GTrace.TraceE(string.Format("[CloudFile][WFunc][ReadFromCloud]{0}, {1}", mCloudPath, ex));
+                SyncResult = new WOSRESULT(ex);
             }
             finally
             {
