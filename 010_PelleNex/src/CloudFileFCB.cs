@@ -637,7 +637,8 @@ namespace PelleNex
         }
         /// <summary>
         /// Writes go to the local cache file only; upload is queued later by CommitToCloud on
-        /// close. A failed open or write returns the open result with zero bytes written.
+        /// close. A failed open returns the open result with zero bytes written; a failed write
+        /// returns the write result.
         /// </summary>
         public WOSRESULT WriteFile(out int numberOfBytesWritten, long offset, byte[] data)
         {
@@ -702,6 +703,7 @@ namespace PelleNex
 
                     return cachewriteret;
                 }
+                openresult = cachewriteret;
             }
 
             GTrace.TraceE("[FCB][WriteFile]" + CloudFilePath + ", offset=" + offset.ToString() + ", len=" + data.Length.ToString() + ", soff=" + SyncedOffset.ToString() + ", size=" + Size.ToString() + ", csize=" + CloudSize.ToString() + "," + openresult.StatusCode.ToString() + "," + openresult.Reason);
