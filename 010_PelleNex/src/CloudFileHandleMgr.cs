@@ -126,13 +126,14 @@ namespace PelleNex
                 GTrace.TraceI("[h][create][fcbexits]" + path + ",[" + desiredAccess.ToString() + "],[" + fileAttributes.ToString() + "],[" + shareAccess.ToString() + "],["
                     + createDisposition.ToString() + "],[" + createOptions.ToString() + "]");
 
-                // A reference was already added above, and this return does not release it. Anyone
+                // A reference was already added above, and this return releases it. Anyone
                 // editing this path must keep the reference count in mind.
                 if (createDisposition == CreateDisposition.FILE_CREATE)
                 {
                     GTrace.TraceE("[h][create][fcbexits]" + path + ",[" + desiredAccess.ToString() + "],[" + fileAttributes.ToString() + "],[" + shareAccess.ToString() + "],["
                         + createDisposition.ToString() + "],[" + createOptions.ToString() + "]");
                     fileStatus = FileStatus.FILE_EXISTS;
+                    ReleaseFCBRef(fcb, path);
                     return new WOSRESULT(142U, "FCB already exists");
                 }
 
@@ -143,11 +144,12 @@ namespace PelleNex
                         + "],[" + createDisposition.ToString() + "],[" + securityContext.ProcessId.ToString() + "],[" + ProcName + createOptions.ToString() + "]");
                     // No cloud lock is taken for an FCB that is uploading, a new file, or a
                     // folder. A failed lock turns into access denied, and the reference added
-                    // above stays held.
+                    // above is released.
                     if ((fcb.Uploading == 0) && (fcb.NewFile == 0) && ((fileAttributes & FileAttributes.Directory) == 0) && !CloudFileLockMgr.GrabFileLock(path))
                     {
                         GTrace.TraceI("[h][create]" + path + ",[" + desiredAccess.ToString() + "],[" + granted_aRight.ToString() + "],[],[" + fileAttributes.ToString() + "],[" + shareAccess.ToString()
                             + "],[" + createDisposition.ToString() + "],[" + createOptions.ToString() + "],[" + securityContext.ProcessId.ToString() + "],[" + ProcName + "], lock failed");
+                        ReleaseFCBRef(fcb, path);
                         return WOSRESULT.WR_ACCESS_DENINED;
                     }
                 }
@@ -310,14 +312,15 @@ namespace PelleNex
                     GTrace.TraceI("[h][create][new]" + path + ",[" + desiredAccess.ToString() + "],[" + fileAttributes.ToString() + "],[" + shareAccess.ToString()
                         + "],[" + createDisposition.ToString() + "],[" + createOptions.ToString() + "]");
 
-                    // This rejection happens after the FCB was inserted and referenced. The entry
-                    // is not removed on this return.
+                    // This rejection happens after the FCB was inserted and referenced. The
+                    // reference is released on this return.
                     if (FileFilters.HasLeadingOrTrailingSpaces(path))
                     {
                         // The private-use character is turned back into a space only for the
                         // message shown to the user. The path itself is not changed.
                         string pr = Path.GetFileName(path.Replace("\uF028", " "));
                         WebUICmdCenter.SysTrayNotify("Access Denied", "Please remove leading or trailing spaces for: " + pr, true);
+                        ReleaseFCBRef(fcb, path, false);
                         return new WOSRESULT(3735879749U, "Access Denied");
                     }
 
@@ -491,6 +494,7 @@ namespace PelleNex
                     GTrace.TraceE("[h][create][fcbexits]" + path + ",[" + desiredAccess.ToString() + "],[" + fileAttributes.ToString() + "],[" + shareAccess.ToString() + "],["
                         + createDisposition.ToString() + "],[" + createOptions.ToString() + "]");
                     fileStatus = FileStatus.FILE_EXISTS;
+                    ReleaseFCBRef(fcb, path);
                     return new WOSRESULT(142U, "FCB already exists");
                 }
 
@@ -503,6 +507,7 @@ namespace PelleNex
                     {
                         GTrace.TraceI("[h][create]" + path + ",[" + desiredAccess.ToString() + "],[" + granted_aRight.ToString() + "],[],[" + fileAttributes.ToString() + "],[" + shareAccess.ToString()
                             + "],[" + createDisposition.ToString() + "],[" + createOptions.ToString() + "],[" + ProcName + "], lock failed");
+                        ReleaseFCBRef(fcb, path);
                         return WOSRESULT.WR_ACCESS_DENINED;
                     }
                 }
@@ -1151,6 +1156,31 @@ namespace PelleNex
         private static string GetProcessName(long ProcId)
         {
             return "xxx";
+        }
+
+        /// <summary>
+        /// Drops the reference an open took. At zero the FCB leaves the dictionary and is closed,
+        /// which commits its changes; a refused new item passes false, so nothing is committed.
+        /// </summary>
+        private static void ReleaseFCBRef(CloudFileFCB fcb, string path, bool CloseOnZero = true)
+        {
+            bool bZero = false;
+            lock (mFCBDict)
+            {
+                if (fcb.Release() == 0)
+                {
+                    CloudFileFCB cur;
+                    if (mFCBDict.TryGetValue(path, out cur) && cur == fcb)
+                    {
+                        mFCBDict.Remove(path);
+                    }
+                    bZero = CloseOnZero;
+                }
+            }
+            if (bZero)
+            {
+                fcb.Close();
+            }
         }
 
         /// <summary>
