@@ -138,9 +138,9 @@ namespace PelleNex
             Result r = NamespaceAPIBase.UnlockDistributedLock(ClientOSEnv.AccessPoint ,ClientOSEnv.SessionToken, ClientOSEnv.InstanceId, Path);
             if(r != null)
             {
-                if(r.Success == true)
+                if(r.Success != true)
                 {
-                    // The server's reason is returned only on success. A null result, a failure,
+                    // The server's reason is returned only on failure. A null result, a success,
                     // or an empty reason all return "".
                     if(r.Reason != "")
                     {
