@@ -132,9 +132,9 @@ namespace PelleNex
 
             foreach (NamedValue v  in OfflineFolders)
             {
-                // This is a plain prefix test after trimming "/". It is case-sensitive, and "/ab"
-                // also matches an offline folder "/a".
-                if( FullPath.Trim('/').StartsWith(v.Name.Trim('/'))) 
+                // This is a test on whole path parts after trimming "/". It ignores case, and "/ab"
+                // does not match an offline folder "/a".
+                if( IsUnderFolder(FullPath, v.Name)) 
                 {
                     return true;
                 }
@@ -154,7 +154,7 @@ namespace PelleNex
 
             foreach (NamedValue v in OfflineFolders)
             {
-                if (FullPath.Trim('/').StartsWith(v.Name.Trim('/')))
+                if (IsUnderFolder(FullPath, v.Name))
                 {
                     return v.Name;
                 }
@@ -162,6 +162,18 @@ namespace PelleNex
 
             return "";
 
+        }
+
+        private static bool IsUnderFolder(string FullPath, string Folder)
+        {
+            string p = FullPath.Trim('/');
+            string f = Folder.Trim('/');
+            if (f.Length == 0)
+            {
+                return true;
+            }
+            return p.Equals(f, StringComparison.OrdinalIgnoreCase)
+                || p.StartsWith(f + "/", StringComparison.OrdinalIgnoreCase);
         }
 
 
