@@ -424,8 +424,6 @@ namespace PelleNex
 
         LocalWebServer.SendResponse(context, WebResultCode.Success, JsonConvert.SerializeObject(orderByData, Formatting.None));
       }
-
-      LocalWebServer.SendResponse(context, WebResultCode.Success, new WebError().ToString());
     }
 
     private static void HandleAddOfflineFolder(HttpListenerContext context)
