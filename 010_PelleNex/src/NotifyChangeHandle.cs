@@ -52,12 +52,12 @@ namespace PelleNex
 
         public void OnResult(Byte[] data)
         {
-            // A result larger than the client's buffer is sent as STATUS_BUFFER_TOO_SMALL with no
+            // A result larger than the client's buffer is sent as STATUS_NOTIFY_ENUM_DIR with no
             // data, not cut down.
             if (data.Length > mBufferSize)
             {
                 GTrace.TraceE("[NCH][OnResult][toosmall]" + DisplayString + "," + data.Length.ToString());
-                mNotifyFunc(NTStatus.STATUS_BUFFER_TOO_SMALL, null, mContext);
+                mNotifyFunc(NTStatus.STATUS_NOTIFY_ENUM_DIR, null, mContext);
                 return;
             }
             else
