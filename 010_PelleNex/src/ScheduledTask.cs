@@ -530,20 +530,22 @@ namespace PelleNex
                 {
                     // The lock makes creation of the shared five-slot async handler happen once,
                     // even when tasks arrive from more than one thread.
+                    AsyncScheduleTaskHandler handler;
                     lock (this)
                     {
                         if (this.mAsyncHandler == null)
                         {
                             this.mAsyncHandler = new AsyncScheduleTaskHandler(this, 5);
                         }
-                        // -1 means no slot opened within 30000 ms. The task then runs
-                        // synchronously here, so it is never dropped.
-                        if (-1 == this.mAsyncHandler.ScheduleTaskWithTimeout(gt, 30000))
-                        {
-                            this.HandleScheduledSingleTask(gt);
-                        }
-                        return;
+                        handler = this.mAsyncHandler;
                     }
+                    // -1 means no slot opened within 30000 ms. The task then runs
+                    // synchronously here, so it is never dropped.
+                    if (-1 == handler.ScheduleTaskWithTimeout(gt, 30000))
+                    {
+                        this.HandleScheduledSingleTask(gt);
+                    }
+                    return;
                 }
             }
             catch (Exception)
@@ -621,6 +623,10 @@ namespace PelleNex
             lock (this)
             {
                 mProcessedCount++;
+                if (gt.TaskState != (int)SyncTaskStatus.Completed)
+                {
+                    mFailedCount++;
+                }
             }
         }
         /// <summary>
