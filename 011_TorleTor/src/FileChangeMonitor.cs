@@ -428,8 +428,7 @@ namespace TorleTor
         }
 
         /// <summary>
-        /// The pending queue is discarded rather than flushed, so queued events are lost when
-        /// monitoring stops or restarts.
+        /// The pending queue is flushed to the change log when monitoring stops or restarts.
         /// </summary>
         void StopMonitoring()
         {
@@ -440,9 +439,19 @@ namespace TorleTor
 
             m_TenantMonitors = new Dictionary<Guid, TenantChangeMonitor>();
 
+            Dictionary<string, ChangeEvent> LastEvents = null;
             lock (m_EventQueueLock)
             {
+                LastEvents = m_PendingEvents;
                 m_PendingEvents = new Dictionary<string, ChangeEvent>();
+            }
+
+            try
+            {
+                GladDBFileChangeLog.AddChangeEvents(LastEvents);
+            }
+            catch (Exception)
+            {
             }
 
             Trace.WriteLine("[FileChangeMonitor]MonitorSettingChanges, stop monitoring");
