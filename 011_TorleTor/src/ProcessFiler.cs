@@ -480,7 +480,7 @@ namespace TorleTor
             // a number throws in int.Parse first.
             DateTime t = new DateTime(time.Year, time.Month, time.Day, StartTime, 1, 0, DateTimeKind.Local);
 
-            if (t < time)
+            if (t.AddMinutes(59) <= time)
                 t = t.AddDays(1);
 
             m_NextRunTime = t;
@@ -535,8 +535,8 @@ namespace TorleTor
 
             // Days until the configured weekday, where 0 is Sunday. For example, if today is
             // Friday (5) and the target is Tuesday (2), the result is 7 - (5 - 2) = 4 days. On the
-            // same weekday it is 0, and the check below moves a start that has already passed to
-            // next week.
+            // same weekday it is 0, and the check below moves a start whose hour has already passed
+            // to next week.
             if (((int)time.DayOfWeek) > WeekDay)
                 day = 7 - ((int)time.DayOfWeek - WeekDay);
             else
@@ -544,7 +544,7 @@ namespace TorleTor
 
             DateTime t = new DateTime(time.Year, time.Month, time.Day, StartTime, 1, 0, DateTimeKind.Local).AddDays(day);
 
-            if (t < time)
+            if (t.AddMinutes(59) <= time)
                 t = t.AddDays(7);
 
             m_NextRunTime = t;
@@ -590,7 +590,7 @@ namespace TorleTor
 
             DateTime t = new DateTime(time.Year, time.Month, Day, StartTime, 1, 0, DateTimeKind.Local);
 
-            if (t < time)
+            if (t.AddMinutes(59) <= time)
                 t = t.AddMonths(1);
 
             m_NextRunTime = t;
@@ -741,23 +741,28 @@ namespace TorleTor
 
                 string key = (tpi.TargetId + "_" + tpi.SnapshotName);
 
-                GladBackupTarget gt = GladBackupMgr.GetBackupTraget(new Guid(tpi.TargetId));
-
-                if (gt != null)
+                try
                 {
-                    Process = true;
+                    GladBackupTarget gt = GladBackupMgr.GetBackupTraget(new Guid(tpi.TargetId));
 
-                    ProcessBackup(gt, tpi.SnapshotName, sb);
-                }
-
-                lock (this.m_TargetIndex)
-                {
-                    try
+                    if (gt != null)
                     {
-                        this.m_TargetIndex.Remove(key);
+                        Process = true;
+
+                        ProcessBackup(gt, tpi.SnapshotName, sb);
                     }
-                    catch (Exception)
+                }
+                finally
+                {
+                    lock (this.m_TargetIndex)
                     {
+                        try
+                        {
+                            this.m_TargetIndex.Remove(key);
+                        }
+                        catch (Exception)
+                        {
+                        }
                     }
                 }
             }
