@@ -676,14 +676,14 @@ namespace TorleTor
                     CurrentLic *= 12;
 
 
-                // A charge equal to the expected amount falls into the under-charge branch with an
-                // increase of 0.
+                // A charge equal to the expected amount takes neither branch and is left as it
+                // is.
                 if (CurrentLic < CurrentCharge)
                 {
                     mOverCharge2019Count++;
                     LiceseRecordScanResult.AppendLine("[OverCharge][" + gr.Email + "][" + gr.GroupId + "][" + gr.PaypalProfileId + "][" + rp.NEXTPAYMENT + "][" + rp.PAYPERIOD + "][SelfLic:" + gr.GCEUserLine + "][HostedLic:" + gr.HostedUserLine +"][Storge:"+ gr.HostedStorageLine+ "][Storge cost:" + Storgeplan + "][Current:" + CurrentCharge + "][OverCharge:" + (CurrentCharge-CurrentLic) + "]");
                 }
-                else
+                else if (CurrentLic > CurrentCharge)
                 {
                     mUnderChange2019Count++;
                     mUnderChargeAmiunt += (CurrentLic - CurrentCharge);
