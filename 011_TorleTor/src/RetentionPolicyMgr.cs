@@ -346,7 +346,7 @@ namespace TorleTor
                         try
                         {
                             m_Monitor.Trace_I("[EnforceVersion]Processing folders, begin:" + su.Email + "," + fn.Key.Substring(6));
-                            ProcessVersionedFolder(SettingId, client, fn.Key.Substring(6), su, VersionCount, KeepDays, team, PurgePreDays, PurgeDays);
+                            ProcessVersionedFolder(SettingId, client, fn.Key.Substring(6), su, VersionCount, KeepDays, team, PurgeDays, PurgePreDays);
                             ProcessVersionedFolderChangeLog(SettingId, client, fn.Key, su, team);
                             m_Monitor.Trace_I("[EnforceVersion]Processing folders, end:" + su.Email + "," + fn.Key.Substring(6));
                         }
@@ -421,7 +421,7 @@ namespace TorleTor
 
             DateTime expired = DateTime.Now.Subtract(new TimeSpan(PurgeChangeLogDays, 0, 0, 0));
 
-            long fileTimeExpired = System.DateTime.Now.ToFileTime();
+            long fileTimeExpired = expired.ToFileTime();
             // thought we could now go straight into the normalization
             // we have the number of 100-nanosecond intervals since 1/1/1601
             fileTimeExpired = (fileTimeExpired / 10000000) - 12935642800;
@@ -891,7 +891,7 @@ namespace TorleTor
             SingleUser su)
         {
             // This only counts the contents of a deleted folder and never deletes anything. In
-            // each VerList, index 0 is skipped.
+            // each VerList, the last index is skipped.
             DirResult dres1 = CloudDirEx(client, Folder, false, null, true);
             if (dres1 == null || (!dres1.Success))
             {
@@ -910,9 +910,9 @@ namespace TorleTor
                     m_Monitor.m_UserCounter.CountDeletedVer(fn.Key, fn.Size);
                     if (fn.VerList != null)
                     {
-                        for (int j = 1; j < fn.VerList.Count; ++j)
+                        for (int j = 0; j < fn.VerList.Count - 1; ++j)
                         {
-                            FileNode tag = fn.VerList[j]; //ignore the first one
+                            FileNode tag = fn.VerList[j]; //ignore the last one
                             m_Monitor.m_TenantCounter.CountDeletedVer(tag.Key, tag.Size);
                             m_Monitor.m_UserCounter.CountDeletedVer(tag.Key, tag.Size);
                             if (CountDeleted)
@@ -987,10 +987,10 @@ namespace TorleTor
                     m_Monitor.m_UserCounter.CountTopVer(fn.Key, fn.Size);
                     if (fn.VerList != null)
                     {
-                        // Index 0 is skipped here; the file's own size was already added above.
-                        for (int i = 1; i < fn.VerList.Count; ++i)
+                        // The last index is skipped here; the file's own size was already added above.
+                        for (int i = 0; i < fn.VerList.Count - 1; ++i)
                         {
-                            FileNode tag = fn.VerList[i]; //ignore the first one
+                            FileNode tag = fn.VerList[i]; //ignore the last one
                             m_Monitor.m_TenantCounter.CountOldVer(tag.Key, tag.Size);
                             m_Monitor.m_UserCounter.CountOldVer(tag.Key, tag.Size);
                             m_Used += tag.Size;
@@ -1122,6 +1122,7 @@ namespace TorleTor
             // limit of 10 gives 4 deletable.
             int iMaxPurgeable = ((int)fn.VersionCount) - VersionCount;
             //so we have more versions than to purge
+            HashSet<string> purgedKeys = new HashSet<string>();
             if (fn.VerList != null)
             {
                 // The last index is the newest entry and is never deleted here. Deleted-op
@@ -1171,6 +1172,7 @@ namespace TorleTor
                             return;
                         }
                         iMaxPurgeable--;
+                        purgedKeys.Add(version.OrigKey);
                     }
                 }
             }
@@ -1185,6 +1187,8 @@ namespace TorleTor
                     for (int i = 0; i < fn.VerList.Count - 1; i++) // the vesion list contains last deletion mark
                     {
                         FileNode version = fn.VerList[i];
+                        if (purgedKeys.Contains(version.OrigKey))
+                            continue;
                         if (PurgeDays != 0 && (!m_Monitor.m_PurgeHeader))
                         {
                             try
