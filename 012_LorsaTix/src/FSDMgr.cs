@@ -47,6 +47,10 @@ namespace LorsaTix
                 // usually the one cached in RootItemList, so this resolution happens once and
                 // later lookups return early in ResolveFSOD.
                 fsd.Lock();
+                if (sourceFsd.CanRead == false)
+                    fsd.CanRead = false;
+                if (sourceFsd.CanWrite == false)
+                    fsd.CanWrite = false;
                 fsd.ResolvedFSOTType = sourceFsd.ResolvedFSOTType;
                 fsd.ResolvedGsd = sourceFsd.ResolvedGsd;
                 fsd.ResolvedGsdHome = sourceFsd.ResolvedGsdHome;
@@ -87,6 +91,10 @@ namespace LorsaTix
                     return false;
 
                 fsd.Lock();
+                if (sourceFsd.CanRead == false)
+                    fsd.CanRead = false;
+                if (sourceFsd.CanWrite == false)
+                    fsd.CanWrite = false;
                 fsd.ResolvedFSOTType = sourceFsd.ResolvedFSOTType;
                 fsd.ResolvedGsd = sourceFsd.ResolvedGsd;
                 fsd.ResolvedGsdHome = sourceFsd.ResolvedGsdHome;
@@ -171,8 +179,11 @@ namespace LorsaTix
                 tfsd.CanShare = d.CanShare;
                 // Every published folder is cached, not just the requested one. On a duplicate key
                 // the first entry stays cached, while the last match is the one returned.
-                if (User.RootItemList.ContainsKey(tfsd.Key) == false)
-                    User.RootItemList.Add(tfsd.Key, tfsd);
+                lock (User)
+                {
+                    if (User.RootItemList.ContainsKey(tfsd.Key) == false)
+                        User.RootItemList.Add(tfsd.Key, tfsd);
+                }
 
                 if (string.Compare(Key, tfsd.Key, true) == 0)
                     fsd = tfsd;
@@ -359,8 +370,11 @@ namespace LorsaTix
                     // These are nor cached (and can be modified, and may never be removed from the RootItemList !!!)
                     if (fsd.FSOTType != FileSysObjectType.FSOT_HOME_FOLDER && fsd.FSOTType != FileSysObjectType.FSOT_HOME_FILE)
                     {
-                        if (User.RootItemList.ContainsKey(Key) == false)
-                            User.RootItemList.Add(Key, fsd);
+                        lock (User)
+                        {
+                            if (User.RootItemList.ContainsKey(Key) == false)
+                                User.RootItemList.Add(Key, fsd);
+                        }
                     }
                 }
 
