@@ -17,6 +17,9 @@ namespace LorsaTix {
 
         public Dictionary<string, string> m_SidMap = new Dictionary<string, string>();
         private readonly object CACHE_LOCK = new object();
+        private readonly object EXPAND_LOCK = new object();
+        private readonly object LIST_LOCK = new object();
+        private int m_PermVersion = 0;
 
         public FolderPermissionManager(FileSysDomainEntry Domain) {
             m_Domain = Domain;
@@ -30,16 +33,22 @@ namespace LorsaTix {
         /// </summary>
         public List<FolderAcls> ExpandedFolderPermissions {
             get {
+                int version;
                 lock (CACHE_LOCK) {
                     if (m_ExpandedFolderPermissionsEx != null)
                         return m_ExpandedFolderPermissionsEx;
+                    version = m_PermVersion;
                 }
 
                 try {
-                    ExpandPermissions();
+                    List<FolderAcls> expanded;
+                    lock (EXPAND_LOCK) {
+                        ExpandPermissions();
+                        expanded = m_ExpandedFolderPermissions;
+                    }
                     lock (CACHE_LOCK) {
-                        if (m_ExpandedFolderPermissionsEx == null)
-                            m_ExpandedFolderPermissionsEx = m_ExpandedFolderPermissions;
+                        if (m_ExpandedFolderPermissionsEx == null && version == m_PermVersion)
+                            m_ExpandedFolderPermissionsEx = expanded;
                     }
                 } catch (Exception e) { }
                 return m_ExpandedFolderPermissionsEx;
@@ -91,10 +100,13 @@ namespace LorsaTix {
         /// ",sid,email". A part whose lookup fails keeps only its five fields.
         /// </summary>
         public void ExpandPermissions() {
-            m_ExpandedFolderPermissions = new List<FolderAcls>();
+            List<FolderAcls> expandedList = new List<FolderAcls>();
+            List<FolderAcls> snapshot;
+            lock (LIST_LOCK)
+                snapshot = new List<FolderAcls>(FolderPermissions);
 
             if (!m_Domain.m_GroupMgr.m_DefaultGroup) {
-                foreach (FolderAcls fa in FolderPermissions) {
+                foreach (FolderAcls fa in snapshot) {
                     string[] parts = fa.FolderPerms.Split(';');
                     string s = "";
 
@@ -127,12 +139,12 @@ namespace LorsaTix {
                     FolderAcls expanded = new FolderAcls();
                     expanded.Location = fa.Location;
                     expanded.m_PemStr = s;
-                    m_ExpandedFolderPermissions.Add(expanded);
+                    expandedList.Add(expanded);
                 }
             } else {
                 // In this mode a group with members becomes its own part, followed by one part for
                 // each directory member.
-                foreach (FolderAcls fa in FolderPermissions) {
+                foreach (FolderAcls fa in snapshot) {
                     string[] parts = fa.FolderPerms.Split(';');
                     string s = "";
                     foreach (string userperm in parts) {
@@ -189,9 +201,10 @@ namespace LorsaTix {
                     FolderAcls expanded = new FolderAcls();
                     expanded.Location = fa.Location;
                     expanded.m_PemStr = s;
-                    m_ExpandedFolderPermissions.Add(expanded);
+                    expandedList.Add(expanded);
                 }
             }
+            m_ExpandedFolderPermissions = expandedList;
         }
 
 
@@ -274,6 +287,7 @@ namespace LorsaTix {
                 Acls.Add(Acl);
             }
 
+            lock (LIST_LOCK) {
             foreach (FolderAcls fldacls in FolderPermissions) {
                 if (string.Compare(fldacls.m_Location, path, true) == 0) {
                     if (!string.IsNullOrEmpty(Permissions)) {
@@ -289,6 +303,7 @@ namespace LorsaTix {
                     lock (CACHE_LOCK) {
                         m_ExpandedFolderPermissions = null;
                         m_ExpandedFolderPermissionsEx = null;
+                        m_PermVersion++;
                     }
                     return true;
                 }
@@ -301,10 +316,12 @@ namespace LorsaTix {
                 folderacls.m_PemStr = Permissions;
                 FolderPermissions.Add(folderacls);
             }
+            }
 
             lock (CACHE_LOCK) {
                 m_ExpandedFolderPermissions = null;
                 m_ExpandedFolderPermissionsEx = null;
+                m_PermVersion++;
             }
             return true;
         }
@@ -318,14 +335,15 @@ namespace LorsaTix {
         /// </summary>
         public FolderAcls GetFolderPermission(string path) {
             FolderAcls foundFolder = null;
-            int longestMatch = 0;
+            int longestMatch = -1;
 
             if (path.StartsWith("/"))
                 path = path.Substring(1);
 
+            lock (LIST_LOCK)
             foreach (FolderAcls fldacls in FolderPermissions) {
                 if (string.Compare(fldacls.m_Location, 0, path, 0, fldacls.m_Location.Length, true) == 0) {
-                    if (fldacls.m_Location.Length != path.Length) {
+                    if (fldacls.m_Location.Length != 0 && fldacls.m_Location.Length != path.Length) {
                         string remaining = path.Substring(fldacls.m_Location.Length);
                         if (!remaining.StartsWith("/")) {
                             continue;
