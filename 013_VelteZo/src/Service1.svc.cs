@@ -647,7 +647,11 @@ namespace VelteZo
                     CloudBlockBlob newblob = container.GetBlockBlobReference(targetpath);
                     CloudBlockBlob oldblob = container.GetBlockBlobReference(path);
                     newblob.StartCopy(oldblob);
-                    newblob.FetchAttributes();
+                    if (!WaitForCopy(newblob))
+                    {
+                        result.Reason = newblob.CopyState.StatusDescription;
+                        return result;
+                    }
                     oldblob.DeleteIfExists();
                 }
                 result.Success = true;
@@ -1015,6 +1019,7 @@ namespace VelteZo
             try
             {
                 CloudBlobContainer container = GetAzureContainer(info);
+                path = GetRealPath(path, info);
                 CloudBlockBlob blob = container.GetBlockBlobReference(path);
                 blob.FetchAttributes();
 
@@ -1039,6 +1044,17 @@ namespace VelteZo
         {
             long size = 0;
             return size;
+        }
+
+        private static bool WaitForCopy(CloudBlockBlob blob)
+        {
+            blob.FetchAttributes();
+            while (blob.CopyState != null && blob.CopyState.Status == CopyStatus.Pending)
+            {
+                System.Threading.Thread.Sleep(500);
+                blob.FetchAttributes();
+            }
+            return blob.CopyState == null || blob.CopyState.Status == CopyStatus.Success;
         }
 
         [WebInvoke(Method = "PUT", UriTemplate = "movefile/{*File}",
@@ -1086,7 +1102,11 @@ namespace VelteZo
                 CloudBlockBlob blob1 = container.GetBlockBlobReference(File);
 
                 blob2.StartCopy(blob1.Uri);
-                blob2.FetchAttributes();
+                if (!WaitForCopy(blob2))
+                {
+                    result.Reason = blob2.CopyState.StatusDescription;
+                    return result;
+                }
 
                 if (!copyonly)
                     blob1.DeleteIfExists();
@@ -1176,14 +1196,18 @@ namespace VelteZo
                             continue;
                         }
 
-                        string oldname = Folder + "/" + FileName;
-                        string target1 = newname + "/" + FileName;
+                        string oldname = bucketPath + FileName;
+                        string target1 = (newname.EndsWith("/") ? newname : newname + "/") + FileName;
 
                         CloudBlockBlob blob2 = container.GetBlockBlobReference(target1);
                         CloudBlockBlob blob1 = container.GetBlockBlobReference(oldname);
 
                         blob2.StartCopy(blob1.Uri);
-                        blob2.FetchAttributes();
+                        if (!WaitForCopy(blob2))
+                        {
+                            result.Reason = blob2.CopyState.StatusDescription;
+                            return result;
+                        }
 
                         if (!copyonly)
                             blob1.DeleteIfExists();
