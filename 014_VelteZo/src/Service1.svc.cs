@@ -58,7 +58,7 @@ namespace VelteZo
         private string GetRequestObjectPath(string DefaultPath)
         {
             DefaultPath = WcfRequest.TemplatePath(DefaultPath);
-            string altPath = HttpUtility.UrlDecode(GetHdr("x-glad-altpath"));
+            string altPath = GetHdr("x-glad-altpath");
             //No Path Header
             if (string.IsNullOrEmpty(altPath))
             {
@@ -166,6 +166,9 @@ namespace VelteZo
 
             RequestAccessTokenByRefreshToken(refreshToken, out tk, out err);
 
+            if (tk == null)
+                throw new InvalidOperationException("Failed to retrieve user access token.");
+
             BoxClientService bs = new BoxClientService();
 
             ClusterSettings.AddOrUpdateUserSetting(new Guid(StorageInfo.GSD.AccessKeyId), StorageInfo.GSD.SecretKey, tk.RefreshToken, "acct_info");
@@ -236,13 +239,18 @@ namespace VelteZo
 
         private static string GetChildResourceId(string parentRid, string ShortName,BoxClientService client)
         {
-            BoxFolderItems fi = client.dir(parentRid, 0);
-            if (fi == null) return null;
-            foreach (BoxEntry entry in fi.Entries)
+            int offset = 0;
+            while (true)
             {
-                if (string.Compare(ShortName, entry.Name, true) == 0) return entry.Id;
+                BoxFolderItems fi = client.dir(parentRid, offset);
+                if (fi == null || fi.Entries.Length == 0) return null;
+                foreach (BoxEntry entry in fi.Entries)
+                {
+                    if (string.Compare(ShortName, entry.Name, true) == 0) return entry.Id;
+                }
+                offset += fi.Entries.Length;
+                if (offset >= fi.TotalCount) return null;
             }
-            return null;
         }
 
         private static string GetResourceIdByCache(string Path, BoxClientService client, bool write = false)
@@ -260,15 +268,20 @@ namespace VelteZo
             string parentRid = GetResourceIdByCache(Parent, client, write);
             if (parentRid == null) return null;
 
-            BoxFolderItems fi = client.dir(parentRid, 0);
-            if (fi == null) return null;
-
-            foreach (BoxEntry entry in fi.Entries)
+            int offset = 0;
+            while (true)
             {
-                if (string.Compare(ShortName, entry.Name, true) == 0) return entry.Id;
-            }
+                BoxFolderItems fi = client.dir(parentRid, offset);
+                if (fi == null || fi.Entries.Length == 0) return null;
 
-            return null;
+                foreach (BoxEntry entry in fi.Entries)
+                {
+                    if (string.Compare(ShortName, entry.Name, true) == 0) return entry.Id;
+                }
+
+                offset += fi.Entries.Length;
+                if (offset >= fi.TotalCount) return null;
+            }
         }
 
         [WebGet(UriTemplate = "jsondir/{*path}?f={folderonly}", BodyStyle = WebMessageBodyStyle.WrappedRequest, ResponseFormat = WebMessageFormat.Json)]
@@ -819,7 +832,7 @@ namespace VelteZo
                     success = client.mkdir(rid, ShortName);
                 }
 
-                output.Success = true;
+                output.Success = success;
             }
             catch (Exception e)
             {
