@@ -176,6 +176,10 @@ namespace VelteZo
                 GSD.SecretKey = AmazonSecurityKey;
                 GSD.Bucket = Bucket;
             }
+            else if (GSD.AccessKeyId == "*googdrive")
+            {
+                GSD.AccessKeyId = Utils.GetTallanorSetting("GoogleDriveRefreshToken");
+            }
 
             info.GSD = GSD;
 
@@ -962,9 +966,10 @@ namespace VelteZo
             document.SaveToXml(myHttpWebRequest.GetRequestStream());
 
 
-            HttpWebResponse myHttpWebResponse = (HttpWebResponse)myHttpWebRequest.GetResponse();
-
-            return myHttpWebResponse.Headers["Location"];
+            using (HttpWebResponse myHttpWebResponse = (HttpWebResponse)myHttpWebRequest.GetResponse())
+            {
+                return myHttpWebResponse.Headers["Location"];
+            }
         }
 
         private string GetUploadLinkOldFile(string ResumableEditMediaLink, string filename, long filesize, GoogleDriveService client)
@@ -995,9 +1000,10 @@ namespace VelteZo
             document.SaveToXml(myHttpWebRequest.GetRequestStream());
 
 
-            HttpWebResponse myHttpWebResponse = (HttpWebResponse)myHttpWebRequest.GetResponse();
-
-            return myHttpWebResponse.Headers["Location"];
+            using (HttpWebResponse myHttpWebResponse = (HttpWebResponse)myHttpWebRequest.GetResponse())
+            {
+                return myHttpWebResponse.Headers["Location"];
+            }
         }
 
         [WebInvoke(Method = "PUT", UriTemplate = "file/{*path}?u={useragent}", BodyStyle = WebMessageBodyStyle.Bare, RequestFormat = WebMessageFormat.Xml, ResponseFormat = WebMessageFormat.Xml)]
@@ -1282,7 +1288,9 @@ namespace VelteZo
                 user.StorageInfo info = new user.StorageInfo();
                 info.GSD = desc;
 
-                Service1.MkdirInternal(myGuid, info);
+                user.Result mkResult = Service1.MkdirInternal(myGuid, info);
+                if (!mkResult.Success)
+                    return mkResult;
                 newdesc.AccessKeyId = "*googdrive";
                 newdesc.SecretKey = null;
                 newdesc.Bucket = null;
