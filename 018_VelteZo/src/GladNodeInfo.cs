@@ -37,6 +37,9 @@ namespace VelteZo
             m_Attributes = f.Attributes;
             m_CreationTimeUtc = f.CreationTimeUtc;
             m_LastWriteTimeUtc = f.LastWriteTimeUtc;
+            long length = f.Length;
+            m_SizeLow = unchecked((int)(length & 0xFFFFFFFFL));
+            m_SizeHi = unchecked((int)(length >> 32));
         }
 
         public GladNodeInfo(DirectoryInfo f)
