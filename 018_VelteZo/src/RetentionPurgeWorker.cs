@@ -53,8 +53,12 @@ namespace VelteZo
                         if (Item == null)
                              break;
 
-                        WcfClientLibStorage store = new WcfClientLibStorage(Item.m_Token, Item.m_HomeStore);
-                        store.Storage_DeleteFile(Item.m_Key);
+                        try
+                        {
+                            WcfClientLibStorage store = new WcfClientLibStorage(Item.m_Token, Item.m_HomeStore);
+                            store.Storage_DeleteFile(Item.m_Key);
+                        }
+                        catch (Exception) { } // a failing item is dropped so the rest of the list can proceed
 
                         Lock();
                         PurgeList.Remove(Item.m_Key);
