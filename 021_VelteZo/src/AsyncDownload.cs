@@ -126,6 +126,12 @@ namespace VelteZo
             try
             {
                 int len = m_StreamObject.mStream.EndRead(ar);
+                if (len == 0)
+                {
+                    Trace.WriteLine("[asyncdownload]]ReadCallbacl,stream ended early,remaining:" + m_TotalSize);
+                    Complete();
+                    return;
+                }
                 m_TotalSize -= len;
                 if (m_StreamObject.mEncryptor != null)
                     if (m_StreamObject.mEncryptor.EncryptInplace(m_Buffer, 0, len) == null)
