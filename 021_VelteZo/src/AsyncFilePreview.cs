@@ -353,6 +353,8 @@ namespace VelteZo
                     GemBox.Document.ImageSaveOptions iop = GetDocSaveOption();
                     image = pdf_document.SaveAsImage(iop.PageNumber, Spire.Pdf.Graphics.PdfImageType.Bitmap);
                     SendImage(iop, image);
+                    if (image != null)
+                        image.Dispose();
                     pdf_document.Dispose();
                 }
                 finally
@@ -415,6 +417,8 @@ namespace VelteZo
                     Image image = null;
                     image = pdf_document.SaveAsImage(iop.PageNumber, Spire.Pdf.Graphics.PdfImageType.Bitmap);
                     SendImage(iop, image);
+                    if (image != null)
+                        image.Dispose();
                     pdf_document.Dispose();
                 }
                 finally
@@ -766,6 +770,8 @@ namespace VelteZo
                     }
 
                     SendImage(iop, image);
+                    if (image != null)
+                        image.Dispose();
                 }
                 return;
             }
@@ -785,6 +791,8 @@ namespace VelteZo
                 }
 
                 SendImage(iop, image);
+                if (image != null)
+                    image.Dispose();
                 String SessionId = m_Request.Params["sid"];
                 if (String.IsNullOrEmpty(SessionId) == true) //reuse
                 {
