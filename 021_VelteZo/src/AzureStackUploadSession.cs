@@ -94,7 +94,7 @@ namespace VelteZo
         {
             try
             {
-                mCompletPartsReq.AppendLine("</BlockList>");
+                string commitBody = mCompletPartsReq.ToString() + "</BlockList>" + Environment.NewLine;
 
                 HttpWebRequest req = CreateUploadRequest("azure-partcomplete;versionparts", null, IPAddress);
                 if (req == null)
@@ -104,7 +104,7 @@ namespace VelteZo
 
                 using (Stream s = req.GetRequestStream())
                 {
-                    byte[] data = UTF8Encoding.UTF8.GetBytes(mCompletPartsReq.ToString());
+                    byte[] data = UTF8Encoding.UTF8.GetBytes(commitBody);
                     s.Write(data, 0, data.Length);
                     s.Flush();
                 }
