@@ -50,6 +50,7 @@ namespace VelteZo
         private long GetPreviewSizeLimit(System.Web.HttpRequest Request)
         {
             bool tenantCheck = false;
+            long tenantLimit = 0;
             try
             {
                 String UserId = StorageUploadHelper.RequestUserId(Request);
@@ -62,10 +63,10 @@ namespace VelteZo
                         string stringThreshold = user.ClusterSettings.GetSingleUserSetting(dbUser.DomainId, "PreviewThreshold", "group_policy");
                         if (!String.IsNullOrEmpty(stringThreshold))
                         {
-                            Int64.TryParse(stringThreshold, out m_PreviewLimit);
+                            Int64.TryParse(stringThreshold, out tenantLimit);
                             tenantCheck = true;
 
-                            m_TenantPreviewLimit = m_PreviewLimit;
+                            m_TenantPreviewLimit = tenantLimit;
                         }
                     }
                 }
@@ -86,7 +87,7 @@ namespace VelteZo
 
                 m_LimitVer = NewTeamNo;
             }
-            return m_PreviewLimit * 1024;
+            return (tenantCheck ? tenantLimit : m_PreviewLimit) * 1024;
         }
 
         public List<user.PreviewCacheSession> GetPreviewSessions ()
