@@ -303,14 +303,15 @@ namespace VelteZo
 
                     using (Stream csResponse = response.GetResponseStream())
                     {
-                        this.m_Response.AddHeader("Content-Length", "" + CLen);
+                        if (CLen >= 0)
+                            this.m_Response.AddHeader("Content-Length", "" + CLen);
                         if (!String.IsNullOrEmpty(ClearDataAtRestKey))
                         {
-                            StorageUploadHelper.CopyStream(csResponse, new DataAtRestStream(ClearDataAtRestKey, rpr), CLen);
+                            StorageUploadHelper.CopyStream(csResponse, new DataAtRestStream(ClearDataAtRestKey, rpr), CLen >= 0 ? CLen : long.MaxValue);
                         }
                         else
                         {
-                            StorageUploadHelper.CopyStream(csResponse, rpr, CLen);
+                            StorageUploadHelper.CopyStream(csResponse, rpr, CLen >= 0 ? CLen : long.MaxValue);
                         }
                         Trace.WriteLine("complete write:" + QUrl);
 
