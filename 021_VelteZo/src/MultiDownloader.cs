@@ -121,9 +121,10 @@ namespace VelteZo
                 if (string.IsNullOrEmpty(param))
                 {
                     m_Perf.EndRequest(true, 0); //perf
+                    context.Response.ClearHeaders();
+                    context.Response.StatusCode = 403;
                     context.Response.AddHeader("Content-Type", "text/plain");
                     context.Response.Write("Access is denied: bad ticket");
-                    context.Response.StatusCode = 403;
                     return;
                 }
 
