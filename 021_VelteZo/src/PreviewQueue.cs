@@ -40,7 +40,11 @@ namespace VelteZo
                 string ThreadCountSetting = System.Configuration.ConfigurationManager.AppSettings["PreviewWorkerCount"];
 
                 if ((false == string.IsNullOrEmpty(ThreadCountSetting)))
-                    int.TryParse(ThreadCountSetting, out m_ThreadCount);
+                {
+                    int parsedThreadCount;
+                    if (int.TryParse(ThreadCountSetting, out parsedThreadCount))
+                        m_ThreadCount = parsedThreadCount;
+                }
             }
             catch (Exception) { }
 
