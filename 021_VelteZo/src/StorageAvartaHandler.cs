@@ -127,7 +127,9 @@ namespace VelteZo
                     {
                         using (Stream reponseStream = response.GetResponseStream())
                         {
-                            Image bd = Image.FromStream(reponseStream);
+                            Image bd;
+                            using (Image src = Image.FromStream(reponseStream))
+                                bd = new Bitmap(src);
                             reponseStream.Close();
                             return bd;
 
@@ -257,6 +259,7 @@ namespace VelteZo
                     if (!user.ClusterSettings.GetBooleanValue("ThirdPartyAvarta", false, "cluster_settings"))
                     {
                         SendBackImage(context, bd, iWidth, iHeight, uObj.Email);
+                        return;
                     }
 
 
@@ -290,7 +293,7 @@ namespace VelteZo
                         {
                             using (MemoryStream ms = new MemoryStream(imageData))
                             {
-                                bd = Image.FromStream(ms);
+                                using (Image src = Image.FromStream(ms)) bd = new Bitmap(src);
                             }
                         }
                         else
@@ -332,7 +335,7 @@ namespace VelteZo
                         {
                             using (MemoryStream ms = new MemoryStream(imageData))
                             {
-                                bd = Image.FromStream(ms);
+                                using (Image src = Image.FromStream(ms)) bd = new Bitmap(src);
                             }
                         }
                         else
