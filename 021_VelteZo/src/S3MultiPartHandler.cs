@@ -28,7 +28,7 @@ namespace VelteZo
                 try
                 {
                     System.Diagnostics.Trace.WriteLine("[TLS12]Set flags, req:" + ServicePointManager.SecurityProtocol);
-                    System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+                    System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
                     System.Diagnostics.Trace.WriteLine("[TLS12]Set flags, after req:" + ServicePointManager.SecurityProtocol);
                 }
                 catch (Exception deremoteEx)

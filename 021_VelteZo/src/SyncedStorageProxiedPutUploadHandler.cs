@@ -59,7 +59,7 @@ namespace VelteZo
                 try
                 {
                     Trace.WriteLine("[TLS12]Set flags, req:" + ServicePointManager.SecurityProtocol);
-                    ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+                    ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
                     Trace.WriteLine("[TLS12]Set flags, after req:" + ServicePointManager.SecurityProtocol);
                 }
                 catch (Exception exsetflags)

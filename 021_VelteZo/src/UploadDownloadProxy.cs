@@ -69,7 +69,7 @@ namespace VelteZo
             try
             {
                 Trace.WriteLine("[TLS12][UploadDownloadProxy]Set flags:" + System.Net.ServicePointManager.SecurityProtocol);
-                System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+                System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
                 Trace.WriteLine("[TLS12][UploadDownloadProxy]Set flags, after:" + System.Net.ServicePointManager.SecurityProtocol);
             }
             catch (Exception ec)
@@ -91,14 +91,33 @@ namespace VelteZo
             bool localOnly = ClusterSettings.GetBooleanValue("LocalPerfCounterOnly", false, "cluster_settings");
             if (localOnly == false) return true;
            
-            string ipString = GetIPAddressString();
+            string ipString = GetPeerAddressString();
             if (string.IsNullOrEmpty(ipString)) return false;
+            System.Net.IPAddress peerAddress;
+            if (System.Net.IPAddress.TryParse(ipString, out peerAddress) && IsLocalIpAddress(peerAddress)) return true;
             string[] ipStrings = ipString.Split('.');
             if (ipStrings.Length != 4) return false;
             if(ipStrings[0]=="127" && ipStrings[1]=="0" && ipStrings[2] =="0") return true;
             System.Net.IPAddress ipAddress = System.Net.IPAddress.Parse(ipString);
             return IsLocalIpAddress(ipAddress);
         
+        }
+
+        private static string GetPeerAddressString()
+        {
+            try
+            {
+                RemoteEndpointMessageProperty endpoint =
+                    OperationContext.Current.IncomingMessageProperties[RemoteEndpointMessageProperty.Name] as RemoteEndpointMessageProperty;
+                if (endpoint != null && !string.IsNullOrEmpty(endpoint.Address)) return endpoint.Address;
+            }
+            catch (Exception) { }
+            try
+            {
+                return HttpContext.Current.Request.UserHostAddress;
+            }
+            catch (Exception) { }
+            return null;
         }
 
         /// <summary>
