@@ -192,14 +192,14 @@ namespace VelteZo
                     {
                         DataAtRestStream cur = new DataAtRestStream(DarePwd,cur_FileContent);
 
-                        // The CRC is taken over the wrapped stream, but the copy below reads the
-                        // inner stream.
-                        GetCRC32(cur, TotalSize);
+                        // The wrapped stream cannot be rewound, so its CRC is taken by the copy
+                        // below; the header carries 0 and the data descriptor the real CRC.
+                        m_CRC32 = new byte[4];
                        
                         if (AddZip64FileLocalHeader(Path, dt, (ulong)TotalSize) == false)
                             return false;
 
-                        CopyStream(cur_FileContent , m_Response.OutputStream, TotalSize);
+                        CopyStream(cur , m_Response.OutputStream, TotalSize);
                     }
                     else
                     {
@@ -516,7 +516,7 @@ namespace VelteZo
                     // Version needed to extract
                     m_BinaryWriter.Write((ushort)0x2D);
                     // General Flag
-                    m_BinaryWriter.Write((ushort)0x800);
+                    m_BinaryWriter.Write((ushort)0x808);
                     // Compression method setting the compression as No Compression
                     m_BinaryWriter.Write((ushort)0x0);
                
@@ -606,8 +606,8 @@ namespace VelteZo
             
             Byte[] Buffer = new Byte[DefaultBufferSize];
 
-            // The count is an int, so a copy past 2 GiB overflows it.
-            int TotalCopied = 0;
+            // The count is a long, so a copy past 2 GiB is counted in full.
+            long TotalCopied = 0;
 
             CRC32 crc = new CRC32();
 
@@ -632,6 +632,8 @@ namespace VelteZo
                 TotalCopied = TotalCopied + read_count;
                 m_Response.Flush();
             }
+
+            m_CRC32 = crc.HashFinal();
 
             return TotalCopied;
         }
