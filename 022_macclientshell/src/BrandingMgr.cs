@@ -351,17 +351,21 @@ namespace macclientshell
             int bufSize = 1024 * 128;
             byte[] buf = new byte[bufSize];
             // A ContentLength of -1 (unknown length) never reaches zero here, so the loop runs
-            // until Read returns 0 and then throws.
+            // until Read returns 0 and then stops.
             while (TotalSize != 0)
             {
                 Int64 xfr_buf = TotalSize;
-                if (xfr_buf > bufSize)
+                if (xfr_buf > bufSize || xfr_buf < 0)
                 {
                     xfr_buf = bufSize;
                 }
                 int retSize = Src.Read(buf, 0, (int)xfr_buf);
                 if (retSize == 0)
                 {
+                    if (TotalSize < 0)
+                    {
+                        break;
+                    }
                     throw new Exception("Connection lost");
                 }
                 Dst.Write(buf, 0, retSize);
@@ -452,10 +456,9 @@ namespace macclientshell
             foreach (string l in lines)
             {
                 int pos = l.IndexOf('=');
-                if (pos != -1)
+                if (pos >= 4)
                 {
-                    // A line whose '=' sits before position 4 makes Substring throw, and nothing
-                    // catches it here.
+                    // A line whose '=' sits before position 4 is skipped.
                     string key = l.Substring(4, pos - 4);
                     string value = l.Substring(pos+1);
                     if (value.StartsWith("\""))
