@@ -390,8 +390,8 @@ namespace macclientshell
             try
             {
                 // The source is opened with OpenOrCreate, so a missing source becomes an empty
-                // file. File.OpenWrite does not truncate, so a longer existing destination keeps
-                // its old trailing bytes.
+                // file. File.OpenWrite does not truncate, so the destination is cleared before
+                // the copy.
                 FileStream Src = GetLocalFileReadWriteStream(OldFile);
                 FileStream Dst = GetLocalFileWriteStream(NewFile);
 
@@ -399,6 +399,7 @@ namespace macclientshell
                 {
                     using (Dst)
                     {
+                        Dst.SetLength(0);
                         CopyStream(Src, Dst, Src.Length);
                     }
                 }
