@@ -119,7 +119,7 @@ namespace MsiTransform
                 {
                     break;
                 }
-                else if (tag == "version")
+                else if (tag == "version" && xmlRead.NodeType == XmlNodeType.Element)
                 {
 
                     string productversion = xmlRead.GetAttribute("productversion");
@@ -198,7 +198,7 @@ namespace MsiTransform
             {
                 string tag = xmlRead.Name.ToLower();
 
-                if (tag == "transform")
+                if (tag == "transform" && xmlRead.NodeType == XmlNodeType.Element)
                 {
                     string table = xmlRead.GetAttribute("table");
 
@@ -365,14 +365,14 @@ namespace MsiTransform
                 }
                 else
                 {
-                    LookupExpr = "SELECT `" + LookupColumn + "`,`" + ModifyColumn + "` FROM `" + Table + "` where `" + Table + "`.`" + LookupColumn + "` like ?";
-                    // The value is wrapped in '%' so it matches anywhere in the column, and it is
-                    // passed as a parameter rather than placed in the query text.
-                    lookupParam = CreateStringRecord("%" + LookupValue + "%");
+                    LookupExpr = "SELECT `" + LookupColumn + "`,`" + ModifyColumn + "` FROM `" + Table + "`";
+                    // The query language has no pattern operator, so all rows are fetched and
+                    // those whose column holds the value anywhere are kept in the loop below.
+                    lookupParam = null;
                 }
 
                 // An empty value or "*" drops the where clause so every row of the table is
-                // updated; this overrides the exact or like choice above.
+                // updated; this overrides the exact or anywhere choice above.
                 if (string.IsNullOrEmpty(LookupValue) || LookupValue == "*")
                 {
                     LookupExpr = "SELECT `" + LookupColumn + "`,`" + ModifyColumn + "` FROM `" + Table + "`";
@@ -390,7 +390,12 @@ namespace MsiTransform
 
                 while ((rec = dataview.Fetch()) != null)
                 {
-                    // Any fetched row counts as a match; the flag only decides whether the '~'
+                    if (!exact && !string.IsNullOrEmpty(LookupValue) && LookupValue != "*" && !rec.get_StringData(1).Contains(LookupValue))
+                    {
+                        continue;
+                    }
+
+                    // Any row kept counts as a match; the flag only decides whether the '~'
                     // retry runs.
                     count_row_match = 1;
 
