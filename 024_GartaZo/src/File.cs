@@ -183,7 +183,7 @@ namespace GartaZo
                 parms.Add(new APIParam("tag", tag));
             }
 
-            Transport.ExecuteCommand(APICommands.DELETE_ALL_TAGS, parms.ToArray(), accountLogin);
+            Transport.ExecuteCommand(APICommands.DELETE_TAGS, parms.ToArray(), accountLogin);
         }
 
         /// <summary>
