@@ -129,6 +129,8 @@ namespace GartaZo
             // caller runs LoadChildren.
             this.folders = new List<Folder>();
             this.files = new List<File>();
+            this.pageFileCount = -1;
+            this.pageFolderCount = -1;
 
             wereChildrenLoaded = false;
         }
@@ -141,9 +143,9 @@ namespace GartaZo
             string pathWithoutSlash = string.Empty;
 
             // One trailing slash is dropped before the name is taken, and the name keeps its
-            // leading slash: "/docs/photos/" gives "/photos". The path must be non-empty and
-            // contain a slash, or the indexing throws.
-            if (path[path.Length - 1] == '/')
+            // leading slash: "/docs/photos/" gives "/photos", the root "/" gives "/". The path
+            // must be non-empty and contain a slash, or the indexing throws.
+            if (path.Length > 1 && path[path.Length - 1] == '/')
             {
                 pathWithoutSlash = path.Substring(0, path.Length - 1);
             }
@@ -199,6 +201,8 @@ namespace GartaZo
 
             FSFolderList folderList = GetFolderList(accountLogin, this.Path, pageNumber, pageSize, folderSortCode, shouldSortDescending);
             
+            pageFileCount = folderList.PageFileCount;
+            pageFolderCount = folderList.PageFolderCount;
             totalFileCount = folderList.TotalFileCount;
             totalFolderCount = folderList.TotalFolderCount;
             foreach (FSFolderAttributes folderAttr in folderList.Folder)
