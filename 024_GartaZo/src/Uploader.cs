@@ -122,7 +122,7 @@ namespace GartaZo
                 }
                 else
                 {
-                    keepInFolderPath = dir.FullName;
+                    keepInFolderPath = dir.FullName.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
                 }
 
                 PerformUpload(localPaths, keepInFolderPath);
