@@ -266,6 +266,8 @@ namespace LannolixChannelSignup
         protected void ColumnSortClicked(object sender, EventArgs e)
         {
             GetLeads();
+            if (myresellers == null)
+                myresellers = new List<user.GladReseller>();
             List<user.GladReseller> orderedList = myresellers;
             LinkButton columnHeaderClicked = ((LinkButton)(sender));
             switch (columnHeaderClicked.ID)
