@@ -14,6 +14,8 @@ namespace LannolixSignup
         public string ErrMsg { get; set; }
         public string SuccessMsg { get; set; }
 
+        private const int MaxVerifyAttempts = 5;
+
 
         protected void Page_Load(object sender, EventArgs e)
         {
@@ -153,6 +155,23 @@ namespace LannolixSignup
                 GladDBPartnerRegister.RecordAction(email, "code verified");
 
                 return true;
+            }
+
+            if (Context.Items["verify_attempt_counted"] == null)
+            {
+                Context.Items["verify_attempt_counted"] = true;
+
+                int failed = ((Session["verify_failed_attempts"] as int?) ?? 0) + 1;
+                Session["verify_failed_attempts"] = failed;
+
+                if (failed >= MaxVerifyAttempts)
+                {
+                    string userEmail = Session[Utility.session_email_str] as string;
+                    if (string.IsNullOrEmpty(userEmail) == false)
+                    {
+                        Session.Remove(userEmail.Trim().ToLower().Replace("@", "_") + "_sixDigitCode");
+                    }
+                }
             }
 
             return false;

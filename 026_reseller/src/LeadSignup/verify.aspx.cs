@@ -164,6 +164,23 @@ namespace LeadSignup
                 return true;
             }
 
+            if (Context.Items["verify_attempt_counted"] == null)
+            {
+                Context.Items["verify_attempt_counted"] = true;
+
+                int failed = ((Session["verify_failed_attempts"] as int?) ?? 0) + 1;
+                Session["verify_failed_attempts"] = failed;
+
+                if (failed >= MaxVerifyAttempts)
+                {
+                    string userEmail = Session[Utility.session_email_str] as string;
+                    if (string.IsNullOrEmpty(userEmail) == false)
+                    {
+                        Session.Remove(userEmail.Trim().ToLower().Replace("@", "_") + "_sixDigitCode");
+                    }
+                }
+            }
+
             return false;
         }
 
