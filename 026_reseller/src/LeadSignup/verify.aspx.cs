@@ -18,6 +18,9 @@ namespace LeadSignup
         public string ErrMsg { get; set; }
         public string SuccessMsg { get; set; }
 
+        private static readonly object verifyAttemptLock = new object();
+        private const int MaxVerifyAttempts = 5;
+
         protected void Page_Load(object sender, EventArgs e)
         {
             if (Page.IsPostBack == false)
@@ -342,6 +345,20 @@ namespace LeadSignup
                 return ajaxResult;
             }
 
+            // limit attempts per account
+            string attemptKey = "verify_attempts_" + simpleuserEmail;
+            lock (verifyAttemptLock)
+            {
+                object countObj = HttpRuntime.Cache[attemptKey];
+                int attempts = countObj == null ? 0 : (int)countObj;
+                if (attempts >= MaxVerifyAttempts)
+                {
+                    ajaxResult.message = "Too many attempts. Please try again later";
+                    return ajaxResult;
+                }
+                HttpRuntime.Cache.Insert(attemptKey, attempts + 1, null, DateTime.UtcNow.AddHours(1), System.Web.Caching.Cache.NoSlidingExpiration);
+            }
+
             // check code
             int code = 0;
             int.TryParse(sixDigitCode, out code);
@@ -361,6 +378,7 @@ namespace LeadSignup
                 }
 
 
+                HttpRuntime.Cache.Remove(attemptKey);
                 GladDBPartnerRegister.RecordAction(email, "code verified");
                 ajaxResult.success = true;
 
