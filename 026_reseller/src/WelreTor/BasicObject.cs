@@ -164,9 +164,10 @@ namespace WelreTor
                         Double _prop_double = 1;
                         if (i.PropertyType == _prop_double.GetType())
                         {
-                            // Unboxing needs the value boxed as double; a whole number boxed as
-                            // long fails here and the property is skipped.
-                            Double _prop_databasev = (Double)JsonObj[JsonPropertyName];
+                            // A whole number boxed as long is widened; any other value must be
+                            // boxed as double, or the property is skipped.
+                            object _prop_doubleobj = JsonObj[JsonPropertyName];
+                            Double _prop_databasev = _prop_doubleobj is long ? (Double)(long)_prop_doubleobj : (Double)_prop_doubleobj;
                             i.SetValue(this, _prop_databasev, null);
                             continue;
                         }
