@@ -569,19 +569,19 @@ namespace WelreTor
             List<CW_Document> list = new List<CW_Document>();
 
             List<CW_Document> _list = GetAllCompanyDocuments();
-            foreach (CW_Document doc in _list)
+            foreach (CW_Document doc in _list ?? new List<CW_Document>())
             {
                 list.Add(doc);
             }
 
             _list = GetAllContactDocuments();
-            foreach (CW_Document doc in _list)
+            foreach (CW_Document doc in _list ?? new List<CW_Document>())
             {
                 list.Add(doc);
             }
 
             _list = GetAllTicketDocuments();
-            foreach (CW_Document doc in _list)
+            foreach (CW_Document doc in _list ?? new List<CW_Document>())
             {
                 list.Add(doc);
             }
@@ -1360,9 +1360,9 @@ namespace WelreTor
                 AddHeaders(request);
             }
 
-            // POST and PUT with no body still send Content-Length 0. Other methods send no body at
-            // all.
-            if (reqType == RequestType.POST || reqType == RequestType.PUT)
+            // POST, PUT and PATCH with no body still send Content-Length 0. Other methods send no
+            // body at all.
+            if (reqType == RequestType.POST || reqType == RequestType.PUT || reqType == RequestType.PATCH)
             {
                 if (requestContent != null)
                 {
