@@ -35,7 +35,6 @@ namespace WelreTor
 
             LoadClusters();
             LoadTeams();
-            LoadCompanyInfo();
 
             NewPartnerStatus.Items.Add(new ListItem("Good", ""));
             NewPartnerStatus.Items.Add(new ListItem("Payment Failed", "payfailed"));
@@ -61,6 +60,8 @@ namespace WelreTor
                     NewAgent.Items.Add(new ListItem(oneEmpParts[0], oneEmpParts[0]));
                 }
             }
+
+            LoadCompanyInfo();
         }
 
         private string GetReadableTime(string t)
@@ -218,7 +219,10 @@ namespace WelreTor
             CloudBackupStatus.SelectedValue = CloudBackupAllowed.Text;
 
             if (string.IsNullOrEmpty(AssignedAgent.Text) == false)
-                NewAgent.SelectedValue = AssignedAgent.Text;
+            {
+                ListItem agentItem = NewAgent.Items.Cast<ListItem>().FirstOrDefault(i => string.Compare(i.Value, AssignedAgent.Text, true) == 0);
+                NewAgent.SelectedValue = agentItem != null ? agentItem.Value : AssignedAgent.Text;
+            }
             else
                 NewAgent.SelectedIndex = 0;
 
@@ -291,6 +295,9 @@ namespace WelreTor
 
             string isSingleCluster = user.ClusterSettings.GetSingleUserSetting(new Guid(HiddenFieldCompanyId.Value), "AssignedHostedCluster", "acct_info");
             List<GladTeam> myHostedTeams = HostedTenants.GetHostedTenants(new Guid(HiddenFieldCompanyId.Value));
+
+            if (myHostedTeams == null)
+                return;
 
             foreach (GladTeam oneTeam in myHostedTeams)
             {
