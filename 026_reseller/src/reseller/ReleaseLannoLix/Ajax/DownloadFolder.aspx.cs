@@ -498,7 +498,7 @@ namespace reseller.ReleaseLannoLix.Ajax
                     {
                         if (File.Exists(destinationFilePath))
                         {
-                            ReleaseHelpers.DownloadProg.AddOrUpdate(destinationFilePath, "success", (k, v) => ("success"));
+                            ReleaseHelpers.DownloadProg.AddOrUpdate(destinationSubfolderName + "/" + Path.GetFileName(downloadUrl), "success", (k, v) => ("success"));
                             ReleaseHelpers.LogEvent("[DownloadFolder]DownloadProgressCallback: fnkey: " + destinationFilePath + " progress: " + "success");
                             return; //exists on local disk
                         }
