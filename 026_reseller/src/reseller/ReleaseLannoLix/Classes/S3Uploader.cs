@@ -14,6 +14,8 @@ namespace reseller.ReleaseLannoLix.Classes
 
         private AsyncTaskDelegate _dlgt;
 
+        private volatile bool _failed;
+
         private string _awsAccessKeyId = ReleaseHelpers.GetConfigSetting("AwsAccessKeyId");
         private string _awsSecretAccessKey = ReleaseHelpers.GetConfigSetting("AwsSecretAccessKey");
         private string _bucketName = ReleaseHelpers.GetConfigSetting("AwsBucketName");
@@ -87,6 +89,7 @@ namespace reseller.ReleaseLannoLix.Classes
                     ReleaseHelpers.LogEvent("[S3Uploader]ExecuteAsyncTask ERROR: " + err);
 
                     ReleaseHelpers.UploadProg.AddOrUpdate("ERROR", "ERROR: " + s3Exception.ToString(), (k, v) => "ERROR");
+                    _failed = true;
                 }
             }
         }
@@ -114,7 +117,7 @@ namespace reseller.ReleaseLannoLix.Classes
 
         public void OnEnd(IAsyncResult ar)
         {
-            _taskprogress += "Upload completed at: " + System.DateTime.Now;
+            _taskprogress += (_failed ? "Upload failed to complete at: " : "Upload completed at: ") + System.DateTime.Now;
             ReleaseHelpers.LogEvent("[S3Uploader]OnEnd: " + _taskprogress);
             _dlgt.EndInvoke(ar);
         }
