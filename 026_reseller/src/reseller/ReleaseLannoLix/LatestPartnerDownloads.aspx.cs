@@ -105,7 +105,7 @@ namespace reseller.ReleaseLannoLix
                         // Set a marker for the next list
                         if (response.IsTruncated)
                         {
-                            request.Marker = response.NextMarker;
+                            request.Marker = string.IsNullOrEmpty(response.NextMarker) ? response.S3Objects[response.S3Objects.Count - 1].Key : response.NextMarker;
                         }
                         else
                         {

@@ -117,7 +117,7 @@ namespace reseller.Releases
                         {
                             // The next request resumes after this marker, so no key is listed
                             // twice.
-                            objectRequest.Marker = objectResult.NextMarker;
+                            objectRequest.Marker = string.IsNullOrEmpty(objectResult.NextMarker) ? objectResult.S3Objects[objectResult.S3Objects.Count - 1].Key : objectResult.NextMarker;
                         }
                         else
                         {
