@@ -158,10 +158,16 @@ namespace reseller.ReleaseLannoLix
             if (LogEvents)
             {
                 // The key is made of the digits of the local time text, so it changes at most once
-                // a second. A second event within the same second replaces the first, because
-                // AddOrUpdate keeps the newest message.
+                // a second. A later event whose key is already taken gets a numbered suffix, so
+                // earlier messages are kept.
                 string tstamp = System.Text.RegularExpressions.Regex.Replace(System.DateTime.Now.ToString(), "[^0-9]+", "");
-                ReleaseLog.AddOrUpdate(tstamp, msg, (k, v) => msg);
+                string key = tstamp;
+                int n = 0;
+                while (!ReleaseLog.TryAdd(key, msg))
+                {
+                    n++;
+                    key = tstamp + "_" + n;
+                }
                 System.Diagnostics.Trace.WriteLine("[Releases]" + msg);
             }
         }
@@ -320,6 +326,7 @@ namespace reseller.ReleaseLannoLix
         /// </summary>
         public static string Sanitize(this string str)
         {
+            str = str.Replace("\\", "\\\\");
             str = str.Replace("\"", "&quot;");
             str = Regex.Replace(str, @"\s+", " ");
             return str;

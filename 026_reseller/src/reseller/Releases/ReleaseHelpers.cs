@@ -70,11 +70,16 @@ namespace reseller.Releases
         {
             if (LogEvents)
             {
-                // The key is the current local time with every non-digit removed. Two messages
-                // within the same second share a key, and only the later one is kept.
-                string key = System.Text.RegularExpressions.Regex.Replace(DateTime.Now.ToString(), @"[^0-9]+", "");
-
-                ReleaseLog.AddOrUpdate(key, msg, (k, v) => msg);
+                // The key is the current local time with every non-digit removed. A later message
+                // whose key is already taken gets a numbered suffix, so earlier messages are kept.
+                string tstamp = System.Text.RegularExpressions.Regex.Replace(DateTime.Now.ToString(), @"[^0-9]+", "");
+                string key = tstamp;
+                int n = 0;
+                while (!ReleaseLog.TryAdd(key, msg))
+                {
+                    n++;
+                    key = tstamp + "_" + n;
+                }
 
                 System.Diagnostics.Trace.WriteLine("[Releases]" + msg);
             }
