@@ -43,8 +43,8 @@ namespace reseller.ReleaseLannoLix
 
         /// <summary>
         /// Creates the main release table. The SQLcRm branch uses the dbo schema, IDENTITY and a
-        /// descending ReleaseDate index. The other branch uses AUTO_INCREMENT, LONGTEXT and
-        /// datetime(3), with no secondary index.
+        /// descending ReleaseDate index. The PostgreSQL branch uses SERIAL, text and timestamp(3).
+        /// The remaining branch uses AUTO_INCREMENT, LONGTEXT and datetime(3), with no secondary index.
         /// </summary>
         public static void InitializeSchema_ReleaseHistoryTable()
         {
@@ -63,6 +63,20 @@ namespace reseller.ReleaseLannoLix
                 sbSQL.Append("IsLive bit NOT NULL, ");
                 sbSQL.Append("CONSTRAINT PK_xaf_ReleaseLannoLixHistory PRIMARY KEY CLUSTERED ( PKey ASC ) ); ");
                 sbSQL.Append("CREATE NONCLUSTERED INDEX ReleaseDateIdx ON dbo.xaf_ReleaseLannoLixHistory ( ReleaseDate DESC );");
+            }
+            else if (DBSubType == GalleTia.postgres)
+            {
+                sbSQL.Append("CREATE TABLE xaf_ReleaseLannoLixHistory( ");
+                sbSQL.Append("PKey SERIAL NOT NULL, ");
+                sbSQL.Append("BuildNumber varchar(30) NOT NULL, ");
+                sbSQL.Append("AgentNumber varchar(30) NOT NULL, ");
+                sbSQL.Append("MacClientNumber varchar(30) NOT NULL, ");
+                sbSQL.Append("DownloadURL varchar(250) NULL, ");
+                sbSQL.Append("DownloadText varchar(250) NULL, ");
+                sbSQL.Append("Notes text NULL, ");
+                sbSQL.Append("ReleaseDate timestamp(3) NULL, ");
+                sbSQL.Append("IsLive smallint NOT NULL, ");
+                sbSQL.Append("CONSTRAINT PK_xaf_ReleaseLannoLixHistory PRIMARY KEY ( PKey ) ) ;");
             }
             else
             {
@@ -97,6 +111,14 @@ namespace reseller.ReleaseLannoLix
                 sbSQL.Append("Description nvarchar(1000) NULL, ");
                 sbSQL.Append("CONSTRAINT PK_xaf_ReleaseLannoLixHistoryDescription PRIMARY KEY CLUSTERED ( PKey ASC ) ); ");
                 sbSQL.Append("CREATE NONCLUSTERED INDEX ReleaseHistoryPKeyIdx ON dbo.xaf_ReleaseLannoLixHistoryDescription ( ReleaseHistoryPKey DESC ); ");
+            }
+            else if (DBSubType == GalleTia.postgres)
+            {
+                sbSQL.Append("CREATE TABLE xaf_ReleaseLannoLixHistoryDescription( ");
+                sbSQL.Append("PKey SERIAL NOT NULL, ");
+                sbSQL.Append("ReleaseHistoryPKey int NOT NULL, ");
+                sbSQL.Append("Description varchar(1000) NULL, ");
+                sbSQL.Append("CONSTRAINT PK_xaf_ReleaseLannoLixHistoryDescription PRIMARY KEY ( PKey ) ) ;");
             }
             else
             {
@@ -144,6 +166,34 @@ namespace reseller.ReleaseLannoLix
                 sbSQL.Append("IsLive bit NOT NULL, ");
                 sbSQL.Append("CONSTRAINT PK_xaf_ReleaseLannoLixHistoryDownloadLinks PRIMARY KEY CLUSTERED ( PKey ASC ) ); ");
                 sbSQL.Append("CREATE NONCLUSTERED INDEX ReleaseHistoryDownloadLinksPKeyIdx ON dbo.xaf_ReleaseLannoLixHistoryDownloadLinks ( ReleaseHistoryPKey DESC ); ");
+            }
+            else if (DBSubType == GalleTia.postgres)
+            {
+                sbSQL.Append("CREATE TABLE xaf_ReleaseLannoLixHistoryDownloadLinks( ");
+                sbSQL.Append("PKey SERIAL NOT NULL, ");
+                sbSQL.Append("ReleaseHistoryPKey int NOT NULL, ");
+                sbSQL.Append("UpgradeURL varchar(250) NULL, ");
+                sbSQL.Append("UpgradeTxt varchar(250) NULL, ");
+                sbSQL.Append("StandaloneURL varchar(250) NULL, ");
+                sbSQL.Append("StandaloneTxt varchar(250) NULL, ");
+                sbSQL.Append("AutoUpgradeURL varchar(250) NULL, ");
+                sbSQL.Append("AutoUpgradeTxt varchar(250) NULL, ");
+                sbSQL.Append("WindowsClient1URL varchar(250) NULL, ");
+                sbSQL.Append("WindowsClient1Txt varchar(250) NULL, ");
+                sbSQL.Append("WindowsClient2URL varchar(250) NULL, ");
+                sbSQL.Append("WindowsClient2Txt varchar(250) NULL, ");
+                sbSQL.Append("ServerAgent1URL varchar(250) NULL, ");
+                sbSQL.Append("ServerAgent1Txt varchar(250) NULL, ");
+                sbSQL.Append("ServerAgent2URL varchar(250) NULL, ");
+                sbSQL.Append("ServerAgent2Txt varchar(250) NULL, ");
+                sbSQL.Append("MacClient1URL varchar(250) NULL, ");
+                sbSQL.Append("MacClient1Txt varchar(250) NULL, ");
+                sbSQL.Append("MacClient2URL varchar(250) NULL, ");
+                sbSQL.Append("MacClient2Txt varchar(250) NULL, ");
+                sbSQL.Append("MacClient3URL varchar(250) NULL, ");
+                sbSQL.Append("MacClient3Txt varchar(250) NULL, ");
+                sbSQL.Append("IsLive smallint NOT NULL, ");
+                sbSQL.Append("CONSTRAINT PK_xaf_ReleaseLannoLixHistoryDownloadLinks PRIMARY KEY ( PKey ) ); ");
             }
             else
             {
@@ -301,9 +351,8 @@ namespace reseller.ReleaseLannoLix
         }
 
         /// <summary>
-        /// Inserts one download link row. When ReleaseHistoryPKey is -1, the ReleaseHistoryPKey
-        /// column is left out of the INSERT. The parameter is still added in both cases, and the -1
-        /// variant does not reference it.
+        /// Inserts one download link row. When ReleaseHistoryPKey is -1, that value is stored in
+        /// the ReleaseHistoryPKey column, which has no default. The parameter is added in both cases.
         /// </summary>
         public static bool AddDownloadLink(int ReleaseHistoryPKey, 
                                         string UpgradeURL, string UpgradeTxt, string StandaloneURL, string StandaloneTxt, string AutoUpgradeURL, string AutoUpgradeTxt, 
@@ -315,12 +364,12 @@ namespace reseller.ReleaseLannoLix
             try
             {
                 StringBuilder sbSQL = new StringBuilder("", 500);
-                // -1 is the marker for "no release key supplied" and selects the INSERT without
-                // that column.
+                // -1 is the marker for "no release key supplied" and is stored as the key value,
+                // since the column is NOT NULL.
                 if (ReleaseHistoryPKey == -1)
                 {
-                    sbSQL.Append("INSERT INTO xaf_ReleaseLannoLixHistoryDownloadLinks(UpgradeURL, UpgradeTxt, StandaloneURL, StandaloneTxt, AutoUpgradeURL, AutoUpgradeTxt, WindowsClient1URL, WindowsClient1Txt, WindowsClient2URL, WindowsClient2Txt, ServerAgent1URL, ServerAgent1Txt, ServerAgent2URL, ServerAgent2Txt, MacClient1URL, MacClient1Txt, MacClient2URL, MacClient2Txt, MacClient3URL, MacClient3Txt, IsLive)");
-                    sbSQL.Append("                                     VALUES(@UpgradeURL, @UpgradeTxt, @StandaloneURL, @StandaloneTxt, @AutoUpgradeURL, @AutoUpgradeTxt, @WindowsClient1URL, @WindowsClient1Txt, @WindowsClient2URL, @WindowsClient2Txt, @ServerAgent1URL, @ServerAgent1Txt, @ServerAgent2URL, @ServerAgent2Txt, @MacClient1URL, @MacClient1Txt, @MacClient2URL, @MacClient2Txt, @MacClient3URL, @MacClient3Txt, @IsLive);");
+                    sbSQL.Append("INSERT INTO xaf_ReleaseLannoLixHistoryDownloadLinks(ReleaseHistoryPKey, UpgradeURL, UpgradeTxt, StandaloneURL, StandaloneTxt, AutoUpgradeURL, AutoUpgradeTxt, WindowsClient1URL, WindowsClient1Txt, WindowsClient2URL, WindowsClient2Txt, ServerAgent1URL, ServerAgent1Txt, ServerAgent2URL, ServerAgent2Txt, MacClient1URL, MacClient1Txt, MacClient2URL, MacClient2Txt, MacClient3URL, MacClient3Txt, IsLive)");
+                    sbSQL.Append("                                     VALUES(@ReleaseHistoryPKey, @UpgradeURL, @UpgradeTxt, @StandaloneURL, @StandaloneTxt, @AutoUpgradeURL, @AutoUpgradeTxt, @WindowsClient1URL, @WindowsClient1Txt, @WindowsClient2URL, @WindowsClient2Txt, @ServerAgent1URL, @ServerAgent1Txt, @ServerAgent2URL, @ServerAgent2Txt, @MacClient1URL, @MacClient1Txt, @MacClient2URL, @MacClient2Txt, @MacClient3URL, @MacClient3Txt, @IsLive);");
                 }
                 else
                 {
@@ -710,9 +759,9 @@ namespace reseller.ReleaseLannoLix
                 {
                     sbSQL.Append("SELECT *, (SELECT COUNT(*) FROM xaf_ReleaseLannoLixHistory " + strWhere + " ) AS TotRows ");
                     sbSQL.Append("FROM (  ");
-                    // On the other databases, RowNum is the row's pkey value, so the RowNum range
-                    // filters on key values, not on positions in date order.
-                    sbSQL.Append("        SELECT *,pkey AS RowNum FROM xaf_ReleaseLannoLixHistory " + strWhere + " ORDER BY ReleaseDate DESC ");
+                    // On the other databases, RowNum is likewise a 1-based position ordered by
+                    // newest ReleaseDate first.
+                    sbSQL.Append("        SELECT *,(ROW_NUMBER() OVER( ORDER BY ReleaseDate DESC ) ) AS RowNum FROM xaf_ReleaseLannoLixHistory " + strWhere);
                     sbSQL.Append("     ) as PagedTable ");                    
                 }
                 // A positive PKey replaces the page range. It is an int that is formatted directly

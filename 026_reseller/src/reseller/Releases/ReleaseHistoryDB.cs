@@ -59,9 +59,9 @@ namespace reseller.Releases
         {
             StringBuilder sql = new StringBuilder("", capacity: 1000);
 
-            // SQL Server gets the dbo schema, IDENTITY and NVARCHAR(MAX). Every other database
-            // type gets AUTO_INCREMENT, LONGTEXT and millisecond datetime(3), with no secondary
-            // index.
+            // SQL Server gets the dbo schema, IDENTITY and NVARCHAR(MAX). PostgreSQL gets SERIAL,
+            // text and timestamp(3). Every other database type gets AUTO_INCREMENT, LONGTEXT and
+            // millisecond datetime(3), with no secondary index.
             if (DBType == GalleTia.sqlserver)
             {
                 sql.Append("CREATE TABLE dbo.xaf_ReleaseHistory( ");
@@ -84,6 +84,20 @@ namespace reseller.Releases
                 // The descending ReleaseDate index matches the ORDER BY ReleaseDate DESC used by
                 // GetMostRecentRelease and GetReleasesList.
                 sql.Append("CREATE NONCLUSTERED INDEX ReleaseDateIdx ON dbo.xaf_ReleaseHistory ( ReleaseDate DESC );");
+            }
+            else if (DBSubType == GalleTia.postgres)
+            {
+                sql.Append("CREATE TABLE xaf_ReleaseHistory( ");
+                sql.Append("PKey SERIAL NOT NULL, ");
+                sql.Append("BuildNumber varchar(30) NOT NULL, ");
+                sql.Append("AgentNumber varchar(30) NOT NULL, ");
+                sql.Append("MacClientNumber varchar(30) NOT NULL, ");
+                sql.Append("DownloadURL varchar(250) NULL, ");
+                sql.Append("DownloadText varchar(250) NULL, ");
+                sql.Append("Notes text NULL, ");
+                sql.Append("ReleaseDate timestamp(3) NULL, ");
+                sql.Append("IsLive smallint NOT NULL, ");
+                sql.Append("CONSTRAINT PK_xaf_ReleaseHistory PRIMARY KEY ( PKey ) ) ;");
             }
             else
             {
@@ -129,6 +143,14 @@ namespace reseller.Releases
                 // Description rows are always fetched and deleted by ReleaseHistoryPKey, so that
                 // column is indexed. No foreign key ties it to xaf_ReleaseHistory.
                 sql.Append("CREATE NONCLUSTERED INDEX ReleaseHistoryPKeyIdx ON dbo.xaf_ReleaseHistoryDescription ( ReleaseHistoryPKey DESC ); ");
+            }
+            else if (DBSubType == GalleTia.postgres)
+            {
+                sql.Append("CREATE TABLE xaf_ReleaseHistoryDescription( ");
+                sql.Append("PKey SERIAL NOT NULL, ");
+                sql.Append("ReleaseHistoryPKey int NOT NULL, ");
+                sql.Append("Description varchar(1000) NULL, ");
+                sql.Append("CONSTRAINT PK_xaf_ReleaseHistoryDescription PRIMARY KEY ( PKey ) ) ;");
             }
             else
             {
@@ -208,6 +230,34 @@ namespace reseller.Releases
 
                 // Indexed because reads, updates and publishing all filter on ReleaseHistoryPKey.
                 sql.Append("CREATE NONCLUSTERED INDEX ReleaseHistoryDownloadLinksPKeyIdx ON dbo.xaf_ReleaseHistoryDownloadLinks ( ReleaseHistoryPKey DESC ); ");
+            }
+            else if (DBSubType == GalleTia.postgres)
+            {
+                sql.Append("CREATE TABLE xaf_ReleaseHistoryDownloadLinks( ");
+                sql.Append("PKey SERIAL NOT NULL, ");
+                sql.Append("ReleaseHistoryPKey int NOT NULL, ");
+                sql.Append("UpgradeURL varchar(250) NULL, ");
+                sql.Append("UpgradeTxt varchar(250) NULL, ");
+                sql.Append("StandaloneURL varchar(250) NULL, ");
+                sql.Append("StandaloneTxt varchar(250) NULL, ");
+                sql.Append("AutoUpgradeURL varchar(250) NULL, ");
+                sql.Append("AutoUpgradeTxt varchar(250) NULL, ");
+                sql.Append("WindowsClient1URL varchar(250) NULL, ");
+                sql.Append("WindowsClient1Txt varchar(250) NULL, ");
+                sql.Append("WindowsClient2URL varchar(250) NULL, ");
+                sql.Append("WindowsClient2Txt varchar(250) NULL, ");
+                sql.Append("ServerAgent1URL varchar(250) NULL, ");
+                sql.Append("ServerAgent1Txt varchar(250) NULL, ");
+                sql.Append("ServerAgent2URL varchar(250) NULL, ");
+                sql.Append("ServerAgent2Txt varchar(250) NULL, ");
+                sql.Append("MacClient1URL varchar(250) NULL, ");
+                sql.Append("MacClient1Txt varchar(250) NULL, ");
+                sql.Append("MacClient2URL varchar(250) NULL, ");
+                sql.Append("MacClient2Txt varchar(250) NULL, ");
+                sql.Append("MacClient3URL varchar(250) NULL, ");
+                sql.Append("MacClient3Txt varchar(250) NULL, ");
+                sql.Append("IsLive smallint NOT NULL, ");
+                sql.Append("CONSTRAINT PK_xaf_ReleaseHistoryDownloadLinks PRIMARY KEY ( PKey ) ) ;");
             }
             else
             {
