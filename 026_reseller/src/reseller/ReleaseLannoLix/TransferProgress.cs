@@ -97,9 +97,9 @@ namespace reseller.ReleaseLannoLix
             {
                 string numstr = "0";
 
-                // A value between 0 and 1 is read as a fraction and scaled. For example, 0.42
+                // A given (not calculated) value between 0 and 1 is read as a fraction and scaled. For example, 0.42
                 // becomes "42".
-                if(PercentComplete > 0 && PercentComplete < 1)
+                if(!m_CalculatePercentComplete && PercentComplete > 0 && PercentComplete < 1)
                 {
                     numstr = (PercentComplete * 100).ToString("0");
                 }
