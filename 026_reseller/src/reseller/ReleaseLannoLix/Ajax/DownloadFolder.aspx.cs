@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Linq;
 using System.Web;
 using System.Web.UI;
@@ -508,6 +509,7 @@ namespace reseller.ReleaseLannoLix.Ajax
                     client.Headers.Add("destinationSubfolderName", destinationSubfolderName);
 
                     client.DownloadProgressChanged += new DownloadProgressChangedEventHandler(DownloadProgressCallback);
+                    client.DownloadFileCompleted += new AsyncCompletedEventHandler(DownloadCompletedCallback);
 
                     ReleaseHelpers.LogEvent("[DownloadFolder]DownloadData: downloadUrl: " + downloadUrl);
                     ReleaseHelpers.LogEvent("[DownloadFolder]DownloadData: destinationFilePath: " + destinationFilePath);
@@ -544,6 +546,22 @@ namespace reseller.ReleaseLannoLix.Ajax
 
             }catch(Exception ex){
                 ReleaseHelpers.LogEvent("[DownloadFolder]DownloadProgressCallback: catch: " + ex.Message);
+            }
+        }
+
+        private static void DownloadCompletedCallback(Object sender, AsyncCompletedEventArgs e)
+        {
+            try
+            {
+                string pureFileName = ((WebClient)(sender)).Headers["downloadUrl"];
+                string destinationSubfolderName = ((WebClient)(sender)).Headers["destinationSubfolderName"];
+                if (ReleaseHelpers.DownloadProg == null) ReleaseHelpers.InitRelease();
+                string fnkey = destinationSubfolderName + "/" + Path.GetFileName(pureFileName);
+                string result = (e.Error == null && !e.Cancelled) ? "success" : "error";
+                ReleaseHelpers.DownloadProg.AddOrUpdate(fnkey, result, (k, v) => (result));
+                ReleaseHelpers.LogEvent("[DownloadFolder]DownloadCompletedCallback: fnkey: " + fnkey + " progress: " + result + (e.Error != null ? " " + e.Error.Message : ""));
+            }catch(Exception ex){
+                ReleaseHelpers.LogEvent("[DownloadFolder]DownloadCompletedCallback: catch: " + ex.Message);
             }
         }
     }

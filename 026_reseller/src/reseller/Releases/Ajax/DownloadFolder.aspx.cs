@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -419,6 +420,7 @@ namespace reseller.Releases.Ajax
                         client.Headers.Add("downloadUrl", downloadUrl);
                         client.Headers.Add("destinationSubfolderName", destinationSubfolderName);
                         client.DownloadProgressChanged += DownloadProgressCallback;
+                        client.DownloadFileCompleted += DownloadCompletedCallback;
                         ReleaseHelpers.LogEvent("[DownloadFolder]DownloadData: downloadUrl: " + downloadUrl);
                         ReleaseHelpers.LogEvent("[DownloadFolder]DownloadData: destinationFilePath: " + destinationFilePath);
                         ReleaseHelpers.LogEvent("[DownloadFolder]DownloadData: destinationSubfolderName: " + destinationSubfolderName);
@@ -468,6 +470,28 @@ namespace reseller.Releases.Ajax
             catch (Exception ex)
             {
                 ReleaseHelpers.LogEvent("[DownloadFolder]DownloadProgressCallback: catch: " + ex.Message);
+            }
+        }
+
+        private static void DownloadCompletedCallback(object sender, AsyncCompletedEventArgs e)
+        {
+            try
+            {
+                string downloadUrl = ((WebClient)sender).Headers["downloadUrl"];
+                string destinationSubfolderName = ((WebClient)sender).Headers["destinationSubfolderName"];
+                if (ReleaseHelpers.DownloadProg == null) ReleaseHelpers.InitRelease();
+                string fnkey = destinationSubfolderName + "/" + Path.GetFileName(downloadUrl);
+                string result = (e.Error == null && !e.Cancelled) ? "success" : "error";
+                ReleaseHelpers.DownloadProg.AddOrUpdate(fnkey, result, (k, v) => result);
+                if (e.Error != null)
+                {
+                    ReleaseHelpers.LogEvent("[DownloadFolder]DownloadCompletedCallback: error: " + fnkey + ": " + e.Error.Message);
+                }
+                ReleaseHelpers.LogEvent("[DownloadFolder]DownloadCompletedCallback: fnkey: " + fnkey + " progress: " + result);
+            }
+            catch (Exception ex)
+            {
+                ReleaseHelpers.LogEvent("[DownloadFolder]DownloadCompletedCallback: catch: " + ex.Message);
             }
         }
     }
