@@ -239,6 +239,12 @@ namespace reseller.Releases.Ajax
 
                 ExecuteExeElevated(_offlineinstaller_TEMPPath, string.Format("\"{0}\" {1} {2}{3}", createISOPath, _offlineinstaller_TEMPPath, _offlineinstallerPath, createIsoFileName));
 
+                if (!System.IO.File.Exists(_offlineinstallerPath + createIsoFileName))
+                {
+                    ReleaseHelpers.LogEvent("ERROR. " + createIsoFileName + " was not created.");
+                    return false;
+                }
+
                 ReleaseHelpers.LogEvent("Created " + createIsoFileName + " successfully...");
                 Response.Write("<div class=\"progHeader\">Created " + createIsoFileName + " successfully...</div>");
 
