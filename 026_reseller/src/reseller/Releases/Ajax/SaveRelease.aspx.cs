@@ -161,7 +161,7 @@ namespace reseller.Releases.Ajax
             ReleaseHelpers.OutputAllLogs();
 
             #region Cleanup local files
-            if (ReleaseHelpers.GetConfigSettingLower("DeleteAllLocalFilesAtTheEnd").Equals("true"))
+            if (isDownloadLinks && ReleaseHelpers.GetConfigSettingLower("DeleteAllLocalFilesAtTheEnd").Equals("true"))
             {
                 forceDeleteDirectory(localBuildFolder);
                 forceDeleteDirectory(Path.Combine(localDownloadRootFolder, "PDBS"));
