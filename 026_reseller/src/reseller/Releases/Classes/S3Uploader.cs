@@ -23,6 +23,7 @@ namespace reseller.Releases.Classes
         private string _destinationFolder = "*.*";
         private string _taskprogress;
         private AsyncTaskDelegate _dlgt;
+        private volatile bool _failed;
 
         // constructor
         public S3Uploader(string fromFolder, string searchPattern, string destinationFolder)
@@ -78,6 +79,7 @@ namespace reseller.Releases.Classes
                 catch (AmazonS3Exception ex)
                 {
                     var emsg = ex.Message + " - " + ex.InnerException;
+                    this._failed = true;
 
                     ReleaseHelpers.LogEvent("[S3Uploader]ExecuteAsyncTask catch: " + emsg);
                     // Only S3 exceptions are caught. Any failure is recorded under the shared key
@@ -129,7 +131,7 @@ namespace reseller.Releases.Classes
         // End Async Method and compile info for the next async action
         public void OnEnd(IAsyncResult ar)
         {
-            this._taskprogress += "Upload completed at: " + DateTime.Now;
+            this._taskprogress += (this._failed ? "Upload failed to complete at: " : "Upload completed at: ") + DateTime.Now;
             ReleaseHelpers.LogEvent("[S3Uploader]OnEnd: " + this._taskprogress);
             // EndInvoke raises any exception that escaped the task, such as a non-S3 failure.
             this._dlgt.EndInvoke(ar);
