@@ -55,11 +55,11 @@ namespace reseller.Releases
                     {
                         using (var reader = new BinaryReader(httpResponse.GetResponseStream()))
                         {
-                            Byte[] lxFile = reader.ReadBytes(1024 * 1024 * 10);
-
-                            using (FileStream fs = new FileStream("34891.jpg", FileMode.Create))
+                            Byte[] lxFile;
+                            using (var ms = new MemoryStream())
                             {
-                                fs.Write(lxFile, 0, lxFile.Length);
+                                reader.BaseStream.CopyTo(ms);
+                                lxFile = ms.ToArray();
                             }
 
 
