@@ -113,7 +113,7 @@ namespace reseller.Releases
         #region Json
         /// <summary>
         /// Produces one "name":"value" pair without braces. Sanitize replaces quotes with
-        /// &amp;quot; and collapses whitespace; backslashes are not escaped.
+        /// &amp;quot;, escapes backslashes and collapses whitespace.
         /// </summary>
         public static string Json(string name, string value)
         {
@@ -249,6 +249,8 @@ namespace reseller.Releases
 
         public static string Sanitize(this string str)
         {
+            str = str.Replace("\\", "\\\\");
+
             // Quotes become &quot; rather than \", so a JSON consumer gets the entity text. GetStr
             // reverses this mapping.
             str = str.Replace("\"", "&quot;");
@@ -342,11 +344,11 @@ namespace reseller.Releases
 
                 foreach (var f in files)
                 {
-                    if (f.FullName.ToLower().Contains(fileContains.ToLower()))
+                    if (f.Name.ToLower().Contains(fileContains.ToLower()))
                     {
                         if (!string.IsNullOrEmpty(fileAlsoContains))
                         {
-                            if (f.FullName.ToLower().Contains(fileAlsoContains.ToLower()))
+                            if (f.Name.ToLower().Contains(fileAlsoContains.ToLower()))
                             {
                                 return f.FullName;
                             }
