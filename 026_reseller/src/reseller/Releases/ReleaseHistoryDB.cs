@@ -202,8 +202,8 @@ namespace reseller.Releases
                 sql.Append("CREATE TABLE dbo.xaf_ReleaseHistoryDownloadLinks( ");
                 sql.Append("PKey int IDENTITY(1,1) NOT NULL, ");
                 // ReleaseHistoryPKey is NOT NULL with no default. Rows inserted by AddDownloadLink
-                // with -1 leave it out, so the database has to supply a value for the insert to
-                // succeed.
+                // with -1 store -1 in it, since the database has no value to supply for the
+                // insert.
                 sql.Append("ReleaseHistoryPKey int NOT NULL, ");
                 sql.Append("UpgradeURL nvarchar(250) NULL, ");
                 sql.Append("UpgradeTxt nvarchar(250) NULL, ");
@@ -454,12 +454,12 @@ namespace reseller.Releases
             try
             {
                 StringBuilder sql = new StringBuilder("", capacity: 500);
-                // -1 means the links are not tied to a release yet, so the key column is left out
-                // of the insert entirely.
+                // -1 means the links are not tied to a release yet, so -1 is written as the key
+                // value directly.
                 if (ReleaseHistoryPKey == -1)
                 {
-                    sql.Append("INSERT INTO xaf_ReleaseHistoryDownloadLinks(UpgradeURL, UpgradeTxt, StandaloneURL, StandaloneTxt, AutoUpgradeURL, AutoUpgradeTxt, WindowsClient1URL, WindowsClient1Txt, WindowsClient2URL, WindowsClient2Txt, ServerAgent1URL, ServerAgent1Txt, ServerAgent2URL, ServerAgent2Txt, MacClient1URL, MacClient1Txt, MacClient2URL, MacClient2Txt, MacClient3URL, MacClient3Txt, IsLive)");
-                    sql.Append("                                     VALUES(@UpgradeURL, @UpgradeTxt, @StandaloneURL, @StandaloneTxt, @AutoUpgradeURL, @AutoUpgradeTxt, @WindowsClient1URL, @WindowsClient1Txt, @WindowsClient2URL, @WindowsClient2Txt, @ServerAgent1URL, @ServerAgent1Txt, @ServerAgent2URL, @ServerAgent2Txt, @MacClient1URL, @MacClient1Txt, @MacClient2URL, @MacClient2Txt, @MacClient3URL, @MacClient3Txt, @IsLive);");
+                    sql.Append("INSERT INTO xaf_ReleaseHistoryDownloadLinks(ReleaseHistoryPKey, UpgradeURL, UpgradeTxt, StandaloneURL, StandaloneTxt, AutoUpgradeURL, AutoUpgradeTxt, WindowsClient1URL, WindowsClient1Txt, WindowsClient2URL, WindowsClient2Txt, ServerAgent1URL, ServerAgent1Txt, ServerAgent2URL, ServerAgent2Txt, MacClient1URL, MacClient1Txt, MacClient2URL, MacClient2Txt, MacClient3URL, MacClient3Txt, IsLive)");
+                    sql.Append("                                     VALUES(-1, @UpgradeURL, @UpgradeTxt, @StandaloneURL, @StandaloneTxt, @AutoUpgradeURL, @AutoUpgradeTxt, @WindowsClient1URL, @WindowsClient1Txt, @WindowsClient2URL, @WindowsClient2Txt, @ServerAgent1URL, @ServerAgent1Txt, @ServerAgent2URL, @ServerAgent2Txt, @MacClient1URL, @MacClient1Txt, @MacClient2URL, @MacClient2Txt, @MacClient3URL, @MacClient3Txt, @IsLive);");
                 }
                 else
                 {
