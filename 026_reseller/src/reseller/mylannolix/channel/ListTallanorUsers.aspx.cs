@@ -14,7 +14,8 @@ namespace reseller.mylannolix.channel
         List<GladReseller> listTallanoruser = null;
         protected void Page_Load(object sender, EventArgs e)
         {
-            BindRepeater();
+            if (!IsPostBack)
+                BindRepeater();
         }
         protected void rptTallanorUsers_ItemCommand(object sender, RepeaterCommandEventArgs e)
         {
