@@ -396,9 +396,12 @@ namespace com.alvovio.scanengine.api
 							{
 								arraySize = Convert.ToInt32(remainingChunkSize);
 							}
-							// If the stream ends mid-chunk Read returns 0 and this loop never
-							// ends.
+							// If the stream ends mid-chunk Read returns 0 and the read fails.
 							size = stream.Read(buffer, 0, arraySize);
+							if (size == 0 && arraySize > 0)
+							{
+								throw new IOException("Connection closed in the middle of a chunk");
+							}
 					
 							resultStream.Write(buffer, 0, size);
 							resultStream.Flush();
