@@ -118,7 +118,7 @@ namespace com.alvovio.scanengine.api
 
                             long remBufRead = remainingToSend;
                             int localInputBufferLength = inputBuffer.Length;
-                            do
+                            while (remBufRead > 0)
                             {
                                 // Each chunk is at most 512 bytes; the last chunk shrinks to the
                                 // remaining count, e.g. 1100 bytes go as 512, 512 and 76.
@@ -145,7 +145,7 @@ namespace com.alvovio.scanengine.api
                                 // Counts down by the bytes actually read, so the loop runs until
                                 // the whole file length has been read.
                                 remBufRead = remBufRead - bytesRead;
-                            } while (remBufRead > 0);
+                            }
                             // Together with endOfFileBytes this ends the body with the zero-length
                             // chunk.
                             conn.Write(Encoding.ASCII.GetBytes(ICAPProvider.CRLF));
