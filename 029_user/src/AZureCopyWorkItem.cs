@@ -56,6 +56,16 @@ namespace user
 
                     newBlob.StartCopy(srcBlob);
                     newBlob.FetchAttributes();
+                    while (newBlob.CopyState != null && newBlob.CopyState.Status == CopyStatus.Pending)
+                    {
+                        System.Threading.Thread.Sleep(1000);
+                        newBlob.FetchAttributes();
+                    }
+                    if (newBlob.CopyState != null && newBlob.CopyState.Status != CopyStatus.Success)
+                    {
+                        a.Reason = "Copy not completed: " + newBlob.CopyState.Status;
+                        return a;
+                    }
 
                     GladDBFileMeta.CopyFileMetas("azure", mStorageInfo.bucket, OldPath, NewPath);
                     if (mDeleteSrc)
