@@ -187,6 +187,7 @@ namespace user
                 return Policies;
             }
             System.Diagnostics.Trace.WriteLine("[EnumerateTFAssignedAccessPolicy]" + TenantId + "," + TFId + "," + Policies.Count);
+            Policies = Policies.ConvertAll(p => new GladTeamFolderAccessPolicy(p.ToString()));
             Dictionary<string, GladTeamFolderAccessPolicy> lookups = new Dictionary<string, GladTeamFolderAccessPolicy>();
             foreach (GladTeamFolderAccessPolicy gap in Policies)
             {
@@ -214,7 +215,7 @@ namespace user
                     {
                         try
                         {
-                            // This marks the shared cached policy object, so every rule in the
+                            // This marks this call's copy of the policy object, so every rule in the
                             // tenant list is returned, with Assigned showing which ones belong to
                             // this folder.
                             lookups[nv.Name].Assigned = true;
@@ -248,6 +249,7 @@ namespace user
         {
             List<GladTeamFolderAccessPolicy> Policies = EnumerateTenantAccessPolicy(TenantId);
             if (Policies == null || Policies.Count == 0) return Policies;
+            Policies = Policies.ConvertAll(p => new GladTeamFolderAccessPolicy(p.ToString()));
             List<GladTeamFolderAccessPolicy> Aps= new List<GladTeamFolderAccessPolicy>();
             Dictionary<string, GladTeamFolderAccessPolicy> lookups = new Dictionary<string, GladTeamFolderAccessPolicy>();
             foreach (GladTeamFolderAccessPolicy gap in Policies)
