@@ -680,7 +680,7 @@ namespace user
 
 			try
 			{
-				HttpWebResponse response = webRequest.GetResponse() as HttpWebResponse;
+				using (HttpWebResponse response = webRequest.GetResponse() as HttpWebResponse)
 				if (response != null)
 				{
 					// There's a bug in the version of FW we are using, which doesn't
@@ -733,7 +733,7 @@ namespace user
 
 			try
 			{
-				HttpWebResponse response = webRequest.GetResponse() as HttpWebResponse;
+				using (HttpWebResponse response = webRequest.GetResponse() as HttpWebResponse)
 				if (response != null)
 				{
 					// There's a bug in the version of FW we are using, which doesn't
@@ -786,7 +786,7 @@ namespace user
 
 			try
 			{
-				HttpWebResponse response = webRequest.GetResponse() as HttpWebResponse;
+				using (HttpWebResponse response = webRequest.GetResponse() as HttpWebResponse)
 				if (response != null)
 				{
 					StreamReader reader = new StreamReader(response.GetResponseStream());
@@ -851,7 +851,7 @@ namespace user
 
 			try
 			{
-				HttpWebResponse response = webRequest.GetResponse() as HttpWebResponse;
+				using (HttpWebResponse response = webRequest.GetResponse() as HttpWebResponse)
 				if (response != null)
 				{
 					// There's a bug in the version of FW we are using, which doesn't
@@ -900,7 +900,7 @@ namespace user
 
 			try
 			{
-				HttpWebResponse response = webRequest.GetResponse() as HttpWebResponse;
+				using (HttpWebResponse response = webRequest.GetResponse() as HttpWebResponse)
 				if (response != null)
 				{
 					// There's a bug in the version of FW we are using, which doesn't
@@ -950,7 +950,7 @@ namespace user
 
 			try
 			{
-				HttpWebResponse response = webRequest.GetResponse() as HttpWebResponse;
+				using (HttpWebResponse response = webRequest.GetResponse() as HttpWebResponse)
 				if (response != null)
 				{
 					// There's a bug in the version of FW we are using, which doesn't
@@ -1004,7 +1004,7 @@ namespace user
 
 			try
 			{
-				HttpWebResponse response = webRequest.GetResponse() as HttpWebResponse;
+				using (HttpWebResponse response = webRequest.GetResponse() as HttpWebResponse)
 				if (response != null)
 				{
 					// There's a bug in the version of FW we are using, which doesn't
@@ -1059,7 +1059,7 @@ namespace user
 
 			try
 			{
-				HttpWebResponse response = webRequest.GetResponse() as HttpWebResponse;
+				using (HttpWebResponse response = webRequest.GetResponse() as HttpWebResponse)
 				if (response != null)
 				{
 					// There's a bug in the version of FW we are using, which doesn't
@@ -1119,7 +1119,7 @@ namespace user
 
 			try
 			{
-				HttpWebResponse response = webRequest.GetResponse() as HttpWebResponse;
+				using (HttpWebResponse response = webRequest.GetResponse() as HttpWebResponse)
 				if (response != null)
 				{
 					// There's a bug in the version of FW we are using, which doesn't
@@ -1167,7 +1167,7 @@ namespace user
 
 			try
 			{
-				HttpWebResponse response = webRequest.GetResponse() as HttpWebResponse;
+				using (HttpWebResponse response = webRequest.GetResponse() as HttpWebResponse)
 				if (response != null)
 				{
 					// There's a bug in the version of FW we are using, which doesn't
@@ -1215,7 +1215,7 @@ namespace user
 
 			try
 			{
-				HttpWebResponse response = webRequest.GetResponse() as HttpWebResponse;
+				using (HttpWebResponse response = webRequest.GetResponse() as HttpWebResponse)
 				if (response != null)
 				{
 					// There's a bug in the version of FW we are using, which doesn't
@@ -1271,7 +1271,7 @@ namespace user
 
 			try
 			{
-				HttpWebResponse response = webRequest.GetResponse() as HttpWebResponse;
+				using (HttpWebResponse response = webRequest.GetResponse() as HttpWebResponse)
 				if (response != null)
 				{
 					// There's a bug in the version of FW we are using, which doesn't
@@ -1319,7 +1319,7 @@ namespace user
 
 			try
 			{
-				HttpWebResponse response = webRequest.GetResponse() as HttpWebResponse;
+				using (HttpWebResponse response = webRequest.GetResponse() as HttpWebResponse)
 				if (response != null)
 				{
 					// There's a bug in the version of FW we are using, which doesn't
@@ -1367,7 +1367,7 @@ namespace user
 
 			try
 			{
-				HttpWebResponse response = webRequest.GetResponse() as HttpWebResponse;
+				using (HttpWebResponse response = webRequest.GetResponse() as HttpWebResponse)
 				if (response != null)
 				{
 					// There's a bug in the version of FW we are using, which doesn't
