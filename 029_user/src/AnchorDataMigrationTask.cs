@@ -100,7 +100,6 @@ namespace user
                             if (status == null)
                                 return false;
                         }
-                        continue;
                     }
 
                     if (fn.type == "folder")
@@ -200,7 +199,6 @@ namespace user
                                 return false;
                             }
                         }
-                        continue;
                     }
 
                     if (fn.type == "folder")
@@ -300,9 +298,10 @@ namespace user
                 gt.TaskName = "createfoldertask";
                 gt.Para = para;
                 gt.TaskPara1 = para.fn.path;
-                // The rebuilt job goes back to the async handler, and here the return value is not
-                // checked.
-                m_AsyncHandler.ScheduleTaskWithTimeout(gt, 50);
+                // The rebuilt job goes back to the async handler; if the handler cannot accept it,
+                // the folder is enumerated here instead.
+                if (-1 == m_AsyncHandler.ScheduleTaskWithTimeout(gt, 50))
+                    InternalCreateFolderSubtasks(para.ar, para.fn, para.UserId);
             }
         }
 
@@ -351,7 +350,6 @@ namespace user
                                 return false;
                             }
                         }
-                        continue;
                     }
 
                     if (childfn.type == "folder")
@@ -1010,7 +1008,8 @@ namespace user
         {
             GladSubtask gt = new GladSubtask();
             gt.TaskId = m_Task.TaskId;
-            gt.SubtaskId = CurrentSubtaskid++;
+            lock (m_SubTasks)
+                gt.SubtaskId = CurrentSubtaskid++;
             gt.TaskName = TaskName;
             gt.TaskPara1 = TaskPara1 + "\n" + lastModifed + "\n" + TotalSize.ToString();
             gt.TaskPara2 = TaskPara2;
@@ -1102,6 +1101,8 @@ namespace user
         public override void HandleSingleTask(GladSubtask subTask)
         {
             subTask.ProgressSize = 0;
+            string taskPara1 = subTask.TaskPara1;
+            string taskPara3 = subTask.TaskPara3;
             lock (m_RunningTask)
                 m_RunningTask.Add(subTask);
 
@@ -1117,10 +1118,12 @@ namespace user
 
             }
 
-            // A failed item gets one more try after re-authenticating the source client.
-            if (!b)
+            // A failed copy gets one more try after re-authenticating the source client.
+            if (!b && subTask.TaskName != "createfoldertask")
             {
                 m_AnchorClient.ReAuthClient();
+                subTask.TaskPara1 = taskPara1;
+                subTask.TaskPara3 = taskPara3;
                 b = InternalHandleCopyFile(subTask, m_AnchorClient, null);
             }
             if (!b)
