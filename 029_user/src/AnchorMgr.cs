@@ -51,7 +51,7 @@ namespace user
                     writer.Write(parameter);
                 }
 
-                HttpWebResponse response = request.GetResponse() as HttpWebResponse;
+                using (HttpWebResponse response = request.GetResponse() as HttpWebResponse)
                 if (response != null)
                 {
                     var serializer = new DataContractJsonSerializer(typeof(OAuthTokenAnchor));
@@ -115,7 +115,7 @@ namespace user
                     writer.Write(parameter);
                 }
 
-                HttpWebResponse response = request.GetResponse() as HttpWebResponse;
+                using (HttpWebResponse response = request.GetResponse() as HttpWebResponse)
                 if (response != null)
                 {
                     var serializer = new DataContractJsonSerializer(typeof(OAuthTokenAnchor));
