@@ -341,13 +341,6 @@ namespace user
              nv.Value = m_ProductType;
              list.Add(nv);
 
-            // This adds a second "ProductType" entry with value "true" after the real product
-            // type; how duplicates resolve depends on CreateUser.
-            nv = new NamedValue();
-            nv.Name = "ProductType";
-            nv.Value = "true";
-            list.Add(nv);
-
              nv = new NamedValue();
              nv.Name = "GuestUser";
              nv.Value = "true";
