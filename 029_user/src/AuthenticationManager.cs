@@ -38,6 +38,19 @@ namespace user
                 if (suser == null)
                     return result;
 
+                if (suser.IsActivated == false)
+                {
+                    result.Success = false;
+                    result.Reason = "User is disabled by admin";
+                    return result;
+                }
+                if (GladCloudDomain.IsDomainSuspened(suser.DomainId))
+                {
+                    result.Success = false;
+                    result.Reason = "Tenant is disabled";
+                    return result;
+                }
+
                 if (CheckProfileStatus(suser.DomainId) == false)
                 {
                     result = new LoginResult();
