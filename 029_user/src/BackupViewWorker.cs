@@ -145,7 +145,7 @@ namespace user
 
             string NormalizedPath = NormalizePath(RealPath, info);            
             
-            if (string.IsNullOrEmpty(path))
+            if (string.IsNullOrEmpty(NormalizedPath))
             {
                 r.Reason = FAILED_REASON.INVALID_PATH.ToString();
                 return r;
@@ -196,7 +196,7 @@ namespace user
             string NormalizedPath = NormalizePath(RealPath, info);
 
             
-            if (string.IsNullOrEmpty(path))
+            if (string.IsNullOrEmpty(NormalizedPath))
             {
                 r.Reason = FAILED_REASON.INVALID_PATH.ToString();
                 return r;
@@ -250,7 +250,7 @@ namespace user
 
             string NormalizedPath = NormalizePath(RealPath, info);
             
-            if (string.IsNullOrEmpty(path))
+            if (string.IsNullOrEmpty(NormalizedPath))
             {
                 r.Reason = FAILED_REASON.INVALID_PATH.ToString();
                 return r;
@@ -303,7 +303,7 @@ namespace user
 
             string NormalizedPath = NormalizePath(RealPath, info);
          
-            if (string.IsNullOrEmpty(path))
+            if (string.IsNullOrEmpty(NormalizedPath))
             {
                 r.Reason = FAILED_REASON.INVALID_PATH.ToString();
                 return r;
@@ -365,7 +365,7 @@ namespace user
             
             NormalizedPath = NormalizePath(RealPath, info);
             
-            if (string.IsNullOrEmpty(path))
+            if (string.IsNullOrEmpty(NormalizedPath))
             {
                 r.Reason = FAILED_REASON.INVALID_PATH.ToString();
                 return r;
@@ -384,7 +384,7 @@ namespace user
 
             NormalizedNewName = NormalizePath(RealNewName, info);
             
-            if (string.IsNullOrEmpty(path))
+            if (string.IsNullOrEmpty(NormalizedNewName))
             {
                 r.Reason = FAILED_REASON.INVALID_PATH.ToString();
                 return r;
@@ -446,7 +446,7 @@ namespace user
                         
             NormlaizedPath = NormalizePath(RealPath, info);
             
-            if (string.IsNullOrEmpty(path))
+            if (string.IsNullOrEmpty(NormlaizedPath))
             {
                 r.Reason = FAILED_REASON.INVALID_PATH.ToString();
                 return r;
@@ -506,7 +506,7 @@ namespace user
             
 
 
-            if (string.IsNullOrEmpty(path))
+            if (string.IsNullOrEmpty(NormalizedPath))
             {
                 r.Reason = FAILED_REASON.INVALID_PATH.ToString();
                 return r;
@@ -565,7 +565,7 @@ namespace user
             NormalizedPath = NormalizePath(RealPath, info);
            
 
-            if (string.IsNullOrEmpty(path))
+            if (string.IsNullOrEmpty(NormalizedPath))
             {
                 r.Reason = FAILED_REASON.INVALID_PATH.ToString();
                 return r;
@@ -624,7 +624,7 @@ namespace user
            
 
 
-            if (string.IsNullOrEmpty(path))
+            if (string.IsNullOrEmpty(NormlaizedPath))
             {
                 r.Reason = FAILED_REASON.INVALID_PATH.ToString();
                 return r;
@@ -694,7 +694,7 @@ namespace user
             
 
 
-            if (string.IsNullOrEmpty(path))
+            if (string.IsNullOrEmpty(NormlaizedPath))
             {
                 r.Reason = FAILED_REASON.INVALID_PATH.ToString();
                 return r;
