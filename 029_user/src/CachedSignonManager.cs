@@ -18,6 +18,7 @@ namespace user
         {
             System.Threading.ThreadStart starter = PurgeFunc;
             System.Threading.Thread t = new System.Threading.Thread(starter);
+            t.IsBackground = true;
             t.Start();
         }
         /// <summary>
@@ -520,13 +521,13 @@ namespace user
                          uc.Handle = null;
                          uc.m_Failed = true;
                          m_HandleCache[tfinalname] = uc;
-                         Trace.WriteLine("[Impersonation]failed logon:" + tfinalname + "," + tErr);
+                         Trace.WriteLine("[Impersonation]failed logon:" + lpszUsername + "," + lpszDomain + "," + tErr);
                          if (tErr == 1326)
                          {
                              if (!lpszUsername.StartsWith("g1_")//Don't want to remove entry from Portal
                                         && !lpszUsername.StartsWith("g_"))
                              {
-                                 Trace.WriteLine("[Impersonation]failed logon, registered:" + tfinalname + "," + tErr);
+                                 Trace.WriteLine("[Impersonation]failed logon, registered:" + lpszUsername + "," + lpszDomain + "," + tErr);
                                  if (tErr == 1326)//translate into other
                                      uc.m_LastError = 1329;
                                  else
@@ -536,7 +537,7 @@ namespace user
                              }
                              else
                              {
-                                 Trace.WriteLine("[Impersonation]failed logon, not registered:" + tfinalname + "," + tErr);
+                                 Trace.WriteLine("[Impersonation]failed logon, not registered:" + lpszUsername + "," + lpszDomain + "," + tErr);
                              }
                          }
                      }
