@@ -66,6 +66,9 @@ namespace user
             {
                 Trace.WriteLine($"[{nameof(CloudflareRest)}.{nameof(Delete)}] Failed: " + e.Message);
 
+                if (e.Response == null)
+                    throw;
+
                 // The server's 4xx and 5xx replies arrive here as WebException, so the error body
                 // is read from e.Response to keep the provider's error details in the typed
                 // result.
@@ -93,6 +96,9 @@ namespace user
             catch (WebException e)
             {
                 Trace.WriteLine($"[{nameof(CloudflareRest)}.{nameof(Get)}] Failed: " + e.Message);
+
+                if (e.Response == null)
+                    throw;
 
                 using (var response = (HttpWebResponse)e.Response)
                 {
@@ -143,6 +149,9 @@ namespace user
             {
                 Trace.WriteLine($"[{nameof(CloudflareRest)}.{nameof(Post)}] Failed: " + e.Message);
 
+                if (e.Response == null)
+                    throw;
+
                 using (var response = (HttpWebResponse)e.Response)
                 {
                     return response.ToCloudflareResult<TResult>();
@@ -186,6 +195,9 @@ namespace user
             catch (WebException e)
             {
                 Trace.WriteLine($"[{nameof(CloudflareRest)}.{nameof(Patch)}] Failed: " + e.Message);
+
+                if (e.Response == null)
+                    throw;
 
                 using (var response = (HttpWebResponse)e.Response)
                 {
@@ -232,6 +244,9 @@ namespace user
             catch (WebException e)
             {
                 Trace.WriteLine($"[{nameof(CloudflareRest)}.{nameof(Put)}] Failed: " + e.Message);
+
+                if (e.Response == null)
+                    throw;
 
                 using (var response = (HttpWebResponse)e.Response)
                 {
