@@ -426,6 +426,14 @@ namespace user
 
 
                 NamedValueTable.DeleteSetting(UserId, name, tag);
+                if (String.Compare(name, Common.HomeStorageServiceString, true) == 0
+                    && String.Compare(tag, "service_storage", true) == 0)
+                {
+                    lock (CACHE_LOCK)
+                    {
+                        m_HomeStorCfgCache.Remove(UserId.ToString());
+                    }
+                }
                 // The marker is written for any service_storage deletion, and its failure does not
                 // change the result; only a failed delete returns false.
                 if (String.Compare(tag, "service_storage", true) == 0)
