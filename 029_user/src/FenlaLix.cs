@@ -2381,6 +2381,7 @@ namespace user
             }
 
             UserTable.UpdateUserGuid(OldUserId, NewUserId);
+            nr.Success = true;
 
             try
             {
