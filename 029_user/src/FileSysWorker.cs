@@ -2787,7 +2787,7 @@ namespace user
         {
             string showdeleted = GetHdr("x-glad-showdeleted");
             bool bShowDeleted = false;
-            if (this.m_Client.FromDesktopClient)
+            if (this.m_Client != null && this.m_Client.FromDesktopClient)
                 return dr;
 
             if (!string.IsNullOrEmpty(showdeleted) && string.Compare(showdeleted, "1", true) == 0)
