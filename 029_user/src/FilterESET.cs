@@ -103,12 +103,12 @@ namespace user
         public bool StartSession()
         {
             Trace.WriteLine("[Filter][ESET]start session");
-            // Tick count keeps concurrent sessions in this process from sharing a temp file name.
-            m_File = GetTempLocation(System.DateTime.Now.Ticks.ToString(), System.DateTime.Now.Millisecond.ToString(), ".av");
+            // A new GUID keeps concurrent sessions in this process from sharing a temp file name.
+            m_File = GetTempLocation(Guid.NewGuid().ToString("N"), System.DateTime.Now.Millisecond.ToString(), ".av");
 
-            // DeleteOnClose makes the OS remove the file when the handle closes, even if no
-            // explicit delete runs.
-            m_FileStream = File.Create(m_File, 8192, FileOptions.DeleteOnClose);
+            // The file stays on disk after the handle closes so the scanner can read it; EndSession
+            // deletes it afterwards.
+            m_FileStream = File.Create(m_File, 8192);
             if (m_FileStream == null)
             {
                 throw new Exception("Failed to start scan session");
@@ -181,8 +181,7 @@ namespace user
             {
                 try
                 {
-                    // Delete failures are ignored; the file may already be gone because of
-                    // DeleteOnClose.
+                    // Delete failures are ignored; the file may already be gone.
                     File.Delete(m_File);
                 }
                 catch (Exception)
