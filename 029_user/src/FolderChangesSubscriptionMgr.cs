@@ -81,6 +81,7 @@ namespace user
                     desc.fromXml(servicestorage);
                     if (String.Compare(desc.Name, item.Dir) == 0)
                     {
+                        entry.Value = entry.Name; // containing the path, path = value
                         if (!TallanorCloud.IsServoEdition())
                             entry.Name = tokens[0].Replace(item.Dir, item.ShareName + " (Team Folder)"); // has to replace the path
                         else
