@@ -95,13 +95,18 @@ namespace user
                 if (ee.Response == null)
                     return false;
 
-                Stream stream = ee.Response.GetResponseStream();
-                if (stream == null)
-                    return false;
+                using (WebResponse errResp = ee.Response)
+                {
+                    Stream stream = errResp.GetResponseStream();
+                    if (stream == null)
+                        return false;
 
-                StreamReader reader = new StreamReader(stream);
-                string err = reader.ReadToEnd();
-                return false;
+                    using (StreamReader reader = new StreamReader(stream))
+                    {
+                        string err = reader.ReadToEnd();
+                    }
+                    return false;
+                }
             }
             finally
             {
