@@ -147,7 +147,7 @@ namespace user
                 }
 
                 //Reresolve
-                return ResolvePath(ParentPath, true); 
+                return ResolvePath(ParentPath, forRead); 
             }
 
             return res;
@@ -320,7 +320,7 @@ namespace user
                 {
                     if (string.Compare(gfn.DisplayName, Name, true) == 0)
                     {
-                        if (gfn.IsFolder)
+                        if (gfn.IsFolder || aIsFolder)
                         {
                             Res.Reason = FAILED_REASON.NS_FOLDER_ALREADY_EXISTS.ToString();
                             return Res;
