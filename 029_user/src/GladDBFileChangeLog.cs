@@ -1085,9 +1085,12 @@ namespace user
         {
             try
             {
-                // SQL Server limits a delete with TOP; the other databases use LIMIT.
+                // SQL Server limits a delete with TOP, PostgreSQL limits a ctid subquery, and the
+                // other databases use LIMIT.
                 using (DbCommand Cmd = (GladLogginDB.DBType == GalleTia.sqlserver) ?
                     CreateDBCmd("DELETE TOP(2000) FROM xaf_FileChangeLog WHERE (ResolvedUserId=@UserId) AND (TimeStamp<@TimeStamp)") :
+                    (GladLogginDB.DBSubType == GalleTia.postgres) ?
+                    CreateDBCmd("DELETE FROM xaf_FileChangeLog WHERE ctid IN (SELECT ctid FROM xaf_FileChangeLog WHERE (ResolvedUserId=@UserId) AND (TimeStamp<@TimeStamp) LIMIT 2000)") :
                     CreateDBCmd("DELETE FROM xaf_FileChangeLog WHERE (ResolvedUserId=@UserId) AND (TimeStamp<@TimeStamp) LIMIT 2000")
                     )
                 {
@@ -1569,8 +1572,8 @@ namespace user
                     // row could otherwise come back.
                     List<FenraTra> Pair = GetChangeLogsFromDataTableEx(dt, ChangeId);
 
-                    // The trimming below applies only to a result longer than 502 rows.
-                    if (Pair != null && Pair.Count > 502)
+                    // The trimming below applies to any non-empty result.
+                    if (Pair != null && Pair.Count > 0)
                     {
                         long lRef = Pair[Pair.Count - 1].ChangeId;
 
