@@ -23,9 +23,9 @@ namespace user {
         /// <summary>
         /// This is evaluated once when the type initializes, so the table check, and the schema
         /// creation if the table is missing, runs the first time the class is used. The
-        /// DisableDBFileMeta setting is not consulted here; only GetEnabled reads it.
+        /// DisableDBFileMeta setting is consulted here through GetEnabled.
         /// </summary>
-        public static bool m_Enabled = TableExists();
+        public static bool m_Enabled = GetEnabled();
 
         public static bool GetEnabled()
         {
@@ -170,9 +170,9 @@ namespace user {
 
             string DstContainerHash = null;
             string DstFileNameHash = null;
-            // The destination is hashed without trimming a trailing slash, unlike the delete
-            // above. A DstPath ending in "/" therefore gets an empty file name here.
-            DstContainerHash = ParsePathAsHash(DstPath, out DstFileNameHash);
+            // The destination is hashed with the same trailing slash trimming as the delete
+            // above, so the tags land on the file that was cleared.
+            DstContainerHash = ParsePathAsHash((DstPath.EndsWith("/") && DstPath.Length>1) ? DstPath.Substring(0,DstPath.Length-1) : DstPath, out DstFileNameHash);
 
 
             // Each tag is written in its own transaction. A failure on one tag is not reported and
@@ -205,12 +205,13 @@ namespace user {
                     AddParameter(DBCmd, "OldContainerHash", OldContainerHash);
                     ExecuteNonQuery(DBCmd);
                 }
+                return true;
             }
             catch (Exception excep)
             {
                 GladTrace.WriteLine("[FileMeta][UpdateFolderMetas]:" + StorageType + "," + Bucket + "," + OldContainerHash + "," + NewContainerHash + "," + excep.ToString());
             }
-            // False is returned on both the success and the failure path.
+            // False is returned on the failure path.
             return false;
         }
 
