@@ -292,7 +292,7 @@ namespace user
 
             HashSet<string> pickedFiles = new HashSet<string>();
             //lets break it down with the ' '
-            if (Tag.Contains(" "))
+            if (List != null && Tag.Contains(" "))
             {
                 foreach (GladTagEntry file in List)
                 {
@@ -303,8 +303,8 @@ namespace user
                 foreach (string subtag in subtags)
                 {
                     List<GladTagEntry> singleList = GetTaggedFiles(UserId, subtag, AdminId);
-                    // GetTaggedFiles returns null on failure, and Count on null throws here.
-                    if (singleList.Count > 0)
+                    // GetTaggedFiles returns null on failure, and that word is then skipped.
+                    if (singleList != null && singleList.Count > 0)
                     {
                         foreach (GladTagEntry file in singleList)
                         {
@@ -316,8 +316,8 @@ namespace user
                     }
                 }
             }
-            // Reached only after the phrase branch, which already dereferences List, so a null
-            // result with a space in the tag throws before this check.
+            // The phrase branch is skipped for a null result, so a failed lookup is reported
+            // here.
             if (List == null)
             {
                 System.Diagnostics.Trace.WriteLine("[tag]SearchFilesByTag, not found:" + UserId + "," + Tag);
