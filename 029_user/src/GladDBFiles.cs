@@ -204,6 +204,9 @@ namespace user
                                 RenameSingleItem(DomainId, UserId, node.FullPath, NewPath + "/" + node.Name);
                             }
                         }
+
+                        // Entries deeper below the moved folder keep their tail under NewPath.
+                        RenameFolder(DomainId, UserId, FileName, NewPath);
                     }
                 }
             }
@@ -282,8 +285,8 @@ namespace user
 
             try
             {
-                // The WHERE clause matches on FullPath alone and does not filter by UserId.
-                string sql = "UPDATE xaf_Files SET FullPath=@FullPath1, FileName=@FileName, PathHash=@PathHash, LastModify=@LastModify WHERE FullPath=@FullPath";
+                // The WHERE clause matches on UserId and FullPath.
+                string sql = "UPDATE xaf_Files SET FullPath=@FullPath1, FileName=@FileName, PathHash=@PathHash, LastModify=@LastModify WHERE UserId=@UserId AND FullPath=@FullPath";
 
                 using (DbCommand cmd = CreateDBCmd(sql))
                 {
@@ -295,6 +298,7 @@ namespace user
                     // the rename.
                     AddParameter(cmd, "PathHash", GetStringHash(PathNoName));
                     AddParameter(cmd, "FullPath", OldName);
+                    AddParameter(cmd, "UserId", UserId.ToLower());
                     AddParameter(cmd, "LastModify", DateTime.Now);
 
                     ExecuteNonQuery(cmd);
@@ -373,12 +377,12 @@ namespace user
             // then subfolders
             try
             {
-                string sql = "DELETE From xaf_Files WHERE UserId=@UserID AND PathHash=@PathHash ";
+                string sql = "DELETE From xaf_Files WHERE UserId=@UserID AND FullPath LIKE @Pattern ";
                 using (DbCommand cmd = CreateDBCmd(sql))
                 {
                     cmd.CommandType = CommandType.Text;
                     AddParameter(cmd, "UserId", UserId.ToLower());
-                    AddParameter(cmd, "PathHash", GetStringHash(FileName));
+                    AddParameter(cmd, "Pattern", FileName + "/%");
 
                     ExecuteNonQuery(cmd);
 
@@ -928,7 +932,7 @@ namespace user
                 }
 
                 // A trailing "/%" is added to the container, or only "%" when the slash is already
-                // there. The pattern is lowercased, while the filter keeps its case.
+                // there. Both the pattern and the filter keep their case.
                 if (!Container.EndsWith("/"))
                     Container += "/%";
                 else
@@ -937,7 +941,7 @@ namespace user
                 using (cmd)
                 {
                     AddParameter(cmd, "UserId", UserId.ToString().ToLower());
-                    AddParameter(cmd, "FullPath", Container.ToLower());
+                    AddParameter(cmd, "FullPath", Container);
                     AddParameter(cmd, "Pattern", Filter);
                     AddParameter(cmd, "OldTime", OldTime);
 
