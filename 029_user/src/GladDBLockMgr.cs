@@ -202,6 +202,7 @@ namespace user
                 {
                     AddParameter(cmd, "LockId", LockId);
                     ExecuteNonQuery(cmd);
+                    return true;
                 }
 
             }
@@ -268,7 +269,7 @@ namespace user
 
                             // update existing lock
                             cmd = CreateDBCmd("Update xaf_Locks SET LockId=@LockId,Value=@Value, LastAccessTime=@LastAccessTime " +
-                                "WHERE OwnerGuid=@OwnerGuid AND ObjectId=@ObjectId AND Tag=@Tag");
+                                "WHERE OwnerGuid=@OwnerGuid AND ObjectId=@ObjectId AND Tag=@Tag AND LockId=@OldLockId");
 
                             AddParameter(cmd, "LockId", NewLockId);
                             AddParameter(cmd, "Value", Value);
@@ -276,6 +277,7 @@ namespace user
                             AddParameter(cmd, "OwnerGuid", OwnerGuid);
                             AddParameter(cmd, "ObjectId", ObjectId);
                             AddParameter(cmd, "Tag", Tag);
+                            AddParameter(cmd, "OldLockId", dblock.LockId);
                         }
                         else // insert new
                         {
@@ -294,6 +296,13 @@ namespace user
                         using (cmd)
                         {
                             ExecuteNonQuery(dbConn, DbT, cmd);
+                        }
+
+                        if (dblock != null)
+                        {
+                            GladDBLock current = GetExistingLock(OwnerGuid, ObjectId, Tag, dbConn, DbT);
+                            if (current == null || !current.LockId.Equals(NewLockId))
+                                return Guid.Empty;
                         }
 
                         DbT.Commit();
