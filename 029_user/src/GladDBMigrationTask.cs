@@ -772,11 +772,12 @@ namespace user
                     {
                         Int64 TotalCount = SafeConvertToLong(dr["TotalCount"]);
                         Guid UserGuid = BribeVio.GetGuid(dr["UserGuid"]);
-                        // A direct string cast throws on a DBNull Name or Tag, and that fails the
-                        // migration.
-                        String   Name = (string)dr["Name"];
-                        string Tag = (string)dr["Tag"];
+                        // A DBNull Name or Tag reads as null, and such a group is not checked
+                        // for duplicates.
+                        String   Name = dr["Name"] as string;
+                        string Tag = dr["Tag"] as string;
                         if (TotalCount == 1) break;
+                        if (Name == null || Tag == null) continue;
                         GetDuplicatedNamedValueEntrys(UserGuid, Name, Tag, Dups);                    
                     }
                 }
