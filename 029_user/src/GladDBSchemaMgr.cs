@@ -16,9 +16,9 @@ namespace user
 
         public GladDBSchemaMgr(String ConnString)
         {
-            System.Diagnostics.Trace.WriteLine("[GladDBSchemaMgr]" + ConnString);
-            // The connection string is written to the trace log as it stands, including any
-            // credentials in it.
+            System.Diagnostics.Trace.WriteLine("[GladDBSchemaMgr]");
+            // The connection string is not written to the trace log, as it may hold
+            // credentials.
             m_Database = GladDatabaseMgr.GetDBByConnString(ConnString);
         }
 
