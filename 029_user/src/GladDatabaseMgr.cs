@@ -193,7 +193,14 @@ namespace user
 
                     Trace.WriteLine("[loggingdb]GetLoggingDatabase,done test db");
                 
-                    connectionString = ClusterSettings.GetSingleSetting("LogginDBConnString", "cluster_settings");
+                    try
+                    {
+                        connectionString = ClusterSettings.GetSingleSetting("LogginDBConnString", "cluster_settings");
+                    }
+                    catch (Exception ex)
+                    {
+                        Trace.WriteLine("[loggingdb]GetLoggingDatabase:clustersettings read failed:" + ex.Message);
+                    }
                     if (!string.IsNullOrEmpty(connectionString))
                         Trace.WriteLine("[loggingdb]GetLoggingDatabase:clustersettings");
                     else
