@@ -748,6 +748,7 @@ namespace user
                                     // the copy throws.
                                     for (int retry = 0; retry < 3; ++retry)
                                     {
+                                        uploadstm.Position = 0;
                                         rq = UploadSessionMgr.UploadChunk(SessionId, uploadstm, Offset, UploadSize, clusterconfig,  new Guid(Rtoken), this.m_DstPwd);
                                         if (rq != null && rq.Success)
                                             break;

@@ -1620,11 +1620,11 @@ namespace user
 
                 using (System.IO.MemoryStream ms = new System.IO.MemoryStream(TmpChunk))
                 {
-                    // A chunk is tried up to three times. The same MemoryStream is passed on every
-                    // attempt, so a retry relies on UploadChunk reading from the start of the
-                    // buffer again.
+                    // A chunk is tried up to three times. The MemoryStream is rewound before each
+                    // attempt, so every retry sends the whole chunk.
                     for (int i = 0; i < 3; i++)
                     {
+                        ms.Position = 0;
 
                         UploadResult = UploadSessionMgr.UploadChunk(ContextToken, ms, UploadedSize, MySize, m_StorageConfig, m_CurrentTeamFolder.DomainId, null);
 

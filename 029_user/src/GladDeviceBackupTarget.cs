@@ -161,13 +161,13 @@ namespace user
             try
             {
                 int SSCount = 0;
-                // Walks from the end of the ascending list, i.e. the newest snapshot first, for
+                // Walks from the start of the ascending list, i.e. the oldest snapshot first, for
                 // (total - limit) steps; with 9 snapshots and a limit of 6 it examines the three
-                // newest. Snapshots younger than BackupSnapshotDays are skipped but still use up a
+                // oldest. Snapshots younger than BackupSnapshotDays are skipped but still use up a
                 // step.
                 while (SSCount < esr.Snapshots.Count - SnapshotLimit)
                 {
-                    Snapshot ss = snsorted.Values[snsorted.Values.Count - SSCount - 1];
+                    Snapshot ss = snsorted.Values[SSCount];
 
                     if( BackupSnapshotDays != 0)
                     {
@@ -309,7 +309,7 @@ namespace user
 
                 // Only changes under this device's folder are processed; the device prefix is then
                 // stripped to give a path relative to the device root.
-                if (!ent.ResolvedFileName.StartsWith(TrimmedLoc))
+                if (!ent.ResolvedFileName.StartsWith(TrimmedLoc + "/") && ent.ResolvedFileName != TrimmedLoc)
                     continue;
 
                 AddProcessAudit(SeedDataAuditType.info, "CreateBackupSnapshot, process change:" + TargetName + "," + ent.ChangeId + ", " + ent.Action+","+ent.ResolvedFileName);
@@ -746,8 +746,8 @@ namespace user
                 }
 
                 // Files over 20 MiB (20971520 bytes) try the chunked session first; if that fails,
-                // control falls through to the single-stream upload with the same source stream,
-                // which has already been partly read.
+                // control falls through to the single-stream upload with the source stream opened
+                // again from the start.
                 if (SrcSize > 20971520)
                 {
                     if (HandleCopyLargeFile(gt, uri, sourceLastModified, SrcStream, SrcSize))
@@ -755,6 +755,12 @@ namespace user
                         client.Storage_SetLastModified(uri, sourceLastModified);
                         return true;
                     }
+                    SrcStream.Close();
+                    if (getresp != null)
+                        getresp.Close();
+                    SrcStream = GetRestoreSourceFileStream(gt.TaskPara1, out getresp, out SrcSize, out versionId);
+                    if (SrcStream == null)
+                        return false;
                 }
 
 
@@ -812,7 +818,7 @@ namespace user
                 {
                     // When the upload URL points at the file server's own upload handler, the file
                     // is written straight to disk through the ticket in "t=" instead of over HTTP.
-                    // This path returns true even when the upload fails and only logs the error.
+                    // This path returns false when the upload fails, after logging the error.
                     if (-1 != ur.Url.IndexOf("storage/filesvr.up"))
                     {
                         int ticketIdx = ur.Url.IndexOf("t=");
@@ -830,7 +836,7 @@ namespace user
                                 client.FireChangeNotification(FileSysOperationType.PUTUP.ToString(), uri, "" + SrcSize);//for preview purpose;
                             }
 
-                            return true;
+                            return uploadRet == FAILED_REASON.SUCCESS;
                         }
                     }
                 }
@@ -1261,8 +1267,8 @@ namespace user
                         long BufferSize = 4 * 256 * 1024;
                         byte[] Buffer = new byte[BufferSize];
                         long ttmpSize = 0;
-                        // Copies at most 1 MiB (4 * 256 * 1024) per read. A short source stops the
-                        // loop early without an error, so a truncated file can still be committed.
+                        // Copies at most 1 MiB (4 * 256 * 1024) per read. A short source throws,
+                        // so a truncated file is never committed.
                         while (ttmpSize < Size)
                         {
                             long Seg = Size - ttmpSize;
@@ -1273,7 +1279,7 @@ namespace user
                           
                             if (readinSeg <= 0)
                             {
-                                break;
+                                throw new Exception("Connection lost");
                             }
 
 
@@ -1436,11 +1442,11 @@ namespace user
 
                 using (MemoryStream PutStrem = new MemoryStream(copyBuffer))
                 {
-                    // Up to three attempts per chunk. The MemoryStream is not rewound between
-                    // attempts, so a retry after a partial read starts from the stream's current
-                    // position.
+                    // Up to three attempts per chunk. The MemoryStream is rewound before each
+                    // attempt, so every retry sends the whole chunk.
                     for (int retryCount = 0; retryCount < 3; retryCount++)
                     {
+                        PutStrem.Position = 0;
                         ur = UploadSessionMgr.UploadChunk(sessionId, PutStrem, ChunkStart, Seg, m_StorageConfig, new Guid(DomainId), null);
                         if (ur != null && ur.Success == true)
                         {
