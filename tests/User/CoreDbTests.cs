@@ -116,6 +116,22 @@ namespace FileServerSuite.Tests.User
             Assert.Null(GladAppSessionMgr.GetApplicationSession(AccessTicket.Encrypt(Guid.NewGuid() + "\n" + DateTime.Now.ToString("o"), 1)));
         }
 
+        [Fact]
+        public void FileIndexRenameKeepsOtherUsersAndFolderDeleteReachesNestedEntries()
+        {
+            string domain = Guid.NewGuid().ToString(), ann = Guid.NewGuid().ToString(), bob = Guid.NewGuid().ToString();
+            Assert.True(GladDBFiles.AddFileEntry(domain, ann, "docs/a.txt", 1));
+            Assert.True(GladDBFiles.AddFileEntry(domain, bob, "docs/a.txt", 1));
+            Assert.True(GladDBFiles.AddFileEntry(domain, ann, "docs/sub/deep/b.txt", 1));
+
+            GladDBFiles.ProcessFileChange(domain, ann, FileSysOperationType.FOT_RenameFile.ToString(), "docs/a.txt", "c.txt");
+            Assert.NotNull(GladDBFiles.GetFileEntry(ann, "docs/c.txt"));
+            Assert.NotNull(GladDBFiles.GetFileEntry(bob, "docs/a.txt"));
+
+            GladDBFiles.ProcessFileChange(domain, ann, FileSysOperationType.deletefolder.ToString(), "docs", "");
+            Assert.Null(GladDBFiles.GetFileEntry(ann, "docs/sub/deep/b.txt"));
+        }
+
         // The one-time upload ticket the file server hands out (FileSysWorker.UploadFile).
         static string UploadTicket(string path, DateTime made)
         {
