@@ -5,6 +5,7 @@ using System.IO;
 using System.Threading;
 using macclientshell;
 using PelleNex;
+using user;
 using Xunit;
 
 namespace FileServerSuite.Tests.Client
@@ -81,6 +82,20 @@ namespace FileServerSuite.Tests.Client
             byte[] stored = env.Protect(token);
             Assert.NotEqual(token, stored);
             Assert.Equal(token, env.Unprotect(stored));
+        }
+
+        [Fact]
+        public void ABackupSubTaskStoredWithoutItsLastParameterIsReadBack()
+        {
+            ClientOSEnv.SetOSEnvImpl(new MacClientEnv());
+            CSSettings.Initialize();
+            CSSettings.AddOrUpdateSetting("CurrentUser", "subtask-test@example.com", CSSettings.TagLastSession);
+            ClientCtrl.LoadSavedLoginSession();
+            BackupSyncSubTaskTable table = new BackupSyncSubTaskTable(Guid.NewGuid().ToString());
+            Assert.True(table.Initialize());
+            // a file to restore whose listing gave no modification time
+            table.AddSubTasks(new List<GladSubtask>() { new GladSubtask() { SubtaskId = 1, TaskName = "restorefile", TaskPara1 = "/a.txt", TaskPara2 = "/tmp/a.txt", TaskPara3 = null } });
+            Assert.Single(table.GetSubTasks(SubtaskStatus.pending.ToString(), 0, 10));
         }
 
         [Fact]

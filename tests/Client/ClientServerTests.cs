@@ -282,6 +282,33 @@ namespace FileServerSuite.Tests.Client
         }
 
         [Fact]
+        public void ASecondCreateOfAnOpenFileIsRefusedAndTheFileStillUploadsOnClose()
+        {
+            string email, root;
+            SignedIn(out email, out root);
+            string home = Directory.GetDirectories(Directory.GetDirectories(root)[0])[0];
+            SMB2Client smb;
+            ISMBFileStore store = Share(out smb);
+            try
+            {
+                NTStatus status;
+                object h = Open(store, "new.txt", AccessMask.GENERIC_WRITE, CreateDisposition.FILE_CREATE, CreateOptions.FILE_NON_DIRECTORY_FILE, out status);
+                Assert.Equal(NTStatus.STATUS_SUCCESS, status);
+                int written;
+                Assert.Equal(NTStatus.STATUS_SUCCESS, store.WriteFile(out written, h, 0, Encoding.UTF8.GetBytes("kept")));
+                Open(store, "new.txt", AccessMask.GENERIC_WRITE, CreateDisposition.FILE_CREATE, CreateOptions.FILE_NON_DIRECTORY_FILE, out status);
+                Assert.Equal(NTStatus.STATUS_OBJECT_NAME_COLLISION, status);
+                Assert.Equal(NTStatus.STATUS_SUCCESS, store.CloseFile(h));
+                string onServer = Path.Combine(home, "new.txt");
+                WaitUntil(() => File.Exists(onServer) && File.ReadAllText(onServer) == "kept", 60, "upload of new.txt");
+            }
+            finally
+            {
+                smb.Disconnect();
+            }
+        }
+
+        [Fact]
         public void AFileOpenedForWritingIsLockedOnTheServerUntilItIsReleased()
         {
             string email, root;
