@@ -90,9 +90,12 @@ namespace FileServerSuite.Tests.Server
                 return r.ReadToEnd();
         }
 
+        string m_Folder;
+
         XElement Call(string method, string pathAndQuery, params string[] headers)
         {
             VelteZoDescriptor d = new VelteZoDescriptor();
+            d.Folder = m_Folder;
             d.AccessKeyId = Account;
             d.SecretKey = Key;
             d.Bucket = "bucket1";
@@ -134,6 +137,18 @@ namespace FileServerSuite.Tests.Server
 
             // The download session signs a read of the blob that the client makes from the storage itself.
             Assert.Equal("hello azure", Send("GET", Field(Call("GET", "session/c.txt"), "Url"), null, null));
+        }
+
+        // A storage whose descriptor names a folder keeps its blobs below it; the file info looks there.
+        [Fact]
+        public void FileInfoLooksInTheStoragesFolder()
+        {
+            CloudStorageAccount account = new CloudStorageAccount(new StorageCredentials(Account, Key), new Uri(AccessPoint), null, null, null);
+            account.CreateCloudBlobClient().GetContainerReference("bucket1").GetBlockBlobReference("f1/x.txt").UploadText("12345");
+            m_Folder = "f1";
+            XElement info = Call("GET", "fileinfo/x.txt");
+            Assert.Equal("true", Field(info, "FileExist"));
+            Assert.Equal("5", Field(info, "Size"));
         }
     }
 }

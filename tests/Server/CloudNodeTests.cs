@@ -141,6 +141,11 @@ namespace FileServerSuite.Tests.Server
                 }
             }
 
+            public void Respond(int id, int code)
+            {
+                Send(CmdResponse, id, code, new byte[0]);
+            }
+
             public void Dispose()
             {
                 m_Client.Close();
@@ -223,6 +228,18 @@ namespace FileServerSuite.Tests.Server
                 string body;
                 Assert.Equal(HttpStatusCode.OK, Download("node-relay", "/share1/b.txt", out body));
                 Assert.Equal("from the node|77", body);
+            }
+        }
+
+        // Request ids start at 1, so a response with id 0 answers no request: it is refused and the node is served on.
+        [Fact]
+        public void ResponseWithPacketIdZeroLeavesTheNodeServed()
+        {
+            using (StorageNode node = new StorageNode(m_Server.RelayPort, "node-zero\ntoken1\nOffice PC"))
+            {
+                node.Respond(0, ResultSuccess);
+                string body;
+                Assert.Equal(HttpStatusCode.NotFound, Download("node-zero", "/share1/a.txt", out body));
             }
         }
     }

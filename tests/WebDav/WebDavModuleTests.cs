@@ -22,12 +22,17 @@ namespace FileServerSuite.Tests.WebDav
         public WebDavModuleTests(ServerFixture server)
         {
             m_Server = server;
+            Register(m_Email, "Secret1");
+        }
+
+        void Register(string email, string password)
+        {
             XNamespace ns = WcfClientLibBase.defaultns;
             XElement body = new XElement(ns + "RegisterAdminUser", new XElement(ns + "FirstName", "Dav"), new XElement(ns + "LastName", "User"),
-                new XElement(ns + "Email", m_Email), new XElement(ns + "Password", "Secret1"));
+                new XElement(ns + "Email", email), new XElement(ns + "Password", password));
             WcfClientLibBase client = new WcfClientLibBase();
             client.x_glad_sys_token = AccessTicket.GetSystemToken("test");
-            Result r = client.HttpPost(server.BaseUrl + "usermgmt.svc/registeruser", body.ToString(), typeof(Result), "RegisterAdminUserResult") as Result;
+            Result r = client.HttpPost(m_Server.BaseUrl + "usermgmt.svc/registeruser", body.ToString(), typeof(Result), "RegisterAdminUserResult") as Result;
             Assert.True(r != null && r.Success);
         }
 
@@ -101,6 +106,16 @@ namespace FileServerSuite.Tests.WebDav
             }
             Assert.Equal(HttpStatusCode.Created, Send("LOCK", "a.txt", null, cookie).StatusCode);
             Assert.Equal(HttpStatusCode.Unauthorized, Send("LOCK", "a.txt", null, "y-glad-dav=" + AccessTicket.Encrypt("x", 1)).StatusCode);
+        }
+
+        // Basic credentials split at the first ':' only, so a password may hold one.
+        [Fact]
+        public void SignInWithAColonInThePassword()
+        {
+            string email = "dav-" + Guid.NewGuid().ToString("N").Substring(0, 8) + "@example.com";
+            Register(email, "Sec:ret1");
+            using (HttpWebResponse r = Send("LOCK", "a.txt", Basic(email, "Sec:ret1")))
+                Assert.Equal(HttpStatusCode.Created, r.StatusCode);
         }
 
         [Fact]
