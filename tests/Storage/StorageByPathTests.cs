@@ -187,7 +187,7 @@ namespace FileServerSuite.Tests.Storage
             Assert.Equal("A", files["a.txt"]);
             Assert.Equal("BB", files["sub/b.txt"]);
 
-            // An unknown ticket is told in the body: the answer already streams when the ticket is read.
+            // An unknown ticket is refused (403) with the reason in the body.
             Assert.Equal("Access is denied: bad ticket", Send("GET", Node("multi.dn?f=" + Guid.NewGuid()), null, null, "x-glad-token", token).Text);
             Assert.Equal(403, Send("GET", Node("multi.dn?f=" + ticket.Text), null, null).Status);
             Assert.Equal(403, Send("POST", Node("multireq.dn"), Bytes("list=" + Uri.EscapeDataString(list)), "application/x-www-form-urlencoded", "x-glad-token", "bogus").Status);
