@@ -43,6 +43,22 @@ namespace FileServerSuite.Tests.Reseller
             Assert.Equal("/management/mylannolix/MTDashboard.aspx", login.Location);
         }
 
+        [Theory]
+        [InlineData("signup/")]
+        [InlineData("lannolixsignup/")]
+        public void FiveWrongCodesEndTheVerification(string brand)
+        {
+            string email = ResellerFixture.NewEmail();
+            WebFormsClient web = new WebFormsClient(site.BaseUrl);
+            web.Post(brand + "Default.aspx", "btnRegister", "inputEmail", email);
+            web.Post(brand + "info.aspx", "btnContinue", "inputCompany", "Acme", "inputName", "Ann Acme", "inputPhone", "555", "inputPassword", "Secret#1");
+            string code = Regex.Match(site.MailTo(email), @"Your Verification Code is (\d{6})").Groups[1].Value;
+            for (int i = 0; i < 5; i++)
+                web.Post(brand + "verify.aspx", "btnVerify", "inputCode", code == "111111" ? "222222" : "111111");
+            web.Post(brand + "verify.aspx", "btnVerify", "inputCode", code);
+            Assert.Equal("/management/" + brand + "Default.aspx", web.Location);
+        }
+
         [Fact]
         public void DefaultRefusesPublicMailAndSendsKnownPartnersToSignIn()
         {
