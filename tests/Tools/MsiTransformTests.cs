@@ -97,6 +97,26 @@ namespace FileServerSuite.Tests.Tools
             Assert.Contains("GTaskMMC.exe\t3\t9.9\t", files);
         }
 
+        // Elements closed by an end tag, and a lookup that matches anywhere in the column (exact='false').
+        [Fact]
+        public void TransformReadsEndTagsAndMatchesAnywhere()
+        {
+            string dir = MakeMsi();
+            string xml = Path.Combine(dir, "t.xml");
+            File.WriteAllText(xml, @"<msitransform>
+  <version productversion='1.0.0' productcode='{AAAAAAAA-0000-0000-0000-000000000003}' upgradecode='{BBBBBBBB-0000-0000-0000-000000000004}'></version>
+  <transforms>
+    <transform table='Property' lookupcol='Property' lookupvalue='reeti' exact='false' modifycol='Value' modifyvalue='bye'></transform>
+  </transforms>
+</msitransform>");
+
+            ProgramRunner.Run("MsiTransform", null, Path.Combine(dir, "a.msi"), xml);
+
+            string properties = Tool(dir, "msiinfo", "export", "a.msi", "Property");
+            Assert.Contains("Greeting\tbye", properties);
+            Assert.Contains("Manufacturer\tDemo", properties);
+        }
+
         [Fact]
         public void TransformTakesValuesFromFiles()
         {
