@@ -179,6 +179,37 @@ namespace FileServerSuite.Tests.Workers
             Assert.Equal("87", ClusterSettings.GetSingleUserSetting(a.DomainId, "Gone", "PendingPurgeVersionFolderEx"));
         }
 
+        // Versions younger than the policy's PurgeVerDays stay even over the version count, change-log slots younger
+        // than the retention stay, and the folder's stored usage counts each version once.
+        [Fact]
+        public void RetentionEnforcerKeepsRecentVersionsAndChangeLogs()
+        {
+            SingleUser a = TenantWithHome("Docs", "home");
+            string docs = Path.Combine(m_Dir, "home", VersionRoot, "gsync_Docs");
+            Directory.CreateDirectory(docs);
+            long now = DateTime.Now.ToFileTime() / 10000000 - 12935642800;
+            string[] contents = { "a", "bb", "cccc" };
+            for (int i = 0; i < contents.Length; i++)
+                File.WriteAllText(Path.Combine(docs, "r.txt@m#" + (now - 300 + 100 * i) + "^" + a.UserGuid), contents[i]);
+            string recent = Path.Combine(docs, "ChangeLog", (now / 100000 - 1).ToString()), old = Path.Combine(docs, "ChangeLog", (now / 100000 - 40).ToString());
+            Directory.CreateDirectory(recent);
+            Directory.CreateDirectory(old);
+            ClusterSettings.AddOrUpdateUserSetting(a.DomainId, "VersionCount@2", "2", "group_policy");
+            ClusterSettings.AddOrUpdateUserSetting(a.DomainId, "PurgeVerDays", "30", "group_policy");
+
+            Dictionary<string, string> settings = new Dictionary<string, string>
+            {
+                { "Enforcer", "true" }, { "EnforcerStartHour", CloudMonitorFixture.ThisHour() }, { "EnforcerEndHour", "23" },
+            };
+            using (m.Start(settings))
+                Assert.True(CloudMonitorFixture.WaitFor(() => ClusterSettings.GetSingleUserSetting(a.DomainId, "/Docs", "teamfolder_used") != null, 60));
+
+            Assert.Equal(3, Directory.GetFiles(docs).Length);
+            Assert.True(Directory.Exists(recent));
+            Assert.False(Directory.Exists(old));
+            Assert.Equal("7", ClusterSettings.GetSingleUserSetting(a.DomainId, "/Docs", "teamfolder_used"));
+        }
+
         // A team folder's backup target runs on the continuous schedule; the run (here failing, as neither this node's
         // namespace service nor the backup server answers) is recorded with the target and reported by mail.
         [Fact]
