@@ -232,6 +232,16 @@ namespace FileServerSuite.Tests.Workers
             Assert.EndsWith("\nFalse\nSeeding", ClusterSettings.GetSingleUserSetting(new Guid(folderId), "LastRun", GladBackupTarget.SettingTag));
         }
 
+        // A daily backup schedule whose start hour is now starts when the monitor comes up later in that hour.
+        [Fact]
+        public void DailyBackupStartsWithinItsStartHour()
+        {
+            ClusterSettings.AddOrUpdateSetting("ScheduleType", "0", "backup_settings");
+            ClusterSettings.AddOrUpdateSetting("StartTimeList", CloudMonitorFixture.ThisHour(), "backup_settings");
+            using (CloudMonitorRun run = m.Start(new Dictionary<string, string>()))
+                Assert.True(CloudMonitorFixture.WaitFor(() => run.Output.Contains("[Backup]Backup start:[daily]"), 50), run.Output);
+        }
+
         // With the server web app on its own port as this node (LocalNamespaceServer) and as the backup server, a team
         // folder's first backup lists the folder through the node, copies its files into the depot (the backup tenant's
         // file-server storage, which takes no snapshots), records the run as done and mails its success. A change and
