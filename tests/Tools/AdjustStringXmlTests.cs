@@ -29,5 +29,23 @@ namespace FileServerSuite.Tests.Tools
             Assert.Equal("com.brand.drive", m.DocumentElement.GetAttribute("package"));
             Assert.Equal("com.tallanor.cloud.Main", m.SelectSingleNode("//activity").Attributes["android:name"].Value);
         }
+
+        // Without a manifest path only strings.xml is rewritten.
+        [Fact]
+        public void RewritesStringsWithoutManifest()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            Directory.CreateDirectory(dir);
+            string input = Path.Combine(dir, "input.xml");
+            string strings = Path.Combine(dir, "strings.xml");
+            File.WriteAllText(input, "<resources><string name=\"app_name\">Brand Drive</string></resources>");
+            File.WriteAllText(strings, "<resources><string name=\"app_name\">Old</string></resources>");
+
+            ProgramRunner.Run("AdjustStringXml", null, input, strings);
+
+            XmlDocument s = new XmlDocument();
+            s.Load(strings);
+            Assert.Equal("Brand Drive", s.SelectSingleNode("//string[@name='app_name']").InnerText);
+        }
     }
 }
