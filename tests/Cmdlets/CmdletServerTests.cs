@@ -80,11 +80,14 @@ $ok = Get-GceLogin " + email + " 'Pass#1234' " + server + @"
 'login=' + $ok.Success + ',' + ($ok.Cookie -ne '') + ',' + $ok.User.Email
 $bad = Get-GceLogin " + email + " wrong " + server + @"
 'wrong=' + $bad.Success
+'fullurl=' + (Get-GceLogin " + email + " 'Pass#1234' " + server + @"/namespace/n.svc).Success
 $d = New-PSDrive -Name C1 -PSProvider CloudDriveProvider -Root / -Username " + email + " -Password 'Pass#1234' -ServerURL " + server + @"
 'drive=' + ($d.Token -ne $null -and $d.Token -ne '')");
             Expect(output, l => l.StartsWith("hello=") && l.Length > "hello=".Length);
             Expect(output, "login=True,True," + email);
             Expect(output, "wrong=False");
+            // The service's own address, without its last slash, names the same service.
+            Expect(output, "fullurl=True");
             Expect(output, "drive=True");
         }
 
@@ -286,6 +289,7 @@ $tf = (Get-GceTeamFolders " + tenant + " $t " + server + @").ShareList[0]
 'mkdir=' + (Add-GceDir Team/plans $b " + server + @").Success
 'revoke=' + (Remove-GceTenantTeamFolderUser -TenantId " + tenant + " -TeamFolderName Team -UserGuid " + r.Context + @" -LoginToken $t -ServerUrl " + server + @").Success
 'after=' + (((Get-GceDir '' $b " + server + @").Contents | ForEach-Object { $_.Key }) -join ',')
+'regrant=' + (Add-GceTenantTeamFolderUser " + tenant + " Team " + r.Context + @" $false $true $false $t " + server + @").Success
 'remove=' + (Remove-GceTenantTeamFolder " + tenant + " Team $t " + server + @").Success
 'left=' + @((Get-GceTeamFolders " + tenant + " $t " + server + @").ShareList).Count");
             Expect(output, "add=True");
@@ -297,6 +301,8 @@ $tf = (Get-GceTeamFolders " + tenant + " $t " + server + @").ShareList[0]
             Assert.True(Directory.Exists(Path.Combine(root, "Team", "plans")));
             Expect(output, "revoke=True");
             Expect(output, l => l.StartsWith("after=") && !l.Contains("Team"));
+            // Positional arguments bind in order (the rights are no longer on one Position).
+            Expect(output, "regrant=True");
             Expect(output, "remove=True");
             Expect(output, "left=0");
         }
