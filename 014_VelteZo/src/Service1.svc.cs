@@ -268,20 +268,7 @@ namespace VelteZo
             string parentRid = GetResourceIdByCache(Parent, client, write);
             if (parentRid == null) return null;
 
-            int offset = 0;
-            while (true)
-            {
-                BoxFolderItems fi = client.dir(parentRid, offset);
-                if (fi == null || fi.Entries.Length == 0) return null;
-
-                foreach (BoxEntry entry in fi.Entries)
-                {
-                    if (string.Compare(ShortName, entry.Name, true) == 0) return entry.Id;
-                }
-
-                offset += fi.Entries.Length;
-                if (offset >= fi.TotalCount) return null;
-            }
+            return GetChildResourceId(parentRid, ShortName, client);
         }
 
         [WebGet(UriTemplate = "jsondir/{*path}?f={folderonly}", BodyStyle = WebMessageBodyStyle.WrappedRequest, ResponseFormat = WebMessageFormat.Json)]
