@@ -89,8 +89,6 @@ namespace user
     [DataContract(Namespace = "")]
     public class NamedValueWithOwner: NamedValue
     {
-        private Guid _userguid;
-
         [DataMember(Order = 3)]
         public Guid UserGuid
         {
