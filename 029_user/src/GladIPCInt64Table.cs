@@ -2,6 +2,7 @@ using System;
 using System.Text;
 using System.Runtime.InteropServices;
 using System.Security.AccessControl;
+using System.Security.Principal;
 using System.Diagnostics;
 namespace user
 {
@@ -109,7 +110,8 @@ namespace user
             int iMaxSizeHi = (int)(ddMaxSize / (long)Int32.MaxValue);
             int iMaxSizeLow = (int)(ddMaxSize % (long)Int32.MaxValue);
 
-            System.Security.AccessControl.RawSecurityDescriptor sd = new RawSecurityDescriptor(ControlFlags.DiscretionaryAclPresent, null, null, null, null);
+            string userSid = WindowsIdentity.GetCurrent().User.Value;
+            System.Security.AccessControl.RawSecurityDescriptor sd = new RawSecurityDescriptor("D:P(A;;GA;;;SY)(A;;GA;;;BA)(A;;GA;;;" + userSid + ")");
             SECURITY_ATTRIBUTES sa1 = new SECURITY_ATTRIBUTES();
             sa1.nLength = Marshal.SizeOf(typeof(SECURITY_ATTRIBUTES));
             sa1.bInheritHandle = 1;
