@@ -604,10 +604,10 @@ namespace user
             string strName = null;
 
             string ts = LDAPEndPoint;
-            // A colon means the endpoint already names a port, for example "dc1:636". Appending
+            // A colon in the server name means it already names a port, for example "dc1:636". Appending
             // ":3268" would then give two ports, so the global-catalog attempt is skipped and null
             // is returned.
-            if (ts.Contains(':'))
+            if (m_LDAPSvr.Contains(':'))
                 return null;
 
             ts += ":3268";
@@ -701,12 +701,12 @@ namespace user
             Reason = "";
             try
             {
-                Trace.WriteLine("[Auth]LDAPAuthUser-UPN:" + m_FDomain + "," + cn + "," + LDAPEndPoint + "/" + m_Domain);
+                Trace.WriteLine("[Auth]LDAPAuthUser-UPN:" + m_FDomain + "," + cn + "," + LDAPEndPoint + "/" + m_SCopeOU + m_Domain);
                 if (m_AuthType == AuthenticationTypes.None) 
-					directoryObject = new DirectoryEntry(LDAPEndPoint + "/" + m_Domain,
+					directoryObject = new DirectoryEntry(LDAPEndPoint + "/" + m_SCopeOU + m_Domain,
 						cn, password); 
 				else
-					directoryObject = new DirectoryEntry(LDAPEndPoint + "/" + m_Domain,
+					directoryObject = new DirectoryEntry(LDAPEndPoint + "/" + m_SCopeOU + m_Domain,
 						cn, password, m_AuthType);
 
                 // DirectoryEntry binds lazily. Reading Name forces the bind with the supplied
@@ -890,7 +890,7 @@ namespace user
             string strName = null;
 
             string ts = LDAPEndPoint;
-            if (ts.Contains(':'))
+            if (m_LDAPSvr.Contains(':'))
                 return null;
 
             ts += ":3268";
