@@ -86,7 +86,17 @@ namespace user
             }
             catch(Exception)
             {
-
+                if (bSuccess)
+                {
+                    try
+                    {
+                        ClusterSettings.DeleteUserSetting(DomainId, UserId, ClusterSettings.SecurityObjectAcls + ObjectName, null);
+                    }
+                    catch (Exception)
+                    {
+                    }
+                }
+                bSuccess = false;
             }
             return bSuccess;
         }
@@ -114,7 +124,7 @@ namespace user
             }
             catch (Exception)
             {
-
+                bSuccess = false;
             }
             return bSuccess;
         }
