@@ -422,7 +422,13 @@ namespace user
         {
             try
             {
-                DataTable dt = GetData("SHOW INDEX FROM " + TableName + " where Key_name='" + IndexName + "'");
+                DataTable dt;
+                using (NpgsqlCommand cmd = new NpgsqlCommand("SELECT indexname FROM pg_indexes WHERE tablename=lower(@TableName) AND indexname=lower(@IndexName)"))
+                {
+                    cmd.Parameters.AddWithValue("@TableName", TableName);
+                    cmd.Parameters.AddWithValue("@IndexName", IndexName);
+                    dt = GetData(cmd);
+                }
                 if (dt.Rows.Count != 0)
                 {
                     Trace.WriteLine("[GladNpgsqlDatabase]TableExists, exist");
