@@ -241,6 +241,11 @@ namespace user
                     }
                 }
 
+                if (i < shares.Count && shares[i].ShareUid == ShareId)
+                {
+                    i++;
+                }
+
                 // A share left with neither read nor write after the denies is left out of the
                 // result.
                 if (sharefs.CanRead == true || sharefs.CanWrite == true)
