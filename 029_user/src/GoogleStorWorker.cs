@@ -1822,7 +1822,8 @@ namespace user
                     {
                         System.Diagnostics.Trace.WriteLine("[s3v4][RestoreFolder]RestorePreviousDeletedFile, match-2:" + Folder + "/" + GladNodeStorage.VersionFolder + "/" + fn.VerList[i].OrigKey + "," + Folder + "/" + fn.Key + "," + rver + "," + fn.VerList[i].Version + "," + fn.VerList[i].LastDeleteTick);
                     
-                        result = InternalCopyFile(Folder + "/" + GladNodeStorage.VersionFolder + "/" + fn.VerList[i].OrigKey, Folder + "/" + fn.Key, StorageInfo);
+                        string prefix = string.IsNullOrEmpty(Folder) ? "" : Folder + "/";
+                        result = InternalCopyFile(prefix + GladNodeStorage.VersionFolder + "/" + fn.VerList[i].OrigKey, prefix + fn.Key, StorageInfo);
                         if (!result.Success)
                         {
                             System.Diagnostics.Trace.WriteLine("[s3v4][RestorePreviousDeletedFile], not success:" + Folder + "/" + GladNodeStorage.VersionFolder + "/" + fn.VerList[i].OrigKey + "," + Folder + "/" + fn.Key+","+result.Reason);
@@ -1868,7 +1869,7 @@ namespace user
             {
                 // The result is not checked. If archiving fails, the restore still tries to copy
                 // the older version over the live file.
-                InternalBackupFileForDeleteWithTag(Folder + "/" + fn.Key, StorageInfo, fn.LastUpload, hdr_useriid);
+                InternalBackupFileForDeleteWithTag((string.IsNullOrEmpty(Folder) ? "" : Folder + "/") + fn.Key, StorageInfo, fn.LastUpload, hdr_useriid);
                 return RestorePreviousDeletedFile(Folder, fn, rver, StorageInfo);
             }
 

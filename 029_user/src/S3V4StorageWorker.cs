@@ -1587,7 +1587,8 @@ namespace user
                     if (fn.VerList[i].LastDeleteTick == 0 || fn.VerList[i].LastDeleteTick > rver)
                     {
                         Trace.WriteLine("[s3v4][RestoreFolder]RestorePreviousDeletedFile, match-2:" + Folder + "/" + "__vers__" + "/" + fn.VerList[i].OrigKey + "," + Folder + "/" + fn.Key + "," + rver + "," + fn.VerList[i].Version + "," + fn.VerList[i].LastDeleteTick);
-                        Result copyresult = InternalCopyFile(Folder + "/" + "__vers__" + "/" + fn.VerList[i].OrigKey, Folder + "/" + fn.Key, StorageInfo);
+                        string prefix = string.IsNullOrEmpty(Folder) ? "" : Folder + "/";
+                        Result copyresult = InternalCopyFile(prefix + "__vers__" + "/" + fn.VerList[i].OrigKey, prefix + fn.Key, StorageInfo);
                         if (!copyresult.Success)
                         {
                             Trace.WriteLine("[s3v4][RestorePreviousDeletedFile], not success:" + Folder + "/" + "__vers__" + "/" + fn.VerList[i].OrigKey + "," + Folder + "/" + fn.Key + "," + copyresult.Reason);
