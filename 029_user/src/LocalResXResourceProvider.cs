@@ -149,7 +149,7 @@ namespace user
                     if (CurrentId != CachedTeamConfigChangeId)
                     {
                         CachedTeamConfigChangeId = CurrentId;
-                        PageCache = new Dictionary<string, Dictionary<string, string>>();
+                        PageCache.Clear();
                     }
 
                     string FileKey = VirtualPath2FileName(culture.Name);
@@ -175,11 +175,13 @@ namespace user
                         string CultureBase = culture.Name.Substring(0, 2);
                         string FileKey2 = VirtualPath2FileName(CultureBase);
 
-                        if (!PageCache.ContainsKey(FileKey2))
+                        Dictionary<string, string> FieldValueDictionary2;
+                        if (!PageCache.TryGetValue(FileKey2, out FieldValueDictionary2))
                         {
-                            Dictionary<string, string> FieldValueDictionary2 = GladDBLocalize.GetTranslationByFileAndCulture(FileKey2, CultureBase);
-                            if (FieldValueDictionary2 != null)
-                            {
+                            FieldValueDictionary2 = GladDBLocalize.GetTranslationByFileAndCulture(FileKey2, CultureBase);
+                        }
+                        if (FieldValueDictionary2 != null)
+                        {
                                 PageCache[FileKey2] = FieldValueDictionary2;
 
                                 if (FieldValueDictionary == null)
@@ -200,8 +202,7 @@ namespace user
                                     if (!String.IsNullOrEmpty(FieldValueDictionary2[key]))
                                         FieldValueDictionary[key] = FieldValueDictionary2[key];
                                 }
-                            }//
-                        }
+                        }//
                     }
 
                     if ((FieldValueDictionary != null) && (FieldValueDictionary.ContainsKey(resourceKey)))
