@@ -1386,8 +1386,8 @@ namespace TorleTor
         /// Merges the raw paged listing into one node per key, with the raw entries for a key
         /// collected in VerList in ascending Version order. "ChangeLog" entries are left out. Keys
         /// containing "_$$folder$$" are folder deletion markers; they are held apart and applied to
-        /// the matching folder once every page has been read. If a page fails or comes back empty,
-        /// that page's raw result is returned as it stands instead of the merged one.
+        /// the matching folder once every page has been read. If a page fails, that page's raw
+        /// result is returned as it stands instead of the merged one; an empty page ends the listing.
         /// </summary>
         DirResult CloudDirEx(VelteZo.WcfClientLibStorage client, string Container, bool folderonly, Dictionary<string, FileNode> dict, bool includeDeletedNode)
         {
@@ -1402,9 +1402,13 @@ namespace TorleTor
             while (true)
             {
                 DirResult res = client.Storage_Dir(Container, Marker, 0, false);
-                if (!res.Success || res.Contents.Count == 0)
+                if (!res.Success)
                 {
                     return res;
+                }
+                if (res.Contents.Count == 0)
+                {
+                    break;
                 }
 
                 //Second stage merge pass

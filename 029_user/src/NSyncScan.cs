@@ -471,10 +471,10 @@ namespace user
                         return false;
                 }
                 else
-                    break;
+                    return false;
             }
 
-            return false;
+            return true;
         }
 
 
@@ -668,6 +668,8 @@ namespace user
                 CurRootFolder = CurRootFolder + "/" + BaseRelUri;
 
             GladDBDeviceNode oDevice = mDevice;
+            if (oDevice == null)
+                return false;
 
             Trace.WriteLine("[ScanNode]LoadCloudNodes:" + CurRootFolder);
 
@@ -812,8 +814,13 @@ namespace user
                     {
                         // Local times come from LocalDirEx as UTC in "u" format. A local file
                         // whose time could not be parsed has a null LastModified, and
-                        // DateTime.Parse then throws here.
-                        oNode.LocalModifyTime = DateTime.Parse(f.LastModified);
+                        // LocalModifyTime then stays at DateTime.MinValue.
+                        try
+                        {
+                            oNode.LocalModifyTime = DateTime.Parse(f.LastModified);
+                        }
+                        catch (Exception)
+                        { }
                         oNode.LocalSize = f.Size;
 
                         // Times within two minutes of each other, with equal sizes, count as
@@ -861,7 +868,12 @@ namespace user
                 {
                     Interlocked.Increment(ref mFileCount);
                     sf.LocalSize = f.Size;
-                    sf.LocalModifyTime = DateTime.Parse(f.LastModified);
+                    try
+                    {
+                        sf.LocalModifyTime = DateTime.Parse(f.LastModified);
+                    }
+                    catch (Exception)
+                    { }
                 }
 
                 // Attribute bit 2 is the Windows hidden flag. Hidden or tier-1-only local items
@@ -970,8 +982,8 @@ namespace user
 
         /// <summary>
         /// Collects every page of a cloud folder listing by following the marker. The marker is
-        /// treated as the end when it is empty or is the text "null". A failed or empty page
-        /// returns that page's result as it stands. For example, a first page with no entries gives
+        /// treated as the end when it is empty or is the text "null". A failed page returns that
+        /// page's result as it stands; an empty page ends the listing. For example, a first page with no entries gives
         /// Success true and an empty list.
         /// </summary>
         DirResult DirEx(Guid UserId, string Container)
@@ -992,9 +1004,14 @@ namespace user
             {
                 DirResult oResult = clientlib.Storage_Dir(Container, Marker, 0, false);
 
-                if (!oResult.Success || oResult.Contents.Count == 0)
+                if (!oResult.Success)
                 {
                     return oResult;
+                }
+
+                if (oResult.Contents.Count == 0)
+                {
+                    break;
                 }
 
                 foreach (FileNode oNode in oResult.Contents)
