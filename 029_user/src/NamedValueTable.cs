@@ -304,8 +304,8 @@ namespace user
             }
         }
         /// <summary>
-        /// Can return null when an exception is swallowed, and callers dereference the result
-        /// without checking.
+        /// Can return null when an exception is swallowed; callers then read the settings
+        /// directly from the table.
         /// </summary>
         static NamedValueUserCache GetUserCache( Guid UserGuid )
         {
@@ -345,7 +345,12 @@ namespace user
             if (!m_UseCache)
                 return NamedValueTable.RawGetSettings(UserGuid, Name, Tag);
             else
-                return GetUserCache(UserGuid).GetSettings( Name, Tag );
+            {
+                NamedValueUserCache UserCache = GetUserCache(UserGuid);
+                if (UserCache == null)
+                    return NamedValueTable.RawGetSettings(UserGuid, Name, Tag);
+                return UserCache.GetSettings( Name, Tag );
+            }
         }
 
         public static List<NamedValue> GetSettingsByTag( Guid UserGuid, string Tag )
@@ -353,7 +358,12 @@ namespace user
             if (!m_UseCache)
                 return NamedValueTable.RawGetSettingsByTag(UserGuid, Tag);
             else
-                return GetUserCache(UserGuid).GetSettingsByTag( Tag );
+            {
+                NamedValueUserCache UserCache = GetUserCache(UserGuid);
+                if (UserCache == null)
+                    return NamedValueTable.RawGetSettingsByTag(UserGuid, Tag);
+                return UserCache.GetSettingsByTag( Tag );
+            }
         }
     }
 }
