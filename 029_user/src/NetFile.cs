@@ -137,7 +137,7 @@ namespace user
             string tRest = Path.Substring(2);
             int tPos = tRest.IndexOf('\\');
             if (tPos == -1)
-                return Path;
+                return tRest;
             return tRest.Substring(0, tPos);
         }
 
