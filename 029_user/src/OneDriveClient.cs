@@ -174,7 +174,7 @@ namespace user
             // remote item ID rather than by a path under this drive's root.
             var directoryPath = $"{DrivesSubpath}{remoteItem.parentReference.driveId}/items/{remoteItem.id}{formattedpath}/children";
 
-            return DirInternal(BuildUri(directoryPath));
+            return DirInternal(new Uri(OneDriveAPI.BaseUri, directoryPath));
         }
         /// <summary>
         /// Fetches a further listing page from a full URL such as nextLink. The URL is used as
@@ -273,7 +273,7 @@ namespace user
                     writer.Flush();
                     writer.Close();
 
-                    HttpWebResponse resp = (HttpWebResponse)req.GetResponse();
+                    using (HttpWebResponse resp = (HttpWebResponse)req.GetResponse()) { }
                 }
             }
             catch (Exception ex)
@@ -334,7 +334,7 @@ namespace user
             string formattedpath = OneDriveAPI.FormatPath(relativepath);
 
             var downloadPath = $"{DrivesSubpath}{remoteItem.parentReference.driveId}/items/{remoteItem.id}{formattedpath}/content";
-            var req = GetRequest(HttpMethod.Get, BuildUri(downloadPath));
+            var req = GetRequest(HttpMethod.Get, new Uri(OneDriveAPI.BaseUri, downloadPath));
             // With redirects off, the redirect itself comes back and its Location header is the
             // download URL, instead of the file body being fetched.
             req.AllowAutoRedirect = false;
