@@ -55,6 +55,10 @@ namespace user
             OAuthError error;
             var oauth = new MicrosoftOAuth(string.Empty, clientId, secret, callback);
             oauth.TryUseRefreshToken(info.accesskey, out token, out error);
+            if (token == null)
+            {
+                throw new UnauthorizedAccessException(error != null ? error.Code + ": " + error.Description : "OAuth token refresh failed");
+            }
 
             return new OneDriveClient(info.GSD.Bucket, token);
         }
