@@ -212,6 +212,7 @@ namespace user
                 }
                 catch (Exception)
                 {
+                    throw;
                 }
             }
         }
