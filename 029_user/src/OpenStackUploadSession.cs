@@ -81,12 +81,17 @@ public class OpenStackUploadSession:SessionUploaderBase
             string responseString = "";
             try
             {
-                Stream responseStream = ((HttpWebResponse)e.Response).GetResponseStream();
-                if (responseStream != null)
+                using (HttpWebResponse errorResponse = (HttpWebResponse)e.Response)
                 {
-                    StreamReader reader = new StreamReader(responseStream);
-                    responseString = reader.ReadToEnd();
-                    responseString = responseString.Replace("\n", "\n[Putup]  ");
+                    Stream responseStream = errorResponse.GetResponseStream();
+                    if (responseStream != null)
+                    {
+                        using (StreamReader reader = new StreamReader(responseStream))
+                        {
+                            responseString = reader.ReadToEnd();
+                            responseString = responseString.Replace("\n", "\n[Putup]  ");
+                        }
+                    }
                 }
             }
             catch (Exception)
