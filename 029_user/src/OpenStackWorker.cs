@@ -528,6 +528,7 @@ namespace user
                 Dictionary<GetListParameters, string> parameters = new Dictionary<GetListParameters, string>();
                 parameters[GetListParameters.ItemLimit] = maxKeys + "";
                 parameters[GetListParameters.Delimiter] = "/";
+                retrykey = path;
                 path = GetRealPath(path, info1) + "/";
                 parameters[GetListParameters.Prefix] = path;
 
@@ -908,6 +909,7 @@ namespace user
             }
 
             Folder = AdjustPath(Folder, info1);
+            retryargumentpath = Folder;
 
             Folder = GetRealPath(Folder, info1);
             newname = HttpUtility.UrlDecode(newname);
@@ -1801,6 +1803,7 @@ namespace user
                                         }
 
                                         isEmpty = string.IsNullOrEmpty(openStackResult.marker);
+                                        parameters[GetListParameters.Marker] = openStackResult.marker;
                                     } while (!isEmpty);
                                 }
                             }
