@@ -36,8 +36,8 @@ namespace user
             ThreadStart myThreadDelegate = new ThreadStart(UpdateCache);
             m_WorkerThread = new Thread(myThreadDelegate);
 
-            // The thread is not a background thread, so it keeps the process alive until the loop
-            // ends.
+            // The thread is a background thread, so it does not keep the process alive.
+            m_WorkerThread.IsBackground = true;
             m_WorkerThread.Start();
         }
 
