@@ -55,7 +55,12 @@ namespace user
             {
                 Trace.WriteLine("[Sub][PathSubscription][onchange]match path:" + ce.Oper + "," + ce.Action + "," + ce.Path + "," + mSubscribers.Count + "," + mPath + "," + mPath1);
 
-                foreach (FileChangeSubscriberUserInterface subscriber in mSubscribers)
+                List<FileChangeSubscriberUserInterface> snapshot;
+                lock (mSubscribers)
+                {
+                    snapshot = new List<FileChangeSubscriberUserInterface>(mSubscribers);
+                }
+                foreach (FileChangeSubscriberUserInterface subscriber in snapshot)
                 {
                     subscriber.AddChange(ce);
                 }
@@ -64,20 +69,22 @@ namespace user
 
         public void RemoveShareSubscription(string ShareUid, string Email)
         {
-            // Removal inside foreach is only safe because the loop breaks right after it; only the
-            // first matching subscriber goes per call.
-            foreach (FileChangeSubscriberUserInterface subscriber in mSubscribers)
+            // The loop runs over a copy, so removal is safe; every matching subscriber goes, e.g.
+            // both the owner's and the recipient's entry of one share ACL.
+            lock (mSubscribers)
             {
-                if (subscriber.GetType() == typeof(ShareUserSubscribed))
+                foreach (FileChangeSubscriberUserInterface subscriber in mSubscribers.ToList())
                 {
-                    ShareUserSubscribed sus = (ShareUserSubscribed)subscriber;
-                    if (false == sus.mShare.ShareUid.Equals(new Guid(ShareUid)))
-                        continue;
-
-                    if (string.IsNullOrEmpty(Email) || string.Compare(sus.mShareAcl.UserEmail, Email, true) == 0)
+                    if (subscriber.GetType() == typeof(ShareUserSubscribed))
                     {
-                        mSubscribers.Remove(subscriber);
-                        break;
+                        ShareUserSubscribed sus = (ShareUserSubscribed)subscriber;
+                        if (false == sus.mShare.ShareUid.Equals(new Guid(ShareUid)))
+                            continue;
+
+                        if (string.IsNullOrEmpty(Email) || string.Compare(sus.mShareAcl.UserEmail, Email, true) == 0)
+                        {
+                            mSubscribers.Remove(subscriber);
+                        }
                     }
                 }
             }
