@@ -41,6 +41,8 @@ namespace user
 
         private DateTime mLastDownloadSendTime;
 
+        private Thread mBucketThread;
+
         /// <summary>
         /// Rereads the settings every 2 seconds on a thread that never ends, so enabling or
         /// threshold edits apply without restart. Only the default domain's settings are used.
@@ -56,11 +58,11 @@ namespace user
                     this.mAlertThreadCount = g.UpdateAlertThreshold;
                     this.mDownloadAlertThreadCount = g.DownloadAlertThreshold;
                     Trace.WriteLine("[sub][ransome][bw]" + mDefaultDomainId + "," + mEnabled + "," + mAlertThreadCount + "," + mDownloadAlertThreadCount);
-                    Thread.Sleep(2000);
                 }
                 catch (Exception)
                 {
                 }
+                Thread.Sleep(2000);
             }
         }
 
@@ -90,8 +92,13 @@ namespace user
             mLastSendTime = DateTime.Now.AddHours(-10);
             mLastDownloadSendTime = DateTime.Now.AddHours(-10);
 
+            if (mBucketThread != null && mBucketThread.IsAlive)
+                return;
+
             ThreadStart ts = new ThreadStart(BucketWorker);
             Thread t = new Thread(ts);
+            t.IsBackground = true;
+            mBucketThread = t;
             t.Start();
         }
 
