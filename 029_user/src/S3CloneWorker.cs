@@ -1116,6 +1116,7 @@ namespace user
             catch (Exception e)
             {
                 r.Status = "fail";
+                r.Success = false;
                 r.NextStep = e.Message;
             }
 
