@@ -89,7 +89,10 @@ namespace user
             request.WithDelimiter("/");
             request.WithPrefix(mKey);
 
-            Amazon.S3.Model.ListObjectsResponse response = mClient.ListObjects(request);
+            Amazon.S3.Model.ListObjectsResponse response;
+            do
+            {
+            response = mClient.ListObjects(request);
 
             if (response.CommonPrefixes != null && response.CommonPrefixes.Count != 0)
             {
@@ -114,6 +117,8 @@ namespace user
             // This is queued even when the level holds no objects; the delete item skips empty
             // batches.
             mTaskMan.AddTaskItem(new MultiDeleteWorkItem(mClient, multiObjectDeleteRequest));
+            request.WithMarker(response.NextMarker);
+            } while (response.IsTruncated);
             r.Success = true;
             return r;
         }
