@@ -1007,7 +1007,7 @@ namespace user
         /// are applied. Only the first page is read, so folders beyond the store's page size are
         /// cut short.
         /// </summary>
-        private List<FileNode> ListContentWithRealPath(string Folder, StorageInfo StorageInfo, bool LoadMeta, Amazon.S3.AmazonS3Client client)
+        private List<FileNode> ListContentWithRealPath(string Folder, StorageInfo StorageInfo, bool LoadMeta, Amazon.S3.AmazonS3Client client, bool ThrowOnError = false)
         {
             List<FileNode> FileList = new List<FileNode>();
 
@@ -1046,6 +1046,8 @@ namespace user
                 }
                 catch (System.Exception ex)
                 {
+                    if (ThrowOnError)
+                        throw;
                     return FileList;
                 }
 
@@ -1137,6 +1139,8 @@ namespace user
             }
             catch (System.Exception ex)
             {
+                if (ThrowOnError)
+                    throw;
             }
             return FileList;
         }
@@ -1154,7 +1158,7 @@ namespace user
             try
             {
                 string RealPath = GetRealPath(folder, StorageInfo, client, true);
-                List<FileNode> SpaceFileResult = ListContentWithRealPath(RealPath, StorageInfo, false, client);
+                List<FileNode> SpaceFileResult = ListContentWithRealPath(RealPath, StorageInfo, false, client, true);
 
                 Dictionary<string, string> FileMetaListForDeleted = GladDBFileMeta.GetFolderMetas(DB_BUCKET_DOMAIN, StorageInfo.bucket, RealPath, "last_delete");
 

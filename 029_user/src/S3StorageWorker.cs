@@ -804,6 +804,21 @@ namespace user
 
                     if (isFolder)
                     {
+                        string FolderDest = Dest;
+                        if (!FolderDest.EndsWith("/"))
+                            FolderDest += "/";
+
+                        ListObjectsRequest destRequest = new ListObjectsRequest();
+                        destRequest.WithBucketName(storageInfo.bucket);
+                        destRequest.WithDelimiter("/");
+                        destRequest.WithPrefix(FolderDest);
+                        ListObjectsResponse destResponse = client.ListObjects(destRequest);
+                        if (destResponse.CommonPrefixes.Count > 0 || destResponse.S3Objects.Count > 0)
+                        {
+                            ret.Success = false;
+                            ret.Reason = FAILED_REASON.RENAME_SAME_FILE_EXIST.ToString();
+                            return ret;
+                        }
 
                         string FolderOld = path;
                         if (!FolderOld.EndsWith("/"))
@@ -1345,6 +1360,11 @@ namespace user
 
         private List<FileNode> ListContent(string Folder, StorageInfo StorageInfo)
         {
+            return ListContent(Folder, StorageInfo, false);
+        }
+
+        private List<FileNode> ListContent(string Folder, StorageInfo StorageInfo, bool ThrowOnError)
+        {
             List<FileNode> nodes = new System.Collections.Generic.List<FileNode>();
 
             try
@@ -1374,6 +1394,8 @@ namespace user
                     }
                     catch (Exception e)
                     {
+                        if (ThrowOnError)
+                            throw;
                         return nodes;
                     }
 
@@ -1431,7 +1453,11 @@ namespace user
                     }
                 }
             }
-            catch (Exception) { }
+            catch (Exception)
+            {
+                if (ThrowOnError)
+                    throw;
+            }
 
             return nodes;
         }
@@ -1791,7 +1817,7 @@ namespace user
             Result ret = new Result();
             Dictionary<string, FileNode> orignodes = new Dictionary<string, FileNode>();
 
-            List<FileNode> nodes = ListContent(folder, StorageInfo);
+            List<FileNode> nodes = ListContent(folder, StorageInfo, true);
             foreach (FileNode fn in nodes)
             {
                 orignodes[fn.Key] = fn;

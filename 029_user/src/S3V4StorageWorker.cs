@@ -2693,7 +2693,7 @@ namespace user
             using (AmazonS3Client client = GetS3Client(StorageInfo))
             {
                 string realPath = GetRealPath(folder, StorageInfo, client, true);
-                List<FileNode> contents = ListContentWithRealPath(realPath, StorageInfo, false, client);
+                List<FileNode> contents = ListContentWithRealPath(realPath, StorageInfo, false, client, true);
 
                 Dictionary<string, string> metas = GladDBFileMeta.GetFolderMetas("s3", StorageInfo.bucket, realPath, "last_delete");
                 foreach (FileNode n in contents)
@@ -2889,7 +2889,7 @@ namespace user
             return contentlist;
         }
 
-        private List<FileNode> ListContentWithRealPath(string Folder, StorageInfo StorageInfo, bool LoadMeta, AmazonS3Client client)
+        private List<FileNode> ListContentWithRealPath(string Folder, StorageInfo StorageInfo, bool LoadMeta, AmazonS3Client client, bool ThrowOnError = false)
         {
             List<FileNode> contentlist = new List<FileNode>();
             Dictionary<string, string> lastUpdateDir = null;
@@ -2948,13 +2948,17 @@ namespace user
                     }
                     catch (Exception)
                     {
-                        // Any failing listing returns what was gathered so far rather than
-                        // throwing, so callers cannot tell a partial listing from a complete one.
+                        // Unless ThrowOnError is set, a failing listing returns what was gathered
+                        // so far, so callers cannot tell a partial listing from a complete one.
+                        if (ThrowOnError)
+                            throw;
                         return contentlist;
                     }
                 }
                 catch (Exception)
                 {
+                    if (ThrowOnError)
+                        throw;
                     return contentlist;
                 }
 
@@ -3070,6 +3074,8 @@ namespace user
             }
             catch (Exception)
             {
+                if (ThrowOnError)
+                    throw;
                 return contentlist;
             }
             } while (!string.IsNullOrEmpty(contNextToken));

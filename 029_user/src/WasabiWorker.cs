@@ -1061,7 +1061,7 @@ namespace user
         /// Lists a single level only (Delimiter "/", one page, no Marker loop), so folders with
         /// more keys than one page returns are cut short.
         /// </summary>
-        List<FileNode> ListContentWithRealPath(string Folder, StorageInfo StorageInfo, bool LoadMeta, AmazonS3Client client)
+        List<FileNode> ListContentWithRealPath(string Folder, StorageInfo StorageInfo, bool LoadMeta, AmazonS3Client client, bool ThrowOnError = false)
         {
 
             List<FileNode> result = new List<FileNode>();
@@ -1098,6 +1098,8 @@ namespace user
                 }
                 catch (Exception)
                 {
+                    if (ThrowOnError)
+                        throw;
                     return result;
                 }
 
@@ -1184,7 +1186,8 @@ namespace user
             }
             catch (Exception)
             {
-
+                if (ThrowOnError)
+                    throw;
             }
 
             return result;
@@ -1207,7 +1210,7 @@ namespace user
             try
             {
                 string realfolder = GetRealPath(folder, StorageInfo, client,true);
-                List<FileNode> folderdir = ListContentWithRealPath(realfolder, StorageInfo, false, client);
+                List<FileNode> folderdir = ListContentWithRealPath(realfolder, StorageInfo, false, client, true);
 
                 Dictionary<string, string> lastDeleteMetas = GladDBFileMeta.GetFolderMetas("wasabi", StorageInfo.bucket, realfolder, "last_delete");
 
