@@ -137,7 +137,8 @@ public class S3UploadSession : SessionUploaderBase
             return FAILED_REASON.S3_MISSING_UPLOADID;
 
         // Send back S3CompleteMultipartUpload
-        mCompletPartsReq.AppendLine("</CompleteMultipartUpload>");
+        if (!mCompletPartsReq.ToString().Contains("</CompleteMultipartUpload>"))
+            mCompletPartsReq.AppendLine("</CompleteMultipartUpload>");
         try
         {
             HttpWebRequest req = CreateUploadRequest("s3partcomplete;versionparts", mUploadId,config,DomainId);
