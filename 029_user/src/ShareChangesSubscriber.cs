@@ -34,7 +34,7 @@ namespace user
             ds.RemoveShareSubscription(ShareUid, Email);
  
             //now get rid of the ShareUserSubscribed...
-            foreach (ShareUserSubscribed sub in mShareUserList.Values)
+            foreach (ShareUserSubscribed sub in mShareUserList.Values.ToList())
             {
                 // Both DomainId and ShareUid must be GUID strings; new Guid throws on anything
                 // else and the exception goes to the caller.
@@ -44,15 +44,14 @@ namespace user
                 {
                     try
                     {
-                        // The removal happens inside the foreach, so the loop must break right
-                        // after it; going on would throw for a collection modified during
-                        // enumeration.
+                        // The loop walks a copy of the values, so removing entries here does not
+                        // disturb the enumeration.
                         mShareUserList.Remove(sub.mKey);
                     }
                     catch { }
-                    // Only the first match is removed per call, even with a null Email; a share
-                    // with both "_u" and "_n" entries keeps the other one.
-                    break;
+                    // Every match is removed per call, so with a null Email both "_u" and "_n"
+                    // entries of the share go.
+                    continue;
                 }
             }
         }
@@ -61,7 +60,7 @@ namespace user
         private void AddSubscription(string DomainId, string ShareUid, string Email)
         {
             // Subscribes the first unexpired matching ACL of a share whose stored filter enables
-            // some notice; a null Email takes the first such ACL.
+            // some notice; a null Email takes every such ACL.
             PeerShare peerShare = GladPeerShare.GetPeerShareById(new Guid(ShareUid));
             if (peerShare == null)
                 return; //share does not exist
@@ -101,9 +100,10 @@ namespace user
 
                     if (acl.DownloadNotification || acl.UploadNotification || acl.NotifyUpload)
                         AddSubcription(peerShare, acl);
-                    // Stops at the first ACL that passed the filter checks, even if all three
-                    // flags were false and nothing was added.
-                    break;
+                    // With an Email, stops at the first ACL that passed the filter checks, even if
+                    // all three flags were false and nothing was added.
+                    if (string.IsNullOrEmpty(Email) == false)
+                        break;
                 }
             }
             catch (Exception)
@@ -164,7 +164,7 @@ namespace user
 
         /// <summary>
         /// Startup pass: subscribes every unexpired ACL of every share whose stored filter enables
-        /// a notice; unlike AddSubscription it does not stop at the first ACL.
+        /// a notice; unlike AddSubscription with an Email it does not stop at the first ACL.
         /// </summary>
         public override void StartForChangeHandling()
         {
@@ -374,9 +374,9 @@ namespace user
                         if (string.Compare(PathParts[0], ShareName) != 0)//found it
                             continue;
 
-                        // Replace changes every occurrence of the share name, not only the leading
-                        // segment, e.g. "A/A/x" with Dir "/d" becomes "d/d/x".
-                        Path = Path.Replace(ShareName, sfs.Dir);
+                        // Only the leading segment is rewritten, e.g. "A/A/x" with Dir "/d"
+                        // becomes "d/A/x".
+                        Path = sfs.Dir + Path.Substring(ShareName.Length);
                         if (Path.StartsWith("/"))
                             Path = Path.Substring(1);
 
