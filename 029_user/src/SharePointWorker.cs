@@ -42,7 +42,7 @@ namespace user
         {
             //x-glad-altpath
 
-            string sAltPath = HttpUtility.UrlDecode(GetHdr("x-glad-altpath"));
+            string sAltPath = GetHdr("x-glad-altpath");
             if (!String.IsNullOrEmpty(sAltPath))
             {
                 if (sAltPath.StartsWith("/"))
