@@ -28,7 +28,11 @@ namespace VelteZo
             int Pos = ct.IndexOf("boundary=");
             if (Pos == -1)
                 throw new Exception("Bad form request");
-            m_Boundary = "--" + ct.Substring(Pos + 9);
+            string Bnd = ct.Substring(Pos + 9);
+            int Semi = Bnd.IndexOf(';');
+            if (Semi != -1)
+                Bnd = Bnd.Substring(0, Semi);
+            m_Boundary = "--" + Bnd.Trim().Trim('"');
             m_Req = req;
             m_StreamLength = rs.Length;
 

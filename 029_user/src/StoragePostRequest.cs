@@ -20,7 +20,11 @@ namespace user
             int iBnd = s.IndexOf("boundary=");
             if (iBnd == -1)
                 throw new Exception("Bad form request");
-            m_Boundary = "--" + s.Substring(iBnd + 9);
+            string sBnd = s.Substring(iBnd + 9);
+            int iSemi = sBnd.IndexOf(';');
+            if (iSemi != -1)
+                sBnd = sBnd.Substring(0, iSemi);
+            m_Boundary = "--" + sBnd.Trim().Trim('"');
             m_Req = req;
             m_StreamLength = rs.Length;
             while (!ReadPart(rs))
