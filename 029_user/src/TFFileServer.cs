@@ -213,7 +213,7 @@ namespace user
 
             // Saved credentials are used only when both the user name and the password are
             // present.
-            if (!String.IsNullOrEmpty(UserName) && !String.IsNullOrEmpty(Password)) UseDefaultCred = false;
+            UseDefaultCred = String.IsNullOrEmpty(UserName) || String.IsNullOrEmpty(Password);
 
 
             InstanceType = p[6];
