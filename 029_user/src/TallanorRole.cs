@@ -880,6 +880,9 @@ namespace user
             if (Role.DisableOneTimePasswordForShares)
                 DisableOneTimePasswordForShares = true;
 
+            if (Role.SyncDownThrottled)
+                SyncDownThrottled = true;
+
             // AddShortCutToDesktop defaults to true. Merging therefore keeps it true unless every
             // role has turned it off.
             if (Role.AddShortCutToDesktop)
