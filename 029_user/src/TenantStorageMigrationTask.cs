@@ -87,8 +87,9 @@ namespace user
 
             do
             {
-                // mIncludeVers is a shared setting, so only the first page of the first call sees
-                // it as true; it is reset right after each call to keep the scope narrow.
+                // mIncludeVers is a shared setting, so it is set before each page is listed and
+                // reset right after each call to keep the scope narrow.
+                ClusterSettings.mIncludeVers = true;
                 DirResult dr = m_origclient.Storage_Dir(Base, Marker, 0, false);
 
                 //Restore back current scope
@@ -575,6 +576,9 @@ namespace user
                 {
                     Rea = FAILED_REASON.TEMPOPRARY_FAILURE;
                 }
+
+                if (errRes != null)
+                    errRes.Close();
             }
             catch (Exception exOpen)
             {
