@@ -118,7 +118,16 @@ namespace user
                 if (aTask == null)
                     return;
 
-                Result rt = aTask.DoWork();
+                Result rt = null;
+                try
+                {
+                    rt = aTask.DoWork();
+                }
+                catch (Exception ex)
+                {
+                    rt = new Result();
+                    rt.Reason = ex.Message;
+                }
 
                 if (rt == null)
                 {
