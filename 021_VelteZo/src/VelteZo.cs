@@ -803,7 +803,7 @@ namespace VelteZo
                 result.Success = true;
                 result.SessionId = AddOpenstackSession(ur, Token, Path, Size, OrigSize, LastModified);                
             }
-            else if (string.Compare(ur.NextStep, "azuremultipart") == 0)  // azure turn
+            else if (string.Compare(ur.NextStep, "azuremultipart") == 0 || string.Compare(ur.NextStep, "azurepart") == 0)  // azure turn
             {
                 result.Success = true;
                 // Azure sessions always use 4 MiB chunks.

@@ -48,7 +48,7 @@ namespace user
                 ret.Success = true;
                 ret.SessionId = AddOpenstackSession(ur, Token, Path, Size, OrigSize, LastModified);
             }
-            else if (string.Compare(ur.NextStep, "azuremultipart") == 0)
+            else if (string.Compare(ur.NextStep, "azuremultipart") == 0 || string.Compare(ur.NextStep, "azurepart") == 0)
             {
                 ret.Success = true;
                 ret.ChunkSize = 4194304; //4 MB
