@@ -578,7 +578,7 @@ namespace user
         {
             string query = "delete from xaf_User where EmailLowerCase=@Email and DomainId=@DomainId";
             if(!delete)
-                query = "update xaf_User set IsDeleted=0 where EmailLowerCase=@Email and DomainId=@DomainId";
+                query = "update xaf_User set IsDeleted=1 where EmailLowerCase=@Email and DomainId=@DomainId";
 
             System.Diagnostics.Trace.WriteLine("[DeleteUser][utb]"+Email+","+DomainId + "," + query );
 
@@ -773,7 +773,7 @@ namespace user
             if (User2 == null)
                 return false;
 
-            return User1.UserGuid.Equals(User2.UserGuid);
+            return User1.DomainId.Equals(User2.DomainId);
         }
 
         /// <summary>
