@@ -680,7 +680,7 @@ namespace user
 
             sb.Append("<StorageDescriptor>");
             sb.Append("<Name>");
-            sb.Append(Name);
+            sb.Append(System.Security.SecurityElement.Escape(Name));
             sb.Append("</Name>");
 
             sb.Append("<Guid>{5F2D946D-EBE5-45ee-8F6E-EC37E9CDFEB5}</Guid>");

@@ -576,7 +576,7 @@ namespace VelteZo
 
             xmlBuilder.Append("<StorageDescriptor>");
             xmlBuilder.Append("<Name>");
-            xmlBuilder.Append(Name);
+            xmlBuilder.Append(System.Security.SecurityElement.Escape(Name));
             xmlBuilder.Append("</Name>");
             // The Guid written here is the same fixed value that Init tests to decide on
             // load-balancer endpoint lookup.
