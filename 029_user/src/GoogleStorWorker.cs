@@ -59,8 +59,8 @@ namespace user
         /// <summary>
         /// Backs up a file already resolved to its stored key. It copies the file to its versioned
         /// name and keeps the original, because copyonly is true. When bfi is null it looks the
-        /// file up first; a failed lookup or a missing file counts as success because there is
-        /// nothing to keep.
+        /// file up first; a missing file counts as success because there is nothing to keep, and a
+        /// failed lookup reports failure.
         /// </summary>
         private Result BackupFileWithRealPath(string path, StorageInfo StorageInfo, bool AddDeleteMark, Amazon.S3.AmazonS3Client client, BasicFileInfo bfi)
         {
@@ -70,7 +70,8 @@ namespace user
                 if (bfi == null || !bfi.Success)
                 {
                     Result result1 = new Result();
-                    result1.Success = true;
+                    if (bfi != null)
+                        result1.Reason = bfi.Reason;
                     return result1;
                 }
                 if (!bfi.FileExist)
@@ -434,8 +435,10 @@ namespace user
             string[] Bag = FileWithSuffixDelit.Split(new char[] { GladNodeStorage.VersionDelim });
 
             // The current live file is archived first, so restoring an old version never loses the
-            // newest one. Its result is not checked.
-            BackupFile(Folder + Bag[0], StorageInfo, false);
+            // newest one.
+            Result backup = BackupFile(Folder + Bag[0], StorageInfo, false);
+            if (backup == null || !backup.Success)
+                return backup;
 
             // The archived copy is moved, not copied, so this version is no longer listed
             // afterwards.
@@ -492,7 +495,7 @@ namespace user
         }
         /// <summary>
         /// Metadata lookup on a stored key. A missing object falls through to a folder check; other
-        /// S3 errors mean "not found" but still count as Success. LastUpload keeps the storage
+        /// S3 errors report failure. LastUpload keeps the storage
         /// time, while LastModified may be replaced by the time set in the metadata store.
         /// </summary>
         private BasicFileInfo InternalGetBasicFileInfoWithRealPath(string RealPath, StorageInfo StorageInfo, Amazon.S3.AmazonS3Client client, bool TestFolder)
@@ -528,8 +531,8 @@ namespace user
                 {
                     return this.InternalGetFolderInfo(RealPath, StorageInfo, client, TestFolder);
                 }
-                info.Success = true;
-                info.FileExist = false;
+                info.Success = false;
+                info.Reason = s3Error.Message;
             }
             catch (System.Exception ex)
             {
@@ -858,7 +861,7 @@ namespace user
         /// </summary>
         private DirResult AdjustDirResult(DirResult dr, string folder, StorageInfo StorageInfo, Amazon.S3.AmazonS3Client client, List<FileNode> DeletedFolders)
         {
-            if (dr == null || !dr.Success || dr.Contents == null || m_Client.FromDesktopClient)
+            if (dr == null || !dr.Success || dr.Contents == null || (m_Client != null && m_Client.FromDesktopClient))
                 return dr;
 
             Dictionary<string, FileNode> FileList = new Dictionary<string, FileNode>();
@@ -1363,6 +1366,8 @@ namespace user
 
                     Amazon.S3.Model.ListObjectsResponse odr = client.ListObjects(listRequest);
                     Marker = odr.NextMarker;
+                    if (string.IsNullOrEmpty(Marker) && odr.IsTruncated && odr.S3Objects.Count > 0)
+                        Marker = odr.S3Objects[odr.S3Objects.Count - 1].Key;
                     foreach (Amazon.S3.Model.S3Object S3Object in odr.S3Objects)
                     {                       
                         if (Pool == null)
@@ -1416,6 +1421,8 @@ namespace user
 
                     Amazon.S3.Model.ListObjectsResponse odr = client.ListObjects(listRequest);
                     Marker = odr.NextMarker;
+                    if (string.IsNullOrEmpty(Marker) && odr.IsTruncated && odr.S3Objects.Count > 0)
+                        Marker = odr.S3Objects[odr.S3Objects.Count - 1].Key;
                     // Folder metadata is copied once for every listing page, so large folders
                     // repeat this call.
                     GladDBFileMeta.CopyFolderMetas(DB_BUCKET_DOMAIN, StorageInfo.bucket, OldPath, NewPath, DeleteSrc);
@@ -1871,9 +1878,10 @@ namespace user
             System.Diagnostics.Trace.WriteLine("[s3v4][RestorePrevious]:" + fn.Key + "," + fn.Version + "," + rver);
             if (fn.Version > rver)
             {
-                // The result is not checked. If archiving fails, the restore still tries to copy
-                // the older version over the live file.
-                InternalBackupFileForDeleteWithTag((string.IsNullOrEmpty(Folder) ? "" : Folder + "/") + fn.Key, StorageInfo, fn.LastUpload, hdr_useriid);
+                // The older version is copied back only once the live file has been archived.
+                Result backup = InternalBackupFileForDeleteWithTag((string.IsNullOrEmpty(Folder) ? "" : Folder + "/") + fn.Key, StorageInfo, fn.LastUpload, hdr_useriid);
+                if (backup == null || !backup.Success)
+                    return backup;
                 return RestorePreviousDeletedFile(Folder, fn, rver, StorageInfo);
             }
 

@@ -1622,10 +1622,13 @@ namespace user
                 Trace.WriteLine("[s3v4][RestoreFolder]RestorePreviousFile, current file too new:" + Folder + "," + fn.Key + "," + fn.Version + "," + rver);
 
                 // At the bucket root no leading '/' is added.
+                Result backup;
                 if (string.IsNullOrEmpty(Folder)) //don't attach initial slash
-                    InternalBackupFileForDeleteWithTag(fn.Key, StorageInfo, fn.LastUpload, uid);
+                    backup = InternalBackupFileForDeleteWithTag(fn.Key, StorageInfo, fn.LastUpload, uid);
                 else
-                    InternalBackupFileForDeleteWithTag(Folder + "/" + fn.Key, StorageInfo, fn.LastUpload, uid);
+                    backup = InternalBackupFileForDeleteWithTag(Folder + "/" + fn.Key, StorageInfo, fn.LastUpload, uid);
+                if (backup == null || backup.Success != true)
+                    return backup;
 
                 return RestorePreviousDeletedFile(Folder, fn, rver, StorageInfo);
             }
@@ -1778,8 +1781,8 @@ namespace user
                 if(ex.ErrorCode == "NoSuchKey" || ex.ErrorCode == "NotFound")
                     return InternalGetFolderInfo(RealPath, StorageInfo, client, TestFolder);
 
-                bfi.Success = true;
-                bfi.FileExist = false;
+                bfi.Success = false;
+                bfi.Reason = ex.Message;
                 return bfi;
             }
             catch (Exception ex)
@@ -1962,7 +1965,8 @@ namespace user
                     Trace.WriteLine("[s3v4][BackupFileWithRealPath] failed to find" + path);
 
                     Result bad = new Result();
-                    bad.Success = true;
+                    if (bfi != null)
+                        bad.Reason = bfi.Reason;
                     return bad;
                 }
 
@@ -2363,7 +2367,9 @@ namespace user
             string[] parts = filename.Split(new char[] { '@' });
             // The current live file is backed up first so that restoring an old version does not
             // lose it. A missing live file still yields success from BackupFile.
-            BackupFile(folder + parts[0], StorageInfo, false);
+            Result backup = BackupFile(folder + parts[0], StorageInfo, false);
+            if (backup == null || backup.Success != true)
+                return backup;
             return InternalMoveFileEx(path, folder + parts[0], false, false);
         }
 
@@ -3247,7 +3253,7 @@ namespace user
         {
             //this is used for folder purges with version
 
-            if (dr == null || dr.Success != true || dr.Contents == null || m_Client.FromDesktopClient)
+            if (dr == null || dr.Success != true || dr.Contents == null || (m_Client != null && m_Client.FromDesktopClient))
             {
                 // Desktop clients get the listing without merged version entries.
                 GladTrace.WriteLine("[s3v4]adjustdir:" + folder + ", no need");

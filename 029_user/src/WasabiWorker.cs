@@ -63,15 +63,18 @@ namespace user
         Result BackupFileWithRealPath(string path, StorageInfo StorageInfo, bool AddDeleteMark, AmazonS3Client client, BasicFileInfo bfi)
         {
 
-            // A missing or unreadable source counts as success, because there is nothing to
-            // version. Callers therefore cannot tell "backed up" from "nothing to back up".
+            // A missing source counts as success, because there is nothing to version. Callers
+            // therefore cannot tell "backed up" from "nothing to back up". An unreadable source
+            // reports failure.
             if (bfi == null)
             {
                 bfi = InternalGetBasicFileInfoWithRealPath(path, StorageInfo, client, false);
                 if (bfi == null || bfi.Success == false)
                 {
                     Result fresult = new Result();
-                    fresult.Success = true;
+                    fresult.Success = false;
+                    if (bfi != null)
+                        fresult.Reason = bfi.Reason;
                     return fresult;
                 }
                 if (bfi.FileExist == false)
@@ -451,8 +454,10 @@ namespace user
             // The 9 skips the length of "__vers__/".
             string lastpart = path.Substring(verindex+9);
             string[] Allparts = lastpart.Split(new char[] { '@' });
-            // The backup result is ignored; the restore proceeds even if the backup fails.
-            BackupFile(prefix + Allparts[0], StorageInfo,false);
+            // The restore proceeds only if the current file was backed up.
+            Result backupResult = BackupFile(prefix + Allparts[0], StorageInfo,false);
+            if (backupResult == null || backupResult.Success == false)
+                return backupResult;
             result = InternalMoveFileEx(path, prefix + Allparts[0], false,false);
             return result;
         }
@@ -506,8 +511,7 @@ namespace user
         }
 
         /// <summary>
-        /// On NoSuchKey or NotFound, the path is retried as a folder. Other S3 errors report the
-        /// item as not existing, and non-S3 errors report failure.
+        /// On NoSuchKey or NotFound, the path is retried as a folder. Other errors report failure.
         /// </summary>
         BasicFileInfo InternalGetBasicFileInfoWithRealPath(string RealPath, StorageInfo StorageInfo, AmazonS3Client client, bool TestFolder)
         {
@@ -539,8 +543,8 @@ namespace user
 
                 if (ex.ErrorCode == "NoSuchKey" || ex.ErrorCode == "NotFound")
                     return InternalGetFolderInfo(RealPath, StorageInfo, client, TestFolder);
-                bfi.Success = true;
-                bfi.FileExist = false;
+                bfi.Success = false;
+                bfi.Reason = ex.Message;
             }
             catch (Exception ex)
             {
@@ -911,7 +915,7 @@ namespace user
         /// </summary>
         DirResult AdjustDirResult(DirResult dr, string folder, StorageInfo StorageInfo, AmazonS3Client client,List<FileNode> DeletedFolders)
         {
-            if (dr == null || dr.Success == false || dr.Contents == null || m_Client.FromDesktopClient)
+            if (dr == null || dr.Success == false || dr.Contents == null || (m_Client != null && m_Client.FromDesktopClient))
                 return dr;
 
             Dictionary<string, FileNode> mapofcurrentitems = new Dictionary<string, FileNode>();
@@ -1424,9 +1428,11 @@ namespace user
                          lor.Marker = Marker;
 
                     ListObjectsResponse response = client.ListObjects(lor);
-                    // NextMarker is returned only when a Delimiter is set; without one it may be
-                    // null even for a truncated listing, so only the first page gets deleted.
+                    // NextMarker is returned only when a Delimiter is set; without one, the last
+                    // key of a truncated page is used as the marker.
                     Marker = response.NextMarker;
+                    if (string.IsNullOrEmpty(Marker) && response.IsTruncated == true && response.S3Objects.Count > 0)
+                        Marker = response.S3Objects[response.S3Objects.Count - 1].Key;
 
                     foreach (var S3Object in response.S3Objects)
                     {
@@ -1493,6 +1499,8 @@ namespace user
                     ListObjectsResponse response = client.ListObjects(lor);
 
                     Marker = response.NextMarker;
+                    if (string.IsNullOrEmpty(Marker) && response.IsTruncated == true && response.S3Objects.Count > 0)
+                        Marker = response.S3Objects[response.S3Objects.Count - 1].Key;
 
                     // This runs once per listing page. It is repeated with the same arguments on
                     // every page.
@@ -1946,7 +1954,8 @@ namespace user
                     {
                         System.Diagnostics.Trace.WriteLine("[s3v4][RestoreFolder]RestorePreviousDeletedFile, match-2:" + Folder + "/__vers__/" + fn.VerList[i].OrigKey + "," + Folder + "/" + fn.Key + "," + rver + "," + fn.VerList[i].Version + "," + fn.VerList[i].LastDeleteTick);
 
-                        Result copyresult = InternalCopyFile(Folder + "/__vers__/" + fn.VerList[i].OrigKey, Folder + "/" + fn.Key, StorageInfo);
+                        string prefix = string.IsNullOrEmpty(Folder) ? "" : Folder + "/";
+                        Result copyresult = InternalCopyFile(prefix + "__vers__/" + fn.VerList[i].OrigKey, prefix + fn.Key, StorageInfo);
                         if (copyresult.Success == false)
                         {
                             System.Diagnostics.Trace.WriteLine("[s3v4][RestorePreviousDeletedFile], not success:" + Folder + "/__vers__/" + fn.VerList[i].OrigKey + "," + Folder + "/" + fn.Key + ","+ copyresult.Reason);
@@ -1986,9 +1995,10 @@ namespace user
 
             if (fn.Version > rver)
             {
-                // The result is ignored; the restore copy goes ahead even if the file could not be
-                // moved aside.
-                InternalBackupFileForDeleteWithTag(Folder + "/" + fn.Key, StorageInfo,fn.LastUpload,UserId);
+                // The restore copy goes ahead only once the file has been moved aside.
+                Result backupResult = InternalBackupFileForDeleteWithTag((string.IsNullOrEmpty(Folder) ? "" : Folder + "/") + fn.Key, StorageInfo,fn.LastUpload,UserId);
+                if (backupResult == null || backupResult.Success == false)
+                    return backupResult;
                 return RestorePreviousDeletedFile(Folder, fn, rver, StorageInfo);
             }
             else
