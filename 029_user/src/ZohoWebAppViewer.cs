@@ -371,14 +371,19 @@ namespace user
                 if (we.Response == null)
                     return null;
 
-                Stream dataStream = we.Response.GetResponseStream();
-                if (dataStream == null)
+                using (WebResponse errResponse = we.Response)
                 {
-                    return null;
-                }
+                    Stream dataStream = errResponse.GetResponseStream();
+                    if (dataStream == null)
+                    {
+                        return null;
+                    }
 
-                StreamReader reader = new StreamReader(dataStream);
-                Reason = reader.ReadToEnd();
+                    using (StreamReader reader = new StreamReader(dataStream))
+                    {
+                        Reason = reader.ReadToEnd();
+                    }
+                }
             }
 
             finally
