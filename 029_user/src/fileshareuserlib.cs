@@ -24,8 +24,7 @@ namespace user
         public void AddSubscription(string path,
             FileChangeSubscriberUserInterface usb)
         {
-            // Add and remove lock the dictionary, but OnChange and RemoveShareSubscription walk it
-            // with no lock. A concurrent add of a new path can make that walk throw.
+            // Add, remove, OnChange and RemoveShareSubscription all lock the dictionary.
             lock (mPathSubscriptions)
             {
                 // Any exception here is swallowed, so a failed add leaves no trace and is not
@@ -95,17 +94,23 @@ namespace user
            
             // Every path subscription of this user sees every change; each PathSubscription
             // decides for itself whether the change falls under its path.
-            foreach (PathSubscription ps in mPathSubscriptions.Values)
+            lock (mPathSubscriptions)
             {
-                ps.OnChange(ce);
+                foreach (PathSubscription ps in mPathSubscriptions.Values)
+                {
+                    ps.OnChange(ce);
+                }
             }
                 
         }
 
         public void RemoveShareSubscription(String ShareUid, String Email)
         {
-            foreach (PathSubscription ps in mPathSubscriptions.Values)
-                ps.RemoveShareSubscription(ShareUid, Email); 
+            lock (mPathSubscriptions)
+            {
+                foreach (PathSubscription ps in mPathSubscriptions.Values)
+                    ps.RemoveShareSubscription(ShareUid, Email); 
+            }
         }
 
     }
