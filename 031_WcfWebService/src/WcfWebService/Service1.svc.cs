@@ -70,7 +70,9 @@ namespace WcfWebService
                     {
                         nv.Value = "undefined";
 
-                        Guid idGuid = new Guid(nv.Name);
+                        Guid idGuid = WebServiceLib.IsGuid(nv.Name);
+
+                        if (idGuid == Guid.Empty || nodeList == null) continue;
 
                         foreach (AppNode node in nodeList)
                         {
@@ -2249,6 +2251,14 @@ namespace WcfWebService
             return result;
         }
 
+        private static bool CanManageUser(Guid CallerId, DBUser target)
+        {
+            if (target == null) return false;
+            if (CallerId == target.UserGuid) return true;
+            DBUser caller = UserTable.GetUserByUserId(CallerId);
+            return caller != null && caller.IsAdmin && caller.DomainId == target.DomainId;
+        }
+
         [WebInvoke(UriTemplate = "changeemail", BodyStyle = WebMessageBodyStyle.Wrapped, RequestFormat = WebMessageFormat.Xml, ResponseFormat = WebMessageFormat.Xml)]
         public Result UserChangeEmail(Guid UserId, string Email)
         {
@@ -2280,6 +2290,12 @@ namespace WcfWebService
                 if (user == null)
                 {
                     result.Reason = "User Not Found";
+                    return result;
+                }
+
+                if (!CanManageUser(gr.Guid, user))
+                {
+                    result.Reason = FAILED_REASON.CANNOT_RESET_OTHERS.ToString("f");
                     return result;
                 }
             }
@@ -2332,6 +2348,22 @@ namespace WcfWebService
 
             try
             {
+                GuidResult gr = WebServiceLib.GetUserIdByIdentityToken(token);
+
+                if (!gr.Success)
+                {
+                    result.Success = false;
+                    result.Reason = gr.Reason;
+                    return result;
+                }
+
+                if (!CanManageUser(gr.Guid, UserTable.GetUserByUserId(UserId)))
+                {
+                    result.Success = false;
+                    result.Reason = FAILED_REASON.CANNOT_RESET_OTHERS.ToString("f");
+                    return result;
+                }
+
                 UserTable.UpdateUserName(UserId, FirstName, LastName);
                 result.Success = true;
             }
