@@ -86,6 +86,18 @@ namespace FileServerSuite.Tests.User
         }
 
         [Fact]
+        public void SoftDeletedUserCannotSignIn()
+        {
+            string admin = NewEmail(), email = NewEmail();
+            Guid domain = NewTenant(admin);
+            Assert.True(FenlaLix.CreateUserEx(Guid.NewGuid(), "Bob", "User", email, "Secret#1", domain, false, "").Success);
+
+            UserTable.DeleteUser(email, domain, false);
+            Assert.True(UserTable.GetUserByEmail(email).IsDeleted);
+            Assert.Equal("ACCOUNT_ALREADY_DELETED", AuthenticationManager.Login(email, "Secret#1").Reason);
+        }
+
+        [Fact]
         public void ChangeNumberMovesWhenConfigurationChanges()
         {
             Guid id = Guid.NewGuid();
