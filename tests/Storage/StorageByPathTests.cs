@@ -114,6 +114,17 @@ namespace FileServerSuite.Tests.Storage
             Assert.Equal("posted", File.ReadAllText(Home("up", "posted.txt")));
         }
 
+        // A quoted boundary and a parameter after it, as some clients send the content type.
+        [Fact]
+        public void FormPostUploadTakesAQuotedBoundary()
+        {
+            string form = "--b0\r\nContent-Disposition: form-data; name=\"x_glad_token\"\r\n\r\n" + token + "\r\n"
+                + "--b0\r\nContent-Disposition: form-data; name=\"x_glad_altpath\"\r\n\r\nup/quoted.txt\r\n"
+                + "--b0\r\nContent-Disposition: form-data; name=\"file\"; filename=\"x.txt\"\r\n\r\nquoted\r\n--b0--\r\n";
+            Assert.Equal(200, Send("POST", Node("postupload.up"), Bytes(form), "multipart/form-data; boundary=\"b0\"; charset=utf-8").Status);
+            Assert.Equal("quoted", File.ReadAllText(Home("up", "quoted.txt")));
+        }
+
         // Without a token every upload handler answers 401 (its Status line is "401 Unauthorized").
         [Fact]
         public void UploadsWithoutTokenOrToAnotherUsersTokenAreRefused()
