@@ -128,6 +128,43 @@ namespace FileServerSuite.Tests.Storage
             OnSwift("Get-GceOpenStackStorageConfig bob swkey files -AccessPoint {ap} -DataAtRest $false", "files", port => "http://127.0.0.1:" + port + "/auth/v1.0");
         }
 
+        // A folder named with its container (##<container>/<folder>) is removed with the files in it, which go to that
+        // container's trash bin.
+        [Fact]
+        public void OpenStackRmDirWithAContainerPrefixRemovesTheFilesInThatContainer()
+        {
+            string root = Path.Combine(Path.GetTempPath(), "swift-" + Guid.NewGuid().ToString("N"));
+            int port = LoopbackPort.Free();
+            SwiftServer swift = new SwiftServer(root, port, "carol", "cakey");
+            swift.Start();
+            try
+            {
+                Directory.CreateDirectory(Path.Combine(root, "carol", "docs"));
+                string jobs = Path.Combine(root, "carol", "other", "Jobs");
+                Directory.CreateDirectory(jobs);
+                File.WriteAllText(Path.Combine(jobs, "a.txt"), "alpha");
+                VelteZoDescriptor d = new VelteZoDescriptor();
+                d.Guid = Guid.NewGuid().ToString();
+                d.Name = "Swift";
+                d.Endpoint = "http://127.0.0.1/gladhp/g.svc/";
+                d.AccessKeyId = "tenantName::carol";
+                d.UserName = "carol";
+                d.SecretKey = "cakey";
+                d.Bucket = "docs";
+                d.AccessPoint = "http://127.0.0.1:" + port + "/v2.0";
+                d.Folder = "";
+
+                Result r = new WcfClientLibStorage(null, d.toXml()).Storage_RmDir("##other/Jobs");
+                Assert.True(r.Success, r.Reason);
+                Assert.False(Directory.Exists(jobs));
+                Assert.Equal("alpha", File.ReadAllText(Path.Combine(root, "carol", "other", "g_trashbin", "Jobs", "a.txt")));
+            }
+            finally
+            {
+                swift.Stop();
+            }
+        }
+
         // Written here, not with HomeStorageJobs: the view serves listing and download only, of the devices of the user
         // its AccessKeyId names, at its namespace's root (a tenant admin's, whose home storage has no user folder).
         [Fact]
