@@ -86,5 +86,20 @@ namespace FileServerSuite.Tests.Storage
             d.SecretKey = "Sp#Pass1";
             HomeStorageJobs.Run(server, d.toXml(), (u, path) => At(library, u, path));
         }
+
+        // A '+' in a folder name reaches SharePoint as it is: the storage client hands the worker the path decoded once.
+        [Fact]
+        public void SharePointFolderNameKeepsItsPlus()
+        {
+            string library = Path.Combine(root, "sites", "prem", "Shared Documents");
+            Directory.CreateDirectory(library);
+            VelteZoDescriptor d = Home("http://127.0.0.1/sharepoint/g.svc/");
+            d.AccessPoint = service + "sites/prem";
+            d.AccessKeyId = "spuser";
+            d.SecretKey = "Sp#Pass1";
+            Result r = new VelteZo.WcfClientLibStorage(null, d.toXml()).Storage_MkDir("C++ notes");
+            Assert.True(r.Success, r.Reason);
+            Assert.True(Directory.Exists(Path.Combine(library, "C++ notes")));
+        }
     }
 }
