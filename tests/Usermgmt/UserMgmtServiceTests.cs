@@ -118,6 +118,38 @@ namespace FileServerSuite.Tests.Usermgmt
         }
 
         [Fact]
+        public void UsersChangeTheirOwnNameAndEmailButNotAnothers()
+        {
+            string adminEmail = NewEmail("ann");
+            string admin = NewTenant(adminEmail, 5);
+            string email = NewEmail("carl");
+            Assert.True(CreateUser(admin, email, "pw1").Success);
+            string user = Login(email, "pw1").Cookie;
+            LoginResult adminLogin = Login(adminEmail, "Secret1");
+            string adminId = adminLogin.User.UserGuid.ToString();
+            string userId = Login(email, "pw1").User.UserGuid.ToString();
+
+            Assert.False(Post<Result>("UserChangeName", "changename", user, "UserId", adminId, "FirstName", "Carl", "LastName", "User").Success);
+            Assert.False(Post<Result>("UserChangeEmail", "changeemail", user, "UserId", adminId, "Email", NewEmail("carl")).Success);
+            Assert.Equal("Ann", Post<QueryUserResult>("QueryUserInformation", "queryuser", admin, "UserGuid", adminId).FirstName);
+            Assert.True(Login(adminEmail, "Secret1").Success);
+
+            Assert.True(Post<Result>("UserChangeName", "changename", user, "UserId", userId, "FirstName", "Carlos", "LastName", "User").Success);
+            Assert.Equal("Carlos", Post<QueryUserResult>("QueryUserInformation", "queryuser", user, "UserGuid", userId).FirstName);
+        }
+
+        [Fact]
+        public void StorageServicesOfAUserListAttachedStoragesByName()
+        {
+            string admin = NewTenant(NewEmail("ann"), 5);
+            Assert.True(Post<Result>("PutMeta", "putmeta", admin, "Name", "Docs", "Value", "<storage/>", "Tag", "service_storage").Success);
+
+            MetaResult services = Post<MetaResult>("GetStorageServiceByUser", "getssbyuser", null, "Token", admin);
+            Assert.True(services.Success, services.Reason);
+            Assert.Equal("undefined", Assert.Single(services.MetaList, nv => nv.Name == "Docs").Value);
+        }
+
+        [Fact]
         public void CreateUserRefusesSecondAccountOfAnEmailAndUsersBeyondThePlan()
         {
             string admin = NewTenant(NewEmail("ann"), 3);
