@@ -64,6 +64,7 @@ namespace user
         {
             //succeed in cluster setting, create a name, value entry under the Domain
             bool bSuccess = false;
+            bool bObjectAclAdded = false;
             
             try
             {
@@ -72,6 +73,7 @@ namespace user
                 if (!bSuccess)
                     return bSuccess;
 
+                bObjectAclAdded = true;
                 for (int i = 0; i < 3; i++)
                 {
                     bSuccess = ClusterSettings.AddOrUpdateUserSetting(DomainId, ObjectName, Rights.ToString(), ClusterSettings.SecurityUserAcls + UserId);
@@ -79,24 +81,22 @@ namespace user
                     if (bSuccess)
                         return bSuccess;
                 }
-                
-                //ok, we need to delete the entry            
-                ClusterSettings.DeleteUserSetting(DomainId, UserId, ClusterSettings.SecurityObjectAcls + ObjectName, null);
-
             }
             catch(Exception)
             {
-                if (bSuccess)
-                {
-                    try
-                    {
-                        ClusterSettings.DeleteUserSetting(DomainId, UserId, ClusterSettings.SecurityObjectAcls + ObjectName, null);
-                    }
-                    catch (Exception)
-                    {
-                    }
-                }
                 bSuccess = false;
+            }
+
+            //ok, we need to delete the entry            
+            if (bObjectAclAdded)
+            {
+                try
+                {
+                    ClusterSettings.DeleteUserSetting(DomainId, UserId, ClusterSettings.SecurityObjectAcls + ObjectName, null);
+                }
+                catch (Exception)
+                {
+                }
             }
             return bSuccess;
         }
