@@ -815,12 +815,9 @@ namespace user
                         // Local times come from LocalDirEx as UTC in "u" format. A local file
                         // whose time could not be parsed has a null LastModified, and
                         // LocalModifyTime then stays at DateTime.MinValue.
-                        try
-                        {
-                            oNode.LocalModifyTime = DateTime.Parse(f.LastModified);
-                        }
-                        catch (Exception)
-                        { }
+                        DateTime LocalTime;
+                        if (DateTime.TryParse(f.LastModified, out LocalTime))
+                            oNode.LocalModifyTime = LocalTime;
                         oNode.LocalSize = f.Size;
 
                         // Times within two minutes of each other, with equal sizes, count as
@@ -868,12 +865,9 @@ namespace user
                 {
                     Interlocked.Increment(ref mFileCount);
                     sf.LocalSize = f.Size;
-                    try
-                    {
-                        sf.LocalModifyTime = DateTime.Parse(f.LastModified);
-                    }
-                    catch (Exception)
-                    { }
+                    DateTime LocalTime;
+                    if (DateTime.TryParse(f.LastModified, out LocalTime))
+                        sf.LocalModifyTime = LocalTime;
                 }
 
                 // Attribute bit 2 is the Windows hidden flag. Hidden or tier-1-only local items
