@@ -124,10 +124,10 @@ namespace FileServerSuite.Tests.Usermgmt
             string admin = NewTenant(adminEmail, 5);
             string email = NewEmail("carl");
             Assert.True(CreateUser(admin, email, "pw1").Success);
-            string user = Login(email, "pw1").Cookie;
-            LoginResult adminLogin = Login(adminEmail, "Secret1");
-            string adminId = adminLogin.User.UserGuid.ToString();
-            string userId = Login(email, "pw1").User.UserGuid.ToString();
+            LoginResult userLogin = Login(email, "pw1");
+            string user = userLogin.Cookie;
+            string userId = userLogin.User.UserGuid.ToString();
+            string adminId = Login(adminEmail, "Secret1").User.UserGuid.ToString();
 
             Assert.False(Post<Result>("UserChangeName", "changename", user, "UserId", adminId, "FirstName", "Carl", "LastName", "User").Success);
             Assert.False(Post<Result>("UserChangeEmail", "changeemail", user, "UserId", adminId, "Email", NewEmail("carl")).Success);
