@@ -138,7 +138,7 @@ namespace WelreTor
                         long _prop_noTypes_long = 12;
                         if (i.PropertyType == _prop_noTypes_long.GetType())
                         {
-                            i.SetValue(this, (long)(long)JsonObj[JsonPropertyName], null);
+                            i.SetValue(this, (long)JsonObj[JsonPropertyName], null);
                             continue;
                         }
 

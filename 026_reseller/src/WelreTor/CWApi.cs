@@ -1711,7 +1711,7 @@ namespace WelreTor
             CW_AgreementAddition firstAddition = ListAdditions.First();
 
             CW_AgreementAddition addition = updateAdditionQuantity(firstAddition.AgreementId, firstAddition.id, quantity);
-            if (addition != null && ((long)(addition.quantity + (double)0.01) == (long)(quantity + (double)0.01)))
+            if (addition != null && ((long)(addition.quantity + 0.01) == (long)(quantity + 0.01)))
             {
                 return true;
             }

@@ -261,13 +261,13 @@ namespace reseller.ReleaseLannoLix.Ajax
                         string[] split = newBullets.Split(new Char[] { '\n' });
                         for (int i = 0; i < split.Length; i++)
                         {
-                            if (ReleaseHistoryDB.AddDescription((int)PKey, split[i]))
+                            if (ReleaseHistoryDB.AddDescription(PKey, split[i]))
                                 ReleaseHelpers.AddValToCSV(ref bulletsBack, (i + 1).ToString(), "~");
                         }
                     }
                     else
                     {
-                        if (ReleaseHistoryDB.AddDescription((int)PKey, newBullets))
+                        if (ReleaseHistoryDB.AddDescription(PKey, newBullets))
                             bulletsBack = "1";
                     }
                 }
