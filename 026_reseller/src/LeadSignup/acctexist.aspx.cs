@@ -11,8 +11,7 @@ namespace LeadSignup
         {
             get
             {
-                string email = Session[Utility.session_email_str] as string;
-                return email;
+                return Session[Utility.session_email_str] as string;
             }
         }
 

@@ -1264,8 +1264,7 @@ namespace WelreTor
             entry.removeAllLocations = true;
 
             string endpoint = m_ApiEndpoint + "system/menuentries";
-            CWResult r = RequestService(endpoint, RequestType.POST, entry.ToJsonString(), true, ResponseType.JSON);
-            return r;
+            return RequestService(endpoint, RequestType.POST, entry.ToJsonString(), true, ResponseType.JSON);
         }
 
         public CWResult DeleteMenuEntry(Int64 id)
@@ -1316,8 +1315,7 @@ namespace WelreTor
             // Uses the TEXT response type, so ResultObject is the raw response body, not parsed
             // JSON.
             string endpoint = m_ApiEndpoint + "system/reports/" + Name + "?pageSize=1000";
-            CWResult r = RequestService(endpoint, RequestType.GET, null, true, ResponseType.TEXT);
-            return r;
+            return RequestService(endpoint, RequestType.GET, null, true, ResponseType.TEXT);
         }
 
 

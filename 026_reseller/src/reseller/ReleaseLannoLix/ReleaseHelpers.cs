@@ -376,8 +376,7 @@ namespace reseller.ReleaseLannoLix
         public static bool IsNumeric(this string input)
         {
             double d;
-            bool isNum = double.TryParse(input, out d);
-            return isNum;
+            return double.TryParse(input, out d);
         }
 
         public static int ObjToInt(object obj)

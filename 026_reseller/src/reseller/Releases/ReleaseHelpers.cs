@@ -311,8 +311,7 @@ namespace reseller.Releases
             double itemp;
             // Uses the current culture's number format. NaN and infinity symbols also count as
             // numeric.
-            bool result = Double.TryParse(input, out itemp);
-            return result;
+            return Double.TryParse(input, out itemp);
         }
 
         public static int ObjToInt(object obj)

@@ -110,9 +110,7 @@ namespace reseller.ReleaseLannoLix.Classes
             _taskprogress = "Upload started at: " + System.DateTime.Now + ". ";
             ReleaseHelpers.LogEvent("[S3Uploader]OnBegin: " + _taskprogress);
             _dlgt = new AsyncTaskDelegate(ExecuteAsyncTask);
-            IAsyncResult result = _dlgt.BeginInvoke(cb, extraData);
-
-            return result;
+            return _dlgt.BeginInvoke(cb, extraData);
         }
 
         public void OnEnd(IAsyncResult ar)

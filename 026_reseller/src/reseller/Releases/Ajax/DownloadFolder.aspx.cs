@@ -319,8 +319,7 @@ namespace reseller.Releases.Ajax
         protected string ExtractVersion(string fileNamePrefix, string url, string extension)
         {
             int si = url.IndexOf(fileNamePrefix) + fileNamePrefix.Length;
-            string ei = url.Substring(si).Replace(extension, "");
-            return ei;
+            return url.Substring(si).Replace(extension, "");
         }
 
         protected string ExtractBuild(string csVersion)

@@ -124,8 +124,7 @@ namespace reseller.Releases.Classes
             this._dlgt = new AsyncTaskDelegate(this.ExecuteAsyncTask);
             // Runs ExecuteAsyncTask on a thread-pool thread; the page's callback fires when it
             // returns.
-            IAsyncResult result = this._dlgt.BeginInvoke(cb, extraData);
-            return result;
+            return this._dlgt.BeginInvoke(cb, extraData);
         }
 
         // End Async Method and compile info for the next async action
