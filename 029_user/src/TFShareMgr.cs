@@ -212,9 +212,9 @@ namespace user
         }
 
         /// <summary>
-        /// Fallback listing over WMI. It returns 0 on success, 5 when the message holds the
-        /// access-denied HRESULT, 9998 for RPC server unavailable, and ERROR_UNKNOWN for anything
-        /// else.
+        /// Fallback listing over WMI. It returns NO_ERROR on success, ERROR_ACCESS_DENIED when the
+        /// message holds the access-denied HRESULT, ERROR_RPC_BLOCKED for RPC server unavailable, and
+        /// ERROR_UNKNOWN for anything else.
         /// </summary>
         protected static int EnumerateSharesWMI(string ServerName, List<TFShare> shares, string UserName, string Password)
         {
@@ -274,18 +274,18 @@ namespace user
 
 
                 }
-                return 0;
+                return NO_ERROR;
             }
             catch (Exception ex)
             {
 
                 if (ex.Message.Contains("0x80070005"))
                 {
-                    return 5;
+                    return ERROR_ACCESS_DENIED;
                 }
                 if (ex.Message.Contains("0x800706BA"))
                 {
-                    return 9998;
+                    return ERROR_RPC_BLOCKED;
                 }
             }
 
