@@ -141,7 +141,7 @@ namespace user
         {
             int level = 2;
             int entriesRead, totalEntries, hresume = 0;
-            int Error = (int)ERROR_ACCESS_DENIED;
+            int Error = ERROR_ACCESS_DENIED;
             IntPtr lpBuffer = IntPtr.Zero;
 
             try
