@@ -104,7 +104,7 @@ namespace user
 
                 // The "as" cast inside yields null for error strings, so this cast never throws on
                 // a failed call.
-                EnumTenantsResult getResult = (EnumTenantsResult)NameSpaceGetHostedTenants(AccessPoint, PartnerId, timeout);
+                EnumTenantsResult getResult = NameSpaceGetHostedTenants(AccessPoint, PartnerId, timeout);
                 if (getResult == null)
                 {
                     Trace.WriteLine("[GetHostedTenants]null:" + PartnerId + "," + AccessPoint);
@@ -133,7 +133,7 @@ namespace user
         /// </summary>
         public static List<GladTeam> GetHostedTenantsEx(string AccessPoint, Guid PartnerId)
         {
-            EnumTenantsResult getResult = (EnumTenantsResult)NameSpaceGetHostedTenantsEx(AccessPoint, PartnerId);
+            EnumTenantsResult getResult = NameSpaceGetHostedTenantsEx(AccessPoint, PartnerId);
             if (getResult == null)
                 return null;
 
