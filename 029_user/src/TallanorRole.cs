@@ -988,7 +988,7 @@ namespace user
                 // "True" and "false" in any case.
                 try
                 {
-                    TallanorRoleRight Right = (TallanorRoleRight)_rightdict[pathrights[0]];
+                    TallanorRoleRight Right = _rightdict[pathrights[0]];
 
                     Right.View = bool.Parse(pathrights[1]);
                     Right.Add = bool.Parse(pathrights[2]);
@@ -1009,7 +1009,7 @@ namespace user
         {
             try
             {
-                ((TallanorRoleRight)_rightdict[id]).View = right;
+                _rightdict[id].View = right;
                 return true;
             }
             catch (Exception)
@@ -1023,7 +1023,7 @@ namespace user
         {
             try
             {
-                ((TallanorRoleRight)_rightdict[id]).Add = right;
+                _rightdict[id].Add = right;
                 return true;
             }
             catch (Exception)
@@ -1037,7 +1037,7 @@ namespace user
         {
             try
             {
-                ((TallanorRoleRight)_rightdict[id]).Edit = right;
+                _rightdict[id].Edit = right;
                 return true;
             }
             catch (Exception)
@@ -1051,7 +1051,7 @@ namespace user
         {
             try
             {
-                ((TallanorRoleRight)_rightdict[id]).Delete = right;
+                _rightdict[id].Delete = right;
                 return true;
             }
             catch (Exception)
