@@ -218,7 +218,7 @@ namespace user
             if (String.Compare(UserId, mUser.UserGuid.ToString(), true) == 0)
                 return true;
 
-            Trace.WriteLine("[Sub][HasPermission]:" + ((UserSubscribed)this).mUser.Email + "," + UserId + "," + Path);
+            Trace.WriteLine("[Sub][HasPermission]:" + mUser.Email + "," + UserId + "," + Path);
             long change = GladCloudDomain.GetTeamConfigureChangeNo(mUser.DomainId) + GladCloudDomain.GetTeamConfigureChangeNo(mUser.UserGuid);
             if (change != mChangeNo)
             {
@@ -231,7 +231,7 @@ namespace user
             // A path with no '/' is let through without any check.
             if (pos == -1)
             {
-                Trace.WriteLine("[Sub][HasPermission]bad path:" + ((UserSubscribed)this).mUser.Email + "," + UserId + "," + Path);
+                Trace.WriteLine("[Sub][HasPermission]bad path:" + mUser.Email + "," + UserId + "," + Path);
                 return true;
             }
 
@@ -248,7 +248,7 @@ namespace user
                     // A null cached value falls through to a fresh lookup.
                     if (tmpFa != null)
                     {
-                        Trace.WriteLine("[Sub][HasPermission]cached:" + ((UserSubscribed)this).mUser.Email + "," + UserId + "," + Path + "," + tmpFa.CanRead + "," + tmpFa.CanList);
+                        Trace.WriteLine("[Sub][HasPermission]cached:" + mUser.Email + "," + UserId + "," + Path + "," + tmpFa.CanRead + "," + tmpFa.CanList);
                         return (tmpFa.CanRead || tmpFa.CanList) ? true : false;
                     }
                 }
@@ -263,7 +263,7 @@ namespace user
                 FolderAclResult far = proxy.Storage_GetUserFolderAcl(UserId, CachePath);
                 if (far == null)
                 {
-                    Trace.WriteLine("[Sub][HasPermission]failed to get acl:" + ((UserSubscribed)this).mUser.Email + "," + UserId + "," + Path);
+                    Trace.WriteLine("[Sub][HasPermission]failed to get acl:" + mUser.Email + "," + UserId + "," + Path);
                     // Lookup failures and exceptions deny. Failures are not cached, so the lookup
                     // is retried on the next change.
                     return false;
@@ -271,25 +271,25 @@ namespace user
 
                 if (far.Success == false)
                 {
-                    Trace.WriteLine("[Sub][HasPermission]failed to get acl:" + ((UserSubscribed)this).mUser.Email + "," + UserId + "," + Path+","+far.Reason);
+                    Trace.WriteLine("[Sub][HasPermission]failed to get acl:" + mUser.Email + "," + UserId + "," + Path+","+far.Reason);
                     return false;
                 }
 
                 if (far.MetaList == null)
                 {
-                    Trace.WriteLine("[Sub][HasPermission]no acl:" + ((UserSubscribed)this).mUser.Email + "," + UserId + "," + Path+","+far.Reason);
+                    Trace.WriteLine("[Sub][HasPermission]no acl:" + mUser.Email + "," + UserId + "," + Path+","+far.Reason);
                     return false;
                 }
 
                 mPermsCache[key] = far.MetaList;
 
 
-                Trace.WriteLine("[Sub][HasPermission]non cached:" + ((UserSubscribed)this).mUser.Email + "," + UserId + "," + Path + "," + far.MetaList.CanRead + "," + far.MetaList.CanList);
+                Trace.WriteLine("[Sub][HasPermission]non cached:" + mUser.Email + "," + UserId + "," + Path + "," + far.MetaList.CanRead + "," + far.MetaList.CanList);
                 return (far.MetaList.CanRead || far.MetaList.CanList) ? true : false;
             }
             catch (System.Exception ex)
             {
-                Trace.WriteLine("[Sub][HasPermission]excep:" + ((UserSubscribed)this).mUser.Email + "," + UserId + "," + Path + "," + ex.Message + "," + ex.StackTrace);
+                Trace.WriteLine("[Sub][HasPermission]excep:" + mUser.Email + "," + UserId + "," + Path + "," + ex.Message + "," + ex.StackTrace);
 
             }
 
