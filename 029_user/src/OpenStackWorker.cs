@@ -198,7 +198,7 @@ namespace user
 
 
             VelteZoDescriptor gsd = new VelteZoDescriptor();
-            ((XMLBaseObject)gsd).fromXml(storeConfig);
+            gsd.fromXml(storeConfig);
 
             if (gsd.AccessKeyId == "*")
             {

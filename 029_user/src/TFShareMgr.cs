@@ -483,7 +483,7 @@ namespace user
             foreach (NamedValue item in nvls)
             {
                 VelteZoDescriptor gsd = new VelteZoDescriptor();
-                ((XMLBaseObject)gsd).fromXml(item.Value);
+                gsd.fromXml(item.Value);
                 if (gsd.IsCloudShare())
                     {
                         // A descriptor that is not a cloud share is ignored here.
@@ -512,7 +512,7 @@ namespace user
             foreach (NamedValue item in nvls)
             {
                 VelteZoDescriptor gsd = new VelteZoDescriptor();
-                ((XMLBaseObject)gsd).fromXml(item.Value);
+                gsd.fromXml(item.Value);
                 
                 if (gsd.IsCloudShare())
                 {
@@ -547,7 +547,7 @@ namespace user
             foreach (NamedValue item in nvls)
             {
                 VelteZoDescriptor gsd = new VelteZoDescriptor();
-                ((XMLBaseObject)gsd).fromXml(item.Value);
+                gsd.fromXml(item.Value);
                 System.Diagnostics.Trace.WriteLine("[TFSHareMgr][EnumeratePublishedSharesFiltered]gsd.Guid:" + gsd.Guid);
                 if (!String.IsNullOrEmpty(gsd.HostId)) { System.Diagnostics.Debug.WriteLine("[TFSHareMgr][EnumeratePublishedSharesFiltered]gsd.HostId:" + gsd.HostId); }
                 // GUIDs here are compared case-insensitively and without braces. A descriptor
