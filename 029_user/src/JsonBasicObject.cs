@@ -21,8 +21,7 @@ namespace user
 
         public virtual string ToJsonString()
         {
-            string Ret = Newtonsoft.Json.JsonConvert.SerializeObject(this);
-            return Ret;
+            return Newtonsoft.Json.JsonConvert.SerializeObject(this);
         }
 
         public override string ToString()
