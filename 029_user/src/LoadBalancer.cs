@@ -72,8 +72,7 @@ namespace user
             {
             }
 
-            bool result = true;
-            return result;
+            return true;
         }
 
         public static bool ClientAffinity
