@@ -376,8 +376,7 @@ namespace user
                 using (rv)
                 {
                     string sTotalCount = rv.Rows[0]["TotalCount"].ToString();
-                    long li = long.Parse(sTotalCount);
-                    return li;
+                    return long.Parse(sTotalCount);
                 }
             }
         }
@@ -594,8 +593,7 @@ namespace user
                     using (dt)
                     {
                         string sTotalCount = dt.Rows[0]["TotalCount"].ToString();
-                        long li = long.Parse(sTotalCount);
-                        return li;
+                        return long.Parse(sTotalCount);
                     }
 
                 }
