@@ -42,8 +42,7 @@ namespace user
             tNetRes.lpRemoteName = unc;
             tNetRes.lpProvider = null;
             tNetRes.dwType = ResourceType.RESOURCETYPE_DISK;
-            int tRes = WNetAddConnection2(tNetRes,password,user, 0);
-            return tRes;
+            return WNetAddConnection2(tNetRes,password,user, 0);
         }
         public void Close()
         {
