@@ -188,8 +188,7 @@ namespace user
             using (var responseStream = response.GetResponseStream())
             {
                 var serializer = new DataContractJsonSerializer(typeof(OneDriveItemsResult));
-                var items = serializer.ReadObject(responseStream) as OneDriveItemsResult;
-                return items;
+                return serializer.ReadObject(responseStream) as OneDriveItemsResult;
             }
         }
 
@@ -374,8 +373,7 @@ namespace user
             using (var responseStream = response.GetResponseStream())
             {
                 var serializer = new DataContractJsonSerializer(typeof(OneDriveItem));
-                var items = serializer.ReadObject(responseStream) as OneDriveItem;
-                return items;
+                return serializer.ReadObject(responseStream) as OneDriveItem;
             }
         }
 
@@ -582,8 +580,7 @@ namespace user
             using (var responseStream = response.GetResponseStream())
             {
                 var serializer = new DataContractJsonSerializer(typeof(OneDriveItemsResult));
-                var items = serializer.ReadObject(responseStream) as OneDriveItemsResult;
-                return items;
+                return serializer.ReadObject(responseStream) as OneDriveItemsResult;
             }
         }
   
