@@ -96,8 +96,7 @@ namespace user
                 }
             }
 
-            Connection Connection = new Connection(UserCredentials);
-            return Connection;
+            return new Connection(UserCredentials);
         }
 
         public static Result MkdirInternal(string path, StorageInfo StorageInfo)
