@@ -1047,8 +1047,7 @@ namespace user
             if (AccessPoint.ToLower().StartsWith("https://"))
                 s3config.UseHttp = true;
 
-            AmazonS3Client s3Client = new AmazonS3Client(Key, Secret, s3config);
-            return s3Client;
+            return new AmazonS3Client(Key, Secret, s3config);
         }
 
         public static List<string> ListBuckets(string AccessPoint, string Key, string Secret)
@@ -1918,8 +1917,7 @@ namespace user
         {
             try
             {
-                string rv = GladDBFileMeta.GetFileMeta("s3", StorageInfo.bucket, Path, "last_updater");
-                return rv;
+                return GladDBFileMeta.GetFileMeta("s3", StorageInfo.bucket, Path, "last_updater");
 
             }
             catch (Exception)
@@ -1934,8 +1932,7 @@ namespace user
         {
             try
             {
-                string rv = GladDBFileMeta.GetFileMeta("s3", StorageInfo.bucket, Path, "last_delete");
-                return rv;
+                return GladDBFileMeta.GetFileMeta("s3", StorageInfo.bucket, Path, "last_delete");
 
             }
             catch (Exception)
