@@ -271,8 +271,7 @@ namespace user
         public Result MoveFolderFiles(string Folder, string newname, bool copyonly)
         {
             // Returns a default result without calling the client.
-            var result = new Result();
-            return result;
+            return new Result();
         }
 
         /// <summary>Rename file or directory</summary>
