@@ -243,8 +243,7 @@ namespace user
 
         public Result MoveFile(string File, string newname, bool copyonly)
         {
-            Result r = new Result();
-            return r;
+            return new Result();
         }
 
         public Result MoveFolderFiles(string Folder, string newname, bool copyonly)
