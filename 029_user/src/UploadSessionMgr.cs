@@ -157,29 +157,25 @@ namespace user
         static string AddS3Session(UploadResult ur, string Token, string Path, string Size, string OrigSize, string LastModified)
         {
             SessionUploaderInterface sis = new S3UploadSession(ur, Token, Path, Size, OrigSize, LastModified);
-            var st = sis.ToSessionString();
-            return st;
+            return sis.ToSessionString();
         }
 
         static string AddFileSysSession(UploadResult ur, string Token, string Path, string Size, string OrigSize, string LastModified)
         {
             SessionUploaderInterface sis = new FileSyskUploadSessionEx(ur, Token, Path, Size, OrigSize, LastModified);
-            var st = sis.ToSessionString();
-            return st;
+            return sis.ToSessionString();
         }
 
         static string AddOpenstackSession(UploadResult ur, string Token, string Path, string Size, string OrigSize, string LastModified)
         {
             SessionUploaderInterface sis = new OpenStackUploadSession(ur, Token, Path, Size, OrigSize, LastModified);
-            var st = sis.ToSessionString();
-            return st;
+            return sis.ToSessionString();
         }
 
         static string AddAzureSession(UploadResult ur, string Token, string Path, string Size, string OrigSize, string LastModified)
         {
             SessionUploaderInterface sis = new AzureStackUploadSession(ur, Token, Path, Size, OrigSize, LastModified);
-            var st = sis.ToSessionString();
-            return st;
+            return sis.ToSessionString();
         }
     }
 }
