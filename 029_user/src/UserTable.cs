@@ -138,8 +138,7 @@ namespace user
                 using (DbCommand dbCommand = CreateDBCmd(query))
                 {
                     AddParameter(dbCommand, "DomainId", DomainId);
-                    DataTable dt = GetData(dbCommand);
-                    return dt;
+                    return GetData(dbCommand);
                 }
                 
             }
