@@ -949,8 +949,7 @@ namespace VelteZo
                 {
                     // Context must hold the decimal number, for example "42". A parse exception is
                     // swallowed below.
-                    long changenumb = long.Parse(result.Context);
-                    return changenumb;
+                    return long.Parse(result.Context);
                 }
             }
             catch (Exception)
