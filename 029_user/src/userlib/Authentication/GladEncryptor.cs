@@ -162,14 +162,14 @@ namespace userlib.Authentication
                 {
                     // It is the new way
 
-                    var tessr = AdvancedDecrypt(old_value.Substring(3));
-                    if (string.IsNullOrEmpty(tessr))
+                    var decrypted = AdvancedDecrypt(old_value.Substring(3));
+                    if (string.IsNullOrEmpty(decrypted))
                     {
                         Trace.WriteLine(string.Format("[GladEncryptor][CompatibledDecrypt][new][failed]{0}", cryptedString));
                         return null;
                     }
                     Trace.WriteLine(string.Format("[GladEncryptor][CompatibledDecrypt][new]{0}", cryptedString));
-                    return new GladDecryptResult { ResultType = GladDecryptResultType.advanced, Result = tessr };
+                    return new GladDecryptResult { ResultType = GladDecryptResultType.advanced, Result = decrypted };
                 }
             }
         }
