@@ -41,7 +41,7 @@ namespace DraviFen
 
         public static BackupScheduleSettings FromString(string s)
         {
-            return (BackupScheduleSettings)FromString<BackupScheduleSettings>(s);
+            return FromString<BackupScheduleSettings>(s);
             
         }
 

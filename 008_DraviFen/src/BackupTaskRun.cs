@@ -139,7 +139,7 @@ namespace DraviFen
         /// </summary>
         public static BackupTaskRun FromString(BackupSet bs,string s)
         {
-            BackupTaskRun t = (BackupTaskRun)FromString<BackupTaskRun>(s);
+            BackupTaskRun t = FromString<BackupTaskRun>(s);
             if (t != null)
                 t.mBackupSet = bs;
             return t;

@@ -84,7 +84,7 @@ namespace PelleNex
                     // A row whose Trace or DT column is not a string (DBNull included) throws on
                     // the cast and is skipped, so the list can hold fewer entries than the table
                     // has rows.
-                    AuditTrace t = new AuditTrace((int)DBUtils.SafeConvertToInt( dr["Type"]),
+                    AuditTrace t = new AuditTrace(DBUtils.SafeConvertToInt( dr["Type"]),
                          (string)dr["Trace"],
                          (string)dr["DT"]);
 

@@ -260,7 +260,7 @@ public class ClientCoreSDKBase
                 request.Headers["x-glad-snapshotid"]= snapshotid;
             }
       
-            using (WebResponse response = (WebResponse)request.GetResponse()) {
+            using (WebResponse response = request.GetResponse()) {
                 using (Stream st = response.GetResponseStream()) {
                     if (st == null)
                     {

@@ -28,11 +28,11 @@ namespace PelleNex
         {
             if (fn.IsFolder)
             {
-                dwFileAttributes = (UInt32)CloudFileInfoFileAttributes.FILE_ATTRIBUTE_DIRECTORY;
+                dwFileAttributes = CloudFileInfoFileAttributes.FILE_ATTRIBUTE_DIRECTORY;
             }
             else
             {
-                dwFileAttributes = (UInt32)CloudFileInfoFileAttributes.FILE_ATTRIBUTE_NORMAL;
+                dwFileAttributes = CloudFileInfoFileAttributes.FILE_ATTRIBUTE_NORMAL;
             }
 
             RecordName = fn.Key;
@@ -191,7 +191,7 @@ namespace PelleNex
             {
                 try
                 {
-                    var t = DateTime.FromFileTime((long)ChangeTime);
+                    var t = DateTime.FromFileTime(ChangeTime);
                     var t2 = t.ToLocalTime();
                     return t2.ToString();
                 }
@@ -209,7 +209,7 @@ namespace PelleNex
             {
                 try
                 {
-                    var t = DateTime.FromFileTime((long)LastAccessTime);
+                    var t = DateTime.FromFileTime(LastAccessTime);
                     var t2 = t.ToLocalTime();
                     return t2.ToString();
                 }

@@ -364,7 +364,7 @@ namespace PelleNex
             if (src.Length<=MaxLen)
                 return src;
 
-            int half = (int)(MaxLen - 3) / 2;
+            int half = (MaxLen - 3) / 2;
 
             string start_substring = src.Substring(0, half);
 

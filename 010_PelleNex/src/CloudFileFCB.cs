@@ -614,7 +614,7 @@ namespace PelleNex
                 // cached partially ?
                 if (offset < SyncedOffset)
                 {
-                    if (maxCount > (long)(SyncedOffset - offset))
+                    if (maxCount > SyncedOffset - offset)
                     {
                         maxCount = (int)(SyncedOffset - offset);
                     }
@@ -1041,7 +1041,7 @@ namespace PelleNex
             long bufsize = maxCount;
             if (bufsize > (long)(Size - (ulong)offset))
             {
-                bufsize = (long)((ulong)Size - (ulong)offset);
+                bufsize = (long)(Size - (ulong)offset);
             }
             if (bufsize <= 0)
             {

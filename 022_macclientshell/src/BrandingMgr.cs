@@ -398,7 +398,7 @@ namespace macclientshell
                 GTrace.TraceI("[Branding]failed: "+ m.Reason);
                 return;
             }
-            ParseBrandingSetting(AP, (System.Collections.Generic.List<user.NamedValue>)m.MetaList);
+            ParseBrandingSetting(AP, m.MetaList);
 
         }
         public static void LoadClientUIStrings(string AP)
