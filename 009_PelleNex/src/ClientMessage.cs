@@ -219,8 +219,7 @@ namespace PelleNex
         {
             JsonSerializerSettings json_setting = new JsonSerializerSettings();
             json_setting.DefaultValueHandling = DefaultValueHandling.Include;
-            string jsontext = JsonConvert.SerializeObject(this, Newtonsoft.Json.Formatting.Indented, json_setting);
-            return jsontext;
+            return JsonConvert.SerializeObject(this, Newtonsoft.Json.Formatting.Indented, json_setting);
         }
     }
 
@@ -351,8 +350,7 @@ namespace PelleNex
         {
             JsonSerializerSettings json_setting = new JsonSerializerSettings();
             json_setting.DefaultValueHandling = DefaultValueHandling.Include;
-            string jsontext = JsonConvert.SerializeObject(this, Newtonsoft.Json.Formatting.Indented, json_setting);
-            return jsontext;
+            return JsonConvert.SerializeObject(this, Newtonsoft.Json.Formatting.Indented, json_setting);
         }
     }
 
@@ -417,8 +415,7 @@ namespace PelleNex
         {
             JsonSerializerSettings json_setting = new JsonSerializerSettings();
             json_setting.DefaultValueHandling = DefaultValueHandling.Include;
-            string jsontext = JsonConvert.SerializeObject(this, Newtonsoft.Json.Formatting.Indented, json_setting);
-            return jsontext;
+            return JsonConvert.SerializeObject(this, Newtonsoft.Json.Formatting.Indented, json_setting);
         }
     }
 

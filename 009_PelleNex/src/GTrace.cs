@@ -297,8 +297,7 @@ namespace PelleNex
     }
     private static string getTracePathRoot()
     {
-      string TracePath = ClientOSEnv.ProfilePathRoot + LocalOSFileSys.PathSeperator + "logging";
-      return TracePath;
+      return ClientOSEnv.ProfilePathRoot + LocalOSFileSys.PathSeperator + "logging";
     }
     /// <summary>
     /// The console echo happens before the enable check, so console output is kept even when

@@ -367,8 +367,7 @@ namespace PelleNex
             {
                 // The lock list comes back as a JSON string in Context. A null result from Execute
                 // leads to an exception here, which the catch below turns into null.
-                List<NamedValue> result1 = JsonConvert.DeserializeObject<List<NamedValue>>(result.Context);
-                return result1;
+                return JsonConvert.DeserializeObject<List<NamedValue>>(result.Context);
             }
             catch (Exception ExceptionInfo)
             {

@@ -673,8 +673,7 @@ namespace PelleNex
             user.NodeRequestResult NodeRequest = null;
             try
             {
-                var ret = NamespaceAPIBase.XANodeRequest(TraceCounter.WOS_IS_SYNCED);
-                return ret;
+                return NamespaceAPIBase.XANodeRequest(TraceCounter.WOS_IS_SYNCED);
             }
             catch (Exception ex)
             {

@@ -535,8 +535,7 @@ namespace PelleNex
             // For example "/a/" has bytes 47 + 97 + 47 = 191, and 191 % 10 gives table 1.
             uint x = Hash % (uint)mTableCount;
 
-            FileSysDBTable t = mFileSysDBTables[ x ];
-            return t;
+            return mFileSysDBTables[ x ];
         }
 
         private static void NotifyChange( string filename, uint uploading)

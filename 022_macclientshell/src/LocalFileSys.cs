@@ -241,8 +241,7 @@ namespace macclientshell
         {
             // The share flags let other handles read, write and delete the file while this stream
             // is open. FileMode.OpenOrCreate creates the file if it is missing.
-            FileStream ret = new FileStream(FilePath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite | FileShare.Delete);
-            return ret;
+            return new FileStream(FilePath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite | FileShare.Delete);
         }
 
         public void DeleteFile(string FilePath)
