@@ -13,18 +13,18 @@ namespace PelleNex
         {
             get
             {
-                return (GetCounter(53) != 0);
+                return (GetCounter(WOS_OFFLINE_MODE) != 0);
             }
 
             set
             {
                 if (value)
                 {
-                    SetCounter(53, 1);
+                    SetCounter(WOS_OFFLINE_MODE, 1);
                 }
                 else
                 {
-                    SetCounter(53, 0);
+                    SetCounter(WOS_OFFLINE_MODE, 0);
                 }
             }
         }
@@ -33,35 +33,35 @@ namespace PelleNex
         {
             get
             {
-                return (GetCounter(70) != 0);
+                return (GetCounter(WOS_FORCE_OFFLINE_FLAG) != 0);
             }
 
             set
             {
                 if (value)
                 {
-                    SetCounter(70, 1);
+                    SetCounter(WOS_FORCE_OFFLINE_FLAG, 1);
                 }
                 else
                 {
-                    SetCounter(70, 0);
+                    SetCounter(WOS_FORCE_OFFLINE_FLAG, 0);
                 }
             }
         }
 
         /// <summary>
-        /// True when either offline counter (53 or 70) is nonzero.
+        /// True when either offline counter (WOS_OFFLINE_MODE or WOS_FORCE_OFFLINE_FLAG) is nonzero.
         /// </summary>
         public static bool WOS_IS_OFFLINE
         {
             get
             {
-                if (GetCounter(53) != 0)
+                if (GetCounter(WOS_OFFLINE_MODE) != 0)
                 {
                     return true;
                 }
 
-                if (GetCounter(70) != 0)
+                if (GetCounter(WOS_FORCE_OFFLINE_FLAG) != 0)
                 {
                     return true;
                 }
@@ -91,18 +91,18 @@ namespace PelleNex
         {
             get
             {
-                return (GetCounter(71) != 0);
+                return (GetCounter(WOS_TERM_MODE_FLAG) != 0);
             }
 
             set
             {
                 if (value)
                 {
-                    SetCounter(71, 1);
+                    SetCounter(WOS_TERM_MODE_FLAG, 1);
                 }
                 else
                 {
-                    SetCounter(71, 0);
+                    SetCounter(WOS_TERM_MODE_FLAG, 0);
                 }
             }
         }
@@ -126,7 +126,7 @@ namespace PelleNex
             {
                 // Syncing is reported for any value other than 0x29, so an unset counter (0) also
                 // reads as syncing.
-                return (GetCounter(72) != 0x29);
+                return (GetCounter(WOS_SYNC_STATUS) != 0x29);
             }
         }
 
@@ -134,7 +134,7 @@ namespace PelleNex
         {
             get
             {
-                return GetCounter(89) != 0;
+                return GetCounter(WOS_SYNC_FLAG) != 0;
             }
         }
 
@@ -142,12 +142,12 @@ namespace PelleNex
         {
             get
             {
-                return GetCounter(26);
+                return GetCounter(WOS_COUNTER_RUNNINGTASK);
             }
 
             set
             {
-                SetCounter(26, value);
+                SetCounter(WOS_COUNTER_RUNNINGTASK, value);
             }
         }
 
@@ -155,7 +155,7 @@ namespace PelleNex
         {
             get
             {
-                return GetCounter(88);
+                return GetCounter(WOS_BW_INBOUND);
             }
         }
 
@@ -163,7 +163,7 @@ namespace PelleNex
         {
             get
             {
-                return (long)GetCounter(87);
+                return (long)GetCounter(WOS_BW_OUTBOUND);
             }
         }
 
@@ -171,12 +171,12 @@ namespace PelleNex
         {
             // Stores the current tick count as a change stamp. The int is cast to uint, so
             // wraparound or negative ticks are kept bit for bit.
-            SetCounter(27, (uint)(Environment.TickCount));
+            SetCounter(WOS_COUNTER_SCHEDULETASK, (uint)(Environment.TickCount));
         }
 
         public static string GetDriveLetter()
         {
-            uint letter = (GetCounter(23));
+            uint letter = (GetCounter(WOS_COUNTER_WEBDRV));
             if (letter == 0)
             {
                 return null;
@@ -191,12 +191,12 @@ namespace PelleNex
         {
             if (String.IsNullOrEmpty(DriveLetter))
             {
-                SetCounter(23, 0);
+                SetCounter(WOS_COUNTER_WEBDRV, 0);
             }
             else
             {
                 // Only the first character is stored, so "D:\" is saved as 'D'.
-                SetCounter(23, Convert.ToUInt16(DriveLetter[0]));
+                SetCounter(WOS_COUNTER_WEBDRV, Convert.ToUInt16(DriveLetter[0]));
             }
         }
 

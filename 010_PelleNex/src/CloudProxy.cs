@@ -533,12 +533,12 @@ namespace PelleNex
         }
 
         /// <summary>
-        /// Counter 40 tracks poll state: 0 at start, 2 while polling, 1 after a failed poll.
+        /// The WOS_RELAY_CONNECTED counter tracks poll state: 0 at start, 2 while polling, 1 after a failed poll.
         /// </summary>
         private void WorkerFunc()
         {
             GTrace.TraceI("[NodeRequestWorker]WorkFunc");
-            TraceCounter.SetCounter(40, 0);
+            TraceCounter.SetCounter(TraceCounter.WOS_RELAY_CONNECTED, 0);
 
             while (!mEnd)
             {
@@ -570,12 +570,12 @@ namespace PelleNex
                     }
                 }
 
-                TraceCounter.SetCounter(40, 2);
+                TraceCounter.SetCounter(TraceCounter.WOS_RELAY_CONNECTED, 2);
                 user.NodeRequestResult NodeRequest = PollRequest();
                 if (NodeRequest == null)
                 {
                     GTrace.TraceE("[NodeRequestWorker]Poll failed\n");
-                    TraceCounter.SetCounter(40, 1);
+                    TraceCounter.SetCounter(TraceCounter.WOS_RELAY_CONNECTED, 1);
                     CommonUtilsShared.Sleep(2000);
                     continue;
                 }
@@ -587,7 +587,7 @@ namespace PelleNex
                     if (string.IsNullOrEmpty(NodeRequest.Cmd) || string.Compare(NodeRequest.Cmd, "NOP", true) != 0)
                     {
                         GTrace.TraceE("[NodeRequestWorker]Poll failed:" + NodeRequest.Reason);
-                        TraceCounter.SetCounter(40, 1);
+                        TraceCounter.SetCounter(TraceCounter.WOS_RELAY_CONNECTED, 1);
                     }
                     CommonUtilsShared.Sleep(2000);
                     continue;
