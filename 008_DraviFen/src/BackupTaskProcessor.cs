@@ -2416,9 +2416,9 @@ namespace DraviFen
             GTrace.TraceI("[Backup][canstart]" + SetName + "," + mBackupSet.ScheduleSettings.ScheduleType.ToString() + "," + now.ToString() + "," + NextBackupStartTime.ToLocalTime().ToString());
             // Schedule types 0, 1 and 2 start when the current hour and day match the computed
             // start time. Type 3 starts once the next start time has passed.
-            if (mBackupSet.ScheduleSettings.ScheduleType == 0
-               || mBackupSet.ScheduleSettings.ScheduleType == 2
-               || mBackupSet.ScheduleSettings.ScheduleType == 1)
+            if (mBackupSet.ScheduleSettings.ScheduleType == BackupScheduleSettingsBase.Schedule_Daily
+               || mBackupSet.ScheduleSettings.ScheduleType == BackupScheduleSettingsBase.Schedule_Monthly
+               || mBackupSet.ScheduleSettings.ScheduleType == BackupScheduleSettingsBase.Schedule_Weekly)
             {
                 //hour and day
                 if (now.Hour == NextBackupStartTime.Hour && now.Day == NextBackupStartTime.Day)
@@ -2426,7 +2426,7 @@ namespace DraviFen
                     return true;
                 }
             }
-            else if (mBackupSet.ScheduleSettings.ScheduleType == 3)
+            else if (mBackupSet.ScheduleSettings.ScheduleType == BackupScheduleSettingsBase.Schedule_Continously)
             {
                 //continues
                 if (now > NextBackupStartTime)
@@ -2445,7 +2445,7 @@ namespace DraviFen
         {
             SetRunningTime(true);
             DateTime now = DateTime.Now.ToLocalTime();
-            if (mBackupSet.ScheduleSettings.ScheduleType == 0)
+            if (mBackupSet.ScheduleSettings.ScheduleType == BackupScheduleSettingsBase.Schedule_Daily)
             {
                 //hour, just for hour
                 if (now.Hour != NextBackupStartTime.Hour)
@@ -2453,8 +2453,8 @@ namespace DraviFen
                     return true;
                 }
             }
-            else if (mBackupSet.ScheduleSettings.ScheduleType == 2
-               || mBackupSet.ScheduleSettings.ScheduleType == 1)
+            else if (mBackupSet.ScheduleSettings.ScheduleType == BackupScheduleSettingsBase.Schedule_Monthly
+               || mBackupSet.ScheduleSettings.ScheduleType == BackupScheduleSettingsBase.Schedule_Weekly)
             {
                 //hour and day
                 if (now.Hour != NextBackupStartTime.Hour
@@ -2463,7 +2463,7 @@ namespace DraviFen
                     return true;
                 }
             }
-            else if (mBackupSet.ScheduleSettings.ScheduleType == 3)
+            else if (mBackupSet.ScheduleSettings.ScheduleType == BackupScheduleSettingsBase.Schedule_Continously)
             {
                 return true;
             }
@@ -2476,16 +2476,16 @@ namespace DraviFen
         {
             switch (mBackupSet.ScheduleSettings.ScheduleType)
             {
-                case 0:
+                case BackupScheduleSettingsBase.Schedule_Daily:
                     SetDailyRunningTime(End);
                     break;
-                case 1:
+                case BackupScheduleSettingsBase.Schedule_Weekly:
                     SetWeeklyRunningTime(End);
                     break;
-                case 2:
+                case BackupScheduleSettingsBase.Schedule_Monthly:
                     SetMonthlyRunningTime(End);
                     break;
-                case 3:
+                case BackupScheduleSettingsBase.Schedule_Continously:
                     SetContinousRunningTime(End);
                     break;
             }
