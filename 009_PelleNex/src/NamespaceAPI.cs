@@ -157,7 +157,7 @@ namespace PelleNex
         /// <summary>
         /// Opens a download stream for path. On success the caller owns stream and must call
         /// release, which disposes the response. On failure, stream and release stay null and a
-        /// WOSRESULT with code 0xFFFF0088 is returned.
+        /// WOSRESULT with code WOS_EXCEPTION is returned.
         /// </summary>
         public static WOSRESULT GetFileCloudStream(string path, out Int64 totalSize, out Stream stream, out Action release)
         {
@@ -215,7 +215,7 @@ namespace PelleNex
                 // it, including a null Response, falls back to the exception text.
                 try
                 {
-                    WOSRESULT ret = new WOSRESULT(0xFFFF0088u, exception.ToString());
+                    WOSRESULT ret = new WOSRESULT(WOSRESULT.WOS_EXCEPTION, exception.ToString());
                     using (Stream stream1 = exception.Response.GetResponseStream())
                     {
                         using (StreamReader reader = new StreamReader(stream1))
@@ -223,7 +223,7 @@ namespace PelleNex
                             string txt = reader.ReadToEnd();
 
                             GTrace.TraceE("[CloudFile][GetFileCloudStream][exce]" + path + "," + txt);
-                            ret = new WOSRESULT(0xFFFF0088u, txt);
+                            ret = new WOSRESULT(WOSRESULT.WOS_EXCEPTION, txt);
                         }
 
                         stream1.Close();
@@ -236,13 +236,13 @@ namespace PelleNex
                 {
 
                     GTrace.TraceException("[CloudFile][GetFileCloudStream][exce]" + path, exception);
-                    return new WOSRESULT(0xFFFF0088u, exception.ToString());
+                    return new WOSRESULT(WOSRESULT.WOS_EXCEPTION, exception.ToString());
                 }
             }
             catch (Exception et)
             {
                 GTrace.TraceException("[CloudFile][GetFileCloudStream][exce]" + path, et);
-                return new WOSRESULT(0xFFFF0088u, et.ToString());
+                return new WOSRESULT(WOSRESULT.WOS_EXCEPTION, et.ToString());
             }
         }
 

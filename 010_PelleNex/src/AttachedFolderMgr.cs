@@ -89,13 +89,13 @@ namespace PelleNex
             if(result == null)
             {
                 GTrace.TraceE("[AttachedFolder][mgr][add]" + CloudFolder + "," + LocalFolder + ", failed");
-                return new WOSRESULT(0xDEAD0001u, "failed to commit");
+                return new WOSRESULT(WOSRESULT.WOS_FAIL, "failed to commit");
             }
 
             if (result.Success == false)
             {
                 GTrace.TraceE("[AttachedFolder][mgr][add]" + CloudFolder + "," + LocalFolder + ", failed:"+ result.Reason);
-                return new WOSRESULT(0xDEAD0001u, "failed to commit:" + result.Reason);
+                return new WOSRESULT(WOSRESULT.WOS_FAIL, "failed to commit:" + result.Reason);
             }
 
             AttachedFolder att = new AttachedFolder(LocalFolder, CloudFolder, GladLinkedFolderType.Sync2Cloud);
@@ -134,9 +134,9 @@ namespace PelleNex
                 if (att == null)
                 {
                     GTrace.TraceE("[AttachedFolder][mgr][stop]" + CloudFolder + ", not found");
-                    // A missing link returns the 0xDEAD0048 code, which lets callers tell it apart
-                    // from the 0xDEAD0001 commit failures.
-                    return new WOSRESULT(0xDEAD0048u, FAILED_REASON.FaildToAddItem.ToString());
+                    // A missing link returns WOS_NOT_FOUND, which lets callers tell it apart
+                    // from the WOS_FAIL commit failures.
+                    return new WOSRESULT(WOSRESULT.WOS_NOT_FOUND, FAILED_REASON.FaildToAddItem.ToString());
                 }
             }
 
@@ -146,13 +146,13 @@ namespace PelleNex
             if (result == null)
             {
                 GTrace.TraceE("[AttachedFolder][mgr][stop]" + CloudFolder + ", failed");
-                return new WOSRESULT(0xDEAD0001u, "failed to commit");
+                return new WOSRESULT(WOSRESULT.WOS_FAIL, "failed to commit");
             }
 
             if (result.Success == false)
             {
                 GTrace.TraceE("[AttachedFolder][mgr][stop]" + CloudFolder + ", failed:" +result.Reason);
-                return new WOSRESULT(0xDEAD0001u, "failed to commit:"+result.Reason);
+                return new WOSRESULT(WOSRESULT.WOS_FAIL, "failed to commit:"+result.Reason);
             }
 
             // The link is stopped and untracked only after the cloud confirms success. On any
@@ -184,7 +184,7 @@ namespace PelleNex
                 if (att == null)
                 {
                     GTrace.TraceE("[AttachedFolder][mgr][delete]" + CloudFolder + ", not found");
-                    return new WOSRESULT(0xDEAD0048u, FAILED_REASON.FaildToAddItem.ToString());
+                    return new WOSRESULT(WOSRESULT.WOS_NOT_FOUND, FAILED_REASON.FaildToAddItem.ToString());
                 }
             }
 
@@ -194,13 +194,13 @@ namespace PelleNex
             if (result == null)
             {
                 GTrace.TraceE("[AttachedFolder][mgr][delete]" + CloudFolder + ", failed");
-                return new WOSRESULT(0xDEAD0001u, "failed to commit");
+                return new WOSRESULT(WOSRESULT.WOS_FAIL, "failed to commit");
             }
 
             if (result.Success == false)
             {
                 GTrace.TraceE("[AttachedFolder][mgr][delete]" + CloudFolder + ", failed:" + result.Reason);
-                return new WOSRESULT(0xDEAD0001u, "failed to commit:" + result.Reason);
+                return new WOSRESULT(WOSRESULT.WOS_FAIL, "failed to commit:" + result.Reason);
             }
 
             att.Stop();

@@ -247,7 +247,7 @@ namespace PelleNex
                     GTrace.TraceE("[LocalCacheFile][open][failed]" + mLocalPath);
                     // A null stream is reported as a failure with its own status code rather than
                     // an exception.
-                    return new WOSRESULT(0xDEAD0061, "failed to open cache file:" + mLocalPath);
+                    return new WOSRESULT(WOSRESULT.WOS_FILE_OPEN_FAILED, "failed to open cache file:" + mLocalPath);
                 }
                 else
                 {

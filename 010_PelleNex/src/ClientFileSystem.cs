@@ -174,14 +174,14 @@ namespace PelleNex
         {
             if (handle == null)
             {
-                return new WOSRESULT(0xdead0081, "null handle");
+                return new WOSRESULT(WOSRESULT.WOS_BAD_PARA, "null handle");
             }
             if (handle is NotifyChangeHandle)
             {
                 ((NotifyChangeHandle)handle).CancelRequest();
                 return WOSRESULT.WR_SUCCESS;
             }
-            return new WOSRESULT(0xdead0081, "unknown handle type:" + handle.ToString());
+            return new WOSRESULT(WOSRESULT.WOS_BAD_PARA, "unknown handle type:" + handle.ToString());
         }
 
         public static String GetRequestDisplayString(object handle)

@@ -473,7 +473,7 @@ namespace PelleNex
             {
                 this.mOpeningHandles.Add(cfh);
             }
-            return new WOSRESULT(0, "");
+            return new WOSRESULT(WOSRESULT.WOS_SUCCESS, "");
         }
         /// <summary>
         /// Remove is a no-op when the handle is not in the list.
@@ -486,11 +486,11 @@ namespace PelleNex
                 {
                     this.mOpeningHandles.Remove(cfh);
                 }
-                return new WOSRESULT(0, "");
+                return new WOSRESULT(WOSRESULT.WOS_SUCCESS, "");
             }
             catch (Exception e)
             {
-                return new WOSRESULT(0xDEAD0001, e.ToString());
+                return new WOSRESULT(WOSRESULT.WOS_FAIL, e.ToString());
             }
         }
         /// <summary>
@@ -724,7 +724,7 @@ namespace PelleNex
                 {
                     string newfilename = System.IO.Path.GetFileName(newcloudpath.Replace("\uF028", " "));
                     WebUICmdCenter.SysTrayNotify("Rename Failed", "Please remove leading or trailing spaces for: " + newfilename, true);
-                    return new WOSRESULT(0xDEAD0001, "Invalid name: Please remove leading or trailing spaces");
+                    return new WOSRESULT(WOSRESULT.WOS_FAIL, "Invalid name: Please remove leading or trailing spaces");
                 }
 
                 if (mCachedFile != null)
@@ -788,7 +788,7 @@ namespace PelleNex
                                     WebUICmdCenter.SysTrayNotify("Rename Failed", "A lock is currently in effect on " + CloudFilePath, true);
                                 }
                             }
-                            return new WOSRESULT(0xDEAD0001, "failed to commit");
+                            return new WOSRESULT(WOSRESULT.WOS_FAIL, "failed to commit");
                         }
 
                         //
@@ -839,7 +839,7 @@ namespace PelleNex
                 }
                 else
                 {
-                    return new WOSRESULT(0xDEAD0001, "failed to update file system db" + CloudFilePath);
+                    return new WOSRESULT(WOSRESULT.WOS_FAIL, "failed to update file system db" + CloudFilePath);
                 }
             }
                     }
@@ -865,7 +865,7 @@ namespace PelleNex
             {
                 return WOSRESULT.WR_SUCCESS;
             }
-            return new WOSRESULT(0xDEAD0001, "failed to commit");
+            return new WOSRESULT(WOSRESULT.WOS_FAIL, "failed to commit");
         }
         public WOSRESULT SetEndOfFile(long offset)
         {
@@ -884,7 +884,7 @@ namespace PelleNex
                     if (new_size == -1)
                     {
                         GTrace.TraceE("[FCB][setend][failed]" + CloudFilePath + "," + offset.ToString() + "," + SyncedOffset.ToString() + "," + Size.ToString() + "," + CloudSize.ToString() + "," + openresult.StatusCode.ToString() + "," + openresult.Reason);
-                        return new WOSRESULT(0xDEAD0001, "failed to set end of file for cache file");
+                        return new WOSRESULT(WOSRESULT.WOS_FAIL, "failed to set end of file for cache file");
                     }
                     else
                     {
@@ -945,7 +945,7 @@ namespace PelleNex
                     if (new_size == -1)
                     {
                         GTrace.TraceE("[FCB][setalloc][failed]" + CloudFilePath + "," + offset.ToString() + "," + SyncedOffset.ToString() + "," + Size.ToString() + "," + CloudSize.ToString() + "," + openresult.StatusCode.ToString() + "," + openresult.Reason);
-                        return new WOSRESULT(0xDEAD0001, "failed to set allocation size for cache file");
+                        return new WOSRESULT(WOSRESULT.WOS_FAIL, "failed to set allocation size for cache file");
                     }
                     // Unlike SetEndOfFile, an allocation larger than Size does not grow the
                     // logical size; only a shrink changes Size and marks the file dirty.
@@ -1051,7 +1051,7 @@ namespace PelleNex
             }
             if (mCloudFile.SyncStatus == CloudFileSyncStatus.unknow)
             {
-                openresult = new WOSRESULT(0xDEAD0094, "Not open yet");
+                openresult = new WOSRESULT(WOSRESULT.WOS_BAD_STATUS, "Not open yet");
                 GTrace.TraceE("[FCB][r][cloud]" + CloudFilePath + "[failed][bad status]," + offset.ToString() + "," + maxCount.ToString() + "," + SyncedOffset.ToString() + "," + Size.ToString() + "," + openresult.mErrorCode.ToString() + "," + openresult.Reason);
                 return openresult;
             }
@@ -1079,7 +1079,7 @@ namespace PelleNex
                 }
             }
             while (++i < waittimes * 2);
-            openresult = new WOSRESULT(0xDEAD0069, "Timed out");
+            openresult = new WOSRESULT(WOSRESULT.WOS_TIME_OUT, "Timed out");
             GTrace.TraceE("[FCB][r][cloud]" + CloudFilePath + "[failed][timeout]," + offset.ToString() + "," + maxCount.ToString() + "," + SyncedOffset.ToString() + "," + Size.ToString() + "," + openresult.mErrorCode.ToString() + "," + openresult.Reason);
             return openresult;
         }

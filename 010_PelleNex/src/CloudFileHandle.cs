@@ -236,7 +236,7 @@ namespace PelleNex
             {
                 // Returned only when the target exists, differs by more than case, and replacing
                 // was not asked for.
-                return new WOSRESULT(142u, "file already exists:" + newpath);
+                return new WOSRESULT(WOSRESULT.WOS_ALREADY_EXIST, "file already exists:" + newpath);
             }
             WOSRESULT wr = FCB.Rename(newpath);
             if (wr.Success)

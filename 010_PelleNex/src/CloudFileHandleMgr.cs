@@ -134,7 +134,7 @@ namespace PelleNex
                         + createDisposition.ToString() + "],[" + createOptions.ToString() + "]");
                     fileStatus = FileStatus.FILE_EXISTS;
                     ReleaseFCBRef(fcb, path);
-                    return new WOSRESULT(142U, "FCB already exists");
+                    return new WOSRESULT(WOSRESULT.WOS_ALREADY_EXIST, "FCB already exists");
                 }
 
                 if ((requested_aRight & AccessRight.GLAD_PERM_WRITE) == AccessRight.GLAD_PERM_WRITE)
@@ -200,7 +200,7 @@ namespace PelleNex
                         GTrace.TraceI("[h][create][failed][nofcb][notfound]" + path + ",[" + desiredAccess.ToString() + "],[" + fileAttributes.ToString() + "],[" + shareAccess.ToString()
                             + "],[" + createDisposition.ToString() + "],[" + createOptions.ToString() + "]");
                         fileStatus = FileStatus.FILE_DOES_NOT_EXIST;
-                        return new WOSRESULT(3735879752U, "File not found: failed to get file cloud info");
+                        return new WOSRESULT(WOSRESULT.WOS_NOT_FOUND, "File not found: failed to get file cloud info");
                     }
                     else
                     {
@@ -208,7 +208,7 @@ namespace PelleNex
                         {
                             GTrace.TraceI("[h][create]" + path + ",[" + desiredAccess.ToString() + "],[" + fileAttributes.ToString() + "],[" + shareAccess.ToString()
                                 + "],[" + createDisposition.ToString() + "],[" + createOptions.ToString() + "],[" + securityContext.ProcessId.ToString() + "],[" + ProcName + "], Disabled");
-                            return new WOSRESULT(3735879748U, "File disabled");
+                            return new WOSRESULT(WOSRESULT.WOS_ACCESS_DENIED, "File disabled");
                         }
                     }
 
@@ -264,7 +264,7 @@ namespace PelleNex
                                     GTrace.TraceE("[h][create][failed][fcbexits][race]" + path + ",[" + desiredAccess.ToString() + "],[" + fileAttributes.ToString() + "],[" + shareAccess.ToString()
                                         + "],[" + createDisposition.ToString() + "],[" + createOptions.ToString()  + "]");
                                     fileStatus = FileStatus.FILE_EXISTS;
-                                    return new WOSRESULT(142U, "FCB already exists");
+                                    return new WOSRESULT(WOSRESULT.WOS_ALREADY_EXIST, "FCB already exists");
                                 }
                                 fcb.AddRef();
                             }
@@ -282,7 +282,7 @@ namespace PelleNex
                         if ((dbCFInfo == null) && ((granted_aRight & AccessRight.GLAD_PERM_WRITE) != AccessRight.GLAD_PERM_WRITE))
                         {
                             WebUICmdCenter.SysTrayNotify("Access Denied", path, true);
-                            return new WOSRESULT(3735879749U, "Access Denied");
+                            return new WOSRESULT(WOSRESULT.WOS_NOT_ALLOWED, "Access Denied");
                         }
 
                         GTrace.TraceE("[h][create][nofcb][create]" + path + ",[" + desiredAccess.ToString() + "],[" + fileAttributes.ToString() + "],[" + shareAccess.ToString()
@@ -321,7 +321,7 @@ namespace PelleNex
                         string pr = Path.GetFileName(path.Replace("\uF028", " "));
                         WebUICmdCenter.SysTrayNotify("Access Denied", "Please remove leading or trailing spaces for: " + pr, true);
                         ReleaseFCBRef(fcb, path, false);
-                        return new WOSRESULT(3735879749U, "Access Denied");
+                        return new WOSRESULT(WOSRESULT.WOS_NOT_ALLOWED, "Access Denied");
                     }
 
                     // The new database row uses the current local time for both time fields and a
@@ -495,7 +495,7 @@ namespace PelleNex
                         + createDisposition.ToString() + "],[" + createOptions.ToString() + "]");
                     fileStatus = FileStatus.FILE_EXISTS;
                     ReleaseFCBRef(fcb, path);
-                    return new WOSRESULT(142U, "FCB already exists");
+                    return new WOSRESULT(WOSRESULT.WOS_ALREADY_EXIST, "FCB already exists");
                 }
 
                 if ((requested_aRight & AccessRight.GLAD_PERM_WRITE) == AccessRight.GLAD_PERM_WRITE)
@@ -551,7 +551,7 @@ namespace PelleNex
                         GTrace.TraceI("[h][create][failed][nofcb][notfound]" + path + ",[" + desiredAccess.ToString() + "],[" + fileAttributes.ToString() + "],[" + shareAccess.ToString()
                             + "],[" + createDisposition.ToString() + "],[" + createOptions.ToString() + "]");
                         fileStatus = FileStatus.FILE_DOES_NOT_EXIST;
-                        return new WOSRESULT(3735879752U, "File not found: failed to get file cloud info");
+                        return new WOSRESULT(WOSRESULT.WOS_NOT_FOUND, "File not found: failed to get file cloud info");
                     }
                     else
                     {
@@ -559,7 +559,7 @@ namespace PelleNex
                         {
                             GTrace.TraceI("[h][create]" + path + ",[" + desiredAccess.ToString() + "],[" + fileAttributes.ToString() + "],[" + shareAccess.ToString()
                                 + "],[" + createDisposition.ToString() + "],[" + createOptions.ToString() + "],[" + ProcName + "], Disabled");
-                            return new WOSRESULT(3735879748U, "File disabled");
+                            return new WOSRESULT(WOSRESULT.WOS_ACCESS_DENIED, "File disabled");
                         }
                     }
 
@@ -610,7 +610,7 @@ namespace PelleNex
                                     GTrace.TraceE("[h][create][failed][fcbexits][race]" + path + ",[" + desiredAccess.ToString() + "],[" + fileAttributes.ToString() + "],[" + shareAccess.ToString()
                                         + "],[" + createDisposition.ToString() + "],[" + createOptions.ToString()  + "]");
                                     fileStatus = FileStatus.FILE_EXISTS;
-                                    return new WOSRESULT(142U, "FCB already exists");
+                                    return new WOSRESULT(WOSRESULT.WOS_ALREADY_EXIST, "FCB already exists");
                                 }
                                 fcb.AddRef();
                             }
@@ -625,7 +625,7 @@ namespace PelleNex
                         if ((dbCFInfo == null) && ((granted_aRight & AccessRight.GLAD_PERM_WRITE) != AccessRight.GLAD_PERM_WRITE))
                         {
                             WebUICmdCenter.SysTrayNotify("Access Denied", path, true);
-                            return new WOSRESULT(3735879749U, "Access Denied");
+                            return new WOSRESULT(WOSRESULT.WOS_NOT_ALLOWED, "Access Denied");
                         }
 
                         GTrace.TraceE("[h][create][nofcb][create]" + path + ",[" + desiredAccess.ToString() + "],[" + fileAttributes.ToString() + "],[" + shareAccess.ToString()
@@ -788,12 +788,12 @@ namespace PelleNex
             if (h == null)
             {
                 GTrace.TraceI("[h][close]null handle");
-                return new WOSRESULT(3735879809U, "null handle");
+                return new WOSRESULT(WOSRESULT.WOS_BAD_PARA, "null handle");
             }
             if (h.FCB == null)
             {
                 GTrace.TraceI("[h][close]null fcb:" + h.HandleId.ToString() + h.ProcInfo);
-                return new WOSRESULT(3735879809U, "null fcb");
+                return new WOSRESULT(WOSRESULT.WOS_BAD_PARA, "null fcb");
             }
 
             CloudFileFCB fcbZero = null;
@@ -832,7 +832,7 @@ namespace PelleNex
                 fcbZero.Close();
             }
 
-            return new WOSRESULT(0U, "");
+            return new WOSRESULT(WOSRESULT.WOS_SUCCESS, "");
         }
 
         /// <summary>
@@ -846,17 +846,17 @@ namespace PelleNex
             if (h == null)
             {
                 GTrace.TraceI("[h][fileinfo]null handle");
-                return new WOSRESULT(3735879809U, "null handle");
+                return new WOSRESULT(WOSRESULT.WOS_BAD_PARA, "null handle");
             }
             if (h.FCB == null)
             {
                 GTrace.TraceI("[h][fileinfo]null fcb:" + h.HandleId.ToString());
-                return new WOSRESULT(3735879809U, "null fcb" + h.ProcInfo);
+                return new WOSRESULT(WOSRESULT.WOS_BAD_PARA, "null fcb" + h.ProcInfo);
             }
 
             result = h.FileInfo;
             GTrace.TraceI("[h][fileinfo]" + h.CloudFilePath + "," + h.HandleId.ToString() + h.ProcInfo + "," + result.LastModifyTime.ToString());
-            return new WOSRESULT(0U, "");
+            return new WOSRESULT(WOSRESULT.WOS_SUCCESS, "");
 
         }
 
@@ -867,12 +867,12 @@ namespace PelleNex
             if (h == null)
             {
                 GTrace.TraceI("[h][list]null handle");
-                return new WOSRESULT(3735879809U, "null handle");
+                return new WOSRESULT(WOSRESULT.WOS_BAD_PARA, "null handle");
             }
             if (h.FCB == null)
             {
                 GTrace.TraceI("[h][list]null fcb:" + h.HandleId.ToString());
-                return new WOSRESULT(3735879809U, "null fcb" + h.ProcInfo);
+                return new WOSRESULT(WOSRESULT.WOS_BAD_PARA, "null fcb" + h.ProcInfo);
             }
 
             GTrace.TraceI("[h][list]" + h.CloudFilePath + "," + h.HandleId.ToString() + h.ProcInfo);
@@ -886,7 +886,7 @@ namespace PelleNex
             if (h == null)
             {
                 GTrace.TraceI("[h][read]null handle");
-                return new WOSRESULT(3735879809U, "null handle");
+                return new WOSRESULT(WOSRESULT.WOS_BAD_PARA, "null handle");
             }
 
 
@@ -903,7 +903,7 @@ namespace PelleNex
             if (h == null)
             {
                 GTrace.TraceI("[h][write]null handle");
-                return new WOSRESULT(3735879809U, "null handle");
+                return new WOSRESULT(WOSRESULT.WOS_BAD_PARA, "null handle");
             }
 
             // data.Length is read here, so a null buffer throws before the write is forwarded.
@@ -916,7 +916,7 @@ namespace PelleNex
             if (h == null)
             {
                 GTrace.TraceI("[h][rename]null handle");
-                return new WOSRESULT(3735879809U, "null handle");
+                return new WOSRESULT(WOSRESULT.WOS_BAD_PARA, "null handle");
             }
 
             string oldname = h.CloudFilePath;
@@ -964,7 +964,7 @@ namespace PelleNex
             if (h == null)
             {
                 GTrace.TraceI("[h][setbasic]null handle");
-                return new WOSRESULT(3735879809U, "null handle");
+                return new WOSRESULT(WOSRESULT.WOS_BAD_PARA, "null handle");
             }
 
             return h.SetFileBasicInfo(attr, CreateTime, ModifyTime, ChangeTime, AccessTime);
@@ -975,7 +975,7 @@ namespace PelleNex
             if (h == null)
             {
                 GTrace.TraceI("[h][setend]null handle");
-                return new WOSRESULT(3735879809U, "null handle");
+                return new WOSRESULT(WOSRESULT.WOS_BAD_PARA, "null handle");
             }
 
             GTrace.TraceI("[h][setend]" + h.CloudFilePath + "," + offset.ToString() + h.ProcInfo);
@@ -987,7 +987,7 @@ namespace PelleNex
             if (h == null)
             {
                 GTrace.TraceI("[h][setalloc]null handle");
-                return new WOSRESULT(3735879809U, "null handle");
+                return new WOSRESULT(WOSRESULT.WOS_BAD_PARA, "null handle");
             }
 
             GTrace.TraceI("[h][setalloc]" + h.CloudFilePath + "," + offset.ToString() + h.ProcInfo);
@@ -999,7 +999,7 @@ namespace PelleNex
             if (h == null)
             {
                 GTrace.TraceI("[h][setdel]null handle");
-                return new WOSRESULT(3735879809U, "null handle");
+                return new WOSRESULT(WOSRESULT.WOS_BAD_PARA, "null handle");
             }
 
             GTrace.TraceI("[h][setdel]" + h.CloudFilePath + "," + PendingDelete.ToString() + h.ProcInfo);
@@ -1012,7 +1012,7 @@ namespace PelleNex
             if (h == null)
             {
                 GTrace.TraceI("[h][NotifyChange]null handle");
-                return new WOSRESULT(3735879809U, "null handle");
+                return new WOSRESULT(WOSRESULT.WOS_BAD_PARA, "null handle");
             }
 
 

@@ -613,7 +613,7 @@ namespace PelleNex
             {
                 ScheduledTasks.SetTaskState(TaskId, SyncTaskStatus.PAUSED);
                 ClientOSEnv.OnScheduleTaskChanged();
-                return new WOSRESULT(0);
+                return new WOSRESULT(WOSRESULT.WOS_SUCCESS);
             }
             catch (Exception ex)
             {
@@ -630,7 +630,7 @@ namespace PelleNex
                 ScheduledTasks.SetTaskState(TaskId, SyncTaskStatus.WATIING);
                 SubTaskMgr.SetTaskState(TaskId, SyncTaskStatus.WATIING); // reset
                 ClientOSEnv.OnScheduleTaskChanged();
-                return new WOSRESULT(0);
+                return new WOSRESULT(WOSRESULT.WOS_SUCCESS);
             }
             catch (Exception ex)
             {
@@ -647,7 +647,7 @@ namespace PelleNex
                 // them as pending.
                 SubTaskMgr.SetTaskStateEx(TaskId, SyncTaskStatus.WATIING);
                 ScheduledTasks.StartTaskNow(TaskId);
-                return new WOSRESULT(0);
+                return new WOSRESULT(WOSRESULT.WOS_SUCCESS);
             }
             catch (Exception ex)
             {
@@ -667,7 +667,7 @@ namespace PelleNex
                 {
                     SubTaskMgr.Close(TaskId);
                 }
-                return new WOSRESULT(0);
+                return new WOSRESULT(WOSRESULT.WOS_SUCCESS);
             }
             catch (Exception ex)
             {
