@@ -212,7 +212,7 @@ namespace PelleNex
             {
                 foreach (SubTask t in SubTasks)
                 {
-                    if (t.TaskState == 5)
+                    if (t.TaskState == (int)SyncTaskStatus.Completed)
                     {
                         InternalDelSubTask(t.Index, dbConn, DbT);
                     }

@@ -261,7 +261,7 @@ namespace PelleNex
             st.Para3 = Para3;
             st.TotalSize = Size;
             st.CreateTime = DateTime.Now;
-            st.TaskState = 0;
+            st.TaskState = (int)SyncTaskStatus.Pending;
             st.Reason = "";
             return mTaskMgr.AddSyncTask(st);
         }

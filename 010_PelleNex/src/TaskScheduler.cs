@@ -276,8 +276,8 @@ namespace PelleNex
                 TaskInfo.TaskId = Guid.NewGuid().ToString();
                 TaskInfo.TaskName = "System Sync Task";
                 TaskInfo.TaskDesc = "System Sync Task";
-                TaskInfo.TaskState = 0;
-                TaskInfo.SubState = 2;
+                TaskInfo.TaskState = (int)SyncTaskStatus.Pending;
+                TaskInfo.SubState = (int)SubTaskStatus.WOS_SCH_SUBSTATE_PROCESS_SUBTASKS;
                 // The "u" format gives a sortable UTC string such as 2020-01-02 03:04:05Z.
                 TaskInfo.StartTime = DateTime.Now.ToUniversalTime().ToString("u");
                 TaskInfo.TaskCmdLine = "SystemSYNC";
