@@ -497,22 +497,22 @@ namespace PelleNex
             // This size is passed by reference and may be changed by the callee.
             int vTaskBufferSize = 40960;
 
-            int v_extra_task_state = 0;
+            int v_extra_total = 0;
             int v_extra_progress = 0;
-            int v_extra_failed = 0;
+            int v_extra_verify = 0;
 
-            int v_extra_task_paused = 0;
-            int v_extra_task_badstate = 0;
+            int v_extra_running = 0;
+            int v_extra_failed = 0;
 
             if (!GetTaskStateEx(TaskId, ref vTaskState, ref vSubTaskState, ref vTotal, ref vPending, ref vRunning, ref vFailed, ref vWaitVerify))
                 return false;
 
             // Extra live figures are read only for a running task. A value of -1 is treated as 0.
-            if ((vTaskState == (int)SyncTaskStatus.RUNNING) && ClientOSEnv.GetSTaskInfoEx1(TaskId, ref v_extra_task_state, ref v_extra_task_paused, ref v_extra_task_badstate, ref v_extra_progress, ref v_extra_failed, ref vTaskSize, ref vTransSize, ref vTaskBufferSize))
+            if ((vTaskState == (int)SyncTaskStatus.RUNNING) && ClientOSEnv.GetSTaskInfoEx1(TaskId, ref v_extra_total, ref v_extra_running, ref v_extra_failed, ref v_extra_progress, ref v_extra_verify, ref vTaskSize, ref vTransSize, ref vTaskBufferSize))
             {
                 vProgress = v_extra_progress;
-                vTotal = v_extra_task_state;
-                vFailed = v_extra_task_badstate;
+                vTotal = v_extra_total;
+                vFailed = v_extra_failed;
                 if (vProgress == -1)
                     vProgress = 0;
                 if (vTotal == -1)
