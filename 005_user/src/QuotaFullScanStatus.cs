@@ -47,8 +47,7 @@ namespace user
             {
                 // Finish minus start; negative while a new scan has set its start but not yet its
                 // finish, e.g. start 10:05 after finish 09:50 gives -15 minutes.
-                TimeSpan p = _FullScan_LastFinish.Subtract(_FullScan_LastStart);
-                return p;
+                return _FullScan_LastFinish.Subtract(_FullScan_LastStart);
             }
         }
 

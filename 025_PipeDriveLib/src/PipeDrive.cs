@@ -27,8 +27,7 @@ namespace PipeDriveLib
         /// </summary>
         private string Deals_GetUrl(long start)
         {
-            string urlAddress = this.ApiEndPoint + this.DealEndPoint + "?start=" + start + "&api_token=" + this.ApiKey;
-            return urlAddress;
+            return this.ApiEndPoint + this.DealEndPoint + "?start=" + start + "&api_token=" + this.ApiKey;
         }
 
         /// <summary>
@@ -37,15 +36,12 @@ namespace PipeDriveLib
         /// </summary>
         private string Deals_GetFindUrl(string TallanorId)
         {
-            string url = this.ApiEndPoint + this.DealEndPoint + "/find?term=" + TallanorId + "&api_token=" +  this.ApiKey;
-            return url;
+            return this.ApiEndPoint + this.DealEndPoint + "/find?term=" + TallanorId + "&api_token=" +  this.ApiKey;
         }
 
         private string Deals_GetAddUrl()
         {
-            string url = this.ApiEndPoint + this.DealEndPoint + "?api_token=" + this.ApiKey;
-
-            return url;
+            return this.ApiEndPoint + this.DealEndPoint + "?api_token=" + this.ApiKey;
         }
 
         
@@ -313,13 +309,11 @@ namespace PipeDriveLib
         #region Notes
         private string Notes_GetUrl(long start)
         {
-            string urlAddress = this.ApiEndPoint + this.NoteEndPoint + "?start=" + start + "&api_token=" + this.ApiKey;
-            return urlAddress;
+            return this.ApiEndPoint + this.NoteEndPoint + "?start=" + start + "&api_token=" + this.ApiKey;
         }
         private string Notes_GetAddUrl()
         {
-            string url = this.ApiEndPoint + this.NoteEndPoint + "?api_token=" + this.ApiKey;
-            return url;
+            return this.ApiEndPoint + this.NoteEndPoint + "?api_token=" + this.ApiKey;
         }
 
         /// <summary>
@@ -346,14 +340,12 @@ namespace PipeDriveLib
         #region Organizations
         private string Organizations_GetUrl(long start)
         {
-            string urlAddress = this.ApiEndPoint + this.OrganizationEndPoint + "?start=" + start + "&api_token="  + this.ApiKey;
-            return urlAddress;
+            return this.ApiEndPoint + this.OrganizationEndPoint + "?start=" + start + "&api_token="  + this.ApiKey;
         }
 
         private string Organizations_GetAddUrl()
         {
-            string url = this.ApiEndPoint + this.OrganizationEndPoint + "?api_token="  + this.ApiKey;
-            return url;
+            return this.ApiEndPoint + this.OrganizationEndPoint + "?api_token="  + this.ApiKey;
         }
 
         public AllOrganizationsResult GetAllOrganizations()
@@ -377,14 +369,12 @@ namespace PipeDriveLib
         #region Persons
         private string Psersons_GetUrl(long start)
         {
-            string urlAddress = this.ApiEndPoint + this.PersonEndPoint + "?start=" + start + "&api_token=" + this.ApiKey;
-            return urlAddress;
+            return this.ApiEndPoint + this.PersonEndPoint + "?start=" + start + "&api_token=" + this.ApiKey;
         }
 
         private string Persons_GetAddUrl()
         {
-            string url = this.ApiEndPoint + this.PersonEndPoint + "?api_token=" + this.ApiKey;
-            return url;
+            return this.ApiEndPoint + this.PersonEndPoint + "?api_token=" + this.ApiKey;
         }
 
         public AllPersonsResult GetAllPersons()
@@ -442,8 +432,7 @@ namespace PipeDriveLib
 
         private string GetUrl(string endpoint)
         {
-            string url = this.ApiEndPoint + endpoint + "?api_token=" + this.ApiKey;
-            return url;
+            return this.ApiEndPoint + endpoint + "?api_token=" + this.ApiKey;
         }
 
 
@@ -464,8 +453,7 @@ namespace PipeDriveLib
 
         private string Stage_GetUrlForPipeline(long pipelineId)
         {
-            string urlAddress = this.ApiEndPoint + this.StageEndPoint + "?pipeline_id=" + pipelineId + "&api_token=" + this.ApiKey;
-            return urlAddress;
+            return this.ApiEndPoint + this.StageEndPoint + "?pipeline_id=" + pipelineId + "&api_token=" + this.ApiKey;
         }
 
         public StageInPipelineResult GetStagesInPipeline(long pipelineId)
@@ -488,8 +476,7 @@ namespace PipeDriveLib
         #region Users
         private string Users_GetUrl()
         {
-            string url = this.ApiEndPoint + this.UserEndPoint + "?api_token=" + this.ApiKey;
-            return url;
+            return this.ApiEndPoint + this.UserEndPoint + "?api_token=" + this.ApiKey;
         }
         public AllUsersResult GetAllUsers()
         {

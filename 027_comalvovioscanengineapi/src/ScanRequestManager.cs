@@ -56,8 +56,7 @@ namespace com.alvovio.scanengine.api
 		/// <returns></returns>
 		public FileScanRequest CreateFileScanRequest(Policy scanPolicy)
 		{
-			FileScanRequest fileScanRequest = new FileScanRequestImpl(listOfScanEngines, socReadWriteTimeout, scIPRetryTime, scanPolicy);
-			return fileScanRequest;
+			return new FileScanRequestImpl(listOfScanEngines, socReadWriteTimeout, scIPRetryTime, scanPolicy);
 		}
 
 		/// <summary>
@@ -68,8 +67,7 @@ namespace com.alvovio.scanengine.api
 		/// <returns></returns>
 		public StreamScanRequest CreateStreamScanRequest(Policy scanPolicy)
 		{
-			StreamScanRequest streamScanRequest = new StreamScanRequestImpl(listOfScanEngines, socReadWriteTimeout, scIPRetryTime, scanPolicy);
-			return streamScanRequest;
+			return new StreamScanRequestImpl(listOfScanEngines, socReadWriteTimeout, scIPRetryTime, scanPolicy);
 		}
 
 		/// <summary>
@@ -81,8 +79,7 @@ namespace com.alvovio.scanengine.api
 		/// <returns></returns>
 		public Utility CreateLocalStreamScanRequest(Policy scanPolicy)
 		{
-			Utility utility = new UtilityImpl(listOfScanEngines, socReadWriteTimeout, scIPRetryTime, scanPolicy);
-			return utility;
+			return new UtilityImpl(listOfScanEngines, socReadWriteTimeout, scIPRetryTime, scanPolicy);
 		}
 
 		/// <summary>
@@ -94,8 +91,7 @@ namespace com.alvovio.scanengine.api
 		/// <returns></returns>
 		public FileScanRequest CreateFileScanRequest(Policy scanPolicy, bool getExtendedThreatInfo)
 		{
-			FileScanRequest fileScanRequest = new FileScanRequestImpl(listOfScanEngines, socReadWriteTimeout, scIPRetryTime, scanPolicy, getExtendedThreatInfo);
-			return fileScanRequest;
+			return new FileScanRequestImpl(listOfScanEngines, socReadWriteTimeout, scIPRetryTime, scanPolicy, getExtendedThreatInfo);
 		}
 
 		/// <summary>
@@ -107,8 +103,7 @@ namespace com.alvovio.scanengine.api
 		/// <returns></returns>
 		public StreamScanRequest CreateStreamScanRequest(Policy scanPolicy, bool getExtendedThreatInfo)
 		{
-			StreamScanRequest streamScanRequest = new StreamScanRequestImpl(listOfScanEngines, socReadWriteTimeout, scIPRetryTime, scanPolicy, getExtendedThreatInfo);
-			return streamScanRequest;
+			return new StreamScanRequestImpl(listOfScanEngines, socReadWriteTimeout, scIPRetryTime, scanPolicy, getExtendedThreatInfo);
 		}
 
 		/// <summary>
@@ -120,8 +115,7 @@ namespace com.alvovio.scanengine.api
 		/// <returns></returns>
 		public Utility CreateLocalStreamScanRequest(Policy scanPolicy, bool getExtendedThreatInfo)
 		{
-			Utility utility = new UtilityImpl(listOfScanEngines, socReadWriteTimeout, scIPRetryTime, scanPolicy, getExtendedThreatInfo);
-			return utility;
+			return new UtilityImpl(listOfScanEngines, socReadWriteTimeout, scIPRetryTime, scanPolicy, getExtendedThreatInfo);
 		}
 
 		/// <summary>
@@ -136,8 +130,7 @@ namespace com.alvovio.scanengine.api
 		{
 			// Insight overloads always ask for extended threat info; the flag disables insight by
 			// sending no options.
-			FileScanRequest fileScanRequest = new FileScanRequestImpl(listOfScanEngines, socReadWriteTimeout, scIPRetryTime, scanPolicy,disableInsightCall,insOptsParam);
-			return fileScanRequest;
+			return new FileScanRequestImpl(listOfScanEngines, socReadWriteTimeout, scIPRetryTime, scanPolicy,disableInsightCall,insOptsParam);
 		}
 		/// <summary>
 		/// Creates a scan request with the disableInsightParam flag which decides whether to
@@ -149,8 +142,7 @@ namespace com.alvovio.scanengine.api
 		/// <returns></returns>
 		public StreamScanRequest CreateStreamScanRequest(Policy scanPolicy, bool disableInsightCall,InsightOptions insOptsParam)
 		{
-			StreamScanRequest streamScanRequest = new StreamScanRequestImpl(listOfScanEngines, socReadWriteTimeout, scIPRetryTime, scanPolicy,disableInsightCall,insOptsParam);
-			return streamScanRequest;
+			return new StreamScanRequestImpl(listOfScanEngines, socReadWriteTimeout, scIPRetryTime, scanPolicy,disableInsightCall,insOptsParam);
 		}
 
 		/// <summary>
@@ -163,8 +155,7 @@ namespace com.alvovio.scanengine.api
 		/// <returns></returns>
 		public Utility CreateLocalStreamScanRequest(Policy scanPolicy, bool disableInsightCall,InsightOptions insOptsParam)
 		{
-			Utility utility = new UtilityImpl(listOfScanEngines, socReadWriteTimeout, scIPRetryTime, scanPolicy,disableInsightCall,insOptsParam);			
-			return utility;
+			return new UtilityImpl(listOfScanEngines, socReadWriteTimeout, scIPRetryTime, scanPolicy,disableInsightCall,insOptsParam);
 		}
 	}
 }

@@ -904,14 +904,12 @@ namespace WcfWebService
 
         private static string GetTokenFromHeader()
         {
-            string token = WebOperationContext.Current.IncomingRequest.Headers["x-glad-token"];
-            return token;
+            return WebOperationContext.Current.IncomingRequest.Headers["x-glad-token"];
         }
 
         private static string GetSysTokenFromHeader()
         {
-            string token = WebOperationContext.Current.IncomingRequest.Headers["x-glad-systok"];
-            return token;
+            return WebOperationContext.Current.IncomingRequest.Headers["x-glad-systok"];
         }
 
         [WebInvoke(UriTemplate = "getmeta", BodyStyle = WebMessageBodyStyle.Wrapped, RequestFormat = WebMessageFormat.Xml)]
