@@ -148,8 +148,7 @@ namespace PipeDriveLib
             add.title = country + " - " + companyname + " - " + partnerid;
             add.person_id = resp.data.id;
             add.org_id = resp.data.org_id.value;
-            // Must stay equal to NEWSTAGE.REGISTRATION.
-            add.stage_id = 6;// Registration;
+            add.stage_id = (long)NEWSTAGE.REGISTRATION;
             // This ToString uses the current culture and is parsed back by the add_time setter, so
             // the two must agree on the culture.
             add.add_time = addtime.ToString();
