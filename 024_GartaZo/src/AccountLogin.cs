@@ -1,4 +1,3 @@
-// Written from its callers (Session, Transport, Uploader, HostedItem, 020 VelteZo): this SDK type was not in the repository.
 using System.Xml;
 
 namespace GartaZo

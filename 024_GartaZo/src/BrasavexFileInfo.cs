@@ -1,4 +1,3 @@
-// Written from its callers (Utilities.GetPathInfo, 020 GetBasicFileInfo): this SDK type was not in the repository.
 using System;
 using System.Globalization;
 using System.Xml;

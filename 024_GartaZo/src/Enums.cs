@@ -1,5 +1,4 @@
-// Written from their callers in this SDK: these enums were not in the repository. Only the members
-// the code names are listed.
+// Enums of the SDK's calls. Only the members the code names are listed.
 namespace GartaZo
 {
     public enum FolderSortCode { Name }

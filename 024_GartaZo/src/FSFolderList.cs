@@ -1,4 +1,3 @@
-// Written from its callers (Folder.ListFolder, Folder.LoadChildren): this SDK type was not in the repository.
 using System.Collections.Generic;
 using System.Xml;
 

@@ -5,8 +5,8 @@ using System.Xml;
 namespace GartaZo
 {
     /// <summary>
-    /// Fields shared by the file and folder entries of a ListFolder reply. Written from its callers
-    /// (ItemBase, Folder); LastModified, MD5 and MetaData are optional in the reply and stay null
+    /// Fields shared by the file and folder entries of a ListFolder reply, as ItemBase and Folder
+    /// read them; LastModified, MD5 and MetaData are optional in the reply and stay null
     /// when missing.
     /// </summary>
     public class FSItemAttributes

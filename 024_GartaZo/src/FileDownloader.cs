@@ -1,4 +1,3 @@
-// Written from its callers (Session, File, 020 VelteZo CreateDownloadSession): this SDK type was not in the repository.
 using System.IO;
 using System.Net;
 

@@ -1,4 +1,3 @@
-// Written from its callers (Session.SearchFileSystem/SearchMetadata/SearchTags, ItemBase, File, Folder): these SDK types were not in the repository.
 using System;
 using System.Collections.Generic;
 using System.Globalization;

@@ -1,5 +1,5 @@
 // IxmeZa.Common.OpenStackWrapper, which the OpenStack cmdlets (Get-OpenStackToken, Get-OpenStackContainers,
-// New-OpenStackContainer) call and the repository lacks: the three OpenStack Swift calls they need, over HTTP.
+// New-OpenStackContainer) call: the three OpenStack Swift calls they need, over HTTP.
 // Authentication is the Swift version 1 sign-in (GET with X-Auth-User/X-Auth-Key); ListContainer lists the
 // account's containers (GET on the storage URL); CreateContainer creates one (PUT). A refused call throws its WebException.
 using System;

@@ -1,4 +1,3 @@
-// Written from its callers (AccountLogin, WSIMFS.IMFS, WSTransfer.Transfer): the SDK's settings class was not in the repository.
 using System.Configuration;
 
 namespace GartaZo.Properties

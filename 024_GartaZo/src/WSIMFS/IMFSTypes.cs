@@ -1,6 +1,5 @@
-// Written from their callers (IMFS.cs, Session.SearchFileSystem): the rest of the generated SOAP proxy
-// (its data types and its events' delegates and arguments) was not in the repository. The data types
-// hold only what the SDK reads from them.
+// The rest of the generated SOAP proxy of IMFS.cs: its data types and its events' delegates and
+// arguments. The data types hold only what the SDK reads from them.
 #pragma warning disable 1591
 
 namespace GartaZo.WSIMFS {

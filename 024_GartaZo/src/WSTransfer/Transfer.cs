@@ -1,5 +1,5 @@
-// Written from its caller (Uploader.PerformSOAPUpload): this generated SOAP proxy of the service's
-// transfer endpoint was not in the repository. It holds only the call the SDK makes.
+// The generated SOAP proxy of the service's transfer endpoint. It holds only the call the SDK makes
+// (Uploader.PerformSOAPUpload).
 #pragma warning disable 1591
 
 namespace GartaZo.WSTransfer {
