@@ -708,8 +708,7 @@ namespace user
 
 				try
 				{
-					DateTime t = DateTime.Parse(this.LastModified);
-					result = t;
+					result = DateTime.Parse(this.LastModified);
 				}
 				catch (Exception)
 				{

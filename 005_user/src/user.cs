@@ -1097,8 +1097,7 @@ namespace user
             {
                 try
                 {
-                    string obj = (string)JsonObj[addr];
-                    LastVisit = ConvertToDate(obj);
+                    LastVisit = ConvertToDate((string)JsonObj[addr]);
                 }
                 catch (Exception)
                 {
@@ -1110,8 +1109,7 @@ namespace user
             {
                 try
                 {
-                    string obj = (string)JsonObj[addr];
-                    Created = ConvertToDate(obj);
+                    Created = ConvertToDate((string)JsonObj[addr]);
                 }
                 catch (Exception)
                 {
@@ -1383,8 +1381,7 @@ namespace user
             {
                 try
                 {
-                    string obj = node.SelectNodes(addr).Item(0).InnerText;
-                    LastVisit = ConvertToDate(obj);
+                    LastVisit = ConvertToDate(node.SelectNodes(addr).Item(0).InnerText);
                 }
                 catch (Exception)
                 {
@@ -1396,8 +1393,7 @@ namespace user
             {
                 try
                 {
-                    string obj = node.SelectNodes(addr).Item(0).InnerText;
-                    Created = ConvertToDate(obj);
+                    Created = ConvertToDate(node.SelectNodes(addr).Item(0).InnerText);
                 }
                 catch (Exception)
                 {
