@@ -360,8 +360,8 @@ namespace PipeDriveLib
             add.add_time = addtime.ToString();
             // Built with JavaScriptSerializer rather than ToJsonString, so the Json attributes
             // have no effect here.
-            string shit = new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(add);
-            return RequestService<SingleOrganizationResult>(Organizations_GetAddUrl(), JsonClientLibBase.RequestType.POST, shit, true, JsonClientLibBase.ResponseType.JSON);
+            string json = new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(add);
+            return RequestService<SingleOrganizationResult>(Organizations_GetAddUrl(), JsonClientLibBase.RequestType.POST, json, true, JsonClientLibBase.ResponseType.JSON);
         }
         #endregion
 
