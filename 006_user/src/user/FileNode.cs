@@ -92,7 +92,7 @@ namespace user
                 DirName = DirName.Substring(0, DirName.Length - 1);
             }
 
-            Int32 Pos = (Int32)DirName.LastIndexOf("/");
+            Int32 Pos = DirName.LastIndexOf("/");
             if (Pos >= 0)
             {
                 // Keeps only the last path segment, so "docs/reports/" gives the key "reports".

@@ -48,7 +48,7 @@ namespace user
 				DirName = DirName.Substring(0, DirName.Length - 1);
 			}
 
-			Int32 Pos = (Int32)DirName.LastIndexOf ("/");
+			Int32 Pos = DirName.LastIndexOf ("/");
 			if (Pos >= 0)
 			{
 				DirName = DirName.Substring (Pos + 1);
@@ -84,7 +84,7 @@ namespace user
 
 			// Unlike FileNode, the '@' suffix is parsed for folders too, since no folder flag is
 			// kept here.
-			Int32 AtPos = (Int32)Key.LastIndexOf("@");
+			Int32 AtPos = Key.LastIndexOf("@");
 			if(AtPos == -1)		// no other information field
 				return;
 
@@ -103,7 +103,7 @@ namespace user
 
 			Key = Key.Substring(0, AtPos);
 			// Get version
-			AtPos = (Int32)Context.IndexOf('#');
+			AtPos = Context.IndexOf('#');
 			if(AtPos == -1)
 				return;
 
