@@ -209,8 +209,7 @@ namespace user
         /// </summary>
         public String HPCloudCacheKey()
         {
-            String s = String.Format("hp-{0}:{1}", accesskey, username);
-            return s;
+            return String.Format("hp-{0}:{1}", accesskey, username);
         }
     }//end
 }

@@ -75,9 +75,7 @@ namespace user
                     reader.XmlResolver = null;
                     reader.DtdProcessing = DtdProcessing.Prohibit;
 
-                    object o = serial.Deserialize(reader);
-
-                    return o;
+                    return serial.Deserialize(reader);
                 }
             }
         }
