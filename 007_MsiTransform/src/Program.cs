@@ -182,7 +182,7 @@ namespace MsiTransform
             string coDesktopClientFileName = null;
             // Ordering by Sequence keeps CabinetFileList.txt in the same order the files had in
             // the original cabinet.
-            string sqlMedia = @"SELECT File, FileName, FileSize, Version, Sequence FROM File order by Sequence";
+            string sqlFile = @"SELECT File, FileName, FileSize, Version, Sequence FROM File order by Sequence";
             Dictionary<String, int> columnIndexHash = new Dictionary<string, int>();
             int k = 0;
             FileInfo fiCabinetFileList = new FileInfo(CabinetFileList);
@@ -190,14 +190,14 @@ namespace MsiTransform
             {
                 try
                 {
-                    Console.WriteLine(sqlMedia);
+                    Console.WriteLine(sqlFile);
                     {
-                        WindowsInstaller.View MediaView = db.OpenView(sqlMedia);
+                        WindowsInstaller.View FileView = db.OpenView(sqlFile);
 
-                        MediaView.Execute(null);
+                        FileView.Execute(null);
 
                         Record record = null;
-                        while ((record = MediaView.Fetch()) != null)
+                        while ((record = FileView.Fetch()) != null)
                         {
                             // Column 1 is the File table key, which is also the name each file has
                             // inside the cabinet; column 2 is the FileName with its short and long
@@ -257,7 +257,7 @@ namespace MsiTransform
                                 coDesktopClientFileName = foundCabinetFileName;
                             }
                         }
-                        MediaView.Close();
+                        FileView.Close();
                     }
                 }
                 finally
