@@ -199,12 +199,12 @@ Agree? (yes/no)");
 
                 Console.WriteLine(query);
 
-                WindowsInstaller.View Vguidtable = db.OpenView(query);
-                Vguidtable.Execute(null);
+                WindowsInstaller.View dataview = db.OpenView(query);
+                dataview.Execute(null);
 
                 Record RecordData = null;
                 ok = 0;
-                while ((RecordData = Vguidtable.Fetch()) != null)
+                while ((RecordData = dataview.Fetch()) != null)
                 {
                     ok = 1;
                     // ModifyValue is taken as a file path when FileStream is set and as the text
@@ -222,9 +222,9 @@ Agree? (yes/no)");
 
                     // The change goes back to the table only through this update call; setting the
                     // record field alone does not alter the database.
-                    Vguidtable.Modify(MsiViewModify.msiViewModifyUpdate, RecordData);
+                    dataview.Modify(MsiViewModify.msiViewModifyUpdate, RecordData);
                 }
-                Vguidtable.Close();
+                dataview.Close();
 
                 // When nothing matched and the key holds '~', the character after the first '~' is
                 // replaced by 1, 2, … and the query is retried. For example "Name~1" becomes
@@ -293,31 +293,31 @@ Agree? (yes/no)");
         static string GetTableValueAsString_1(Database db, string LookupColumn, string ValueColumn, string Table, string LookupValue) 
         {
             string returnValue = null;
-            string Vguid = null;
+            string val = null;
             string query = "SELECT `" + LookupColumn + "`" + ",`" + ValueColumn + "` FROM `" + Table + "`" + " where " + "`" + Table + "`.`" + LookupColumn + "` = '" + LookupValue + "'";
             Dictionary<string, int> dic = new Dictionary<string, int>();
 
             int maxCount = 0;
 
             Console.WriteLine(query);
-            View Vguidtable = db.OpenView(query);
-            Vguidtable.Execute(null);
+            View dataview = db.OpenView(query);
+            dataview.Execute(null);
             Record RecordData = null;
-            while ((RecordData = Vguidtable.Fetch()) != null)
+            while ((RecordData = dataview.Fetch()) != null)
             {
-                Vguid = RecordData.get_StringData(2);
+                val = RecordData.get_StringData(2);
                 // A null column value would throw here as a dictionary key.
-                if (!dic.ContainsKey(Vguid)) dic[Vguid] = 0;
-                dic[Vguid] = dic[Vguid] + 1;
+                if (!dic.ContainsKey(val)) dic[val] = 0;
+                dic[val] = dic[val] + 1;
 
-                if (dic[Vguid] > maxCount)
+                if (dic[val] > maxCount)
                 {
-                    maxCount = dic[Vguid];
-                    returnValue = Vguid;
+                    maxCount = dic[val];
+                    returnValue = val;
                 }
                 
             }
-            Vguidtable.Close();
+            dataview.Close();
             return returnValue;
 
         }
