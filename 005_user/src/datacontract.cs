@@ -147,8 +147,8 @@ namespace user
                     // A parsed value with no offset has Kind Unspecified, and ToLocalTime treats
                     // it as UTC. A value carrying an offset or a "Z" suffix is already Local after
                     // parsing and is not shifted again.
-                    var timeZone = dt.ToLocalTime();
-                    str = timeZone.ToString("G");
+                    var localTime = dt.ToLocalTime();
+                    str = localTime.ToString("G");
                     return str;
                 }
                 catch (Exception)
