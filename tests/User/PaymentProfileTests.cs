@@ -4,7 +4,7 @@ using Xunit;
 
 namespace FileServerSuite.Tests.User
 {
-    public class Part1PaymentTests
+    public class PaymentProfileTests
     {
         [Fact]
         public void PayflowStandInAnswersUnpaidUntilATestSetsAProfilePaid()

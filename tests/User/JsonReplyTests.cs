@@ -8,7 +8,7 @@ using Xunit;
 
 namespace FileServerSuite.Tests.User
 {
-    public class Part1JsonTests
+    public class JsonReplyTests
     {
         // What a WCF JSON service answers, read back the way the cmdlets' client does it
         // (JsonParser, then the reply type's FromJson).
