@@ -72,8 +72,7 @@ namespace GartaZoService
                 Console.WriteLine("usage: GartaZoService <root folder> <port> <user> <password>");
                 return;
             }
-            GartaZoServer server = new GartaZoServer(args[0], int.Parse(args[1]), args[2], args[3]);
-            server.Start();
+            new GartaZoServer(args[0], int.Parse(args[1]), args[2], args[3]).Start();
             Console.WriteLine("storage service stand-in listening on http://127.0.0.1:" + args[1]);
             Thread.Sleep(Timeout.Infinite);
         }

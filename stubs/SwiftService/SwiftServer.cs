@@ -43,8 +43,7 @@ namespace SwiftService
                 Console.WriteLine("usage: SwiftService <root folder> <port> <user> <key>");
                 return;
             }
-            SwiftServer server = new SwiftServer(args[0], int.Parse(args[1]), args[2], args[3]);
-            server.Start();
+            new SwiftServer(args[0], int.Parse(args[1]), args[2], args[3]).Start();
             Console.WriteLine("object store stand-in listening on http://127.0.0.1:" + args[1] + "/auth/v1.0");
             Thread.Sleep(Timeout.Infinite);
         }

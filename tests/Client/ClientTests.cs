@@ -25,8 +25,7 @@ namespace FileServerSuite.Tests.Client
             psi.RedirectStandardOutput = true;
             psi.RedirectStandardError = true;
             psi.Environment["CLIENT_WEB_PORT"] = webPort.ToString();
-            Process p = Process.Start(psi);
-            return p;
+            return Process.Start(psi);
         }
 
         static string Get(int port, string path)

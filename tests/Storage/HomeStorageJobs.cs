@@ -22,8 +22,7 @@ namespace FileServerSuite.Tests.Storage
         // The same for a user (password Secret#1) whose home storage is set already.
         public static void Run(ServerFixture server, DBUser u, Func<DBUser, string, byte[]> inService)
         {
-            string email = u.Email;
-            string token = StorageByPathTests.SignIn(server, email, "Secret#1");
+            string token = StorageByPathTests.SignIn(server, u.Email, "Secret#1");
             WcfClientLibStorage c = new WcfClientLibStorage();
             c.UserEndPoint = server.BaseUrl + "namespace/n.svc/";
             c.x_glad_token = token;
