@@ -301,7 +301,7 @@ $tf = (Get-GceTeamFolders " + tenant + " $t " + server + @").ShareList[0]
             Assert.True(Directory.Exists(Path.Combine(root, "Team", "plans")));
             Expect(output, "revoke=True");
             Expect(output, l => l.StartsWith("after=") && !l.Contains("Team"));
-            // Positional arguments bind in order (the rights are no longer on one Position).
+            // Positional arguments bind in order, each right at its own Position.
             Expect(output, "regrant=True");
             Expect(output, "remove=True");
             Expect(output, "left=0");
