@@ -59,14 +59,14 @@ namespace FileServerSuite.Tests.User
             string id = BackgroudTaskMgr.AddBackgroundTask(queued);
 
             GladBackgroundTask gt = Load(id);
-            Assert.Equal("0", gt.TaskStatus);
+            Assert.Equal(BackgroudTaskMgr.StatusPending, gt.TaskStatus);
             BackgroudTaskMgr.MarkTaskRunning(gt.TaskId);
             gt.StartLogging();
             Assert.True(new TenantStorageMigrationTask(gt).ProcessTask());
             gt.EndLogging();
             BackgroudTaskMgr.MarkTaskCompleted(gt.TaskId);
 
-            Assert.Equal("3", Load(id).TaskStatus);
+            Assert.Equal(BackgroudTaskMgr.StatusCompleted, Load(id).TaskStatus);
             VelteZoDescriptor home = new VelteZoDescriptor();
             home.fromXml(ClusterSettings.GetSingleUserSetting(domain, Common.HomeStorageServiceString, "service_storage"));
             Assert.Equal("/srv/new", home.AccessPoint);

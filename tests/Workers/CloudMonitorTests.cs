@@ -134,21 +134,21 @@ namespace FileServerSuite.Tests.Workers
             string unknown = Queue("NoSuchTask", "", "", "");
 
             using (m.Start(new Dictionary<string, string>()))
-                Assert.True(CloudMonitorFixture.WaitFor(() => new[] { seed, seedS3, scan, unknown }.All(t => new[] { "3", "4" }.Contains(BackgroudTaskMgr.GetTaskStatus(t))), 90));
+                Assert.True(CloudMonitorFixture.WaitFor(() => new[] { seed, seedS3, scan, unknown }.All(t => new[] { BackgroudTaskMgr.StatusCompleted, BackgroudTaskMgr.StatusFailed }.Contains(BackgroudTaskMgr.GetTaskStatus(t))), 90));
 
-            Assert.Equal("3", Task(seed)["TaskStatus"]);
+            Assert.Equal(BackgroudTaskMgr.StatusCompleted, Task(seed)["TaskStatus"]);
             Assert.Equal(3L, Convert.ToInt64(Task(seed)["ProcessedCount"]));
             string dst = Path.Combine(m_Dir, "home", VersionRoot, "gsync_Import");
             Assert.Equal("alpha", File.ReadAllText(Directory.GetFiles(dst, "a.txt@m#*^" + a.UserGuid).Single()));
             Assert.Equal("beta", File.ReadAllText(Directory.GetFiles(Path.Combine(dst, "sub"), "b.txt@m#*^" + a.UserGuid).Single()));
 
-            Assert.Equal("4", Task(seedS3)["TaskStatus"]);
+            Assert.Equal(BackgroudTaskMgr.StatusFailed, Task(seedS3)["TaskStatus"]);
             Assert.Contains("dest storage type not currently supported", (string)Task(seedS3)["LastError"]);
 
-            Assert.Equal("3", Task(scan)["TaskStatus"]);
+            Assert.Equal(BackgroudTaskMgr.StatusCompleted, Task(scan)["TaskStatus"]);
             Assert.Contains("[info]" + c.Email + ": files:2/", (string)Task(scan)["TaskLog"]);
             Assert.Equal(new[] { "new.txt@m#300^" + c.UserGuid, "old.txt@m#200^" + c.UserGuid }, Directory.GetFiles(docs).Select(Path.GetFileName).OrderBy(n => n));
-            Assert.Equal("4", Task(unknown)["TaskStatus"]);
+            Assert.Equal(BackgroudTaskMgr.StatusFailed, Task(unknown)["TaskStatus"]);
         }
 
         // The nightly enforcer keeps the policy's number of versions, and warns the user and the monitor's address
