@@ -514,7 +514,7 @@ namespace user
 			// Example: "[5,1],[9,0" becomes "5,1,9,0".
 			s = s.Replace("\n", "").Replace(" ", "").Replace("]", "").Replace("[", "");
 
-			string[] sa = s.Split(new char[] { (char)'[', (char)']', (char)',' });
+			string[] sa = s.Split(new char[] { '[', ']', ',' });
 			// Only the even positions are read, so the first number of each pair is kept and the
 			// second is skipped. Example: "5,1,9,0" splits into four items, n = 2, and 5 and 9 are
 			// kept. A flat list such as "5,9,12" gives n = 1, so only 5 is read.

@@ -468,8 +468,8 @@ namespace user
              }
 
 
-             bool res = LogonUser(tftLogonUserName, tftDomainName, lpszPassword, (int)dwLogonType,
-                         (int)dwLogonProvider, out phToken);
+             bool res = LogonUser(tftLogonUserName, tftDomainName, lpszPassword, dwLogonType,
+                         dwLogonProvider, out phToken);
              
              int tErr = Marshal.GetLastWin32Error();
              
@@ -485,8 +485,8 @@ namespace user
              if (!res && tErr == 1385)
              {
                  int dwLogType = 3; //LOGON32_LOGON_NETWORK, for QNAP
-                  res = LogonUser(tftLogonUserName, tftDomainName, lpszPassword, (int)dwLogType,
-                             (int)dwLogonProvider, out phToken);
+                  res = LogonUser(tftLogonUserName, tftDomainName, lpszPassword, dwLogType,
+                             dwLogonProvider, out phToken);
                   tErr = Marshal.GetLastWin32Error();
              }
 

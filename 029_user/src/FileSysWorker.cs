@@ -566,7 +566,7 @@ namespace user
                 System.Diagnostics.Trace.WriteLine("[checkperm][DirectoryHasPermission]" + realname + "\\" + fn.Key + "," + canenum.ToString() + "," + cancreate.ToString());
 
                 if (!canenum)
-                    fn.AccessControl = (byte)0;
+                    fn.AccessControl = 0;
                 fn.NTFSCanWrite = cancreate;
             }
         }
@@ -597,7 +597,7 @@ namespace user
                 Trace.WriteLine(string.Format("[ReadFolderNTFSPerms][DirectoryHasPermission][{0}]{1},{2},{3}", Path + "\\" + fn.Key, perm, canenum, cancreate));
 
                 if (!canenum)
-                    fn.AccessControl = (byte)0;
+                    fn.AccessControl = 0;
                 fn.NTFSCanWrite = cancreate;
             }
         }

@@ -1228,7 +1228,7 @@ namespace user
                 try
                 {
                     Object size = row["Size"];
-                    node.Size = (string)size.ToString();
+                    node.Size = size.ToString();
                 }
                 catch (System.Exception)
                 { }
@@ -1269,7 +1269,7 @@ namespace user
                     try
                     {
                         Object size = row["Size"];
-                        node.Size = (string)size.ToString();
+                        node.Size = size.ToString();
                     }
                     catch (System.Exception)
                     { }

@@ -840,7 +840,7 @@ namespace user
                         }
                     }
                 }
-                HttpWebRequest putreq = (HttpWebRequest)(HttpWebRequest)WebRequest.Create(url);
+                HttpWebRequest putreq = (HttpWebRequest)WebRequest.Create(url);
                 // The timeout is 24 hours (3600000 ms * 24) so large restores over slow links are
                 // not cut off.
                 putreq.Timeout = 3600000 * 24;

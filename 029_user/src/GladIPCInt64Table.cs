@@ -107,8 +107,8 @@ namespace user
                             long ddMaxSize,
                             string lpName)
         {
-            int iMaxSizeHi = (int)(ddMaxSize / (long)Int32.MaxValue);
-            int iMaxSizeLow = (int)(ddMaxSize % (long)Int32.MaxValue);
+            int iMaxSizeHi = (int)(ddMaxSize / Int32.MaxValue);
+            int iMaxSizeLow = (int)(ddMaxSize % Int32.MaxValue);
 
             string userSid = WindowsIdentity.GetCurrent().User.Value;
             System.Security.AccessControl.RawSecurityDescriptor sd = new RawSecurityDescriptor("D:P(A;;GA;;;SY)(A;;GA;;;BA)(A;;GA;;;" + userSid + ")");
@@ -130,8 +130,8 @@ namespace user
                           long ddFileOffset,
                           int dwNumberOfBytesToMap)
         {
-            int iFileOffsetHigh = (int)(ddFileOffset / (long)Int32.MaxValue);
-            int iFileOffsetLow = (int)(ddFileOffset % (long)Int32.MaxValue);
+            int iFileOffsetHigh = (int)(ddFileOffset / Int32.MaxValue);
+            int iFileOffsetLow = (int)(ddFileOffset % Int32.MaxValue);
 
             return MapViewOfFile(hFileMapping, dwDesiredAccess,
                        iFileOffsetHigh, iFileOffsetLow, dwNumberOfBytesToMap);
@@ -191,7 +191,7 @@ namespace user
                         return false; 
                     for (int i =0;i<Data.Length; i++)
                     {
-                        *((byte*)(p + Offset + i)) = Data[i];
+                        *(p + Offset + i) = Data[i];
                     }
                 }
                 return true;
@@ -218,7 +218,7 @@ namespace user
                     ret = new byte[Len];
                     for (int i = 0; i < Len; i++)
                     {
-                        ret[i] = *((byte*)(p + Offset + i));
+                        ret[i] = *(p + Offset + i);
                     }
                 }
                 return ret;

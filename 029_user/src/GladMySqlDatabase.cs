@@ -176,7 +176,7 @@ namespace user
                 {
                     // Each call opens its own connection and closes it when the using block ends,
                     // so this overload never joins a caller's transaction.
-                    cmd.Connection = (MySqlConnection)Conn.DBConnection;
+                    cmd.Connection = Conn.DBConnection;
                     cmd.ExecuteNonQuery();
                 }
             }
