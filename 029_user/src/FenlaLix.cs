@@ -1810,7 +1810,7 @@ namespace user
                         if (string.IsNullOrEmpty(LastName))
                             LastName = findEntry.Properties["sAMAccountName"].Value as string;
 
-                        string sampleDesc = "18C17928-BD40-4ABC-ADD3-D90BD2D4AF37;" + DomainId.ToString() + ";" + UserUPN + ";" + sid + ";" + findEntry.Guid + ";" + findEntry.Properties["sAMAccountName"].Value as string;
+                        string sampleDesc = "18C17928-BD40-4ABC-ADD3-D90BD2D4AF37;" + DomainId.ToString() + ";" + UserUPN + ";" + sid + ";" + findEntry.Guid + ";" + findEntry.Properties["sAMAccountName"].Value;
                         Result nr = ImportLDAPUser(findEntry.Guid, FirstName, LastName, email, DomainId, sampleDesc, quota, new Guid(GladCloudDomain.GetDomainAdminId(DomainId.ToString())), false, false, true, true);
                         if (null == nr)
                         {
@@ -1934,7 +1934,7 @@ namespace user
                         if (string.IsNullOrEmpty(LastName))
                             LastName = findEntry.Properties["sAMAccountName"].Value as string;
 
-                        string sampleDesc = "18C17928-BD40-4ABC-ADD3-D90BD2D4AF37;" + DomainId.ToString() + ";" + UserUPN + ";" + sid + ";" + findEntry.Guid + ";" + findEntry.Properties["sAMAccountName"].Value as string;
+                        string sampleDesc = "18C17928-BD40-4ABC-ADD3-D90BD2D4AF37;" + DomainId.ToString() + ";" + UserUPN + ";" + sid + ";" + findEntry.Guid + ";" + findEntry.Properties["sAMAccountName"].Value;
                         Result nr = ImportLDAPUser(findEntry.Guid, FirstName, LastName, email, DomainId, sampleDesc, quota, new Guid(GladCloudDomain.GetDomainAdminId(DomainId.ToString())), false, false, true, true);
                         if (null == nr)
                         {
@@ -3295,7 +3295,7 @@ namespace user
             else
                 username = email;
 
-            string sampleDesc =  "18C17928-BD40-4ABC-ADD3-D90BD2D4AF37;" + DomainId + ";" + username + ";" + sid + ";" + ADUser.Guid + ";" + ADUser.Properties["sAMAccountName"].Value as string;
+            string sampleDesc =  "18C17928-BD40-4ABC-ADD3-D90BD2D4AF37;" + DomainId + ";" + username + ";" + sid + ";" + ADUser.Guid + ";" + ADUser.Properties["sAMAccountName"].Value;
 
             return sampleDesc;
         }
@@ -3355,7 +3355,7 @@ namespace user
             else
                 username = email;
 
-            string sampleDesc =  "18C17928-BD40-4ABC-ADD3-D90BD2D4AF37;" + DomainId + ";" + username + ";" + sid + ";" + ADUser.Guid + ";" + ADUser.Properties["sAMAccountName"].Value as string;
+            string sampleDesc =  "18C17928-BD40-4ABC-ADD3-D90BD2D4AF37;" + DomainId + ";" + username + ";" + sid + ";" + ADUser.Guid + ";" + ADUser.Properties["sAMAccountName"].Value;
 
             try
             {
