@@ -480,8 +480,7 @@ namespace user
             {
                 // A parse failure or overflow returns DefValue. For example, "3000000000" is above
                 // Int32.MaxValue (2147483647).
-                int ret = int.Parse(val);
-                return ret;
+                return int.Parse(val);
             }
             catch (Exception) { }
             return DefValue;
@@ -515,8 +514,7 @@ namespace user
                 return DefValue;
             try
             {
-                int ret = int.Parse(val);
-                return ret;
+                return int.Parse(val);
             }
             catch (Exception) { }
             return DefValue;

@@ -172,8 +172,7 @@ namespace user
             using (SqlCommand cmd = new SqlCommand("select sum(cast(size as integer))/128 from sysfiles"))
             {
                 cmd.CommandType = CommandType.Text;
-                int result = (int)ExecuteScalar(cmd);
-                return result;
+                return (int)ExecuteScalar(cmd);
             }
 
         }
@@ -212,8 +211,7 @@ namespace user
                     System.Data.SqlClient.SqlParameter returnValue = cmd.Parameters.Add("@pkid", System.Data.SqlDbType.Int);
                     returnValue.Direction = System.Data.ParameterDirection.ReturnValue;
                     object outvalue = ExecuteScalar(cmd);
-                    int id = (int)cmd.Parameters["@pkid"].Value;
-                    return id;
+                    return (int)cmd.Parameters["@pkid"].Value;
                 }
             }
             catch (System.Exception ex)

@@ -37,8 +37,7 @@ namespace user
             {
                 string temproot = System.IO.Path.GetTempPath() + @"eset_temp";
                 FileSys.EnsureDirExist(temproot);
-                string result = temproot + "\\";
-                return result;
+                return temproot + "\\";
             }
             catch (Exception)
             {
@@ -96,8 +95,7 @@ namespace user
         {
             string root = TempRoot;
             string v = SessionId + "_" + Path;
-            string res = root + "ESET" + SessionId + ext;
-            return res;
+            return root + "ESET" + SessionId + ext;
         }
 
         public bool StartSession()

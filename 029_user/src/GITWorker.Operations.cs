@@ -670,8 +670,7 @@ namespace user
 
         public Result RestoreFolder(string path,  string RestoreTime, bool Recursive)
         {
-            Result Res = new Result();
-            return Res;
+            return new Result();
         }
 
         // GIT Implementation

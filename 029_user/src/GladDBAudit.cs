@@ -443,8 +443,7 @@ namespace user
                     if (dt.Rows == null || dt.Rows.Count == 0)
                         return -1;
                     string str = dt.Rows[0]["TotalCount"].ToString();
-                    long count = long.Parse(str);
-                    return count;
+                    return long.Parse(str);
                 }
             }
             catch (Exception e)

@@ -779,8 +779,7 @@ namespace user
                 DataTable dt = GetData(comm);
                 if (dt.Rows == null || dt.Rows.Count == 0) return -1;
                 string rowCount = dt.Rows[0]["TotalCount"].ToString();
-                long totalCount = long.Parse(rowCount);
-                return totalCount;
+                return long.Parse(rowCount);
             }
         }
         public static long GetRecordCountSince(string TableName, string DateTimeField, DateTime SinceTime)
@@ -795,8 +794,7 @@ namespace user
                 DataTable dt = GetData(comm);
                 if (dt.Rows == null || dt.Rows.Count == 0) return -1;
                 string rowCount = dt.Rows[0]["TotalCount"].ToString();
-                long totalCount = long.Parse(rowCount);
-                return totalCount;
+                return long.Parse(rowCount);
             }
         }
 

@@ -732,8 +732,7 @@ namespace user
                     if (dt.Rows == null || dt.Rows.Count == 0)
                         return -1;
                     string sTotalCount = dt.Rows[0]["TotalCount"].ToString();
-                    long nVal = long.Parse(sTotalCount);
-                    return nVal;
+                    return long.Parse(sTotalCount);
                 }
             }
             catch (System.Exception e)
@@ -757,8 +756,7 @@ namespace user
                     if (dt.Rows == null || dt.Rows.Count == 0)
                         return -1;
                     string sTotalCount = dt.Rows[0]["TotalCount"].ToString();
-                    long nVal = long.Parse(sTotalCount);
-                    return nVal;
+                    return long.Parse(sTotalCount);
                 }
             }
             catch (System.Exception e)

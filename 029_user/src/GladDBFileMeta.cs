@@ -421,8 +421,7 @@ namespace user {
         public static string HashString(String s)
         {
             Byte[] ba = AccessTicket.MD5ComputeHash(System.Text.Encoding.UTF8.GetBytes(s));
-            string s1 = BitConverter.ToString(ba).Replace("-", "");
-            return s1;
+            return BitConverter.ToString(ba).Replace("-", "");
         }
         static string ParsePathAsHash(string path,out string FileNameHash)
         {

@@ -797,9 +797,7 @@ namespace user
 
                     DataTable dt = GetData(cmd);
 
-                    List<GladSearchResultNode> Nodes = GetFilesFromDataTable(dt);
-
-                    return Nodes;
+                    return GetFilesFromDataTable(dt);
                 }
             }
             catch (System.Exception e)
@@ -1001,9 +999,7 @@ namespace user
 
                     DataTable dt = GetData(cmd);
 
-                    List<GladSearchResultNode> Nodes = GetFilesFromDataTable(dt);
-
-                    return Nodes;
+                    return GetFilesFromDataTable(dt);
                 }
             }
             catch (System.Exception e)
@@ -1184,8 +1180,7 @@ namespace user
                         return -1;
 
                     string count = data.Rows[0]["TotalCount"].ToString();
-                    long rows = Int64.Parse(count);
-                    return rows;
+                    return Int64.Parse(count);
                 }
 
             }

@@ -143,8 +143,7 @@ namespace user {
                      if (null == DT.Rows || DT.Rows.Count == 0) {
                          return 0;
                      }
-                     long ObjectValue = SafeConvertToLong(DT.Rows[0]["ObjectValue"]);
-                     return ObjectValue;
+                     return SafeConvertToLong(DT.Rows[0]["ObjectValue"]);
                  }
              } catch (Exception excep) {
                  Trace.WriteLine("[GladDBScoreBoard]Get, except:" + ObjectId + "," + excep.Message);               

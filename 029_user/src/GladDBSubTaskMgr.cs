@@ -385,8 +385,7 @@ namespace user
                     return -1;
 
                 string totalItem = dt.Rows[0]["TotalCount"].ToString();
-                long totalCount = Int64.Parse(totalItem);
-                return totalCount;
+                return Int64.Parse(totalItem);
             }
         }
 

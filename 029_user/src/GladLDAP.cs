@@ -424,8 +424,7 @@ namespace user
                                 // User not exists
                                 return null;
                             }
-                            DirectoryEntry adUserObject = result.GetDirectoryEntry();
-                            return adUserObject;
+                            return result.GetDirectoryEntry();
                         }
                         catch (Exception ee)
                         {
@@ -492,9 +491,7 @@ namespace user
                                 // User not exists
                                 return null;
                             }
-                            DirectoryEntry adUserObject = result.GetDirectoryEntry();
-
-                            return adUserObject;
+                            return result.GetDirectoryEntry();
                         }
                         catch (Exception ee)
                         {
@@ -557,9 +554,7 @@ namespace user
                                 // User not exists
                                 return null;
                             }
-                            DirectoryEntry adUserObject = result.GetDirectoryEntry();
-
-                            return adUserObject;
+                            return result.GetDirectoryEntry();
                         }
                         catch (Exception)
                         {
@@ -656,9 +651,7 @@ namespace user
                             Reason = "User not found";
                             return null;
                         }
-                        DirectoryEntry adUserObject = result.GetDirectoryEntry();
-
-                        return adUserObject;
+                        return result.GetDirectoryEntry();
                     }
                     catch (Exception ee)
                     {
@@ -798,9 +791,7 @@ namespace user
                             Reason = "User not found";
                             return null;
                         }
-                        DirectoryEntry adUserObject = result.GetDirectoryEntry();
-
-                        return adUserObject;
+                        return result.GetDirectoryEntry();
                     }
                     catch (Exception ee)
                     {
@@ -939,9 +930,7 @@ namespace user
                             Reason = "User not found";
                             return null;
                         }
-                        DirectoryEntry adUserObject = result.GetDirectoryEntry();
-
-                        return adUserObject;
+                        return result.GetDirectoryEntry();
                     }
                     catch (Exception ee)
                     {
@@ -1011,9 +1000,7 @@ namespace user
                             Reason = "User not found";
                             return null;
                         }
-                        DirectoryEntry adUserObject = result.GetDirectoryEntry();
-
-                        return adUserObject;
+                        return result.GetDirectoryEntry();
                     }
                     catch (Exception ee)
                     {

@@ -116,8 +116,7 @@ namespace user
         /// </summary>
         public static bool AddLinkedFolder(Guid UserGuid, string CloudFolderPath, string LocalPath, string DeviceId)
         {           
-            bool bRet = ClusterSettings.AddOrUpdateUserSetting(UserGuid, CloudFolderPath + "\n" + DeviceId, LocalPath, "linked_folders");
-            return bRet;
+            return ClusterSettings.AddOrUpdateUserSetting(UserGuid, CloudFolderPath + "\n" + DeviceId, LocalPath, "linked_folders");
         }
 
         public static bool DeleteinkedFolder(string CloudFolderPath, string DeviceId)

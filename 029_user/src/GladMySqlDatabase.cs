@@ -163,8 +163,7 @@ namespace user
 
         public GladDataBaseConnection GetDbConnection()
         {
-            GladDataBaseConnection ret = new GladMySqlConnection(m_ConString);
-            return ret;
+            return new GladMySqlConnection(m_ConString);
         }
 
         public void ExecuteNonQuery(DbCommand cmd)

@@ -443,9 +443,7 @@ namespace user
 
                     using (DataTable t = GetData(cmd))
                     {
-                        var l = GetChangeLogsFromDataTableEx(t, d.Ticks);
-
-                        return l;
+                        return GetChangeLogsFromDataTableEx(t, d.Ticks);
                     }
                 }
 
@@ -1068,9 +1066,7 @@ namespace user
         static public string HashString(string s)
         {
             byte[] hash = AccessTicket.MD5ComputeHash(Encoding.UTF8.GetBytes(s));
-            string hashstr = BitConverter.ToString(hash).Replace("-", "");
-
-            return hashstr;
+            return BitConverter.ToString(hash).Replace("-", "");
 
         }
 

@@ -354,9 +354,7 @@ namespace user
                 if (rl == null || rl.Count == 0)
                     return null;
 
-                GladReseller r = rl[0];
-
-                return r;
+                return rl[0];
             }
             catch (Exception ex)
             {
@@ -368,8 +366,7 @@ namespace user
         {
             try
             {
-                List<GladReseller> rs = ResellerTable.GetMyResellerByType(CompanyId, CreateBy, Role);
-                return rs;
+                return ResellerTable.GetMyResellerByType(CompanyId, CreateBy, Role);
             }
             catch (Exception ex)
             {
@@ -381,8 +378,7 @@ namespace user
         {
             try
             {
-                List<GladReseller> rs = ResellerTable.GetResellerByType(CompanyId, Role);
-                return rs;
+                return ResellerTable.GetResellerByType(CompanyId, Role);
             }
             catch (Exception ex)
             {

@@ -21,8 +21,7 @@ namespace user
     private static string m_EngineRoot = GetEngineRoot();
     public static string GetEngineRoot()
     {
-        string root = ConfigurationManager.AppSettings["Search_EngineRoot"];
-        return root;
+        return ConfigurationManager.AppSettings["Search_EngineRoot"];
     }
 
     public static string GetSearchDomainString(Guid DomainId, Guid UserId)

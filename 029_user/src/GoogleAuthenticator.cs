@@ -68,8 +68,7 @@ namespace user
 
         private static long GetCurrentCounter()
         {
-            long iterationNumber = (long)(DateTime.UtcNow - UNIX_EPOCH).TotalSeconds / 30;
-            return iterationNumber;
+            return (long)(DateTime.UtcNow - UNIX_EPOCH).TotalSeconds / 30;
         }
 
         /// <summary>

@@ -679,8 +679,7 @@ namespace user
         {
             try
             {
-                string s = GladDBFileMeta.GetFileMeta(DB_BUCKET_DOMAIN, StorageInfo.bucket, Path, "last_updater");
-                return s;
+                return GladDBFileMeta.GetFileMeta(DB_BUCKET_DOMAIN, StorageInfo.bucket, Path, "last_updater");
             }
             catch (System.Exception ex)
             {
@@ -692,8 +691,7 @@ namespace user
            
             try
             {
-                string s = GladDBFileMeta.GetFileMeta(DB_BUCKET_DOMAIN, StorageInfo.bucket, Path, "last_delete");
-                return s;
+                return GladDBFileMeta.GetFileMeta(DB_BUCKET_DOMAIN, StorageInfo.bucket, Path, "last_delete");
             }
             catch (System.Exception ex)
             {
@@ -2414,8 +2412,7 @@ namespace user
             config.ServiceURL = ServiceURL;
             config.SignatureVersion = "2";
 
-            Amazon.S3.AmazonS3Client client = new Amazon.S3.AmazonS3Client(StorageInfo.accesskey, StorageInfo.secretkey, config);
-            return client;
+            return new Amazon.S3.AmazonS3Client(StorageInfo.accesskey, StorageInfo.secretkey, config);
         }
         #region versioning support
         /// <summary>

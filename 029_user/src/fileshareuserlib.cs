@@ -363,9 +363,7 @@ namespace user
                 DateTime serverDateToUTC = serverDate.ToUniversalTime();
                 TimeSpan tsOffset = TimeSpan.FromMinutes(offsetMinutes);
 
-                DateTime offsetedValue = serverDateToUTC.Add(tsOffset);
-
-                return offsetedValue;
+                return serverDateToUTC.Add(tsOffset);
             }
             catch (System.Exception ex)
             {
