@@ -229,8 +229,7 @@ namespace user
                     return -1;
 
                 string s = dt.Rows[0]["TotalCount"].ToString();
-                long val = long.Parse(s);
-                return val;
+                return long.Parse(s);
             }
         }
 
