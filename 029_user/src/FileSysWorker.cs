@@ -794,7 +794,7 @@ namespace user
                     }
                     else
                     {
-                        bool bCheckFolderPermsHaha = true;
+                        bool bCheckFolderPerms = true;
                         int maxKeys = 5000;
                         if (!string.IsNullOrEmpty(smaxKeys))
                         {
@@ -816,7 +816,7 @@ namespace user
                                 if (paras.Length <= 2)
                                 {
                                     Trace.WriteLine("[checkperm]FileSvr Context, skip check perm:" + WindowsIdentity.GetCurrent().Name + "," + im.m_ActualPath);
-                                    bCheckFolderPermsHaha = false;
+                                    bCheckFolderPerms = false;
                                 }
                                 else
                                 {
@@ -832,7 +832,7 @@ namespace user
                         string useragent = GetHdr("x-glad-useragent");
                         if (string.IsNullOrEmpty(useragent) || useragent != "mui")
                         {
-                            if (bCheckFolderPermsHaha && !path.Contains(FileSysConstants.ContainersTemplatesDir))
+                            if (bCheckFolderPerms && !path.Contains(FileSysConstants.ContainersTemplatesDir))
                                 CheckFolderPerms(ret, im.m_ActualPath, im.m_Authenticated);
                             if (impersinfo.GSD.IsInplaceVersioned() && string.IsNullOrEmpty(dirfilter)
                                 && !path.Contains(FileSysConstants.ContainersTemplatesDir)
