@@ -710,8 +710,7 @@ namespace user
 					// close the output stream when we call Close() - so we have to do this as a work arround
 					// We can remove this work-a-round after we convert to a later version of the FW
 					StreamReader reader = new StreamReader(webResponse.GetResponseStream());
-					string strErr = reader.ReadToEnd();
-					mLastError = strErr;
+					mLastError = reader.ReadToEnd();
 				}
 			}
 			catch (Exception e)
@@ -758,8 +757,7 @@ namespace user
 					// close the output stream when we call Close() - so we have to do this as a work arround
 					// We can remove this work-a-round after we convert to a later version of the FW
 					StreamReader reader = new StreamReader(webResponse.GetResponseStream());
-					string strErr = reader.ReadToEnd();
-					mLastError = strErr;
+					mLastError = reader.ReadToEnd();
 				}
 			}
 			catch (Exception e)
@@ -805,8 +803,7 @@ namespace user
 					// close the output stream when we call Close() - so we have to do this as a work arround
 					// We can remove this work-a-round after we convert to a later version of the FW
 					StreamReader reader = new StreamReader(webResponse.GetResponseStream());					
-					string strErr = reader.ReadToEnd();
-					mLastError = strErr;
+					mLastError = reader.ReadToEnd();
 				}
 			}
 			catch (Exception e)
@@ -876,8 +873,7 @@ namespace user
 					// close the output stream when we call Close() - so we have to do this as a work arround
 					// We can remove this work-a-round after we convert to a later version of the FW
 					StreamReader reader = new StreamReader(webResponse.GetResponseStream());
-					string strErr = reader.ReadToEnd();
-					mLastError = strErr;
+					mLastError = reader.ReadToEnd();
 				}
 			}
 			catch (Exception e)
@@ -925,8 +921,7 @@ namespace user
 					// close the output stream when we call Close() - so we have to do this as a work arround
 					// We can remove this work-a-round after we convert to a later version of the FW
 					StreamReader reader = new StreamReader(webResponse.GetResponseStream());
-					string strErr = reader.ReadToEnd();
-					mLastError = strErr;
+					mLastError = reader.ReadToEnd();
 				}
 			}
 			catch (Exception e)
@@ -981,8 +976,7 @@ namespace user
 					// close the output stream when we call Close() - so we have to do this as a work arround
 					// We can remove this work-a-round after we convert to a later version of the FW
 					StreamReader reader = new StreamReader(webResponse.GetResponseStream());
-					string strErr = reader.ReadToEnd();
-					mLastError = strErr;
+					mLastError = reader.ReadToEnd();
 				}
 			}
 			catch (Exception e)
@@ -1036,8 +1030,7 @@ namespace user
 					// close the output stream when we call Close() - so we have to do this as a work arround
 					// We can remove this work-a-round after we convert to a later version of the FW
 					StreamReader reader = new StreamReader(webResponse.GetResponseStream());
-					string strErr = reader.ReadToEnd();
-					mLastError = strErr;
+					mLastError = reader.ReadToEnd();
 				}
 			}
 			catch (Exception e)
@@ -1091,8 +1084,7 @@ namespace user
 					// close the output stream when we call Close() - so we have to do this as a work arround
 					// We can remove this work-a-round after we convert to a later version of the FW
 					StreamReader reader = new StreamReader(webResponse.GetResponseStream());
-					string strErr = reader.ReadToEnd();
-					mLastError = strErr;
+					mLastError = reader.ReadToEnd();
 				}
 			}
 			catch (Exception e)
@@ -1144,8 +1136,7 @@ namespace user
 					// close the output stream when we call Close() - so we have to do this as a work arround
 					// We can remove this work-a-round after we convert to a later version of the FW
 					StreamReader reader = new StreamReader(webResponse.GetResponseStream());
-					string strErr = reader.ReadToEnd();
-					mLastError = strErr;
+					mLastError = reader.ReadToEnd();
 				}
 			}
 			catch (Exception e)
@@ -1192,8 +1183,7 @@ namespace user
 					// close the output stream when we call Close() - so we have to do this as a work arround
 					// We can remove this work-a-round after we convert to a later version of the FW
 					StreamReader reader = new StreamReader(webResponse.GetResponseStream());
-					string strErr = reader.ReadToEnd();
-					mLastError = strErr;
+					mLastError = reader.ReadToEnd();
 				}
 			}
 			catch (Exception e)
@@ -1247,8 +1237,7 @@ namespace user
 					// close the output stream when we call Close() - so we have to do this as a work arround
 					// We can remove this work-a-round after we convert to a later version of the FW
 					StreamReader reader = new StreamReader(webResponse.GetResponseStream());
-					string strErr = reader.ReadToEnd();
-					mLastError = strErr;
+					mLastError = reader.ReadToEnd();
 				}
 			}
 			catch (Exception e)
@@ -1296,8 +1285,7 @@ namespace user
 					// close the output stream when we call Close() - so we have to do this as a work arround
 					// We can remove this work-a-round after we convert to a later version of the FW
 					StreamReader reader = new StreamReader(webResponse.GetResponseStream());
-					string strErr = reader.ReadToEnd();
-					mLastError = strErr;
+					mLastError = reader.ReadToEnd();
 				}
 			}
 			catch (Exception e)
@@ -1344,8 +1332,7 @@ namespace user
 					// close the output stream when we call Close() - so we have to do this as a work arround
 					// We can remove this work-a-round after we convert to a later version of the FW
 					StreamReader reader = new StreamReader(webResponse.GetResponseStream());
-					string strErr = reader.ReadToEnd();
-					mLastError = strErr;
+					mLastError = reader.ReadToEnd();
 				}
 			}
 			catch (Exception e)
@@ -1391,8 +1378,7 @@ namespace user
 					// close the output stream when we call Close() - so we have to do this as a work arround
 					// We can remove this work-a-round after we convert to a later version of the FW
 					StreamReader reader = new StreamReader(webResponse.GetResponseStream());
-					string strErr = reader.ReadToEnd();
-					mLastError = strErr;
+					mLastError = reader.ReadToEnd();
 				}
 			}
 			catch (Exception e)

@@ -397,8 +397,7 @@ namespace user
             Result.PortalServer = lbInfo.m_PortalServerRootUri;
             Result.RelayServer = lbInfo.m_RelayServer;
 
-            SingleUser Suser = suser;
-            Result.User = Suser;
+            Result.User = suser;
 
             return Result;
 

@@ -873,8 +873,7 @@ namespace user
             {
                 try
                 {
-                    int ret = int.Parse(minStr);
-                    min = ret;
+                    min = int.Parse(minStr);
                 }
                 catch (Exception)
                 {

@@ -370,8 +370,7 @@ namespace user
                         string did = GetHdr("x-glad-domainid");
                         if (!string.IsNullOrEmpty(did))
                         {
-                            bool bNoTrash = ClusterSettings.GetUserBooleabValue(new Guid(did), "NoTrashCan", false, "group_policy");
-                            info.NoTrashCan = bNoTrash;
+                            info.NoTrashCan = ClusterSettings.GetUserBooleabValue(new Guid(did), "NoTrashCan", false, "group_policy");
                         }
                     }
                 }
@@ -800,8 +799,7 @@ namespace user
                         {
                             try
                             {
-                                int nn = int.Parse(smaxKeys);
-                                maxKeys = nn;
+                                maxKeys = int.Parse(smaxKeys);
                             }
                             catch (Exception)
                             { }

@@ -401,8 +401,7 @@ namespace user
                     if (string.Compare(Bag[0], RealFilename) != 0) continue;
                     // long.Parse throws on a bad tick suffix, and the outer catch then returns the
                     // still-empty result.
-                    long ver = long.Parse(Bag[2]);
-                    fn.Version = ver;
+                    fn.Version = long.Parse(Bag[2]);
                     // Ties keep the first entry listed. Only a strictly larger tick count replaces
                     // it.
                     if (LatestVersion == null || fn.Version > LatestVersion.Version)
@@ -1307,8 +1306,7 @@ namespace user
                         string[] Bag = fn.Key.Split(new char[] { GladNodeStorage.VersionDelim });
                         if (Bag.Length != 3) continue;
                         if (string.Compare(Bag[0], RealFilename) != 0) continue;
-                        long ver = long.Parse(Bag[2]);
-                        fn.Version = ver;
+                        fn.Version = long.Parse(Bag[2]);
                         if (LatestVersion == null || fn.Version > LatestVersion.Version)
                             LatestVersion = fn;
                     }
