@@ -247,13 +247,13 @@ namespace user
             string middle = src + "_$mid" + DateTime.Now.Ticks;
             if (!Move(src, middle, false))
             {
-                err = 5;
+                err = ERROR_ACCESS_DENIED;
                 return false;
             }
             if (!Move(middle, dst, false))
             {
                 Move(middle, src, false);
-                err = 5;
+                err = ERROR_ACCESS_DENIED;
                 return false;
             }
             return true;
