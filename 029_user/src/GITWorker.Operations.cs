@@ -1534,9 +1534,9 @@ namespace user
                 Opr.Success = true;
 
             }
-            catch (Exception Edz)
+            catch (Exception ex)
             {
-                Opr.Reason = Edz.Message;
+                Opr.Reason = ex.Message;
             }
         
         
@@ -1797,14 +1797,14 @@ namespace user
 
                     using (Impersonation imp = new Impersonation(tparts[1], tparts[2], tparts[0]))
                     {
-                        BasicFileInfo Itz = FileSys.GetFileInfo(imp.m_ActualPath);
-                        if (Itz == null || Itz.FileExist == false)
+                        BasicFileInfo Info = FileSys.GetFileInfo(imp.m_ActualPath);
+                        if (Info == null || Info.FileExist == false)
                         {
                             AddProcessAudit(SeedDataAuditType.STORAGE_MIGRATION, "GetOriginalFileStream, downloading file:" + Uri + ", Download:file doesnt exist:" + tparts[1] + "," + tparts[0]);
                             return null; ;
                         }
 
-                        FileSize = Itz.Size;
+                        FileSize = Info.Size;
                         FileStream fs = FileSys.OpenReadStream(imp.m_ActualPath);
                         if (fs == null)
                         {
@@ -1857,9 +1857,9 @@ namespace user
                 FileSize = webRes.ContentLength;
                 OriginalStream = webRes.GetResponseStream();
             }
-            catch (Exception svf)
+            catch (Exception ex)
             {
-                AddProcessAudit(SeedDataAuditType.STORAGE_MIGRATION, "GetOriginalFileStream, excep:" + Uri + ", " + svf.Message);
+                AddProcessAudit(SeedDataAuditType.STORAGE_MIGRATION, "GetOriginalFileStream, excep:" + Uri + ", " + ex.Message);
             }
 
             return OriginalStream;
