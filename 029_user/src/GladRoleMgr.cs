@@ -152,11 +152,11 @@ namespace user
 
         public static void DeleteUserFromAllRoles(Guid TenantId, string UserId)
         {
-            List<TallanorRole> GGG = GladRoleMgr.LoadAllRoles(TenantId);
-            if (GGG == null || GGG.Count == 0)
+            List<TallanorRole> Roles = GladRoleMgr.LoadAllRoles(TenantId);
+            if (Roles == null || Roles.Count == 0)
                 return;
 
-            foreach (TallanorRole item in GGG)
+            foreach (TallanorRole item in Roles)
                 DeleteUserFromRole(new Guid(item.RoleId), UserId);
         }
     }
