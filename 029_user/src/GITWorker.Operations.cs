@@ -174,23 +174,23 @@ namespace user
                 return GetVersionList(path);
             }
 
-            GITDirectoryNodeResult ReadTest = ResolvePath(GetRequestObjectPath(path), true);
+            GITDirectoryNodeResult Resolved = ResolvePath(GetRequestObjectPath(path), true);
 
-            if (ReadTest.Success == false)
+            if (Resolved.Success == false)
             {
-                DirRes.Reason = ReadTest.Reason;
+                DirRes.Reason = Resolved.Reason;
                 return DirRes;
             }
 
-            if (ReadTest.DirectoryNode == null)
+            if (Resolved.DirectoryNode == null)
             {
                 DirRes.Reason = "Failed to resolve path";
                 return DirRes;
             }
 
-            using (ReadTest.DirectoryNode)
+            using (Resolved.DirectoryNode)
             {
-                return ReadTest.DirectoryNode.ToDirResult();
+                return Resolved.DirectoryNode.ToDirResult();
             }
         
         }
@@ -211,20 +211,20 @@ namespace user
         {
             Result res = new Result();
             string Name = null;
-            GITDirectoryNodeResult ReadTest = ResolveParentPath(GetRequestObjectPath(path), ref Name, false);
+            GITDirectoryNodeResult Resolved = ResolveParentPath(GetRequestObjectPath(path), ref Name, false);
 
-            if (ReadTest.Success == false)
+            if (Resolved.Success == false)
             {
-                res.Reason = ReadTest.Reason;
+                res.Reason = Resolved.Reason;
                 return res;
             }
-            if (ReadTest.DirectoryNode == null)
+            if (Resolved.DirectoryNode == null)
             {
                 res.Reason = "Failed to resolve path";
                 return res;
             }
 
-            using (GITDirectoryNode Dn = ReadTest.DirectoryNode)
+            using (GITDirectoryNode Dn = Resolved.DirectoryNode)
             {
                 foreach (GITFileNode gfn in Dn.Contents)
                 {
@@ -254,20 +254,20 @@ namespace user
         {
             Result res = new Result();
             string Name = null;
-            GITDirectoryNodeResult ReadTest = ResolveParentPath(GetRequestObjectPath(path), ref Name, false);
+            GITDirectoryNodeResult Resolved = ResolveParentPath(GetRequestObjectPath(path), ref Name, false);
 
-            if (ReadTest.Success == false)
+            if (Resolved.Success == false)
             {
-                res.Reason = ReadTest.Reason;
+                res.Reason = Resolved.Reason;
                 return res;
             }
-            if (ReadTest.DirectoryNode == null)
+            if (Resolved.DirectoryNode == null)
             {
                 res.Reason = "Failed to resolve path";
                 return res;
             }
 
-            using (GITDirectoryNode Dn = ReadTest.DirectoryNode)
+            using (GITDirectoryNode Dn = Resolved.DirectoryNode)
             {
                 foreach (GITFileNode gfn in Dn.Contents)
                 {
@@ -288,15 +288,15 @@ namespace user
         {
             Result res = new Result();
             string OldName = null;
-            GITDirectoryNodeResult ReadTest = ResolveParentPath(GetRequestObjectPath(path), ref OldName, false);
+            GITDirectoryNodeResult Resolved = ResolveParentPath(GetRequestObjectPath(path), ref OldName, false);
 
-            if (ReadTest.Success == false)
+            if (Resolved.Success == false)
             {
-                res.Reason = ReadTest.Reason;
+                res.Reason = Resolved.Reason;
                 return res;
             }
 
-            GITDirectoryNode DirectoryNode = ReadTest.DirectoryNode;
+            GITDirectoryNode DirectoryNode = Resolved.DirectoryNode;
 
             if (DirectoryNode == null)
             {
@@ -464,20 +464,20 @@ namespace user
         {
             BasicFileInfo Info = new BasicFileInfo();
             string Name = null;
-            GITDirectoryNodeResult ReadTest = ResolveParentPath(GetRequestObjectPath(path), ref Name, true);
+            GITDirectoryNodeResult Resolved = ResolveParentPath(GetRequestObjectPath(path), ref Name, true);
 
-            if (ReadTest.Success == false)
+            if (Resolved.Success == false)
             {
-                Info.Reason = ReadTest.Reason;
+                Info.Reason = Resolved.Reason;
                 return Info;
             }
-            if (ReadTest.DirectoryNode == null)
+            if (Resolved.DirectoryNode == null)
             {
                 Info.Reason = "Failed to resolve path";
                 return Info;
             }
 
-            using (GITDirectoryNode Dn = ReadTest.DirectoryNode)
+            using (GITDirectoryNode Dn = Resolved.DirectoryNode)
             {
                 foreach (GITFileNode gfn in Dn.Contents)
                 {
@@ -507,20 +507,20 @@ namespace user
         {
             Result res = new Result();
             string Name = null;
-            GITDirectoryNodeResult ReadTest = ResolveParentPath(GetRequestObjectPath(path), ref Name, false);
+            GITDirectoryNodeResult Resolved = ResolveParentPath(GetRequestObjectPath(path), ref Name, false);
 
-            if (ReadTest.Success == false)
+            if (Resolved.Success == false)
             {
-                res.Reason = ReadTest.Reason;
+                res.Reason = Resolved.Reason;
                 return res;
             }
-            if (ReadTest.DirectoryNode == null)
+            if (Resolved.DirectoryNode == null)
             {
                 res.Reason = "Failed to resolve path";
                 return res;
             }
 
-            using (GITDirectoryNode Dn = ReadTest.DirectoryNode)
+            using (GITDirectoryNode Dn = Resolved.DirectoryNode)
             {
                 foreach (GITFileNode gfn in Dn.Contents)
                 {
@@ -540,20 +540,20 @@ namespace user
         {
             Result res = new Result();
             string Name = null;
-            GITDirectoryNodeResult ReadTest = ResolveParentPath(GetRequestObjectPath(path), ref Name, false);
+            GITDirectoryNodeResult Resolved = ResolveParentPath(GetRequestObjectPath(path), ref Name, false);
 
-            if (ReadTest.Success == false)
+            if (Resolved.Success == false)
             {
-                res.Reason = ReadTest.Reason;
+                res.Reason = Resolved.Reason;
                 return res;
             }
-            if (ReadTest.DirectoryNode == null)
+            if (Resolved.DirectoryNode == null)
             {
                 res.Reason = "Failed to resolve path";
                 return res;
             }
 
-            using (GITDirectoryNode Dn = ReadTest.DirectoryNode)
+            using (GITDirectoryNode Dn = Resolved.DirectoryNode)
             {
                 foreach (GITFileNode gfn in Dn.Contents)
                 {
@@ -592,15 +592,15 @@ namespace user
         {
             DownloadResult Res = new DownloadResult();
             string Name = null;
-            GITDirectoryNodeResult ReadTest = ResolveParentPath(GetRequestObjectPath(path), ref Name, true);
+            GITDirectoryNodeResult Resolved = ResolveParentPath(GetRequestObjectPath(path), ref Name, true);
 
-            if (!ReadTest.Success || ReadTest.DirectoryNode == null)
+            if (!Resolved.Success || Resolved.DirectoryNode == null)
             {
-                Res.Reason = "Failed to resolve path:" + ReadTest.Reason;
+                Res.Reason = "Failed to resolve path:" + Resolved.Reason;
                 return Res;
             }
 
-            using (GITDirectoryNode Dn = ReadTest.DirectoryNode)
+            using (GITDirectoryNode Dn = Resolved.DirectoryNode)
             {
                 foreach (GITFileNode gfn in Dn.Contents)
                 {
@@ -628,22 +628,22 @@ namespace user
             string Name = null;
 
             System.Diagnostics.Debug.WriteLine("[DbLock]++++before always:" + path);
-            GITDirectoryNodeResult ReadTest = AlwaysResolveParentPath(GetRequestObjectPath(path), ref Name, true);
+            GITDirectoryNodeResult Resolved = AlwaysResolveParentPath(GetRequestObjectPath(path), ref Name, true);
             System.Diagnostics.Debug.WriteLine("[DbLock]----after always:" + path + "\n\n\n");
 
 
-            if (ReadTest.Success == false)
+            if (Resolved.Success == false)
             {
-                Res.Reason = ReadTest.Reason;
+                Res.Reason = Resolved.Reason;
                 return Res;
             }
-            if (ReadTest.DirectoryNode == null)
+            if (Resolved.DirectoryNode == null)
             {
                 Res.Reason = "Failed to resolve path";
                 return Res;
             }
 
-            ReadTest.DirectoryNode.Dispose();
+            Resolved.DirectoryNode.Dispose();
 
             string FileHash = GetHdr("x-glad-filehash");
             System.Diagnostics.Trace.WriteLine("[GIT][Up]" + path + "," + FileHash);
@@ -1054,21 +1054,21 @@ namespace user
             Opr.Contents = new List<FileNode>();
 
             string SrcName = null;
-            GITDirectoryNodeResult ReadTest = ResolveParentPath(GetRequestObjectPath(path), ref SrcName, true);
+            GITDirectoryNodeResult Resolved = ResolveParentPath(GetRequestObjectPath(path), ref SrcName, true);
 
-            if (!ReadTest.Success)
+            if (!Resolved.Success)
             {
-                Opr.Reason = ReadTest.Reason;
+                Opr.Reason = Resolved.Reason;
                 return Opr;
             }
 
-            if (ReadTest.DirectoryNode == null)
+            if (Resolved.DirectoryNode == null)
             {
                 Opr.Reason = "Failed to resolve path";
                 return Opr;
             }
 
-            GITDirectoryNode DirectoryNode = ReadTest.DirectoryNode;
+            GITDirectoryNode DirectoryNode = Resolved.DirectoryNode;
 
             //Find Head
             foreach (GITFileNode gfn in DirectoryNode.Contents)

@@ -296,23 +296,23 @@ namespace user
             string Name = null;
 
             System.Diagnostics.Debug.WriteLine("[DbLock]++++before ResolveParentPath:" + path);
-            GITDirectoryNodeResult ReadTest = ResolveParentPath(GetRequestObjectPath(path), ref Name, false);
+            GITDirectoryNodeResult Resolved = ResolveParentPath(GetRequestObjectPath(path), ref Name, false);
             System.Diagnostics.Debug.WriteLine("[DbLock]---after ResolveParentPath:" + path + "\n\n\n");
 
 
-            if (ReadTest.Success == false)
+            if (Resolved.Success == false)
             {
-                Res.Reason = ReadTest.Reason;
+                Res.Reason = Resolved.Reason;
                 return Res;
             }
 
-            if (ReadTest.DirectoryNode == null)
+            if (Resolved.DirectoryNode == null)
             {
                 Res.Reason = "Failed to resolve path";
                 return Res;
             }
 
-            GITDirectoryNode Dn = ReadTest.DirectoryNode;
+            GITDirectoryNode Dn = Resolved.DirectoryNode;
 
             using (Dn)
             {
