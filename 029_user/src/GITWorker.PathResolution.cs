@@ -27,8 +27,8 @@ namespace user
             GITDirectoryNodeResult res = new GITDirectoryNodeResult();
             System.Diagnostics.Trace.WriteLine("[GIT][ResolvePath]" + BeginNode.Id + "," + path);
 
-            GITDirectoryNode m_CurrentNode = BeginNode;
-            if (m_CurrentNode == null)
+            GITDirectoryNode CurrentNode = BeginNode;
+            if (CurrentNode == null)
             {
                 res.Reason = Reason;
                 return res;
@@ -36,7 +36,7 @@ namespace user
 
             if (String.IsNullOrEmpty(path) || path == "/")
             {
-                res.DirectoryNode = m_CurrentNode;
+                res.DirectoryNode = CurrentNode;
                 res.Success = true;
                 return res;
             }
@@ -46,21 +46,21 @@ namespace user
             {
                 System.Diagnostics.Trace.WriteLine("[GIT][ResolvePath]" + BeginNode.Id + "," + path + "," + str);
 
-                using (m_CurrentNode)
+                using (CurrentNode)
                 {
-                    GITDirectoryNode ChildDirectory = GetChildDirectory(m_CurrentNode, str, ref Reason, forRead);
+                    GITDirectoryNode ChildDirectory = GetChildDirectory(CurrentNode, str, ref Reason, forRead);
                     if (ChildDirectory == null)
                     {
                         res.Reason = Reason;
                         return res;
                     }
 
-                    m_CurrentNode = ChildDirectory;
+                    CurrentNode = ChildDirectory;
                 }
             }
 
             System.Diagnostics.Trace.WriteLine("[GIT][ResolvePath][done]" + BeginNode.Id + "," + path);
-            res.DirectoryNode = m_CurrentNode;
+            res.DirectoryNode = CurrentNode;
             res.Success = true;
 
             return res;
