@@ -366,7 +366,7 @@ namespace VelteZo
 				  Trace.WriteLine("[PutUp]ProcessRequest, BeginUploadPut");
 				  HttpCookie y_glad_token = context.Request.Cookies["y-glad-token"];
 				  string usertoken = context.Request.Headers["x-glad-token"];
-				  string dareTest = context.Request.Headers["X-Object-Manifest"];
+				  string objectManifest = context.Request.Headers["X-Object-Manifest"];
 				  string filetoken = context.Request.Headers["x-glad-filekey"];
 				  string FileUri = context.Request.Headers["x-glad-fileuri"];
 				  string altdestpath = context.Request.Headers["x-glad-altpath"];
@@ -713,14 +713,14 @@ namespace VelteZo
 				 
 				  WebResponse response = null;
 				  
-				  if ( !String.IsNullOrEmpty(dareTest) )
+				  if ( !String.IsNullOrEmpty(objectManifest) )
 				  {
-				  	Trace.WriteLine("[PutUp]Mainfest;" + dareTest);
+				  	Trace.WriteLine("[PutUp]Mainfest;" + objectManifest);
 				  	WebRequest creq = null;
 				  	byte[] lbytes = null;
 				  	UploadResult UploadResult = null;
-					WebRequest CirrisreqStrip = StorageUploadHelper.CreateStorageUploadRequest(context, y_glad_token.Value, dareTest, 0, out creq, out lbytes, out UploadResult);
-					if ( CirrisreqStrip == null )
+					WebRequest manifestReq = StorageUploadHelper.CreateStorageUploadRequest(context, y_glad_token.Value, objectManifest, 0, out creq, out lbytes, out UploadResult);
+					if ( manifestReq == null )
 					{
 						context.Response.StatusCode = 400;
 						context.Response.StatusDescription = "missing manifest";
@@ -729,7 +729,7 @@ namespace VelteZo
 					}
 					
 					string[] dirs = UploadResult.Url.Split(new char[] { '/'});
-					string newCirris = "";
+					string manifestPath = "";
 					if ( dirs.Length < 6 )
 					{
 						context.Response.StatusCode = 400;
@@ -741,13 +741,13 @@ namespace VelteZo
 					    for(int i = 5; i < dirs.Length; i++)
 					    {
 						    if ( i != 5)
-							   newCirris = newCirris + "/";
-						    newCirris = newCirris + dirs[i];
+							   manifestPath = manifestPath + "/";
+						    manifestPath = manifestPath + dirs[i];
 					    }
 					    
-					    Trace.WriteLine("[PutUp]Mainfest;" + dareTest + "," + UploadResult.Url + "," + newCirris);
+					    Trace.WriteLine("[PutUp]Mainfest;" + objectManifest + "," + UploadResult.Url + "," + manifestPath);
 					    
-					    req.Headers.Add("X-Object-Manifest", newCirris);
+					    req.Headers.Add("X-Object-Manifest", manifestPath);
 					}
 				  }
 				  
