@@ -1195,7 +1195,7 @@ namespace TorleTor
                             {
                                 // This reverses the seconds scale used for change-log slots to get
                                 // the version's time from its Version number.
-                                long l = ((long)version.Version + 12935642800) * 10000000;
+                                long l = (version.Version + 12935642800) * 10000000;
                                 DateTime d = System.DateTime.FromFileTime(l).ToUniversalTime();
                                 TimeSpan ts = DateTime.Now - d;
                                 if (ts.TotalDays < PurgeDays)

@@ -711,13 +711,13 @@ namespace TorleTor
                 dstrootfolder = dstrootfolder + "\\" + dstgd.Folder;
             }
 
-            Int64 tmp = (Int64)DateTime.Parse(fn.LastModified).ToFileTime();
+            Int64 tmp = DateTime.Parse(fn.LastModified).ToFileTime();
             // FileTime counts 100 ns ticks since 1601; dividing by 10,000,000 turns it into whole
             // seconds, and the constant is then subtracted. For example, 130,000,000,000,000,000
             // ticks become 13,000,000,000 s, minus 12,935,642,800 gives 64,357,200. The result
             // goes into the destination name after "@m#", so it must stay in step with whatever
             // parses those names.
-            tmp = tmp / (Int64)10000000 - (Int64)12935642800;
+            tmp = tmp / (Int64)10000000 - 12935642800;
 
             //append vroot
             dstrootfolder = dstrootfolder + @"\43811DCD-8C5A-4EF9-B903-2EEA9CE88487\gsync_" + gt.TaskPara2 + @"\" + relpath + "@m#" + tmp + "^" + UserId; 

@@ -1098,7 +1098,7 @@ namespace VelteZo
 
             desc.ServiceType = (int)user.ServiceClass.TallanorCloudStor;
             desc.Endpoint = endpoint;
-            if ((Guid)(info.ServiceGuid) == Guid.Empty)
+            if (info.ServiceGuid == Guid.Empty)
                 info.ServiceGuid = user.Common.NivanixPlugin;
             desc.Guid = info.ServiceGuid.ToString();
             string desXml = desc.toXml();

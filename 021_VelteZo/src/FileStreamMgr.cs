@@ -1219,7 +1219,7 @@ namespace VelteZo
                             else
                             {
                                 //repair data
-                                byte[] r = new byte[(int)allread + read];
+                                byte[] r = new byte[allread + read];
                                 Buffer.BlockCopy(result, 0, r, 0, allread);
 
                                 result = r;
@@ -1322,7 +1322,7 @@ namespace VelteZo
                             else
                             {
                                 //repair data
-                                byte[] r = new byte[(int)allread + read];
+                                byte[] r = new byte[allread + read];
                                 Buffer.BlockCopy(result, 0, r, 0, allread);
 
                                 result = r;
