@@ -69,8 +69,7 @@ namespace VelteZo
                 prop[System.ServiceModel.Channels.RemoteEndpointMessageProperty.Name]
                     as System.ServiceModel.Channels.RemoteEndpointMessageProperty;
 
-            string clientAddress = endpoint != null ? endpoint.Address : WcfRequest.Current.UserHostAddress;
-            return clientAddress;
+            return endpoint != null ? endpoint.Address : WcfRequest.Current.UserHostAddress;
         }
 
         [WebGet(UriTemplate = "jsondir/{*path}?f={folderonly}", BodyStyle = WebMessageBodyStyle.WrappedRequest, ResponseFormat = WebMessageFormat.Json)]
@@ -254,8 +253,7 @@ namespace VelteZo
             StorageCredentials c = new StorageCredentials(StorageInfo.accesskey, StorageInfo.secretkey);
             CloudStorageAccount storageAccount = GetAzureAccount(c, StorageInfo);
             CloudBlobClient blobClient = storageAccount.CreateCloudBlobClient();
-            CloudBlobContainer container = blobClient.GetContainerReference(StorageInfo.bucket);
-            return container;
+            return blobClient.GetContainerReference(StorageInfo.bucket);
         }
 
         // The storage's access point when it names one (a blob endpoint of its own), else Azure's.
@@ -271,8 +269,7 @@ namespace VelteZo
         {
             StorageCredentials c = new StorageCredentials(StorageInfo.accesskey, StorageInfo.secretkey);
             CloudStorageAccount storageAccount = GetAzureAccount(c, StorageInfo);
-            CloudBlobClient blobClient = storageAccount.CreateCloudBlobClient();
-            return blobClient;
+            return storageAccount.CreateCloudBlobClient();
         }
 
         [WebInvoke(Method = "PUT", 
@@ -748,8 +745,7 @@ namespace VelteZo
 
         internal static string ConvertDateTimeToHttpString(DateTime dateTime)
         {
-            string result = dateTime.ToString("R");
-            return result;
+            return dateTime.ToString("R");
         }
 
         /// <summary>
@@ -1042,8 +1038,7 @@ namespace VelteZo
 
         private static long HeadFileSize(string path, StorageInfo StorageInfo)
         {
-            long size = 0;
-            return size;
+            return 0;
         }
 
         private static bool WaitForCopy(CloudBlockBlob blob)
@@ -1251,14 +1246,12 @@ namespace VelteZo
 
         private static string GetTokenFromHeader()
         {
-            string token = WebOperationContext.Current.IncomingRequest.Headers["x-glad-token"];
-            return token;
+            return WebOperationContext.Current.IncomingRequest.Headers["x-glad-token"];
         }
 
         private static string GetSysTokenFromHeader()
         {
-            string systoken = WebOperationContext.Current.IncomingRequest.Headers["x-glad-systok"];
-            return systoken;
+            return WebOperationContext.Current.IncomingRequest.Headers["x-glad-systok"];
         }
 
         [WebInvoke(UriTemplate = "signupservice", BodyStyle = WebMessageBodyStyle.Wrapped, RequestFormat = WebMessageFormat.Xml)]

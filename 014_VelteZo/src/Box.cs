@@ -53,8 +53,7 @@ namespace VelteZo
                 using (Stream stream = response.GetResponseStream())
                 {
                     DataContractJsonSerializer ser = new DataContractJsonSerializer(typeof(BoxFolderItems));
-                    BoxFolderItems data = ser.ReadObject(stream) as BoxFolderItems;
-                    return data;
+                    return ser.ReadObject(stream) as BoxFolderItems;
                 }
             }
         }

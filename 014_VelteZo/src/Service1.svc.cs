@@ -46,8 +46,7 @@ namespace VelteZo
             MessageProperties prop = context.IncomingMessageProperties;
             RemoteEndpointMessageProperty ep =
             prop[RemoteEndpointMessageProperty.Name] as RemoteEndpointMessageProperty;
-            string ip = ep != null ? ep.Address : WcfRequest.Current.UserHostAddress;
-            return ip;
+            return ep != null ? ep.Address : WcfRequest.Current.UserHostAddress;
         }
 
         private string GetHdr(string name)
@@ -901,14 +900,12 @@ namespace VelteZo
         
         private static string GetTokenFromHeader()
         {
-            string token = WebOperationContext.Current.IncomingRequest.Headers["x-glad-token"];
-            return token;
+            return WebOperationContext.Current.IncomingRequest.Headers["x-glad-token"];
         }
 
         private static string GetSysTokenFromHeader()
         {
-            string token = WebOperationContext.Current.IncomingRequest.Headers["x-glad-systok"];
-            return token;
+            return WebOperationContext.Current.IncomingRequest.Headers["x-glad-systok"];
         }
 
         [WebInvoke(UriTemplate = "signupservice", BodyStyle = WebMessageBodyStyle.Wrapped, RequestFormat = WebMessageFormat.Xml)]

@@ -1205,14 +1205,12 @@ namespace VelteZo
 
         private static string GetTokenFromHeader()
         {
-            string token = WebOperationContext.Current.IncomingRequest.Headers["x-glad-token"];
-            return token;
+            return WebOperationContext.Current.IncomingRequest.Headers["x-glad-token"];
         }
 
         private static string GetSysTokenFromHeader()
         {
-            string systoken = WebOperationContext.Current.IncomingRequest.Headers["x-glad-systok"];
-            return systoken;
+            return WebOperationContext.Current.IncomingRequest.Headers["x-glad-systok"];
         }
 
         [WebInvoke(UriTemplate = "signupservice", BodyStyle = WebMessageBodyStyle.Wrapped, RequestFormat = WebMessageFormat.Xml)]

@@ -95,8 +95,7 @@ namespace VelteZo
                 if (xx == null)
                     return null;
 
-                user.VelteZoDescriptor root = (user.VelteZoDescriptor)xx;
-                return root;
+                return (user.VelteZoDescriptor)xx;
             }
         }
 

@@ -55,8 +55,7 @@ namespace VelteZo
             System.ServiceModel.Channels.MessageProperties prop = context.IncomingMessageProperties;
             System.ServiceModel.Channels.RemoteEndpointMessageProperty endpoint = prop[System.ServiceModel.Channels.RemoteEndpointMessageProperty.Name] as
                 System.ServiceModel.Channels.RemoteEndpointMessageProperty;
-            string ret = endpoint != null ? endpoint.Address : WcfRequest.Current.UserHostAddress;
-            return ret;
+            return endpoint != null ? endpoint.Address : WcfRequest.Current.UserHostAddress;
         }
 
         [WebGet(UriTemplate = "jsondir/{*path}?f={folderonly}", BodyStyle = WebMessageBodyStyle.WrappedRequest, ResponseFormat = WebMessageFormat.Json)]
@@ -239,8 +238,7 @@ namespace VelteZo
                 publickKey = StorageInfo.appkey;
             }
 
-            Session nirSession = new Session(publickKey, StorageInfo.storageusername, StorageInfo.secretkey, StorageInfo.appname, StorageInfo.accesspoint);
-            return nirSession;
+            return new Session(publickKey, StorageInfo.storageusername, StorageInfo.secretkey, StorageInfo.appname, StorageInfo.accesspoint);
         }
 
         [WebInvoke(Method = "PUT", UriTemplate = "dir/{*path}", BodyStyle = WebMessageBodyStyle.Wrapped, ResponseFormat = WebMessageFormat.Xml)]
@@ -990,14 +988,12 @@ namespace VelteZo
 
         private static string GetTokenFromHeader()
         {
-            string token = WebOperationContext.Current.IncomingRequest.Headers["x-glad-token"];
-            return token;
+            return WebOperationContext.Current.IncomingRequest.Headers["x-glad-token"];
         }
 
         private static string GetSysTokenFromHeader()
         {
-            string token = WebOperationContext.Current.IncomingRequest.Headers["x-glad-systok"];
-            return token;
+            return WebOperationContext.Current.IncomingRequest.Headers["x-glad-systok"];
         }
 
         [WebInvoke(UriTemplate = "signupservice", BodyStyle = WebMessageBodyStyle.Wrapped, RequestFormat = WebMessageFormat.Xml)]

@@ -28,8 +28,7 @@ namespace VelteZo
             try
             {
                 Touch();
-                FAILED_REASON ret = FilePutUploadHandler.UploadFilebyTicketWithOffset(m_UploadUr.Ticket, ChunkStream, Size, Offset + "", m_Hash);
-                return ret;
+                return FilePutUploadHandler.UploadFilebyTicketWithOffset(m_UploadUr.Ticket, ChunkStream, Size, Offset + "", m_Hash);
             }
             catch (WebException webEx)
             {
@@ -62,8 +61,7 @@ namespace VelteZo
             try
             {
                 Touch();
-                FAILED_REASON ret = FilePutUploadHandler.UploadFilebyTicketWithOffset(m_UploadUr.Ticket, null, 0, "-1", null);
-                return ret;
+                return FilePutUploadHandler.UploadFilebyTicketWithOffset(m_UploadUr.Ticket, null, 0, "-1", null);
             }
             catch (WebException webEx)
             {

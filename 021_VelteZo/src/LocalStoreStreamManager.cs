@@ -75,8 +75,7 @@ namespace VelteZo
                     {
                         Trace.WriteLine("[NewLocal]get registred-exist:" + id);
 
-                        LocalStoreStream retS = m_PendingStreams[id];
-                        return retS;
+                        return m_PendingStreams[id];
                     }
 
                     Trace.WriteLine("[NewLocal]get registred-new:" + id);
