@@ -14,8 +14,6 @@ namespace TorleTor
     /// </summary>
     public class TenantChangeMonitor
     {
-        public const string FileServerStorageGuid = "F98CC6A0-78EA-4B31-AD79-F4F493AA340C";
-
         /// <summary>
         /// One watched folder: the local path and the cloud path it appears under; User is set for
         /// a home drive.
@@ -86,7 +84,7 @@ namespace TorleTor
                 {
                     VelteZoDescriptor gsd = new VelteZoDescriptor();
                     gsd.fromXml(nv.Value);
-                    if (string.Compare(gsd.Guid, FileServerStorageGuid, true) != 0 || string.IsNullOrEmpty(gsd.AccessPoint))
+                    if (string.Compare(gsd.Guid, Common.STORAGE_FILESVR, true) != 0 || string.IsNullOrEmpty(gsd.AccessPoint))
                         continue;
 
                     WatchRoot root = new WatchRoot();
