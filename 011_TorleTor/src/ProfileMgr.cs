@@ -2223,7 +2223,6 @@ namespace TorleTor
                 EmailUtils.SendCustomerEmail(Guid.Empty, m_SelfReportEmail, "License tenant:" + gr.Email + ", " + gt.Email + ", " + gr.PaypalProfileId + ", existing lic:" + IHostedLic + ", userplan:" + licval + ", plan:" + icurrentsupport + ", $" + licensecost, "", false);
         }
 
-        //issue 497
         private void VerifyHostedLicenseNoPaymentProfile(GladReseller gr)
         {
             // The same tenant walk as VerifyHostedLicense, for partners with no payment profile.
@@ -2485,7 +2484,6 @@ namespace TorleTor
         {
             Trace.WriteLine("[GLPS]Profile manage service started");
 
-            //issue 561
             if (TallanorCloud.IsInstalledApp())
                 return;
 
