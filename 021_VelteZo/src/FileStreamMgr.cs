@@ -790,7 +790,7 @@ namespace VelteZo
             String sid = Request.Params["sid"]; 
             Stream thisstream = null;
 
-            TalnoLor dateX = null;
+            TalnoLor pdfDocument = null;
 
             if (String.IsNullOrEmpty(sid))
             {
@@ -800,8 +800,8 @@ namespace VelteZo
 
                 if (data == null) return null;
 
-                dateX = new TalnoLor(sid, data, Path);
-                return dateX;
+                pdfDocument = new TalnoLor(sid, data, Path);
+                return pdfDocument;
             }
 
             GladFileStream xstream = null;
@@ -832,9 +832,9 @@ namespace VelteZo
                 return null; //SOS exception here
             }
 
-            dateX = new TalnoLor(sid, Bytes, Path);
+            pdfDocument = new TalnoLor(sid, Bytes, Path);
 
-            xstream = new GladFileStream(dateX, sid, Path);
+            xstream = new GladFileStream(pdfDocument, sid, Path);
             xstream.m_RequestUserId = StorageUploadHelper.RequestUserId(Request);
 
             lock (m_Streams)
@@ -846,7 +846,7 @@ namespace VelteZo
             }
 
             Trace.WriteLine("[StreamMgr]download:" + Path + "," + sid);
-            return dateX;
+            return pdfDocument;
         }
 
         public Spire.Pdf.PdfDocument GetPDF(System.Web.HttpRequest Request, String Path)
