@@ -1336,7 +1336,7 @@ namespace VelteZo
                 gsd.Folder = guid1;
             }
 
-            gsd.ServiceType = 9;
+            gsd.ServiceType = (int)ServiceClass.TallanorCloudStor;
             gsd.Endpoint = Endpoint;
 
             if (siginupinfo.ServiceGuid == Guid.Empty)

@@ -939,7 +939,7 @@ namespace VelteZo
 
             StorageInfo info = new StorageInfo();
             info.GSD = storageDescriptor;
-            storageDescriptor.ServiceType = 9;
+            storageDescriptor.ServiceType = (int)ServiceClass.TallanorCloudStor;
 
             storageDescriptor.Endpoint = endPoint;
 

@@ -1295,7 +1295,7 @@ namespace VelteZo
                 newdesc.Folder = myGuid;
             }
 
-            newdesc.ServiceType = 9;
+            newdesc.ServiceType = (int)ServiceClass.TallanorCloudStor;
             newdesc.Endpoint = myurl;
             
             if (sInfo.ServiceGuid == Guid.Empty)

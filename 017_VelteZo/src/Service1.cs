@@ -1579,7 +1579,7 @@ namespace VelteZo
                 
 
             }
-            gsd.ServiceType = 9;
+            gsd.ServiceType = (int)ServiceClass.TallanorCloudStor;
             gsd.Endpoint = workdingdirectory;
             if (si.ServiceGuid == Guid.Empty)
                     si.ServiceGuid = Common.GooglePlugin;
