@@ -49,7 +49,7 @@ namespace user
         /// </summary>
         static public bool IsMySqlAllInOne()
         {
-            if (DBType != GalleTia.mysql)
+            if (DBType != DatabaseType.mysql)
                 return false;
             try
             {
@@ -69,7 +69,7 @@ namespace user
         /// </summary>
         static public bool IsMyPostgresAllInOne()
         {
-            if (DBType != GalleTia.mysql && DBSubType != GalleTia.postgres )
+            if (DBType != DatabaseType.mysql && DBSubType != DatabaseType.postgres )
                 return false;
             try
             {
@@ -83,7 +83,7 @@ namespace user
             return false;
         }
 
-        static public GalleTia DBType
+        static public DatabaseType DBType
         {
             get
             {
@@ -92,7 +92,7 @@ namespace user
             }
         }
 
-        static public GalleTia DBSubType
+        static public DatabaseType DBSubType
         {
             get
             {
@@ -274,7 +274,7 @@ namespace user
                 return false;
             else
             {
-                if (DBSubType == GalleTia.mysql)
+                if (DBSubType == DatabaseType.mysql)
                 {
                     if (o.ToString() == "1")
                         return true;
@@ -300,7 +300,7 @@ namespace user
             {
                 try
                 {
-                    if( DBType == GalleTia.sqlserver )
+                    if( DBType == DatabaseType.sqlserver )
                         return (Guid)o;
 
                     try

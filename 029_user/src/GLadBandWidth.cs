@@ -185,7 +185,7 @@ namespace user
 
                 // On MySQL the column is named AUsage instead of Usage; the parameter name stays
                 // Usage.
-                if (DBType == GalleTia.mysql)
+                if (DBType == DatabaseType.mysql)
                     cmdAdd = CreateDBCmd("INSERT INTO xaf_Bandwidth(DomainId,UserId,SlotId,AUsage,Upload) VALUES(@DomainId,@UserId,@SlotId,@Usage, @Upload)");
                 else
                     cmdAdd = CreateDBCmd("INSERT INTO xaf_Bandwidth(DomainId,UserId,SlotId,Usage,Upload) VALUES(@DomainId,@UserId,@SlotId,@Usage, @Upload)");
@@ -230,11 +230,11 @@ namespace user
 
             // The batch write goes to the database class for DBSubType. A plain AddUsageRecord
             // checks DBType instead.
-            if (DBSubType == GalleTia.mysql)
+            if (DBSubType == DatabaseType.mysql)
             {
                 return ((GladMySqlDatabase)m_Database).AddBatchUsageRecords(Records);
             }
-            else if (DBSubType == GalleTia.postgres)
+            else if (DBSubType == DatabaseType.postgres)
             {
                 return ((GladPostgresDatabase)m_Database).AddBatchUsageRecords(Records);
             }
@@ -372,7 +372,7 @@ namespace user
                     try
                     {
                         Object ob= null;
-                        if (DBType == GalleTia.mysql)
+                        if (DBType == DatabaseType.mysql)
                            ob = dr["AUsage"];
                         else
                             ob = dr["Usage"];

@@ -102,7 +102,7 @@ namespace user
                 {
                     // Parameters are built with the provider's own type because this query sets
                     // them directly rather than through AddParameter.
-                    if (GladLogginDB.DBType == GalleTia.sqlserver)
+                    if (GladLogginDB.DBType == DatabaseType.sqlserver)
                     {
                         System.Data.SqlClient.SqlParameter param = new System.Data.SqlClient.SqlParameter("@name", filename);
                         System.Data.SqlClient.SqlParameter param1 = new System.Data.SqlClient.SqlParameter("@lang", culture);

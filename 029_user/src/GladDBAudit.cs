@@ -299,7 +299,7 @@ namespace user
             try
             {
                 DbCommand cmd;
-                if (DBType == GalleTia.sqlserver)
+                if (DBType == DatabaseType.sqlserver)
                     cmd = CreateDBCmd("SELECT TOP " + MaxCount + "*  FROM xaf_Audit  where (DomainId=@DomainId) AND (TimeStamp>@OldTime) AND (" + Filter + " ) ORDER BY TimeStamp DESC");
                 else
                     cmd = CreateDBCmd("SELECT *  FROM xaf_Audit  where (DomainId=@DomainId) AND (TimeStamp>@OldTime) AND (" + Filter + " ) ORDER BY TimeStamp DESC LIMIT " + MaxCount);
@@ -327,7 +327,7 @@ namespace user
             try
             {
                 DbCommand cmd;
-                if (DBType == GalleTia.sqlserver)
+                if (DBType == DatabaseType.sqlserver)
                     cmd = CreateDBCmd("SELECT TOP " + MaxCount + "*  FROM xaf_Audit  where (DomainId=@DomainId) AND (TimeStamp>@OldTime) AND (action='Add_Guest_User' OR action='Resend_Share_Email' OR action='Start_Sharing' OR action='Edit_Share' OR action='Enable_Public_Link' OR action='download_share_file'  ) ORDER BY TimeStamp DESC");
                 else
                     cmd = CreateDBCmd("SELECT *  FROM xaf_Audit  where (DomainId=@DomainId) AND (TimeStamp>@OldTime) AND (action='Add_Guest_User' OR action='Resend_Share_Email' OR action='Start_Sharing' OR action='Edit_Share' OR action='Enable_Public_Link' OR action='download_share_file'  ) ORDER BY TimeStamp DESC LIMIT " + MaxCount );
@@ -360,7 +360,7 @@ namespace user
                 if (!IsAuditColumn(Field))
                     return null;
                 string cmdstring = "";
-                if (DBSubType == GalleTia.postgres)
+                if (DBSubType == DatabaseType.postgres)
                 {
                     cmdstring = "SELECT *  FROM xaf_Audit  where (TimeStamp>@OldTime) AND (LOWER(" + Field + ") LIKE LOWER(@Pattern) OR LOWER(trace) LIKE LOWER(@Pattern)) ORDER BY TimeStamp DESC";
                 }

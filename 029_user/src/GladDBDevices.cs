@@ -56,13 +56,13 @@ namespace user
                     if (!ColExists("xaf_Devices", "LastReport"))
                     {
                         // upgrade to new schema
-                        if (DBType == GalleTia.sqlserver)
+                        if (DBType == DatabaseType.sqlserver)
                         {
                             ExecuteCmd("ALTER TABLE [dbo].[xaf_Devices] ADD  [SyncStatus] [nvarchar](10) NULL");
                             ExecuteCmd("ALTER TABLE [dbo].[xaf_Devices] ADD  [LastReport] [datetime] NULL");
                             ExecuteCmd("CREATE NONCLUSTERED INDEX [device_syncstatus] ON [dbo].[xaf_Devices] (\t[SyncStatus] ASC)");
                         }
-                        else if (DBSubType == GalleTia.postgres)
+                        else if (DBSubType == DatabaseType.postgres)
                         {
                             ExecuteCmd("ALTER TABLE xaf_Devices ADD COLUMN SyncStatus VARCHAR(10) NULL");
                             ExecuteCmd("ALTER TABLE xaf_Devices ADD COLUMN LastReport timestamp NULL");
@@ -79,7 +79,7 @@ namespace user
 
                     // This runs on every check, not only during the upgrade. IF NOT EXISTS keeps
                     // it repeatable, so older PostgreSQL tables also get both indexes.
-                    if (DBSubType == GalleTia.postgres)
+                    if (DBSubType == DatabaseType.postgres)
                     {
                         // upgrade to new schema
                         ExecuteCmd("CREATE INDEX IF NOT EXISTS device_syncstatus ON xaf_Devices (\tSyncStatus )");
@@ -669,11 +669,11 @@ namespace user
             return (ret);
         }
 
-        public static GalleTia DBType 
+        public static DatabaseType DBType 
         {
             get { VerifyDBVer(); return m_Database.Type; }
         }
-        public static GalleTia DBSubType
+        public static DatabaseType DBSubType
         {
             get { VerifyDBVer(); return m_Database.SubType; }
         }
@@ -921,7 +921,7 @@ namespace user
                 {
                     // SQL Server returns uniqueidentifier columns as Guid, while other databases
                     // return them as strings. Anything that cannot be read becomes Guid.Empty.
-                    if (DBType == GalleTia.sqlserver) return (Guid)(o);
+                    if (DBType == DatabaseType.sqlserver) return (Guid)(o);
                     return new Guid((string)o);
                 }
                 catch (Exception)

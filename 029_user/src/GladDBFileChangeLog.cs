@@ -26,7 +26,7 @@ namespace user
 			{
                 // On PostgreSQL the DomainId index is ensured on every check. IF NOT EXISTS makes
                 // repeating it harmless.
-                if (GladLogginDB.DBSubType == GalleTia.postgres)
+                if (GladLogginDB.DBSubType == DatabaseType.postgres)
                 {
                     ExecuteCmd("CREATE INDEX IF NOT EXISTS  fcl_domainid_fc ON xaf_FileChangeLog (DomainId )");
                 }
@@ -179,14 +179,14 @@ namespace user
                     }
                     System.Diagnostics.Trace.WriteLine("[FCL]---" + oldItem.Count);
 
-                    if (GladLogginDB.m_Database.SubType == GalleTia.mysql)
+                    if (GladLogginDB.m_Database.SubType == DatabaseType.mysql)
                     {
                         GladMySqlDatabase mysqlDb = (GladMySqlDatabase)m_Database;
                         // ds is declared outside the loop and passed by ref, so the database class
                         // can keep it between batches.
                         mysqlDb.AddBatchFileChangeLog(ref ds, oldItem);
                     }
-                    else if (GladLogginDB.m_Database.SubType == GalleTia.postgres)
+                    else if (GladLogginDB.m_Database.SubType == DatabaseType.postgres)
                     {
                         GladPostgresDatabase pgDb = (GladPostgresDatabase)m_Database;
                         pgDb.AddBatchFileChangeLog(ref ds, oldItem);
@@ -204,7 +204,7 @@ namespace user
         /// </summary>
         public static bool CanBatch()
         {
-            if (DBType == GalleTia.mysql)
+            if (DBType == DatabaseType.mysql)
                 return true;
             return false;
         }
@@ -572,7 +572,7 @@ namespace user
 
             // On MySQL the entry is only queued, and true means queued rather than stored. Any
             // LogTime passed in is replaced when the item is queued.
-            if (GladLogginDB.DBType == GalleTia.mysql)
+            if (GladLogginDB.DBType == DatabaseType.mysql)
             {
                 AddChangeToQueue(DomainId,
                  UserName, UserId, Action, FileName, ResolvedUserId, ResolvedFileName, Desc, ClientIP,
@@ -796,9 +796,9 @@ namespace user
                 DbCommand Cmd = null;
                 // Each database spells "extract a date part" differently. The same u value is used
                 // in both the select list and the GROUP BY, so they always agree.
-                if (GladLogginDB.DBSubType == GalleTia.sqlserver)
+                if (GladLogginDB.DBSubType == DatabaseType.sqlserver)
                     Cmd = CreateDBCmd("SELECT count(*) , datepart(" + u + ",TimeStamp)   FROM xaf_FileChangeLog  where  (" + Field + "=@Pattern) AND (TimeStamp > @OldTime) GROUP BY datepart(" + u + ",TimeStamp)");
-                else if(GladLogginDB.DBSubType == GalleTia.mysql )
+                else if(GladLogginDB.DBSubType == DatabaseType.mysql )
                     Cmd = CreateDBCmd("SELECT count(*) , " + u + "(TimeStamp)   FROM xaf_FileChangeLog  where  (" + Field + "=@Pattern) AND (TimeStamp > @OldTime) GROUP BY " + u + "(TimeStamp)");
                 else
                     Cmd = CreateDBCmd("SELECT count(*) , EXTRACT(" + u + " FROM TimeStamp)   FROM xaf_FileChangeLog  where  (" + Field + "=@Pattern) AND (TimeStamp > @OldTime) GROUP BY EXTRACT(" + u + " FROM TimeStamp)");
@@ -847,7 +847,7 @@ namespace user
                     return null;
                 DbCommand Cmd = null;
                 string dbFmt = "";
-                if (GladLogginDB.DBType == GalleTia.sqlserver)
+                if (GladLogginDB.DBType == DatabaseType.sqlserver)
                 {
                     // The three formats give identical key shapes on every database:
                     // year-month-day, optionally followed by -hour and -minute. Callers can
@@ -860,7 +860,7 @@ namespace user
                     else
                         dbFmt += "'yyyy-MM-dd')";
                 }
-                else if (GladLogginDB.DBSubType == GalleTia.mysql)
+                else if (GladLogginDB.DBSubType == DatabaseType.mysql)
                 {
                     dbFmt = "DATE_FORMAT(TimeStamp, ";
 
@@ -928,9 +928,9 @@ namespace user
                 if (!IsSafeSqlName(Field) || !IsSafeSqlName(u))
                     return null;
                 DbCommand Cmd = null;
-                if (GladLogginDB.DBType == GalleTia.sqlserver)
+                if (GladLogginDB.DBType == DatabaseType.sqlserver)
                     Cmd = CreateDBCmd("SELECT count(*) , datepart(" + u + ",TimeStamp)   FROM xaf_FileChangeLog  where  (" + Field + "=@Pattern) AND (TimeStamp > @OldTime) AND (DomainId = @DomainId) GROUP BY datepart(" + u + ",TimeStamp)");
-                else if(GladLogginDB.DBSubType == GalleTia.mysql )
+                else if(GladLogginDB.DBSubType == DatabaseType.mysql )
                     Cmd = CreateDBCmd("SELECT count(*) , " + u + "(TimeStamp)   FROM xaf_FileChangeLog  where  (" + Field + "=@Pattern) AND (TimeStamp > @OldTime)  AND (DomainId = @DomainId) GROUP BY " + u + "(TimeStamp)");
                 else
                     Cmd = CreateDBCmd("SELECT count(*) , EXTRACT(" + u + " FROM TimeStamp)   FROM xaf_FileChangeLog  where  (" + Field + "=@Pattern) AND (TimeStamp > @OldTime)  AND (DomainId = @DomainId) GROUP BY EXTRACT(" + u + " FROM TimeStamp)");
@@ -977,7 +977,7 @@ namespace user
                     return null;
                 DbCommand Cmd = null;
                 string dbFmt = "";
-                if (GladLogginDB.DBType == GalleTia.sqlserver)
+                if (GladLogginDB.DBType == DatabaseType.sqlserver)
                 {
                     dbFmt = "FORMAT(TimeStamp, ";
                     if (u == "HOUR")
@@ -987,7 +987,7 @@ namespace user
                     else
                         dbFmt += "'yyyy-MM-dd')";
                 }
-                else if (GladLogginDB.DBSubType == GalleTia.mysql)
+                else if (GladLogginDB.DBSubType == DatabaseType.mysql)
                 {
                     dbFmt = "DATE_FORMAT(TimeStamp, ";
 
@@ -1085,9 +1085,9 @@ namespace user
             {
                 // SQL Server limits a delete with TOP, PostgreSQL limits a ctid subquery, and the
                 // other databases use LIMIT.
-                using (DbCommand Cmd = (GladLogginDB.DBType == GalleTia.sqlserver) ?
+                using (DbCommand Cmd = (GladLogginDB.DBType == DatabaseType.sqlserver) ?
                     CreateDBCmd("DELETE TOP(2000) FROM xaf_FileChangeLog WHERE (ResolvedUserId=@UserId) AND (TimeStamp<@TimeStamp)") :
-                    (GladLogginDB.DBSubType == GalleTia.postgres) ?
+                    (GladLogginDB.DBSubType == DatabaseType.postgres) ?
                     CreateDBCmd("DELETE FROM xaf_FileChangeLog WHERE ctid IN (SELECT ctid FROM xaf_FileChangeLog WHERE (ResolvedUserId=@UserId) AND (TimeStamp<@TimeStamp) LIMIT 2000)") :
                     CreateDBCmd("DELETE FROM xaf_FileChangeLog WHERE (ResolvedUserId=@UserId) AND (TimeStamp<@TimeStamp) LIMIT 2000")
                     )
@@ -1329,7 +1329,7 @@ namespace user
             {
                 DbCommand Cmd = null;
                 // count is an int, so pasting it into TOP or LIMIT cannot carry SQL text.
-                if (GladLogginDB.DBType == GalleTia.sqlserver)
+                if (GladLogginDB.DBType == DatabaseType.sqlserver)
                     Cmd = CreateDBCmd("SELECT TOP " + count + " *  FROM xaf_FileChangeLog  where (ResolvedUserId=@UserId) AND  (ResolvedPath=@Path) ORDER BY TimeStamp DESC");
                 else
                     Cmd = CreateDBCmd("SELECT  *  FROM xaf_FileChangeLog  where  (ResolvedUserId=@UserId) AND  (ResolvedPath=@Path) ORDER BY TimeStamp DESC LIMIT " + count);
@@ -1357,7 +1357,7 @@ namespace user
             try
             {
                 DbCommand Cmd = null;
-                if (GladLogginDB.DBType == GalleTia.sqlserver)
+                if (GladLogginDB.DBType == DatabaseType.sqlserver)
                     Cmd = CreateDBCmd("SELECT TOP " + count + " *  FROM xaf_FileChangeLog  where (ResolvedUserId=@UserId) AND  (ResolvedFileName=@Path) AND  (TimeStamp > @OldTime) AND (Action='updatefile') ORDER BY TimeStamp DESC");
                 else
                     Cmd = CreateDBCmd("SELECT  *  FROM xaf_FileChangeLog  where  (ResolvedUserId=@UserId) AND  (ResolvedFileName=@Path) AND  (TimeStamp > @OldTime) AND (Action='updatefile') ORDER BY TimeStamp DESC LIMIT " + count);
@@ -1388,7 +1388,7 @@ namespace user
                 DbCommand Cmd = null;
                 // The cursor's ticks are turned back into the local DateTime that was stored.
                 DateTime ldt = new DateTime(ChangeId);
-                if (GladLogginDB.DBType == GalleTia.sqlserver)
+                if (GladLogginDB.DBType == DatabaseType.sqlserver)
                     Cmd = CreateDBCmd("SELECT TOP " + count + " *  FROM xaf_FileChangeLog  where (UserId=@UserId)  AND  (TimeStamp > @OldTime) ORDER BY TimeStamp DESC");
                 else
                     Cmd = CreateDBCmd("SELECT  *  FROM xaf_FileChangeLog  where  (UserId=@UserId)  AND  (TimeStamp > @OldTime)  ORDER BY TimeStamp DESC LIMIT " + count);
@@ -1415,7 +1415,7 @@ namespace user
             try
             {
                 DbCommand Cmd = null;
-                if (GladLogginDB.DBType == GalleTia.sqlserver)
+                if (GladLogginDB.DBType == DatabaseType.sqlserver)
                     Cmd = CreateDBCmd("SELECT TOP " + count + " *  FROM xaf_FileChangeLog  where (ResolvedUserId=@UserId) AND  (ResolvedFileName=@Path) ORDER BY TimeStamp DESC");
                 else
                     Cmd = CreateDBCmd("SELECT  *  FROM xaf_FileChangeLog  where  (ResolvedUserId=@UserId) AND  (ResolvedFileName=@Path) ORDER BY TimeStamp DESC LIMIT " + count);
@@ -1440,7 +1440,7 @@ namespace user
             try
             {
                 DbCommand Cmd = null;
-                if (GladLogginDB.DBType == GalleTia.sqlserver)
+                if (GladLogginDB.DBType == DatabaseType.sqlserver)
                     Cmd = CreateDBCmd("SELECT TOP " + count + " *  FROM xaf_FileChangeLog  where (ResolvedUserId=@UserId) AND  (ResolvedFileName=@Path) AND (Action='updatefile')  ORDER BY TimeStamp DESC");
                 else
                     Cmd = CreateDBCmd("SELECT  *  FROM xaf_FileChangeLog  where  (ResolvedUserId=@UserId) AND  (ResolvedFileName=@Path) AND (Action='updatefile')  ORDER BY TimeStamp DESC LIMIT " + count);
@@ -1464,7 +1464,7 @@ namespace user
             try
             {
                 DbCommand Cmd = null;
-                if (GladLogginDB.DBType == GalleTia.sqlserver)
+                if (GladLogginDB.DBType == DatabaseType.sqlserver)
                     Cmd = CreateDBCmd("SELECT TOP " + count + " *  FROM xaf_FileChangeLog  where (ResolvedUserId=@UserId) AND  (ResolvedFileName=@Path) AND (Action='updatefile') ORDER BY TimeStamp DESC");
                 else
                     Cmd = CreateDBCmd("SELECT  *  FROM xaf_FileChangeLog  where  (ResolvedUserId=@UserId) AND  (ResolvedFileName=@Path)AND (Action='updatefile')  ORDER BY TimeStamp DESC LIMIT " + count);
@@ -1516,7 +1516,7 @@ namespace user
                     // own rows are read. Otherwise the admin's rows are included as well.
                     if (ActualUserid == null || String.Compare(UserId.ToString(), ActualUserid, true) == 0)
                     {
-                        if (GladLogginDB.DBType == GalleTia.sqlserver)
+                        if (GladLogginDB.DBType == DatabaseType.sqlserver)
                             Cmd = CreateDBCmd("SELECT TOP 1 *  FROM xaf_FileChangeLog  where (ResolvedUserId=@UserId) AND  (TimeStamp > @OldTime) AND (HostId <> @HostId) ORDER BY TimeStamp DESC");
                         else
                             Cmd = CreateDBCmd("SELECT  *  FROM xaf_FileChangeLog  where (ResolvedUserId=@UserId) AND  (TimeStamp > @OldTime) AND (HostId <> @HostId) ORDER BY TimeStamp DESC LIMIT 1");
@@ -1525,7 +1525,7 @@ namespace user
                     }
                     else
                     {
-                        if (GladLogginDB.DBType == GalleTia.sqlserver)
+                        if (GladLogginDB.DBType == DatabaseType.sqlserver)
                             Cmd = CreateDBCmd("SELECT TOP 1 *  FROM xaf_FileChangeLog  where (ResolvedUserId=@UserId OR ResolvedUserId=@AdminId) AND  (TimeStamp > @OldTime)  AND (HostId <> @HostId) ORDER BY TimeStamp DESC");
                         else
                             Cmd = CreateDBCmd("SELECT  *  FROM xaf_FileChangeLog  where (ResolvedUserId=@UserId OR ResolvedUserId=@AdminId) AND  (TimeStamp > @OldTime)  AND (HostId <> @HostId) ORDER BY TimeStamp DESC LIMIT 1");
@@ -1544,14 +1544,14 @@ namespace user
                         // For a non-zero cursor, this reads up to 501 rows after the cursor,
                         // oldest first. Rows from the caller's own HostId and accessfile rows are
                         // skipped, so a client does not get back its own uploads or plain reads.
-                        if (GladLogginDB.DBType == GalleTia.sqlserver)
+                        if (GladLogginDB.DBType == DatabaseType.sqlserver)
                             Cmd = CreateDBCmd("SELECT TOP 501 *  FROM xaf_FileChangeLog  where (ResolvedUserId=@UserId) AND  (TimeStamp > @OldTime) AND (HostId <> @HostId) AND (Action <> 'accessfile') ORDER BY TimeStamp ASC");
                         else
                             Cmd = CreateDBCmd("SELECT *  FROM xaf_FileChangeLog  where (ResolvedUserId=@UserId) AND  (TimeStamp > @OldTime) AND (HostId <> @HostId) AND (Action <> 'accessfile') ORDER BY TimeStamp ASC LIMIT 501");
                     }
                     else
                     {
-                        if (GladLogginDB.DBType == GalleTia.sqlserver)
+                        if (GladLogginDB.DBType == DatabaseType.sqlserver)
                             Cmd = CreateDBCmd("SELECT TOP 501 *  FROM xaf_FileChangeLog  where (ResolvedUserId=@UserId OR ResolvedUserId=@AdminId) AND  (TimeStamp > @OldTime)  AND (HostId <> @HostId) AND (Action <> 'accessfile')  ORDER BY TimeStamp ASC");
                         else
                             Cmd = CreateDBCmd("SELECT *  FROM xaf_FileChangeLog  where (ResolvedUserId=@UserId OR ResolvedUserId=@AdminId) AND  (TimeStamp > @OldTime)  AND (HostId <> @HostId) AND (Action <> 'accessfile') ORDER BY TimeStamp ASC LIMIT 501");
@@ -1684,7 +1684,7 @@ namespace user
                     lTime = new DateTime(ChangeId);
 
                 DbCommand Cmd = null;
-                if (GladLogginDB.DBType == GalleTia.sqlserver)
+                if (GladLogginDB.DBType == DatabaseType.sqlserver)
                     Cmd = CreateDBCmd("SELECT TOP " + count + " *  FROM xaf_FileChangeLog  where (ResolvedUserId=@UserId) AND  (TimeStamp < @OldTime) AND (ResolvedFileName LIKE @Pattern) ORDER BY TimeStamp DESC");
                 else
                     Cmd = CreateDBCmd("SELECT *  FROM xaf_FileChangeLog  where (ResolvedUserId=@UserId) AND  (TimeStamp < @OldTime)  AND (ResolvedFileName LIKE @Pattern) ORDER BY TimeStamp DESC LIMIT " + count);
@@ -1719,7 +1719,7 @@ namespace user
                     lTime = new DateTime(ChangeId);
 
                 DbCommand Cmd = null;
-                if (GladLogginDB.DBType == GalleTia.sqlserver)
+                if (GladLogginDB.DBType == DatabaseType.sqlserver)
                     Cmd = CreateDBCmd("SELECT TOP " + count + " *  FROM xaf_FileChangeLog  where (ResolvedUserId=@UserId) AND  (TimeStamp < @OldTime) ORDER BY TimeStamp DESC");
                 else
                     Cmd = CreateDBCmd("SELECT *  FROM xaf_FileChangeLog  where (ResolvedUserId=@UserId) AND  (TimeStamp < @OldTime)  ORDER BY TimeStamp DESC LIMIT " + count);
@@ -1764,7 +1764,7 @@ namespace user
                     lTime = new DateTime(ChangeId);
 
                 DbCommand Cmd = null;
-                if (GladLogginDB.DBType == GalleTia.sqlserver)
+                if (GladLogginDB.DBType == DatabaseType.sqlserver)
                     Cmd = CreateDBCmd("SELECT TOP " + count + " *  FROM xaf_FileChangeLog  where (ResolvedUserId=@UserId) AND  (TimeStamp > @OldTime) ORDER BY TimeStamp DESC");
                 else
                     Cmd = CreateDBCmd("SELECT *  FROM xaf_FileChangeLog  where (ResolvedUserId=@UserId) AND  (TimeStamp > @OldTime)  ORDER BY TimeStamp DESC LIMIT " + count);
@@ -1808,7 +1808,7 @@ namespace user
                 DbCommand Cmd = null;
                 if (ActualUserid == null || String.Compare(UserId.ToString(), ActualUserid, true) == 0)
                 {
-                    if (GladLogginDB.DBType == GalleTia.sqlserver)
+                    if (GladLogginDB.DBType == DatabaseType.sqlserver)
                         Cmd = CreateDBCmd("SELECT TOP " + count + " *  FROM xaf_FileChangeLog  where (ResolvedUserId=@UserId) AND  (TimeStamp < @OldTime) ORDER BY TimeStamp DESC");
                     else
                         Cmd = CreateDBCmd("SELECT *  FROM xaf_FileChangeLog  where (ResolvedUserId=@UserId) AND  (TimeStamp < @OldTime)  ORDER BY TimeStamp DESC LIMIT " + count );
@@ -1816,7 +1816,7 @@ namespace user
                 }
                 else
                 {
-                    if (GladLogginDB.DBType == GalleTia.sqlserver)
+                    if (GladLogginDB.DBType == DatabaseType.sqlserver)
                         Cmd = CreateDBCmd("SELECT TOP " + count + " *  FROM xaf_FileChangeLog  where (ResolvedUserId=@UserId OR ResolvedUserId=@AdminId) AND  (TimeStamp < @OldTime)  ORDER BY TimeStamp DESC");
                     else
                         Cmd = CreateDBCmd("SELECT *  FROM xaf_FileChangeLog  where (ResolvedUserId=@UserId OR ResolvedUserId=@AdminId) AND  (TimeStamp < @OldTime) ORDER BY TimeStamp DESC LIMIT " + count);
@@ -1854,7 +1854,7 @@ namespace user
                 DbCommand Cmd = null;
                 if (ActualUserid == null || String.Compare(UserId.ToString(), ActualUserid, true) == 0)
                 {
-                    if (GladLogginDB.DBType == GalleTia.sqlserver)
+                    if (GladLogginDB.DBType == DatabaseType.sqlserver)
                         Cmd = CreateDBCmd("SELECT TOP " + count + " *  FROM xaf_FileChangeLog  where (ResolvedUserId=@UserId) AND  (TimeStamp < @OldTime) AND (Action='updatefile') ORDER BY TimeStamp DESC");
                     else
                         Cmd = CreateDBCmd("SELECT *  FROM xaf_FileChangeLog  where (ResolvedUserId=@UserId) AND  (TimeStamp < @OldTime) AND (Action='updatefile')  ORDER BY TimeStamp DESC LIMIT " + count);
@@ -1862,7 +1862,7 @@ namespace user
                 }
                 else
                 {
-                    if (GladLogginDB.DBType == GalleTia.sqlserver)
+                    if (GladLogginDB.DBType == DatabaseType.sqlserver)
                         Cmd = CreateDBCmd("SELECT TOP " + count + " *  FROM xaf_FileChangeLog  where (ResolvedUserId=@UserId OR ResolvedUserId=@AdminId) AND  (TimeStamp < @OldTime) AND (Action='updatefile')  ORDER BY TimeStamp DESC");
                     else
                         Cmd = CreateDBCmd("SELECT *  FROM xaf_FileChangeLog  where (ResolvedUserId=@UserId OR ResolvedUserId=@AdminId) AND  (TimeStamp < @OldTime) AND (Action='updatefile') ORDER BY TimeStamp DESC LIMIT " + count);
@@ -1902,7 +1902,7 @@ namespace user
                 // SQL Server returns only FileName and TimeStamp, and the other databases return
                 // whole rows. The reader below uses only FileName, so both paths give the same
                 // result.
-                if (GladLogginDB.DBType == GalleTia.sqlserver)
+                if (GladLogginDB.DBType == DatabaseType.sqlserver)
                     Cmd = CreateDBCmd("SELECT DISTINCT top " + count + "  FileName, TimeStamp FROM xaf_FileChangeLog  where (UserId=@UserId) AND  (TimeStamp > @OldTime) AND (Action='updatefile' OR Action='accessfile') ORDER BY TimeStamp DESC");
                 else
                     Cmd = CreateDBCmd("SELECT *  FROM xaf_FileChangeLog  where (UserId=@UserId) AND  (TimeStamp > @OldTime) AND (Action='updatefile'  OR Action='accessfile')  ORDER BY TimeStamp DESC LIMIT " + count);

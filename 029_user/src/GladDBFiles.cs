@@ -49,7 +49,7 @@ namespace user
             if (IndexExists("xaf_Files", "file_time"))
                 return true;
 
-            if (GladLogginDB.DBType == GalleTia.sqlserver)
+            if (GladLogginDB.DBType == DatabaseType.sqlserver)
             {
                 GladLogginDB.ExecuteCmd("CREATE NONCLUSTERED INDEX [file_time] ON [dbo].[xaf_Files] (" +
                                         "\t[LastModify] ASC)");
@@ -731,7 +731,7 @@ namespace user
 
                 DbCommand cmd = null;
 
-                if (GladLogginDB.DBType == GalleTia.sqlserver)
+                if (GladLogginDB.DBType == DatabaseType.sqlserver)
                 {
                     Trace.WriteLine("[FSSearch][SearchEx][SQL]" + Filter + "," + GladReadOnlyLogginDB.CanFullTextSearch + "," + UserId + "," + AdminId + "," + Field);
 
@@ -751,7 +751,7 @@ namespace user
                         return CombinedSearchEx(DomainId, UserId, Field, Filter.Replace("%", ""), StartPosition, PageCount, ChangeId, AdminId);
                     }
 
-                    if (GladLogginDB.DBSubType == GalleTia.postgres)
+                    if (GladLogginDB.DBSubType == DatabaseType.postgres)
                     {
                         Filter = Filter.Replace("_", "\\_").Replace("*", "%").Replace("?", "_").Trim();
                         cmd = CreateDBCmd("SELECT  *  FROM xaf_Files  where (UserId=@UserId OR UserId=@AdminId) AND (LOWER(" + Field + ") LIKE LOWER(@Pattern))  ORDER BY LastModify DESC" + " LIMIT " + PageCount);
@@ -837,7 +837,7 @@ namespace user
 
                 DbCommand cmd = null;
 
-                if (GladLogginDB.DBType == GalleTia.sqlserver)
+                if (GladLogginDB.DBType == DatabaseType.sqlserver)
                 {
                     Filter = Filter.Replace("_", "\\_").Replace("*", "%").Replace("?", "_").Trim();
                     cmd = CreateDBCmd("SELECT TOP " + PageCount +
@@ -912,7 +912,7 @@ namespace user
 
                 DbCommand cmd = null;
 
-                if (GladLogginDB.DBType == GalleTia.sqlserver)
+                if (GladLogginDB.DBType == DatabaseType.sqlserver)
                 {
                     Filter = Filter.Replace("_", "\\_").Replace("*", "%").Replace("?", "_").Trim();
                     cmd = CreateDBCmd("SELECT TOP " + PageCount +
@@ -982,7 +982,7 @@ namespace user
 
                 DbCommand cmd = null;
 
-                if (GladLogginDB.DBType == GalleTia.sqlserver)
+                if (GladLogginDB.DBType == DatabaseType.sqlserver)
                     cmd = CreateDBCmd("SELECT TOP " + PageCount +
                                      " *  FROM xaf_Files  where (UserId=@UserId) AND (" + Field + " LIKE @Pattern)AND" +
                                      "  (LastModify < @OldTime) ORDER BY LastModify DESC" +
@@ -1030,7 +1030,7 @@ namespace user
                 // also see the admin's rows.
                 if (AdminId == null || string.Compare(UserId.ToString(), AdminId, true) == 0)
                 {
-                    if (GladLogginDB.DBType == GalleTia.sqlserver)
+                    if (GladLogginDB.DBType == DatabaseType.sqlserver)
                         cmd = CreateDBCmd("SELECT TOP " + count +
                                          " *  FROM xaf_Files  where (UserId=@UserId ) AND " +
                                          " (LastModify < @OldTime) ORDER BY LastModify DESC");
@@ -1042,7 +1042,7 @@ namespace user
                 }
                 else
                 {
-                    if (GladLogginDB.DBType == GalleTia.sqlserver)
+                    if (GladLogginDB.DBType == DatabaseType.sqlserver)
                         cmd = CreateDBCmd("SELECT TOP " + count +
                                          " *  FROM xaf_Files  where (UserId=@UserId OR UserId=@AdminId) AND " +
                                          " (LastModify < @OldTime) " +

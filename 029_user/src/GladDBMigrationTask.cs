@@ -56,7 +56,7 @@ namespace user
             m_Database = GladDatabaseMgr.GetDBByConnString(ConnString);
         }
 
-        public GalleTia DBType
+        public DatabaseType DBType
         {
             get
             {
@@ -64,7 +64,7 @@ namespace user
             }
         }
 
-        public GalleTia DBSubType
+        public DatabaseType DBSubType
         {
             get
             {
@@ -501,13 +501,13 @@ namespace user
                     // MySQL and Postgres targets use their own bulk copy, which advances the
                     // progress counter through ref. Any other target falls back to row-by-row
                     // batched inserts.
-                    if (DBSubType == GalleTia.mysql)
+                    if (DBSubType == DatabaseType.mysql)
                     {
                         GladMySqlDatabase my = m_Database as GladMySqlDatabase;
                         my.BatchCopyAuditTrace(table, ref m_SubTaskProcessed);
                         
                     }
-                    else if (DBSubType == GalleTia.postgres)
+                    else if (DBSubType == DatabaseType.postgres)
                     {
                         GladPostgresDatabase my = m_Database as GladPostgresDatabase;
                         my.BatchCopyAuditTrace(table, ref m_SubTaskProcessed);                                              
@@ -605,13 +605,13 @@ namespace user
                 m_CurrentTaskDesc = "Copy over file change log records";
                 using (table)
                 {
-                    if (DBSubType == GalleTia.mysql)
+                    if (DBSubType == DatabaseType.mysql)
                     {
                         GladMySqlDatabase my = m_Database as GladMySqlDatabase;
                         my.BatchCopyFileChangeLog(table, ref m_SubTaskProcessed);
 
                     }
-                    else if (DBSubType == GalleTia.postgres)
+                    else if (DBSubType == DatabaseType.postgres)
                     {
                         GladPostgresDatabase my = m_Database as GladPostgresDatabase;
                         my.BatchCopyFileChangeLog(table, ref m_SubTaskProcessed);                        
@@ -808,13 +808,13 @@ namespace user
                 m_CurrentTaskDesc = "Copy over system settings records";
                 using (table)
                 {
-                    if (DBSubType == GalleTia.mysql)
+                    if (DBSubType == DatabaseType.mysql)
                     {
                         GladMySqlDatabase my = m_Database as GladMySqlDatabase;
                         my.BatchCopyNamedValue(table, ref m_SubTaskProcessed, Dups);
                         
                     }
-                    else if (DBSubType == GalleTia.postgres)
+                    else if (DBSubType == DatabaseType.postgres)
                     {
                         GladPostgresDatabase my = m_Database as GladPostgresDatabase;
                         my.BatchCopyNamedValue(table, ref m_SubTaskProcessed, Dups);
@@ -997,7 +997,7 @@ namespace user
             DbCommand cmd = null;
             // On MySQL the usage column is named AUsage. The parameter keeps the name @Usage in
             // both forms of the statement.
-            if (DBType == GalleTia.mysql)
+            if (DBType == DatabaseType.mysql)
                 cmd = CreateDBCmd("INSERT INTO xaf_Bandwidth(DomainId,UserId,SlotId,AUsage,Upload) VALUES(@DomainId,@UserId,@SlotId,@Usage, @Upload)");
             else
                 cmd = CreateDBCmd("INSERT INTO xaf_Bandwidth(DomainId,UserId,SlotId,Usage,Upload) VALUES(@DomainId,@UserId,@SlotId,@Usage, @Upload)");

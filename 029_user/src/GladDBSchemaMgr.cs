@@ -27,7 +27,7 @@ namespace user
             m_Database = db;
         }
 
-        public GalleTia DBType
+        public DatabaseType DBType
         {
             get { return m_Database.Type; }
         }
@@ -242,7 +242,7 @@ namespace user
             try
             {
                 // Nothing is created on SQL Server, yet the method still reports success.
-                if (DBType == GalleTia.sqlserver)
+                if (DBType == DatabaseType.sqlserver)
                 {
                 }
                 else

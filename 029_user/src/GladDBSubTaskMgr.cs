@@ -38,7 +38,7 @@ namespace user
                     // nvarchar on SQL Server and varchar elsewhere, both sized 1200.
                     if (m_NoteEnabled == false)
                     {
-                        if (GladLogginDB.DBType == GalleTia.sqlserver)
+                        if (GladLogginDB.DBType == DatabaseType.sqlserver)
                             GladLogginDB.ExecuteCmd("ALTER TABLE xaf_SubTasks ADD Note nvarchar(1200) ");
                         else
                             GladLogginDB.ExecuteCmd("ALTER TABLE xaf_SubTasks ADD Note varchar(1200) ");
@@ -355,7 +355,7 @@ namespace user
             // MaxCount is concatenated into the SQL, not bound as a parameter. It is a long, so
             // only digits and a sign can appear. This overload returns the highest SubtaskIds
             // first.
-            if (GladLogginDB.DBType == GalleTia.sqlserver)
+            if (GladLogginDB.DBType == DatabaseType.sqlserver)
                 cmd = GladLogginDB.CreateDBCmd("SELECT TOP " + MaxCount + " *  FROM xaf_SubTasks  where TaskId=@TaskId AND Status=@Status ORDER BY SubtaskId DESC");
             else
                 cmd = GladLogginDB.CreateDBCmd("SELECT  *  FROM xaf_SubTasks  where  TaskId=@TaskId AND Status=@Status ORDER BY SubtaskId DESC LIMIT " + MaxCount);

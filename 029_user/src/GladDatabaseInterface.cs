@@ -7,7 +7,7 @@ namespace user
     /// <summary>
     /// Backend kinds; both Type and SubType use this enum.
     /// </summary>
-    public enum GalleTia
+    public enum DatabaseType
     {
         sqlserver,
         mysql,
@@ -16,8 +16,8 @@ namespace user
 
     public interface GladDatabaseInterface
     {
-        GalleTia Type { get;}
-        GalleTia SubType { get;}
+        DatabaseType Type { get;}
+        DatabaseType SubType { get;}
         Boolean IsSQLExpress { get; }
         string DBInfo { get;}
         /// <summary>

@@ -15,8 +15,8 @@ namespace user
 {
     public class GladMySqlDatabase : GladDatabaseInterface
     {
-        public GalleTia Type { get { return GalleTia.mysql; } }
-        public GalleTia SubType { get { return GalleTia.mysql; } }
+        public DatabaseType Type { get { return DatabaseType.mysql; } }
+        public DatabaseType SubType { get { return DatabaseType.mysql; } }
         public bool IsSQLExpress { get { return false; } }
 
         public string DBInfo

@@ -9,21 +9,21 @@ namespace user
 {
     public class GladPostgresDatabase : GladDatabaseInterface
     {
-        public GalleTia Type
+        public DatabaseType Type
         {
             get
             {
                 // Type answers mysql while SubType answers postgres. Callers that branch on Type
                 // take the MySQL path for this class.
-                return GalleTia.mysql;
+                return DatabaseType.mysql;
             }
         }
 
-        public GalleTia SubType
+        public DatabaseType SubType
         {
             get
             {
-                return GalleTia.postgres;
+                return DatabaseType.postgres;
             }
         }
 

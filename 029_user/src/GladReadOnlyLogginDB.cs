@@ -44,7 +44,7 @@ namespace user
 		/// Every accessor below calls VerifyDBVer first, so a version change takes effect on the
 		/// next database call.
 		/// </summary>
-		static public GalleTia DBType
+		static public DatabaseType DBType
 		{
 			get {
 				VerifyDBVer(); return m_Database.Type;
@@ -217,7 +217,7 @@ namespace user
                 DbCommand cmd = null;
                 // count is an int, so concatenating it cannot change the statement. SQL Server
                 // uses TOP and the other engines use LIMIT.
-                if (DBType == GalleTia.sqlserver)
+                if (DBType == DatabaseType.sqlserver)
                     cmd = CreateDBCmd("SELECT TOP " + count + " *  FROM xaf_FileChangeLog  where (ResolvedUserId=@UserId) AND  (TimeStamp < @OldTime) AND (ResolvedFileName LIKE @Pattern)  ORDER BY TimeStamp DESC");
                 else cmd = CreateDBCmd("SELECT *  FROM xaf_FileChangeLog  where (ResolvedUserId=@UserId) AND  (TimeStamp < @OldTime)  AND (ResolvedFileName LIKE @Pattern) ORDER BY TimeStamp DESC LIMIT " + count);
 
@@ -264,13 +264,13 @@ namespace user
                         GladTrace.WriteLine("[GetUserSelfChanges] invalid field");
                         return null;
                     }
-                    if (DBType == GalleTia.sqlserver)
+                    if (DBType == DatabaseType.sqlserver)
                         cmd = CreateDBCmd("SELECT TOP " + count + " *  FROM xaf_FileChangeLog  where (ResolvedUserId=@UserId) AND  (TimeStamp > @OldTime) AND (ResolvedFileName LIKE @Pattern)  AND (" + Field + " LIKE @Pattern1)   ORDER BY TimeStamp DESC");
                     else cmd = CreateDBCmd("SELECT *  FROM xaf_FileChangeLog  where (ResolvedUserId=@UserId) AND  (TimeStamp > @OldTime)  AND (ResolvedFileName LIKE @Pattern) AND ("+Field+" LIKE @Pattern1)  ORDER BY TimeStamp DESC LIMIT " + count);
                 }
                 else
                 {
-                    if (DBType == GalleTia.sqlserver)
+                    if (DBType == DatabaseType.sqlserver)
                         cmd = CreateDBCmd("SELECT TOP " + count + " *  FROM xaf_FileChangeLog  where (ResolvedUserId=@UserId) AND  (TimeStamp > @OldTime) AND (ResolvedFileName LIKE @Pattern)  ORDER BY TimeStamp DESC");
                     else cmd = CreateDBCmd("SELECT *  FROM xaf_FileChangeLog  where (ResolvedUserId=@UserId) AND  (TimeStamp > @OldTime)  AND (ResolvedFileName LIKE @Pattern) ORDER BY TimeStamp DESC LIMIT " + count);
                 }
@@ -341,13 +341,13 @@ namespace user
                     // admin, only the user's own rows are queried.
                     if(AdminId == null || string.Compare(UserId.ToString(), AdminId, true) == 0)
                     {
-                        if(DBType == GalleTia.sqlserver)
+                        if(DBType == DatabaseType.sqlserver)
                             cmd = CreateDBCmd("SELECT TOP 1 *  FROM xaf_FileChangeLog  where (ResolvedUserId=@UserId) AND  (TimeStamp > @OldTime) AND (HostId <> @HostId) ORDER BY TimeStamp DESC");
                         else cmd = CreateDBCmd("SELECT  *  FROM xaf_FileChangeLog  where (ResolvedUserId=@UserId) AND  (TimeStamp > @OldTime) AND (HostId <> @HostId) ORDER BY TimeStamp DESC LIMIT 1");
                     }
                     else
                     {
-                        if (DBType == GalleTia.sqlserver)
+                        if (DBType == DatabaseType.sqlserver)
                             cmd = CreateDBCmd("SELECT TOP 1 *  FROM xaf_FileChangeLog  where (ResolvedUserId=@UserId OR ResolvedUserId=@AdminId) AND  (TimeStamp > @OldTime)  AND (HostId <> @HostId) ORDER BY TimeStamp DESC");
                         else cmd = CreateDBCmd("SELECT  *  FROM xaf_FileChangeLog  where (ResolvedUserId=@UserId OR ResolvedUserId=@AdminId) AND  (TimeStamp > @OldTime)  AND (HostId <> @HostId) ORDER BY TimeStamp DESC LIMIT 1");
                         AddParameter(cmd, "AdminId", AdminId.ToLower());
@@ -359,13 +359,13 @@ namespace user
                     {
                         // Follow-up calls read forward in time order, up to 501 rows, between the
                         // cursor and two seconds ago.
-                        if (DBType == GalleTia.sqlserver)
+                        if (DBType == DatabaseType.sqlserver)
                             cmd = CreateDBCmd("SELECT TOP 501 *  FROM xaf_FileChangeLog  where (ResolvedUserId=@UserId) AND  (TimeStamp > @OldTime) AND  (TimeStamp < @OldTime1) AND (HostId <> @HostId) ORDER BY TimeStamp ASC");
                         else cmd = CreateDBCmd("SELECT *  FROM xaf_FileChangeLog  where (ResolvedUserId=@UserId) AND  (TimeStamp > @OldTime)  AND  (TimeStamp < @OldTime1) AND (HostId <> @HostId) ORDER BY TimeStamp ASC LIMIT 501");
                     }
                     else
                     {
-                        if (DBType == GalleTia.sqlserver)
+                        if (DBType == DatabaseType.sqlserver)
                             cmd = CreateDBCmd("SELECT TOP 501 *  FROM xaf_FileChangeLog  where (ResolvedUserId=@UserId OR ResolvedUserId=@AdminId) AND  (TimeStamp > @OldTime)  AND  (TimeStamp < @OldTime1)  AND (HostId <> @HostId) ORDER BY TimeStamp ASC");
                         else cmd = CreateDBCmd("SELECT *  FROM xaf_FileChangeLog  where (ResolvedUserId=@UserId OR ResolvedUserId=@AdminId) AND  (TimeStamp > @OldTime)  AND  (TimeStamp < @OldTime1) AND (HostId <> @HostId) ORDER BY TimeStamp ASC LIMIT 501");
                         AddParameter(cmd, "AdminId", AdminId.ToLower());
@@ -433,7 +433,7 @@ namespace user
 			try
 			{
                 DbCommand cmd = null;
-                if (DBType == GalleTia.sqlserver)
+                if (DBType == DatabaseType.sqlserver)
                     cmd = CreateDBCmd("SELECT TOP 501 *  FROM xaf_FileChangeLog  where  (TimeStamp > @OldTime) ORDER BY TimeStamp ASC");
                 else cmd = CreateDBCmd("SELECT *  FROM xaf_FileChangeLog  where  (TimeStamp > @OldTime)  ORDER BY TimeStamp ASC LIMIT 501");
 
@@ -465,7 +465,7 @@ namespace user
             {
 
                 DbCommand cmd = null;
-                if (DBType == GalleTia.sqlserver)
+                if (DBType == DatabaseType.sqlserver)
                     cmd = CreateDBCmd("SELECT TOP 501 *  FROM xaf_FileChangeLog  where (ResolvedUserId=@UserId) AND  (TimeStamp > @OldTime) AND (HostId <> @HostId) ORDER BY TimeStamp ASC");
                 else cmd = CreateDBCmd("SELECT *  FROM xaf_FileChangeLog  where (ResolvedUserId=@UserId) AND  (TimeStamp > @OldTime) AND (HostId <> @HostId)  ORDER BY TimeStamp ASC LIMIT 501");
 
@@ -542,13 +542,13 @@ namespace user
                     
                     if (AdminId == null || string.Compare(UserId.ToString(), AdminId, true) == 0)
                     {
-                        if (DBType == GalleTia.sqlserver)
+                        if (DBType == DatabaseType.sqlserver)
                             cmd = CreateDBCmd("SELECT TOP 1 *  FROM xaf_FileChangeLog  where (ResolvedUserId=@UserId) AND  (TimeStamp > @OldTime) AND (HostId <> @HostId) ORDER BY TimeStamp DESC");
                         else cmd = CreateDBCmd("SELECT  *  FROM xaf_FileChangeLog  where (ResolvedUserId=@UserId) AND  (TimeStamp > @OldTime) AND (HostId <> @HostId) ORDER BY TimeStamp DESC LIMIT 1");
                     }
                     else
                     {
-                        if (DBType == GalleTia.sqlserver)
+                        if (DBType == DatabaseType.sqlserver)
                             cmd = CreateDBCmd("SELECT TOP 1 *  FROM xaf_FileChangeLog  where (ResolvedUserId=@UserId OR ResolvedUserId=@AdminId) AND  (TimeStamp > @OldTime)  AND (HostId <> @HostId) ORDER BY TimeStamp DESC");
                         else cmd = CreateDBCmd("SELECT  *  FROM xaf_FileChangeLog  where (ResolvedUserId=@UserId OR ResolvedUserId=@AdminId) AND  (TimeStamp > @OldTime)  AND (HostId <> @HostId) ORDER BY TimeStamp DESC LIMIT 1");
                         AddParameter(cmd, "AdminId", AdminId.ToLower());
@@ -558,13 +558,13 @@ namespace user
                 {
                     if (AdminId == null || string.Compare(UserId.ToString(), AdminId, true) == 0)
                     {
-                        if (DBType == GalleTia.sqlserver)
+                        if (DBType == DatabaseType.sqlserver)
                             cmd = CreateDBCmd("SELECT TOP 501 *  FROM xaf_FileChangeLog  where (ResolvedUserId=@UserId) AND  (TimeStamp > @OldTime) AND  (TimeStamp <= @NewTime) AND (HostId <> @HostId) ORDER BY TimeStamp ASC");
                         else cmd = CreateDBCmd("SELECT *  FROM xaf_FileChangeLog  where (ResolvedUserId=@UserId) AND  (TimeStamp > @OldTime) AND  (TimeStamp <= @NewTime) AND (HostId <> @HostId) ORDER BY TimeStamp ASC LIMIT 501");
                     }
                     else
                     {
-                        if (DBType == GalleTia.sqlserver)
+                        if (DBType == DatabaseType.sqlserver)
                             cmd = CreateDBCmd("SELECT TOP 501 *  FROM xaf_FileChangeLog  where (ResolvedUserId=@UserId OR ResolvedUserId=@AdminId) AND  (TimeStamp > @OldTime)  AND  (TimeStamp <= @NewTime) AND (HostId <> @HostId) ORDER BY TimeStamp ASC");
                         else cmd = CreateDBCmd("SELECT *  FROM xaf_FileChangeLog  where (ResolvedUserId=@UserId OR ResolvedUserId=@AdminId) AND  (TimeStamp > @OldTime)  AND  (TimeStamp <= @NewTime) AND (HostId <> @HostId) ORDER BY TimeStamp ASC LIMIT 501");
                         AddParameter(cmd, "AdminId", AdminId.ToLower());

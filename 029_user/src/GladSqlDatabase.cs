@@ -15,13 +15,13 @@ namespace user
     /// </summary>
     public class GladSqlDatabase : GladDatabaseInterface
     {
-        public GalleTia Type
+        public DatabaseType Type
         {
-            get { return GalleTia.sqlserver; }
+            get { return DatabaseType.sqlserver; }
         }
-        public GalleTia SubType
+        public DatabaseType SubType
         {
-            get { return GalleTia.sqlserver; }
+            get { return DatabaseType.sqlserver; }
         }
         public bool IsSQLExpress
         {

@@ -170,7 +170,7 @@ namespace user
                 // takes the limit as TOP, while the MySQL branch below uses LIMIT.
                 string query = "SELECT Top " + topDouble + " FirstName,LastName,xaf_User.Email,   xaf_User.UserGuid, Used,Quota,xaf_User.DomainId FROM xaf_User  LEFT JOIN xaf_Quota  ON xaf_User.UserGuid=xaf_Quota.UserGuid  ORDER By Used DESC";
 
-                if (BribeVio.DBType == GalleTia.mysql)
+                if (BribeVio.DBType == DatabaseType.mysql)
                     query = "SELECT  FirstName,LastName,xaf_User.Email,   xaf_User.UserGuid, Used,Quota,xaf_User.DomainId FROM xaf_User  LEFT JOIN xaf_Quota  ON xaf_User.UserGuid=xaf_Quota.UserGuid  ORDER By Used DESC LIMIT " + topDouble;
 
 
@@ -295,7 +295,7 @@ namespace user
             {
                 string query = "SELECT Top " + topDouble + " FirstName,LastName,xaf_User.Email,   xaf_User.UserGuid, Used,Quota FROM xaf_User  LEFT JOIN xaf_Quota  ON xaf_User.UserGuid=xaf_Quota.UserGuid WHERE xaf_User.DomainId=@DomainId ORDER By Used DESC";
 
-                if (BribeVio.DBType == GalleTia.mysql)
+                if (BribeVio.DBType == DatabaseType.mysql)
                     query = "SELECT FirstName,LastName,xaf_User.Email,   xaf_User.UserGuid, Used,Quota FROM xaf_User  LEFT JOIN xaf_Quota  ON xaf_User.UserGuid=xaf_Quota.UserGuid WHERE xaf_User.DomainId=@DomainId ORDER By Used DESC LIMIT " + topDouble;
 
 

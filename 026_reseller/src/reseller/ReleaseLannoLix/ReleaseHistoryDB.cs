@@ -49,7 +49,7 @@ namespace reseller.ReleaseLannoLix
         public static void InitializeSchema_ReleaseHistoryTable()
         {
             StringBuilder sbSQL = new StringBuilder("", 1000);
-            if (DBType == GalleTia.sqlserver)
+            if (DBType == DatabaseType.sqlserver)
             {
                 sbSQL.Append("CREATE TABLE dbo.xaf_ReleaseLannoLixHistory( ");
                 sbSQL.Append("PKey int IDENTITY(1, 1) NOT NULL, ");
@@ -64,7 +64,7 @@ namespace reseller.ReleaseLannoLix
                 sbSQL.Append("CONSTRAINT PK_xaf_ReleaseLannoLixHistory PRIMARY KEY CLUSTERED ( PKey ASC ) ); ");
                 sbSQL.Append("CREATE NONCLUSTERED INDEX ReleaseDateIdx ON dbo.xaf_ReleaseLannoLixHistory ( ReleaseDate DESC );");
             }
-            else if (DBSubType == GalleTia.postgres)
+            else if (DBSubType == DatabaseType.postgres)
             {
                 sbSQL.Append("CREATE TABLE xaf_ReleaseLannoLixHistory( ");
                 sbSQL.Append("PKey SERIAL NOT NULL, ");
@@ -103,7 +103,7 @@ namespace reseller.ReleaseLannoLix
         public static void InitializeSchema_ReleaseHistoryDescriptionTable()
         {
             StringBuilder sbSQL = new StringBuilder("", 1000);
-            if (DBType == GalleTia.sqlserver)
+            if (DBType == DatabaseType.sqlserver)
             {
                 sbSQL.Append("CREATE TABLE dbo.xaf_ReleaseLannoLixHistoryDescription( ");
                 sbSQL.Append("PKey int IDENTITY(1, 1) NOT NULL, ");
@@ -112,7 +112,7 @@ namespace reseller.ReleaseLannoLix
                 sbSQL.Append("CONSTRAINT PK_xaf_ReleaseLannoLixHistoryDescription PRIMARY KEY CLUSTERED ( PKey ASC ) ); ");
                 sbSQL.Append("CREATE NONCLUSTERED INDEX ReleaseHistoryPKeyIdx ON dbo.xaf_ReleaseLannoLixHistoryDescription ( ReleaseHistoryPKey DESC ); ");
             }
-            else if (DBSubType == GalleTia.postgres)
+            else if (DBSubType == DatabaseType.postgres)
             {
                 sbSQL.Append("CREATE TABLE xaf_ReleaseLannoLixHistoryDescription( ");
                 sbSQL.Append("PKey SERIAL NOT NULL, ");
@@ -138,7 +138,7 @@ namespace reseller.ReleaseLannoLix
         public static void InitializeSchema_ReleaseHistoryDownloadLinksTable()
         {
             StringBuilder sbSQL = new StringBuilder("", 1000);
-            if (DBType == GalleTia.sqlserver)
+            if (DBType == DatabaseType.sqlserver)
             {
                 sbSQL.Append("CREATE TABLE dbo.xaf_ReleaseLannoLixHistoryDownloadLinks( ");
                 sbSQL.Append("PKey int IDENTITY(1,1) NOT NULL, ");
@@ -167,7 +167,7 @@ namespace reseller.ReleaseLannoLix
                 sbSQL.Append("CONSTRAINT PK_xaf_ReleaseLannoLixHistoryDownloadLinks PRIMARY KEY CLUSTERED ( PKey ASC ) ); ");
                 sbSQL.Append("CREATE NONCLUSTERED INDEX ReleaseHistoryDownloadLinksPKeyIdx ON dbo.xaf_ReleaseLannoLixHistoryDownloadLinks ( ReleaseHistoryPKey DESC ); ");
             }
-            else if (DBSubType == GalleTia.postgres)
+            else if (DBSubType == DatabaseType.postgres)
             {
                 sbSQL.Append("CREATE TABLE xaf_ReleaseLannoLixHistoryDownloadLinks( ");
                 sbSQL.Append("PKey SERIAL NOT NULL, ");
@@ -274,15 +274,15 @@ namespace reseller.ReleaseLannoLix
                 // used depends on the database: SCOPE_IDENTITY for SQLcRm, LAST_INSERT_ID for
                 // MySql and RETURNING for PostgreSQL. Any other subtype appends nothing, and row 0
                 // would then be missing.
-                if (DBType == GalleTia.sqlserver)
+                if (DBType == DatabaseType.sqlserver)
                 {
                     sbSQL.Append("; SELECT SCOPE_IDENTITY();");
                 }
-                else if (DBSubType == GalleTia.mysql)
+                else if (DBSubType == DatabaseType.mysql)
                 {
                     sbSQL.Append("; SELECT LAST_INSERT_ID();");
                 }
-                else if (DBSubType == GalleTia.postgres)
+                else if (DBSubType == DatabaseType.postgres)
                 {
                     sbSQL.Append(" RETURNING pkey;");
                 }
@@ -669,7 +669,7 @@ namespace reseller.ReleaseLannoLix
             {
                 // Release History
                 StringBuilder sbSQL = new StringBuilder("", 2000);
-                if (DBType == GalleTia.sqlserver)
+                if (DBType == DatabaseType.sqlserver)
                 {
                     // A constant RowNum of 1 is selected because GetReleasesFromDataTable reads a
                     // RowNum column and would skip the row without it.
@@ -686,7 +686,7 @@ namespace reseller.ReleaseLannoLix
             }
             catch (Exception ex)
             {
-                if (DBType == GalleTia.sqlserver)
+                if (DBType == DatabaseType.sqlserver)
                 {
                     ReleaseHelpers.LogEvent("[ReleaseHistoryDB]GetMostRecentRelease: excep:" + ex.Message);                                                            
                 }
@@ -744,7 +744,7 @@ namespace reseller.ReleaseLannoLix
                 {
                     strWhere = " WHERE IsLive=1 ";
                 }
-                if (DBType == GalleTia.sqlserver)
+                if (DBType == DatabaseType.sqlserver)
                 {
                     // Each returned row carries the full matching count in TotRows; this is the
                     // count for all pages, not just the current one.
@@ -793,7 +793,7 @@ namespace reseller.ReleaseLannoLix
             }
             catch (Exception ex)
             {
-                if (DBType == GalleTia.sqlserver)
+                if (DBType == DatabaseType.sqlserver)
                 {
                     ReleaseHelpers.LogEvent("[ReleaseHistoryDB]GetReleasesList: excep:" + ex.Message);
                 }
@@ -820,7 +820,7 @@ namespace reseller.ReleaseLannoLix
             try
             {
                 StringBuilder sbSQL = new StringBuilder("", 500);
-                if (DBType == GalleTia.sqlserver)
+                if (DBType == DatabaseType.sqlserver)
                 {
                     // RowNum is a 1-based position on SQLcRm and the pkey value elsewhere; the
                     // mapper requires the column in both cases.
@@ -838,7 +838,7 @@ namespace reseller.ReleaseLannoLix
             }
             catch (Exception ex)
             {
-                if (DBType == GalleTia.sqlserver)
+                if (DBType == DatabaseType.sqlserver)
                 {
                     ReleaseHelpers.LogEvent("[ReleaseHistoryDB]GetDescriptionList: excep:" + ex.Message);
                 }
@@ -871,7 +871,7 @@ namespace reseller.ReleaseLannoLix
                 // ReleaseDate.
                 if (ReleaseHistoryPKey == -1)
                 {
-                    if (DBType == GalleTia.sqlserver)
+                    if (DBType == DatabaseType.sqlserver)
                     {
                         sbSQL.Append("SELECT TOP 1 dl.*, (SELECT TOP 1 rh.BuildNumber FROM xaf_ReleaseLannoLixHistory rh WHERE rh.PKey = dl.ReleaseHistoryPKey) as BuildNumber ");
                         sbSQL.Append("FROM xaf_ReleaseLannoLixHistoryDownloadLinks dl WHERE dl.IsLive=1 ");
@@ -886,7 +886,7 @@ namespace reseller.ReleaseLannoLix
                 }
                 else
                 {
-                    if (DBType == GalleTia.sqlserver)
+                    if (DBType == DatabaseType.sqlserver)
                     {
                         sbSQL.Append("SELECT dl.*, (SELECT TOP 1 rh.BuildNumber FROM xaf_ReleaseLannoLixHistory rh WHERE rh.PKey = dl.ReleaseHistoryPKey) as BuildNumber ");
                     }

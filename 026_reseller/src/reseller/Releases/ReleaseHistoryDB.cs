@@ -62,7 +62,7 @@ namespace reseller.Releases
             // SQL Server gets the dbo schema, IDENTITY and NVARCHAR(MAX). PostgreSQL gets SERIAL,
             // text and timestamp(3). Every other database type gets AUTO_INCREMENT, LONGTEXT and
             // millisecond datetime(3), with no secondary index.
-            if (DBType == GalleTia.sqlserver)
+            if (DBType == DatabaseType.sqlserver)
             {
                 sql.Append("CREATE TABLE dbo.xaf_ReleaseHistory( ");
                 sql.Append("PKey int IDENTITY(1, 1) NOT NULL, ");
@@ -85,7 +85,7 @@ namespace reseller.Releases
                 // GetMostRecentRelease and GetReleasesList.
                 sql.Append("CREATE NONCLUSTERED INDEX ReleaseDateIdx ON dbo.xaf_ReleaseHistory ( ReleaseDate DESC );");
             }
-            else if (DBSubType == GalleTia.postgres)
+            else if (DBSubType == DatabaseType.postgres)
             {
                 sql.Append("CREATE TABLE xaf_ReleaseHistory( ");
                 sql.Append("PKey SERIAL NOT NULL, ");
@@ -129,7 +129,7 @@ namespace reseller.Releases
         {
             StringBuilder sql = new StringBuilder("", capacity: 1000);
 
-            if (DBType == GalleTia.sqlserver)
+            if (DBType == DatabaseType.sqlserver)
             {
 
                 sql.Append("CREATE TABLE dbo.xaf_ReleaseHistoryDescription( ");
@@ -144,7 +144,7 @@ namespace reseller.Releases
                 // column is indexed. No foreign key ties it to xaf_ReleaseHistory.
                 sql.Append("CREATE NONCLUSTERED INDEX ReleaseHistoryPKeyIdx ON dbo.xaf_ReleaseHistoryDescription ( ReleaseHistoryPKey DESC ); ");
             }
-            else if (DBSubType == GalleTia.postgres)
+            else if (DBSubType == DatabaseType.postgres)
             {
                 sql.Append("CREATE TABLE xaf_ReleaseHistoryDescription( ");
                 sql.Append("PKey SERIAL NOT NULL, ");
@@ -197,7 +197,7 @@ namespace reseller.Releases
         {
             StringBuilder sql = new StringBuilder("", capacity: 1000);
 
-            if (DBType == GalleTia.sqlserver)
+            if (DBType == DatabaseType.sqlserver)
             {
                 sql.Append("CREATE TABLE dbo.xaf_ReleaseHistoryDownloadLinks( ");
                 sql.Append("PKey int IDENTITY(1,1) NOT NULL, ");
@@ -231,7 +231,7 @@ namespace reseller.Releases
                 // Indexed because reads, updates and publishing all filter on ReleaseHistoryPKey.
                 sql.Append("CREATE NONCLUSTERED INDEX ReleaseHistoryDownloadLinksPKeyIdx ON dbo.xaf_ReleaseHistoryDownloadLinks ( ReleaseHistoryPKey DESC ); ");
             }
-            else if (DBSubType == GalleTia.postgres)
+            else if (DBSubType == DatabaseType.postgres)
             {
                 sql.Append("CREATE TABLE xaf_ReleaseHistoryDownloadLinks( ");
                 sql.Append("PKey SERIAL NOT NULL, ");
@@ -355,15 +355,15 @@ namespace reseller.Releases
                 // Each database returns the new key differently. SQL Server uses SCOPE_IDENTITY,
                 // which is limited to this batch, so inserts made by triggers do not affect it.
                 // MySQL uses LAST_INSERT_ID and PostgreSQL uses RETURNING.
-                if (DBType == GalleTia.sqlserver)
+                if (DBType == DatabaseType.sqlserver)
                 {
                     sql.Append("; SELECT SCOPE_IDENTITY();");
                 }
-                else if (DBSubType == GalleTia.mysql)
+                else if (DBSubType == DatabaseType.mysql)
                 {
                     sql.Append("; SELECT LAST_INSERT_ID();");
                 }
-                else if (DBSubType == GalleTia.postgres)
+                else if (DBSubType == DatabaseType.postgres)
                 {
                     sql.Append(" RETURNING pkey;");
                 }
@@ -779,7 +779,7 @@ namespace reseller.Releases
             {
                 StringBuilder sql = new StringBuilder("", capacity: 2000);
 
-                if (DBType == GalleTia.sqlserver)
+                if (DBType == DatabaseType.sqlserver)
                 {
                     // TOP(1) and LIMIT 1 pick the latest ReleaseDate. How rows with a NULL date
                     // sort depends on the database. The constant RowNum column is ignored by
@@ -933,7 +933,7 @@ namespace reseller.Releases
                 // value returns every link row of that release, live or not.
                 if (ReleaseHistoryPKey == -1)
                 {
-                    if (DBType == GalleTia.sqlserver)
+                    if (DBType == DatabaseType.sqlserver)
                     {
                         // The correlated subquery adds the release's BuildNumber under that alias,
                         // which GetDownloadLinksFromDataTable reads. It is NULL when no release
