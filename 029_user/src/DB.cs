@@ -184,15 +184,15 @@ namespace user
         {
             if (NamedValueTable.AddOrUpdateSetting(UserId, Name, Value, Tag) == 0)
                 return 0;
-            using (System.Data.Common.DbCommand cmd = BribeVio.CreateDBCmd("SELECT pkid FROM xaf_NamedValue WHERE UserGuid=@UserGuid AND Name=@Name AND Tag=@Tag"))
+            using (System.Data.Common.DbCommand cmd = DBTable.CreateDBCmd("SELECT pkid FROM xaf_NamedValue WHERE UserGuid=@UserGuid AND Name=@Name AND Tag=@Tag"))
             {
-                BribeVio.AddParameter(cmd, "UserGuid", UserId);
-                BribeVio.AddParameter(cmd, "Name", Name);
-                BribeVio.AddParameter(cmd, "Tag", Tag);
-                DataTable table = BribeVio.GetData(cmd);
+                DBTable.AddParameter(cmd, "UserGuid", UserId);
+                DBTable.AddParameter(cmd, "Name", Name);
+                DBTable.AddParameter(cmd, "Tag", Tag);
+                DataTable table = DBTable.GetData(cmd);
                 if (table == null || table.Rows.Count == 0)
                     return 0;
-                return (int)BribeVio.SafeConvertToLong(table.Rows[0]["pkid"]);
+                return (int)DBTable.SafeConvertToLong(table.Rows[0]["pkid"]);
             }
         }
 

@@ -75,13 +75,13 @@ namespace user
         {
             try
             {
-                using (DbCommand cmd = BribeVio.CreateDBCmd("SELECT UserGuid FROM xaf_User WHERE DomainId=@DomainId AND IsRootAdmin=@IsRootAdmin"))
+                using (DbCommand cmd = DBTable.CreateDBCmd("SELECT UserGuid FROM xaf_User WHERE DomainId=@DomainId AND IsRootAdmin=@IsRootAdmin"))
                 {
-                    BribeVio.AddParameter(cmd, "@DomainId", new Guid(DomainId));
-                    BribeVio.AddParameter(cmd, "@IsRootAdmin", true);
-                    DataTable dt = BribeVio.GetData(cmd);
+                    DBTable.AddParameter(cmd, "@DomainId", new Guid(DomainId));
+                    DBTable.AddParameter(cmd, "@IsRootAdmin", true);
+                    DataTable dt = DBTable.GetData(cmd);
                     if (dt != null && dt.Rows.Count > 0)
-                        return BribeVio.GetGuid(dt.Rows[0]["UserGuid"]).ToString();
+                        return DBTable.GetGuid(dt.Rows[0]["UserGuid"]).ToString();
                 }
             }
             catch (Exception e)
@@ -178,7 +178,7 @@ namespace user
             try
             {
                 DataTable dt = query();
-                return (int)BribeVio.SafeConvertToLong(dt.Rows[0]["UserCount"]);
+                return (int)DBTable.SafeConvertToLong(dt.Rows[0]["UserCount"]);
             }
             catch (Exception)
             {

@@ -650,7 +650,7 @@ namespace user
         public static GladDatabaseInterface m_Database = null;
         static Object m_Lock = new Object();
         /// <summary>
-        /// The BribeVio version that m_Database was loaded for. When the two differ, the next
+        /// The DBTable version that m_Database was loaded for. When the two differ, the next
         /// call reloads.
         /// </summary>
         public static long m_DBVer = 0;
@@ -867,7 +867,7 @@ namespace user
         }
 
         /// <summary>
-        /// This reloads the logging database when there is none yet or when BribeVio.m_DBVer has
+        /// This reloads the logging database when there is none yet or when DBTable.m_DBVer has
         /// changed. The lock only guards reading and swapping the fields. The fetch itself runs
         /// outside it, so two threads may both fetch and the last one wins.
         /// </summary>
@@ -881,15 +881,15 @@ namespace user
                 {
                     Trace.WriteLine(string.Format("[loggingdb]VerifyDBVer: null database"));
                     db = null;
-                    dbVer = BribeVio.m_DBVer;
+                    dbVer = DBTable.m_DBVer;
                 }
                 else
                 {
                     db = m_Database;
-                    if (BribeVio.m_DBVer != m_DBVer)
+                    if (DBTable.m_DBVer != m_DBVer)
                     {
                         db = null;
-                        dbVer = BribeVio.m_DBVer;
+                        dbVer = DBTable.m_DBVer;
                     }
                 }
             }

@@ -451,7 +451,7 @@ namespace user
                         for (int j = 0; j < m_BatchSize; j++)
                         {
                             DataRow dr = dt.Rows[i * m_BatchSize + j];
-                            Guid Nvuid = BribeVio.GetGuid(dr["NvGuid"]);
+                            Guid Nvuid = DBTable.GetGuid(dr["NvGuid"]);
                             // Dups is keyed by the Guid's ToString form, so this lookup has to use
                             // the same formatting as GetDuplicatedNamedValueEntrys.
                             if (Dups.ContainsKey(Nvuid.ToString()) == false)
@@ -719,12 +719,12 @@ namespace user
          */
         void GetDuplicatedNamedValueEntrys(Guid UserGuid, String Name, String Tag, Dictionary<string, string> Dups)
         {
-            using (DbCommand cmd = BribeVio.CreateDBCmd("SELECT * FROM xaf_NamedValue WHERE UserGuid=@UserGuid AND Name=@Name AND Tag=@Tag ORDER BY LastAccessTime"))
+            using (DbCommand cmd = DBTable.CreateDBCmd("SELECT * FROM xaf_NamedValue WHERE UserGuid=@UserGuid AND Name=@Name AND Tag=@Tag ORDER BY LastAccessTime"))
             {
-                BribeVio.AddParameter(cmd, "UserGuid", UserGuid);
-                BribeVio.AddParameter(cmd, "Name", Name);
-                BribeVio.AddParameter(cmd, "Tag", Tag);
-                DataTable table = BribeVio.GetData(cmd);
+                DBTable.AddParameter(cmd, "UserGuid", UserGuid);
+                DBTable.AddParameter(cmd, "Name", Name);
+                DBTable.AddParameter(cmd, "Tag", Tag);
+                DataTable table = DBTable.GetData(cmd);
 
                 if (table.Rows == null || table.Rows.Count == 0) throw new Exception("Failed to verify namedvalue table, conflict result");
                 using (table)
@@ -735,7 +735,7 @@ namespace user
                     //and treated as dups, so that not migrated                    
                     for (int i = 0; i < table.Rows.Count - 1; i++)
                     {
-                        Guid guValue = BribeVio.GetGuid(table.Rows[i]["NvGuid"]);
+                        Guid guValue = DBTable.GetGuid(table.Rows[i]["NvGuid"]);
                         try
                         {
                             // Setting through the indexer never throws on a key that is already
@@ -759,11 +759,11 @@ namespace user
          /// </summary>
          void GetDuplicatedNamedValueEntrys( Dictionary<string, string> Dups)
         {            
-            using (DbCommand cmd = BribeVio.CreateDBCmd("SELECT Count(NvGuid) as TotalCount, UserGuid, Name, Tag FROM xaf_namedvalue group by UserGuid, Name, Tag order by Count(NvGuid) desc;"))
+            using (DbCommand cmd = DBTable.CreateDBCmd("SELECT Count(NvGuid) as TotalCount, UserGuid, Name, Tag FROM xaf_namedvalue group by UserGuid, Name, Tag order by Count(NvGuid) desc;"))
             {
-                BribeVio.SetDBCommandTimeOut(cmd, 1200);
+                DBTable.SetDBCommandTimeOut(cmd, 1200);
                 cmd.CommandType = CommandType.Text;
-                DataTable table = BribeVio.GetData(cmd);
+                DataTable table = DBTable.GetData(cmd);
 
                 if (table.Rows == null || table.Rows.Count == 0) throw new Exception("Failed to verify namedvalue table");
                 using (table)
@@ -771,7 +771,7 @@ namespace user
                     foreach (DataRow dr in table.Rows)
                     {
                         Int64 TotalCount = SafeConvertToLong(dr["TotalCount"]);
-                        Guid UserGuid = BribeVio.GetGuid(dr["UserGuid"]);
+                        Guid UserGuid = DBTable.GetGuid(dr["UserGuid"]);
                         // A DBNull Name or Tag reads as null, and such a group is not checked
                         // for duplicates.
                         String   Name = dr["Name"] as string;
@@ -787,7 +787,7 @@ namespace user
          void MigrateNamedValue()
         {
             m_CurrentTaskDesc = "Enumerat settings record";
-            m_SubTaskCount = BribeVio.GetRecordCount("xaf_NamedValue");
+            m_SubTaskCount = DBTable.GetRecordCount("xaf_NamedValue");
             m_SubTaskProcessed = 0;
             if (m_SubTaskCount == 0) return;
 
@@ -797,13 +797,13 @@ namespace user
             // Dups has to be complete before any settings row is copied, because the copy consults
             // it for every row.
             GetDuplicatedNamedValueEntrys(Dups);
-            using (DbCommand cmd = BribeVio.CreateDBCmd("SELECT * FROM xaf_NamedValue"))
+            using (DbCommand cmd = DBTable.CreateDBCmd("SELECT * FROM xaf_NamedValue"))
             {
                 // This timeout is ten times the one used for the other tables.
-                BribeVio.SetDBCommandTimeOut(cmd, 12000);
+                DBTable.SetDBCommandTimeOut(cmd, 12000);
                 cmd.CommandType = CommandType.Text;
                  
-                DataTable table = BribeVio.GetData(cmd);
+                DataTable table = DBTable.GetData(cmd);
                 if (table.Rows == null || table.Rows.Count == 0) throw new Exception("Failed to retrieve records");
                 m_CurrentTaskDesc = "Copy over system settings records";
                 using (table)
@@ -831,14 +831,14 @@ namespace user
          void MigratePeerShare()
         {
             m_CurrentTaskDesc = "enumerate share records";
-            m_SubTaskCount = BribeVio.GetRecordCount("xaf_PeerShare");
+            m_SubTaskCount = DBTable.GetRecordCount("xaf_PeerShare");
             m_SubTaskProcessed = 0;
             if (m_SubTaskCount == 0) return;
-            using (DbCommand cmd = BribeVio.CreateDBCmd("SELECT * FROM xaf_PeerShare"))
+            using (DbCommand cmd = DBTable.CreateDBCmd("SELECT * FROM xaf_PeerShare"))
             {
-                BribeVio.SetDBCommandTimeOut(cmd, 1200);
+                DBTable.SetDBCommandTimeOut(cmd, 1200);
                 cmd.CommandType = CommandType.Text;
-                DataTable table = BribeVio.GetData(cmd);
+                DataTable table = DBTable.GetData(cmd);
                 if (table.Rows == null || table.Rows.Count == 0) throw new Exception("Failed to retrieve records");
                 m_CurrentTaskDesc = "Copy over share records";
                 using (table)
@@ -851,14 +851,14 @@ namespace user
          void MigratePeerSharePermisison()
         {
             m_CurrentTaskDesc = "Enumerate share permisison records";
-            m_SubTaskCount = BribeVio.GetRecordCount("xaf_PeerPermission");
+            m_SubTaskCount = DBTable.GetRecordCount("xaf_PeerPermission");
             m_SubTaskProcessed = 0;
             if (m_SubTaskCount == 0) return;
-            using (DbCommand cmd = BribeVio.CreateDBCmd("SELECT * FROM xaf_PeerPermission"))
+            using (DbCommand cmd = DBTable.CreateDBCmd("SELECT * FROM xaf_PeerPermission"))
             {
-                BribeVio.SetDBCommandTimeOut(cmd, 1200);
+                DBTable.SetDBCommandTimeOut(cmd, 1200);
                 cmd.CommandType = CommandType.Text;
-                DataTable table = BribeVio.GetData(cmd);
+                DataTable table = DBTable.GetData(cmd);
                 if (table.Rows == null || table.Rows.Count == 0) throw new Exception("Failed to retrieve records");
                 m_CurrentTaskDesc = "Copy over share permisison records";
                 using (table)
@@ -871,14 +871,14 @@ namespace user
          void MigrateQuota()
         {
             m_CurrentTaskDesc = "Enumerate storage quota/usage records";
-            m_SubTaskCount = BribeVio.GetRecordCount("xaf_Quota");
+            m_SubTaskCount = DBTable.GetRecordCount("xaf_Quota");
             m_SubTaskProcessed = 0;
             if (m_SubTaskCount == 0) return;
-            using (DbCommand cmd = BribeVio.CreateDBCmd("SELECT * FROM xaf_Quota"))
+            using (DbCommand cmd = DBTable.CreateDBCmd("SELECT * FROM xaf_Quota"))
             {
-                BribeVio.SetDBCommandTimeOut(cmd, 1200);
+                DBTable.SetDBCommandTimeOut(cmd, 1200);
                 cmd.CommandType = CommandType.Text;
-                DataTable table = BribeVio.GetData(cmd);
+                DataTable table = DBTable.GetData(cmd);
                 if (table.Rows == null || table.Rows.Count == 0) throw new Exception("Failed to retrieve records");
                 m_CurrentTaskDesc = "Copy over storage quota/usage records";
                 using (table)
@@ -891,14 +891,14 @@ namespace user
          void MigrateShare()
         {
             m_CurrentTaskDesc = "Enumerate over team folder records";
-            m_SubTaskCount = BribeVio.GetRecordCount("xaf_share");
+            m_SubTaskCount = DBTable.GetRecordCount("xaf_share");
             m_SubTaskProcessed = 0;
             if (m_SubTaskCount == 0) return;
-            using (DbCommand cmd = BribeVio.CreateDBCmd("SELECT * FROM xaf_share"))
+            using (DbCommand cmd = DBTable.CreateDBCmd("SELECT * FROM xaf_share"))
             {
-                BribeVio.SetDBCommandTimeOut(cmd, 1200);
+                DBTable.SetDBCommandTimeOut(cmd, 1200);
                 cmd.CommandType = CommandType.Text;
-                DataTable table = BribeVio.GetData(cmd);
+                DataTable table = DBTable.GetData(cmd);
                 if (table.Rows == null || table.Rows.Count == 0) throw new Exception("Failed to retrieve records");
                 m_CurrentTaskDesc = "Copy over team folder records";
                 using (table)
@@ -911,14 +911,14 @@ namespace user
          void MigrateSharePermission()
         {
             m_CurrentTaskDesc = "Enumerate team folder permission records";
-            m_SubTaskCount = BribeVio.GetRecordCount("xaf_Permission");
+            m_SubTaskCount = DBTable.GetRecordCount("xaf_Permission");
             m_SubTaskProcessed = 0;
             if (m_SubTaskCount == 0) return;
-            using (DbCommand cmd = BribeVio.CreateDBCmd("SELECT * FROM xaf_Permission"))
+            using (DbCommand cmd = DBTable.CreateDBCmd("SELECT * FROM xaf_Permission"))
             {
-                BribeVio.SetDBCommandTimeOut(cmd, 1200);
+                DBTable.SetDBCommandTimeOut(cmd, 1200);
                 cmd.CommandType = CommandType.Text;
-                DataTable table = BribeVio.GetData(cmd);
+                DataTable table = DBTable.GetData(cmd);
                 if (table.Rows == null || table.Rows.Count == 0) throw new Exception("Failed to retrieve records");
                 m_CurrentTaskDesc = "Copy over team folder permission records";
                 using (table)
@@ -931,14 +931,14 @@ namespace user
          void MigrateUser()
         {
             m_CurrentTaskDesc = "Enumerate user records";
-            m_SubTaskCount = BribeVio.GetRecordCount("xaf_User");
+            m_SubTaskCount = DBTable.GetRecordCount("xaf_User");
             m_SubTaskProcessed = 0;
             if (m_SubTaskCount == 0) return;
-            using (DbCommand cmd = BribeVio.CreateDBCmd("SELECT * FROM xaf_User"))
+            using (DbCommand cmd = DBTable.CreateDBCmd("SELECT * FROM xaf_User"))
             {
-                BribeVio.SetDBCommandTimeOut(cmd, 1200);
+                DBTable.SetDBCommandTimeOut(cmd, 1200);
                 cmd.CommandType = CommandType.Text;
-                DataTable table = BribeVio.GetData(cmd);
+                DataTable table = DBTable.GetData(cmd);
                 if (table.Rows == null || table.Rows.Count == 0) throw new Exception("Failed to retrieve records");
                 m_CurrentTaskDesc = "Copy over user records";
                 using (table)

@@ -1413,7 +1413,7 @@ namespace user
                             for (int n = 0; n < m_BatchSize; n++)
                             {
                                 DataRow dr = dt.Rows[i * m_BatchSize + n];
-                                Guid g = BribeVio.GetGuid(dr["NvGuid"]);
+                                Guid g = DBTable.GetGuid(dr["NvGuid"]);
                                 // The key is g.ToString(), so the keys in Dups must use the same
                                 // Guid text format, or no row is ever skipped.
                                 if (Dups.ContainsKey(g.ToString()) == false)

@@ -801,7 +801,7 @@ namespace user
 
                             // Records whose NvGuid appears in Dups are skipped but still counted
                             // in TaskProcessed, so the batch arithmetic stays in step with dt.
-                            Guid nvguid = BribeVio.GetGuid(row["NvGuid"]);
+                            Guid nvguid = DBTable.GetGuid(row["NvGuid"]);
                             if (Dups.ContainsKey(nvguid.ToString()))
                             {
                                 //duplicated record, do nothing

@@ -137,7 +137,7 @@ namespace user
 		}
 
 		/// <summary>
-		/// Reloads the read-only logging database when BribeVio.m_DBVer no longer matches the
+		/// Reloads the read-only logging database when DBTable.m_DBVer no longer matches the
 		/// version cached here, or when none is set. The fetch runs outside the lock, and the lock
 		/// is taken again only to store the result.
 		/// </summary>
@@ -152,16 +152,16 @@ namespace user
 				{
 					GladTrace.WriteLine("[loggingdb]VerifyDBVer: null database");
 					new_db = null;
-					new_ver = BribeVio.m_DBVer;
+					new_ver = DBTable.m_DBVer;
 				}
 				else
 				{
-					long tempDBVer = BribeVio.m_DBVer;
+					long tempDBVer = DBTable.m_DBVer;
 					new_db = m_Database;
 					if(tempDBVer != m_DBVer)
 					{
 						new_db = null;
-						new_ver = BribeVio.m_DBVer;
+						new_ver = DBTable.m_DBVer;
 					}
 				}
 			}

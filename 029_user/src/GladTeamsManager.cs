@@ -147,10 +147,10 @@ namespace user
 						if(team.Orgnization == null)
 							team.Orgnization = "";
 
-                        team.DomainId = BribeVio.GetGuid(dr["DomainId"]);
-                        team.IsActivated = BribeVio.SafeConvertToBool(dr["IsActivated"]);
-                        team.IsDeleted = BribeVio.SafeConvertToBool(dr["IsDeleted"]);
-                        team.AdminId = BribeVio.GetGuid(dr["UserGuid"]);
+                        team.DomainId = DBTable.GetGuid(dr["DomainId"]);
+                        team.IsActivated = DBTable.SafeConvertToBool(dr["IsActivated"]);
+                        team.IsDeleted = DBTable.SafeConvertToBool(dr["IsDeleted"]);
+                        team.AdminId = DBTable.GetGuid(dr["UserGuid"]);
 
 						List<NamedValue> lv = ClusterSettings.GetUserSettings(team.DomainId, "acct_info");
 
@@ -369,10 +369,10 @@ namespace user
 
                         if(team.Orgnization == null)
                             team.Orgnization = "";
-                        team.DomainId = BribeVio.GetGuid(dr["DomainId"]);
-                        team.IsActivated = BribeVio.SafeConvertToBool(dr["IsActivated"]);
-                        team.IsDeleted = BribeVio.SafeConvertToBool(dr["IsDeleted"]);
-                        team.AdminId = BribeVio.GetGuid(dr["UserGuid"]);
+                        team.DomainId = DBTable.GetGuid(dr["DomainId"]);
+                        team.IsActivated = DBTable.SafeConvertToBool(dr["IsActivated"]);
+                        team.IsDeleted = DBTable.SafeConvertToBool(dr["IsDeleted"]);
+                        team.AdminId = DBTable.GetGuid(dr["UserGuid"]);
 
                         teamList.Add(team);
 
@@ -534,10 +534,10 @@ namespace user
                         team.FirstName = dr["FirstName"] as string;
                         team.LastName = dr["LastName"] as string;
                         team.Email = dr["EmailLowerCase"] as string;
-                        team.DomainId = BribeVio.GetGuid(dr["DomainId"]);
-                        team.IsActivated = BribeVio.SafeConvertToBool(dr["IsActivated"]);
-                        team.IsDeleted = BribeVio.SafeConvertToBool(dr["IsDeleted"]);
-                        team.AdminId = BribeVio.GetGuid(dr["UserGuid"]);
+                        team.DomainId = DBTable.GetGuid(dr["DomainId"]);
+                        team.IsActivated = DBTable.SafeConvertToBool(dr["IsActivated"]);
+                        team.IsDeleted = DBTable.SafeConvertToBool(dr["IsDeleted"]);
+                        team.AdminId = DBTable.GetGuid(dr["UserGuid"]);
 
                         teamList.Add(team);
 

@@ -7,7 +7,7 @@ using userlib;
 
 namespace user
 {
-    public class NamedValueTable : BribeVio
+    public class NamedValueTable : DBTable
     {
         private  static bool CanUseCache(Guid UserGuid, string Tag)
         {
@@ -370,7 +370,7 @@ namespace user
                 AddParameter(dbCommand, "Tag", Tag);
 
 
-                DataTable rv = BribeVio.GetData(dbCommand);
+                DataTable rv = DBTable.GetData(dbCommand);
                 if (rv.Rows == null || rv.Rows.Count == 0)
                     return -1;
                 using (rv)
@@ -431,7 +431,7 @@ namespace user
             GladTrace.WriteLine("[NamedValueTable]GetAllValuesForTag:" + Tag);
             try
             {
-                DbCommand dbCommand = BribeVio.CreateDBCmd("SELECT * from xaf_NamedValue where Tag=@Tag");
+                DbCommand dbCommand = DBTable.CreateDBCmd("SELECT * from xaf_NamedValue where Tag=@Tag");
                 using (dbCommand)
                 {
                     AddParameter(dbCommand, "@Tag", Tag);
@@ -464,7 +464,7 @@ namespace user
             GladTrace.WriteLine("[NamedValueTable]GetAllValuesForTag:" + Tag);
             try
             {
-                DbCommand dbCommand = BribeVio.CreateDBCmd("SELECT * from xaf_NamedValue where Name=@Name AND Tag=@Tag");
+                DbCommand dbCommand = DBTable.CreateDBCmd("SELECT * from xaf_NamedValue where Name=@Name AND Tag=@Tag");
                 using (dbCommand)
                 {
                     AddParameter(dbCommand, "@Name", Name); AddParameter(dbCommand, "@Tag", Tag);
@@ -498,20 +498,20 @@ namespace user
         #endif
             try
             {
-                using (GladDataBaseConnection dbc = BribeVio.GetDbConnection())
+                using (GladDataBaseConnection dbc = DBTable.GetDbConnection())
                 {
                     using (System.Data.Common.DbTransaction t = dbc.StartTranscation())
                     {
 
                         bool HasRecord = false;
-                        DbCommand dbCommand = BribeVio.CreateDBCmd("SELECT * FROM xaf_NamedValue WHERE UserGuid=@UserGuid AND Name=@Name AND Tag=@Tag");
+                        DbCommand dbCommand = DBTable.CreateDBCmd("SELECT * FROM xaf_NamedValue WHERE UserGuid=@UserGuid AND Name=@Name AND Tag=@Tag");
                         using (dbCommand)
                         {
                             AddParameter(dbCommand, "UserGuid", UserGuid);
                             AddParameter(dbCommand, "Name", Name);
                             AddParameter(dbCommand, "Tag", Tag);
 
-                            using (DataTable Table = BribeVio.GetData(dbc, t, dbCommand))
+                            using (DataTable Table = DBTable.GetData(dbc, t, dbCommand))
                             {
                                 if (Table != null && Table.Rows != null && Table.Rows.Count != 0)
                                 {
@@ -521,7 +521,7 @@ namespace user
                         }
                         if (HasRecord)
                         {
-                            dbCommand = BribeVio.CreateDBCmd("Update xaf_NamedValue SET Value=@Value, LastAccessTime=@LastAccessTime WHERE UserGuid=@UserGuid AND Name=@Name AND Tag=@Tag");
+                            dbCommand = DBTable.CreateDBCmd("Update xaf_NamedValue SET Value=@Value, LastAccessTime=@LastAccessTime WHERE UserGuid=@UserGuid AND Name=@Name AND Tag=@Tag");
                             AddParameter(dbCommand, "Value", Value);
                             AddParameter(dbCommand, "LastAccessTime", DateTime.Now);
                             AddParameter(dbCommand, "UserGuid", UserGuid);
@@ -530,7 +530,7 @@ namespace user
                         }
                         else
                         {
-                            dbCommand = BribeVio.CreateDBCmd("INSERT INTO xaf_NamedValue (UserGuid, Name, Value, Tag, CreateTime, LastAccessTime, NvGuid) Values (@UserGuid, @Name, @Value ,@Tag, @CreateTime,@LastAccessTime, @NvGuid)");
+                            dbCommand = DBTable.CreateDBCmd("INSERT INTO xaf_NamedValue (UserGuid, Name, Value, Tag, CreateTime, LastAccessTime, NvGuid) Values (@UserGuid, @Name, @Value ,@Tag, @CreateTime,@LastAccessTime, @NvGuid)");
                             AddParameter(dbCommand, "UserGuid", UserGuid);
                             AddParameter(dbCommand, "Name", Name);
                             AddParameter(dbCommand, "Value", Value);
@@ -541,7 +541,7 @@ namespace user
                         }
                         using (dbCommand)
                         {
-                            BribeVio.ExecuteNonQuery(dbc, t, dbCommand);
+                            DBTable.ExecuteNonQuery(dbc, t, dbCommand);
                         }
                         t.Commit();
                     }
@@ -562,11 +562,11 @@ namespace user
             try
             {
                 GladTrace.WriteLine("[NamedValueTable]:MigrateUserSettings:" + OldUserGuid + "," + NewUserGuid);
-                using (DbCommand dbCommand = BribeVio.CreateDBCmd("UPDATE xaf_NamedValue Set UserGuid=@NewUserGuid WHERE UserGuid=@OldUserGuid "))
+                using (DbCommand dbCommand = DBTable.CreateDBCmd("UPDATE xaf_NamedValue Set UserGuid=@NewUserGuid WHERE UserGuid=@OldUserGuid "))
                 {
                     AddParameter(dbCommand, "@OldUserGuid", OldUserGuid);
                     AddParameter(dbCommand, "@NewUserGuid", NewUserGuid);
-                    BribeVio.ExecuteNonQuery(dbCommand);
+                    DBTable.ExecuteNonQuery(dbCommand);
                 }
                 return true;
             }
@@ -584,10 +584,10 @@ namespace user
             {
                 using (
                     DbCommand dbCommand =
-                        BribeVio.CreateDBCmd("SELECT count(*) as TotalCount FROM xaf_NamedValue "))
+                        DBTable.CreateDBCmd("SELECT count(*) as TotalCount FROM xaf_NamedValue "))
                 {
                     dbCommand.CommandType = System.Data.CommandType.Text;
-                    DataTable dt = BribeVio.GetData(dbCommand);
+                    DataTable dt = DBTable.GetData(dbCommand);
                     if (dt.Rows == null || dt.Rows.Count == 0)
                         return -1;
                     using (dt)

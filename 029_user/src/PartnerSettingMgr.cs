@@ -61,7 +61,7 @@ namespace user
             {
                 try
                 {
-                    if (BribeVio.IsDBReady())
+                    if (DBTable.IsDBReady())
                         break;
 
                     // The sleep sits inside the try, so an exception from IsDBReady retries right

@@ -10,7 +10,7 @@ using System.Runtime.InteropServices;
 namespace user
 {
     /* This is the sharepoint style file sharing */
-    public class PeerShareTable : BribeVio
+    public class PeerShareTable : DBTable
     {
 
         public static Guid AddPeerShare(string name, Guid OwnerUid, string PathLocation, bool IsDir, bool WillExpire, DateTime ExpireTime, string Memo, string Password, long FileSize)
@@ -19,7 +19,7 @@ namespace user
             {
                 Guid guidNew = Guid.NewGuid();
 
-                DbCommand cmd = BribeVio.CreateDBCmd("insert into xaf_PeerShare(ShareUid, OwnerUid, ShareName, PathLocation, IsDir, CreateDate, Expiration, Memo, Password, FileSize) values(@ShareUid, @OwnerUid, @ShareName, @PathLocation, @IsDir, @CreateDate, @Expiration, @Memo, @Password, @FileSize)");
+                DbCommand cmd = DBTable.CreateDBCmd("insert into xaf_PeerShare(ShareUid, OwnerUid, ShareName, PathLocation, IsDir, CreateDate, Expiration, Memo, Password, FileSize) values(@ShareUid, @OwnerUid, @ShareName, @PathLocation, @IsDir, @CreateDate, @Expiration, @Memo, @Password, @FileSize)");
                 using (cmd)
                 {
                     if (Password == null)
@@ -29,18 +29,18 @@ namespace user
                     if (Memo == null)
                         Memo = "";
 
-                    BribeVio.AddParameter(cmd, "@ShareUid", guidNew);
-                    BribeVio.AddParameter(cmd, "@OwnerUid", OwnerUid);
-                    BribeVio.AddParameter(cmd, "@ShareName", name);
-                    BribeVio.AddParameter(cmd, "@PathLocation", PathLocation);
-                    BribeVio.AddParameter(cmd, "@IsDir", IsDir);
-                    BribeVio.AddParameter(cmd, "@CreateDate", DateTime.Now);
-                    BribeVio.AddParameter(cmd, "@Expiration", ExpireTime);
-                    BribeVio.AddParameter(cmd, "@Memo", Memo);
-                    BribeVio.AddParameter(cmd, "@Password", Password);
-                    BribeVio.AddParameter(cmd, "@FileSize", FileSize);
+                    DBTable.AddParameter(cmd, "@ShareUid", guidNew);
+                    DBTable.AddParameter(cmd, "@OwnerUid", OwnerUid);
+                    DBTable.AddParameter(cmd, "@ShareName", name);
+                    DBTable.AddParameter(cmd, "@PathLocation", PathLocation);
+                    DBTable.AddParameter(cmd, "@IsDir", IsDir);
+                    DBTable.AddParameter(cmd, "@CreateDate", DateTime.Now);
+                    DBTable.AddParameter(cmd, "@Expiration", ExpireTime);
+                    DBTable.AddParameter(cmd, "@Memo", Memo);
+                    DBTable.AddParameter(cmd, "@Password", Password);
+                    DBTable.AddParameter(cmd, "@FileSize", FileSize);
 
-                    BribeVio.ExecuteNonQuery(cmd);
+                    DBTable.ExecuteNonQuery(cmd);
 
                     return guidNew;
                 }
@@ -56,14 +56,14 @@ namespace user
 
             try
             {
-                DbCommand cmd = BribeVio.CreateDBCmd("UPDATE xaf_PeerShare " +
+                DbCommand cmd = DBTable.CreateDBCmd("UPDATE xaf_PeerShare " +
                                                               " SET PathLocation=@PathLocation" +
                                                               " WHERE  ShareUid=@ShareUid");
                 using (cmd)
                 {
-                    BribeVio.AddParameter(cmd, "@ShareUid", ShareUid);
-                    BribeVio.AddParameter(cmd, "@PathLocation", PathLocation);
-                    BribeVio.ExecuteNonQuery(cmd);
+                    DBTable.AddParameter(cmd, "@ShareUid", ShareUid);
+                    DBTable.AddParameter(cmd, "@PathLocation", PathLocation);
+                    DBTable.ExecuteNonQuery(cmd);
                     return true;
                 }
             }
@@ -78,14 +78,14 @@ namespace user
             Trace.WriteLine("[PeerShareTable]UpdatePeerShareName:" + ShareUid.ToString() + ";" + ShareName);
             try
             {
-                DbCommand cmd = BribeVio.CreateDBCmd("UPDATE xaf_PeerShare " +
+                DbCommand cmd = DBTable.CreateDBCmd("UPDATE xaf_PeerShare " +
                                                               " SET ShareName=@ShareName" +
                                                               " WHERE  ShareUid=@ShareUid");
                 using (cmd)
                 {
-                    BribeVio.AddParameter(cmd, "@ShareUid", ShareUid);
-                    BribeVio.AddParameter(cmd, "@ShareName", ShareName);
-                    BribeVio.ExecuteNonQuery(cmd);
+                    DBTable.AddParameter(cmd, "@ShareUid", ShareUid);
+                    DBTable.AddParameter(cmd, "@ShareName", ShareName);
+                    DBTable.ExecuteNonQuery(cmd);
                     return true;
                 }
             }
@@ -104,20 +104,20 @@ namespace user
 
                 Guid guidNew = Guid.NewGuid();
 
-                DbCommand cmd = BribeVio.CreateDBCmd("insert into xaf_PeerPermission(PermissionUid, ShareUid, UserEmail, CanWrite, CanRead, CanDelete, Password, Expiration) values (@PermissionUid, @ShareUid, @UserEmail, @CanWrite, @CanRead, @CanDelete, @Password, @Expiration)");
+                DbCommand cmd = DBTable.CreateDBCmd("insert into xaf_PeerPermission(PermissionUid, ShareUid, UserEmail, CanWrite, CanRead, CanDelete, Password, Expiration) values (@PermissionUid, @ShareUid, @UserEmail, @CanWrite, @CanRead, @CanDelete, @Password, @Expiration)");
                 using (cmd)
                 {
                     if (Password == null)
                         Password = ""; // Empty string means no password. null not allowed.
-                    BribeVio.AddParameter(cmd, "@PermissionUid", guidNew);
-                    BribeVio.AddParameter(cmd, "@ShareUid", ShareUid);
-                    BribeVio.AddParameter(cmd, "@UserEmail", UserEmail);
-                    BribeVio.AddParameter(cmd, "@CanWrite", CanWrite);
-                    BribeVio.AddParameter(cmd, "@CanRead", CanRead);
-                    BribeVio.AddParameter(cmd, "@CanDelete", CanDelete);
-                    BribeVio.AddParameter(cmd, "@Password", Password);
-                    BribeVio.AddParameter(cmd, "@Expiration", Expiration);
-                    BribeVio.ExecuteNonQuery(cmd);
+                    DBTable.AddParameter(cmd, "@PermissionUid", guidNew);
+                    DBTable.AddParameter(cmd, "@ShareUid", ShareUid);
+                    DBTable.AddParameter(cmd, "@UserEmail", UserEmail);
+                    DBTable.AddParameter(cmd, "@CanWrite", CanWrite);
+                    DBTable.AddParameter(cmd, "@CanRead", CanRead);
+                    DBTable.AddParameter(cmd, "@CanDelete", CanDelete);
+                    DBTable.AddParameter(cmd, "@Password", Password);
+                    DBTable.AddParameter(cmd, "@Expiration", Expiration);
+                    DBTable.ExecuteNonQuery(cmd);
                     return guidNew;
                 }
             }
@@ -132,11 +132,11 @@ namespace user
             Trace.WriteLine("[PeerShareTable]GetPeerShareById:" + ShareUid);
             try
             {
-                DbCommand cmd = BribeVio.CreateDBCmd("SELECT * From xaf_PeerShare WHERE ShareUid=@ShareUid");
+                DbCommand cmd = DBTable.CreateDBCmd("SELECT * From xaf_PeerShare WHERE ShareUid=@ShareUid");
                 using (cmd)
                 {
-                    BribeVio.AddParameter(cmd, "@ShareUid", ShareUid);
-                    DataTable dt = BribeVio.GetData(cmd);
+                    DBTable.AddParameter(cmd, "@ShareUid", ShareUid);
+                    DataTable dt = DBTable.GetData(cmd);
 
                     if (dt == null) return null;
                     if (dt.Rows.Count != 1) return null;
@@ -153,11 +153,11 @@ namespace user
         public static List<PeerShareReceived> EnumReceivedPeerShare(string UserEmail)
         {
             Trace.WriteLine("[PeerShareTable]EnumReceivedPeerShare:" + UserEmail);
-            DbCommand cmd = BribeVio.CreateDBCmd("select xaf_PeerPermission.*, xaf_PeerShare.ShareName, xaf_PeerShare.PathLocation, xaf_PeerShare.IsDir, xaf_PeerShare.CreateDate, xaf_PeerShare.Expiration as Expiration2, xaf_PeerShare.Memo, xaf_PeerShare.Password as Password2, xaf_PeerShare.OwnerUid, xaf_PeerShare.FileSize, xaf_User.FirstName, xaf_User.LastName, xaf_User.Email, xaf_User.EmailLowerCase from xaf_PeerPermission left join xaf_PeerShare on xaf_PeerPermission.ShareUid=xaf_PeerShare.ShareUid left join xaf_User on xaf_PeerShare.OwnerUid=xaf_User.UserGuid where xaf_PeerPermission.UserEmail=@UserEmail order by xaf_PeerShare.IsDir");
+            DbCommand cmd = DBTable.CreateDBCmd("select xaf_PeerPermission.*, xaf_PeerShare.ShareName, xaf_PeerShare.PathLocation, xaf_PeerShare.IsDir, xaf_PeerShare.CreateDate, xaf_PeerShare.Expiration as Expiration2, xaf_PeerShare.Memo, xaf_PeerShare.Password as Password2, xaf_PeerShare.OwnerUid, xaf_PeerShare.FileSize, xaf_User.FirstName, xaf_User.LastName, xaf_User.Email, xaf_User.EmailLowerCase from xaf_PeerPermission left join xaf_PeerShare on xaf_PeerPermission.ShareUid=xaf_PeerShare.ShareUid left join xaf_User on xaf_PeerShare.OwnerUid=xaf_User.UserGuid where xaf_PeerPermission.UserEmail=@UserEmail order by xaf_PeerShare.IsDir");
             using (cmd)
             {
-                BribeVio.AddParameter(cmd, "@UserEmail", UserEmail);
-                DataTable dt = BribeVio.GetData(cmd);
+                DBTable.AddParameter(cmd, "@UserEmail", UserEmail);
+                DataTable dt = DBTable.GetData(cmd);
 
                 if (dt == null) return null;
 
@@ -195,11 +195,11 @@ namespace user
         public static List<PeerShare> EnumOwnPeerShare(Guid OwnerUid)
         {
             Trace.WriteLine("[PeerShareTable]EnumOwnPeerShare:" + OwnerUid);
-            DbCommand cmd = BribeVio.CreateDBCmd("select * from xaf_PeerShare where OwnerUid=@OwnerUid order by IsDir desc, ShareName");
+            DbCommand cmd = DBTable.CreateDBCmd("select * from xaf_PeerShare where OwnerUid=@OwnerUid order by IsDir desc, ShareName");
             using (cmd)
             {
-                BribeVio.AddParameter(cmd, "@OwnerUid", OwnerUid);
-                DataTable dt = BribeVio.GetData(cmd);
+                DBTable.AddParameter(cmd, "@OwnerUid", OwnerUid);
+                DataTable dt = DBTable.GetData(cmd);
                 if (dt == null) return null;
 
                 List<PeerShare> listShares = new List<PeerShare>();
@@ -218,10 +218,10 @@ namespace user
         public static List<PeerShare> EnumAllPeerShare()
         {
             Trace.WriteLine("[PeerShareTable]EnumAllPeerShare");
-            DbCommand cmd = BribeVio.CreateDBCmd("select * from xaf_PeerShare");
+            DbCommand cmd = DBTable.CreateDBCmd("select * from xaf_PeerShare");
             using (cmd)
             {
-                DataTable dt = BribeVio.GetData(cmd);
+                DataTable dt = DBTable.GetData(cmd);
                 if (dt == null) return null;
 
                 List<PeerShare> listShares = new List<PeerShare>();
@@ -239,11 +239,11 @@ namespace user
         public static List<PeerShareACL> GetPeerShareAcls(Guid ShareUid)
         {
             Trace.WriteLine("[PeerShareTable]EnumOwnPeerShare:" + ShareUid);
-            DbCommand cmd = BribeVio.CreateDBCmd("select * from xaf_PeerPermission where ShareUid=@ShareUid");
+            DbCommand cmd = DBTable.CreateDBCmd("select * from xaf_PeerPermission where ShareUid=@ShareUid");
             using (cmd)
             {
-                BribeVio.AddParameter(cmd, "@ShareUid", ShareUid);
-                DataTable dt = BribeVio.GetData(cmd);
+                DBTable.AddParameter(cmd, "@ShareUid", ShareUid);
+                DataTable dt = DBTable.GetData(cmd);
                 if (dt == null) return null;
 
                 List<PeerShareACL> listShares = new List<PeerShareACL>();
@@ -274,11 +274,11 @@ namespace user
         {
             List<PeerShare> listShare = new List<PeerShare>();
             Trace.WriteLine("[PeerShareTable]GetDomainPeerShare:" + DomainId);
-            DbCommand cmd = BribeVio.CreateDBCmd("SELECT   xaf_PeerShare.*, xaf_User.Email as Owner, xaf_User.FirstName as FirstName, xaf_User.LastName as LastName FROM xaf_PeerShare LEFT JOIN xaf_User ON xaf_PeerShare.OwnerUid = xaf_User.UserGuid WHERE xaf_User.DomainId=@DomainId");
+            DbCommand cmd = DBTable.CreateDBCmd("SELECT   xaf_PeerShare.*, xaf_User.Email as Owner, xaf_User.FirstName as FirstName, xaf_User.LastName as LastName FROM xaf_PeerShare LEFT JOIN xaf_User ON xaf_PeerShare.OwnerUid = xaf_User.UserGuid WHERE xaf_User.DomainId=@DomainId");
             using (cmd)
             {
-                BribeVio.AddParameter(cmd, "@DomainId", DomainId);
-                DataTable dt = BribeVio.GetData(cmd);
+                DBTable.AddParameter(cmd, "@DomainId", DomainId);
+                DataTable dt = DBTable.GetData(cmd);
 
                 if (dt == null) return null;
 
@@ -309,11 +309,11 @@ namespace user
         {
             try
             {
-                DbCommand cmd = BribeVio.CreateDBCmd("delete from xaf_PeerShare where ShareUid=@ShareUid");
+                DbCommand cmd = DBTable.CreateDBCmd("delete from xaf_PeerShare where ShareUid=@ShareUid");
                 using (cmd)
                 {
-                    BribeVio.AddParameter(cmd, "@ShareUid", ShareUid);
-                    BribeVio.ExecuteNonQuery(cmd);
+                    DBTable.AddParameter(cmd, "@ShareUid", ShareUid);
+                    DBTable.ExecuteNonQuery(cmd);
                     return true;
                 }
             }
@@ -328,10 +328,10 @@ namespace user
             Trace.WriteLine("[PeerShareTable]GetPeerShareCount:");
             try
             {
-                DbCommand cmd = BribeVio.CreateDBCmd("SELECT COUNT(*) AS ShareCount From xaf_PeerShare ");
+                DbCommand cmd = DBTable.CreateDBCmd("SELECT COUNT(*) AS ShareCount From xaf_PeerShare ");
                 using (cmd)
                 {
-                    return BribeVio.GetData(cmd);
+                    return DBTable.GetData(cmd);
                 }
             }
             catch (Exception)
@@ -344,11 +344,11 @@ namespace user
         {
             try
             {
-                DbCommand cmd = BribeVio.CreateDBCmd("delete from xaf_PeerPermission where ShareUid=@ShareUid");
+                DbCommand cmd = DBTable.CreateDBCmd("delete from xaf_PeerPermission where ShareUid=@ShareUid");
                 using (cmd)
                 {
-                    BribeVio.AddParameter(cmd, "@ShareUid", ShareUid);
-                    BribeVio.ExecuteNonQuery(cmd);
+                    DBTable.AddParameter(cmd, "@ShareUid", ShareUid);
+                    DBTable.ExecuteNonQuery(cmd);
                     return true;
                 }
             }
@@ -360,23 +360,23 @@ namespace user
 
         public static void DeletePeerShareAcl(Guid ShareUid, string UserEmail)
         {
-            DbCommand cmd = BribeVio.CreateDBCmd("delete from xaf_PeerPermission where ShareUid=@ShareUid and UserEmail=@UserEmail");
+            DbCommand cmd = DBTable.CreateDBCmd("delete from xaf_PeerPermission where ShareUid=@ShareUid and UserEmail=@UserEmail");
             using (cmd)
             {
-                BribeVio.AddParameter(cmd, "@ShareUid", ShareUid);
-                BribeVio.AddParameter(cmd, "@UserEmail", UserEmail);
-                BribeVio.ExecuteNonQuery(cmd);
+                DBTable.AddParameter(cmd, "@ShareUid", ShareUid);
+                DBTable.AddParameter(cmd, "@UserEmail", UserEmail);
+                DBTable.ExecuteNonQuery(cmd);
             }
         }
 
         public static void UpdatePeerShareAclRecipient(String OldEmail, String UserEmail)
         {
-            DbCommand cmd = BribeVio.CreateDBCmd("update xaf_PeerPermission set UserEmail=@NewEmail where UserEmail=@OldEmail");
+            DbCommand cmd = DBTable.CreateDBCmd("update xaf_PeerPermission set UserEmail=@NewEmail where UserEmail=@OldEmail");
             using (cmd)
             {
-                BribeVio.AddParameter(cmd, "@OldEmail", OldEmail);
-                BribeVio.AddParameter(cmd, "@NewEmail", UserEmail);
-                BribeVio.ExecuteNonQuery(cmd);
+                DBTable.AddParameter(cmd, "@OldEmail", OldEmail);
+                DBTable.AddParameter(cmd, "@NewEmail", UserEmail);
+                DBTable.ExecuteNonQuery(cmd);
             }
         }
 
@@ -385,12 +385,12 @@ namespace user
             Trace.WriteLine("[PeerShareTable]GetPeerShare:" + PathLocation);
             try
             {
-                DbCommand cmd = BribeVio.CreateDBCmd("SELECT * from xaf_PeerShare where OwnerUid=@OwnerUid and PathLocation=@PathLocation");
+                DbCommand cmd = DBTable.CreateDBCmd("SELECT * from xaf_PeerShare where OwnerUid=@OwnerUid and PathLocation=@PathLocation");
                 using (cmd)
                 {
-                    BribeVio.AddParameter(cmd, "@OwnerUid", OwnerUid);
-                    BribeVio.AddParameter(cmd, "@PathLocation", PathLocation);
-                    DataTable dt = BribeVio.GetData(cmd);
+                    DBTable.AddParameter(cmd, "@OwnerUid", OwnerUid);
+                    DBTable.AddParameter(cmd, "@PathLocation", PathLocation);
+                    DataTable dt = DBTable.GetData(cmd);
 
                     if (dt == null) return null;
                     if (dt.Rows.Count != 1) return null;
@@ -408,9 +408,9 @@ namespace user
         {
             PeerShare sh = new PeerShare();
 
-            sh.ShareUid = BribeVio.GetGuid(dr["ShareUid"]);
+            sh.ShareUid = DBTable.GetGuid(dr["ShareUid"]);
             sh.ShareName = (string)dr["ShareName"];
-            sh.OwnerUid = BribeVio.GetGuid(dr["OwnerUid"]);
+            sh.OwnerUid = DBTable.GetGuid(dr["OwnerUid"]);
             sh.PathLocation = (string)dr["PathLocation"];
             sh.IsDir = SafeConvertToBool(dr["IsDir"]);
             sh.CreateTime = (DateTime)dr["CreateDate"];
@@ -431,8 +431,8 @@ namespace user
         {
             PeerShareReceived sh = new PeerShareReceived();
 
-            sh.PkId = BribeVio.GetGuid(dr["PermissionUid"]);
-            sh.ShareUid = BribeVio.GetGuid(dr["ShareUid"]);
+            sh.PkId = DBTable.GetGuid(dr["PermissionUid"]);
+            sh.ShareUid = DBTable.GetGuid(dr["ShareUid"]);
             sh.UserEmail = (string)dr["UserEmail"];
             sh.CanRead = SafeConvertToBool(dr["CanRead"]);
             sh.CanWrite = SafeConvertToBool(dr["CanWrite"]);
@@ -447,7 +447,7 @@ namespace user
             sh.CreateTime = (DateTime)dr["CreateDate"];
             sh._expire2 = (DateTime)dr["Expiration2"];
             sh.Memo = (string)dr["Memo"];
-            sh.OwnerUid = BribeVio.GetGuid(dr["OwnerUid"]);
+            sh.OwnerUid = DBTable.GetGuid(dr["OwnerUid"]);
             sh.ShareExpired = sh._expire2.Subtract(DateTime.Now).Ticks < 0;
 
             sh.FirstName = (string)dr["FirstName"];
@@ -470,8 +470,8 @@ namespace user
         {
             PeerShareACL sh = new PeerShareACL();
 
-            sh.PkId = BribeVio.GetGuid(dr["PermissionUid"]);
-            sh.ShareUid = BribeVio.GetGuid(dr["ShareUid"]);
+            sh.PkId = DBTable.GetGuid(dr["PermissionUid"]);
+            sh.ShareUid = DBTable.GetGuid(dr["ShareUid"]);
             sh.UserEmail = (string)dr["UserEmail"];
             sh.CanRead = SafeConvertToBool(dr["CanRead"]);
             sh.CanWrite = SafeConvertToBool(dr["CanWrite"]);
@@ -486,9 +486,9 @@ namespace user
         {
             PeerShare sh = new PeerShare();
 
-            sh.ShareUid = BribeVio.GetGuid(dr["ShareUid"]);
+            sh.ShareUid = DBTable.GetGuid(dr["ShareUid"]);
             sh.ShareName = (string)dr["ShareName"];
-            sh.OwnerUid = BribeVio.GetGuid(dr["OwnerUid"]);
+            sh.OwnerUid = DBTable.GetGuid(dr["OwnerUid"]);
             sh.PathLocation = (string)dr["PathLocation"];
             sh.IsDir = SafeConvertToBool(dr["IsDir"]);
             sh.CreateTime = (DateTime)dr["CreateDate"];

@@ -17,17 +17,17 @@ namespace user
             QuotaResult qr = new QuotaResult();
             try
             {
-                using (DbCommand cmd = BribeVio.CreateDBCmd("SELECT Quota, Used, TotalFileCount, TotalDirCount FROM xaf_Quota WHERE UserGuid=@UserGuid"))
+                using (DbCommand cmd = DBTable.CreateDBCmd("SELECT Quota, Used, TotalFileCount, TotalDirCount FROM xaf_Quota WHERE UserGuid=@UserGuid"))
                 {
-                    BribeVio.AddParameter(cmd, "UserGuid", UserId);
-                    DataTable dt = BribeVio.GetData(cmd);
+                    DBTable.AddParameter(cmd, "UserGuid", UserId);
+                    DataTable dt = DBTable.GetData(cmd);
                     if (dt != null && dt.Rows.Count > 0)
                     {
                         DataRow dr = dt.Rows[0];
-                        qr.Quota = BribeVio.SafeConvertToLong(dr["Quota"]);
-                        qr.Used = BribeVio.SafeConvertToLong(dr["Used"]);
-                        qr.TotalFile = BribeVio.SafeConvertToLong(dr["TotalFileCount"]);
-                        qr.TotalDir = BribeVio.SafeConvertToLong(dr["TotalDirCount"]);
+                        qr.Quota = DBTable.SafeConvertToLong(dr["Quota"]);
+                        qr.Used = DBTable.SafeConvertToLong(dr["Used"]);
+                        qr.TotalFile = DBTable.SafeConvertToLong(dr["TotalFileCount"]);
+                        qr.TotalDir = DBTable.SafeConvertToLong(dr["TotalDirCount"]);
                     }
                 }
                 qr.Success = true;
@@ -72,26 +72,26 @@ namespace user
             Result ret = new Result();
             try
             {
-                using (DbCommand cmd = BribeVio.CreateDBCmd("SELECT UserGuid FROM xaf_Quota WHERE UserGuid=@UserGuid"))
+                using (DbCommand cmd = DBTable.CreateDBCmd("SELECT UserGuid FROM xaf_Quota WHERE UserGuid=@UserGuid"))
                 {
-                    BribeVio.AddParameter(cmd, "UserGuid", UserId);
-                    DataTable dt = BribeVio.GetData(cmd);
+                    DBTable.AddParameter(cmd, "UserGuid", UserId);
+                    DataTable dt = DBTable.GetData(cmd);
                     if (dt == null || dt.Rows.Count == 0)
                     {
-                        using (DbCommand ins = BribeVio.CreateDBCmd("INSERT INTO xaf_Quota(UserGuid, Used, Quota, TotalFileCount, TotalDirCount) VALUES (@UserGuid, 0, 0, 0, 0)"))
+                        using (DbCommand ins = DBTable.CreateDBCmd("INSERT INTO xaf_Quota(UserGuid, Used, Quota, TotalFileCount, TotalDirCount) VALUES (@UserGuid, 0, 0, 0, 0)"))
                         {
-                            BribeVio.AddParameter(ins, "UserGuid", UserId);
-                            BribeVio.ExecuteNonQuery(ins);
+                            DBTable.AddParameter(ins, "UserGuid", UserId);
+                            DBTable.ExecuteNonQuery(ins);
                         }
                     }
                 }
 
-                using (DbCommand cmd = BribeVio.CreateDBCmd("UPDATE xaf_Quota SET " + SetClause + " WHERE UserGuid=@UserGuid"))
+                using (DbCommand cmd = DBTable.CreateDBCmd("UPDATE xaf_Quota SET " + SetClause + " WHERE UserGuid=@UserGuid"))
                 {
                     for (int i = 0; i + 1 < Parameters.Length; i += 2)
-                        BribeVio.AddParameter(cmd, (string)Parameters[i], Parameters[i + 1]);
-                    BribeVio.AddParameter(cmd, "UserGuid", UserId);
-                    BribeVio.ExecuteNonQuery(cmd);
+                        DBTable.AddParameter(cmd, (string)Parameters[i], Parameters[i + 1]);
+                    DBTable.AddParameter(cmd, "UserGuid", UserId);
+                    DBTable.ExecuteNonQuery(cmd);
                 }
                 ret.Success = true;
             }

@@ -22,12 +22,12 @@ namespace user
 
         static void EnsureTable()
         {
-            if (!BribeVio.IsDBReady() || BribeVio.m_DBVer == m_CheckedVer)
+            if (!DBTable.IsDBReady() || DBTable.m_DBVer == m_CheckedVer)
                 return;
-            if (!BribeVio.TableExists("xaf_Reseller"))
+            if (!DBTable.TableExists("xaf_Reseller"))
                 new GladDBSchemaMgr(GladDatabaseMgr.GetUserDatabase()).InitializeResellerTable();
-            if (BribeVio.TableExists("xaf_Reseller"))
-                m_CheckedVer = BribeVio.m_DBVer;
+            if (DBTable.TableExists("xaf_Reseller"))
+                m_CheckedVer = DBTable.m_DBVer;
         }
 
         static readonly string[] m_Operators = { "=", "<>", "!=", "<", ">", "<=", ">=", "like", "not like" };
@@ -184,9 +184,9 @@ namespace user
         static DbCommand CreateCommand(string Sql, object[] Parameters)
         {
             EnsureTable();
-            DbCommand cmd = BribeVio.CreateDBCmd(Sql);
+            DbCommand cmd = DBTable.CreateDBCmd(Sql);
             for (int i = 0; i + 1 < Parameters.Length; i += 2)
-                BribeVio.AddParameter(cmd, (string)Parameters[i], Parameters[i + 1] ?? "");
+                DBTable.AddParameter(cmd, (string)Parameters[i], Parameters[i + 1] ?? "");
             return cmd;
         }
 
@@ -194,7 +194,7 @@ namespace user
         {
             using (DbCommand cmd = CreateCommand(Sql, Parameters))
             {
-                BribeVio.ExecuteNonQuery(cmd);
+                DBTable.ExecuteNonQuery(cmd);
             }
         }
 
@@ -207,7 +207,7 @@ namespace user
             {
                 using (DbCommand cmd = CreateCommand(Sql, Parameters))
                 {
-                    DataTable dt = BribeVio.GetData(cmd);
+                    DataTable dt = DBTable.GetData(cmd);
                     if (dt == null)
                         return null;
 
@@ -215,7 +215,7 @@ namespace user
                     foreach (DataRow dr in dt.Rows)
                     {
                         GladReseller r = new GladReseller();
-                        r.CompanyId = BribeVio.GetGuid(dr["CompanyId"]);
+                        r.CompanyId = DBTable.GetGuid(dr["CompanyId"]);
                         r.CompanyName = dr["CompanyName"] as string;
                         r.ContactName = dr["ContactName"] as string;
                         r.Addr1 = dr["Addr1"] as string;
@@ -230,12 +230,12 @@ namespace user
                         r.Email = dr["Email"] as string;
                         r.EmailLowerCase = dr["EmailLowerCase"] as string;
                         r.Password = dr["Password"] as string;
-                        r.UserLine = (int)BribeVio.SafeConvertToLong(dr["UserLine"]);
-                        r.StorageLine = (int)BribeVio.SafeConvertToLong(dr["StorageLine"]);
+                        r.UserLine = (int)DBTable.SafeConvertToLong(dr["UserLine"]);
+                        r.StorageLine = (int)DBTable.SafeConvertToLong(dr["StorageLine"]);
                         r.ResellerRole = dr["Role"] as string;
                         r.Rights = dr["Rights"] as string;
-                        r.ResellerDomain = BribeVio.GetGuid(dr["DomainId"]);
-                        r.CreateBy = BribeVio.GetGuid(dr["CreateBy"]);
+                        r.ResellerDomain = DBTable.GetGuid(dr["DomainId"]);
+                        r.CreateBy = DBTable.GetGuid(dr["CreateBy"]);
                         if (dr["CreateDate"] is DateTime)
                             r.CreateDate = (DateTime)dr["CreateDate"];
                         list.Add(r);

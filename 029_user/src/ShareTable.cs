@@ -15,7 +15,7 @@ using Npgsql;
 using System.Web.Security;
 namespace user
 {
-    public class ShareTable : BribeVio
+    public class ShareTable : DBTable
     {
         /// <summary>
         /// Returns false and sets Reason to the exception message on failure; Reason is left

@@ -8,7 +8,7 @@ using System.Diagnostics;
 
 namespace user
 {
-    public class UserTable : BribeVio
+    public class UserTable : DBTable
     {
         /// <summary>
         /// Inserts a new user row. Lookups by email go through EmailLowerCase, so that column is
@@ -170,7 +170,7 @@ namespace user
                 // takes the limit as TOP, while the MySQL branch below uses LIMIT.
                 string query = "SELECT Top " + topDouble + " FirstName,LastName,xaf_User.Email,   xaf_User.UserGuid, Used,Quota,xaf_User.DomainId FROM xaf_User  LEFT JOIN xaf_Quota  ON xaf_User.UserGuid=xaf_Quota.UserGuid  ORDER By Used DESC";
 
-                if (BribeVio.DBType == DatabaseType.mysql)
+                if (DBTable.DBType == DatabaseType.mysql)
                     query = "SELECT  FirstName,LastName,xaf_User.Email,   xaf_User.UserGuid, Used,Quota,xaf_User.DomainId FROM xaf_User  LEFT JOIN xaf_Quota  ON xaf_User.UserGuid=xaf_Quota.UserGuid  ORDER By Used DESC LIMIT " + topDouble;
 
 
@@ -193,7 +193,7 @@ namespace user
                             string FirstName = (string)dr["FirstName"];
                             string LastName = (string)dr["LastName"];
                             string Email = (string)dr["Email"];
-                            Guid UserGuid = BribeVio.GetGuid(dr["UserGuid"]);
+                            Guid UserGuid = DBTable.GetGuid(dr["UserGuid"]);
 
                             try
                             {
@@ -240,7 +240,7 @@ namespace user
                             // is shown as "Unlimited".
                             if (UI.Quota == 0)
                             {
-                                QuotaResult QR = QuotaTable.GetUserQuota(BribeVio.GetGuid(dr["DomainId"]));
+                                QuotaResult QR = QuotaTable.GetUserQuota(DBTable.GetGuid(dr["DomainId"]));
                                 if (QR.Success)
                                 {
                                     UI.Quota = QR.Quota;                                  
@@ -295,7 +295,7 @@ namespace user
             {
                 string query = "SELECT Top " + topDouble + " FirstName,LastName,xaf_User.Email,   xaf_User.UserGuid, Used,Quota FROM xaf_User  LEFT JOIN xaf_Quota  ON xaf_User.UserGuid=xaf_Quota.UserGuid WHERE xaf_User.DomainId=@DomainId ORDER By Used DESC";
 
-                if (BribeVio.DBType == DatabaseType.mysql)
+                if (DBTable.DBType == DatabaseType.mysql)
                     query = "SELECT FirstName,LastName,xaf_User.Email,   xaf_User.UserGuid, Used,Quota FROM xaf_User  LEFT JOIN xaf_Quota  ON xaf_User.UserGuid=xaf_Quota.UserGuid WHERE xaf_User.DomainId=@DomainId ORDER By Used DESC LIMIT " + topDouble;
 
 
@@ -319,7 +319,7 @@ namespace user
                             string FirstName = (string)dr["FirstName"];
                             string LastName = (string)dr["LastName"];
                             string Email = (string)dr["Email"];
-                            Guid UserGuid = BribeVio.GetGuid(dr["UserGuid"]);
+                            Guid UserGuid = DBTable.GetGuid(dr["UserGuid"]);
 
                             try
                             {
@@ -436,7 +436,7 @@ namespace user
                     }
                     foreach (DataRow dr in dt.Rows)
                     {
-                        Guid _guid = BribeVio.GetGuid(dr["UG"]);
+                        Guid _guid = DBTable.GetGuid(dr["UG"]);
                         // A user with more than one GuestUser row would appear more than once;
                         // this check keeps each ID once.
                         if (!_temp.ContainsKey(_guid))
@@ -879,7 +879,7 @@ namespace user
         public static DBUser GetUserFromDataRow(DataRow dr)
         {
             DBUser dbUser = new DBUser();
-            dbUser.UserId = BribeVio.SafeConvertToLong(dr["UserId"]);
+            dbUser.UserId = DBTable.SafeConvertToLong(dr["UserId"]);
             dbUser.FirstName = dr["FirstName"] as String;
             dbUser.LastName = dr["LastName"] as String;
             dbUser.Password = dr["Password"] as String;
@@ -887,15 +887,15 @@ namespace user
             dbUser.LastVisit = (DateTime)dr["LastVisit"];
             dbUser.Email = dr["Email"] as String;
             dbUser.Created = (DateTime)dr["Created"];
-            dbUser.DomainId = BribeVio.GetGuid(dr["DomainId"]);
+            dbUser.DomainId = DBTable.GetGuid(dr["DomainId"]);
             dbUser.Description = dr["Description"] as String;
             dbUser.AssignedServer = dr["AssignedServer"] as String;
-            dbUser.IsActivated = BribeVio.SafeConvertToBool(dr["IsActivated"]);
-            dbUser.IsAdmin = BribeVio.SafeConvertToBool(dr["IsAdmin"]);
-            dbUser.IsDeleted = BribeVio.SafeConvertToBool(dr["IsDeleted"]);
-            dbUser.IsSubDomain = BribeVio.SafeConvertToBool(dr["IsSubDomain"]);
-            dbUser.UserGuid = BribeVio.GetGuid(dr["UserGuid"]);
-            dbUser.IsRootAdmin = BribeVio.SafeConvertToBool(dr["IsRootAdmin"]);
+            dbUser.IsActivated = DBTable.SafeConvertToBool(dr["IsActivated"]);
+            dbUser.IsAdmin = DBTable.SafeConvertToBool(dr["IsAdmin"]);
+            dbUser.IsDeleted = DBTable.SafeConvertToBool(dr["IsDeleted"]);
+            dbUser.IsSubDomain = DBTable.SafeConvertToBool(dr["IsSubDomain"]);
+            dbUser.UserGuid = DBTable.GetGuid(dr["UserGuid"]);
+            dbUser.IsRootAdmin = DBTable.SafeConvertToBool(dr["IsRootAdmin"]);
             try
             {
                 // Quota and Used exist only when the table came from a query joined with

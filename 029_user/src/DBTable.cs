@@ -5,7 +5,7 @@ using System.Data.Common;
 
 namespace user
 {
-    public class BribeVio
+    public class DBTable
     {
         /// <summary>
         /// The facade that every static call forwards to; VerifyDBVer replaces it when the
@@ -18,7 +18,7 @@ namespace user
         /// The configuration version that m_Database was built from, compared on every call.
         /// </summary>
         static public long m_DBVer = 0;
-        static BribeVio()
+        static DBTable()
         {
             m_DBVer = GladDatabaseMgr.CurrentDBConfigVer();
             m_Database = GladDatabaseMgr.GetUserDatabase();
@@ -218,13 +218,13 @@ namespace user
         {
             if (String.IsNullOrEmpty(TableName) || !Regex.IsMatch(TableName, @"^[\w\.\[\]]+$"))
                 return -1;
-            using(DbCommand cmd = BribeVio.CreateDBCmd("SELECT count(*) as TotalCount FROM " + TableName))
+            using(DbCommand cmd = DBTable.CreateDBCmd("SELECT count(*) as TotalCount FROM " + TableName))
             {
                 // Allows up to 20 minutes (1200 seconds), because a count over a large table can
                 // be slow.
-                BribeVio.SetDBCommandTimeOut(cmd, 1200);
+                DBTable.SetDBCommandTimeOut(cmd, 1200);
                 cmd.CommandType = CommandType.Text;
-                DataTable dt = BribeVio.GetData(cmd);
+                DataTable dt = DBTable.GetData(cmd);
                 if (null == dt.Rows || 0 == dt.Rows.Count)
                     return -1;
 
