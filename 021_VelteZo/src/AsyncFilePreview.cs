@@ -716,7 +716,7 @@ namespace VelteZo
 
             if (ext == ".pdff")
             {
-                TalnoLor pdf_document = m_StreamMgr.GetTalnoLor(m_Request, Path);
+                PdfPreview pdf_document = m_StreamMgr.GetPdfPreview(m_Request, Path);
                 GemBox.Document.ImageSaveOptions iop = GetDocSaveOption();
                 Image image = null;
                 lock (pdf_document)
@@ -741,7 +741,7 @@ namespace VelteZo
 
                  if (user.ClusterSettings.GetBooleanValue("UseGhostScript", true, "cluster_settings") == true)
                 {
-                    TalnoLor pdf_document = m_StreamMgr.GetTalnoLor(m_Request, Path);
+                    PdfPreview pdf_document = m_StreamMgr.GetPdfPreview(m_Request, Path);
                     GemBox.Document.ImageSaveOptions iop = GetDocSaveOption();
                     Image image = null;
 

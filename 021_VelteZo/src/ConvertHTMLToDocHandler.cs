@@ -579,7 +579,7 @@ namespace VelteZo
             DocumentModel myDoc = DocumentModel.Load(HtmlStream, LoadOptions.HtmlDefault);
 
             string strUUID = Guid.NewGuid().ToString();
-            string TargetFolder = TalnoLor.TempRoot + "glad" + strUUID;
+            string TargetFolder = PdfPreview.TempRoot + "glad" + strUUID;
 
             string FileTargetPath = System.IO.Path.Combine(TargetFolder, strUUID + sExt);
 

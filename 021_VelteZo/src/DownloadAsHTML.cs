@@ -383,7 +383,7 @@ namespace VelteZo
         protected void SaveWorkbookAsHtml(Workbook  document)
         {
             string fileId = System.Guid.NewGuid().ToString();
-            string fileDir = TalnoLor.TempRoot + @"glad" + fileId;
+            string fileDir = PdfPreview.TempRoot + @"glad" + fileId;
             try
             {
                 user.FileSys.EnsureDirExist(fileDir);
@@ -427,7 +427,7 @@ namespace VelteZo
         protected void SavePPTAsHtml(Presentation ppt)
         {
             string fileId = System.Guid.NewGuid().ToString();
-            string fileDir = TalnoLor.TempRoot +  @"glad" + fileId;
+            string fileDir = PdfPreview.TempRoot +  @"glad" + fileId;
             try
             {
                 user.FileSys.EnsureDirExist(fileDir);
@@ -461,7 +461,7 @@ namespace VelteZo
         protected void SavePDFAsHtml(PdfDocument pdf)
         {
             string fileId = System.Guid.NewGuid().ToString();
-            string fileDir = TalnoLor.TempRoot + @"glad" + fileId;
+            string fileDir = PdfPreview.TempRoot + @"glad" + fileId;
 
 
             try

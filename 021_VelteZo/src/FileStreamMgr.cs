@@ -779,18 +779,18 @@ namespace VelteZo
             return excel;
         }
 
-        public TalnoLor GetTalnoLor (System.Web.HttpRequest Request, String Path)
+        public PdfPreview GetPdfPreview (System.Web.HttpRequest Request, String Path)
         {
             String friendlyError = String.Empty;
-            return GetTalnoLor(Request, Path, ref friendlyError);
+            return GetPdfPreview(Request, Path, ref friendlyError);
         }
 
-        public TalnoLor GetTalnoLor(System.Web.HttpRequest Request, String Path, ref String friendlyError)
+        public PdfPreview GetPdfPreview(System.Web.HttpRequest Request, String Path, ref String friendlyError)
         {
             String sid = Request.Params["sid"]; 
             Stream thisstream = null;
 
-            TalnoLor pdfDocument = null;
+            PdfPreview pdfDocument = null;
 
             if (String.IsNullOrEmpty(sid))
             {
@@ -800,7 +800,7 @@ namespace VelteZo
 
                 if (data == null) return null;
 
-                pdfDocument = new TalnoLor(sid, data, Path);
+                pdfDocument = new PdfPreview(sid, data, Path);
                 return pdfDocument;
             }
 
@@ -819,7 +819,7 @@ namespace VelteZo
                         xstream.Touch();
 
                         Trace.WriteLine("[StreamMgr]from cache:" + Path + "," + sid);
-                        return xstream.m_TalnoLor;
+                        return xstream.m_PdfPreview;
                     }
                 }
             }
@@ -832,7 +832,7 @@ namespace VelteZo
                 return null; //SOS exception here
             }
 
-            pdfDocument = new TalnoLor(sid, Bytes, Path);
+            pdfDocument = new PdfPreview(sid, Bytes, Path);
 
             xstream = new GladFileStream(pdfDocument, sid, Path);
             xstream.m_RequestUserId = StorageUploadHelper.RequestUserId(Request);

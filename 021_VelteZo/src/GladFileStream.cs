@@ -27,7 +27,7 @@ namespace VelteZo
         public ExcelFile m_Excel = null;
         public Presentation m_PPT = null;
         public PdfDocument m_PDF = null;
-        public TalnoLor m_TalnoLor = null;
+        public PdfPreview m_PdfPreview = null;
         public Spire.Xls.Workbook m_WorkBook = null;
         public string m_Token = null;
         public string m_User = null;
@@ -82,22 +82,22 @@ namespace VelteZo
             m_Path = p;
         }
 
-        public GladFileStream(TalnoLor d, string k, string p)
+        public GladFileStream(PdfPreview d, string k, string p)
         {
-            m_TalnoLor = d;
+            m_PdfPreview = d;
 
             m_Key = k;
             m_Path = p;
         }
 
         /// <summary>
-        /// Removes the TalnoLor temporary files and disposes the presentation. The word document
+        /// Removes the PdfPreview temporary files and disposes the presentation. The word document
         /// reference is only dropped, and the other document fields are left as they are.
         /// </summary>
         public void Purge()
         {
-            if (m_TalnoLor != null)
-                m_TalnoLor.Purge();
+            if (m_PdfPreview != null)
+                m_PdfPreview.Purge();
             
             try
             {

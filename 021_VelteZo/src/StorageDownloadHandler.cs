@@ -40,7 +40,7 @@ namespace VelteZo
 
     /// <summary>
     /// The pictures of a rendered preview (storage/t.dn?s=name): files of the preview's temporary
-    /// folder, TalnoLor.TempRoot.
+    /// folder, PdfPreview.TempRoot.
     /// </summary>
     public class StorageThumbDownloadHandler : IHttpHandler
     {
@@ -62,7 +62,7 @@ namespace VelteZo
                 return;
             }
 
-            string file = Path.Combine(TalnoLor.TempRoot, name.Replace('\\', '/'));
+            string file = Path.Combine(PdfPreview.TempRoot, name.Replace('\\', '/'));
             if (!File.Exists(file))
             {
                 m_Perf.EndRequest(true, 0);

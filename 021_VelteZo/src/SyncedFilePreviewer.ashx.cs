@@ -718,7 +718,7 @@ namespace VelteZo
             {
                 if (user.ClusterSettings.GetBooleanValue("UseGhostScript", true, "cluster_settings"))
                 {
-                    TalnoLor pdf = m_StreamMgr.GetTalnoLor(m_Request, Path);
+                    PdfPreview pdf = m_StreamMgr.GetPdfPreview(m_Request, Path);
 
                     GemBox.Document.ImageSaveOptions iop = GetDocSaveOption();
                     System.Drawing.Image image = null;

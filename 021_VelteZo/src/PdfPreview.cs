@@ -8,14 +8,14 @@ namespace VelteZo
     /// Wraps a PDF saved to a temporary file and pre-rendered into one JPEG per page in a sibling
     /// folder, both named from the session and path.
     /// </summary>
-    public class TalnoLor
+    public class PdfPreview
     {
         public bool SinglePageSession = false;
 
         private string m_LocationPath = "";
         private string m_OriginalFileLocation = "";
 
-        public TalnoLor(string SessionId, byte[] Data, string Path)
+        public PdfPreview(string SessionId, byte[] Data, string Path)
         {
             // With no session the instance gets a fresh GUID, so its temporary names cannot match
             // any other session's, and only the first page is rendered.
