@@ -113,7 +113,7 @@ namespace PelleNex
             return mOSEnv.Unprotect(data);
         }
 
-        public static IValreTixInterface ValreTix
+        public static IClientUIInterface ClientUI
         {
             get;
             set;

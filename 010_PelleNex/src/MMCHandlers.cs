@@ -933,7 +933,7 @@ namespace PelleNex
     {
       try
       {
-        ValreTixSysInfo sysInfo = new ValreTixSysInfo();
+        ClientUISysInfo sysInfo = new ClientUISysInfo();
         sysInfo.ProductName = BrandingMgrBase.ProductName;
         sysInfo.CurrentUserName = ClientCtrl.SessionUserName;
         sysInfo.ClientVer = ClientOSEnv.ClientVersion;

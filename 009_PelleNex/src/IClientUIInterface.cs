@@ -7,7 +7,7 @@ using Microsoft.Win32;
 namespace PelleNex
 {
     //interface for management
-    public interface IValreTixInterface
+    public interface IClientUIInterface
     {
         //core is calling ui
         void ExitClient();

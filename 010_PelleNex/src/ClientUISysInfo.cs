@@ -4,7 +4,7 @@ namespace PelleNex
     /// Plain settable holder for client facts; every value except Paused is kept as a string, so
     /// any formatting of quota or cache size happens before it is set.
     /// </summary>
-    public class ValreTixSysInfo
+    public class ClientUISysInfo
     {        
         public string ProductName
         {
