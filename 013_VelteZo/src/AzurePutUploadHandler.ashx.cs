@@ -64,16 +64,16 @@ namespace VelteZo
 
         private static string GetRealPath(string path, StorageInfo info)
         {
+            // Parent segments are refused whether or not a folder prefix is applied; checking after
+            // URL-unescaping catches encoded forms such as "%2E%2E" as well as plain "..".
+            if (HasParentSegment(path))
+                throw new ArgumentException("destination path");
+
             if (info == null)
                 return path;
 
             if (String.IsNullOrEmpty(info.folder))
                 return path;
-
-            // Parent segments are checked only when a folder prefix is applied; checking after
-            // URL-unescaping catches encoded forms such as "%2E%2E" as well as plain "..".
-            if (HasParentSegment(path))
-                throw new ArgumentException("destination path");
 
             path = info.folder + "/" + path;
             // Collapses the doubled slash produced when the folder ends with "/" or the path

@@ -123,6 +123,10 @@ namespace FileServerSuite.Tests.Server
             string[] headers = upload.Descendants().Where(e => e.Name.LocalName == "NamedValue")
                 .SelectMany(nv => new[] { Field(nv, "Name"), Field(nv, "Value") }).ToArray();
             Assert.Equal("Upload Successed", Send("PUT", Field(upload, "Url"), headers, Encoding.UTF8.GetBytes("hello azure")));
+            // A destination with a parent segment is refused, not resolved against the container.
+            string[] parent = headers.Select(h => h == Uri.EscapeDataString("docs/a.txt").ToLower() ? Uri.EscapeDataString("docs/../a.txt") : h).ToArray();
+            WebException refused = Assert.Throws<WebException>(() => Send("PUT", Field(upload, "Url"), parent, Encoding.UTF8.GetBytes("x")));
+            Assert.Equal(HttpStatusCode.BadRequest, ((HttpWebResponse)refused.Response).StatusCode);
 
             XElement dir = Call("GET", "dir/docs?f=false");
             Assert.Equal("a.txt", Field(dir, "Key"));
