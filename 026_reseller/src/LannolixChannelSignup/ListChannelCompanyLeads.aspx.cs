@@ -22,6 +22,12 @@ namespace LannolixChannelSignup
 
             if (resellerPartnerId == Guid.Empty) return;
 
+            if (!IsTallanorEmployee)
+            {
+                List<GladReseller> mycompanies = ResellerTable.GetMyCompany(PageCompanyId, Utility.RoleChannelCompany);
+                if (mycompanies == null || !mycompanies.Exists(x => x.CompanyId == resellerPartnerId)) return;
+            }
+
             myresellers = ResellerTable.GetResellerByType(resellerPartnerId, Utility.RoleChannelRegisteredLead);
 
             rptChannelCompanies.DataSource = myresellers;
