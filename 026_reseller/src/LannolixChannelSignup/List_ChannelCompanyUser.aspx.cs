@@ -76,7 +76,10 @@ namespace LannolixChannelSignup
 
                 else
                 {
-                    myresellers = user.ResellerTable.GetResellerByType(guid, Utility.RoleChannelCompanyUser);
+                    // A partner sees the users of a channel company it registered, a channel company user those of its own company.
+                    List<user.GladReseller> mycompanies = user.ResellerTable.GetMyCompany(PageCompanyId, Utility.RoleChannelCompany);
+                    if (RootPartnerId == guid.ToString() || (mycompanies != null && mycompanies.Exists(x => x.CompanyId == guid)))
+                        myresellers = user.ResellerTable.GetResellerByType(guid, Utility.RoleChannelCompanyUser);
                 }
 
             }
