@@ -99,6 +99,11 @@ namespace LannolixChannelSignup
                     return;
             }
 
+            // The same callers as the company's user list: staff, sales, the partner that registered the company, its own users.
+            List<user.GladReseller> mycompanies = user.ResellerTable.GetMyCompany(PageCompanyId, Utility.RoleChannelCompany);
+            if (!IsTallanorEmployee && !IsTallanorSales && RootPartnerId != guid.ToString() && (mycompanies == null || !mycompanies.Exists(x => x.CompanyId == guid)))
+                return;
+
             myresellers = user.ResellerTable.GetMyResellerByType(guid, userGuid, Utility.RoleChannelRegisteredLead);
         }
 
