@@ -78,6 +78,28 @@ namespace FileServerSuite.Tests.Reseller
         }
 
         [Fact]
+        public void AChannelCompanyShowsOnlyToThePartnerThatRegisteredIt()
+        {
+            string owner = ResellerFixture.NewEmail(), other = ResellerFixture.NewEmail();
+            Guid partner = site.NewPartner(owner, "Pw#12345");
+            site.NewPartner(other, "Pw#12345");
+            Guid company = AddEntry("Own Co", ResellerFixture.NewEmail(), "ChannelCompany", Guid.Empty, partner);
+            Guid channelUser = AddEntry("Own Co", "cu" + company.ToString("N") + "@own.example", "ChannelCompanyUser", company, company);
+            AddEntry("Own Lead", "lead" + company.ToString("N") + "@own.example", "ChannelRegisteredLead", company, channelUser);
+
+            foreach (string email in new[] { other, owner })
+            {
+                WebFormsClient web = site.SignedIn(email, "Pw#12345");
+                web.Get("mylannolix/channel/List_ChannelCompanyUser.aspx?c=" + company);
+                Assert.Equal(email == owner, web.Html.Contains("cu" + company.ToString("N")));
+                web.Get("mylannolix/channel/ListChannelCompanyLeads.aspx?c=" + company);
+                Assert.Equal(email == owner, web.Html.Contains("lead" + company.ToString("N")));
+                web.Get("mylannolix/channel/List_ChannelCompanyUser_Leads.aspx?u=" + channelUser + "&c=" + company);
+                Assert.Equal(email == owner, web.Html.Contains("lead" + company.ToString("N")));
+            }
+        }
+
+        [Fact]
         public void LeadsArePagedByThree()
         {
             Guid company = AddEntry("Page Co", ResellerFixture.NewEmail(), "ChannelCompany", Guid.Empty, Guid.Empty);
