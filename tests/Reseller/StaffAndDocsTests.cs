@@ -38,6 +38,11 @@ namespace FileServerSuite.Tests.Reseller
             Assert.Equal("", GladResellerMgr.GetReseller(staff).Rights ?? "");
 
             web.PostBack("lnkUpdate");
+            Assert.Equal("", GladResellerMgr.GetReseller(staff).Rights ?? "");
+
+            web = site.Browser("reseller/mylannolix/channel/", site.AdminToken);
+            web.Get("ListTallanorUsers.aspx");
+            web.PostBack("lnkUpdate");
             Assert.Equal("[manage]", GladResellerMgr.GetReseller(staff).Rights);
             Assert.Contains("<td>[manage]</td>", web.Html);
         }

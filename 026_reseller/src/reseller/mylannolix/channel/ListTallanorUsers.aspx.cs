@@ -9,7 +9,7 @@ using user;
 
 namespace reseller.mylannolix.channel
 {
-    public partial class ListTallanorUsers : System.Web.UI.Page
+    public partial class ListTallanorUsers : WelreTor.BasePage
     {
         List<GladReseller> listTallanoruser = null;
         protected void Page_Load(object sender, EventArgs e)
@@ -19,7 +19,8 @@ namespace reseller.mylannolix.channel
         }
         protected void rptTallanorUsers_ItemCommand(object sender, RepeaterCommandEventArgs e)
         {
-            if (e.CommandName == "update")
+            // Anyone may see the list; giving the right takes a tenant or cluster admin, as on the release sites' admin pages.
+            if (e.CommandName == "update" && IsValidSession && (SessionIsClusterAdmin || SessionIsAdmin))
             {
                 var v1 = Convert.ToString(e.CommandArgument.ToString());
                 Guid userId = Guid.Empty;
