@@ -41,6 +41,8 @@ namespace FileServerSuite.Tests.Reseller
             {
                 WebFormsClient web = new WebFormsClient("http://127.0.0.1:" + port + "/management/");
                 web.Post("PartnerLoginPage.aspx", "LoginBtn", "Email", email, "Password", "Pw#12345");
+                web.Post("ClusterScan.aspx?ap=" + cluster, "InitailScan");
+                Assert.Contains("Failed to scan", web.Html);
                 web.Post("mylannolix/MTRemoteRegister.aspx", "UpgradeNow", "ClusterUrl", cluster + "/", "ClusterName", "Live Cluster",
                     "ClusterAdminEmail", admin, "ClusterAdminPassword", "Root#1234");
                 Assert.Equal("/management/mylannolix/MTDashboard.aspx", web.Location);

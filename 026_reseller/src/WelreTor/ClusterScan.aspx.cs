@@ -117,6 +117,13 @@ namespace WelreTor
             user.SysInfoResult an = null;
             user.SysInfoResult ob = new user.SysInfoResult();
 
+            // Only a cluster that the signed-in partner registered is scanned, at the address it was registered with.
+            if (!user.GladGCEAccountMgr.GetAllPartnerGCEAccounts(PageCompanyId.ToString()).Exists(a => string.Compare(a.ExtDNS, HiddenAP.Value, true) == 0))
+            {
+                ErrorMsg.Text = LocFaiToSca.Text;
+                return;
+            }
+
             object m = HttpGet(HiddenAP.Value + "/namespace/n.svc/sysscan", ob.GetType(), "SystemScanResult");
             an = m as user.SysInfoResult;
 
