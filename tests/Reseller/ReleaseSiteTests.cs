@@ -213,6 +213,17 @@ namespace FileServerSuite.Tests.Reseller
         }
 
         [Fact]
+        public void GetAllVersionNumbersReadsNoPageOutsideTheBuildServer()
+        {
+            System.IO.Directory.CreateDirectory(System.IO.Path.Combine(site.Run, "releases", "Releases", "notes"));
+            System.IO.File.WriteAllText(System.IO.Path.Combine(site.Run, "releases", "Releases", "notes", "build.html"), "<H1>Index of /builds/lannolix/build10388.57033_4.0.1234.0_1.2.3/</H1>");
+            WebFormsClient admin = site.Browser("reseller/ReleaseLannoLix/", site.AdminToken);
+            admin.Get("AdminCreateRelease.aspx");
+            admin.Get("Ajax/GetAllVersionNumbers.aspx?gcbuildurl=" + Uri.EscapeDataString(site.BaseUrl + "reseller/Releases/getfile.aspx?f=notes/build.html"));
+            Assert.Equal("error", admin.Html.Trim());
+        }
+
+        [Fact]
         public void UpdateAwsCredentialsKeepsTheKeysEncryptedInTheClusterSettings()
         {
             WebFormsClient member = site.Browser("reseller/ReleaseLannoLix/", site.UserToken);

@@ -16,7 +16,9 @@ namespace reseller.ReleaseLannoLix.Ajax
         protected void Page_Load(object sender, EventArgs e)
         {
             string gcbuildUrl = ReleaseHelpers.GetQStr("gcbuildurl");
-            ScrapeVersionsFromWebpageH1Tag(gcbuildUrl);
+            // Only a folder of the build server (DownloadRootUrl/builds/) is read.
+            if (gcbuildUrl.StartsWith(ReleaseHelpers.GetConfigSetting("DownloadRootUrl") + "/builds/", StringComparison.OrdinalIgnoreCase))
+                ScrapeVersionsFromWebpageH1Tag(gcbuildUrl);
 
             if (!String.IsNullOrEmpty(ReleaseHelpers.BuildNumber))
             {
