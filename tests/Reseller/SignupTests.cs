@@ -1,4 +1,6 @@
 using System;
+using System.IO;
+using System.Net;
 using System.Text.RegularExpressions;
 using user;
 using Xunit;
@@ -76,6 +78,28 @@ namespace FileServerSuite.Tests.Reseller
 
             web.Get("signup/verify.aspx");
             Assert.Equal("/management/signup/Default.aspx", web.Location);
+        }
+
+        [Fact]
+        public void TheRefererKeptInTheFormDiffersEachTimeAndIsReadBack()
+        {
+            string[] pages = new string[2], values = new string[2];
+            for (int i = 0; i < 2; i++)
+            {
+                HttpWebRequest req = (HttpWebRequest)WebRequest.Create(site.BaseUrl + "lannolixsignup/Default.aspx");
+                req.Referer = "https://partner.example/offer";
+                using (WebResponse resp = req.GetResponse())
+                    pages[i] = new StreamReader(resp.GetResponseStream()).ReadToEnd();
+                values[i] = Regex.Match(pages[i], "HiddenField_Tallanor_Referer\" value=\"([^\"]+)\"").Groups[1].Value;
+            }
+            Assert.NotEqual("", values[0]);
+            Assert.NotEqual(values[0], values[1]);
+
+            WebFormsClient web = new WebFormsClient(site.BaseUrl);
+            web.Get("lannolixsignup/Default.aspx");
+            web.Html = pages[1];
+            web.PostBack("btnRegister", "inputEmail", ResellerFixture.NewEmail());
+            Assert.Equal("/management/lannolixsignup/info.aspx", web.Location);
         }
 
         [Fact]

@@ -24,21 +24,20 @@ namespace LannolixSignup
 
         public static string Encrypt(string originalString, string key)
         {
-            key = key + "goodluck";
-            key = key.Substring(0, 8);
-
-            var keyBytes = Encoding.ASCII.GetBytes(key);
+            var keyBytes = SHA256.Create().ComputeHash(Encoding.ASCII.GetBytes(key));
             if (String.IsNullOrEmpty(originalString))
             {
                 throw new ArgumentNullException("The string which needs to be encrypted can not be null.");
             }
             String cryptedString = null;
 
-            using (var cryptoProvider = new DESCryptoServiceProvider())
+            using (var cryptoProvider = Aes.Create())
             {
                 using (var memoryStream = new MemoryStream())
                 {
-                    var cryptoStream = new CryptoStream(memoryStream, cryptoProvider.CreateEncryptor(keyBytes, keyBytes), CryptoStreamMode.Write);
+                    // A new random IV for each value, sent in front of the ciphertext.
+                    memoryStream.Write(cryptoProvider.IV, 0, cryptoProvider.IV.Length);
+                    var cryptoStream = new CryptoStream(memoryStream, cryptoProvider.CreateEncryptor(keyBytes, cryptoProvider.IV), CryptoStreamMode.Write);
                     using (var writer = new StreamWriter(cryptoStream))
                     {
                         writer.Write(originalString);
@@ -56,21 +55,19 @@ namespace LannolixSignup
 
         public static string Decrypt(string cryptedString, string key)
         {
-            key = key + "goodluck";
-            key = key.Substring(0, 8);
-
-
-            var keyBytes = Encoding.ASCII.GetBytes(key);
+            var keyBytes = SHA256.Create().ComputeHash(Encoding.ASCII.GetBytes(key));
             if (String.IsNullOrEmpty(cryptedString))
             {
                 throw new ArgumentNullException("The string which needs to be decrypted can not be null.");
             }
 
-            using (var cryptoProvider = new DESCryptoServiceProvider())
+            using (var cryptoProvider = Aes.Create())
             {
                 using (var memoryStream = new MemoryStream(Convert.FromBase64String(cryptedString)))
                 {
-                    var cryptoStream = new CryptoStream(memoryStream, cryptoProvider.CreateDecryptor(keyBytes, keyBytes), CryptoStreamMode.Read);
+                    var iv = new byte[cryptoProvider.IV.Length];
+                    memoryStream.Read(iv, 0, iv.Length);
+                    var cryptoStream = new CryptoStream(memoryStream, cryptoProvider.CreateDecryptor(keyBytes, iv), CryptoStreamMode.Read);
                     using (var reader = new StreamReader(cryptoStream))
                     {
                         return reader.ReadToEnd();
