@@ -16,20 +16,20 @@ namespace LeadSignup
 	{
 		public static string Encrypt(string originalString, string key)
 		{
-			key += "goodluck";
-			key = key.Substring(0, 8);
-			byte[] bytes = Encoding.ASCII.GetBytes(key);
+			byte[] bytes = SHA256.Create().ComputeHash(Encoding.ASCII.GetBytes(key));
 
 			if (String.IsNullOrEmpty(originalString))
 			{
 				throw new ArgumentNullException("The string which needs to be encrypted can not be null.");
 			}
 			String cryptedString = null;
-			using (DESCryptoServiceProvider cryptoProvider = new DESCryptoServiceProvider())
+			using (Aes cryptoProvider = Aes.Create())
 			{
 				using (MemoryStream memoryStream = new MemoryStream())
 				{
-					CryptoStream cryptoStream = new CryptoStream(memoryStream, cryptoProvider.CreateEncryptor(bytes, bytes), CryptoStreamMode.Write);
+					// A new random IV for each value, sent in front of the ciphertext.
+					memoryStream.Write(cryptoProvider.IV, 0, cryptoProvider.IV.Length);
+					CryptoStream cryptoStream = new CryptoStream(memoryStream, cryptoProvider.CreateEncryptor(bytes, cryptoProvider.IV), CryptoStreamMode.Write);
 					using (StreamWriter writer = new StreamWriter(cryptoStream))
 					{
 						writer.Write(originalString);
@@ -46,20 +46,20 @@ namespace LeadSignup
 
 		public static string Decrypt(string cryptedString, string key)
 		{
-			key += "goodluck";
-			key = key.Substring(0, 8);
-			byte[] bytes = Encoding.ASCII.GetBytes(key);
+			byte[] bytes = SHA256.Create().ComputeHash(Encoding.ASCII.GetBytes(key));
 
 			if (String.IsNullOrEmpty(cryptedString))
 			{
 				throw new ArgumentNullException("The string which needs to be decrypted can not be null.");
 			}
 
-			using (DESCryptoServiceProvider cryptoProvider = new DESCryptoServiceProvider())
+			using (Aes cryptoProvider = Aes.Create())
 			{
 				using (MemoryStream memoryStream = new MemoryStream(Convert.FromBase64String(cryptedString)))
 				{
-					CryptoStream cryptoStream = new CryptoStream(memoryStream, cryptoProvider.CreateDecryptor(bytes, bytes), CryptoStreamMode.Read);
+					byte[] iv = new byte[cryptoProvider.IV.Length];
+					memoryStream.Read(iv, 0, iv.Length);
+					CryptoStream cryptoStream = new CryptoStream(memoryStream, cryptoProvider.CreateDecryptor(bytes, iv), CryptoStreamMode.Read);
 					using (StreamReader reader = new StreamReader(cryptoStream))
 					{
 						return reader.ReadToEnd();
