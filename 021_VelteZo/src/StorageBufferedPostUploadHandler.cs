@@ -25,6 +25,29 @@ namespace VelteZo
             get { return false; }
         }
 
+        /// <summary>
+        /// Whether an upload may take its content from the image address that a web editor (Pixlr, Aviary)
+        /// hands back: http or https, on a host none of whose addresses is this machine's or its network's
+        /// (loopback, private, shared, link-local, unique-local or unspecified), so that no local file and no
+        /// internal service is read into the user's storage.
+        /// </summary>
+        public static bool IsWebImageUrl(Uri Url)
+        {
+            if (Url.Scheme != Uri.UriSchemeHttp && Url.Scheme != Uri.UriSchemeHttps)
+                return false;
+            foreach (IPAddress address in Dns.GetHostAddresses(Url.DnsSafeHost))
+            {
+                IPAddress a = address.IsIPv4MappedToIPv6 ? address.MapToIPv4() : address;
+                byte[] b = a.GetAddressBytes();
+                if (IPAddress.IsLoopback(a) || a.IsIPv6LinkLocal || a.IsIPv6SiteLocal || a.Equals(IPAddress.IPv6Any) || (b.Length == 16 && (b[0] & 0xfe) == 0xfc))
+                    return false;
+                if (b.Length == 4 && (b[0] == 0 || b[0] == 10 || b[0] == 127 || (b[0] == 100 && (b[1] & 0xc0) == 64) || (b[0] == 169 && b[1] == 254)
+                    || (b[0] == 172 && (b[1] & 0xf0) == 16) || (b[0] == 192 && b[1] == 168)))
+                    return false;
+            }
+            return true;
+        }
+
         public void ProcessRequest(HttpContext context)
         {
             bool hasProcessed = false;
@@ -92,6 +115,8 @@ namespace VelteZo
                 if (!string.IsNullOrEmpty(imageUrl))
                 {
                     WebRequest webRequest = System.Net.WebRequest.Create(imageUrl);
+                    if (!IsWebImageUrl(webRequest.RequestUri))
+                        throw new Exception("bad image");
                     webRequest.Method = "GET";
                     WebResponse imageWebResponse = webRequest.GetResponse();
                     initialStream = imageWebResponse.GetResponseStream();
