@@ -502,6 +502,8 @@ namespace VelteZo
 				  {
 					  Trace.WriteLine("[PutUp]has image:" + imageto);	
 					  WebRequest request = WebRequest.Create(imageto);
+					  if (!StorageBufferedPostUploadHandler.IsWebImageUrl(request.RequestUri))
+					      throw new Exception("bad image");
 			          request.Method="GET";
 				      WebResponse imageResponse = request.GetResponse();
 					  
