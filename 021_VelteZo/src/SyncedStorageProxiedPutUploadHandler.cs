@@ -246,6 +246,8 @@ namespace VelteZo
                 {
                     
                     WebRequest req = WebRequest.Create(image);
+                    if (!StorageBufferedPostUploadHandler.IsWebImageUrl(req.RequestUri))
+                        throw new Exception("bad image");
                     req.Method = "GET";
                     WebResponse resp = req.GetResponse();
 
