@@ -104,6 +104,19 @@ namespace FileServerSuite.Tests.Storage
             Assert.Equal("synced", File.ReadAllText(Home("up", "synced.txt")));
         }
 
+        // The image parameter names a web editor's picture: a local file or a page of this machine is refused, nothing stored.
+        [Fact]
+        public void UploadTakesNoImageFromThisMachine()
+        {
+            string local = Path.GetTempFileName();
+            File.WriteAllText(local, "local");
+            Assert.Equal(400, Send("PUT", Node("proxiedupload.up?image=" + Uri.EscapeDataString(new Uri(local).AbsoluteUri)), Bytes(""), null,
+                "x-glad-token", token, "x-glad-altpath", "up/file.txt").Status);
+            Assert.Equal(428, Send("PUT", Node("syncedupload.up?image=" + Uri.EscapeDataString(Node("u.svc/helloworld"))), Bytes(""), null,
+                "x-glad-token", token, "x-glad-altpath", "up/page.txt").Status);
+            Assert.False(File.Exists(Home("up", "file.txt")) || File.Exists(Home("up", "page.txt")));
+        }
+
         [Fact]
         public void FormPostUploadStoresTheFile()
         {
