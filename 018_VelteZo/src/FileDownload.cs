@@ -75,6 +75,9 @@ namespace VelteZo
 
                 WebRequest TheRequest = WebRequest.Create(dl);
 
+                if (TheRequest.RequestUri.Scheme != Uri.UriSchemeHttps && TheRequest.RequestUri.Scheme != Uri.UriSchemeHttp)
+                    throw new Exception("bad request");
+
                 TheRequest.Method = "GET";
 
                 if (String.IsNullOrEmpty(extrapara) == false)
