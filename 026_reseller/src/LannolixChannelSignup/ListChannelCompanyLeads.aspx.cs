@@ -22,11 +22,7 @@ namespace LannolixChannelSignup
 
             if (resellerPartnerId == Guid.Empty) return;
 
-            if (!IsTallanorEmployee)
-            {
-                List<GladReseller> mycompanies = ResellerTable.GetMyCompany(PageCompanyId, Utility.RoleChannelCompany);
-                if (mycompanies == null || !mycompanies.Exists(x => x.CompanyId == resellerPartnerId)) return;
-            }
+            if (!IsTallanorEmployee && !Utility.IsRegisteredBy(resellerPartnerId, PageCompanyId)) return;
 
             myresellers = ResellerTable.GetResellerByType(resellerPartnerId, Utility.RoleChannelRegisteredLead);
 

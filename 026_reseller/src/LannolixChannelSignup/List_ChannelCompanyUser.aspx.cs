@@ -77,8 +77,7 @@ namespace LannolixChannelSignup
                 else
                 {
                     // A partner sees the users of a channel company it registered, a channel company user those of its own company.
-                    List<user.GladReseller> mycompanies = user.ResellerTable.GetMyCompany(PageCompanyId, Utility.RoleChannelCompany);
-                    if (RootPartnerId == guid.ToString() || (mycompanies != null && mycompanies.Exists(x => x.CompanyId == guid)))
+                    if (RootPartnerId == guid.ToString() || Utility.IsRegisteredBy(guid, PageCompanyId))
                         myresellers = user.ResellerTable.GetResellerByType(guid, Utility.RoleChannelCompanyUser);
                 }
 

@@ -100,8 +100,7 @@ namespace LannolixChannelSignup
             }
 
             // The same callers as the company's user list: staff, sales, the partner that registered the company, its own users.
-            List<user.GladReseller> mycompanies = user.ResellerTable.GetMyCompany(PageCompanyId, Utility.RoleChannelCompany);
-            if (!IsTallanorEmployee && !IsTallanorSales && RootPartnerId != guid.ToString() && (mycompanies == null || !mycompanies.Exists(x => x.CompanyId == guid)))
+            if (!IsTallanorEmployee && !IsTallanorSales && RootPartnerId != guid.ToString() && !Utility.IsRegisteredBy(guid, PageCompanyId))
                 return;
 
             myresellers = user.ResellerTable.GetMyResellerByType(guid, userGuid, Utility.RoleChannelRegisteredLead);

@@ -1,3 +1,5 @@
+using System;
+
 namespace LannolixChannelSignup
 {
     /// <summary>
@@ -11,5 +13,14 @@ namespace LannolixChannelSignup
         public static string RoleChannelRegisteredLead = "ChannelRegisteredLead";
 
         public static string partner_verify3 = "PartnerPipeDrive";
+
+        /// <summary>
+        /// Whether the channel company CompanyId is one that the partner PartnerId registered.
+        /// </summary>
+        public static bool IsRegisteredBy(Guid CompanyId, Guid PartnerId)
+        {
+            var mycompanies = user.ResellerTable.GetMyCompany(PartnerId, RoleChannelCompany);
+            return mycompanies != null && mycompanies.Exists(x => x.CompanyId == CompanyId);
+        }
     }
 }
