@@ -211,6 +211,34 @@ namespace FileServerSuite.Tests.Usermgmt
         }
 
         [Fact]
+        public void SharesReceivedByAnEmailAreListedForItsUserAndByTheirTicketOnly()
+        {
+            string admin = NewTenant(NewEmail("ann"), 5);
+            string email = NewEmail("carl");
+            Assert.True(CreateUser(admin, email, "pw1").Success);
+            string user = Login(email, "pw1").Cookie;
+            GuidResult share = Post<GuidResult>("PeerAddShare", "peeraddshare", admin, "Name", "docs", "PathLocation", "/docs", "IsDir", "true",
+                "Memo", "", "Password", "", "WillExpire", "false", "Minutes", "0", "FileSize", "0");
+            Assert.True(share.Success, share.Reason);
+            Result acl = Post<Result>("PeerAddShareACL", "peeraddshareacl", admin, "UserEmail", email, "ShareGuid", share.Guid.ToString(),
+                "CanRead", "true", "CanWrite", "false", "CanDelete", "false", "Password", "", "ExpireMinutes", "0");
+            Assert.True(acl.Success, acl.Reason);
+
+            Assert.Equal("docs", Assert.Single(Post<PeerReceivedResult>("PeerEnumShareReceived", "peerenumsharereceived", user, "UserEmail", email).ACLList).ShareName);
+            Assert.Single(Post<PeerReceivedResult>("PeerEnumShareReceived", "peerenumsharereceived", user).ACLList);
+            PeerReceivedResult anyone = Post<PeerReceivedResult>("PeerEnumShareReceived", "peerenumsharereceived", null, "UserEmail", email);
+            Assert.False(anyone.Success);
+            Assert.Null(anyone.ACLList);
+            Assert.False(Post<PeerReceivedResult>("PeerEnumShareReceived", "peerenumsharereceived", NewTenant(NewEmail("zed"), 5), "UserEmail", email).Success);
+
+            // The share's ticket admits the look-up without a sign-in. Mono's UriTemplate cuts a query value at its '=', which
+            // every such ticket ends with, so peertoken is called in this process.
+            string ticket = AccessTicket.GetPeerShareTicket(new Guid(acl.Context), DateTime.Now);
+            LoginResult byTicket = new WcfWebService.Service1().PeerGetToken(ticket, email);
+            Assert.True(byTicket.Success, byTicket.Reason);
+        }
+
+        [Fact]
         public void MetaIsKeptPerUserAndOnlyTheTenantsAdminReachesAnothers()
         {
             string adminEmail = NewEmail("ann");

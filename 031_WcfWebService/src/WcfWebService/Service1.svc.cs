@@ -21,6 +21,9 @@ namespace WcfWebService
         const string LicenseName = "license";
         const string LicenseSys = "sys";
 
+        // Set by PeerGetToken once it has checked the share's ticket, which then admits its look-up of the email's shares.
+        bool m_ShareTicketChecked;
+
         [WebGet(UriTemplate = "enumapps", BodyStyle = WebMessageBodyStyle.Wrapped, RequestFormat = WebMessageFormat.Xml, ResponseFormat = WebMessageFormat.Xml)]
         public List<AppNode> EnumApps()
         {
@@ -686,6 +689,19 @@ namespace WcfWebService
 
                     UserEmail = user.EmailLowerCase;
                 }
+
+                // Without a checked share ticket, the caller is that user or an admin of his tenant.
+                if (!m_ShareTicketChecked)
+                {
+                    GuidResult gr = WebServiceLib.GetUserIdByIdentityToken(GetTokenFromHeader());
+
+                    if (!gr.Success || !CanManageUser(gr.Guid, UserTable.GetUserByEmail(UserEmail)))
+                    {
+                        result.Success = false;
+                        result.Reason = gr.Success ? FAILED_REASON.ACCESS_DENIED.ToString("f") : gr.Reason;
+                        return result;
+                    }
+                }
             }
             else
             {
@@ -748,6 +764,7 @@ namespace WcfWebService
                 return lr;
             }
 
+            m_ShareTicketChecked = true;
             PeerReceivedResult prr = PeerEnumShareReceived(UserEmail);
 
             if (!prr.Success)
