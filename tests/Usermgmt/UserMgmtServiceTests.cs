@@ -239,6 +239,27 @@ namespace FileServerSuite.Tests.Usermgmt
         }
 
         [Fact]
+        public void ReportChangeTakesAnAccountsIdForTheTokenWithTheSystemTokenOnly()
+        {
+            string email = NewEmail("ann");
+            NewTenant(email, 5);
+            Guid tenant = UserTable.GetUserByEmail(email).DomainId;
+            long used = QuotaTable.GetUserQuota(tenant).Used;
+            string body = Body("ReportChange", "AddOrDelete", "true", "path", "/a.txt", "OldSize", "0", "NewSize", "100");
+
+            WcfClientLibBase client = new WcfClientLibBase();
+            client.x_glad_token = tenant.ToString();
+            QuotaResult byId = client.HttpPost(m_Server.BaseUrl + "usermgmt.svc/reportchange", body, typeof(QuotaResult), "ReportChangeResult") as QuotaResult;
+            Assert.False(byId.Success);
+            Assert.Equal(used, QuotaTable.GetUserQuota(tenant).Used);
+
+            client.x_glad_sys_token = AccessTicket.GetSystemToken("test");
+            QuotaResult bySystem = client.HttpPost(m_Server.BaseUrl + "usermgmt.svc/reportchange", body, typeof(QuotaResult), "ReportChangeResult") as QuotaResult;
+            Assert.True(bySystem.Success, bySystem.Reason);
+            Assert.Equal(used + 100, QuotaTable.GetUserQuota(tenant).Used);
+        }
+
+        [Fact]
         public void MetaIsKeptPerUserAndOnlyTheTenantsAdminReachesAnothers()
         {
             string adminEmail = NewEmail("ann");

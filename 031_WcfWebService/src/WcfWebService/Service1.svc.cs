@@ -143,9 +143,12 @@ namespace WcfWebService
 
                 if (!gr.Success)
                 {
-                    //this may be a service identity token
+                    //this may be a service identity token: a user's or domain's id, taken with the system token only
                     try
                     {
+                        if (!AccessTicket.CheckSystemToken(GetSysTokenFromHeader()))
+                            throw new UnauthorizedAccessException();
+
                         UserDomainId = new Guid(token);
                     }
                     catch (Exception e1)
