@@ -401,8 +401,8 @@ namespace user
                 {
                     _attribute = new List<NamedValue>();
                 }
+                _attribute.Add(nv);
             }
-            _attribute.Add(nv);
 
         }
     }

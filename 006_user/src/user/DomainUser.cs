@@ -32,8 +32,8 @@ namespace user
         }
 
         /// <summary>
-        /// Only the null check and the list creation run under the lock, so one list is created
-        /// even when several callers reach it first at the same time.
+        /// The null check, the list creation and the add run under the lock, so one list is created
+        /// and no entry is lost when several callers add at the same time.
         /// </summary>
         public void AddAttribute(string name, string value)
         {
@@ -47,9 +47,9 @@ namespace user
                 {
                     _attribute = new List<NamedValue>();
                 }
-            }
 
-            _attribute.Add(a);
+                _attribute.Add(a);
+            }
         }
     }
 }
