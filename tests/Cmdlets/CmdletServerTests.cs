@@ -373,6 +373,8 @@ $g = Get-GceGroupInfoById " + group + " $t " + server + @"
             Expect(output, "group=True,Staff," + admin);
             Expect(output, "nogroup=NOT_FOUND");
             Expect(output, l => l.StartsWith("ticket=/portal/RawWebAppPage.aspx?t=") && l.Length > 40);
+            // The ticket is for the page given.
+            Expect(output, l => l.StartsWith("ticket=") && AccessTicket.Decrypt(l.Substring(l.IndexOf("?t=") + 3).Replace(':', '+').Replace('|', '/'), 1).EndsWith("\nanything"));
             Expect(output, "perf=True");
             // No directory answers there: the settings are not kept.
             Expect(output, "ad=False");

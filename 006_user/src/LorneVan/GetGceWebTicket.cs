@@ -25,10 +25,10 @@ namespace LorneVan
             wcfClient.UserEndPoint = endPointValue;
             wcfClient.x_glad_token = LoginToken;
 
-            // This swaps the service path for the management page path, for example the suffix
-            // "/namespace/n.svc/" becomes "/management/webapppage.aspx". An endpoint without that
+            // This swaps a service path in Uri for the management page path, for example the suffix
+            // "/namespace/n.svc/" becomes "/management/webapppage.aspx". A Uri without that
             // segment passes through unchanged.
-            string normalizedUri = endPointValue.Replace("/namespace/n.svc/", "/management/webapppage.aspx");
+            string normalizedUri = Uri.Replace("/namespace/n.svc/", "/management/webapppage.aspx");
 
             WriteObject(wcfClient.GetWebRawTicket(normalizedUri), true);
         }
