@@ -538,7 +538,7 @@ namespace VelteZo
 						    string physicalpath = context.Request.PhysicalPath;
 							FileInfo fileInfo = new FileInfo(physicalpath);
 							string DirPath = fileInfo.Directory.FullName;
-							string TemplatePath = System.IO.Path.Combine(DirPath, "templates", "empty." + NewFile);
+							string TemplatePath = System.IO.Path.Combine(DirPath, "templates", System.IO.Path.GetFileName("empty." + NewFile));
 							StreamInputData = new FileStream(TemplatePath, FileMode.Open, FileAccess.Read, FileShare.Read);
 					      
 					      StreamInputDataLength = StreamInputData.Length;

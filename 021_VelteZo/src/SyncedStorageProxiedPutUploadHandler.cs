@@ -296,7 +296,7 @@ namespace VelteZo
 
                             string basedir = info.Directory.FullName;
 
-                            string templocation = System.IO.Path.Combine(basedir, "templates", "empty." + newFileExt);
+                            string templocation = System.IO.Path.Combine(basedir, "templates", System.IO.Path.GetFileName("empty." + newFileExt));
 
                             source = new FileStream(templocation, FileMode.Open, FileAccess.Read, FileShare.Read);
                             contentLength = source.Length;
