@@ -207,12 +207,15 @@ namespace VelteZo
 
             if (!string.IsNullOrEmpty(sThumbWidth))
             {
-                Int32.TryParse(sThumbWidth, out iWidth);
+                // a size that is no number, not positive or above 1024 pixels keeps the default
+                if (!Int32.TryParse(sThumbWidth, out iWidth) || iWidth <= 0 || iWidth > 1024)
+                    iWidth = 96;
             }
 
             if (!string.IsNullOrEmpty(sThumbHeight))
             {
-                Int32.TryParse(sThumbHeight, out iHeight);
+                if (!Int32.TryParse(sThumbHeight, out iHeight) || iHeight <= 0 || iHeight > 1024)
+                    iHeight = 96;
             }
 
             string UserGuidText = null;

@@ -252,6 +252,19 @@ namespace FileServerSuite.Tests.Storage
             Assert.Empty(Send("GET", server.BaseUrl + "storage/captcha.dn?f=bad").Body);
         }
 
+        // avatar.dn draws the user's picture (the address in the Avarta setting, here a captcha.dn picture) at the asked size;
+        // a size that is no number keeps the default 96.
+        [Fact]
+        public void AvatarTakesTheDefaultForASizeThatIsNoNumber()
+        {
+            DBUser u = UserTable.GetUserByEmail(ServerFixture.NewFileServerUser(out string home));
+            string words = AccessTicket.Encrypt("HELLO 42", 0).Replace('+', ':');
+            ClusterSettings.AddOrUpdateUserSetting(u.UserGuid, "Avarta", server.BaseUrl + "storage/captcha.dn?b=1&f=" + Uri.EscapeDataString(words), "acct_info");
+            Answer a = Send("GET", server.BaseUrl + "storage/avatar.dn?u=" + u.UserGuid + "&w=abc&h=48");
+            using (Bitmap image = new Bitmap(new MemoryStream(a.Body)))
+                Assert.Equal(new Size(96, 48), image.Size);
+        }
+
         [Fact]
         public void PreviewPicturesComeFromTheTempFolderOnly()
         {
