@@ -185,7 +185,7 @@ namespace VelteZo
             try
             {
               
-                m_Response.Cache.SetCacheability(HttpCacheability.Public);
+                m_Response.Cache.SetCacheability(HttpCacheability.Private);
                 m_Response.Cache.SetLastModified(DateTime.Now);
                 m_Response.Cache.SetMaxAge(new System.TimeSpan(1000, 2, 2));
 
@@ -459,7 +459,7 @@ namespace VelteZo
 
             h.Buffer = false;
             h.BufferOutput = false;
-            h.Cache.SetCacheability(HttpCacheability.Public);
+            h.Cache.SetCacheability(HttpCacheability.Private);
             h.Cache.SetLastModified(DateTime.Now);
             h.Cache.SetMaxAge(new System.TimeSpan(1000, 2, 2));
 

@@ -157,7 +157,7 @@ namespace VelteZo
 
                 context.Response.BufferOutput = false;
                 context.Response.Buffer = false;
-                context.Response.Cache.SetCacheability(HttpCacheability.Public);
+                context.Response.Cache.SetCacheability(HttpCacheability.Private);
                 context.Response.Cache.SetLastModified(DateTime.Now);
                 context.Response.Cache.SetMaxAge(new TimeSpan(1000, 2, 2));
 
@@ -415,7 +415,7 @@ namespace VelteZo
             wr.Buffer = false;
             wr.BufferOutput = false;
 
-            wr.Cache.SetCacheability(HttpCacheability.Public);
+            wr.Cache.SetCacheability(HttpCacheability.Private);
             wr.Cache.SetLastModified(DateTime.Now);
             wr.Cache.SetMaxAge(new TimeSpan(1000, 2, 2));
 

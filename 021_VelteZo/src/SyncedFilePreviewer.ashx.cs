@@ -160,7 +160,7 @@ namespace VelteZo
 
                 context.Response.BufferOutput = false;
                 context.Response.Buffer = false;
-                context.Response.Cache.SetCacheability(System.Web.HttpCacheability.Public);
+                context.Response.Cache.SetCacheability(System.Web.HttpCacheability.Private);
                 context.Response.Cache.SetLastModified(DateTime.Now);
                 context.Response.Cache.SetMaxAge(new TimeSpan(1000, 2, 2));
 
@@ -465,7 +465,7 @@ namespace VelteZo
             h.Buffer = false;
             h.BufferOutput = false;
 
-            h.Cache.SetCacheability(System.Web.HttpCacheability.Public);
+            h.Cache.SetCacheability(System.Web.HttpCacheability.Private);
             h.Cache.SetLastModified(DateTime.Now);
             h.Cache.SetMaxAge(new TimeSpan(1000, 2, 2));
 

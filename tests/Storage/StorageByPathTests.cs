@@ -314,6 +314,21 @@ namespace FileServerSuite.Tests.Storage
                 Assert.Equal(new Size(200, 150), page.Size);
         }
 
+        // A preview shows a private file: shared caches may not keep it, only the user's own browser.
+        [Fact]
+        public void PreviewsAreCachedForTheUserOnly()
+        {
+            string pdf = "%PDF-1.1\n1 0 obj<</Type/Catalog/Pages 2 0 R>>endobj 2 0 obj<</Type/Pages/Kids[3 0 R]/Count 1"
+                + "/MediaBox[0 0 200 100]>>endobj 3 0 obj<</Type/Page/Parent 2 0 R>>endobj trailer<</Root 1 0 R>>";
+            Assert.Equal(200, Send("PUT", Node("proxiedupload.up"), Bytes(pdf), null, "x-glad-token", token, "x-glad-altpath", "prev/one.pdf").Status);
+            foreach (string preview in new[] { "SyncedFilePreviewer.ashx", "preview.dn" })
+            {
+                Answer a = Send("GET", Node(preview + "?f=prev/one.pdf&w=200&h=150"), null, null, "x-glad-token", token);
+                Assert.Equal(200, a.Status);
+                Assert.StartsWith("private", a.Headers["Cache-Control"]);
+            }
+        }
+
         // A video's preview is its first frame, which ffmpeg reads from this node's own download of the file.
         [Fact]
         public void VideoPreviewIsItsFirstFrame()
