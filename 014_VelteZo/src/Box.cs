@@ -61,7 +61,7 @@ namespace VelteZo
         public bool mkdir(string folderid, string name)
         {
             // For name "Docs" and folderid "0" this builds {"name":"Docs", "parent": {"id": "0"}}.
-            string body = "{\"name\":\"" + name + "\"" + ", \"parent\": {\"id\": \"" + folderid + "\"}}";
+            string body = "{\"name\":\"" + System.Web.HttpUtility.JavaScriptStringEncode(name) + "\"" + ", \"parent\": {\"id\": \"" + folderid + "\"}}";
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(VelteZoBox.apiUrl + "/2.0/folders");
             request.Method = "POST";
 
@@ -147,7 +147,7 @@ namespace VelteZo
         /// </summary>
         public bool renamedir(string folderid, string name)
         {
-            string body = "{\"name\":\"" + name + "\"}";
+            string body = "{\"name\":\"" + System.Web.HttpUtility.JavaScriptStringEncode(name) + "\"}";
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(VelteZoBox.apiUrl + "/2.0/folders/" + folderid );
             request.Method = "PUT";
 
@@ -180,7 +180,7 @@ namespace VelteZo
 
         public bool renamefile(string fileid, string name)
         {
-            string body = "{\"name\":\"" + name + "\"}";
+            string body = "{\"name\":\"" + System.Web.HttpUtility.JavaScriptStringEncode(name) + "\"}";
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(VelteZoBox.apiUrl + "/2.0/files/" + fileid);
             request.Method = "PUT";
 

@@ -114,5 +114,15 @@ namespace FileServerSuite.Tests.Server
             // Box hands out a new refresh token with each access token; the back-end keeps it.
             Assert.NotEqual("refresh-1", ClusterSettings.GetSingleUserSetting(m_User, "box1", "acct_info"));
         }
+
+        // A folder name with a double quote or a backslash is sent to Box as it is, when the folder is made and renamed.
+        [Fact]
+        public void FolderNamesWithQuotesAndBackslashes()
+        {
+            Assert.Equal("true", Field(Call("PUT", "dir/" + Uri.EscapeDataString("say \"hi\"")), "Success"));
+            Assert.True(Directory.Exists(Path.Combine(m_Root, "say \"hi\"")));
+            Assert.Equal("true", Field(Call("PUT", "rename/" + Uri.EscapeDataString("say \"hi\"") + "?name=x", "x-glad-newname", Uri.EscapeDataString("a\\b \"c\"")), "Success"));
+            Assert.True(Directory.Exists(Path.Combine(m_Root, "a\\b \"c\"")));
+        }
     }
 }
