@@ -184,19 +184,20 @@ namespace VelteZo
 
             if (t.m_ChangeNumber != GladCloudDomain.GetTeamConfigureChangeNo(DomainId))
             {
+                long upload = 0, download = 0;
                 string strUpload = GladTeamControl.GetUploadSpeed(DomainId);
                 if (!string.IsNullOrEmpty(strUpload))
-                    Int64.TryParse(strUpload, out t.m_UploadSpeed);
+                    Int64.TryParse(strUpload, out upload);
 
                 strUpload = GladTeamControl.GetDownloadSpeed(DomainId);
                 if (!string.IsNullOrEmpty(strUpload))
-                    Int64.TryParse(strUpload, out t.m_DownloadSpeed);
+                    Int64.TryParse(strUpload, out download);
 
-                t.m_DownloadSpeed = t.m_DownloadSpeed * 1024;
+                t.m_DownloadSpeed = download * 1024;
                 t.m_DownloadSlot = t.m_DownloadSpeed;
 
 
-                t.m_UploadSpeed = t.m_UploadSpeed * 1024;
+                t.m_UploadSpeed = upload * 1024;
                 t.m_UploadSlot = t.m_UploadSpeed;
 
                 t.m_ChangeNumber = GladCloudDomain.GetTeamConfigureChangeNo(DomainId);
