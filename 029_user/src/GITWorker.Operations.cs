@@ -854,6 +854,12 @@ namespace user
                 return Res;
             }
 
+            if (!IsObjectNameSegment(SnapshotId))
+            {
+                Res.Reason = FAILED_REASON.INVALID_INPUT_REQUEST.ToString();
+                return Res;
+            }
+
             string  DelPath = GetRealPathEx("$$root." + SnapshotId);
 
             return Worker.DeleteFile(DelPath);
@@ -865,6 +871,11 @@ namespace user
         {
             Result Res = new Result();
             string Reason = null;
+            if (!IsObjectNameSegment(SnapshotId))
+            {
+                Res.Reason = FAILED_REASON.INVALID_INPUT_REQUEST.ToString();
+                return Res;
+            }
             //Load currently opened Git node
 
             GITDirectoryNode CurrentHead = GetRootNode(false, ref Reason);
