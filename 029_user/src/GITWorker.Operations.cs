@@ -423,6 +423,7 @@ namespace user
             GITDirectoryNodeResult NewRes = ResolvePath(newname, false);
             if (!NewRes.Success || NewRes.DirectoryNode == null)
             {
+                SrcRes.DirectoryNode.Dispose();
                 res.Reason = "Failed to resolve path:" + NewRes.Reason;
                 return res;
             }
@@ -448,15 +449,20 @@ namespace user
             }
 
             res = NewDirectoryNode.CommitToCloud(this);
+            NewDirectoryNode.Dispose();
             if (res == null || res.Success == false)
+            {
+                SrcDirectoryNode.Dispose();
                 return res;
+            }
 
             foreach (GITFileNode gfn in Intermediate)
             {
                 gfn.IsDeleted = true;
             }
 
-            return SrcDirectoryNode.CommitToCloud(this);
+            using (SrcDirectoryNode)
+                return SrcDirectoryNode.CommitToCloud(this);
 
         }
 
@@ -890,6 +896,7 @@ namespace user
             GITDirectoryNode RollBackHead = GITDirectoryNode.LoadRootFromCloud(this, SnapshotId, true, ref Reason);
             if (RollBackHead == null)
             {
+                CurrentHead.Dispose();
                 Res.Reason = FAILED_REASON.NOT_FOUND.ToString();
                 return Res;
 

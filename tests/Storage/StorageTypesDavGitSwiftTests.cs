@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading.Tasks;
 using FileServerSuite.Tests.Client;
 using FileServerSuite.Tests.Cmdlets;
 using FileServerSuite.Tests.Libs;
@@ -94,6 +95,43 @@ namespace FileServerSuite.Tests.Storage
             ClusterSettings.AddOrUpdateUserSetting(u.UserGuid, Common.HomeStorageServiceString, d.toXml(), "service_storage");
             string store = Path.Combine(root, u.UserGuid.ToString());
             HomeStorageJobs.Run(server, u, (user, path) => InGitTree(store, path));
+        }
+
+        // The GIT worker's folder moves and snapshot restores lock tree nodes; once they are done, a write from another
+        // thread goes through each node they locked (the folders and the root).
+        [Fact]
+        public void GitTreeOperationsReleaseTheNodesTheyLocked()
+        {
+            string root;
+            DBUser u = UserTable.GetUserByEmail(ServerFixture.NewFileServerUser(out root));
+            VelteZoDescriptor d = new VelteZoDescriptor();
+            d.Guid = d.Name = Common.HomeStorageServiceString;
+            d.Endpoint = "http://127.0.0.1/gladgit/g.svc/";
+            d.Folder = "/" + u.UserGuid;
+            string token = StorageByPathTests.SignIn(server, u.Email, "Secret#1");
+            Func<VelteZoWorkerInterface6> git = () =>
+            {
+                WcfClientLibStorage c = new WcfClientLibStorage(token, d.toXml());
+                c.x_glad_userid = u.UserGuid.ToString();
+                c.x_glad_homeconfig = ClusterSettings.GetSingleUserSetting(u.DomainId, Common.HomeStorageServiceString, "service_storage");
+                return (VelteZoWorkerInterface6)c.Worker;
+            };
+            Action<string> mkdirElsewhere = path =>
+            {
+                Task<Result> t = Task.Run(() => git().MkDir(path));
+                Assert.True(t.Wait(TimeSpan.FromSeconds(60)), "mkdir " + path + " waits for a lock");
+                Assert.True(t.Result.Success, t.Result.Reason);
+            };
+
+            VelteZoWorkerInterface6 w = git();
+            Assert.True(w.MkDir("A").Success);
+            Assert.True(w.MkDir("B").Success);
+            Result r = w.MoveFolderFiles("A", "B", false);
+            Assert.True(r.Success, r.Reason);
+            mkdirElsewhere("A/x");
+            mkdirElsewhere("B/y");
+            Assert.Equal(FAILED_REASON.NOT_FOUND.ToString(), w.RestoreToSnapshot("1").Reason);
+            mkdirElsewhere("C");
         }
 
         // The Swift stand-in with a container, and the home storage descriptor the storage-config cmdlet makes for it.
