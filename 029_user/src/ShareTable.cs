@@ -240,13 +240,13 @@ namespace user
                     { //new implementation
                       
                         // Seconds hold the flag bits (0-59, so bits 1, 2, 4, 8, 16 and 32 fit);
-                        // for example 13:05:41 gives 41 = 32+8+1, setting EnableSharing,
-                        // DisableCache and ImportAllowedUser.
+                        // for example 13:05:41 gives 41 = 32+8+1, clearing EnableSharing and
+                        // setting DisableCache and ImportAllowedUser.
                         long bits = share.ExpireTime.Second;
                         if ((bits & 1) != 0)
-                            share.EnableSharing = true;
-                        else
                             share.EnableSharing = false;
+                        else
+                            share.EnableSharing = true;
                         // Bit 2 is not read here.
                         if ((bits & 4) != 0)
                             share.EnableCifs = true;
@@ -415,8 +415,8 @@ namespace user
             if (share.Expiration.Year == 8888 && share.Expiration.Month == 8 && share.Expiration.Day == 8)
             { //new implementation
                
-                // Same packed-date scheme as EnumTeamFolders, but bit 1 is read inverted here:
-                // when it is set CanShare is false, and when it is clear CanShare is true.
+                // Same packed-date scheme as EnumTeamFolders: bit 1 turns sharing off, so when
+                // it is set CanShare is false, and when it is clear CanShare is true.
                 long bits = share.Expiration.Second;
                 if ((bits & 1) != 0)
                     share.CanShare = false;

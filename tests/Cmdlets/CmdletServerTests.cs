@@ -284,6 +284,7 @@ $info = (Get-GceTenantInfo $id $c " + server + @").Tenants[0]
 'grant=' + (Add-GceTenantTeamFolderUser -TenantId " + tenant + " -TeamFolderName Team -UserGuid " + r.Context + @" -Owner $false -CanRead $true -CanWrite $true -LoginToken $t -ServerUrl " + server + @").Success
 $tf = (Get-GceTeamFolders " + tenant + " $t " + server + @").ShareList[0]
 'folders=' + $tf.ShareName
+'sharing=' + $tf.EnableSharing
 'perm=' + (((Get-GceTeamFolderPermission $tf.ShareUid $t " + server + @").ACLList | ForEach-Object { '' + $_.UserUid + '/' + $_.CanWrite }) -join ',')
 'users=' + (((Get-GceTenantTeamFolderUsers " + tenant + " Team $t " + server + @").ACLList | ForEach-Object { $_.UserUid }) -join ',')
 'mkdir=' + (Add-GceDir Team/plans $b " + server + @").Success
@@ -295,6 +296,8 @@ $tf = (Get-GceTeamFolders " + tenant + " $t " + server + @").ShareList[0]
             Expect(output, "add=True");
             Expect(output, "grant=True");
             Expect(output, "folders=Team");
+            // Added without DisableShare, so sharing is on.
+            Expect(output, "sharing=True");
             Expect(output, "perm=" + r.Context + "/True");
             Expect(output, "users=" + r.Context);
             Expect(output, "mkdir=True");
