@@ -202,7 +202,7 @@ namespace user
                 // With path-style URLs the bucket becomes the first path segment and the folder
                 // prefix is not applied. The raw path is used and the result of
                 // InternalGetRealPath is discarded.
-                realPath = "/" + info.bucket + path;
+                realPath = "/" + info.bucket + "/" + path;
                 Trace.WriteLine("[s3v4][pathurl]" + realPath);
             }
             return realPath;
