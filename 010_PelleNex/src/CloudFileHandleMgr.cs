@@ -67,22 +67,26 @@ namespace PelleNex
 
             if (((desiredAccess & AccessMask.GENERIC_WRITE) != 0)
                 || ((desiredAccess & (AccessMask)FileAccessMask.FILE_WRITE_DATA) != 0)
-                || ((desiredAccess & (AccessMask)FileAccessMask.FILE_APPEND_DATA) != 0))
+                || ((desiredAccess & (AccessMask)FileAccessMask.FILE_APPEND_DATA) != 0)
+                || ((desiredAccess & (AccessMask)FileAccessMask.FILE_WRITE_ATTRIBUTES) != 0)
+                || ((desiredAccess & (AccessMask.GENERIC_ALL | AccessMask.MAXIMUM_ALLOWED)) != 0))
             {
                 requested_aRight |= AccessRight.GLAD_PERM_WRITE;
             }
-            if ((desiredAccess & AccessMask.DELETE) != 0)
+            if ((desiredAccess & (AccessMask.DELETE | AccessMask.GENERIC_ALL)) != 0)
             {
                 requested_aRight |= AccessRight.GLAD_PERM_DELETE;
             }
             if (((desiredAccess & AccessMask.GENERIC_READ) != 0)
                 || ((desiredAccess & (AccessMask)FileAccessMask.FILE_READ_DATA) != 0)
-                || ((desiredAccess & (AccessMask)FileAccessMask.FILE_READ_ATTRIBUTES) != 0))
+                || ((desiredAccess & (AccessMask)FileAccessMask.FILE_READ_ATTRIBUTES) != 0)
+                || ((desiredAccess & (AccessMask.GENERIC_ALL | AccessMask.MAXIMUM_ALLOWED)) != 0))
             {
-                // GENERIC_READ, FILE_READ_DATA and FILE_READ_ATTRIBUTES map to read. EXECUTE,
-                // WRITE_ATTRIBUTES, WRITE_DAC, WRITE_OWNER and READ_CONTROL map to nothing, so a
-                // request carrying only those passes the permission check below with an empty
-                // requested set.
+                // GENERIC_READ, FILE_READ_DATA and FILE_READ_ATTRIBUTES map to read, GENERIC_ALL
+                // and MAXIMUM_ALLOWED to read and write (GENERIC_ALL to delete too), and
+                // WRITE_ATTRIBUTES to write. EXECUTE, WRITE_DAC, WRITE_OWNER and READ_CONTROL map
+                // to nothing, so a request carrying only those passes the permission check below
+                // with an empty requested set.
                 requested_aRight |= AccessRight.GLAD_PERM_READ;
             }
 
@@ -439,17 +443,20 @@ namespace PelleNex
 
             if (((desiredAccess & AccessMask.GENERIC_WRITE) != 0)
                 || ((desiredAccess & (AccessMask)FileAccessMask.FILE_WRITE_DATA) != 0)
-                || ((desiredAccess & (AccessMask)FileAccessMask.FILE_APPEND_DATA) != 0))
+                || ((desiredAccess & (AccessMask)FileAccessMask.FILE_APPEND_DATA) != 0)
+                || ((desiredAccess & (AccessMask)FileAccessMask.FILE_WRITE_ATTRIBUTES) != 0)
+                || ((desiredAccess & (AccessMask.GENERIC_ALL | AccessMask.MAXIMUM_ALLOWED)) != 0))
             {
                 requested_aRight |= AccessRight.GLAD_PERM_WRITE;
             }
-            if ((desiredAccess & AccessMask.DELETE) != 0)
+            if ((desiredAccess & (AccessMask.DELETE | AccessMask.GENERIC_ALL)) != 0)
             {
                 requested_aRight |= AccessRight.GLAD_PERM_DELETE;
             }
             if (((desiredAccess & AccessMask.GENERIC_READ) != 0)
                 || ((desiredAccess & (AccessMask)FileAccessMask.FILE_READ_DATA) != 0)
-                || ((desiredAccess & (AccessMask)FileAccessMask.FILE_READ_ATTRIBUTES) != 0))
+                || ((desiredAccess & (AccessMask)FileAccessMask.FILE_READ_ATTRIBUTES) != 0)
+                || ((desiredAccess & (AccessMask.GENERIC_ALL | AccessMask.MAXIMUM_ALLOWED)) != 0))
             {
                 requested_aRight |= AccessRight.GLAD_PERM_READ;
             }

@@ -338,6 +338,45 @@ namespace FileServerSuite.Tests.Client
             }
         }
 
+        // Opens for all access, for the maximum allowed and for writing attributes ask for write access as well, so they
+        // take the file's lock on the server as a write open does.
+        [Fact]
+        public void FilesOpenedForAllOrMaximumAccessOrAttributeWritesAreLockedOnTheServer()
+        {
+            string email, root;
+            SignedIn(out email, out root);
+            string home = Directory.GetDirectories(Directory.GetDirectories(root)[0])[0];
+            string token = Login(email, "Secret#1").Cookie;
+            Dictionary<string, AccessMask> opens = new Dictionary<string, AccessMask>
+            {
+                { "all.txt", AccessMask.GENERIC_ALL },
+                { "max.txt", AccessMask.MAXIMUM_ALLOWED },
+                { "attr.txt", (AccessMask)FileAccessMask.FILE_WRITE_ATTRIBUTES },
+            };
+            foreach (string name in opens.Keys)
+                File.WriteAllText(Path.Combine(home, name), "draft");
+            SMB2Client smb;
+            ISMBFileStore store = Share(out smb);
+            try
+            {
+                Assert.Subset(new HashSet<string>(List(store, "")), new HashSet<string>(opens.Keys));
+                foreach (KeyValuePair<string, AccessMask> open in opens)
+                {
+                    NTStatus status;
+                    object h = Open(store, open.Key, open.Value, CreateDisposition.FILE_OPEN, CreateOptions.FILE_NON_DIRECTORY_FILE, out status);
+                    Assert.Equal(NTStatus.STATUS_SUCCESS, status);
+                    Result other = Post<Result>("xmllockfileex", "XMLDistributedLockFileEx", new[] { "Path", "/" + open.Key, "HostId", "otherhost", "HostName", "other" }, "x-glad-token", token);
+                    Assert.False(other.Success, open.Key);
+                    Assert.Equal("FILE_LOCKED", other.Reason);
+                    store.CloseFile(h);
+                }
+            }
+            finally
+            {
+                smb.Disconnect();
+            }
+        }
+
         [Fact]
         public void AnAttachedFolderSyncsBothWays()
         {
