@@ -76,7 +76,8 @@ namespace PelleNex
     public enum CloudFileSyncStatus
     {
         unknow,
-        syncing
+        syncing,
+        finished
     }
     //local cache state of a cloud file
     public enum CacheState

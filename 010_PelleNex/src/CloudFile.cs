@@ -131,7 +131,9 @@ namespace PelleNex
             }
             finally
             {
-                // Runs on every exit path, including a thrown read error.
+                // Runs on every exit path, including a thrown read error; SyncResult tells how the
+                // finished read went.
+                SyncStatus = CloudFileSyncStatus.finished;
                 if (fatalCB != null) fatalCB();
             }
         }

@@ -2,7 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Text;
 using System.Threading;
+using FileServerSuite.Tests.Libs;
 using macclientshell;
 using PelleNex;
 using user;
@@ -96,6 +99,56 @@ namespace FileServerSuite.Tests.Client
             // a file to restore whose listing gave no modification time
             table.AddSubTasks(new List<GladSubtask>() { new GladSubtask() { SubtaskId = 1, TaskName = "restorefile", TaskPara1 = "/a.txt", TaskPara2 = "/tmp/a.txt", TaskPara3 = null } });
             Assert.Single(table.GetSubTasks(SubtaskStatus.pending.ToString(), 0, 10));
+        }
+
+        class CollectingReader : CloudFileReaderInterface
+        {
+            public readonly MemoryStream Data = new MemoryStream();
+
+            public void OnData(long offset, byte[] data, int size)
+            {
+                Data.Write(data, 0, size);
+            }
+        }
+
+        [Fact]
+        public void ACloudFileReadToItsEndIsReportedFinished()
+        {
+            // the storage node's download of the file, as the client core asks for it
+            string ap = "http://127.0.0.1:" + LoopbackPort.Free();
+            HttpListener node = new HttpListener();
+            node.Prefixes.Add(ap + "/storage/");
+            node.Start();
+            new Thread(() =>
+            {
+                HttpListenerContext c = node.GetContext();
+                byte[] body = Encoding.UTF8.GetBytes("the whole file");
+                c.Response.ContentLength64 = body.Length;
+                c.Response.OutputStream.Write(body, 0, body.Length);
+                c.Response.Close();
+            }) { IsBackground = true }.Start();
+            ClientOSEnv.SetOSEnvImpl(new MacClientEnv());
+            CSSettings.Initialize();
+            string oldAp = ClientCtrl.DefaultAccessPoint;
+            ClientCtrl.DefaultAccessPoint = ap;
+            ClientCtrl.LoadSavedLoginSession();
+            try
+            {
+                CollectingReader reader = new CollectingReader();
+                CloudFile cf;
+                Assert.True(CloudFile.OpenCloudFile("/docs/a.txt", out cf, reader).Success);
+                for (int i = 0; i < 50 && cf.SyncStatus == CloudFileSyncStatus.syncing; i++)
+                    Thread.Sleep(200);
+                Assert.Equal("the whole file", Encoding.UTF8.GetString(reader.Data.ToArray()));
+                Assert.Equal(CloudFileSyncStatus.finished, cf.SyncStatus);
+                Assert.True(cf.SyncResult.Success);
+            }
+            finally
+            {
+                ClientCtrl.DefaultAccessPoint = oldAp;
+                ClientCtrl.LoadSavedLoginSession();
+                node.Close();
+            }
         }
 
         [Fact]
