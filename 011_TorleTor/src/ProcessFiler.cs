@@ -158,9 +158,9 @@ namespace TorleTor
         }
 
         /// <summary>
-        /// Writes the audit record and emails the report. The trace joins ten values with newlines
-        /// in a fixed order, and times are in UTC "u" format, so readers of the audit record depend
-        /// on that order.
+        /// Writes the audit record and, when the SendBackupEmail setting is on, emails the report.
+        /// The trace joins ten values with newlines in a fixed order, and times are in UTC "u"
+        /// format, so readers of the audit record depend on that order.
         /// </summary>
         private void EndPage(StringBuilder sb)
         {
@@ -183,6 +183,7 @@ namespace TorleTor
             if( String.IsNullOrEmpty(emailAddress))
                 emailAddress = CloudMonitor.GetEmailAddr();
 
+            if (sendEmails)
             {
                 user.EmailUtils.SendCustomerEmail(Guid.Empty, emailAddress, "Cloud Backup Run Result:" + DateTime.Now.ToLocalTime().ToString(), sb.ToString(), true, null,null );
             }

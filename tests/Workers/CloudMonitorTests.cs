@@ -103,6 +103,7 @@ namespace FileServerSuite.Tests.Workers
             ClusterSettings.AddOrUpdateSetting("TimeTypeList", "0", "backup_settings");
             ClusterSettings.AddOrUpdateSetting("BackupInterval", "0", "backup_settings");
             ClusterSettings.AddOrUpdateSetting("BackupNotifyEmails", "backup@test.example", "backup_settings");
+            ClusterSettings.AddOrUpdateSetting("SendBackupEmail", "True", "backup_settings");
             ClientServerTests.BackupRoot();
         }
 
@@ -230,6 +231,27 @@ namespace FileServerSuite.Tests.Workers
             Assert.Contains("Subject: Cloud Backup Run Result:", mail);
             Assert.Contains("<td style='padding:5px;color: red'>Fail</td><td style='padding:5px'>Seeding</td>", mail);
             Assert.EndsWith("\nFalse\nSeeding", ClusterSettings.GetSingleUserSetting(new Guid(folderId), "LastRun", GladBackupTarget.SettingTag));
+        }
+
+        // With the report mail off (SendBackupEmail, off unless set), a run is recorded and audited but mails nothing.
+        [Fact]
+        public void BackupRunMailsNoReportWhileItsSettingIsOff()
+        {
+            ContinuousBackups("http://127.0.0.1:" + LoopbackPort.Free());
+            ClusterSettings.AddOrUpdateSetting("SendBackupEmail", "False", "backup_settings");
+            SingleUser a = TenantWithHome("Team", "home");
+            string reason;
+            string folderId = GladTeamFolderMgr.AddTeamFolder(a.DomainId.ToString(), "Team", "/Team", false, 0, out reason);
+            Assert.True(folderId != null, reason);
+            GladBackupMgr.StartBackup(new Guid(folderId));
+
+            DateTime start = DateTime.Now.AddSeconds(-1);
+            using (m.Start(new Dictionary<string, string>()))
+            {
+                Assert.True(CloudMonitorFixture.WaitFor(() => m.Query("SELECT * FROM xaf_Audit WHERE Action=@p0 AND TimeStamp>=@p1", AuditAction.SendCloudBackup.ToString(), start).Rows.Count > 0, 90));
+                Assert.EndsWith("\nFalse\nSeeding", ClusterSettings.GetSingleUserSetting(new Guid(folderId), "LastRun", GladBackupTarget.SettingTag));
+                Assert.Null(m.Smtp.WaitFor(10, "Team - Org (" + a.Email + ")"));
+            }
         }
 
         // A daily backup schedule whose start hour is now starts when the monitor comes up later in that hour.
