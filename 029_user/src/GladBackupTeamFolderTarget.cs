@@ -1003,7 +1003,7 @@ namespace user
                             dstClient.Storage_SetLastModified(DstUri, SrcLastModify);
                             dstClient.FireChangeNotification(FileSysOperationType.FILE_SYS_MESSAGE_CREATEFILE.ToString(), DstUri, "" + FileSize);
                         }
-                        return true;
+                        return reason == FAILED_REASON.SUCCESS;
                     }
                 }
 
@@ -1329,12 +1329,11 @@ namespace user
             // and an encoded '|' become '/'. This lets the ticket travel in a URL query.
             t = t.Replace(':', '+').Replace('|', '/').Replace("%7C", "/").Replace("%7c", "/");
 
-            string context = AccessTicket.Decrypt(t, 1);
-
-            // The decrypted ticket is a list of lines separated by '\n'. Lines 0 to 3 are the
+            // The file server's upload tickets are one-time ticket ids (FileSysWorker.GetOneTimeTicket);
+            // the ticket they name is a list of lines separated by '\n'. Lines 0 to 3 are the
             // path, two values passed to the impersonation, and a parse-able time. Lines 4 to 6
             // (actor, user with an optional '^' prefix, and lock id) are optional.
-            String[] sub = context.Split('\n');
+            String[] sub = FileSysWorker.GetFileDownloadUploadTicketInfo(t);
             if (sub.Length < 4)
             {
                 Trace.WriteLine("UploadFilebyTicket : invalid ticket");

@@ -303,6 +303,41 @@ namespace FileServerSuite.Tests.Workers
             }
         }
 
+        // A restore of a team folder's backup (its RestoreItems request: the snapshot, then the items, here single
+        // files) writes the depot's copies back into the folder on the file server through the storage's upload
+        // tickets; a file whose name a folder now holds can't be written, and the run is recorded as failed.
+        [Fact]
+        public void TeamFolderRestoreWritesTheFilesBackAndReportsOneItCannotWrite()
+        {
+            ContinuousBackups(m.BaseUrl.TrimEnd('/'));
+            SingleUser a = NewTenant(NewEmail());
+            ClusterSettings.AddOrUpdateUserSetting(a.DomainId, Common.HomeStorageServiceString, ServerFixture.FileServerHome(m_Dir), "service_storage");
+            string team = Path.Combine(m_Dir, "Team");
+            Directory.CreateDirectory(team);
+            File.WriteAllText(Path.Combine(team, "plan.txt"), "the plan");
+            File.WriteAllText(Path.Combine(team, "notes.txt"), "some notes");
+            string reason;
+            string folderId = GladTeamFolderMgr.AddTeamFolder(a.DomainId.ToString(), "Team", "/Team", false, 0, out reason);
+            Assert.True(folderId != null, reason);
+            Result depot = GladBackupMgr.StartBackup(new Guid(folderId));
+            Assert.True(depot.Success, depot.Reason);
+
+            string lastRun = null;
+            using (m.Start(new Dictionary<string, string> { { "LocalNamespaceServer", m.BaseUrl + "namespace/n.svc/" } }))
+            {
+                Assert.NotNull(m.Smtp.WaitFor(120, "RCPT TO:<backup@test.example>", "Team - Org (" + a.Email + ")"));
+                File.Delete(Path.Combine(team, "notes.txt"));
+                File.Delete(Path.Combine(team, "plan.txt"));
+                Directory.CreateDirectory(Path.Combine(team, "plan.txt"));
+                string items = "false|" + depot.Context + "/notes.txt\nfalse|" + depot.Context + "/plan.txt";
+                ClusterSettings.AddOrUpdateUserSetting(new Guid(folderId), "RestoreItems", "snapshot\n" + Convert.ToBase64String(Encoding.UTF8.GetBytes(items)), "task_info");
+                Assert.True(CloudMonitorFixture.WaitFor(() => (lastRun = ClusterSettings.GetSingleUserSetting(new Guid(folderId), "LastRun", GladBackupTarget.SettingTag)).EndsWith("\nRestore"), 120));
+            }
+
+            Assert.Equal("some notes", File.ReadAllText(Path.Combine(team, "notes.txt")));
+            Assert.EndsWith("\nFalse\nRestore", lastRun);
+        }
+
         // Files and folders made in a tenant's file-server storage outside the cloud land in the change log by their path
         // in the storage; temporary files don't. Also with Mono's polling watcher (MONO_MANAGED_WATCHER), which Mono
         // falls back to when no inotify instance is left, and whose events name the item by its whole path.
