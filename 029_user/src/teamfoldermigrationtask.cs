@@ -236,6 +236,7 @@ namespace user
                         if (!ClusterSettings.AddOrUpdateUserSetting(new Guid(m_Task.TaskPara3), m_Parts[3], srcgd.toXml(), "service_storage"))
                         {
                             AddProcessAudit(SeedDataAuditType.error, "failed to mount dst folder");
+                            return false;
                         }
                     }
                 }

@@ -338,6 +338,35 @@ namespace FileServerSuite.Tests.Workers
             Assert.EndsWith("\nFalse\nRestore", lastRun);
         }
 
+        // A team folder's storage migration with the remount option keeps the old storage mounted under its new name
+        // and mounts the new storage under the folder's name; when the old one can't be kept (its new name is longer
+        // than a setting's name may be), the task fails and the folder keeps its old storage.
+        [Fact]
+        public void TeamFolderMigrationRemountsTheOldStorageOrKeepsIt()
+        {
+            string old = Storage(Guid.NewGuid().ToString(), "Docs", Path.Combine(m_Dir, "docs"));
+            string[] tasks = new string[2];
+            SingleUser[] tenants = new SingleUser[2];
+            string[] names = { "Docs Old", new string('d', 300) };
+            for (int i = 0; i < 2; i++)
+            {
+                tenants[i] = NewTenant(NewEmail());
+                ClusterSettings.AddOrUpdateUserSetting(tenants[i].DomainId, "Docs", old, "service_storage");
+                string dst = AccessTicket.Encrypt(Storage(Guid.NewGuid().ToString(), "Docs", Path.Combine(m_Dir, "docs2")), 1);
+                tasks[i] = Queue("MigrateTeamfolderStorage", dst, "Docs\tfalse\ttrue\t" + names[i], tenants[i].DomainId.ToString());
+            }
+
+            using (m.Start(new Dictionary<string, string>()))
+                Assert.True(CloudMonitorFixture.WaitFor(() => tasks.All(t => new[] { BackgroudTaskMgr.StatusCompleted, BackgroudTaskMgr.StatusFailed }.Contains(BackgroudTaskMgr.GetTaskStatus(t))), 90));
+
+            Assert.Equal(BackgroudTaskMgr.StatusCompleted, Task(tasks[0])["TaskStatus"]);
+            Assert.Contains("<AccessPoint>" + Path.Combine(m_Dir, "docs2") + "</AccessPoint>", ClusterSettings.GetSingleUserSetting(tenants[0].DomainId, "Docs", "service_storage"));
+            Assert.Contains("<AccessPoint>" + Path.Combine(m_Dir, "docs") + "</AccessPoint>", ClusterSettings.GetSingleUserSetting(tenants[0].DomainId, "Docs Old", "service_storage"));
+
+            Assert.Equal(BackgroudTaskMgr.StatusFailed, Task(tasks[1])["TaskStatus"]);
+            Assert.Equal(old, ClusterSettings.GetSingleUserSetting(tenants[1].DomainId, "Docs", "service_storage"));
+        }
+
         // Files and folders made in a tenant's file-server storage outside the cloud land in the change log by their path
         // in the storage; temporary files don't. Also with Mono's polling watcher (MONO_MANAGED_WATCHER), which Mono
         // falls back to when no inotify instance is left, and whose events name the item by its whole path.
