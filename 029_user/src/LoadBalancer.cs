@@ -38,7 +38,7 @@ namespace user
             // This setting is parsed before ForceIncomeDNS and AdjustForCustomDNS. All three are
             // read once per AppDomain, so a change in config only takes effect after a restart.
             String val = System.Configuration.ConfigurationManager.AppSettings["SupprtSubdomain"];
-            if (String.IsNullOrEmpty(val) || String.Compare(val, "True", true) != 0)
+            if ((!String.IsNullOrEmpty(val)) && String.Compare(val, "True", true) == 0)
                 SupprtSubdomain = true;
 
 

@@ -108,6 +108,24 @@ namespace FileServerSuite.Tests.WebDav
             Assert.Equal(HttpStatusCode.Unauthorized, Send("LOCK", "a.txt", null, "y-glad-dav=" + AccessTicket.Encrypt("x", 1)).StatusCode);
         }
 
+        // The sign-in cookie of this single-node server, without the SupprtSubdomain setting, is scoped to the host
+        // name it was asked at, not shared with that name's parent domain.
+        [Fact]
+        public void SignInCookieIsScopedToTheHostName()
+        {
+            string email = "dav-" + Guid.NewGuid().ToString("N").Substring(0, 8) + "@example.com";
+            Register(email, "Secret1");
+            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(m_Server.BaseUrl + "dav/a.txt");
+            request.Method = "LOCK";
+            request.Host = "dav.example.com:" + m_Server.Port;
+            request.Headers["Authorization"] = Basic(email, "Secret1");
+            using (HttpWebResponse r = (HttpWebResponse)request.GetResponse())
+            {
+                Assert.Equal(HttpStatusCode.Created, r.StatusCode);
+                Assert.Contains("; domain=dav.example.com;", r.Headers["Set-Cookie"]);
+            }
+        }
+
         // Basic credentials split at the first ':' only, so a password may hold one.
         [Fact]
         public void SignInWithAColonInThePassword()
