@@ -552,7 +552,7 @@ namespace user
         WcfClientLibStorage GetBackupSvrClient()
         {
             // A fresh tenant backup token is acquired for each client, and null is returned if
-            // that fails. Callers like HandleDeleteFile use the result directly.
+            // that fails. Callers check for null.
             Result res = GladBackupMgr.AcquireTenantBackupToken(m_CurrentTeamFolder.DomainId);
             if (res == null || res.Success == false)
                 return null;
@@ -588,7 +588,10 @@ namespace user
             
             // The change log cannot tell whether a deleted entry was a file or a folder. The
             // backup copy is checked, and a folder there turns the task into a folder delete.
-            BasicFileInfo fileInfo = GetBackupSvrClient().Storage_GetBasicFileInfo(localBackupFullPath);
+            // Without a backup server client (no tenant backup token) nothing is checked, and the
+            // entry stays a file delete.
+            WcfClientLibStorage bsClient = GetBackupSvrClient();
+            BasicFileInfo fileInfo = bsClient == null ? null : bsClient.Storage_GetBasicFileInfo(localBackupFullPath);
             if (fileInfo != null && fileInfo.Success && fileInfo.IsFolder == true)
             {
                 AddSubTask("deletefolder", gfc.ResolvedFileName,"", AccessTicket.GetSha1Hash(gfc.ResolvedFileName));
