@@ -503,13 +503,20 @@ namespace user
 
         public static LoadbalanceInfo LoadBalanceEx(Guid DomainId, String UserId, String InComingRoot)
         {
-            // Unlike LoadBalance with an incoming root, this applies the custom domain directly to
-            // the result. When that result comes from LoadBalance, it can be a cached list entry,
-            // which is then modified in place.
+            // As in LoadBalance with an incoming root, the result is copied before the custom domain
+            // is applied, so a cached node entry from LoadBalance is never rewritten with a branded
+            // address. The relay server is copied too, as it carries the "zoned" marker.
             LoadbalanceInfo nb = InternalLoadBalanceEx(DomainId, UserId, InComingRoot);
-            AdjustLBInfoForCustomDNS(DomainId, nb);
+            LoadbalanceInfo nbRes = new LoadbalanceInfo();
+            nbRes.m_LocalStorageEndPoint = nb.m_LocalStorageEndPoint;
+            nbRes.m_NameSpaceServerRootUri = nb.m_NameSpaceServerRootUri;
+            nbRes.m_PortalServerRootUri = nb.m_PortalServerRootUri;
+            nbRes.m_NodeRootUri = nb.m_NodeRootUri;
+            nbRes.m_NodeInternalRootUri = nb.m_NodeInternalRootUri;
+            nbRes.m_RelayServer = nb.m_RelayServer;
+            AdjustLBInfoForCustomDNS(DomainId, nbRes);
 
-            return nb;
+            return nbRes;
         }
 
 
