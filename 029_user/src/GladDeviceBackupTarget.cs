@@ -1166,13 +1166,12 @@ namespace user
             // ':' becomes '+', and '|' or an escaped "%7C"/"%7c" becomes '/', restoring the base64
             // alphabet before decryption.
             t = t.Replace(':', '+').Replace('|', '/').Replace("%7C", "/").Replace("%7c", "/");
-            // The ticket is decrypted into newline-separated fields: path, two values passed to
+            // The file server's upload tickets are one-time ticket ids (FileSysWorker.GetOneTimeTicket);
+            // the ticket they name holds newline-separated fields: path, two values passed to
             // Impersonation, and a generation time; optional fifth to seventh fields carry a
             // snapshot id, a migrate id (a leading "^" sets HasAVPriv) and a lock id. Fewer than
             // four fields is rejected as invalid.
-            string dtict = user.AccessTicket.Decrypt(t, 1);
-
-            string[] partsIden = dtict.Split('\n');
+            string[] partsIden = FileSysWorker.GetFileDownloadUploadTicketInfo(t);
             if (partsIden.Length < 4)
             {
                 System.Diagnostics.Trace.WriteLine("UploadFilebyTicket : invalid ticket");
