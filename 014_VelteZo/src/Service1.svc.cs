@@ -563,7 +563,9 @@ namespace VelteZo
                 if (string.Compare(copyInsted, "true", true) == 0)
                     copyOnly = true;
             }
-            return m_Worker.MoveFile(File, NewName, copyOnly);
+            // Box moves and copies nothing here (storageplugininfo: FileMove false), so the request
+            // fails as not supported.
+            return new Result() { Reason = FAILED_REASON.NOT_SUPPORT.ToString("f") };
         }
 
         [WebInvoke(Method = "PUT", UriTemplate = "movefolderfiles/{*Folder}", BodyStyle = WebMessageBodyStyle.Wrapped, ResponseFormat = WebMessageFormat.Xml)]
@@ -577,7 +579,8 @@ namespace VelteZo
                 if (string.Compare(copyInsted, "true", true) == 0)
                     copyOnly = true;
             }
-            return m_Worker.MoveFolderFiles(Folder, NewName, copyOnly);
+            // As MoveFile: not supported on Box.
+            return new Result() { Reason = FAILED_REASON.NOT_SUPPORT.ToString("f") };
         }
 
         [WebInvoke(Method = "GET", UriTemplate = "storageplugininfo", BodyStyle = WebMessageBodyStyle.WrappedResponse, ResponseFormat = WebMessageFormat.Xml)]

@@ -100,6 +100,8 @@ namespace FileServerSuite.Tests.Server
             Assert.Equal("9", Field(dir, "Size"));
 
             Assert.Equal("true", Field(Call("PUT", "rename/docs/a.txt?name=b.txt", "x-glad-newname", "b.txt"), "Success"));
+            // Box moves nothing (FileMove false): a move is refused as not supported, and the file stays.
+            Assert.Equal("NOT_SUPPORT", Field(Call("PUT", "movefile/docs/b.txt", "x-glad-newname", "docs/c.txt"), "Reason"));
             XElement download = Call("GET", "session/docs/b.txt");
             HttpWebRequest get = (HttpWebRequest)WebRequest.Create(Field(download, "Url"));
             meta = NamedValues(download, "Meta");
