@@ -305,11 +305,13 @@ namespace user
         {
             Trace.WriteLine("[DareStream][write]" + offset + "," + count);
 
-            //Encrypt in place as DAREEncryptor has offset.
-            if (m_DAREEncryptor.EncryptInplace(buffer, offset, count) == null)
+            //Encrypt a copy, so the caller's buffer keeps its plain data; DAREEncryptor has offset.
+            byte[] data = new byte[count];
+            Buffer.BlockCopy(buffer, offset, data, 0, count);
+            if (m_DAREEncryptor.EncryptInplace(data, 0, count) == null)
                 throw new Exception("Failed to encrypt data");
 
-            m_Stream.Write(buffer, offset, count);
+            m_Stream.Write(data, 0, count);
         }
 
     }

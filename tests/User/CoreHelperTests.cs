@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Security.Cryptography;
 using System.Text;
 using user;
@@ -33,6 +34,17 @@ namespace FileServerSuite.Tests.User
             resumed.TransformFinalBlock(new byte[1], 0, 0);
             Assert.Equal(SHA1.Create().ComputeHash(data), resumed.Hash);
             Assert.Equal(SHA1.Create().ComputeHash(new byte[0]), new GITHash().ComputeHash(new byte[0]));
+        }
+
+        [Fact]
+        public void DataAtRestStreamStoresCiphertextAndLeavesTheWrittenBuffer()
+        {
+            byte[] seed = Encoding.ASCII.GetBytes("seed of the test"), plain = Encoding.ASCII.GetBytes("plain data");
+            byte[] buffer = (byte[])plain.Clone();
+            MemoryStream stored = new MemoryStream();
+            new DataAtRestStream(seed, stored).Write(buffer, 0, buffer.Length);
+            Assert.Equal(plain, buffer);
+            Assert.Equal(plain, DAREHelper.Decrypt(stored.ToArray(), 0, seed));
         }
 
         [Fact]
