@@ -24,7 +24,7 @@ namespace com.alvovio.scanengine.api
 		const string malformed_violation = "Malformed container violation";
 		const string malformed_deleted = "Malformed container deleted";
 		const string encrypted_violation = "Encrypted container violation";
-		const string encrypted_deleted = "Encrypted container deleted;";
+		const string encrypted_deleted = "Encrypted container deleted";
 
 		public string successScanEngineIP;
 		public int successScanEnginePort;

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -50,6 +51,16 @@ namespace FileServerSuite.Tests.Libs
             {
                 engine.Stop();
             }
+        }
+
+        // An engine that deleted an encrypted container (violation id -9) could not scan the file.
+        [Fact]
+        public void EncryptedContainerDeletedIsUnscannable()
+        {
+            object connection = Activator.CreateInstance(typeof(ScanResult).Assembly.GetType("com.alvovio.scanengine.api.Connection"), true);
+            string[] answer = { "ICAP/1.0 201 Created", "X-Violations-Found: 1", "\tsecret.zip", "\tEncrypted container deleted", "\t-9", "\t2" };
+            ScanResult result = (ScanResult)connection.GetType().GetMethod("ParseHeader").Invoke(connection, new object[] { answer });
+            Assert.Equal("true", result.threat.Single().unscannable);
         }
 
         [Fact]
