@@ -32,15 +32,14 @@ namespace PelleNex
             {
                 DataTable udt;
                 // SQL Server has no LIMIT clause, so it needs TOP; every other database type is
-                // sent the LIMIT form. Neither query has an ORDER BY, so which max rows come back
-                // is up to the database.
+                // sent the LIMIT form. Both take the newest max rows by their DT time, newest first.
                 if (mDB.Type==CSDBType.sqlserver)
                 {
-                    udt=mDB.GetData("SELECT TOP "+max.ToString()+" * FROM AuditTrace");
+                    udt=mDB.GetData("SELECT TOP "+max.ToString()+" * FROM AuditTrace ORDER BY DT DESC");
                 }
                 else
                 {
-                   udt=  mDB.GetData("SELECT * FROM AuditTrace LIMIT "+max.ToString());
+                   udt=  mDB.GetData("SELECT * FROM AuditTrace ORDER BY DT DESC LIMIT "+max.ToString());
                     
                 }
                return GetAuditTraceFromDataTable(udt);

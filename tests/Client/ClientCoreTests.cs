@@ -88,6 +88,18 @@ namespace FileServerSuite.Tests.Client
         }
 
         [Fact]
+        public void TheLastAuditRecordsAreTheNewest()
+        {
+            ClientOSEnv.SetOSEnvImpl(new MacClientEnv());
+            CSDatabaseInterface db = ClientOSEnv.GetAuditTraceDB();
+            db.ExecuteCmdWithExcep("CREATE TABLE IF NOT EXISTS AuditTrace (Type INTEGER, Trace TEXT, DT TEXT)");
+            db.ExecuteCmdWithExcep("DELETE FROM AuditTrace");
+            db.ExecuteCmdWithExcep("INSERT INTO AuditTrace VALUES (1, 'first', '2026-01-01 10:00:00'), (1, 'second', '2026-01-02 10:00:00'), (1, 'third', '2026-01-03 10:00:00')");
+            List<AuditTrace> last = new AuditTraceTable().GetRecords(2);
+            Assert.Equal(new[] { "third", "second" }, new[] { last[0].Trace, last[1].Trace });
+        }
+
+        [Fact]
         public void ABackupSubTaskStoredWithoutItsLastParameterIsReadBack()
         {
             ClientOSEnv.SetOSEnvImpl(new MacClientEnv());
