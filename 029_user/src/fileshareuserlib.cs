@@ -349,13 +349,13 @@ namespace user
         }
 
         /// <summary>
-        /// A zero offset returns the server time unchanged. Otherwise the time goes to UTC and the
-        /// offset is added. For example, 10:00 server time at UTC+2 with offset 330 becomes 08:00
-        /// UTC plus 5h30m, which is 13:30.
+        /// No offset (NaN) returns the server time unchanged. Otherwise the time goes to UTC and the
+        /// offset is added; offset 0 (UTC+00:00) gives UTC. For example, 10:00 server time at UTC+2
+        /// with offset 330 becomes 08:00 UTC plus 5h30m, which is 13:30.
         /// </summary>
         public DateTime ConvertServerDateToUserDate(DateTime serverDate, double offsetMinutes)
         {
-            if (offsetMinutes == 0)
+            if (double.IsNaN(offsetMinutes))
                 return serverDate;
 
             try
@@ -377,7 +377,7 @@ namespace user
         {
             try
             {
-                // Only the exact form "UTC+HH:MM" or "UTC-HH:MM" matches. Any other text yields 0,
+                // Only the exact form "UTC+HH:MM" or "UTC-HH:MM" matches. Any other text yields NaN,
                 // meaning server time is shown.
                 var regex = new System.Text.RegularExpressions.Regex(@"^UTC(\+|\-)(\d\d)\:(\d\d)$", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
                 System.Text.RegularExpressions.MatchCollection mc = regex.Matches(notifTimeZoneStr);
@@ -407,7 +407,7 @@ namespace user
                 Trace.WriteLine("[Sub][GetUTCOffsetMinutes]ex:" + ex.Message);
             }
 
-            return 0;
+            return double.NaN;
         }
 
         public string GetChangeContent()
@@ -426,7 +426,7 @@ namespace user
             StringBuilder innersb = new StringBuilder();
             mFilesChanged = new List<ChangeEntry>();
 
-            double utcOffsetMin = 0;
+            double utcOffsetMin = double.NaN;
             if (copyChanged.Count > 0)
             {
                 // The time zone is read once per digest and applied to every row.
