@@ -1265,8 +1265,9 @@ namespace user
                     {
 						Trace.WriteLine( string.Format("[LDAP][Verify]Server:{0}, User:{1}, ad exception: {2}", LDAPSvr, UserName, ex));
 
-                        // http://msdn.microsoft.com/en-us/library/ms681385
-                        if (ex.HResult == -2147023570) //-2147023570
+                        // http://msdn.microsoft.com/en-us/library/ms681385: 1326, logon failure; the
+                        // directory adds "data 773" when the password must change, else it is wrong.
+                        if (ex.HResult == -2147023570 && ex.ExtendedErrorMessage != null && ex.ExtendedErrorMessage.Contains("data 773"))
                         {
                             Reason = FAILED_REASON.Password_Must_Change.ToString();
                             return false;
