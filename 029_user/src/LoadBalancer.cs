@@ -484,21 +484,26 @@ namespace user
             }
 
 
-            if (m_AvaliableLBNodes == null || m_AvaliableLBNodes.Count == 0)
-                return GetDefaultLBNode();
-
-            try
+            // The list is read under the lock that its reload holds, so a configuration change on
+            // another thread never shows it null or half filled between the check and the pick.
+            lock (m_LBLock)
             {
-                // Per-user balancing needs UserId to be a Guid. If parsing fails, the code falls
-                // back to hashing the domain id.
-                if (m_LBPerUser)
-                    return LoadBalanceByGuid(new Guid(UserId));
-            }
-            catch (Exception)
-            {
-            }
+                if (m_AvaliableLBNodes == null || m_AvaliableLBNodes.Count == 0)
+                    return GetDefaultLBNode();
 
-            return LoadBalanceByGuid(DomainId);
+                try
+                {
+                    // Per-user balancing needs UserId to be a Guid. If parsing fails, the code falls
+                    // back to hashing the domain id.
+                    if (m_LBPerUser)
+                        return LoadBalanceByGuid(new Guid(UserId));
+                }
+                catch (Exception)
+                {
+                }
+
+                return LoadBalanceByGuid(DomainId);
+            }
         }
 
         public static LoadbalanceInfo LoadBalanceEx(Guid DomainId, String UserId, String InComingRoot)
@@ -863,13 +868,15 @@ namespace user
         {
             LoadWorkerNodesList();
 
-            return m_AvaliableLBNodes;
+            lock (m_LBLock)
+                return m_AvaliableLBNodes;
         }
         public static List<LoadbalanceInfo> GetWebNodes()
         {
             LoadWorkerNodesList();
 
-            return m_AvaliableWebNodes;
+            lock (m_LBLock)
+                return m_AvaliableWebNodes;
         }
 
         public static Int32 TotalNodesCount()
@@ -877,7 +884,8 @@ namespace user
             LoadWorkerNodesList();
             // This assumes both lists are loaded. When the database had no entries, either list is
             // still null here.
-            return m_AvaliableWebNodes.Count + m_AvaliableLBNodes.Count;
+            lock (m_LBLock)
+                return m_AvaliableWebNodes.Count + m_AvaliableLBNodes.Count;
         }
 
         public static void OnLBInfoChanged()
@@ -895,10 +903,13 @@ namespace user
         public static Int32 GetWorkerNodeCount()
         {
             LoadWorkerNodesList();
-            if (m_AvaliableLBNodes == null)
-                return 0;
+            lock (m_LBLock)
+            {
+                if (m_AvaliableLBNodes == null)
+                    return 0;
 
-            return m_AvaliableLBNodes.Count;
+                return m_AvaliableLBNodes.Count;
+            }
         }
 
         public static void SetDomainCookie(String name, String value, System.Web.HttpRequest Request, System.Web.HttpResponse Response, DateTime expiration)
