@@ -4025,6 +4025,7 @@ namespace user
                         request.BucketName = StorageInfo.bucket;
                         request.Key = File;
                         Amazon.S3.Model.DeleteObjectResponse response = client.DeleteObject(request);
+                        GladDBFileMeta.DeleteFileAllMeta("s3", StorageInfo.bucket, File);
                         result.Success = true;
                     }
                 }

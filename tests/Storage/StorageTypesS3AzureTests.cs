@@ -132,7 +132,17 @@ namespace FileServerSuite.Tests.Storage
         public void S3HomeStorageJobs()
         {
             VelteZoDescriptor d = OnMoto("/gladstor/g.svc/", "home");
-            HomeStorageJobs.Run(server, d.toXml(), (u, path) => InBucket("home", u, path));
+            DBUser u = UserTable.GetUserByEmail(ServerFixture.NewTenantUser(d.toXml()));
+            HomeStorageJobs.Run(server, u, (user, path) => InBucket("home", user, path));
+
+            // A moved file's metadata (here its last-modified time) goes with it; none stays at the old name.
+            string token = StorageByPathTests.SignIn(server, u.Email, "Secret#1");
+            Assert.Equal(200, StorageNodeTests.Send("PUT", server.BaseUrl + "storage/proxiedupload.up", new byte[] { 1 }, null, "x-glad-token", token, "x-glad-altpath", "m.txt").Status);
+            VelteZo.WcfClientLibStorage c = new VelteZo.WcfClientLibStorage { UserEndPoint = server.BaseUrl + "namespace/n.svc/", x_glad_token = token };
+            Assert.True(c.Storage_SetLastModified("m.txt", new DateTime(2020, 1, 2, 0, 0, 0, DateTimeKind.Utc)).Success);
+            Assert.True(c.Storage_MoveFile("m.txt", "n.txt", false).Success);
+            Assert.NotNull(GladDBFileMeta.GetFileMeta("s3", "home", ObjectKey(u, "n.txt"), "last_modified"));
+            Assert.Null(GladDBFileMeta.GetFileMeta("s3", "home", ObjectKey(u, "m.txt"), "last_modified"));
         }
     }
 }
