@@ -665,7 +665,7 @@ namespace user
             }
 
             
-            if (FileContentExists(path, FileHash))
+            if (SubUploadResult != null && SubUploadResult.Success && FileContentExists(path, FileHash))
             {
                 System.Diagnostics.Trace.WriteLine("[GIT][Up]Content exists:" + path + "," + FileHash);
                 SubUploadResult.ContentExists = true;
