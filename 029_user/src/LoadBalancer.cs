@@ -561,13 +561,14 @@ namespace user
             
             // The result is copied into a new object before the custom domain is applied, so the
             // cached node entry in m_AvaliableLBNodes is never rewritten with a branded address.
-            // The relay server is not copied.
+            // The relay server is copied too, as it carries the "zoned" marker.
             LoadbalanceInfo nbRes = new LoadbalanceInfo();
             nbRes.m_LocalStorageEndPoint = nb.m_LocalStorageEndPoint;
             nbRes.m_NameSpaceServerRootUri = nb.m_NameSpaceServerRootUri;
             nbRes.m_PortalServerRootUri = nb.m_PortalServerRootUri;
             nbRes.m_NodeRootUri = nb.m_NodeRootUri;
             nbRes.m_NodeInternalRootUri = nb.m_NodeInternalRootUri;
+            nbRes.m_RelayServer = nb.m_RelayServer;
             AdjustLBInfoForCustomDNS(DomainId, nbRes);
 
             return nbRes;

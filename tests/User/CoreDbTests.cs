@@ -54,6 +54,8 @@ namespace FileServerSuite.Tests.User
             Assert.True(ok.Success, ok.Reason);
             Assert.Equal(email, ok.User.Email);
             Assert.True(AccessTokenMgr.IsValidTicketToken(ok.Cookie));
+            // LoadBalance with an incoming root (as LBLoginResult calls it) keeps the relay server the sign-in was given.
+            Assert.Equal(ok.RelayServer, LoadBalancer.LoadBalance(ok.User.DomainId, ok.User.UserGuid.ToString(), null).RelayServer);
 
             Assert.False(AuthenticationManager.Login(email, "wrong").Success);
             Assert.False(AuthenticationManager.Login(NewEmail(), "Secret#1").Success);
