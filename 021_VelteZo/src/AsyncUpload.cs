@@ -736,6 +736,7 @@ namespace VelteZo
 					{
 						context.Response.StatusCode = 400;
 						context.Response.StatusDescription = "missing manifest";
+						Complete();
 						return;
 					}
 					else

@@ -97,6 +97,14 @@ namespace FileServerSuite.Tests.Storage
                 .Any(c => c.Action == "updatefile" && c.ResolvedFileName.TrimStart('/') == "up/put.txt"));
         }
 
+        // A manifest header on a storage whose upload URL names no container is refused, not left unanswered.
+        [Fact]
+        public void PutUploadWithAManifestTheStorageCannotTakeIsRefused()
+        {
+            Assert.Equal(400, Send("PUT", Node("proxiedupload.up"), Bytes("part"), null,
+                "x-glad-token", token, "x-glad-altpath", "up/seg.txt", "X-Object-Manifest", "up/segs").Status);
+        }
+
         [Fact]
         public void SyncedPutUploadByPathStoresTheFile()
         {
