@@ -155,6 +155,7 @@ namespace VelteZo
 			try {
 				
 			    int size = m_InputStream.EndRead(ar);
+			    if (size == 0 && m_TotalSize > 0) throw new Exception("Input ended before its length");
 			    
 			    m_TotalSize = (m_TotalSize - (long)size);
 				m_WriteSize = size;

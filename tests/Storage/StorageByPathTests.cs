@@ -6,6 +6,7 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Xml.Linq;
@@ -103,6 +104,27 @@ namespace FileServerSuite.Tests.Storage
         {
             Assert.Equal(400, Send("PUT", Node("proxiedupload.up"), Bytes("part"), null,
                 "x-glad-token", token, "x-glad-altpath", "up/seg.txt", "X-Object-Manifest", "up/segs").Status);
+        }
+
+        // A source (x-glad-fileuri) whose body ends before its length fails the upload; nothing is stored.
+        [Fact]
+        public void PutUploadFromASourceCutShortFails()
+        {
+            TcpListener source = new TcpListener(IPAddress.Loopback, 0);
+            source.Start();
+            source.AcceptSocketAsync().ContinueWith(t =>
+            {
+                t.Result.Receive(new byte[4096]);
+                t.Result.Send(Bytes("HTTP/1.1 200 OK\r\nContent-Length: 100\r\n\r\nshort"));
+                t.Result.Close();
+            });
+            Stopwatch watch = Stopwatch.StartNew();
+            Assert.Equal(500, Send("PUT", Node("proxiedupload.up"), Bytes(""), null, "x-glad-token", token, "x-glad-altpath", "up/short.txt",
+                "x-glad-fileuri", "http://127.0.0.1:" + ((IPEndPoint)source.LocalEndpoint).Port + "/f").Status);
+            // At once, not when the storage's side gives up waiting for the bytes that never come (a minute here).
+            Assert.True(watch.Elapsed < TimeSpan.FromSeconds(30));
+            source.Stop();
+            Assert.False(File.Exists(Home("up", "short.txt")));
         }
 
         [Fact]
