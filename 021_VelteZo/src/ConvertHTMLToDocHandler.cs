@@ -589,7 +589,8 @@ namespace VelteZo
             myDoc.Save(FileTargetPath);
 
 
-            FileStream fs = new FileStream(FileTargetPath, System.IO.FileMode.Open, FileAccess.Read);
+            MemoryStream fs = new MemoryStream(File.ReadAllBytes(FileTargetPath));
+            Directory.Delete(TargetFolder, true);
             TotalSize = fs.Length;
             return fs;
 
