@@ -91,10 +91,14 @@ namespace VelteZo
             {
                 try
                 {
-                    if (m_ChangeNumber != GladCloudDomain.GetTeamConfigureChangeNo(Common.ClusterSettingId))
+                    try
                     {
-                        LoadClusterSetting();
+                        if (m_ChangeNumber != GladCloudDomain.GetTeamConfigureChangeNo(Common.ClusterSettingId))
+                        {
+                            LoadClusterSetting();
+                        }
                     }
+                    catch (Exception) { }
 
                     lock (m_Lock)
                     {
@@ -132,7 +136,11 @@ namespace VelteZo
 
                     foreach (TenantEntry _tentry in teams)
                     {
-                        LoadTeamSetting(_tentry);
+                        try
+                        {
+                            LoadTeamSetting(_tentry);
+                        }
+                        catch (Exception) { }
 
                         lock (_tentry)
                         {
@@ -156,15 +164,15 @@ namespace VelteZo
                             _tentry.m_WaitDEvent.Set();
                         }
                     }
-
-                    // Sleep 100 ms
-                    Thread.Sleep(100);
                 }
                 catch (ThreadAbortException)
                 {
                     return;
                 }
                 catch (Exception) { }
+
+                // Sleep 100 ms
+                Thread.Sleep(100);
             }
         }
 
