@@ -187,10 +187,11 @@ namespace VelteZo
         /// <param name="t"></param>
         private static void LoadTeamSetting(TenantEntry t)
         { 
-            // we have to do double change number protection
+            // the change number is taken before the settings, so a change made while they are read loads again
             Guid DomainId = t.m_DomainId;
 
-            if (t.m_ChangeNumber != GladCloudDomain.GetTeamConfigureChangeNo(DomainId))
+            long ChangeNumber = GladCloudDomain.GetTeamConfigureChangeNo(DomainId);
+            if (t.m_ChangeNumber != ChangeNumber)
             {
                 long upload = 0, download = 0;
                 string strUpload = GladTeamControl.GetUploadSpeed(DomainId);
@@ -201,17 +202,20 @@ namespace VelteZo
                 if (!string.IsNullOrEmpty(strUpload))
                     Int64.TryParse(strUpload, out download);
 
-                t.m_DownloadSpeed = download * 1024;
-                t.m_DownloadSlot = t.m_DownloadSpeed;
+                lock (t)
+                {
+                    t.m_DownloadSpeed = download * 1024;
+                    t.m_DownloadSlot = t.m_DownloadSpeed;
 
 
-                t.m_UploadSpeed = upload * 1024;
-                t.m_UploadSlot = t.m_UploadSpeed;
+                    t.m_UploadSpeed = upload * 1024;
+                    t.m_UploadSlot = t.m_UploadSpeed;
 
-                t.m_ChangeNumber = GladCloudDomain.GetTeamConfigureChangeNo(DomainId);
+                    t.m_ChangeNumber = ChangeNumber;
 
-                t.m_UploadSlice = t.m_UploadSpeed  / 10;
-                t.m_DownloadSlice = t.m_DownloadSpeed / 10;
+                    t.m_UploadSlice = t.m_UploadSpeed  / 10;
+                    t.m_DownloadSlice = t.m_DownloadSpeed / 10;
+                }
             }
         }
 
