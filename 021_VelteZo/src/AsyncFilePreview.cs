@@ -344,9 +344,9 @@ namespace VelteZo
                 ef.Save(pdfTempFile);
 
                 FileStream fs = new FileStream(pdfTempFile, FileMode.Open, FileAccess.Read);
+                Spire.Pdf.PdfDocument pdf_document = new Spire.Pdf.PdfDocument();
                 try
                 {
-                    Spire.Pdf.PdfDocument pdf_document = new Spire.Pdf.PdfDocument();
                     pdf_document.LoadFromStream(fs);
 
                     Image image = null;
@@ -355,10 +355,10 @@ namespace VelteZo
                     SendImage(iop, image);
                     if (image != null)
                         image.Dispose();
-                    pdf_document.Dispose();
                 }
                 finally
                 {
+                    pdf_document.Dispose();
                     fs.Close();
                     user.FileSys.DelFile(pdfTempFile);
                 }
@@ -408,10 +408,10 @@ namespace VelteZo
                 document.Save(pdfTempFile);
 
                 FileStream fs = new FileStream(pdfTempFile, FileMode.Open, FileAccess.Read);
+                Spire.Pdf.PdfDocument pdf_document = new Spire.Pdf.PdfDocument();
                 try
                 {
 
-                    Spire.Pdf.PdfDocument pdf_document = new Spire.Pdf.PdfDocument();
                     pdf_document.LoadFromStream(fs);
 
                     Image image = null;
@@ -419,10 +419,10 @@ namespace VelteZo
                     SendImage(iop, image);
                     if (image != null)
                         image.Dispose();
-                    pdf_document.Dispose();
                 }
                 finally
                 {
+                    pdf_document.Dispose();
                     try
                     {
                         if (currentCulture != null)

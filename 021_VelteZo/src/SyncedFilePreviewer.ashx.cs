@@ -372,9 +372,9 @@ namespace VelteZo
             ef.Save(tempFileName);
 
             FileStream _inPut = new FileStream(tempFileName, FileMode.Open, FileAccess.Read);
+            PdfDocument pdfDoc = new PdfDocument();
             try
             {
-                PdfDocument pdfDoc = new PdfDocument();
                 pdfDoc.LoadFromStream(_inPut);
 
                 System.Drawing.Image image = null;
@@ -383,11 +383,10 @@ namespace VelteZo
                 image = pdfDoc.SaveAsImage(iop.PageNumber, PdfImageType.Bitmap);
 
                 SendImage(iop, image);
-
-                pdfDoc.Dispose();
             }
             finally
             {
+                pdfDoc.Dispose();
                 _inPut.Close();
                 user.FileSys.DelFile(tempFileName);
             }
@@ -425,19 +424,19 @@ namespace VelteZo
             document.Save(tempFileName);
 
             FileStream _inPut = new FileStream(tempFileName, FileMode.Open, FileAccess.Read);
+            PdfDocument pdfDoc = new PdfDocument();
             try
             {
-                PdfDocument pdfDoc = new PdfDocument();
                 pdfDoc.LoadFromStream(_inPut);
 
                 System.Drawing.Image image = null;
 
                 image = pdfDoc.SaveAsImage(iop.PageNumber, PdfImageType.Bitmap);
                 SendImage(iop, image);
-                pdfDoc.Dispose();
             }
             finally
             {
+                pdfDoc.Dispose();
                 _inPut.Close();
                 user.FileSys.DelFile(tempFileName);
             }
@@ -904,6 +903,7 @@ namespace VelteZo
 
             result.Save(m_Response.OutputStream, jpegEncoder, encoderParameterFinal);
             result.Dispose();
+            image.Dispose();
             encparameter.Dispose();
             whiteBrush.Dispose();
             g.Dispose();
