@@ -281,7 +281,7 @@ namespace VelteZo
 
             try
             {
-                while (true)
+                while (m_UploadSpeed != 0)
                 {
                     if (m_WaitEvent.WaitOne(60000))
                     {
@@ -324,7 +324,7 @@ namespace VelteZo
 
             try
             {
-                while (true)
+                while (m_DownloadSpeed != 0)
                 {
                     if (m_WaitDEvent.WaitOne(60000))
                     {
@@ -397,7 +397,7 @@ namespace VelteZo
 
             try
             {
-                while (true)
+                while (_entry.m_UploadSpeed != 0)
                 {
                     if (_entry.m_WaitEvent.WaitOne(60000))
                     {
@@ -445,7 +445,7 @@ namespace VelteZo
 
             try
             {
-                while (true)
+                while (_entry.m_DownloadSpeed != 0)
                 {
                     if (_entry.m_WaitDEvent.WaitOne(60000))
                     {

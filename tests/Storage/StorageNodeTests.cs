@@ -286,5 +286,25 @@ namespace FileServerSuite.Tests.Storage
             Assert.Equal(400, Send("GET", server.BaseUrl + "storage/preview.dn").Status);
             Assert.Equal(400, Send("GET", server.BaseUrl + "storage/preview.dn?f=a/photo.jpg").Status);
         }
+
+        // A tenant's download that waits for its next slice of the tenant's limit goes on when the limit is lifted (0).
+        [Fact]
+        public void LiftedTenantLimitReleasesAWaitingDownload()
+        {
+            Guid domain = Guid.NewGuid();
+            GladTeamControl.SetDownloadSpeed(domain, "1");
+            long total = 0;
+            System.Threading.Thread download = new System.Threading.Thread(() =>
+            {
+                while (total < 20000)
+                    total += BandwidthController.AcquireTenantDownloadToken(domain, 65536);
+            });
+            download.IsBackground = true;
+            download.Start();
+            System.Threading.Thread.Sleep(1500);
+            GladTeamControl.SetDownloadSpeed(domain, "0");
+            GladCloudDomain.OnTeamConfigureChanged(domain);
+            Assert.True(download.Join(5000));
+        }
     }
 }
