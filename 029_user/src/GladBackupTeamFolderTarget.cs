@@ -213,10 +213,10 @@ namespace user
                 if (gfc.ChangeId > LastProcessedChangeId)
                     LastProcessedChangeId = gfc.ChangeId;
 
-                // The change path is matched against the team folder location without its leading
-                // '/'. The folder prefix is then cut off, so sub tasks hold paths relative to the
-                // folder.
-                if (!gfc.ResolvedFileName.StartsWith(target))
+                // The change path must be the team folder location without its leading '/' or lie
+                // below it. The folder prefix is then cut off, so sub tasks hold paths relative to
+                // the folder.
+                if (gfc.ResolvedFileName != target && !gfc.ResolvedFileName.StartsWith(target + "/"))
                     continue;
 
                 AddProcessAudit(SeedDataAuditType.info, "CreateBackupSnapshot, process change:" + TargetName + "," + gfc.ChangeId + ", " + gfc.Action+","+gfc.ResolvedFileName);

@@ -267,7 +267,8 @@ namespace FileServerSuite.Tests.Workers
         // With the server web app on its own port as this node (LocalNamespaceServer) and as the backup server, a team
         // folder's first backup lists the folder through the node, copies its files into the depot (the backup tenant's
         // file-server storage, which takes no snapshots), records the run as done and mails its success. A change and
-        // a new file uploaded through the cloud after it are both copied by the next run.
+        // a new file uploaded through the cloud after it are both copied by the next run; a change in the folder Teamsub
+        // before them is none of the team folder's.
         [Fact]
         public void TeamFolderBackupCopiesTheFolderIntoItsDepotOnThisNode()
         {
@@ -285,7 +286,7 @@ namespace FileServerSuite.Tests.Workers
             Assert.True(depot.Success, depot.Reason);
 
             string copy = Path.Combine(ClientServerTests.BackupRoot(), depot.Context);
-            using (m.Start(new Dictionary<string, string> { { "LocalNamespaceServer", m.BaseUrl + "namespace/n.svc/" } }))
+            using (CloudMonitorRun run = m.Start(new Dictionary<string, string> { { "LocalNamespaceServer", m.BaseUrl + "namespace/n.svc/" } }))
             {
                 string mail = m.Smtp.WaitFor(120, "RCPT TO:<backup@test.example>", "Team - Org (" + a.Email + ")");
                 Assert.NotNull(mail);
@@ -295,11 +296,12 @@ namespace FileServerSuite.Tests.Workers
                 Assert.Equal("some notes", File.ReadAllText(Path.Combine(copy, "sub", "notes.txt")));
 
                 string token = StorageByPathTests.SignIn(m, a.Email, "AdminPass1");
-                foreach (string[] f in new[] { new[] { "sub/notes.txt", "new notes" }, new[] { "agenda.txt", "the agenda" } })
+                foreach (string[] f in new[] { new[] { "sub/notes.txt", "not the team's" }, new[] { "/sub/notes.txt", "new notes" }, new[] { "/agenda.txt", "the agenda" } })
                     Assert.Equal(200, StorageNodeTests.Send("PUT", m.BaseUrl + "storage/syncedupload.up", Encoding.UTF8.GetBytes(f[1]), null,
-                        "x-glad-token", token, "x-glad-altpath", "Team/" + f[0]).Status);
+                        "x-glad-token", token, "x-glad-altpath", "Team" + f[0]).Status);
                 string notes = Path.Combine(copy, "sub", "notes.txt"), agenda = Path.Combine(copy, "agenda.txt");
                 Assert.True(CloudMonitorFixture.WaitFor(() => File.Exists(agenda) && File.ReadAllText(agenda) == "the agenda" && File.ReadAllText(notes) == "new notes", 120));
+                Assert.DoesNotMatch("process change:Team,.*Teamsub/", run.Output);
             }
         }
 
