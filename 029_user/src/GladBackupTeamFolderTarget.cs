@@ -1430,16 +1430,13 @@ namespace user
                     {
                         Stream OutputStream = tmfs;
 
-                        /*The code below is used under the assumption that the Stream can successfully deliver all the bytes*/
-                       
                         long BufSize = 1024 * 1024;
                         byte[] buf = new byte[BufSize];
 
                         long TotalLength = 0;
 
-                        // The loop stops early if the source ends, and the shorter file is still
-                        // committed. The comment above notes that the source is assumed to deliver
-                        // every byte.
+                        // A source that ends early throws, so the temp file is deleted and a
+                        // truncated file is never committed.
                         while (TotalLength < Size)
                         {
                             long nInLength = Size - TotalLength;
@@ -1459,7 +1456,7 @@ namespace user
 
                                 gsub.ProgressSize += n;
                             }
-                            else break;
+                            else throw new Exception("Connection lost");
                         }
 
                         tmfs.Close();
