@@ -1668,7 +1668,7 @@ namespace user
 
                             read = fs.Read(data, 0, (int)Left);
                             if (read <= 0)
-                                break;
+                                throw new Exception("Connection lost");
 
                             dst.Write(data, 0, read);
                             dst.Flush();
