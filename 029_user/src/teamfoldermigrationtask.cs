@@ -257,6 +257,7 @@ namespace user
             if (!ClusterSettings.AddOrUpdateUserSetting(new Guid(m_Task.TaskPara3), m_Parts[0], m_dstgd.toXml(), "service_storage"))
             {
                 AddProcessAudit(SeedDataAuditType.error, "failed to mount dst folder");
+                return false;
             }
             else
             {

@@ -342,12 +342,13 @@ namespace FileServerSuite.Tests.Workers
 
         // A team folder's storage migration with the remount option keeps the old storage mounted under its new name
         // and mounts the new storage under the folder's name; when the old one can't be kept (its new name is longer
-        // than a setting's name may be), the task fails and the folder keeps its old storage.
+        // than a setting's name may be), the task fails and the folder keeps its old storage. So does one whose new
+        // storage can't be mounted (here a folder of such a name).
         [Fact]
         public void TeamFolderMigrationRemountsTheOldStorageOrKeepsIt()
         {
             string old = Storage(Guid.NewGuid().ToString(), "Docs", Path.Combine(m_Dir, "docs"));
-            string[] tasks = new string[2];
+            string[] tasks = new string[3];
             SingleUser[] tenants = new SingleUser[2];
             string[] names = { "Docs Old", new string('d', 300) };
             for (int i = 0; i < 2; i++)
@@ -356,6 +357,8 @@ namespace FileServerSuite.Tests.Workers
                 ClusterSettings.AddOrUpdateUserSetting(tenants[i].DomainId, "Docs", old, "service_storage");
                 string dst = AccessTicket.Encrypt(Storage(Guid.NewGuid().ToString(), "Docs", Path.Combine(m_Dir, "docs2")), 1);
                 tasks[i] = Queue("MigrateTeamfolderStorage", dst, "Docs\tfalse\ttrue\t" + names[i], tenants[i].DomainId.ToString());
+                if (i == 1)
+                    tasks[2] = Queue("MigrateTeamfolderStorage", dst, names[1] + "\tfalse\tfalse", tenants[1].DomainId.ToString());
             }
 
             using (m.Start(new Dictionary<string, string>()))
@@ -367,6 +370,7 @@ namespace FileServerSuite.Tests.Workers
 
             Assert.Equal(BackgroudTaskMgr.StatusFailed, Task(tasks[1])["TaskStatus"]);
             Assert.Equal(old, ClusterSettings.GetSingleUserSetting(tenants[1].DomainId, "Docs", "service_storage"));
+            Assert.Equal(BackgroudTaskMgr.StatusFailed, Task(tasks[2])["TaskStatus"]);
         }
 
         // Files and folders made in a tenant's file-server storage outside the cloud land in the change log by their path
