@@ -302,7 +302,7 @@ namespace user
             if (ClusterSettings.AddOrUpdateUserSetting(m_DomainId, Common.HomeStorageServiceString, m_dstgd.toXml(), "service_storage") == false)
             {
                 AddProcessAudit(SeedDataAuditType.error, "failed to mount dst folder");
-                    //Failed, but ignore it
+                return false;
             }
 
             if ((m_Parts.Length >= 5))
@@ -322,8 +322,7 @@ namespace user
             }
          
                  
-            // Notifies the domain that its configuration changed; this runs even when the mount
-            // update above failed.
+            // Notifies the domain that its configuration changed.
             GladCloudDomain.OnTeamConfigureChanged(m_DomainId);
 
 
