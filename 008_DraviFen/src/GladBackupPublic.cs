@@ -41,9 +41,9 @@ namespace DraviFen
         public const int Schedule_Continously = 3;
         public const int IntervalType_Minutes = 0;
         /// <summary>
-        /// Has the same value as IntervalType_Minutes, so the two cannot be told apart by value.
+        /// Any value other than IntervalType_Minutes is read as hours (BackupTaskProcessor.SetContinousRunningTime).
         /// </summary>
-        public const int IntervalType_Hours = 0;
+        public const int IntervalType_Hours = 1;
 
         private int mScheduleType = 0;
         private int mWeekDay = 0;
