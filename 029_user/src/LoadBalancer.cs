@@ -883,10 +883,9 @@ namespace user
         public static Int32 TotalNodesCount()
         {
             LoadWorkerNodesList();
-            // This assumes both lists are loaded. When the database had no entries, either list is
-            // still null here.
+            // When the node settings could not be read, either list is still null here and counts as none.
             lock (m_LBLock)
-                return m_AvaliableWebNodes.Count + m_AvaliableLBNodes.Count;
+                return (m_AvaliableWebNodes == null ? 0 : m_AvaliableWebNodes.Count) + (m_AvaliableLBNodes == null ? 0 : m_AvaliableLBNodes.Count);
         }
 
         public static void OnLBInfoChanged()
