@@ -856,11 +856,8 @@ namespace user
 
                     if (!string.IsNullOrEmpty(contenttype))
                         gpsur.ContentType = contenttype;
-                    if (StorageInfo.GSD.DataAtRestEncryption)
-                    {
-                        GladTrace.WriteLine("[S3Worker]Enable Dare");
-                        gpsur.ServerSideEncryptionMethod = Amazon.S3.ServerSideEncryptionMethod.AES256;
-                    }
+                    // A part takes the server-side encryption its upload began with (InitiateMultipartUpload);
+                    // S3 refuses the encryption header on a part.
                     ur.NextStep = "s3multipart-part";
                     ur.Method = "PUT";
                     ur.IsHomeDirectory = true;
