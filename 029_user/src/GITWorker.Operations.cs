@@ -393,6 +393,7 @@ namespace user
                 }
 
                 //Add to dest
+                Intermeidate.DisplayName = DstName;
                 DstDirectoryNode.Contents.Add(Intermeidate);
                 res = DstDirectoryNode.CommitToCloud(this);
 

@@ -95,6 +95,18 @@ namespace FileServerSuite.Tests.Storage
             ClusterSettings.AddOrUpdateUserSetting(u.UserGuid, Common.HomeStorageServiceString, d.toXml(), "service_storage");
             string store = Path.Combine(root, u.UserGuid.ToString());
             HomeStorageJobs.Run(server, u, (user, path) => InGitTree(store, path));
+
+            // A file moved, and then copied, to another folder under another name is in the tree under that name.
+            string token = StorageByPathTests.SignIn(server, u.Email, "Secret#1");
+            byte[] data = Encoding.UTF8.GetBytes("moved " + Guid.NewGuid());
+            Assert.Equal(200, Send("PUT", server.BaseUrl + "storage/proxiedupload.up", data, null, "x-glad-token", token, "x-glad-altpath", "m.txt").Status);
+            WcfClientLibStorage c = new WcfClientLibStorage { UserEndPoint = server.BaseUrl + "namespace/n.svc/", x_glad_token = token };
+            Assert.True(c.Storage_MoveFile("m.txt", "Jobs/n.txt", false).Success);
+            Assert.Equal(data, InGitTree(store, "Jobs/n.txt"));
+            Assert.Null(InGitTree(store, "m.txt"));
+            Assert.True(c.Storage_MoveFile("Jobs/n.txt", "o.txt", true).Success);
+            Assert.Equal(data, InGitTree(store, "o.txt"));
+            Assert.Equal(data, InGitTree(store, "Jobs/n.txt"));
         }
 
         // The GIT worker's folder moves and snapshot restores lock tree nodes; once they are done, a write from another
