@@ -451,7 +451,7 @@ namespace user
 
             res = NewDirectoryNode.CommitToCloud(this);
             NewDirectoryNode.Dispose();
-            if (res == null || res.Success == false)
+            if (res == null || res.Success == false || copyonly == true)
             {
                 SrcDirectoryNode.Dispose();
                 return res;
@@ -460,6 +460,7 @@ namespace user
             foreach (GITFileNode gfn in Intermediate)
             {
                 gfn.IsDeleted = true;
+                SrcDirectoryNode.Contents.Remove(gfn);
             }
 
             using (SrcDirectoryNode)

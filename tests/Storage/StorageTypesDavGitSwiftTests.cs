@@ -138,8 +138,13 @@ namespace FileServerSuite.Tests.Storage
             VelteZoWorkerInterface6 w = git();
             Assert.True(w.MkDir("A").Success);
             Assert.True(w.MkDir("B").Success);
+            ClusterSettings.AddOrUpdateUserSetting(u.UserGuid, Common.HomeStorageServiceString, d.toXml(), "service_storage");
+            Assert.Equal(200, Send("PUT", server.BaseUrl + "storage/proxiedupload.up", new byte[] { 1 }, null, "x-glad-token", token, "x-glad-altpath", "A/f.txt").Status);
             Result r = w.MoveFolderFiles("A", "B", false);
             Assert.True(r.Success, r.Reason);
+            // The moved file is in the target folder only.
+            Assert.NotNull(InGitTree(Path.Combine(root, u.UserGuid.ToString()), "B/f.txt"));
+            Assert.Null(InGitTree(Path.Combine(root, u.UserGuid.ToString()), "A/f.txt"));
             mkdirElsewhere("A/x");
             mkdirElsewhere("B/y");
             Assert.Equal(FAILED_REASON.NOT_FOUND.ToString(), w.RestoreToSnapshot("1").Reason);
