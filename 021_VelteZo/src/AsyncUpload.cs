@@ -165,14 +165,14 @@ namespace VelteZo
 	    			mFilterStack.OnData(m_Buffer, 0, (long)size);
 	    		}
 	    	
+			    if (m_Hash != null)
+			    	m_Hash.TransformBlock(m_Buffer, 0, size, null, 0);
+			    
 				if ( m_DAREEncryptor != null )
 				  if (m_DAREEncryptor.EncryptInplace(m_Buffer, 0, size) == null) throw new Exception("Failed to encrypt data");
 				  
 			    m_Index = m_Index + size;
 
-			    if (m_Hash != null)
-			    	m_Hash.TransformBlock(m_Buffer, 0, size, null, 0);
-			    
 			    m_OutStream.BeginWrite(m_Buffer, 0, size, new AsyncCallback(WriteCallBack), null);
 				return;
 			}
