@@ -304,11 +304,11 @@ namespace VelteZo
 
                         if (!string.IsNullOrEmpty(uploadResult.DAREPwd))
                         {
-                            NewInputStream = new user.DataAtRestStream(uploadResult.DAREPwd, NewInputStream);
+                            NewInputStream = new user.DataAtRestStream(uploadResult.DAREPwd, new FilePutUploadHandler.CountingStream(NewInputStream, GitHash, null, ReqInputStreamLength));
 
                         }
 
-                        user.FAILED_REASON NewResult3 = FilePutUploadHandler.UploadFilebyTicket(ticket, NewInputStream, ReqInputStreamLength, null, FilterStack, GitHash);
+                        user.FAILED_REASON NewResult3 = FilePutUploadHandler.UploadFilebyTicket(ticket, NewInputStream, ReqInputStreamLength, null, FilterStack, string.IsNullOrEmpty(uploadResult.DAREPwd) ? GitHash : null);
 
                         Trace.WriteLine("upload result :" + NewResult3.ToString());
 
@@ -429,8 +429,8 @@ namespace VelteZo
                 {
                     if (!string.IsNullOrEmpty(uploadResult.DAREPwd))
                     {
-                        var streamWrapper = new user.DataAtRestStream(uploadResult.DAREPwd, NewInputStream);
-                        StorageUploadHelper.CopyStream(streamWrapper, reqStream, ReqInputStreamLength, null, FilterStack, GitHash);
+                        var streamWrapper = new user.DataAtRestStream(uploadResult.DAREPwd, new FilePutUploadHandler.CountingStream(NewInputStream, GitHash, null, ReqInputStreamLength));
+                        StorageUploadHelper.CopyStream(streamWrapper, reqStream, ReqInputStreamLength, null, FilterStack, null);
 
                     }
                     else

@@ -124,7 +124,7 @@ namespace VelteZo
         /// <summary>
         /// Passes reads through, hashing them and reporting the upload's progress.
         /// </summary>
-        class CountingStream : Stream
+        internal class CountingStream : Stream
         {
             Stream m_Source;
             GITHash m_Hash;

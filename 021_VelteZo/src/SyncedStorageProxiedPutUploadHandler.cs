@@ -433,10 +433,10 @@ namespace VelteZo
                         // data at rest stream
                         if (!string.IsNullOrEmpty(serverResult.DAREPwd))
                         {
-                            source = new DataAtRestStream(serverResult.DAREPwd, source);
+                            source = new DataAtRestStream(serverResult.DAREPwd, new FilePutUploadHandler.CountingStream(source, slideOrderHash, null, contentLength));
                         }
                         
-                        FAILED_REASON freason = FilePutUploadHandler.UploadFilebyTicket(ticket, source, contentLength, null, stack, slideOrderHash);
+                        FAILED_REASON freason = FilePutUploadHandler.UploadFilebyTicket(ticket, source, contentLength, null, stack, string.IsNullOrEmpty(serverResult.DAREPwd) ? slideOrderHash : null);
 
                         Trace.WriteLine("upload result :"+freason);
 
@@ -595,9 +595,9 @@ namespace VelteZo
                 {
                     if (!string.IsNullOrEmpty(serverResult.DAREPwd))
                     {
-                        Stream darestream = new DataAtRestStream(serverResult.DAREPwd, source);
+                        Stream darestream = new DataAtRestStream(serverResult.DAREPwd, new FilePutUploadHandler.CountingStream(source, slideOrderHash, null, contentLength));
 
-                        StorageUploadHelper.CopyStream(darestream, realDest, contentLength, null, stack, slideOrderHash);
+                        StorageUploadHelper.CopyStream(darestream, realDest, contentLength, null, stack, null);
                     }
                     else
                     {
