@@ -204,11 +204,11 @@ namespace VelteZo
         public Stream GetDareStream(Stream s, long Offset)
         {
             // An empty DAREPwd means no encryption at rest, and the chunk stream is passed through
-            // unchanged.
+            // unchanged. Else the plain chunk is hashed (m_Hash) before it is encrypted.
             if (String.IsNullOrEmpty(m_UploadUr.DAREPwd))
                 return s;
 
-            DataAtRestStream dares = new DataAtRestStream(m_UploadUr.DAREPwd, s);
+            DataAtRestStream dares = new DataAtRestStream(m_UploadUr.DAREPwd, new FilePutUploadHandler.CountingStream(s, m_Hash, null, 0));
             dares.SetOffset(Offset);
 
             return dares;
