@@ -343,41 +343,48 @@ namespace user
 
             AddProcessAudit(SeedDataAuditType.info, "Scan folder for seeding:" + Container);
 
-            DirResult dirResult = client.Storage_Dir(Container, null, 0, false);
-            if (dirResult == null)
+            string maker = null;
+            do
             {
-                res.Reason = "Failed to list dir:" + Container;
-                return res;
-            }
-            else if (dirResult.Success == false)
-            {
-                res.Reason = "Failed to list dir:" + Container + "," + dirResult.Reason;
-                return res;
-            }
-
-            foreach (FileNode f in dirResult.Contents)
-            {
-                string Uri = "";
-                if (string.IsNullOrEmpty(Container))
-                    Uri = f.Key;
-                else Uri = Container + "/" + f.Key;
-
-                if (f.IsFolder)
+                DirResult dirResult = client.Storage_Dir(Container, maker, 0, false);
+                if (dirResult == null)
                 {
-                    AddSubTask("createdir", Uri, "", "");//use empty "" or null '' will case en exception in nhibernate
-
-                    res = RecurScanFolderForInitilaSeeding(client, Uri);
-                    if (res == null || res.Success == false)
-                        return res;
+                    res.Reason = "Failed to list dir:" + Container;
+                    return res;
                 }
-                else
+                else if (dirResult.Success == false)
                 {
-                    if(CanBackup(f.Key))
-                        AddSubTask("backupfile", Uri, f.LastModified, "");//use empty "" or null '' will case en exception in nhibernate
+                    res.Reason = "Failed to list dir:" + Container + "," + dirResult.Reason;
+                    return res;
+                }
 
-                    AddProcessAudit(SeedDataAuditType.info, "add file seeding task:" + Uri);
+                maker = dirResult.Marker;
+
+                foreach (FileNode f in dirResult.Contents)
+                {
+                    string Uri = "";
+                    if (string.IsNullOrEmpty(Container))
+                        Uri = f.Key;
+                    else Uri = Container + "/" + f.Key;
+
+                    if (f.IsFolder)
+                    {
+                        AddSubTask("createdir", Uri, "", "");//use empty "" or null '' will case en exception in nhibernate
+
+                        res = RecurScanFolderForInitilaSeeding(client, Uri);
+                        if (res == null || res.Success == false)
+                            return res;
+                    }
+                    else
+                    {
+                        if(CanBackup(f.Key))
+                            AddSubTask("backupfile", Uri, f.LastModified, "");//use empty "" or null '' will case en exception in nhibernate
+
+                        AddProcessAudit(SeedDataAuditType.info, "add file seeding task:" + Uri);
+                    }
                 }
             }
+            while (string.IsNullOrEmpty(maker) == false);
 
 
             res.Success = true;

@@ -268,7 +268,8 @@ namespace FileServerSuite.Tests.Workers
         // folder's first backup lists the folder through the node, copies its files into the depot (the backup tenant's
         // file-server storage, which takes no snapshots), records the run as done and mails its success. A change and
         // a new file uploaded through the cloud after it are both copied by the next run; a change in the folder Teamsub
-        // before them is none of the team folder's.
+        // before them is none of the team folder's. The folder's files come after a first listing page (the file server
+        // lists 5000 entries a page) of temporary files, which are not copied.
         [Fact]
         public void TeamFolderBackupCopiesTheFolderIntoItsDepotOnThisNode()
         {
@@ -279,6 +280,8 @@ namespace FileServerSuite.Tests.Workers
             Directory.CreateDirectory(Path.Combine(team, "sub"));
             File.WriteAllText(Path.Combine(team, "plan.txt"), "the plan");
             File.WriteAllText(Path.Combine(team, "sub", "notes.txt"), "some notes");
+            for (int i = 0; i < 5000; i++)
+                File.WriteAllText(Path.Combine(team, i + ".tmp"), "");
             string reason;
             string folderId = GladTeamFolderMgr.AddTeamFolder(a.DomainId.ToString(), "Team", "/Team", false, 0, out reason);
             Assert.True(folderId != null, reason);
