@@ -674,39 +674,46 @@ namespace user
 
             AddProcessAudit(SeedDataAuditType.info, "ReSyncFolderFiles:" + Container);
 
-            DirResult dirResult = client.Storage_Dir(Container, null, 0, false);
-            if (dirResult == null)
+            string maker = null;
+            do
             {
-                res.Reason = "Failed to list dir:" + Container;
-                return res;
-            }
-            else if (dirResult.Success == false)
-            {
-                res.Reason = "Failed to list dir:" + Container + "," + dirResult.Reason;
-                return res;
-            }
-
-            // Only files at this level are queued. Subfolders are skipped, so a moved or copied
-            // tree is resynced one level deep.
-            foreach (FileNode f in dirResult.Contents)
-            {
-                if (f.IsFolder)
+                DirResult dirResult = client.Storage_Dir(Container, maker, 0, false);
+                if (dirResult == null)
                 {
-                    continue;
-
+                    res.Reason = "Failed to list dir:" + Container;
+                    return res;
                 }
-                else
+                else if (dirResult.Success == false)
                 {
-                    string Uri = "";
-                    if (string.IsNullOrEmpty(Container))
-                        Uri = f.Key;
-                    else Uri = Container + "/" + f.Key;
+                    res.Reason = "Failed to list dir:" + Container + "," + dirResult.Reason;
+                    return res;
+                }
 
-                    AddSubTask("backupupdatedfile", Uri, f.LastModified, AccessTicket.GetSha1Hash(Uri));//use empty "" or null '' will case en exception in nhibernate
+                maker = dirResult.Marker;
 
-                    AddProcessAudit(SeedDataAuditType.info, "add file seeding task:" + Uri);
+                // Only files at this level are queued. Subfolders are skipped, so a moved or copied
+                // tree is resynced one level deep.
+                foreach (FileNode f in dirResult.Contents)
+                {
+                    if (f.IsFolder)
+                    {
+                        continue;
+
+                    }
+                    else
+                    {
+                        string Uri = "";
+                        if (string.IsNullOrEmpty(Container))
+                            Uri = f.Key;
+                        else Uri = Container + "/" + f.Key;
+
+                        AddSubTask("backupupdatedfile", Uri, f.LastModified, AccessTicket.GetSha1Hash(Uri));//use empty "" or null '' will case en exception in nhibernate
+
+                        AddProcessAudit(SeedDataAuditType.info, "add file seeding task:" + Uri);
+                    }
                 }
             }
+            while (string.IsNullOrEmpty(maker) == false);
 
 
             res.Success = true;
