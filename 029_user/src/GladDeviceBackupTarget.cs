@@ -412,44 +412,53 @@ namespace user
         {
             Result Final = new Result();
             AddProcessAudit(SeedDataAuditType.info, "Scan folder for seeding:" + Container);
-            DirResult dir2 = client.Storage_Dir(Container, null, 0, false);
-            if (dir2 == null)
+            string Marker = null;
+            while (true)
             {
-                Final.Reason = "Failed to list dir:" + Container;
-                return Final;
-            }
-            if (dir2.Success == false)
-            {
-                Final.Reason = "Failed to list dir:" + Container + "," + dir2.Reason;
-                return Final;
-            }
-
-            foreach (FileNode child in dir2.Contents)
-            {
-                string Uri;
-                if (string.IsNullOrEmpty(Container))
-                    Uri = child.Key;
-                else
-                    Uri = Container + "/" + child.Key;
-
-
-
-                if (child.IsFolder)
+                DirResult dir2 = client.Storage_Dir(Container, Marker, 0, false);
+                if (dir2 == null)
                 {
-                    // The folder subtask is queued before its children so the folder exists on the
-                    // backup side first. The first failing subfolder aborts the whole scan.
-                    AddSubTask("createdir", Uri, "", "");
-                    Final = RecurScanFolderForInitilaSeeding(client, Uri);
-                    if (Final == null || Final.Success == false)
-                        return Final;
+                    Final.Reason = "Failed to list dir:" + Container;
+                    return Final;
                 }
-                else
+                if (dir2.Success == false)
                 {
-                    // Every file is audited, but only those CanBackup accepts are queued.
-                    if( CanBackup(child.Key))
-                        AddSubTask("backupfile", Uri, child.LastModified, "");
-                    AddProcessAudit(SeedDataAuditType.info, "add file seeding task:" + Uri);
+                    Final.Reason = "Failed to list dir:" + Container + "," + dir2.Reason;
+                    return Final;
                 }
+
+                Marker = dir2.Marker;
+
+                foreach (FileNode child in dir2.Contents)
+                {
+                    string Uri;
+                    if (string.IsNullOrEmpty(Container))
+                        Uri = child.Key;
+                    else
+                        Uri = Container + "/" + child.Key;
+
+
+
+                    if (child.IsFolder)
+                    {
+                        // The folder subtask is queued before its children so the folder exists on the
+                        // backup side first. The first failing subfolder aborts the whole scan.
+                        AddSubTask("createdir", Uri, "", "");
+                        Final = RecurScanFolderForInitilaSeeding(client, Uri);
+                        if (Final == null || Final.Success == false)
+                            return Final;
+                    }
+                    else
+                    {
+                        // Every file is audited, but only those CanBackup accepts are queued.
+                        if( CanBackup(child.Key))
+                            AddSubTask("backupfile", Uri, child.LastModified, "");
+                        AddProcessAudit(SeedDataAuditType.info, "add file seeding task:" + Uri);
+                    }
+                }
+
+                if (string.IsNullOrEmpty(Marker))
+                    break;
             }
 
             Final.Success = true;
@@ -578,38 +587,47 @@ namespace user
             VelteZo.WcfClientLibStorage client = GetClient();
             AddProcessAudit(SeedDataAuditType.info, "ReSyncFolderFiles:" + Container);
 
-            DirResult dir2 = client.Storage_Dir(Container, null, 0, false);
-            if (dir2 == null)
+            string Marker = null;
+            while (true)
             {
-                Final.Reason = "Failed to list dir:" + Container;
-                return Final;
-            }
-            if (dir2.Success == false)
-            {
-                Final.Reason = "Failed to list dir:" + Container + "," + dir2.Reason;
-                return Final;
-            }
-
-            foreach (FileNode child in dir2.Contents)
-            {
-
-
-                // Subfolders are skipped, so only files directly in Container are re-synced.
-                if (child.IsFolder)
+                DirResult dir2 = client.Storage_Dir(Container, Marker, 0, false);
+                if (dir2 == null)
                 {
+                    Final.Reason = "Failed to list dir:" + Container;
+                    return Final;
                 }
-                else
+                if (dir2.Success == false)
                 {
-                    string Uri;
-                    if (string.IsNullOrEmpty(Container))
-                        Uri = child.Key;
+                    Final.Reason = "Failed to list dir:" + Container + "," + dir2.Reason;
+                    return Final;
+                }
+
+                Marker = dir2.Marker;
+
+                foreach (FileNode child in dir2.Contents)
+                {
+
+
+                    // Subfolders are skipped, so only files directly in Container are re-synced.
+                    if (child.IsFolder)
+                    {
+                    }
                     else
-                        Uri = Container + "/" + child.Key;
+                    {
+                        string Uri;
+                        if (string.IsNullOrEmpty(Container))
+                            Uri = child.Key;
+                        else
+                            Uri = Container + "/" + child.Key;
          
 
-                    AddSubTask("backupupdatedfile", Uri, child.LastModified, AccessTicket.GetSha1Hash(Uri));
-                    AddProcessAudit(SeedDataAuditType.info, "add file seeding task:" + Uri);
+                        AddSubTask("backupupdatedfile", Uri, child.LastModified, AccessTicket.GetSha1Hash(Uri));
+                        AddProcessAudit(SeedDataAuditType.info, "add file seeding task:" + Uri);
+                    }
                 }
+
+                if (string.IsNullOrEmpty(Marker))
+                    break;
             }
 
             Final.Success = true;
