@@ -65,65 +65,72 @@ namespace user
             if (IsTaskPaused())
                 return false; // we should return this if paused
 
-            DirResult sdir = m_origclient.Storage_Dir(SrcBase, null, 0, false);
-
-            if (sdir == null)
+            string Marker = null;
+            do
             {
-                AddProcessAudit(SeedDataAuditType.error, "CreateFolderMigrationSubTasks, failed to list dir:" + SrcBase);
-                return false;
+                DirResult sdir = m_origclient.Storage_Dir(SrcBase, Marker, 0, false);
+
+                if (sdir == null)
+                {
+                    AddProcessAudit(SeedDataAuditType.error, "CreateFolderMigrationSubTasks, failed to list dir:" + SrcBase);
+                    return false;
+                }
+
+                if (!sdir.Success)
+                {
+                    AddProcessAudit(SeedDataAuditType.error, "CreateFolderMigrationSubTasks, failed to list dir:" + SrcBase + ", " + sdir.Reason);
+                    return false;
+                }
+
+                Marker = sdir.Marker;
+
+                //go over the file/dir - add the folder tasks
+                //add create folder task
+
+                foreach (FileNode fn in sdir.Contents)
+                {
+                    string src = SrcBase;
+                    string dst = DstBase;
+
+                    if (string.Compare("8CC49D92-1546-43C4-8199-B899FF9D261D", fn.Key, true) == 0)
+                    {
+                        continue;
+                    }
+
+                    // The tenant storage root is skipped; only what is inside it is copied, with the
+                    // mount added separately.
+                    if (string.Compare(Common.TenantStorageRootStr, fn.Key, true) == 0)
+                    {
+                        continue;
+                        //migrate only the inside, we'll add the mount point separetaly
+                    }
+
+                    if (!String.IsNullOrEmpty(SrcBase))
+                        src = src + "/" + fn.Key;
+                    else
+                        src = fn.Key;
+
+                    if (!String.IsNullOrEmpty(DstBase))
+                        dst = dst + "/" + fn.Key;
+                    else
+                        dst = fn.Key;
+
+                    if (fn.IsFolder)
+                    {
+                        // Folder subtasks need only the destination path; files carry both source and
+                        // destination.
+                        AddSubTask("mkdir", dst, "", "", fn.LastModified);
+
+                        if (!CreateFolderMigrationSubTasks(src, dst))
+                            return false;
+                    }
+                    else
+                    {
+                        AddSubTask("copyteamfile", src, dst, "", fn.LastModified);
+                    }
+                }
             }
-
-            if (!sdir.Success)
-            {
-                AddProcessAudit(SeedDataAuditType.error, "CreateFolderMigrationSubTasks, failed to list dir:" + SrcBase + ", " + sdir.Reason);
-                return false;
-            }
-
-            //go over the file/dir - add the folder tasks
-            //add create folder task
-
-            foreach (FileNode fn in sdir.Contents)
-            {
-                string src = SrcBase;
-                string dst = DstBase;
-
-                if (string.Compare("8CC49D92-1546-43C4-8199-B899FF9D261D", fn.Key, true) == 0)
-                {
-                    continue;
-                }
-
-                // The tenant storage root is skipped; only what is inside it is copied, with the
-                // mount added separately.
-                if (string.Compare(Common.TenantStorageRootStr, fn.Key, true) == 0)
-                {
-                    continue;
-                    //migrate only the inside, we'll add the mount point separetaly
-                }
-
-                if (!String.IsNullOrEmpty(SrcBase))
-                    src = src + "/" + fn.Key;
-                else
-                    src = fn.Key;
-
-                if (!String.IsNullOrEmpty(DstBase))
-                    dst = dst + "/" + fn.Key;
-                else
-                    dst = fn.Key;
-
-                if (fn.IsFolder)
-                {
-                    // Folder subtasks need only the destination path; files carry both source and
-                    // destination.
-                    AddSubTask("mkdir", dst, "", "", fn.LastModified);
-
-                    if (!CreateFolderMigrationSubTasks(src, dst))
-                        return false;
-                }
-                else
-                {
-                    AddSubTask("copyteamfile", src, dst, "", fn.LastModified);
-                }
-            }
+            while (string.IsNullOrEmpty(Marker) == false);
 
             return true;
 
