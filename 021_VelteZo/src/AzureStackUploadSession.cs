@@ -40,7 +40,7 @@ namespace VelteZo
                 req.ContentLength = Size;
                 using (Stream s = req.GetRequestStream())
                 {
-                    StorageUploadHelper.CopyStream(ChunkStream, s, Size, null, null, String.IsNullOrEmpty(m_UploadUr.DAREPwd) ? m_Hash : null);
+                    StorageUploadHelper.CopyStream(ChunkStream, s, Size, null, null, null);
                     Touch();
                 }
 

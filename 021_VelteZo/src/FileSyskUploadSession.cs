@@ -28,7 +28,7 @@ namespace VelteZo
             try
             {
                 Touch();
-                return FilePutUploadHandler.UploadFilebyTicketWithOffset(m_UploadUr.Ticket, ChunkStream, Size, Offset + "", String.IsNullOrEmpty(m_UploadUr.DAREPwd) ? m_Hash : null);
+                return FilePutUploadHandler.UploadFilebyTicketWithOffset(m_UploadUr.Ticket, ChunkStream, Size, Offset + "", null);
             }
             catch (WebException webEx)
             {

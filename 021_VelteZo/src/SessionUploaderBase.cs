@@ -190,8 +190,8 @@ namespace VelteZo
             Touch();
 
             // The offset is passed so an encrypting stream can line up with where this chunk sits
-            // in the file.
-            Stream s = GetDareStream(ChunkStream, Offset);
+            // in the file. The plain chunk is hashed (m_Hash) before an encrypting stream reads it.
+            Stream s = GetDareStream(new FilePutUploadHandler.CountingStream(ChunkStream, m_Hash, null, Size), Offset);
 
             return this.UploadChunk(s, Offset, Size, IPAddress);
         }
@@ -204,11 +204,11 @@ namespace VelteZo
         public Stream GetDareStream(Stream s, long Offset)
         {
             // An empty DAREPwd means no encryption at rest, and the chunk stream is passed through
-            // unchanged. Else the plain chunk is hashed (m_Hash) before it is encrypted.
+            // unchanged.
             if (String.IsNullOrEmpty(m_UploadUr.DAREPwd))
                 return s;
 
-            DataAtRestStream dares = new DataAtRestStream(m_UploadUr.DAREPwd, new FilePutUploadHandler.CountingStream(s, m_Hash, null, 0));
+            DataAtRestStream dares = new DataAtRestStream(m_UploadUr.DAREPwd, s);
             dares.SetOffset(Offset);
 
             return dares;

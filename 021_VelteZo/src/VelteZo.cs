@@ -88,7 +88,7 @@ namespace VelteZo
 
                 using (Stream input = req.GetRequestStream())
                 {
-                    StorageUploadHelper.CopyStream(ChunkStream, input, Size, null, null, String.IsNullOrEmpty(m_UploadUr.DAREPwd) ? m_Hash : null);
+                    StorageUploadHelper.CopyStream(ChunkStream, input, Size, null, null, null);
 
                     Touch();
                 }
@@ -363,7 +363,7 @@ namespace VelteZo
 
                 using (Stream input = req.GetRequestStream())
                 {
-                    StorageUploadHelper.CopyStream(ChunkStream, input, Size, null, null, String.IsNullOrEmpty(m_UploadUr.DAREPwd) ? m_Hash : null);
+                    StorageUploadHelper.CopyStream(ChunkStream, input, Size, null, null, null);
 
                     Touch();
                 }
