@@ -459,7 +459,6 @@ namespace user
 
             foreach (GITFileNode gfn in Intermediate)
             {
-                gfn.IsDeleted = true;
                 SrcDirectoryNode.Contents.Remove(gfn);
             }
 
